@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+
+namespace QuasaRo.Core.Azure;
+
+/// <summary>
+/// Query-string parameter names used in SAS tokens.
+/// </summary>
+public static class SasKeys
+{
+    public const string StorageServicesVersion = "sv";
+    public const string StartTime = "st";
+    public const string ExpiryTime = "se";
+    public const string Resource = "sr";
+    public const string Permissions = "sp";
+    public const string IpRange = "sip";
+    public const string Protocol = "spr";
+    public const string Signature = "sig";
+
+    private static IEnumerable<string> _all;
+}

@@ -1,0 +1,10 @@
+namespace QuasaRo.InRiverPlugin.Common.Models
+{
+    public enum TriggerType
+    {
+        None,
+        Create,
+        Update,
+        Delete
+    }
+}

@@ -1,0 +1,23 @@
+using QuasaRo.Client.Descriptors;
+using QuasaRo.Client.Descriptors.Effects;
+using QuasaRo.Client.Descriptors.Transformations;
+using QuasaRo.Common.Data;
+using System;
+
+namespace QuasaRo.UI.Mvc.Models
+{
+	[Serializable]
+	[MediaItem(PopulateFields.Metadata)]
+	public class PreviewMediaItem : MediaItem
+	{
+		/// <summary>
+		/// Bounded by both 1400 wide and 900 high with the aspect ratio kept; the thumbnail below
+		/// is bounded by width only.
+		/// </summary>
+		[ResizeEffect(ResizeMode.KeepAspectRatio, Width = 1400, Height = 900)]
+		public WebMedia VeryLargeWebMedia { get; set; }
+
+		[ResizeEffect(ResizeMode.KeepAspectRatio, Width = 1200)]
+		public Thumbnail VeryLargeThumb { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace QuasaRo.UI.Mvc.Models.Vidispine
+{
+    public class TagInfo
+    {
+        public string Name;
+    }
+}

@@ -1,0 +1,13 @@
+using QuasaRo.Common.Data;
+using QuasaRo.Core.Common.Services;
+
+namespace QuasaRo.Core.Service
+{
+    public interface IInnerGlobalRoleIdentityService : IGlobalRoleIdentityService
+    {
+        /// <summary>
+        /// Checks membership in a global role for a given user.
+        /// </summary>
+        bool IsUserInRole(IUser user, GlobalRoles role);
+    }
+}

@@ -1,0 +1,22 @@
+namespace QuasaRo.Core.Common.Data
+{
+    /// <summary>
+    /// The numeric values are used as keys for the stored templates, so changing them breaks the
+    /// link to existing templates.
+    /// </summary>
+    public enum ConsentAgreementMailTemplateTypes
+    {
+        /// <summary>
+        /// Manual sent message 
+        /// </summary>
+        ConsentToUser = 1,
+        /// <summary>
+        /// Scheduled message to send 
+        /// </summary>
+        ConsentReminderToUser = 2,
+        /// <summary>
+        /// Login mail 
+        /// </summary>
+        ConsentLoginRenewal = 3
+    }
+}

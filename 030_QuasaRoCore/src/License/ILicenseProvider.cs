@@ -1,0 +1,7 @@
+namespace QuasaRo.Core.License
+{
+    public interface ILicenseProvider
+    {
+        QuasaRoLicenseInfo GetLicense();
+    }
+}

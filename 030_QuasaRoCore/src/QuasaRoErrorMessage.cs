@@ -1,0 +1,12 @@
+namespace QuasaRo.Core
+{
+    /// <summary>
+    /// Members are numbered by position, so inserting or reordering changes their values.
+    /// </summary>
+    public enum QuasaRoErrorMessage
+    {
+        ConsentUserDuplicateEmail,
+        FileTypeValidationError,
+        AgreementSaveError
+    }
+}

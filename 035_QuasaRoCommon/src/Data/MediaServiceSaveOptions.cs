@@ -1,0 +1,41 @@
+using System;
+
+namespace QuasaRo.Common.Data
+{
+	/// <summary>
+	///     Specifies what to update on a mediaitem when doing save operations
+	/// </summary>
+	[Flags]
+    public enum MediaServiceSaveOptions
+	{
+		/// <summary>
+		///     Default save operation, don't do anything special
+		/// </summary>
+		Default = 0x0,
+
+		/// <summary>
+		///     Flag saying that metadata should be saved too
+		/// </summary>
+		Metadata = 0x1,
+
+		/// <summary>
+		///     Update category relations too
+		/// </summary>
+		Categories = 0x2,
+
+		/// <summary>
+		///     Set the mediaitem state to IsDataOrganized
+		/// </summary>
+		MarkAsOrganized = 0x4,
+
+		/// <summary>
+		///		Saves the vault data for the asset
+		/// </summary>
+		Vault = 0x8,
+
+		/// <summary>
+		///		Saves the <see cref="IConsentAgreement"/> data for the asset
+		/// </summary>
+		Agreements = 0x10
+	}
+}

@@ -1,0 +1,16 @@
+using System.ComponentModel.DataAnnotations;
+using QuasaRo.Common.Properties;
+
+namespace QuasaRo.Common.Data
+{
+    /// <summary>
+    /// Display names come from Resources, keyed "ResizeMode_" plus the member name.
+    /// </summary>
+    public enum ResizeMode
+    {
+        [Display(Name = "ResizeMode_ScaleToFit", ResourceType = typeof(Resources))]
+        ScaleToFit = 0,
+        [Display(Name = "ResizeMode_ScaleToFill", ResourceType = typeof(Resources))]
+        ScaleToFill = 1
+    }
+}

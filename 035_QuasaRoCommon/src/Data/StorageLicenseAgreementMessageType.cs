@@ -1,0 +1,15 @@
+using System;
+
+namespace QuasaRo.Common.Data
+{
+    /// <summary>
+    /// Severity rises with the value, from Info at 0 to Critical at 2.
+    /// </summary>
+    [Serializable]
+    public enum StorageLicenseAgreementMessageType
+    {
+        Info = 0,
+        Warning = 1,
+        Critical = 2
+    }
+}

@@ -1,0 +1,14 @@
+namespace QuasaRo.Common.Html
+{
+    /// <summary>
+    /// Default leaves the sizing choice to the renderer.
+    /// </summary>
+    public enum EmbedResizeMode
+    {
+        Default,
+
+        ScaleToFit,
+
+        ScaleToFill
+    }
+}

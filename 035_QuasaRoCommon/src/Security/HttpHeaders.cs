@@ -1,0 +1,10 @@
+namespace QuasaRo.Common.Security
+{
+    public static class HttpHeaders
+    {
+        /// <summary>
+        /// Header name carrying the IV authorization value.
+        /// </summary>
+        public const string IVAuthorization = "IVAuthorization";
+    }
+}

@@ -1,0 +1,46 @@
+using System.Runtime.Serialization;
+using System.ServiceModel;
+using System.ServiceModel.Configuration;
+using System.ServiceModel.Description;
+
+namespace QuasaRo.Core.Host.Wcf
+{
+    /// <summary>
+    /// Proxy for wcf calls to a load balanced instance
+    /// </summary>
+    public sealed class LoadBalancingServiceProxy : ClientBase<ILoadBalancingService>, ILoadBalancingService
+    {
+        private readonly ILoadBalancingService _interface;
+
+        /// <summary>
+        /// Create proxy from config elements.
+        /// It might seem unnecessary to create this because it is a very simple, but we create one to be able
+        /// to fit it in the same pattern as the other wcf services which we have, since client proxies are a bit tricky to create and this way we encapsule
+        /// knowledge on how to create a client proxy
+        /// </summary>
+        /// <param name="channelEndpoint"></param>
+        public LoadBalancingServiceProxy(ChannelEndpointElement channelEndpoint)
+            : base(channelEndpoint.Name)
+        {
+            _interface = CreateChannel();
+            foreach (OperationDescription o in Endpoint.Contract.Operations)
+            {
+                DataContractSerializerOperationBehavior wh =
+                    o.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                if (wh == null)
+                {
+                    wh = new DataContractSerializerOperationBehavior(o);
+                    o.Behaviors.Add(wh);
+                }
+                wh.DataContractResolver = new LoadBalancingServiceDataContractResolver();
+            }
+        }
+        /// <summary>
+        /// Update cache for an entity
+        /// </summary>
+        public void UpdateCache(CacheItemChange[] cacheItemChange)
+        {
+            _interface.UpdateCache(cacheItemChange);
+        }
+    }
+}

@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+
+namespace QuasaRo.Core.PlusProcessorPlugin
+{
+    /// <summary>
+    /// Carries one or more object ids; the list is never null after construction, but JSON can
+    /// assign null to it.
+    /// </summary>
+    public class IdArgument
+    {
+        public IdArgument()
+        {
+            Ids = new List<int>();
+        }
+
+        public IdArgument(int id) : this()
+        {
+            Ids.Add(id);
+        }
+        public IdArgument(IEnumerable<int> ids) : this()
+        {
+            Ids.AddRange(ids);
+        }
+
+        [JsonProperty(PropertyName = "ids", Required = Required.AllowNull)]
+        public List<int> Ids { get; set;}
+
+        /// <summary>
+        /// Only the first id is used downstream; an empty list yields 0.
+        /// </summary>
+        [JsonIgnore]
+        public int Id => Ids.FirstOrDefault();
+
+        /// <summary>
+        /// An empty Ids list makes First throw here; ids [3,7] print as "objectIds=[3,7]".
+        /// </summary>
+        public override string ToString()
+        {
+            var idsstr = Ids.Count > 1
+                ? Ids.Select(i => i.ToString()).Aggregate((i1, i2) => i1 + "," + i2)
+                : Ids.First().ToString();
+
+            return $"objectIds=[{idsstr}]";
+        }
+    }
+}

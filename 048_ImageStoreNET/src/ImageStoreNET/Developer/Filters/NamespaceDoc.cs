@@ -1,0 +1,5 @@
+namespace ImageStoreNET.Developer.Filters {
+    class NamespaceDoc {
+
+    }
+}

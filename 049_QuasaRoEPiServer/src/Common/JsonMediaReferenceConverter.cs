@@ -1,0 +1,53 @@
+using System;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using EPiServer.ServiceLocation;
+
+namespace QuasaRo.EPiServer.Common
+{
+    /// <summary>
+    /// Registered as a service so the CMS's JSON handling picks it up for MediaReference values.
+    /// </summary>
+    [ServiceConfiguration(typeof(JsonConverter))]
+    public class JsonMediaReferenceConverter : JsonConverter
+    {
+        public override bool CanConvert(Type objectType)
+        {
+            var result = (typeof(MediaReference).IsAssignableFrom(objectType));
+            return result;
+        }
+
+        public override object ReadJson(
+            JsonReader reader,
+            Type objectType,
+            object existingValue,
+            JsonSerializer serializer)
+        {
+            try
+            {
+                var item = JObject.Load(reader);
+
+
+                var result = MediaReferenceBase.Parse<MediaReference>(item);
+                return result;
+            }
+            catch (Exception)
+            {
+                // Any parse failure yields null instead of an error, so malformed input
+                // deserializes to an empty reference.
+                return null;
+            }
+        }
+
+        public override void WriteJson(
+            JsonWriter writer,
+            object value,
+            JsonSerializer serializer)
+        {
+            // Writes the reference as its string form, not as an object.
+            writer.WriteValue(value.ToString());
+        }
+
+
+    }
+}

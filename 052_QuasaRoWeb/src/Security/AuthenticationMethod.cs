@@ -1,0 +1,12 @@
+namespace QuasaRo.Web.Security
+{
+    /// <summary>
+    /// How a user is authenticated.
+    /// </summary>
+    public enum AuthenticationMethod
+    {
+        Default,
+
+        OAuth,
+    }
+}
