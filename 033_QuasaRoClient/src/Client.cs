@@ -7,6 +7,7 @@ namespace QuasaRo.Client
     using System.Linq.Expressions;
     using QuasaRo.Common.Data;
     using QuasaRo.Common.Data.Query;
+    using MediaItemQuery = QuasaRo.Common.Data.Query.MediaItemQuery;
     using QuasaRo.Client.Authentication;
     using QuasaRo.Client.Configuration;
     using QuasaRo.Client.Descriptors;

@@ -4,6 +4,9 @@ namespace QuasaRo.Client
 	using System.Linq;
 	using Configuration;
 	using System;
+	using Microsoft.Extensions.Caching.Memory;
+	using Microsoft.Extensions.Logging.Abstractions;
+	using QuasaRo.Common.Data.Caching;
 
 	/// <summary>
 	/// Global factory class for obtaining <see cref="Client"/> client instances.
@@ -22,7 +25,7 @@ namespace QuasaRo.Client
 			{
 				// The first read with nothing assigned creates a RestApiClientFactory. Assigning
 				// null makes the next read create a new default.
-				return _instance ?? (_instance = new RestApiClientFactory());
+				return _instance ?? (_instance = new RestApiClientFactory(ClientConfigurationSection.Instance.ToOptions(), new MemoryObjectCache(new MemoryCache(new MemoryCacheOptions())), null, NullLogger<RestApiClientFactory>.Instance, null));
 			}
 			set
 			{
@@ -105,7 +108,7 @@ namespace QuasaRo.Client
 		public object GetService(Type serviceType)
 		{
 			return
-				(from m in GetCurrentUserClient().GetType().GetMethods()
+				(from m in GetType().GetMethods()
 					where m.Name == nameof(GetService) && m.IsGenericMethod
 					select m).First().MakeGenericMethod(serviceType).Invoke(this, null);
 		}

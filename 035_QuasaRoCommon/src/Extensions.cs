@@ -15,17 +15,11 @@ using System.Web;
 using System.Web.Security;
 using QuasaRo.Common.Configuration;
 using QuasaRo.Common.Data.Caching;
-using QuasaRo.Common.Data.Dapper;
-using QuasaRo.Common.Data.Dapper.Repository;
-using QuasaRo.Common.Data.Entities.Structure;
 using QuasaRo.Common.Lib.Collections;
 using QuasaRo.Common.Lib.Collections.Generic;
 using QuasaRo.Common.Lib.IO;
-using QuasaRo.Common.Lib.JSON;
 using QuasaRo.Common.Lib.Logging;
 using QuasaRo.Common.Lib.Reflection;
-using QuasaRo.Common.Lib.Security.Claims;
-using QuasaRo.Common.Lib.Security.Principal;
 using QuasaRo.Common.Lib.Web;
 using QuasaRo.Common.Security;
 using Microsoft.CSharp.RuntimeBinder;
@@ -34,6 +28,7 @@ using Microsoft.CSharp.RuntimeBinder;
 // IT HAS TO BE IN NEW FILE NAMED AFTER TYPE'S NAME IN NAMESPACE CORRESPONDING TO PROJECT IN WHICH YOU CREATED IT
 // GENERIC EXTENSIONS GO HERE
 
+#if QUASARO_LEGACY_WEB_TWINS // older twin of a QuasaRo.Common.Web (038) class, built there
 namespace QuasaRo.Common
 {
     public static class P3PUtil
@@ -100,6 +95,7 @@ namespace QuasaRo.Common.Web.Modules
         }
     }
 }
+#endif
 
 namespace QuasaRo.Common.Security
 {
@@ -358,6 +354,7 @@ namespace QuasaRo.Common.Security
         }
     }
 
+#if QUASARO_LEGACY_WEB_TWINS // older twin of a QuasaRo.Common.Web (038) class, built there
     /// <summary>
     /// Standard QuasaRo security manager
     /// </summary>
@@ -507,6 +504,7 @@ namespace QuasaRo.Common.Security
             return "RC_GRFU:" + username.ToLower();
         }
     }
+#endif
 }
 
 namespace QuasaRo.Common.Lib
@@ -524,6 +522,7 @@ namespace QuasaRo.Common.Lib
 
 namespace QuasaRo.Common.Lib.Web
 {
+#if QUASARO_LEGACY_WEB_TWINS // older twin of a QuasaRo.Common.Web (038) class, built there
     public class HttpContextBaseFactory : IHttpContextBaseFactory
     {
         public static HttpContextBaseFactory Instance = new HttpContextBaseFactory();
@@ -538,6 +537,7 @@ namespace QuasaRo.Common.Lib.Web
             get { return HttpContext.Current == null ? null : new System.Web.HttpContextWrapper( HttpContext.Current ); }
         }
     }
+#endif
 
     public static class HttpRequestBaseExtensions
     {

@@ -4,6 +4,10 @@ using log4net.Core;
 
 namespace QuasaRo.Common.Lib.Logging.Log4Net
 {
+    // log4net's LogManager and Level, not the ones of the enclosing QuasaRo.Common.Lib.Logging.
+    using LogManager = log4net.LogManager;
+    using Level = log4net.Core.Level;
+
     public class Log4NetLog : LogBase, ILog
     {
         /// <summary>

@@ -43,9 +43,9 @@ namespace QuasaRo.Common.Lib.Logging.Log4Net
                     return log4net.Core.Level.Verbose;
                 case Level.Debug:
                     return log4net.Core.Level.Debug;
-                case Level.Information:
+                case Level.Info:
                     return log4net.Core.Level.Info;
-                case Level.Warning:
+                case Level.Warn:
                     return log4net.Core.Level.Warn;
                 case Level.Error:
                     return log4net.Core.Level.Error;

@@ -1,6 +1,7 @@
 using QuasaRo.Common.Lib.Web;
 using QuasaRo.Common.Security;
 using Newtonsoft.Json;
+using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -114,6 +114,14 @@ public static class LogExtensions
     }
 
     /// <summary>
+    /// Log a warning; messageFunc runs only when Warning is enabled.
+    /// </summary>
+    public static void Warn(this ILog log, Func<string> messageFunc)
+    {
+        log.Log(LogLevel.Warning, messageFunc);
+    }
+
+    /// <summary>
     /// Used to write an error message with exception info.
     /// </summary>
     /// <param name="message">Message to display</param>

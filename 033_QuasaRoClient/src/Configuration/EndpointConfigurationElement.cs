@@ -38,6 +38,11 @@ namespace QuasaRo.Client.Configuration
         [ConfigurationProperty(CertificatePropertyName)]
         public CertificateConfigurationElement CertificateLocation => this[CertificatePropertyName] as CertificateConfigurationElement;
 
+        /// <summary>
+        /// The address for the current web request, if any.
+        /// </summary>
+        public string CurrentAddress => GetCurrentAddress(System.Web.HttpContext.Current?.Request.Url);
+
         public string GetCurrentAddress(Uri requestUri = null)
         {
             // Without a request, without the reuse flag, or with an empty address, the configured

@@ -52,7 +52,7 @@ namespace QuasaRo.Client.Descriptors
         query.Categories = (mediaItemAttribute.Populate & PopulateFields.Categories) == PopulateFields.Categories;   
 
         query.Agreements = (mediaItemAttribute.Populate & PopulateFields.Agreements) == PopulateFields.Agreements;
-        query.DisableHtml = (mediaItemAttribute.Populate & PopulateFields.DisableHmlt) == PopulateFields.DisableHmlt;
+        query.DisableHtml = (mediaItemAttribute.Populate & PopulateFields.DisableHtml) == PopulateFields.DisableHtml;
         query.Access = (mediaItemAttribute.Populate & PopulateFields.Access) == PopulateFields.Access;
         query.Shared = (mediaItemAttribute.Populate & PopulateFields.Shared) == PopulateFields.Shared;
       }

@@ -136,7 +136,7 @@ namespace QuasaRo.Client.Descriptors
 			{
 				return null;
 			}
-			var formatTypeAttribute = type.GetAttribute<MediaFormatTypeAttribute>();
+			var formatTypeAttribute = ReflectionUtil.GetAttribute<MediaFormatTypeAttribute>(type);
 			if (formatTypeAttribute == null)
 			{
 				throw new InvalidAttributeException("The declared property type " + type.FullName +
@@ -150,7 +150,7 @@ namespace QuasaRo.Client.Descriptors
 			}
 
 			// Check if we have any effects to ignore (from the IgnoreEffectsAttribute)
-			var ignoreEffectsAttr = propertyInfo.GetAttribute<IgnoreEffectsAttribute>();
+			var ignoreEffectsAttr = ReflectionUtil.GetAttribute<IgnoreEffectsAttribute>(propertyInfo);
 			if (ignoreEffectsAttr != null)
 			{
 				mapping.IgnoredEffects = ignoreEffectsAttr.EffectTypes;

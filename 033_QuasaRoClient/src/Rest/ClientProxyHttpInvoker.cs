@@ -33,7 +33,7 @@ namespace QuasaRo.Client.Rest
         [Obsolete("Use Call with ApiVersion parameter")]
         public object Call(string name, string method, object argument, Type returnType)
         {
-            return Call(name, method, argument, returnType, ApiVersion.None);
+            return Call(name, method, argument, returnType, ApiVersion.V0);
         }
         public object Call(string name, string method, object argument, Type returnType, ApiVersion version)
         {
@@ -95,7 +95,7 @@ namespace QuasaRo.Client.Rest
         {
             var url = VirtualPathUtility.AppendTrailingSlash(ServiceClientProxy.BaseUri.ToUrl()) + name;
 
-            if (version > ApiVersion.None)
+            if (version > ApiVersion.V0)
             {
                 if (name.Contains("?"))
                 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using QuasaRo.Common.Services;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Query;
-using QuasaRo.Client.Internal;
 using QuasaRo.Client.Configuration;
 using QuasaRo.Client.Authentication;
 

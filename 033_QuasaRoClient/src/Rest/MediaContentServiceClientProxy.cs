@@ -5,7 +5,6 @@ using QuasaRo.Common.Data;
 using QuasaRo.Common.Extensions;
 using QuasaRo.Common.Lib.Collections;
 using QuasaRo.Common.Services;
-using QuasaRo.Common.Util;
 using System;
 using System.Collections.Generic;
 

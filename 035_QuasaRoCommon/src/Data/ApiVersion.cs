@@ -15,6 +15,10 @@ namespace QuasaRo.Common.Data
 		/// <summary>
 		///     Version 5.2.6 only
 		/// </summary>
-		V526 = 1
+		V526 = 1,
+
+		V1 = 2,
+
+		V2 = 3
 	}
 }

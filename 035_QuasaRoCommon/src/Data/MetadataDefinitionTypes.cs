@@ -78,6 +78,8 @@ namespace QuasaRo.Common.Data
         UserDefined6 = 10006,
         UserDefined7 = 10007,
         UserDefined8 = 10008,
-        UserDefined9 = 10009
+        UserDefined9 = 10009,
+        Text,
+        Number
     }
 }

@@ -10,6 +10,10 @@ namespace QuasaRo.Common.Data
     {
         Info = 0,
         Warning = 1,
-        Critical = 2
+        Critical = 2,
+        CanUpload = 3,
+        CannotUpload = 4,
+        KeepShowing = 5,
+        ShowTimeChangeable = 6
     }
 }

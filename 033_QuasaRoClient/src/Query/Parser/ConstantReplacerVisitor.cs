@@ -1,5 +1,6 @@
 using System;
 using System.Linq.Expressions;
+using QuasaRo.Client.Exceptions;
 
 namespace QuasaRo.Client.Query.Parser
 {

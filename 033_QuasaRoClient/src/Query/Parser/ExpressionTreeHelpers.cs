@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using QuasaRo.Client.Exceptions;
 using QuasaRo.Common.Extensions;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib.Reflection;
@@ -95,6 +96,10 @@ namespace QuasaRo.Client.Query.Parser
             var declaringType = memberExpression.Member.DeclaringType;
             var memberName = memberExpression.Member.Name;
             return GetValueFromEqualsExpression<T>(be, declaringType, memberName);
+        }
+        internal static TKey GetValueFromEqualsExpression<TElement, TKey>(BinaryExpression be, Expression<Func<TElement, TKey>> selector)
+        {
+            return GetValueFromEqualsExpression<TKey, TElement, TKey>(be, selector);
         }
         internal static T GetValueFromEqualsExpression<T>(BinaryExpression be, Type memberDeclaringType, string memberName)
         {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using QuasaRo.Common.Data.Query;
+using QuasaRo.Client.Exceptions;
 using QuasaRo.Common.Lib.Reflection;
 
 namespace QuasaRo.Client.Query.Parser

@@ -10,9 +10,9 @@ using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Caching;
 using QuasaRo.Common.Data.Query;
 using QuasaRo.Common.Data.Effects;
-using QuasaRo.Common.Data.Selections;
 using QuasaRo.Common.Extensions;
 using QuasaRo.Common.Serialization;
+using QuasaRo.Common.Services;
 
 namespace QuasaRo.Client.Query.Parser
 {
@@ -27,15 +27,15 @@ namespace QuasaRo.Client.Query.Parser
 		public MediaExpressionParser( QuasaRoClientOptions options, IObjectCache objectCache )
 			: base( options, ClientCacheTypes.Media, objectCache )
 		{
-			AddMapping(IvQueryMapping.Media_IdEquals, x => x.Id, ParseIdEquals);
-			AddMapping(IvQueryMapping.Media_In, x => x.Id, ParseIdsIn);
-			AddMapping(IvQueryMapping.Media_FormatEquals, x => x.Id, ParseFormatEquals);
-			AddMapping(IvQueryMapping.Media_Items, x => x.Id, ParseItems);
-			AddMapping(IvQueryMapping.Media_IgnoreClientCache, x => x.Id, ParseIgnoreClientCache);
+			AddMapping(IvQueryMapping.Equals, x => x.Id, ParseIdEquals);
+			AddMapping(IvQueryMapping.Contains, x => x.Id, ParseIdsIn);
+			AddMapping(IvQueryMapping.UseFormat, x => x.Id, ParseFormatEquals);
+			AddMapping(IvQueryMapping.SetItems, x => x.Id, ParseItems);
+			AddMapping(IvQueryMapping.IgnoreClientCache, x => x.Id, ParseIgnoreClientCache);
 
 
-			AddMapping( IvQueryMapping.Media_PublishDetailsData, x => x.Id, ParsePublishDetailsData );
-			AddMapping( IvQueryMapping.Media_DisableHtml, x => x.Id, ParseDisableHtml );
+			AddMapping( IvQueryMapping.UsedOn, x => x.Id, ParsePublishDetailsData );
+			AddMapping( IvQueryMapping.DisableHtml, x => x.Id, ParseDisableHtml );
 		}
 
 		protected override string ConstructCacheKey( Type type )
@@ -84,6 +84,61 @@ namespace QuasaRo.Client.Query.Parser
 			return sb.ToString();
 		}
 
+
+		/// <summary>
+		/// Fetches the media items with the requested format as their only conversion and returns
+		/// those conversions. With Items, each reference gets the format with its own effects put
+		/// ahead of the format's effects; equal formats are asked for once.
+		/// </summary>
+		protected internal override IQueryable GetNotCachedResultFromServer( Type type )
+		{
+			var q = Query;
+			var query = new Common.Data.Query.MediaItemQuery();
+			query.Filter.Skip = q.Filter.Skip;
+			query.Filter.Take = q.Filter.Take;
+			query.Populate.DisableHtml = q.DisableHtml;
+			query.Populate.PublishInfo = new PublishInfo( Client.PublishIdentifier, q.PublishDetailsData );
+
+			var formatIndexes = new List<int>();
+			if( q.Filter.Items != null && q.Filter.Items.Count > 0 )
+			{
+				foreach( MediaItemReference mir in q.Filter.Items )
+				{
+					MediaFormatBase format = q.Filter.Format.Clone();
+					if( format is TransformableFormat tf )
+					{
+						tf.Effects.InsertRange( 0, ( mir.EditorialEffects ?? new List<Effect>() ).Concat( mir.SettingsEffects ?? new List<Effect>() ) );
+					}
+					int index = query.Populate.MediaFormats.IndexOf( format );
+					if( index < 0 )
+					{
+						index = query.Populate.MediaFormats.Count;
+						query.Populate.MediaFormats.Add( format );
+					}
+					formatIndexes.Add( index );
+					query.Filter.Id.Add( mir.Id );
+				}
+			}
+			else
+			{
+				query.Filter.Id = new List<int>( q.Filter.Id );
+				query.Populate.MediaFormats.Add( q.Filter.Format );
+			}
+
+			List<MediaItem> mediaItems = Client.CreateChannel<IMediaService>().Find( query ) ?? new List<MediaItem>();
+
+			IEnumerable<Media> media;
+			if( formatIndexes.Count > 0 )
+			{
+				media = q.Filter.Items.Select( ( mir, i ) => mediaItems.FirstOrDefault( m => m.Id == mir.Id )?.MediaConversions?.ElementAtOrDefault( formatIndexes[ i ] ) );
+			}
+			else
+			{
+				media = mediaItems.Select( m => m.MediaConversions?.FirstOrDefault() );
+			}
+			// A conversion of another media kind (or none) is left out.
+			return media.OfType<TMedia>().ToList().AsQueryable();
+		}
 
 		private static void AddFormatCacheKey( StringBuilder sb, MediaFormatBase format )
 		{

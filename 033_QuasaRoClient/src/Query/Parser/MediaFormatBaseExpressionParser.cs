@@ -21,11 +21,11 @@ namespace QuasaRo.Client.Query.Parser
 
 		protected MediaFormatBaseExpressionParser()
 		{
-			AddMapping( IvQueryMapping.Format_IdEquals, x => x.Id, ParseIdEquals );
-			AddMapping( IvQueryMapping.Format_NameEquals, x => x.Name, ParseNameEquals );
+			AddMapping( IvQueryMapping.Equals, x => x.Id, ParseIdEquals );
+			AddMapping( IvQueryMapping.Equals, x => x.Name, ParseNameEquals );
 
-			AddMapping(IvQueryMapping.Format_SystemFormatEquals, x => x.SystemFormat, ParseSystemFormatEquals);
-			AddMapping(IvQueryMapping.Format_IsInUseEquals, x => x.IsInUse, ParseIsInUse);
+			AddMapping(IvQueryMapping.Equals, x => x.SystemFormat, ParseSystemFormatEquals);
+			AddMapping(IvQueryMapping.Equals, x => x.IsInUse, ParseIsInUse);
 
 			// Done in the constructor so the Format setters in the parse methods always have an
 			// instance to write to.

@@ -21,6 +21,21 @@ namespace QuasaRo.Common.Data.Caching
         /// <summary>
         /// Out of process, potentially a remote cache. This cachce only support serializable entries
         /// </summary>
-        OutOfProcess = 4
+        OutOfProcess = 4,
+
+        /// <summary>
+        /// The cache registered as plain IObjectCache
+        /// </summary>
+        IObjectCache = 8,
+
+        /// <summary>
+        /// Every kind of cache
+        /// </summary>
+        All = Default | InProcess | OutOfProcess | IObjectCache,
+
+        /// <summary>
+        /// Entries kept for a medium, absolute time; the system decides the store
+        /// </summary>
+        MediumAbsolute = 16
     }
 }

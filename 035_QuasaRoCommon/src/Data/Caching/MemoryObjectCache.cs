@@ -53,13 +53,23 @@ namespace QuasaRo.Common.Data.Caching
                                  System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance) ??
                              _cache.GetType().GetProperty("EntriesCollection",
                                  System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            object entriesOwner = _cache;
+            if (cacheField == null)
+            {
+                // Microsoft.Extensions.Caching.Memory 8 keeps the string-keyed entries in its
+                // inner coherent state.
+                entriesOwner = _cache.GetType().GetField("_coherentState",
+                                 System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(_cache);
+                cacheField = entriesOwner?.GetType().GetProperty("StringEntriesCollection",
+                                 System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            }
             if (cacheField == null)
             {
                 throw new ApplicationException(
                     "Cannot find property EntriesCollection on the IMemoryCache implementation");
             }
 
-            var collection = cacheField.GetValue(_cache);
+            var collection = cacheField.GetValue(entriesOwner);
             var entries = new List<ICacheEntry>();
             // Each item is read through its "Value" property and cast to ICacheEntry. An item of
             // any other shape fails here.

@@ -30,6 +30,12 @@ namespace QuasaRo.Common.Data.Query
         /// </summary>
         public GlobalRoles? Roles { get; set; }
 
+        public string Email { get; set; }
+
+        public int PageIndex { get; set; }
+
+        public int PageSize { get; set; }
+
         public IdentityFilter()
         {
         }
@@ -44,6 +50,9 @@ namespace QuasaRo.Common.Data.Query
             IdentityTypes = i.IdentityTypes;
             Roles = i.Roles;
             Name = i.Name;
+            Email = i.Email;
+            PageIndex = i.PageIndex;
+            PageSize = i.PageSize;
         }
 
         /// <summary>

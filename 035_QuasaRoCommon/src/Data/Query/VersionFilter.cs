@@ -7,6 +7,8 @@ namespace QuasaRo.Common.Data.Query
     {
         Current,
 
-        All
+        All,
+
+        Unused
     }
 }

@@ -303,7 +303,7 @@ namespace QuasaRo.Common.Lib.Reflection
         /// </summary>
         /// <param name="type"></param>
         /// <returns></returns>
-        public static System.Type GetNullableValueType(Type type)
+        public static System.Type GetNullableValueType(this Type type)
         {
             if (!IsNullable(type))
                 return type;

@@ -77,8 +77,8 @@ namespace QuasaRo.Common.Lib.Xml.Serialization
 				    return referenceComparer;
 
 			    referenceComparer = new ReferenceObjectComparer();
-				referenceComparer.Add(new XmlTextWriterReferenceObjectComparer());
-				referenceComparer.Add(new XmlReaderReferenceObjectComparer());
+				((ReferenceObjectComparer)referenceComparer).Add(new XmlTextWriterReferenceObjectComparer());
+				((ReferenceObjectComparer)referenceComparer).Add(new XmlReaderReferenceObjectComparer());
 				// Publish only after both comparers are added, so no caller sees an empty comparer
 				// list.
 				_referenceComparer = referenceComparer;
