@@ -32,7 +32,7 @@ namespace QuasaRo.Core
                 case CacheType.InProcess:
                     baseCache = IVObjectFactory.GetInstance<IInProcessObjectCache>();
                     break;
-                case CacheType.CrossProcess:
+                case CacheType.OutOfProcess:
                     baseCache = IVObjectFactory.GetInstance<IOutOfProcessObjectCache>();
                     break;
                 default:

@@ -152,7 +152,7 @@ namespace QuasaRo.Core
         /// that vault ORed together. Grants below the minimum are skipped even if they would add up
         /// to it, and the comparison uses the numeric enum value.
         /// </summary>
-        public IDictionary<int, VaultRoles> GetVaultRolesForUser(IUser user, VaultRoles minimumRole = VaultRoles.Read)
+        public IDictionary<int, VaultRoles> GetVaultRolesForUser(IUser user, VaultRoles minimumRole = VaultRoles.View)
         {
             var dict = new Dictionary<int, VaultRoles>();
 

@@ -7,6 +7,14 @@ namespace QuasaRo.Core
     {
         ConsentUserDuplicateEmail,
         FileTypeValidationError,
-        AgreementSaveError
+        AgreementSaveError,
+
+        ConsentUserAlreadyExists = ConsentUserDuplicateEmail,
+        FileTypeCouldNotBeVerified = FileTypeValidationError,
+        GeneralError,
+        InvalidArguments,
+        InvalidFile,
+        VAULT_NOT_FOUND
+
     }
 }

@@ -61,6 +61,20 @@ namespace QuasaRo.Abstractions
         UriOrStream,
         LocalStream,
         UriWithSasToken,
-        AzureBlobOrLocalStream
+        AzureBlobOrLocalStream,
+        // Members the storages, uploads and jobs of later versions ask for.
+        All,
+        AsBytes,
+        BinaryOrFile,
+        CachedStream,
+        Download,
+        ExternalStorage,
+        Format,
+        Legacy,
+        Memory,
+        Meta,
+        NetworkPath,
+        ReadOnlyOnce,
+        RedirectUrl
     }
 }

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using QuasaRo.Common.Lib.Reflection;
+using QuasaRo.Common.Configuration;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common.Logging;
 using StructureMap;

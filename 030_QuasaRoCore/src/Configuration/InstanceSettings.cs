@@ -4,6 +4,7 @@ using System.Runtime.Serialization;
 using System.Threading;
 using QuasaRo.Common.Serialization;
 using JetBrains.Annotations;
+using QuasaRo.Core.Common.Logging;
 
 namespace QuasaRo.Core.Configuration
 {

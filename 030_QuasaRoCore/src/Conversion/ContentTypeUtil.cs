@@ -37,7 +37,7 @@ namespace QuasaRo.Core.Conversion
                     return ImageGif;
                 case MediaFormatOutputTypes.Jpeg:
                     return ImageJpeg;
-                case MediaFormatOutputTypes.KeepOriginal:
+                case MediaFormatOutputTypes.Keep:
                     // Returns the incoming value unchanged, so this is only as accurate as the
                     // caller's original content type.
                     return originalContentType; // Not always true, if the ResizeResult contentType is not set correctly

@@ -18,12 +18,12 @@ namespace QuasaRo.Core.Conversion
         private static readonly ILog Log = LogManager.GetLogger(typeof(MediaConverterBase));
 
         protected IServiceFactory ServiceFactory { get; private set; }
-        protected IMediaContentService MediaContentService { get; private set; }
+        protected QuasaRo.Core.Common.Services.IMediaContentService MediaContentService { get; private set; }
 
         public virtual void Init(IServiceFactory serviceFactory)
         {
             ServiceFactory = serviceFactory;
-            MediaContentService = ServiceFactory.GetService<IMediaContentService>();
+            MediaContentService = ServiceFactory.GetService<QuasaRo.Core.Common.Services.IMediaContentService>();
         }
 
         public abstract string CalculateContentType(DbMediaContentReference originalContentReference, MediaFormatBase format);

@@ -107,6 +107,14 @@ namespace QuasaRo.Core.Lib
         }
 
         /// <summary>
+        /// The context instance of the current context, or default(T) when there is none.
+        /// </summary>
+        public static T CurrentInstanceOrDefault()
+        {
+            return CurrentInstanceOrDefault(default(T));
+        }
+
+        /// <summary>
         /// Clear the current context and move up the stack
         /// </summary>
         public static void Clear()

@@ -53,10 +53,10 @@ namespace QuasaRo.Core.Util
 
             switch (format)
             {
-                case MediaFormatOutputTypes.Jpg:
+                case MediaFormatOutputTypes.Jpeg:
                     return DefaultMediaExtension;
                 case MediaFormatOutputTypes.WebP:
-                case MediaFormatOutputTypes.WebPOrPng:
+                case MediaFormatOutputTypes.WebSafeWebP:
                     return ".webp";
                 // Original keeps only webp, png and gif; every other source extension is output as
                 // the default extension.

@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using System.Web;
 using QuasaRo.Common.Lib.Web;
 using QuasaRo.Core.Common.Data;
+using VirtualPathUtility = System.Web.VirtualPathUtility;
 
 namespace QuasaRo.Core.Util
 {
@@ -43,7 +44,7 @@ namespace QuasaRo.Core.Util
 					// Example: "//cdn.example/assets?x=1" with isPublished false gives
 					// "//cdn.example/assets/media/key?x=1"; the query and hash stay after the new
 					// path.
-					return new Uri("//" + host + VirtualPathUtility.Combine(path, ivPathKeyword + keyAndNameFragment) + query + hash, UriKind.Relative);
+					return new Uri("//" + host + VirtualPathUtility.Combine(VirtualPathUtility.AppendTrailingSlash(path), ivPathKeyword + keyAndNameFragment) + query + hash, UriKind.Relative);
 				}
 			}
 			

@@ -30,7 +30,7 @@ namespace QuasaRo.Core.Util
 			// The "ImageWidth" name is kept although the property is Width, so definitions stored
 			// under that name are still found.
 			get => _width ?? (_width = _service.EnsureMetadataDefinition(
-				       "ImageWidth", MetadataDefinitionTypes.InternalUse, MetadataTypes.Integer));
+				       "ImageWidth", MetadataDefinitionTypes.System, MetadataTypes.Integer));
 			internal set => _width = value;
 		}
 	
@@ -60,7 +60,7 @@ namespace QuasaRo.Core.Util
 			// The "ImageHeight" name is kept although the property is Height, for the same reason
 			// as Width.
 			get => _height ?? (_height = _service.EnsureMetadataDefinition(
-				       "ImageHeight", MetadataDefinitionTypes.InternalUse, MetadataTypes.Integer));
+				       "ImageHeight", MetadataDefinitionTypes.System, MetadataTypes.Integer));
 			internal set => _height = value;
 		}
 
@@ -68,7 +68,7 @@ namespace QuasaRo.Core.Util
 		{
 			get
 			{
-				return _videoBitrate ?? (_videoBitrate = _service.EnsureMetadataDefinition("VideoBitrate", MetadataDefinitionTypes.InternalUse, MetadataTypes.Integer));
+				return _videoBitrate ?? (_videoBitrate = _service.EnsureMetadataDefinition("VideoBitrate", MetadataDefinitionTypes.System, MetadataTypes.Integer));
 			}
 			internal set { _videoBitrate = value; }
 
@@ -78,7 +78,7 @@ namespace QuasaRo.Core.Util
 		{
 			get
 			{
-				return _audioBitrate ?? (_audioBitrate = _service.EnsureMetadataDefinition("AudioBitrate", MetadataDefinitionTypes.InternalUse, MetadataTypes.Integer));
+				return _audioBitrate ?? (_audioBitrate = _service.EnsureMetadataDefinition("AudioBitrate", MetadataDefinitionTypes.System, MetadataTypes.Integer));
 			}
 			internal set { _audioBitrate = value; }
 
@@ -88,7 +88,7 @@ namespace QuasaRo.Core.Util
 		{
 			get
 			{
-				return _audioChannels ?? (_audioChannels = _service.EnsureMetadataDefinition("AudioChannels", MetadataDefinitionTypes.InternalUse, MetadataTypes.Integer));
+				return _audioChannels ?? (_audioChannels = _service.EnsureMetadataDefinition("AudioChannels", MetadataDefinitionTypes.System, MetadataTypes.Integer));
 			}
 			internal set { _audioChannels = value; }
 
@@ -98,7 +98,7 @@ namespace QuasaRo.Core.Util
 		{
 			get
 			{
-				return _audioSamplingRate ?? (_audioSamplingRate = _service.EnsureMetadataDefinition("AudioSamplingRate", MetadataDefinitionTypes.InternalUse, MetadataTypes.Integer));
+				return _audioSamplingRate ?? (_audioSamplingRate = _service.EnsureMetadataDefinition("AudioSamplingRate", MetadataDefinitionTypes.System, MetadataTypes.Integer));
 			}
 			internal set { _audioSamplingRate = value; }
 
@@ -110,7 +110,7 @@ namespace QuasaRo.Core.Util
 			{
 				// Duration is stored as a Double and the other numeric fields as Integer. The type
 				// is passed on every ensure call.
-				return _duration ?? (_duration = _service.EnsureMetadataDefinition("Duration", MetadataDefinitionTypes.InternalUse, MetadataTypes.Double));
+				return _duration ?? (_duration = _service.EnsureMetadataDefinition("Duration", MetadataDefinitionTypes.System, MetadataTypes.Decimal));
 			}
 			internal set { _duration = value; }
 
@@ -122,7 +122,7 @@ namespace QuasaRo.Core.Util
 			{
 				// Analysis results, tags and area of interest are stored as Json.
 				return _azureImageAnalysis ??
-				       (_azureImageAnalysis = _service.EnsureMetadataDefinition("AzureImageAnalysis", MetadataDefinitionTypes.InternalUse, MetadataTypes.Json));
+				       (_azureImageAnalysis = _service.EnsureMetadataDefinition("AzureImageAnalysis", MetadataDefinitionTypes.System, MetadataTypes.LongString));
 			}
 			internal set { _azureImageAnalysis = value; }
 		}
@@ -131,7 +131,7 @@ namespace QuasaRo.Core.Util
 		{
 			get
 			{
-				return _tags ?? (_tags = _service.EnsureMetadataDefinition("Tags", MetadataDefinitionTypes.InternalUse, MetadataTypes.Json));
+				return _tags ?? (_tags = _service.EnsureMetadataDefinition("Tags", MetadataDefinitionTypes.System, MetadataTypes.LongString));
 			}
 			internal set { _tags = value; }
 		}
@@ -141,7 +141,7 @@ namespace QuasaRo.Core.Util
 			get
 			{
 				return _areaOfInterest ??
-				       (_areaOfInterest = _service.EnsureMetadataDefinition("AreaOfInterest", MetadataDefinitionTypes.InternalUse, MetadataTypes.Json));
+				       (_areaOfInterest = _service.EnsureMetadataDefinition("AreaOfInterest", MetadataDefinitionTypes.System, MetadataTypes.LongString));
 			}
 			internal set { _areaOfInterest = value; }
 		}
@@ -152,7 +152,7 @@ namespace QuasaRo.Core.Util
 			{
 				return _description ??
 					(_description = _service.EnsureMetadataDefinition("Description",
-						MetadataDefinitionTypes.InternalUse, MetadataTypes.String));
+						MetadataDefinitionTypes.System, MetadataTypes.String));
 			}
 			internal set { _description = value; }
 		}

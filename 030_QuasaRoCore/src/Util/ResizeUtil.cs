@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using QuasaRo.Common.Data;
 
-namespace QuasaRo.Core.Util
+namespace QuasaRo.Core.Conversion
 {
     public static class ResizeUtil
     {
@@ -178,11 +178,11 @@ namespace QuasaRo.Core.Util
 
             switch (resizeMode)
             {
-                case ResizeMode.Normal:
+                case ResizeMode.ScaleToFit:
                     if (orgWidth > 0 && orgHeight > 0)
                         aspectRatio = (double)orgWidth / orgHeight;
                     break;
-                case ResizeMode.Optimal:
+                case ResizeMode.ScaleToFill:
                     if (maxWidth > 0 && maxHeight > 0)
                     {
                         aspectRatio = (double)maxWidth / maxHeight;
@@ -301,7 +301,7 @@ namespace QuasaRo.Core.Util
         {
             // Only Optimal mode crops. Other modes, and Optimal mode without both maximums, return
             // an empty Rect.
-            if (resizeMode == ResizeMode.Optimal)
+            if (resizeMode == ResizeMode.ScaleToFill)
             {
                 double aspectRatio = 0;
                 if (maxWidth > 0 && maxHeight > 0)

@@ -15,7 +15,7 @@ namespace QuasaRo.Core.Common.Conversion
         /// </summary>
         public IConversionEffect CreateEffect(string effectConfiguration)
         {
-            var configuration = effectConfiguration.DeserializeFromXml<TEffectConfiguration>();
+            var configuration = XmlSerializerUtil.DeserializeFromXml<TEffectConfiguration>(effectConfiguration);
             var effect = Activator.CreateInstance<TEffect>();
             effect.Configuration = configuration;
             return effect;

@@ -18,6 +18,7 @@ namespace QuasaRo.Core.Common.Data
         /// <summary>
         /// The consent user.
         /// </summary>
-        ConsentUser
+        ConsentUser,
+        User = QuasaRoUser
     }
 }

@@ -38,6 +38,13 @@ namespace QuasaRo.Core.Common.Data
         /// <summary>
         /// The expired.
         /// </summary>
-        Expired = 7
+        Expired = 7,
+
+        Add = AddedToAsset,
+        Remove = RemovedFromAsset,
+        ConsentApprove = ConsentUserAgreed,
+        ConsentReject = ConsentUserDisagreed,
+        Reset = ConsentUserReset
+
     }
 }

@@ -11,6 +11,17 @@ namespace QuasaRo.Core.Common.Data
         /// </summary>
         Create = 67, // C
         Update = 85, // U
-        Delete = 68  // D
+        Delete = 68, // D
+
+        Insert = Create,
+        // Operations of later versions; they take the values after Delete.
+        AgreementUpdate = 69,
+        Consent_AddCustomFile,
+        CreateInClient,
+        DeleteInClient,
+        MediaItemAgreementCreate,
+        MediaItemAgreementDelete,
+        UpdateSucceededInClient
+
     }
 }

@@ -17,6 +17,15 @@ namespace QuasaRo.Core.Common.Data
         /// <summary>
         /// Login mail 
         /// </summary>
-        ConsentLoginRenewal = 3
+        ConsentLoginRenewal = 3,
+
+        Invite = ConsentToUser,
+        Reminder = ConsentReminderToUser,
+        ConsentUserLoginLink = ConsentLoginRenewal,
+        // Kinds of mail of later versions.
+        AccessLinkReSent,
+        ConsentEntityInvited,
+        VaultOwnerInvited
+
     }
 }

@@ -13,7 +13,7 @@ namespace QuasaRo.Core.Common.Data
             switch (consentStatus)
             {
                 case ConsentStatus.NotSet:
-                    return AgreementState.Submitted;
+                    return AgreementState.Awaiting;
                 case ConsentStatus.Agreed:
                     return AgreementState.Agreed;
                 case ConsentStatus.Disagreed:

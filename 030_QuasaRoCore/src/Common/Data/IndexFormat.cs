@@ -28,6 +28,16 @@ namespace QuasaRo.Core.Common.Data
         /// <summary>
         /// The very large.
         /// </summary>
-        VeryLargeThumb
+        VeryLargeThumb,
+
+        /// <summary>
+        /// The 400 pixel wide format.
+        /// </summary>
+        W400 = LargeThumb,
+        Square35,
+        Square50,
+        Square75,
+        MediumImageJpg
+
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using QuasaRo.Common.Data;
-using QuasaRo.Common.Helpers;
 using QuasaRo.Core.Common.DbEntities;
 
 namespace QuasaRo.Core.Common.Data

@@ -13,7 +13,7 @@ namespace QuasaRo.Core.Common.Data
         {
             using (var stream = contentSource.GetStream())
             {
-                return stream.ReadStream();
+                return IOUtil.ReadStream(stream);
             }
         }
 
@@ -24,7 +24,7 @@ namespace QuasaRo.Core.Common.Data
         {
             using (var stream = contentSource.GetStream())
             {
-                stream.CopyStream(output);
+                IOUtil.CopyStream(stream, output);
             }
         }
     }

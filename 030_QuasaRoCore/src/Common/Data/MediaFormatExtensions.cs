@@ -24,7 +24,7 @@ namespace QuasaRo.Core.Common.Data
             var outputType = GetOutputType(changedOutputFormat);
             if (outputType == null)
             {
-                return MediaFormatOutputTypes.UnknownType;
+                return MediaFormatOutputTypes.Unknown;
             }
             else
             {
@@ -48,7 +48,7 @@ namespace QuasaRo.Core.Common.Data
             return changeOutputFormatEffect?.ContentType;
         }
 
-        public static MediaFormatOutputTypes? GetOutputType(string contentType)
+        public static MediaFormatOutputTypes? GetOutputType(this string contentType)
         {
             // Matching is case-insensitive, and null or any unlisted value returns null.
             // "image/jpg" and "image/tif" are accepted alongside the usual names.
@@ -60,20 +60,20 @@ namespace QuasaRo.Core.Common.Data
                 case "image/gif":
                     return MediaFormatOutputTypes.Gif;
                 case "image/webp":
-                    return MediaFormatOutputTypes.WebpType;
+                    return MediaFormatOutputTypes.WebP;
                 case "image/png":
                     return MediaFormatOutputTypes.Png;
                 case "image/tif":
                 case "image/tiff":
-                    return MediaFormatOutputTypes.TiffType;
+                    return MediaFormatOutputTypes.Tiff;
                 case "websafe":
-                    return MediaFormatOutputTypes.WebSafeType;
+                    return MediaFormatOutputTypes.WebSafe;
                 case "websafewebp":
-                    return MediaFormatOutputTypes.WebSafeWebpType;
+                    return MediaFormatOutputTypes.WebSafeWebP;
                 case "original":
-                    return MediaFormatOutputTypes.OriginalType;
+                    return MediaFormatOutputTypes.Original;
                 case "unknown":
-                    return MediaFormatOutputTypes.UnknownType;
+                    return MediaFormatOutputTypes.Unknown;
                 default:
                     return null;
             }
@@ -83,15 +83,15 @@ namespace QuasaRo.Core.Common.Data
         /// True only for websafe, websafewebp, original and unknown. Image types, unlisted values
         /// and null give false.
         /// </summary>
-        public static bool IsContentTypeASpecialMediaFormatOutputType(string contentType)
+        public static bool IsContentTypeASpecialMediaFormatOutputType(this string contentType)
         {
             var outputType = GetOutputType(contentType);
             switch (outputType)
             {
-                case MediaFormatOutputTypes.WebSafeType:
-                case MediaFormatOutputTypes.OriginalType:
-                case MediaFormatOutputTypes.WebSafeWebpType:
-                case MediaFormatOutputTypes.UnknownType:
+                case MediaFormatOutputTypes.WebSafe:
+                case MediaFormatOutputTypes.Original:
+                case MediaFormatOutputTypes.WebSafeWebP:
+                case MediaFormatOutputTypes.Unknown:
                     return true;
                 default:
                     return false;

@@ -89,7 +89,7 @@ namespace QuasaRo.Core.Common.DbEntities
                     {
                         // Unrecognised or null text maps to InvalidConversionFormat instead of
                         // throwing.
-                        _mediaFormatOutputType = MediaFormatOutputTypes.InvalidConversionFormat;
+                        _mediaFormatOutputType = MediaFormatOutputTypes.Unknown;
                     }
                     _conversionFormatUnparsed = false;
                 }

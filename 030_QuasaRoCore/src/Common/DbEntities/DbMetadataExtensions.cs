@@ -17,13 +17,13 @@ public static class DbMetadataExtensions
         bool result = false;
         switch (metadataType)
         {
-            case MetadataTypes.Bool:
+            case MetadataTypes.Boolean:
                 return target.TryAssignAsBool(source, provider);
             case MetadataTypes.DateTime:
                 return target.TryAssignAsDateTime(source, provider);
             case MetadataTypes.Decimal:
                 return target.TryAssignAsDecimal(source, provider);
-            case MetadataTypes.Int:
+            case MetadataTypes.Integer:
                 return target.TryAssignAsInt(source, provider);
             case MetadataTypes.LongString:
             case MetadataTypes.String:
@@ -63,7 +63,7 @@ public static class DbMetadataExtensions
         target.Value = false;
         switch (metadataType)
         {
-            case MetadataTypes.Bool:
+            case MetadataTypes.Boolean:
                 target.Value = source.Value;
                 return true;
             case MetadataTypes.Decimal:
@@ -78,7 +78,7 @@ public static class DbMetadataExtensions
                 target.Value = value2 > decimal.Zero;
                 return true;
             }
-            case MetadataTypes.Int:
+            case MetadataTypes.Integer:
             {
                 int value = ((int?)source.Value).Value;
                 if (value < 0)
@@ -128,7 +128,7 @@ public static class DbMetadataExtensions
         target.Value = null;
         switch (metadataType)
         {
-            case MetadataTypes.Bool:
+            case MetadataTypes.Boolean:
             {
                 bool? flag = (bool?)source.Value;
                 if (flag.HasValue)
@@ -148,7 +148,7 @@ public static class DbMetadataExtensions
                 }
                 break;
             }
-            case MetadataTypes.Int:
+            case MetadataTypes.Integer:
                 target.Value = source.Value;
                 break;
             case MetadataTypes.String:
@@ -192,7 +192,7 @@ public static class DbMetadataExtensions
             case MetadataTypes.Decimal:
                 target.Value = source.Value;
                 break;
-            case MetadataTypes.Int:
+            case MetadataTypes.Integer:
             {
                 int? num = (int?)source.Value;
                 if (num.HasValue)

@@ -61,6 +61,18 @@ namespace QuasaRo.Core.Common.Services
         /// <summary>
         /// The all states.
         /// </summary>
-        AllStates = Agreed | Disagreed | NotSet
+        AllStates = Agreed | Disagreed | NotSet,
+
+        // Names of later versions for the same filters.
+        NoFilter = None,
+        WaitingForUserAccept = NotSet,
+        Rejected = Disagreed,
+        Accepted = Agreed,
+        WithoutConsent = NoAssociatedConsentUserAgreement,
+        AnyConsentUserAgreement = AllStates,
+        AnySetConsent = NotSet,
+        AnyEnabledWithNotGiven = Disagreed,
+        WaitingForUserAcceptNewVersion = 128
+
     }
 }

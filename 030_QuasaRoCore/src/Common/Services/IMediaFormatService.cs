@@ -1,6 +1,5 @@
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Common.Data;
-using QuasaRo.Common.Lib.Services.OData;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common.Data;
 

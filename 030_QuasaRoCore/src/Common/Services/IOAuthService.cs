@@ -19,7 +19,7 @@ namespace QuasaRo.Core.Common.Services
         /// <returns>
         /// the pin code
         /// </returns>
-        string RegisterAuthorizationToken(OAuthAuthorizationToken authToken);
+        string RegisterAuthorizationToken(QuasaRo.Core.Common.Data.OAuthAuthorizationToken authToken);
 
         /// <summary>
         /// Determines whether has user [allowed client access].

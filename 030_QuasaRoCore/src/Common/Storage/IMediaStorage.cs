@@ -39,6 +39,24 @@ namespace QuasaRo.Core.Common.Storage
         /// </summary>
         StoreFromUrl,
         CanDeleteContent,
-        CanReadBinaryContent
+        CanReadBinaryContent,
+
+        // Names the storages of later versions use for the same features.
+        Delete = CanDeleteContent,
+        DeleteContent = CanDeleteContent,
+        RemoveContent = CanDeleteContent,
+        BinaryContent = CanReadBinaryContent,
+        BinaryRead = CanReadBinaryContent,
+        ReadBinaryContent = CanReadBinaryContent,
+        ReadContent = CanReadBinaryContent,
+        /// <summary>
+        /// The storage takes content as a stream.
+        /// </summary>
+        StreamContent,
+        /// <summary>
+        /// The storage delivers content itself (e.g. by redirect).
+        /// </summary>
+        Delivery
+
     }
 }

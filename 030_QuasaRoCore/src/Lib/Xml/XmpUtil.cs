@@ -97,19 +97,19 @@ namespace QuasaRo.Core.Lib.Xml {
 						value = DateTime.FromBinary(long.Parse(value.ToString()));
 						break;
 					case "MediaItemId":
-						type = MetadataTypes.Int;
+						type = MetadataTypes.Integer;
 						value = int.Parse(value.ToString());
 						break;
 					case "Filename":
 					case "Vault":
 					case "PublishingSource":
-						type = MetadataTypes.Tags;
+						type = MetadataTypes.String;
 						break;
 				}
 			}
 
 			return new RawMetadata() {
-				DefinitionType = MetadataDefinitionTypes.CustomMetadata,
+				DefinitionType = MetadataDefinitionTypes.Custom,
 				Description = ns ?? "",
 				LanguageCode = "",
 				Name = resourceName,
@@ -127,7 +127,7 @@ namespace QuasaRo.Core.Lib.Xml {
 			// A new record is created per call, so the fields it collects come only from this node
 			// list.
 			RawMetadata rawMetadata = ns == "quasaro" ? new RawMetadata {
-				DefinitionType = MetadataDefinitionTypes.CustomMetadata,
+				DefinitionType = MetadataDefinitionTypes.Custom,
 				Description = ns ?? "",
 				LanguageCode = ""
 			} : null;

@@ -8,6 +8,7 @@ using System.Xml.Serialization;
 using QuasaRo.Core.License.Valnomex.RestrictionTypes;
 using QuasaRo.Core.License.Util;
 
+using QuasaRo.Common.License;
 namespace QuasaRo.Core.License.Valnomex {
     public class LicenseData {
 

@@ -7,6 +7,7 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 
+using QuasaRo.Common.License;
 #endregion
 
 namespace QuasaRo.Core.License.Valnomex {

@@ -3,6 +3,7 @@ using System.Xml.Serialization;
 
 using QuasaRo.Core.Common.Logging;
 
+using QuasaRo.Common.License;
 namespace QuasaRo.Core.License.Valnomex {
 
     public abstract class Restriction {

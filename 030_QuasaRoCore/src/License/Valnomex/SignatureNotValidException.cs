@@ -3,6 +3,7 @@
 using System;
 using System.Runtime.Serialization;
 
+using QuasaRo.Common.License;
 #endregion
 
 namespace QuasaRo.Core.License.Valnomex {

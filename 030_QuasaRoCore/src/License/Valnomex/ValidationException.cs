@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
+using QuasaRo.Common.License;
 namespace QuasaRo.Core.License.Valnomex {
     [Serializable]
     public class ValidationException : LicenseException {

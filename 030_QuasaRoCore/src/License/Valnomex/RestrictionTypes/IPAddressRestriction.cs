@@ -5,6 +5,7 @@ using System.Net;
 using System.Text;
 using System.Xml.Serialization;
 
+using QuasaRo.Common.License;
 namespace QuasaRo.Core.License.Valnomex.RestrictionTypes
 {
     /// <summary>
