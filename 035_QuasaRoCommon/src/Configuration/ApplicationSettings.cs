@@ -63,6 +63,8 @@ namespace QuasaRo.Common.Configuration
         private bool? _applicationInsightsEnableProfiling;
         private const string MediaRendererResourceServiceUrlKey = "iv:mediaRendererResourceServiceUrl";
         private string _mediaRendererResourceServiceUrl;
+        private const string ServerPlatformServiceDefaultProviderKey = "iv:serverPlatformServiceDefaultProvider";
+        private string _serverPlatformServiceDefaultProvider;
         private string _authSameSiteCookieMode;
         private bool _identityHandlerAuthKeyRead;
         private string _identityHandlerAuthKey;
@@ -173,6 +175,16 @@ namespace QuasaRo.Common.Configuration
             // Defaults to "/" when the setting is missing.
             get => _mediaRendererResourceServiceUrl ?? (_mediaRendererResourceServiceUrl = GetAppSetting(MediaRendererResourceServiceUrlKey) ?? "/");
             set => _mediaRendererResourceServiceUrl = value;
+        }
+
+        /// <summary>
+        /// The serverPlatformService provider to use instead of the section's defaultProvider;
+        /// null when the app setting is missing.
+        /// </summary>
+        public string ServerPlatformServiceDefaultProvider
+        {
+            get => _serverPlatformServiceDefaultProvider ?? (_serverPlatformServiceDefaultProvider = GetAppSetting(ServerPlatformServiceDefaultProviderKey));
+            set => _serverPlatformServiceDefaultProvider = value;
         }
 
         public string AuthSameSiteCookieMode

@@ -38,5 +38,22 @@ namespace QuasaRo.Common.Data
         {
             return state.AdjustByExpiration(validToDate?.UtcDateTime);
         }
+
+        /// <summary>
+        /// Disagreed, expired or removed is Invalid; otherwise not agreed (awaiting) is NotSet, and
+        /// agreed is Valid, or ValidButSoonInvalid when it expires soon.
+        /// </summary>
+        public static AgreementSymbolStates GetAgreementSymbolState(this AgreementState state)
+        {
+            if ((state & (AgreementState.Disagreed | AgreementState.Expired | AgreementState.Removed)) != 0)
+            {
+                return AgreementSymbolStates.Invalid;
+            }
+            if ((state & AgreementState.Agreed) == 0)
+            {
+                return AgreementSymbolStates.NotSet;
+            }
+            return (state & AgreementState.SoonExpired) != 0 ? AgreementSymbolStates.ValidButSoonInvalid : AgreementSymbolStates.Valid;
+        }
     }
 }

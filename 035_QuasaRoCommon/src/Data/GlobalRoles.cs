@@ -42,6 +42,12 @@ namespace QuasaRo.Common.Data
         /// User can create and add users on agreements they manage. In addition the user can browse all shelters.
         /// </summary>
         [Display(Name = "GlobalRoles_AgreementsUser", ResourceType = typeof(Resources))]
-        AgreementsUser = 16
+        AgreementsUser = 16,
+
+        /// <summary>
+        /// User can run the service's operational functions (OAuth pin codes and tokens, queued
+        /// operations, scheduled jobs).
+        /// </summary>
+        Contributor = 2
     }
 }

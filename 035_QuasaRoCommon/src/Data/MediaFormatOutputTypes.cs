@@ -63,5 +63,22 @@ namespace QuasaRo.Common.Data
 		/// </summary>
 		[Display(Name = "MediaFormatOutputTypes_WebSafeWebP", ResourceType = typeof(Resources))]
 		WebSafeWebP = 8,
+
+		/// <summary>
+		///     Keep the source's file type (and extension).
+		/// </summary>
+		Keep = 10,
+		PngOrJpeg = 11,
+		Bmp = 12,
+		Generic = 13,
+		Ai = 14,
+		Heif = 15,
+		Pdf = 16,
+		WebPAnimated = 17,
+		ThumbnailImage = 18,
+		UserDefined = 19,
+		Image = 20,
+		Zip = 21,
+		DocPdf = 22,
 	}
 }

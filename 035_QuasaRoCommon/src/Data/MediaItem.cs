@@ -41,7 +41,7 @@ namespace QuasaRo.Common.Data
 
         public List<Category> Categories { get; set; }
 
-        public List<Agreement> Agreements { get; set; }
+        public List<AgreementListData> Agreements { get; set; }
 
         public List<ConsentUserAgreementData> ConsentUserAgreements { get; set; }
 
@@ -93,7 +93,7 @@ namespace QuasaRo.Common.Data
             target.Metadata = Metadata?.Select(m => m.Clone()).ToList();
             target.MediaConversions = MediaConversions?.Select(m => m?.Clone()).ToList();
             target.Categories = Categories?.Select(c => c.Clone()).ToList();
-            target.Agreements = Agreements == null ? null : new List<Agreement>(Agreements);
+            target.Agreements = Agreements == null ? null : new List<AgreementListData>(Agreements);
             target.ConsentUserAgreements = ConsentUserAgreements?.Select(c => (ConsentUserAgreementData)c.Clone()).ToList();
             target.DuplicateVersionId = DuplicateVersionId == null ? null : new List<int>(DuplicateVersionId);
             target.MediaVersion = MediaVersion;

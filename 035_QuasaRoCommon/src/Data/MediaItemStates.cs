@@ -35,6 +35,11 @@ namespace QuasaRo.Common.Data
 		/// <summary>
 		///     The media is now ready to be used by the media renderer and used in the object lists.
 		/// </summary>
-		MediaReadyToUse = 7
+		MediaReadyToUse = 7,
+
+		/// <summary>
+		///     Processing of the media failed
+		/// </summary>
+		Failed = 8
 	}
 }

@@ -36,6 +36,11 @@ namespace QuasaRo.Common.Data
 		/// <summary>
 		///		Saves the <see cref="IConsentAgreement"/> data for the asset
 		/// </summary>
-		Agreements = 0x10
+		Agreements = 0x10,
+
+		/// <summary>
+		///		The asset must be a root (not a duplicate)
+		/// </summary>
+		MustBeRoot = 0x20
 	}
 }

@@ -7,9 +7,9 @@ namespace QuasaRo.Common.Data
     /// A set of media items shared through a link, in one media format, until ExpiryDate.
     /// </summary>
     [Serializable]
-    public class MediaShare : IItem<int>
+    public class MediaShare : IItem<string>
     {
-        public int Id { get; set; }
+        public string Id { get; set; }
 
         public string Name { get; set; }
 

@@ -80,6 +80,7 @@ namespace QuasaRo.Common.Data
         UserDefined8 = 10008,
         UserDefined9 = 10009,
         Text,
-        Number
+        Number,
+        Extractor
     }
 }

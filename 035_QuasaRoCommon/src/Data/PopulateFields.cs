@@ -18,6 +18,11 @@ namespace QuasaRo.Common.Data
         [Obsolete("Not used")]
         Shared = 16,
         Agreements = 32,
-        DisableHtml = 64
+        DisableHtml = 64,
+        Metadata = 128,
+        Thumbnail = 256,
+        CreateUserIdRelatedData = 512,
+        SenderIsAssignedUsers = 1024,
+        SenderIsConsentUsers = 2048
     }
 }

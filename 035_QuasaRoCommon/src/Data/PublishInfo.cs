@@ -6,7 +6,7 @@ namespace QuasaRo.Common.Data
     /// <summary>
     /// Who publishes media (the publishing source's identifier) and details of where, as JSON.
     /// Two instances with the same identifier and details are equal, so a copy that came over the
-    /// wire still compares equal to <see cref="Empty"/>.
+    /// wire still compares equal to <see cref="Empty"/>, and so does null (never set).
     /// </summary>
     [Serializable]
     public class PublishInfo : IEquatable<PublishInfo>
@@ -64,9 +64,12 @@ namespace QuasaRo.Common.Data
             }
         }
 
+        /// <summary>
+        /// A PublishInfo never set (null) publishes nothing, so it compares equal to <see cref="Empty"/>.
+        /// </summary>
         public static bool operator ==(PublishInfo left, PublishInfo right)
         {
-            return ReferenceEquals(left, null) ? ReferenceEquals(right, null) : left.Equals(right);
+            return (left ?? Empty).Equals(right ?? Empty);
         }
 
         public static bool operator !=(PublishInfo left, PublishInfo right)

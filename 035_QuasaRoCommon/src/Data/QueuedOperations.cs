@@ -45,6 +45,25 @@ namespace QuasaRo.Common.Data
         ReindexAssetsByCollection = Assets | ByCollection,
 
         DispatchDataExchange = 65536,
-        DispatchPlusProcessor = 131072
+        DispatchPlusProcessor = 131072,
+        // Single operations (not flags): multiples of 262144, above the flag bits
+        FireLifeCycleEvent = 262144,
+        FireMediaItemLifecycleUpdateEntityIdEvent = 524288,
+        RawProcessing = 786432,
+        PreCreateThumb = 1048576,
+        RecalculateMediaFormats = 1310720,
+        FireMetaDataChangedAvailableEmailWarning = 1572864,
+        FireVaultLifeCycleEvent = 1835008,
+        FireCategoryLifeCycleEvent = 2097152,
+        UpdateMetadataIndex = 2359296,
+        SyncExternalStorage = 2621440,
+        RefreshPublishedMedia = 2883584,
+        FireUserLifeCycleEvent = 3145728,
+        FireMediaItemOperationalUpdated = 3407872,
+        ExcelExport = 3670016,
+        FireMetaDataChangedEvent = 3932160,
+        FireExportHistoryOperationalUpdated = 4194304,
+        FireCreateBearerAfterTranscode = 4456448,
+        OrphanedItemsCleanup = 4718592
     }
 }

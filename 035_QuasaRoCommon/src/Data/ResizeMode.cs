@@ -11,6 +11,10 @@ namespace QuasaRo.Common.Data
         [Display(Name = "ResizeMode_ScaleToFit", ResourceType = typeof(Resources))]
         ScaleToFit = 0,
         [Display(Name = "ResizeMode_ScaleToFill", ResourceType = typeof(Resources))]
-        ScaleToFill = 1
+        ScaleToFill = 1,
+        /// <summary>
+        /// Resize to exactly the given width and height (no ratio kept, no crop).
+        /// </summary>
+        None = 2
     }
 }

@@ -9,9 +9,10 @@ namespace QuasaRo.Common.Extensions
         public static QuasaRoCommonOptions Options
         {
             // Falls back to the configuration section and then to built-in defaults when nothing
-            // was set. The hosted service replaces the value with the injected options.
+            // was set. The hosted service replaces the value with the injected options; null
+            // makes the next get read the configuration again.
             get => _options ?? (_options = CommonConfigurationSection.Instance.ToOptions() ?? new QuasaRoCommonOptions());
-            internal set => _options = value;
+            set => _options = value;
         }
     }
 }

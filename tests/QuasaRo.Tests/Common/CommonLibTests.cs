@@ -174,5 +174,25 @@ namespace QuasaRo.Tests.Common
             Assert.Equal(Level.Warn, entries.Single().Level);
             Assert.Equal(typeof(CommonLibTests).FullName, entries.Single().Name);
         }
+
+        [Fact]
+        public void RoundUp_GoesToTheNextMultipleAndKeepsExactOnes()
+        {
+            var minute = TimeSpan.FromMinutes(1);
+            var rounded = new DateTime(2020, 1, 1, 12, 0, 1, DateTimeKind.Utc).RoundUp(minute);
+            Assert.Equal(new DateTime(2020, 1, 1, 12, 1, 0), rounded);
+            Assert.Equal(DateTimeKind.Utc, rounded.Kind);
+            Assert.Equal(new DateTime(2020, 1, 1, 12, 0, 0), new DateTime(2020, 1, 1, 12, 0, 0).RoundUp(minute));
+        }
+
+        [Fact]
+        public void ConnectionStringBuilder_KeysIgnoreCaseAndMissingIsNull()
+        {
+            var csb = new ConnectionStringBuilder("Service=search1;apikey=k=1");
+            Assert.Equal("search1", csb["service"]);
+            Assert.Null(csb["index"]);
+            csb["Index"] = "assets";
+            Assert.Equal("assets", new ConnectionStringBuilder(csb.ToString())["index"]);
+        }
     }
 }

@@ -6,6 +6,7 @@ using QuasaRo.Common.Data.Effects;
 using QuasaRo.Common.Data.Query;
 using QuasaRo.Common.Lib;
 using QuasaRo.Common.Serialization;
+using QuasaRo.Common.Util;
 using Xunit;
 
 namespace QuasaRo.Tests.Common
@@ -84,6 +85,8 @@ namespace QuasaRo.Tests.Common
             Assert.False(wire == PublishInfo.Empty);
             wire.PublishIdentifier = null;
             Assert.True(wire == PublishInfo.Empty);
+            Assert.True((PublishInfo)null == PublishInfo.Empty);
+            Assert.True(new PublishInfo("site", null) != (PublishInfo)null);
             var details = new PublishInfo("site", new PublishDetailsData { Url = "http://x", User = "u" });
             Assert.Equal("u", new PublishDetails { Data = details.PublishDetails }.GetUserData<PublishDetailsData>().User);
         }
@@ -105,6 +108,20 @@ namespace QuasaRo.Tests.Common
             Assert.Equal("Web safe", MediaFormatOutputTypes.WebSafe.GetName());
             Assert.Equal(new[] { ValidToDateFilter.ShowAll, ValidToDateFilter.Valid, ValidToDateFilter.WithoutValidToDate, ValidToDateFilter.SoonExpires, ValidToDateFilter.Expired },
                 typeof(ValidToDateFilter).GetOrderedEnumValues<ValidToDateFilter>().ToArray());
+        }
+
+        [Fact]
+        public void AssetSymbols_SumUpAgreementsAndKeepOneSymbolPerKey()
+        {
+            var helper = new AssetSymbolHelper(ApiVersion.V1);
+            helper.AddAgreement(new AgreementListData { AgreementIdentifier = "A1", LegalBasis = LegalBasis.Agreement, ValidToDate = DateTime.UtcNow.AddDays(5) });
+            Assert.Equal("agreement-valid-but-soon-invalid", helper.ToAssetSymbolList().Single().Symbol);
+            helper.AddConsent(new ConsentUserAgreementData { Status = ConsentStatus.Disagreed, ConsentAgreementName = "C" });
+            helper.AddMetadata(new MetadataBoolean { SymbolKey = "approved", Name = "Approved", Value = true });
+            helper.AddMetadata(new MetadataBoolean { SymbolKey = "approved", Name = "Approved", Value = true });
+            var symbols = helper.ToAssetSymbolList();
+            Assert.Equal(new[] { "agreement-mixed", "approved" }, symbols.Select(x => x.Symbol));
+            Assert.Equal("A1 (Agreement), C", symbols[0].Title);
         }
     }
 }

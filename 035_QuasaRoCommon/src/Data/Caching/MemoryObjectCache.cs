@@ -16,6 +16,13 @@ namespace QuasaRo.Common.Data.Caching
     {
         private readonly IMemoryCache _cache;
 
+        /// <summary>
+        /// Over a memory cache of its own; the objectCache configuration creates providers by type name.
+        /// </summary>
+        public MemoryObjectCache() : this(new MemoryCache(new MemoryCacheOptions()))
+        {
+        }
+
         public MemoryObjectCache(IMemoryCache cache)
         {
             _cache =  cache ?? throw new ArgumentNullException(nameof(cache));
