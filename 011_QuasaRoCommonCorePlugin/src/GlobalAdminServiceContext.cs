@@ -23,7 +23,7 @@ namespace QuasaRo.Common.CorePlugin
                     _user = CoreUser.Create(Thread.CurrentPrincipal, null);
                     // Global admin is set after creation, overriding whatever roles the principal
                     // carried.
-                    _user.GlobalRoles = GlobalRoles.GlobalAdmin;
+                    _user.GlobalRoles = GlobalRoles.Administrator;
                 }
 
                 return _user;

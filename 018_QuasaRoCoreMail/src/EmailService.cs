@@ -56,7 +56,7 @@ namespace QuasaRo.Core.Mail
 
         private async Task<SendResponse> SendUsingSendGridAsync(EmailMessage message)
         {
-            var client = new SendGridClient(_options.SendGridApiKey);
+            var client = new SendGridClient(_options.SendGridApiKey, string.IsNullOrWhiteSpace(_options.SendGridHost) ? null : _options.SendGridHost);
             SendGridMessage sendGridMessage;
 
             // A non-null Template wins: Subject and HtmlBody are then ignored and the template

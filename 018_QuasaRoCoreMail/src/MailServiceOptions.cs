@@ -10,6 +10,11 @@ namespace QuasaRo.Core.Mail
         public string SendGridConsentTemplateId { get; set; }
 
         /// <summary>
+        /// Base address of the SendGrid API; empty means SendGrid's own (https://api.sendgrid.com).
+        /// </summary>
+        public string SendGridHost { get; set; }
+
+        /// <summary>
         /// Unlike the service, this requires all four values, including SenderName and the template
         /// ID.
         /// </summary>

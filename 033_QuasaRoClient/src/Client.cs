@@ -57,6 +57,11 @@ namespace QuasaRo.Client
             ClientChannelFactory = clientChannelFactory;
         }
 
+        public Client(ClientConfigurationSection configuration)
+            : this(configuration.ToOptions(), new MemoryObjectCache(new Microsoft.Extensions.Caching.Memory.MemoryCache(new Microsoft.Extensions.Caching.Memory.MemoryCacheOptions())))
+        {
+        }
+
         public virtual T CreateChannel<T>()
         {
             return ClientChannelFactory.CreateChannel<T>();

@@ -73,7 +73,7 @@ namespace QuasaRo.Core.Conversion
                     }
 
                     var converter = new ImageConverter(outputType);
-                    fileBytes = converter.ConvertImage(format, resourceStream);
+                    fileBytes = converter.ConvertImage(format, resourceStream, null);
                     // The content type follows the output type, with "image/png" as the fallback.
                     contentType = ContentTypeUtil.CalculateContentType(outputType, "image/png");
                 }

@@ -1,3 +1,4 @@
+using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib.Web;
 using QuasaRo.Core.Common.Analysers;
 using QuasaRo.Core.Common.Analysers.Data;
@@ -93,7 +94,7 @@ namespace QuasaRo.Core.Conversion
                         try
                         {
                             var bitRate = int.Parse(audio.BitRate);
-                            rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.Raw, Name = "AudioBitrate", Value = bitRate, Type = MetadataTypes.Number });
+                            rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.System, Name = "AudioBitrate", Value = bitRate, Type = MetadataTypes.Integer });
                         }
                         catch (Exception ex)
                         {
@@ -101,12 +102,12 @@ namespace QuasaRo.Core.Conversion
                         }
                         // A missing channel count is recorded as 0 rather than skipped.
                         var channels = audio.Channels ?? 0;
-                        rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.Raw, Name = "AudioChannels", Value = channels, Type = MetadataTypes.Number });
+                        rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.System, Name = "AudioChannels", Value = channels, Type = MetadataTypes.Integer });
 
                         try
                         {
                             var samplingRate = int.Parse(audio.SampleRate);
-                            rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.Raw, Name = "AudioSamplingRate", Value = samplingRate, Type = MetadataTypes.Number });
+                            rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.System, Name = "AudioSamplingRate", Value = samplingRate, Type = MetadataTypes.Integer });
                         }
                         catch (Exception ex)
                         {
@@ -127,7 +128,7 @@ namespace QuasaRo.Core.Conversion
                         try
                         {
                             var bitRate = int.Parse(video.BitRate);
-                            rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.Raw, Name = "VideoBitrate", Value = bitRate, Type = MetadataTypes.Number });
+                            rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.System, Name = "VideoBitrate", Value = bitRate, Type = MetadataTypes.Integer });
 
                         }
                         catch (Exception ex)
@@ -136,9 +137,9 @@ namespace QuasaRo.Core.Conversion
                         }
 
                         var imageWidth = isVerticalRotation ? video.Height : video.Width;
-                        rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.Raw, Name = "ImageWidth", Value = imageWidth, Type = MetadataTypes.Number });
+                        rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.System, Name = "ImageWidth", Value = imageWidth, Type = MetadataTypes.Integer });
                         var imageHeight = isVerticalRotation ? video.Width : video.Height;
-                        rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.Raw, Name = "ImageHeight", Value = imageHeight, Type = MetadataTypes.Number });
+                        rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.System, Name = "ImageHeight", Value = imageHeight, Type = MetadataTypes.Integer });
 
                     }
 
@@ -149,7 +150,7 @@ namespace QuasaRo.Core.Conversion
                         // decimals away from zero, so 12.125 becomes 12.13.
                         if (duration > 0)
                         {
-                            rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.Raw, Name = "Duration", Value = Math.Round(duration, 2, MidpointRounding.AwayFromZero), Type = MetadataTypes.Milliseconds });
+                            rMetadataList.Add(new RawMetadata() { DefinitionType = MetadataDefinitionTypes.System, Name = "Duration", Value = Math.Round(duration, 2, MidpointRounding.AwayFromZero), Type = MetadataTypes.Decimal });
                         }
 
                     }

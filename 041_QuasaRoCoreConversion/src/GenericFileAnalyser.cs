@@ -40,14 +40,14 @@ public class GenericFileAnalyser : IMediaAnalyser {
                 }
                 rawMetadatas.Add(new RawMetadata {
                     Name = "FileExtension",
-                    DefinitionType = MetadataDefinitionTypes.Hidden,
+                    DefinitionType = MetadataDefinitionTypes.System,
                     Value = ext.Substring(1).ToLower(),
                     Type = MetadataTypes.String
                 });
             }
             rawMetadatas.Add(new RawMetadata {
                 Name = "FileSize",
-                DefinitionType = MetadataDefinitionTypes.Hidden,
+                DefinitionType = MetadataDefinitionTypes.System,
                 Value = (int)binaryContent.ContentSource.TotalLength,
                 Type = MetadataTypes.Integer
             });

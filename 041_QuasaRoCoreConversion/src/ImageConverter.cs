@@ -15,6 +15,7 @@ using QuasaRo.Core.Lib.Drawing;
 using QuasaRo.Core.Telemetry;
 using IMediaFormat = QuasaRo.Common.Data.IMediaFormat;
 using ImageFormat = System.Drawing.Imaging.ImageFormat;
+using Image = System.Drawing.Image;
 
 // ReSharper disable InconsistentNaming
 
@@ -49,12 +50,12 @@ public class ImageConverter {
     /// JPEG-like output types get a codec plus a quality parameter. The other types get only an
     /// ImageFormat, so for them Quality matters only to WebP encoding.
     /// </summary>
-    public ImageConverter(MediaFormatOutputTypes outputType, long? quality, int? dpi) {
+    public ImageConverter(MediaFormatOutputTypes outputType, long? quality = null, int? dpi = null) {
         Quality = quality ?? (long)CoreConfigurationSection.Instance.DefaultImageCompression;
         Dpi = dpi;
 
         switch (outputType) {
-            case MediaFormatOutputTypes.ByContent:
+            case MediaFormatOutputTypes.WebSafe:
             case MediaFormatOutputTypes.Jpeg:
             case MediaFormatOutputTypes.ThumbnailImage:
                 ImageCodecInfo = GetEncoder(ImageFormat.Jpeg);
@@ -114,13 +115,13 @@ public class ImageConverter {
                         var outputType = coue.ContentType.GetOutputType();
                         if (outputType != null) {
                             switch (outputType) {
-                                case MediaFormatOutputTypes.ByContent:
+                                case MediaFormatOutputTypes.WebSafe:
                                     continue;
                                 case MediaFormatOutputTypes.Jpeg:
                                     continue;
                                 case MediaFormatOutputTypes.Tiff:
                                     break;
-                                case MediaFormatOutputTypes.CopyOriginal:
+                                case MediaFormatOutputTypes.Original:
                                     break;
                                 case MediaFormatOutputTypes.Png:
                                     continue;
@@ -556,7 +557,7 @@ public class ImageConverter {
 
         // Quality and DPI are set only for JPEG and ByContent. Precedence runs from the configured
         // default, to the format's CompressionQuality, to a CompressionQualityEffect, which wins.
-        if (outputType == MediaFormatOutputTypes.Jpeg || outputType == MediaFormatOutputTypes.ByContent) {
+        if (outputType == MediaFormatOutputTypes.Jpeg || outputType == MediaFormatOutputTypes.WebSafe) {
             quality = (long)CoreConfigurationSection.Instance.DefaultImageCompression;
             if (format is QuasaRo.Common.Data.ImageFormat imgFormat) {
                 if (imgFormat.CompressionQuality.HasValue) {

@@ -119,14 +119,14 @@ namespace QuasaRo.Core.Conversion
 									Name = "ImageWidth",
 									DefinitionType = MetadataDefinitionTypes.Image,
 									Value = image.Width,
-									Type = MetadataTypes.Int
+									Type = MetadataTypes.Integer
 								});
 								result.Add(new RawMetadata
 								{
 									Name = "ImageHeight",
 									DefinitionType = MetadataDefinitionTypes.Image,
 									Value = image.Height,
-									Type = MetadataTypes.Int
+									Type = MetadataTypes.Integer
 								});
 								foreach (RasterCommentMetadata comment in image.Comments)
 								{

@@ -5,6 +5,7 @@ using QuasaRo.Common.Lib.IO;
 using QuasaRo.Common.Lib.Web;
 using QuasaRo.Core.Common.Conversion;
 using QuasaRo.Core.Common.Data;
+using QuasaRo.Core.Common.Data.Effects;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Common.Services;
@@ -28,6 +29,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using ContentTypeUtil = QuasaRo.Common.Lib.Web.ContentTypeUtil;
+using Image = System.Drawing.Image;
 using DbMediaContentReference = QuasaRo.Core.Common.DbEntities.DbMediaContentReference;
 using ImageFormat = QuasaRo.Common.Data.ImageFormat;
 using MediaContent = QuasaRo.Core.Common.Data.MediaContent;
@@ -139,7 +141,7 @@ namespace QuasaRo.Core.Conversion {
             if (type == MediaFormatOutputTypes.Original || type == MediaFormatOutputTypes.Jpeg ||
                     type == MediaFormatOutputTypes.Tiff || type == MediaFormatOutputTypes.Png ||
                     type == MediaFormatOutputTypes.Gif || type == MediaFormatOutputTypes.WebP ||
-                    type == MediaFormatOutputTypes.AnimatedWebP ||
+                    type == MediaFormatOutputTypes.WebPAnimated ||
                     type == MediaFormatOutputTypes.Bmp || type == MediaFormatOutputTypes.UserDefined) {
                 return true;
             }
@@ -344,7 +346,7 @@ namespace QuasaRo.Core.Conversion {
                             metrics.AddElapsedMetric("Effects applied");
                             // WebP output is first saved as PNG and then handed to WebPConverter,
                             // which produces the final content.
-                            var intentedOutputtype = targetFormatOutputType == MediaFormatOutputTypes.WebP || targetFormatOutputType == MediaFormatOutputTypes.AnimatedWebP
+                            var intentedOutputtype = targetFormatOutputType == MediaFormatOutputTypes.WebP || targetFormatOutputType == MediaFormatOutputTypes.WebPAnimated
                                 ? MediaFormatOutputTypes.Png
                                 : targetFormatOutputType;
                             var saveParameter = CalculateSaveParameters(srcInfo, intentedOutputtype);
@@ -420,7 +422,7 @@ namespace QuasaRo.Core.Conversion {
                                 // The content type follows the saved LEADTOOLS format even when
                                 // the bytes were re-encoded on the metadata path.
                                 outputContent.ContentType = LeadtoolsUtil.GetContentType(saveParameter.OutputFormat);
-                                if (targetFormatOutputType == MediaFormatOutputTypes.WebP || targetFormatOutputType == MediaFormatOutputTypes.AnimatedWebP) {
+                                if (targetFormatOutputType == MediaFormatOutputTypes.WebP || targetFormatOutputType == MediaFormatOutputTypes.WebPAnimated) {
                                     var webPFormat = new ImageFormat();
                                     webPFormat.MediaFormatOutputType = MediaFormatOutputTypes.WebP;
                                     return WebPConverter.ConvertContent(outputContent, webPFormat, null, exportMetadataInfo);
@@ -527,7 +529,7 @@ namespace QuasaRo.Core.Conversion {
             File.WriteAllBytes(orSource.FullName,sourceContent.ReadAll());
             doc.Save(orXmlDoc.FullName);
             using (var codecs=new RasterCodecs()) {
-                if (exportMetadataInfo.ExportType == ExportMetadataTypes.QuasaRoMetadata) {
+                if (exportMetadataInfo.ExportType == ExportMetadataTypes.EmbeddedXmp) {
                     codecs.SaveXMPMetadata(orXmlDoc.FullName,orSource.FullName);
                     Log.Debug("XMP Quasaro metadata saved to media file: "+exportMetadataInfo.Name+".");
                 }
@@ -906,7 +908,7 @@ namespace QuasaRo.Core.Conversion {
                 throw new ArgumentNullException("format");
             }
 
-            return ContentTypeUtil.CalculateContentType(format.CalculateOutputType(), originalContentReference.ContentType);
+            return QuasaRo.Common.Lib.Web.ContentTypeUtil.CalculateContentType(format.CalculateOutputType(), originalContentReference.ContentType);
         }
 
         public override void ApplyFormatOnMedia(IMediaFormat format, Media media) {

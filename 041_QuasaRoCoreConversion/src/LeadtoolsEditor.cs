@@ -7,6 +7,8 @@ using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Editors;
 using QuasaRo.Core.Common.Services;
+using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
+using IMediaConversionService = QuasaRo.Core.Common.Services.IMediaConversionService;
 
 namespace QuasaRo.Core.Conversion
 {
@@ -55,7 +57,7 @@ namespace QuasaRo.Core.Conversion
       IMediaContentService mediaContentService = ServiceFactory.GetService<IMediaContentService>();
 
       // Content that is not binary gives null here and counts as not editable.
-      using (BinaryMediaContentBase content = mediaContentService.GetMediaContent(reference, 0, 0) as BinaryMediaContentBase)
+      using (BinaryMediaContentBase content = mediaContentService.GetMediaContent(reference, MediaContentRequestParameters.Stream) as BinaryMediaContentBase)
       {
         if (content == null)
         {

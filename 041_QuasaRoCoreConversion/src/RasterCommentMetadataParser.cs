@@ -54,7 +54,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
     Dictionary.Add(RasterCommentMetadataType.ExposureCompensation, new RasterCommentMetadataParser("ExposureCompensation", MetadataDefinitionTypes.Exif));
     Dictionary.Add(RasterCommentMetadataType.MaxApertureValue, new RasterCommentMetadataParser("MaxApertureValue", MetadataDefinitionTypes.Exif));
     Dictionary.Add(RasterCommentMetadataType.SubjectDistance, new RasterCommentMetadataParser("SubjectDistance", MetadataDefinitionTypes.Exif));
-    Dictionary.Add(RasterCommentMetadataType.MeteringMode, new RasterCommentMetadataParser("MeteringMode", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.MeteringMode, new RasterCommentMetadataParser("MeteringMode", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       // Only the first element of the value is read, so the value must hold at least one element.
       // Codes without a case fall back to the number, formatted with the invariant culture so the
       // text does not depend on the server's regional settings.
@@ -82,7 +82,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
     }));
     // Codes 5 to 8 have no case, nor does anything else not listed. They come out as the bare
     // number, so 7 gives "7".
-    Dictionary.Add(RasterCommentMetadataType.LightSource, new RasterCommentMetadataParser("LightSource", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.LightSource, new RasterCommentMetadataParser("LightSource", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       switch (t.ToInt16()[0]) {
         case 0:
           return "Unknown";
@@ -132,7 +132,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
           return t.ToInt16()[0].ToString(CultureInfo.InvariantCulture);
       }
     }));
-    Dictionary.Add(RasterCommentMetadataType.Flash, new RasterCommentMetadataParser("Flash", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.Flash, new RasterCommentMetadataParser("Flash", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       // Flash codes are bit fields: bit 0 is fired, bits 1 and 2 are return detection, bits 3 and
       // 4 are the mode, bit 5 is no flash function and bit 6 is red-eye reduction. For example, 25
       // is 16 + 8 + 1, which is mode 3 (auto) with the fired bit set, hence "Auto, Fired". Only
@@ -203,7 +203,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
     Dictionary.Add(RasterCommentMetadataType.SubSecTimeOriginal, new RasterCommentMetadataParser("SubSecTimeOriginal", MetadataDefinitionTypes.Exif));
     Dictionary.Add(RasterCommentMetadataType.SubSecTimeDigitized, new RasterCommentMetadataParser("SubSecTimeDigitized", MetadataDefinitionTypes.Exif));
     Dictionary.Add(RasterCommentMetadataType.FlashPixVersion, new RasterCommentMetadataParser("FlashPixVersion", MetadataDefinitionTypes.Exif));
-    Dictionary.Add(RasterCommentMetadataType.ColorSpace, new RasterCommentMetadataParser("ColorSpace", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.ColorSpace, new RasterCommentMetadataParser("ColorSpace", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       // The code is read as a signed short, so 65535 arrives as -1. The ushort cast turns it back
       // into 65535, which lets the three high codes match. The default branch casts too, so an
       // unknown code with bit pattern 0x8000 prints 32768, not -32768.
@@ -222,7 +222,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
           return ((ushort)t.ToInt16()[0]).ToString(CultureInfo.InvariantCulture);
       }
     }));
-    Dictionary.Add(RasterCommentMetadataType.ExposureProgram, new RasterCommentMetadataParser("ExposureProgram", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.ExposureProgram, new RasterCommentMetadataParser("ExposureProgram", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       switch (t.ToInt16()[0]) {
         case 0:
           return "Not Defined";
@@ -258,7 +258,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
     Dictionary.Add(RasterCommentMetadataType.FlashEnergy, new RasterCommentMetadataParser("FlashEnergy", MetadataDefinitionTypes.Exif));
     Dictionary.Add(RasterCommentMetadataType.SpatialFrequencyResponse, new RasterCommentMetadataParser("SpatialFrequencyResponse", MetadataDefinitionTypes.Exif));
     Dictionary.Add(RasterCommentMetadataType.FocalPlaneXResolution, new RasterCommentMetadataParser("FocalPlaneXResolution", MetadataDefinitionTypes.Exif));
-    Dictionary.Add(RasterCommentMetadataType.FocalPlaneResolutionUnit, new RasterCommentMetadataParser("FocalPlaneResolutionUnit", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.FocalPlaneResolutionUnit, new RasterCommentMetadataParser("FocalPlaneResolutionUnit", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       // This unit code is read through ToByte rather than ToInt16 as in the neighbouring
       // converters. Only the first element is used, and only codes 1 to 5 get a name.
       switch (t.ToByte()[0]) {
@@ -280,7 +280,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
     Dictionary.Add(RasterCommentMetadataType.SubjectLocation, new RasterCommentMetadataParser("SubjectLocation", MetadataDefinitionTypes.Exif));
     Dictionary.Add(RasterCommentMetadataType.ExposureIndex, new RasterCommentMetadataParser("ExposureIndex", MetadataDefinitionTypes.Exif));
     // Code 6 has no case and comes out as "6"; code 1 is named "Not defined".
-    Dictionary.Add(RasterCommentMetadataType.SensingMethod, new RasterCommentMetadataParser("SensingMethod", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.SensingMethod, new RasterCommentMetadataParser("SensingMethod", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       switch (t.ToInt16()[0]) {
         case 1:
           return "Not defined";
@@ -300,7 +300,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
           return t.ToInt16()[0].ToString(CultureInfo.InvariantCulture);
       }
     }));
-    Dictionary.Add(RasterCommentMetadataType.FileSource, new RasterCommentMetadataParser("FileSource", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.FileSource, new RasterCommentMetadataParser("FileSource", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       var value = t.ToInt16();
       // Unlike the other converters, this one checks for an empty value and returns null instead
       // of reading element zero.
@@ -326,8 +326,8 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
     }));
     // Only code 1 gets a name; any other first byte is returned as its number. The value must hold
     // at least one byte.
-    Dictionary.Add(RasterCommentMetadataType.SceneType, new RasterCommentMetadataParser("SceneType", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => t.ToByte()[0] == 1 ? "Directly photographed" : t.ToByte()[0].ToString(CultureInfo.InvariantCulture)));
-    Dictionary.Add(RasterCommentMetadataType.CustomRendered, new RasterCommentMetadataParser("CustomRendered", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.SceneType, new RasterCommentMetadataParser("SceneType", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => t.ToByte()[0] == 1 ? "Directly photographed" : t.ToByte()[0].ToString(CultureInfo.InvariantCulture)));
+    Dictionary.Add(RasterCommentMetadataType.CustomRendered, new RasterCommentMetadataParser("CustomRendered", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       switch (t.ToInt16()[0]) {
         case 0:
           return "Normal process";
@@ -337,7 +337,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
           return t.ToInt16()[0].ToString(CultureInfo.InvariantCulture);
       }
     }));
-    Dictionary.Add(RasterCommentMetadataType.ExposureMode, new RasterCommentMetadataParser("ExposureMode", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.ExposureMode, new RasterCommentMetadataParser("ExposureMode", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       switch (t.ToInt16()[0]) {
         case 0:
           return "Auto";
@@ -349,7 +349,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
           return t.ToInt16()[0].ToString(CultureInfo.InvariantCulture);
       }
     }));
-    Dictionary.Add(RasterCommentMetadataType.WhiteBalance, new RasterCommentMetadataParser("WhiteBalance", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.WhiteBalance, new RasterCommentMetadataParser("WhiteBalance", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       switch (t.ToInt16()[0]) {
         case 0:
           return "Auto";
@@ -363,7 +363,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
     // The name spells "mm" in lower case while the enum member has "Mm". The string is what goes
     // to the base class.
     Dictionary.Add(RasterCommentMetadataType.FocalLengthIn35MmFormat, new RasterCommentMetadataParser("FocalLengthIn35mmFormat", MetadataDefinitionTypes.Exif));
-    Dictionary.Add(RasterCommentMetadataType.SceneCaptureType, new RasterCommentMetadataParser("SceneCaptureType", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.SceneCaptureType, new RasterCommentMetadataParser("SceneCaptureType", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       switch (t.ToInt16()[0]) {
         case 0:
           return "Standard";
@@ -377,7 +377,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
           return t.ToInt16()[0].ToString(CultureInfo.InvariantCulture);
       }
     }));
-    Dictionary.Add(RasterCommentMetadataType.GainControl, new RasterCommentMetadataParser("GainControl", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.GainControl, new RasterCommentMetadataParser("GainControl", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       switch (t.ToInt16()[0]) {
         case 0:
           return "None";
@@ -393,7 +393,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
           return t.ToInt16()[0].ToString(CultureInfo.InvariantCulture);
       }
     }));
-    Dictionary.Add(RasterCommentMetadataType.Contrast, new RasterCommentMetadataParser("Contrast", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.Contrast, new RasterCommentMetadataParser("Contrast", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       switch (t.ToInt16()[0]) {
         case 0:
           return "Normal";
@@ -405,7 +405,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
           return t.ToInt16()[0].ToString(CultureInfo.InvariantCulture);
       }
     }));
-    Dictionary.Add(RasterCommentMetadataType.Saturation, new RasterCommentMetadataParser("Saturation", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.Saturation, new RasterCommentMetadataParser("Saturation", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       switch (t.ToInt16()[0]) {
         case 0:
           return "Normal";
@@ -417,7 +417,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
           return t.ToInt16()[0].ToString(CultureInfo.InvariantCulture);
       }
     }));
-    Dictionary.Add(RasterCommentMetadataType.Sharpness, new RasterCommentMetadataParser("Sharpness", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.Sharpness, new RasterCommentMetadataParser("Sharpness", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       switch (t.ToInt16()[0]) {
         case 0:
           return "Normal";
@@ -430,7 +430,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
       }
     }));
     Dictionary.Add(RasterCommentMetadataType.DeviceSettingDescription, new RasterCommentMetadataParser("DeviceSettingDescription", MetadataDefinitionTypes.Exif));
-    Dictionary.Add(RasterCommentMetadataType.SubjectDistanceRange, new RasterCommentMetadataParser("SubjectDistanceRange", MetadataDefinitionTypes.Exif, MetadataTypes.Number, t => {
+    Dictionary.Add(RasterCommentMetadataType.SubjectDistanceRange, new RasterCommentMetadataParser("SubjectDistanceRange", MetadataDefinitionTypes.Exif, MetadataTypes.Integer, t => {
       switch (t.ToInt16()[0]) {
         case 0:
           return "unknown";
@@ -525,7 +525,7 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
   /// <summary>
   /// Used for coded entries. The converter receives the whole comment and may return null, as the
   /// FileSource converter does for an empty value. Every such entry registered here passes
-  /// MetadataTypes.Number.
+  /// MetadataTypes.Integer.
   /// </summary>
   public RasterCommentMetadataParser(string name, MetadataDefinitionTypes definitionType, MetadataTypes metadataType, Func<RasterCommentMetadata, object> valueParser) : base(name, definitionType, metadataType, valueParser) {
   }
@@ -542,9 +542,9 @@ internal class RasterCommentMetadataParser : MetadataParserBase<RasterCommentMet
       case RasterCommentMetadataDataType.Short:
       case RasterCommentMetadataDataType.SignedRational:
       case RasterCommentMetadataDataType.UnsignedRational:
-        return MetadataTypes.Number;
+        return MetadataTypes.Integer;
       default:
-        return MetadataTypes.Number;
+        return MetadataTypes.Integer;
     }
   }
 

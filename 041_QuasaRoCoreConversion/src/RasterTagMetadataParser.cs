@@ -634,7 +634,7 @@ namespace QuasaRo.Core.Conversion
         /// renaming these parameters breaks that entry.
         /// </summary>
         public RasterTagMetadataParser(string name, MetadataTypes metadaType, System.Func<RasterTagMetadata, object> valueParser)
-            : base(name, MetadataDefinitionTypes.Tiff, metadaType, valueParser)
+            : base(name, MetadataDefinitionTypes.Exif, metadaType, valueParser)
         {
         }
 
@@ -643,7 +643,7 @@ namespace QuasaRo.Core.Conversion
         /// constructor are left to the base class and to the data-type switches below.
         /// </summary>
         public RasterTagMetadataParser(string name)
-            : base(name, MetadataDefinitionTypes.Tiff)
+            : base(name, MetadataDefinitionTypes.Exif)
         {
         }
 
@@ -669,10 +669,10 @@ namespace QuasaRo.Core.Conversion
                 case RasterTagMetadataDataType.Long:
                 case RasterTagMetadataDataType.SShort:
                 case RasterTagMetadataDataType.SLong:
-                    return MetadataTypes.Int;
+                    return MetadataTypes.Integer;
                 case RasterTagMetadataDataType.Double:
                 case RasterTagMetadataDataType.Float:
-                    return MetadataTypes.Double;
+                    return MetadataTypes.Decimal;
                 // Both signed and unsigned rationals are declared as String, because their values
                 // are produced as text.
                 case RasterTagMetadataDataType.Rational:

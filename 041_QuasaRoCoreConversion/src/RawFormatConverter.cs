@@ -105,7 +105,7 @@ namespace QuasaRo.Core.Conversion
             if (!SupportedSourceContentTypes.Contains(content.ContentType.ToLower()))
                 return null;
             var outputType = format.CalculateOutputType();
-            if (outputType == MediaFormatOutputTypes.NotSupported)
+            if (outputType == MediaFormatOutputTypes.Unknown)
                 throw format.CreateNotSupportedOutputTypeException();
             var contentType = ContentTypeUtil.CalculateContentType(outputType, content.ContentType);
             var imageConverter = new ImageConverter(outputType);

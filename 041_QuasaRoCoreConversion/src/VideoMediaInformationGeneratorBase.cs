@@ -11,12 +11,15 @@ using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Common.Services;
-using QuasaRo.Core.Context;
 using QuasaRo.Core.Util;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using Image = QuasaRo.Common.Data.Image;
+using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
+using IMediaFormatService = QuasaRo.Core.Common.Services.IMediaFormatService;
+using IMediaService = QuasaRo.Core.Common.Services.IMediaService;
 
 namespace QuasaRo.Core.Conversion
 {
@@ -81,7 +84,7 @@ namespace QuasaRo.Core.Conversion
                     {
                         var result = media as Image ?? new Image();
                         result.ContentType = request.Reference.ContentType;
-                        result.SetDefaultRenderer();
+                        MediaRenderer.SetDefaultRenderer(result);
                         // The original size is set before ApplyFormatOnMedia, so the converter
                         // sees the source dimensions. An unknown size arrives as 0×0.
                         result.Width = videoSize.Width;
@@ -179,11 +182,11 @@ namespace QuasaRo.Core.Conversion
             // keep the Video defaults.
             if (MetadataDefinitionCache.Width != null)
             {
-                result.Width = request.Metadata.GetMetadataValue<int>(MetadataDefinitionCache.Width.MetadataDefinitionId);
+                result.Width = request.Metadata.GetMetadataValue<int>(MetadataDefinitionCache.Width.MetadataDefinitionId, null, 0);
             }
             if (MetadataDefinitionCache.Height != null)
             {
-                result.Height = request.Metadata.GetMetadataValue<int>(MetadataDefinitionCache.Height.MetadataDefinitionId);
+                result.Height = request.Metadata.GetMetadataValue<int>(MetadataDefinitionCache.Height.MetadataDefinitionId, null, 0);
             }
 
             return result;

@@ -41,7 +41,8 @@ namespace QuasaRo.Core.Conversion
         {
             // Entries count as equal when DefinitionType matches and Name matches ignoring case
             // under the current culture.
-            var metadata = new UniqueList<RawMetadata>((a, b) => a.DefinitionType == b.DefinitionType && string.Equals(a.Name, b.Name, StringComparison.CurrentCultureIgnoreCase));
+            // Quiet: an extended file (VP8X + VP8/VP8L) gives one WebPDirectory per chunk; the first (VP8X, the canvas) is kept.
+            var metadata = new UniqueList<RawMetadata>((a, b) => a.DefinitionType == b.DefinitionType && string.Equals(a.Name, b.Name, StringComparison.CurrentCultureIgnoreCase), true);
 
             if (!binaryContent.ContentType.ToLower().Equals("image/webp"))
             {
@@ -77,14 +78,14 @@ namespace QuasaRo.Core.Conversion
                             var width = int.Parse(webPDir.GetDescription(WebPDirectory.TagImageWidth) ?? "0");
                             if (width < 1)
                                 continue;
-                            metadata.Add(new RawMetadata { DefinitionType = MetadataDefinitionTypes.Media, Name = "ImageWidth", Type = MetadataTypes.Integer, Value = width });
+                            metadata.Add(new RawMetadata { DefinitionType = MetadataDefinitionTypes.System, Name = "ImageWidth", Type = MetadataTypes.Integer, Value = width });
                         }
                         if (webPDir.ContainsTag(WebPDirectory.TagImageHeight))
                         {
                             var height = int.Parse(webPDir.GetDescription(WebPDirectory.TagImageHeight) ?? "0");
                             if (height >= 1)
                             {
-                                metadata.Add(new RawMetadata { DefinitionType = MetadataDefinitionTypes.Media, Name = "ImageHeight", Type = MetadataTypes.Integer, Value = height });
+                                metadata.Add(new RawMetadata { DefinitionType = MetadataDefinitionTypes.System, Name = "ImageHeight", Type = MetadataTypes.Integer, Value = height });
                             }
                         }
                     }

@@ -43,7 +43,7 @@ namespace QuasaRo.Core.Conversion
                 throw MediaFormatExtensions.CreateNotSupportedOutputTypeException(format);
             }
 
-            return ContentTypeUtil.CalculateContentType(outputType, originalContentReference.ContentType);
+            return QuasaRo.Common.Lib.Web.ContentTypeUtil.CalculateContentType(outputType, originalContentReference.ContentType);
         }
 
         // Log
@@ -97,7 +97,7 @@ namespace QuasaRo.Core.Conversion
             if (result)
             {
                 result = (sourceReference.ContentType == "image/webp") ||
-                         outputType == MediaFormatOutputTypes.WebPLossless ||
+                         outputType == MediaFormatOutputTypes.WebP ||
                          outputType == MediaFormatOutputTypes.Gif;
             }
 
@@ -110,14 +110,13 @@ namespace QuasaRo.Core.Conversion
         private static bool CanWriteContent(MediaFormatBase targetFormat)
         {
             var outputType = targetFormat.CalculateOutputType();
-            return (outputType == MediaFormatOutputTypes.None ||
+            return (outputType == MediaFormatOutputTypes.WebSafe ||
                     outputType == MediaFormatOutputTypes.Gif ||
                     outputType == MediaFormatOutputTypes.Jpeg ||
                     outputType == MediaFormatOutputTypes.Png ||
                     outputType == MediaFormatOutputTypes.Tiff ||
-                    outputType == MediaFormatOutputTypes.WebPAnimation ||
-                    outputType == MediaFormatOutputTypes.WebPLossless ||
-                    outputType == MediaFormatOutputTypes.WebPLossy
+                    outputType == MediaFormatOutputTypes.WebPAnimated ||
+                    outputType == MediaFormatOutputTypes.WebP
                 );
         }
 
@@ -149,9 +148,9 @@ namespace QuasaRo.Core.Conversion
 
             // With no explicit output, lossless WebP is the default. A web-safe source keeps its
             // own type when that type maps to an output type.
-            if (outputType == MediaFormatOutputTypes.None)
+            if (outputType == MediaFormatOutputTypes.WebSafe)
             {
-                outputType = MediaFormatOutputTypes.WebPLossless;
+                outputType = MediaFormatOutputTypes.WebP;
 
                 if (ContentTypeUtil.IsWebSafe(content.ContentType))
                 {
@@ -166,22 +165,22 @@ namespace QuasaRo.Core.Conversion
             // Gif can only be supported in output if animated webp, hence switching to lossless webp if gif
             if (outputType == MediaFormatOutputTypes.Gif)
             {
-                outputType = MediaFormatOutputTypes.WebPLossless;
+                outputType = MediaFormatOutputTypes.WebP;
             }
 
             // This is computed after the Gif remap, so a Gif request gets the content type for
             // lossless WebP.
-            var targetContentType = ContentTypeUtil.CalculateContentType(outputType, content.ContentType);
+            var targetContentType = QuasaRo.Common.Lib.Web.ContentTypeUtil.CalculateContentType(outputType, content.ContentType);
 
             var converter = new ImageConverter(outputType);
             // Metadata is only read from the source when embedded XMP export is requested.
-            var useExif = exportMetadataInfo != null && exportMetadataInfo.ExportType == ExportMetadataTypes.XmpEmbedded;
+            var useExif = exportMetadataInfo != null && exportMetadataInfo.ExportType == ExportMetadataTypes.EmbeddedXmp;
             using (var inputData = ImageData.Create(content, useExif))
             {
                 byte[] imageData = converter.ConvertImage(format, inputData.Bitmap, areaOfInterest);
 
                 // Add exif/xmp
-                if (inputData.Xmp != null && exportMetadataInfo != null && exportMetadataInfo.ExportType == ExportMetadataTypes.XmpEmbedded)
+                if (inputData.Xmp != null && exportMetadataInfo != null && exportMetadataInfo.ExportType == ExportMetadataTypes.EmbeddedXmp)
                 {
                     using (var outputStream = new MemoryStream(imageData))
                     using (var exportedStream = new MemoryStream())

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using System.Web;
-using QuasaRo.Client.Logging;
 using QuasaRo.Client.Rest;
 using QuasaRo.Common;
 using QuasaRo.Common.Configuration;

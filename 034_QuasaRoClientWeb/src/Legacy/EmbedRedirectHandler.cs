@@ -3,8 +3,6 @@ using System.Net.Http;
 using System.Web;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using QuasaRo.Client.Diagnostics;
-using QuasaRo.Client.Logging;
 using QuasaRo.Client.Web;
 using QuasaRo.Common;
 using QuasaRo.Common.Configuration;

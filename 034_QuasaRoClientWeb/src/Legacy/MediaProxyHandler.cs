@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web;
 using Microsoft.Extensions.Logging;
-using QuasaRo.Client.Logging;
 using QuasaRo.Client.Net;
 using QuasaRo.Client.Rest;
 using QuasaRo.Common;

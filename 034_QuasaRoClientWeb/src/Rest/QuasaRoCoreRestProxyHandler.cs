@@ -22,7 +22,7 @@ namespace QuasaRo.Client.Web.Rest
         {
             var request = context.Request;
             var proxyResponse = context.Response;
-            if (request.HttpMethod == WebRequestMethods.Http.Options)
+            if (request.HttpMethod == "OPTIONS")
             {
                 Logger?.LogTrace("Options request");
                 var origin = request.Headers["Origin"];

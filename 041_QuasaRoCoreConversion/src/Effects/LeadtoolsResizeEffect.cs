@@ -4,6 +4,7 @@ using System.Xml.Serialization;
 using QuasaRo.Common.Data;
 using QuasaRo.Core.Common.Conversion;
 using QuasaRo.Core.Common.Data;
+using QuasaRo.Core.Common.Data.Effects;
 using QuasaRo.Core.Common.Logging;
 using Leadtools;
 using Leadtools.Codecs;

@@ -56,6 +56,7 @@ public static class ServiceCollectionExtensions
         Web.Security.RolesCache.Instance = services.GetRequiredService<QuasaRo.Common.Web.Security.IRolesCache>();
 
         Core.Common.Client.ClientFactory.Instance = services.GetRequiredService<QuasaRo.Client.IClientFactory>();
+        QuasaRo.Client.ClientFactory.Instance = Core.Common.Client.ClientFactory.Instance;
 
     }
 
@@ -73,6 +74,7 @@ public static class ServiceCollectionExtensions
         Web.Security.RolesCache.Instance = null;
 
         Core.Common.Client.ClientFactory.Instance = null;
+        QuasaRo.Client.ClientFactory.Instance = null;
     }
 
 

@@ -51,7 +51,7 @@ namespace QuasaRo.Common.Lib.Configuration
                 AppSettingsCollection.Add(key, value);
         }
 
-        protected bool GetAppSettingAsBool(string key, bool defaultValue = false)
+        public bool GetAppSettingAsBool(string key, bool defaultValue = false)
         {
             return AppSettings[key].ConvertToBool(defaultValue);
         }
