@@ -62,7 +62,9 @@ namespace Valnomex.CookieStorage
             }
 
             var cookiesSection = ConfigurationManager.GetSection("system.web/httpCookies") as HttpCookiesSection;
-            sameSiteMode = ParseSameSiteMode(cookiesSection?.SameSite.ToString());
+            // Read through the section's property table: Mono's System.Web has no SameSite property
+            // (System.Web.SameSiteMode), and naming it fails the whole method there.
+            sameSiteMode = ParseSameSiteMode(cookiesSection?.ElementInformation.Properties["sameSite"]?.Value?.ToString());
             return sameSiteMode;
         }
 

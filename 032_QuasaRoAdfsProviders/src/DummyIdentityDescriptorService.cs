@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Claims;
+using System.Threading.Tasks;
+using QuasaRo.Common.Security;
 using QuasaRo.Web.Security;
 
 namespace QuasaRo.Adfs.Providers
@@ -9,7 +12,7 @@ namespace QuasaRo.Adfs.Providers
         /// <summary>
         /// Returns at most one identity whatever maxHits is, and always a new array, never null.
         /// </summary>
-        public IList<IIdentityDescriptor> FindIdentities(string searchString, int maxHits)
+        public Task<IList<IClaimDescriptor>> FindIdentitiesAsync(string searchString, int maxHits)
         {
 
             if (searchString != null)
@@ -24,15 +27,26 @@ namespace QuasaRo.Adfs.Providers
             // Also covers null input and text that was only spaces and wildcards.
             if (string.IsNullOrWhiteSpace(searchString))
             {
-                return new IIdentityDescriptor[0];
+                return Task.FromResult<IList<IClaimDescriptor>>(new IClaimDescriptor[0]);
             }
-            return new IIdentityDescriptor[]{
-                new IdentityDescriptor(){
-                    Identity = searchString,
-                    DisplayName = searchString,
-                    Type = IdentityType.UserName
+            return Task.FromResult<IList<IClaimDescriptor>>(new IClaimDescriptor[]{
+                new ClaimDescriptor(){
+                    ClaimType = ClaimTypes.Name,
+                    ClaimValue = searchString,
+                    DisplayName = searchString
                 }
-            };
+            });
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private class ClaimDescriptor : IClaimDescriptor
+        {
+            public string ClaimType { get; set; }
+            public string ClaimValue { get; set; }
+            public string DisplayName { get; set; }
         }
     }
 }

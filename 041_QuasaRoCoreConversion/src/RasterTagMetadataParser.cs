@@ -634,7 +634,7 @@ namespace QuasaRo.Core.Conversion
         /// renaming these parameters breaks that entry.
         /// </summary>
         public RasterTagMetadataParser(string name, MetadataTypes metadaType, System.Func<RasterTagMetadata, object> valueParser)
-            : base(name, MetadataDefinitionTypes.Exif, metadaType, valueParser)
+            : base(name, MetadataDefinitionTypes.Tiff, metadaType, valueParser)
         {
         }
 
@@ -643,7 +643,7 @@ namespace QuasaRo.Core.Conversion
         /// constructor are left to the base class and to the data-type switches below.
         /// </summary>
         public RasterTagMetadataParser(string name)
-            : base(name, MetadataDefinitionTypes.Exif)
+            : base(name, MetadataDefinitionTypes.Tiff)
         {
         }
 

@@ -274,7 +274,14 @@ namespace QuasaRo.Stubs.SqlServer
             var i = 3;
             if (t[i].Is("WITH") && (t[i + 1].Is("CHECK") || t[i + 1].Is("NOCHECK"))) i += 2;
             var verb = t[i].Upper;
-            if (verb == "CHECK" || verb == "NOCHECK" || verb == "SET" || verb == "ENABLE" || verb == "DISABLE" || verb == "REBUILD" || verb == "SWITCH") return;
+            if (verb == "REBUILD")
+            {
+                // WITH (IGNORE_DUP_KEY = ON): inserts of a duplicate key are skipped, not refused
+                var k = t.FindIndex(i, x => x.Is("IGNORE_DUP_KEY"));
+                if (k > 0 && k + 2 < t.Count && t[k + 2].Is("ON")) Rebuild(e, table, null, null, true);
+                return;
+            }
+            if (verb == "CHECK" || verb == "NOCHECK" || verb == "SET" || verb == "ENABLE" || verb == "DISABLE" || verb == "SWITCH") return;
             if (verb == "ADD")
             {
                 foreach (var d in Parser.SplitTop(t.Skip(i + 1).ToList(), TokKind.Comma))
@@ -295,6 +302,12 @@ namespace QuasaRo.Stubs.SqlServer
                     if (rv.Count > 0) col = col.Replace(" DEFAULT (randomblob(8))", "");
                     if (nnNoDefault) col = col.Replace(" NOT NULL", "");
                     e.Exec("ALTER TABLE " + Translator.Q(table) + " ADD COLUMN " + col);
+                    if (d.Any(x => x.Is("IDENTITY")))
+                    {
+                        // an added IDENTITY column numbers the rows: the table is built anew with it as SQLite's key
+                        e.Exec("INSERT OR REPLACE INTO __tds_columns(tbl, col, type) VALUES (" + Engine.SqlLit(table) + ", " + Engine.SqlLit(d[0].Text) + ", " + Engine.SqlLit(d[1].Text + " IDENTITY") + ")");
+                        Rebuild(e, table, null, d[0].Text);
+                    }
                 }
                 return;
             }
@@ -320,13 +333,64 @@ namespace QuasaRo.Stubs.SqlServer
                         e.Exec("DROP INDEX IF EXISTS " + Translator.Q(table + "." + p[0].Text));
                     else
                     {
-                        e.Exec("ALTER TABLE " + Translator.Q(table) + " DROP COLUMN " + Translator.Q(p[0].Text));
+                        try { e.Exec("ALTER TABLE " + Translator.Q(table) + " DROP COLUMN " + Translator.Q(p[0].Text)); }
+                        catch (SqlServerException) { Rebuild(e, table, p[0].Text, null); } // SQLite cannot drop a key column
                         e.Exec("DELETE FROM __tds_columns WHERE tbl = " + Engine.SqlLit(table) + " AND col = " + Engine.SqlLit(p[0].Text));
                     }
                 }
                 return;
             }
             throw new SqlServerException(50000, 16, "Unsupported ALTER TABLE form: " + verb);
+        }
+
+        /// <summary>Builds a table anew without dropCol, or with identityCol as its numbering key; data, keys, indexes and triggers are kept.</summary>
+        static void Rebuild(Engine e, string table, string dropCol, string identityCol, bool ignoreDupKey = false)
+        {
+            bool Is(object n, string c) => c != null && string.Equals((string)n, c, StringComparison.OrdinalIgnoreCase);
+            var lit = Engine.SqlLit(table);
+            var createSql = (string)e.Query("SELECT sql FROM sqlite_master WHERE type = 'table' AND name = " + lit)[0][0];
+            var cols = e.Query("SELECT name, type, \"notnull\", dflt_value, pk FROM pragma_table_info(" + lit + ")");
+            var keep = cols.Where(c => !Is(c[0], dropCol)).ToList();
+            var pk = cols.Where(c => Convert.ToInt64(c[4]) > 0).OrderBy(c => Convert.ToInt64(c[4])).Select(c => (string)c[0]).ToList();
+            if (pk.Any(c => Is(c, dropCol)) || identityCol != null) pk.Clear();
+            var defs = new List<string>();
+            foreach (var c in keep)
+            {
+                var name = (string)c[0];
+                var autoKey = Is(name, identityCol) || pk.Count == 1 && Is(name, pk[0]) && createSql.IndexOf("AUTOINCREMENT", StringComparison.OrdinalIgnoreCase) >= 0;
+                if (autoKey) { defs.Add(Translator.Q(name) + " INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL"); if (identityCol == null) pk.Clear(); continue; }
+                var type = (string)c[1] ?? "";
+                defs.Add(Translator.Q(name) + (type == "" ? "" : " " + type) + (IsStringType(SqlType.Parse(type)) ? " COLLATE NOCASE" : "")
+                    + (Convert.ToInt64(c[2]) == 1 ? " NOT NULL" : "") + (c[3] != null ? " DEFAULT (" + c[3] + ")" : ""));
+            }
+            if (pk.Count > 0) defs.Add("PRIMARY KEY (" + Cols(pk) + ")");
+            foreach (var g in e.Query("SELECT id, \"table\", \"from\", \"to\", on_update, on_delete FROM pragma_foreign_key_list(" + lit + ") ORDER BY id, seq").GroupBy(r => Convert.ToInt64(r[0])))
+            {
+                if (g.Any(r => Is(r[2], dropCol))) continue;
+                var to = g.Select(r => r[3] as string).ToList();
+                defs.Add("FOREIGN KEY (" + Cols(g.Select(r => (string)r[2])) + ") REFERENCES " + Translator.Q((string)g.First()[1])
+                    + (to.All(x => x != null) ? " (" + Cols(to) + ")" : "") + " ON UPDATE " + g.First()[4] + " ON DELETE " + g.First()[5]);
+            }
+            var others = e.Query("SELECT sql FROM sqlite_master WHERE type IN ('index', 'trigger') AND tbl_name = " + lit + " AND sql IS NOT NULL").Select(r => (string)r[0])
+                .Where(x => dropCol == null || x.IndexOf(Translator.Q(dropCol), StringComparison.OrdinalIgnoreCase) < 0).ToList();
+            if (ignoreDupKey)
+            {
+                // unique indexes become UNIQUE ... ON CONFLICT IGNORE constraints
+                foreach (var ix in e.Query("SELECT name FROM sqlite_master WHERE type = 'index' AND tbl_name = " + lit + " AND sql LIKE 'CREATE UNIQUE INDEX%'"))
+                {
+                    var ixCols = e.Query("SELECT name FROM pragma_index_info(" + Engine.SqlLit((string)ix[0]) + ") ORDER BY seqno").Select(r => (string)r[0]);
+                    defs.Add("UNIQUE (" + Cols(ixCols) + ") ON CONFLICT IGNORE");
+                }
+                others = others.Where(x => !x.StartsWith("CREATE UNIQUE INDEX", StringComparison.OrdinalIgnoreCase)).ToList();
+                if (pk.Count > 0) defs[defs.IndexOf("PRIMARY KEY (" + Cols(pk) + ")")] += " ON CONFLICT IGNORE";
+            }
+            var tmp = Translator.Q(table + ".__rebuild");
+            var names = Cols(keep.Select(c => (string)c[0]));
+            e.Exec("CREATE TABLE " + tmp + " (" + string.Join(", ", defs) + ")");
+            e.Exec("INSERT INTO " + tmp + " (" + names + ") SELECT " + names + " FROM " + Translator.Q(table));
+            e.Exec("DROP TABLE " + Translator.Q(table));
+            e.Exec("ALTER TABLE " + tmp + " RENAME TO " + Translator.Q(table));
+            foreach (var x in others) e.Exec(x);
         }
     }
 }

@@ -329,6 +329,7 @@ namespace QuasaRo.Stubs.SqlServer
                         else if (u == "INSERT" && kind == "MERGE") cont = true;
                         else if (u == "UPDATE" && kind == "MERGE") cont = true;
                         else if (u == "GO" && !t.LineStart) cont = true;
+                        else if ((u == "ALTER" || u == "DROP") && kind == "ALTER" && res[1].Is("TABLE") && !res.Skip(1).Any(x => x.Is("ALTER") || x.Is("DROP"))) cont = true;
                         if (!cont) break;
                         if (u == "SELECT") sawSelect = true;
                         if (u == "SET") sawSet = true;

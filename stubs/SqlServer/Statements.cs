@@ -17,7 +17,7 @@ namespace QuasaRo.Stubs.SqlServer
             var head = t[0].Upper;
             if (head == "CREATE" || head == "ALTER" || head == "DROP") { Ddl.Execute(this, t); return; }
             if (head == "INSERT" && t.Count > 2 && t[1].Is("BULK")) { InsertBulk(t); return; }
-            if (head == "MERGE") throw new SqlServerException(50000, 16, "MERGE is not supported by this server.");
+            if (head == "MERGE") { Merge(t); return; }
             if (head == "GRANT" || head == "DENY" || head == "REVOKE") return;
             if (head == "SELECT" && TryAssignSelect(t)) return;
             if (head == "SELECT") t = SelectInto(t);
@@ -32,7 +32,16 @@ namespace QuasaRo.Stubs.SqlServer
                 _sink.ResultSet(cols, rows);
                 return;
             }
+            var into = _tr.OutputInto;
+            var intoCols = _tr.OutputIntoColumns;
             Run(sql, cols, rows, out var changes, out var hadColumns);
+            if (into != null)
+            {
+                OutputInto(into, intoCols, rows);
+                _rowCount = changes;
+                _sink.RowCount(changes, _nocount);
+                return;
+            }
             var dml = head == "INSERT" || head == "UPDATE" || head == "DELETE" || head == "TRUNCATE" || (head == "WITH" && !returnsRows);
             if (!dml && head == "WITH") dml = !t.Any(x => x.Is("SELECT") && t.IndexOf(x) > 0) ;
             if (dml || (returnsRows && t.Any(x => x.Is("OUTPUT"))))
@@ -47,6 +56,25 @@ namespace QuasaRo.Stubs.SqlServer
                 _sink.ResultSet(cols, rows);
             }
             else if (dml) _sink.RowCount(changes, _nocount);
+        }
+
+        /// <summary>OUTPUT ... INTO: the returned rows are inserted into the table (variable).</summary>
+        void OutputInto(string target, List<string> cols, List<object[]> rows)
+        {
+            var table = target.StartsWith("@") ? "temp." + Translator.Q(Translator.TableVarName(target)) : Translator.Q(target);
+            var colSql = cols != null ? " (" + string.Join(", ", cols.Select(Translator.Q)) + ")" : "";
+            foreach (var r in rows)
+            {
+                var vals = r.Select(v => v switch
+                {
+                    null => "NULL",
+                    string s => SqlLit(s),
+                    byte[] b => "X'" + Convert.ToHexString(b) + "'",
+                    double d => d.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
+                    _ => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)
+                });
+                Exec("INSERT INTO " + table + colSql + " VALUES (" + string.Join(", ", vals) + ")");
+            }
         }
 
         void FinishResult(List<Token> t, List<Column> cols, List<object[]> rows)
@@ -69,7 +97,7 @@ namespace QuasaRo.Stubs.SqlServer
         /// <summary>SELECT @a = expr, @b = expr ... : assigns from the last row, sends nothing.</summary>
         bool TryAssignSelect(List<Token> t)
         {
-            if (t.Count < 3 || t[1].Kind != TokKind.Variable || !t[2].IsOp("=")) return false;
+            if (t.Count < 3 || t[1].Kind != TokKind.Variable || !(t[2].IsOp("=") || t[2].IsOp("+="))) return false;
             var end = 1; var d = 0;
             for (; end < t.Count; end++)
             {
@@ -78,11 +106,13 @@ namespace QuasaRo.Stubs.SqlServer
             }
             var items = Parser.SplitTop(t.GetRange(1, end - 1), TokKind.Comma);
             var names = new List<string>();
+            var adds = new List<bool>();
             var rewritten = new List<Token> { t[0] };
             foreach (var item in items)
             {
                 if (rewritten.Count > 1) rewritten.Add(new Token(TokKind.Comma, ","));
                 names.Add(item[0].Text);
+                adds.Add(item[1].IsOp("+="));
                 rewritten.AddRange(item.Skip(2));
             }
             rewritten.AddRange(t.Skip(end));
@@ -94,7 +124,12 @@ namespace QuasaRo.Stubs.SqlServer
             for (var i = 0; i < names.Count; i++)
             {
                 var v = LookupVar(names[i]) ?? throw new SqlServerException(137, 15, $"Must declare the scalar variable \"{names[i]}\".");
-                v.Value = Coerce(last[i], v.Type);
+                if (!adds[i]) { v.Value = Coerce(last[i], v.Type); continue; }
+                // SELECT @v += expr ... : folds every row into the variable, in row order
+                foreach (var r in rows)
+                    v.Value = Coerce(v.Value == null || r[i] == null ? null
+                        : v.Value is string || r[i] is string ? (object)(ValueConvert.ToText(v.Value) + ValueConvert.ToText(r[i]))
+                        : v.Value is double || r[i] is double ? Convert.ToDouble(v.Value) + Convert.ToDouble(r[i]) : (object)(Convert.ToInt64(v.Value) + Convert.ToInt64(r[i])), v.Type);
             }
             return true;
         }

@@ -24,6 +24,9 @@ namespace QuasaRo.Stubs.SqlServer
                     + "0 AS is_identity, p.type AS type_name FROM " + Tables + " t, pragma_table_info(t.full_name) p",
                 "CREATE TEMP VIEW IF NOT EXISTS \"sys.indexes\" AS SELECT t.id AS object_id, CASE WHEN instr(il.name, t.full_name || '.') = 1 THEN substr(il.name, length(t.full_name) + 2) ELSE il.name END AS name, "
                     + "il.seq + 1 AS index_id, il.\"unique\" AS is_unique, CASE il.origin WHEN 'pk' THEN 1 ELSE 0 END AS is_primary_key, 2 AS type FROM " + Tables + " t, pragma_index_list(t.full_name) il",
+                "CREATE TEMP VIEW IF NOT EXISTS \"sys.key_constraints\" AS SELECT name, object_id AS parent_object_id, CASE WHEN origin = 'pk' OR name LIKE 'PK\\_%' ESCAPE '\\' THEN 'PK' ELSE 'UQ' END AS type "
+                    + "FROM (SELECT t.id AS object_id, il.origin, CASE WHEN instr(il.name, t.full_name || '.') = 1 THEN substr(il.name, length(t.full_name) + 2) ELSE il.name END AS name "
+                    + "FROM " + Tables + " t, pragma_index_list(t.full_name) il) WHERE origin IN ('pk', 'u') OR name LIKE 'PK\\_%' ESCAPE '\\' OR name LIKE 'UQ\\_%' ESCAPE '\\'",
                 "CREATE TEMP VIEW IF NOT EXISTS \"sys.databases\" AS SELECT 1 AS database_id, 'master' AS name UNION ALL SELECT 5, @__db_name_placeholder",
                 "CREATE TEMP VIEW IF NOT EXISTS \"INFORMATION_SCHEMA.TABLES\" AS SELECT 'db' AS TABLE_CATALOG, schema_name AS TABLE_SCHEMA, short_name AS TABLE_NAME, "
                     + "CASE stype WHEN 'table' THEN 'BASE TABLE' ELSE 'VIEW' END AS TABLE_TYPE FROM " + Tables,

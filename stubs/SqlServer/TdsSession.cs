@@ -201,29 +201,40 @@ namespace QuasaRo.Stubs.SqlServer
         void Rpc(byte[] m)
         {
             var r = new TdsReader(m, SkipAllHeaders(m));
-            var nameLen = r.UShort();
-            string proc;
-            if (nameLen == 0xFFFF)
-            {
-                var id = r.UShort();
-                proc = id switch { 10 => "sp_executesql", 11 => "sp_prepare", 12 => "sp_execute", 13 => "sp_prepexec", 15 => "sp_unprepare", _ => "sp_procid_" + id };
-            }
-            else proc = r.Ucs2(nameLen);
-            r.UShort(); // option flags
-            var pars = new List<RpcParam>();
+            // a batch of RPCs (SqlCommandSet) is separated by 0xFF (or 0x80); each gets its own DONEPROC, all but the last with DONE_MORE
             while (!r.Eof)
             {
-                var b = r.Byte();
-                if (b == 0x80 || b == 0xFF) break; // further RPC in batch: not used by callers
-                r.Pos--;
-                var p = new RpcParam { Name = r.BVarChar() };
-                var status = r.Byte();
-                p.Output = (status & 0x01) != 0;
-                var w = r.TypeInfo();
-                p.Type = w.Sql;
-                p.Value = r.Value(w);
-                pars.Add(p);
+                var nameLen = r.UShort();
+                string proc;
+                if (nameLen == 0xFFFF)
+                {
+                    var id = r.UShort();
+                    proc = id switch { 10 => "sp_executesql", 11 => "sp_prepare", 12 => "sp_execute", 13 => "sp_prepexec", 15 => "sp_unprepare", _ => "sp_procid_" + id };
+                }
+                else proc = r.Ucs2(nameLen);
+                r.UShort(); // option flags
+                var pars = new List<RpcParam>();
+                var more = false;
+                while (!r.Eof)
+                {
+                    var b = r.Byte();
+                    if (b == 0x80 || b == 0xFF) { more = !r.Eof; break; }
+                    r.Pos--;
+                    var p = new RpcParam { Name = r.BVarChar() };
+                    var status = r.Byte();
+                    p.Output = (status & 0x01) != 0;
+                    var w = r.TypeInfo();
+                    p.Type = w.Sql;
+                    p.Value = w.Token == 0x23 || w.Token == 0x63 || w.Token == 0x22 ? r.RpcTextValue(w) : r.Value(w);
+                    pars.Add(p);
+                }
+                RpcCall(proc, pars, more ? (ushort)0x01 : (ushort)0);
+                if (!more) break;
             }
+        }
+
+        void RpcCall(string proc, List<RpcParam> pars, ushort doneMore)
+        {
             _inProc = true;
             var outputs = new List<RpcParam>();
             var returnStatus = 0;
@@ -239,18 +250,18 @@ namespace QuasaRo.Stubs.SqlServer
                     var t = ResultType(p.Type);
                     _out.TypeInfo(t); _out.Value(t, ValueConvert.ToClr(p.Value, t));
                 }
-                _out.Done(0xFE, 0, 0, 0);
+                _out.Done(0xFE, doneMore, 0, 0);
             }
             catch (SqlServerException e)
             {
                 _out.Message(true, e.Number, 1, e.Class, e.Message, ServerName, 1);
-                _out.Done(0xFE, 0x02, 0, 0);
+                _out.Done(0xFE, (ushort)(0x02 | doneMore), 0, 0);
             }
             catch (Exception e)
             {
                 Console.Error.WriteLine("session " + _spid + ": " + e);
                 _out.Message(true, 50000, 1, 16, e.Message, ServerName, 1);
-                _out.Done(0xFE, 0x02, 0, 0);
+                _out.Done(0xFE, (ushort)(0x02 | doneMore), 0, 0);
             }
         }
 

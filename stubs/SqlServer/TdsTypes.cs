@@ -168,6 +168,15 @@ namespace QuasaRo.Stubs.SqlServer
             return w;
         }
 
+        /// <summary>RPC parameters carry TEXT/NTEXT/IMAGE as a 4-byte length and the bytes, without the text pointer rows have.</summary>
+        public object RpcTextValue(WireType w)
+        {
+            var n = Int(); if (n == -1) return null;
+            var raw = Bytes(n);
+            if (w.Token == 0x22) return raw;
+            return w.Token == 0x23 ? Encoding.Latin1.GetString(raw) : Encoding.Unicode.GetString(raw);
+        }
+
         /// <summary>Skips the table name that COLMETADATA carries for TEXT/NTEXT/IMAGE columns.</summary>
         public void SkipTableName(WireType w)
         {

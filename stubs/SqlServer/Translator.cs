@@ -69,7 +69,8 @@ namespace QuasaRo.Stubs.SqlServer
                         else if (j + 1 < src.Count && src[j + 1].IsOp("*")) { parts.Add("*"); j += 2; }
                         else break;
                     }
-                    if (j < src.Count && src[j].Kind == TokKind.LParen && parts.Count == 2 && IsSchema(parts[0]))
+                    if (j < src.Count && src[j].Kind == TokKind.LParen && parts.Count == 2 && IsSchema(parts[0])
+                        && !(i > 0 && (src[i - 1].Is("TABLE") || src[i - 1].Is("INTO") || src[i - 1].Is("REFERENCES") || src[i - 1].Is("ON"))))
                     {
                         // dbo.fn(...)
                         res.Add(new Token(TokKind.Word, parts[1])); i = j - 1; continue;
@@ -144,6 +145,40 @@ namespace QuasaRo.Stubs.SqlServer
             }
         }
 
+        /// <summary>(VALUES (...), ...) [AS] a (c1, c2): SQLite names no derived columns (and loses VALUES' own names when a row refers
+        /// to an outer query), so it becomes (SELECT x AS c1, y AS c2 UNION ALL SELECT ...) a.</summary>
+        public static void RewriteValuesAliases(List<Token> t)
+        {
+            for (var i = 0; i + 1 < t.Count; i++)
+            {
+                if (t[i].Kind != TokKind.LParen || !t[i + 1].Is("VALUES")) continue;
+                var e = MatchParen(t, i);
+                var a = e + 1;
+                if (a < t.Count && t[a].Is("AS")) a++;
+                if (a + 1 >= t.Count || !t[a].IsIdent || t[a + 1].Kind != TokKind.LParen) continue;
+                var ce = MatchParen(t, a + 1);
+                var cols = Parser.SplitTop(t.GetRange(a + 2, ce - a - 2), TokKind.Comma).Where(c => c.Count > 0).Select(c => c[0].Text).ToList();
+                var rows = Parser.SplitTop(t.GetRange(i + 2, e - i - 2), TokKind.Comma).Where(r => r.Count > 2).ToList();
+                var rep = new List<Token> { new Token(TokKind.LParen, "(") };
+                for (var r = 0; r < rows.Count; r++)
+                {
+                    if (r > 0) { rep.Add(new Token(TokKind.Word, "UNION")); rep.Add(new Token(TokKind.Word, "ALL")); }
+                    rep.Add(new Token(TokKind.Word, "SELECT"));
+                    var vals = Parser.SplitTop(rows[r].GetRange(1, rows[r].Count - 2), TokKind.Comma);
+                    for (var k = 0; k < vals.Count; k++)
+                    {
+                        if (k > 0) rep.Add(new Token(TokKind.Comma, ","));
+                        rep.AddRange(vals[k]);
+                        if (r == 0 && k < cols.Count) { rep.Add(new Token(TokKind.Word, "AS")); rep.Add(new Token(TokKind.Quoted, cols[k])); }
+                    }
+                }
+                rep.Add(new Token(TokKind.RParen, ")"));
+                rep.Add(t[a]);
+                t.RemoveRange(i, ce - i + 1);
+                t.InsertRange(i, rep);
+            }
+        }
+
         public static void RewriteTopAndOffset(List<Token> t)
         {
             while (true)
@@ -199,10 +234,16 @@ namespace QuasaRo.Stubs.SqlServer
         // ---------------------------------------------------------------- statements
 
         /// <summary>Rewrites one DML statement into SQLite form.</summary>
+        /// <summary>Target (and its columns) of the last statement's OUTPUT ... INTO, else null.</summary>
+        public string OutputInto;
+        public List<string> OutputIntoColumns;
+
         public string Statement(List<Token> src, out bool returnsRows)
         {
+            OutputInto = null; OutputIntoColumns = null;
             var t = NormalizeNames(src);
             RemoveHints(t);
+            RewriteValuesAliases(t);
             var head = t[0].Upper;
             returnsRows = head == "SELECT" || head == "WITH" && t.Any(x => x.Is("SELECT"));
             if (head == "TRUNCATE") return "DELETE FROM " + Emit(t.Skip(2).ToList());
@@ -228,7 +269,16 @@ namespace QuasaRo.Stubs.SqlServer
                 var cols = t.GetRange(outIdx + 1, e - outIdx - 1)
                     .Where((x, k) => true).ToList();
                 for (var k = 0; k < cols.Count; k++)
-                    if ((cols[k].Is("INSERTED") || cols[k].Is("DELETED")) && k + 1 < cols.Count && cols[k + 1].Kind == TokKind.Dot) { cols.RemoveRange(k, 2); k--; }
+                    if (cols[k].IsIdent && (cols[k].Text.Equals("INSERTED", StringComparison.OrdinalIgnoreCase) || cols[k].Text.Equals("DELETED", StringComparison.OrdinalIgnoreCase))
+                        && k + 1 < cols.Count && cols[k + 1].Kind == TokKind.Dot) { cols.RemoveRange(k, 2); k--; }
+                if (e < t.Count && t[e].Is("INTO") && head != "INSERT" || e < t.Count && t[e].Is("INTO") && e + 1 < t.Count && t[e + 1].Kind == TokKind.Variable)
+                {
+                    // OUTPUT ... INTO target [(cols)]: the rows go to the target, not to the client
+                    OutputInto = t[e + 1].Text;
+                    var ie = e + 2;
+                    if (ie < t.Count && t[ie].Kind == TokKind.LParen) { var ce = MatchParen(t, ie); OutputIntoColumns = Parser.SplitTop(t.GetRange(ie + 1, ce - ie - 1), TokKind.Comma).Select(x => x[0].Text).ToList(); ie = ce + 1; }
+                    e = ie;
+                }
                 t.RemoveRange(outIdx, e - outIdx);
                 returning = Emit(cols);
                 returnsRows = true;
@@ -329,6 +379,13 @@ namespace QuasaRo.Stubs.SqlServer
             }
             var from = t.GetRange(fromIdx + 1, (whereIdx >= 0 ? whereIdx : t.Count) - fromIdx - 1);
             var real = ResolveAlias(from, target, out _);
+            if (real != null && (from.Count == 2 || from.Count == 3 && from[1].Is("AS")) && string.Equals(from[^1].Text, target, StringComparison.OrdinalIgnoreCase))
+            {
+                // UPDATE a SET ... FROM T a WHERE ...: one table, no join
+                var one = "UPDATE " + Q(real) + " AS " + Q(target) + " SET " + setSql;
+                if (top != null) return one + " WHERE rowid IN (SELECT rowid FROM " + Q(real) + " AS " + Q(target) + (where != null ? " WHERE " + Emit(where) : "") + " LIMIT (" + Emit(top) + "))";
+                return where != null ? one + " WHERE " + Emit(where) : one;
+            }
             var instance = TableAlias(from, target);
             if (instance != null) { real = target; target = instance; }
             if (real == null)
@@ -373,6 +430,7 @@ namespace QuasaRo.Stubs.SqlServer
         public string Expression(List<Token> src)
         {
             var t = NormalizeNames(src);
+            RewriteValuesAliases(t);
             RewriteTopAndOffset(t);
             return Emit(t);
         }
@@ -507,13 +565,20 @@ namespace QuasaRo.Stubs.SqlServer
                         {
                             var e = MatchParen(t, i + 1);
                             var args = Parser.SplitTop(t.GetRange(i + 2, e - i - 2), TokKind.Comma);
-                            s = "(SELECT count(*) FROM \"sysobjects\" WHERE id = (" + Emit(args[0]) + ") AND (xtype = 'U' OR " + Emit(args[1]) + " NOT LIKE 'IsUserTable'))";
+                            // the catalog columns get names of their own, so an outer "id" argument is not taken for the inner one
+                            s = "(SELECT count(*) FROM (SELECT id AS __op_id, xtype AS __op_xtype FROM \"sysobjects\") WHERE __op_id = (" + Emit(args[0]) + ") AND (__op_xtype = 'U' OR " + Emit(args[1]) + " NOT LIKE 'IsUserTable'))";
                             i = e; break;
                         }
                         if (call && u == "SCHEMA_ID")
                         {
                             var e = MatchParen(t, i + 1);
                             s = "(SELECT schema_id FROM \"sys.schemas\" WHERE name = " + Emit(t.GetRange(i + 2, e - i - 2)) + " COLLATE NOCASE)";
+                            i = e; break;
+                        }
+                        if (call && u == "SCHEMA_NAME" && i + 2 < t.Count && t[i + 2].Kind != TokKind.RParen)
+                        {
+                            var e = MatchParen(t, i + 1);
+                            s = "(SELECT name FROM \"sys.schemas\" WHERE schema_id = " + Emit(t.GetRange(i + 2, e - i - 2)) + ")";
                             i = e; break;
                         }
                         if (call && u == "IDENT_CURRENT")

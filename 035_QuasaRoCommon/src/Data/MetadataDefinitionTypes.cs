@@ -81,6 +81,7 @@ namespace QuasaRo.Common.Data
         UserDefined9 = 10009,
         Text,
         Number,
-        Extractor
+        Extractor,
+        Tiff = 18 // Tiff tags, read apart from the Exif ones
     }
 }
