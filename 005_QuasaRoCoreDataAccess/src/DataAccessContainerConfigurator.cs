@@ -4,7 +4,6 @@ using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Configuration;
 using QuasaRo.Core.DataAccess.Repositories;
-using QuasaRo.Core.Storage.SmallMediaStorage;
 
 namespace QuasaRo.Core.DataAccess
 {
@@ -41,7 +40,10 @@ namespace QuasaRo.Core.DataAccess
 
             var configurator = new ApplicationSettingsHelperConfigurator();
             configurator.ConfigureContainer(container);
-            new SmallMediaStorageConfigurator().ConfigureContainer(container);
+            // QuasaRo.Core.Storage builds on this assembly, so its configurator is loaded by name.
+            var smallMediaConfigurator = Type.GetType("QuasaRo.Core.Storage.SmallMediaStorage.SmallMediaStorageConfigurator, QuasaRo.Core.Storage");
+            if (smallMediaConfigurator != null)
+                ((IContainerConfigurator)Activator.CreateInstance(smallMediaConfigurator)).ConfigureContainer(container);
         }
     }
 }

@@ -60,7 +60,7 @@ namespace QuasaRo.Core.DataAccess
         /// sysobjects again.
         /// </summary>
         private static bool _settingsTableExists;
-        private readonly CoreCacheHelper _cache = new CoreCacheHelper(typeof(DbApplicationSettingsHelper), CacheType.InMemory, true);
+        private readonly CoreCacheHelper _cache = new CoreCacheHelper(typeof(DbApplicationSettingsHelper), CacheType.InProcess, true);
         #endregion
         #region Methods
 

@@ -118,7 +118,7 @@ namespace QuasaRo.Core.DataAccess
                     // Frames from Castle, telemetry, DbContext and this class return false. The
                     // first other frame, or one whose type has no name, returns true.
                     var stackString = ReflectionUtil.DumpStackTrace(
-                        fileMatch: "quasaro.", skipUntil: frame =>
+                        "QuasaRo.", filter: frame =>
                         {
                             var name = frame.GetMethod().DeclaringType?.FullName;
                             if (name == null)
@@ -210,6 +210,7 @@ namespace QuasaRo.Core.DataAccess
         public DbSet<DbAuditHistory> AuditHistory { get; set; }
         public DbSet<DbConsentUserAgreement> ConsentUserAgreements { get; set; }
         public DbSet<DbTranslation> Translations { get; set; }
+        public DbSet<DbMediaEditorType> MediaEditorTypes { get; set; }
         
 
         /// <summary>
@@ -264,6 +265,7 @@ namespace QuasaRo.Core.DataAccess
             modelBuilder.Configurations.Add(new AuditHistoryMap());
             modelBuilder.Configurations.Add(new ConsentUserAgreementMap());
             modelBuilder.Configurations.Add(new TranslationMap());
+            modelBuilder.Configurations.Add(new MediaEditorTypeMap());
 
         }
 

@@ -2,7 +2,7 @@ using System;
 using QuasaRo.Common.Lib.Configuration;
 using QuasaRo.Common.Lib.Logging;
 using QuasaRo.Core.DataAccess;
-using StructureMap.Configuration.DSL;
+using StructureMap;
 
 namespace QuasaRo.Core.DataAccess
 {

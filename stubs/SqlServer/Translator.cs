@@ -70,7 +70,7 @@ namespace QuasaRo.Stubs.SqlServer
                         else break;
                     }
                     if (j < src.Count && src[j].Kind == TokKind.LParen && parts.Count == 2 && IsSchema(parts[0])
-                        && !(i > 0 && (src[i - 1].Is("TABLE") || src[i - 1].Is("INTO") || src[i - 1].Is("REFERENCES") || src[i - 1].Is("ON"))))
+                        && !(i > 0 && _schemas.Contains(parts[0]) && (src[i - 1].Is("TABLE") || src[i - 1].Is("INTO") || src[i - 1].Is("REFERENCES") || src[i - 1].Is("ON"))))
                     {
                         // dbo.fn(...)
                         res.Add(new Token(TokKind.Word, parts[1])); i = j - 1; continue;

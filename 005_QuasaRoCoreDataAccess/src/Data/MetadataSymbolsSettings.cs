@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using QuasaRo.Common.Lib.StructureMap;
-using QuasaRo.Core.Common.Orm;
 
 namespace QuasaRo.Core.DataAccess.Data
 {

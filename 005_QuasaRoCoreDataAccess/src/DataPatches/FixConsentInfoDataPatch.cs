@@ -59,7 +59,7 @@ namespace QuasaRo.Core.DataAccess.DataPatches
 		{
 			// Null or empty Info gives an empty object, so every row still gets converted to the
 			// new format.
-			return JsonConverter.Default.Deserialize<ConsentUserInfoV1ToV2>(json) ?? new ConsentUserInfoV1ToV2();
+			return QuasaRo.Common.Serialization.JsonConverter.Default.Deserialize<ConsentUserInfoV1ToV2>(json) ?? new ConsentUserInfoV1ToV2();
 		}
 	}
 

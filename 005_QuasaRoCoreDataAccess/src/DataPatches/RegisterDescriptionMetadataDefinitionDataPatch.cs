@@ -17,12 +17,12 @@ namespace QuasaRo.Core.DataAccess.DataPatches
 			var repos = IVObjectFactory.GetInstance<IMetadataDefinitionRepository>();
 			// Only created when missing, so running it twice or finding an existing Description
 			// field adds no duplicate.
-			if (repos.Find("Description", MetadataDefinitionTypes.Field) == null)
+			if (repos.Find("Description", MetadataDefinitionTypes.System) == null)
 			{
 				var metadata = new DbMetadataDefinition
 				{
-					MetadataDefinitionType = MetadataDefinitionTypes.Field,
-					MetadataType = MetadataTypes.FixedLengthString,
+					MetadataDefinitionType = MetadataDefinitionTypes.System,
+					MetadataType = MetadataTypes.String,
 					Name = "Description"
 				};
 				repos.Create(metadata);

@@ -16,12 +16,12 @@ namespace QuasaRo.Core.DataAccess.DataPatches
 		{
 			var repos = IVObjectFactory.GetInstance<IMetadataDefinitionRepository>();
 			// Only created when missing, so an existing Tags field is left as it is.
-			if (repos.Find("Tags", MetadataDefinitionTypes.Field) == null)
+			if (repos.Find("Tags", MetadataDefinitionTypes.System) == null)
 			{
 				var metadata = new DbMetadataDefinition
 				{
-					MetadataDefinitionType = MetadataDefinitionTypes.Field,
-					MetadataType = MetadataTypes.FixedLengthString,
+					MetadataDefinitionType = MetadataDefinitionTypes.System,
+					MetadataType = MetadataTypes.String,
 					Name = "Tags"
 				};
 				repos.Create(metadata);

@@ -21,7 +21,7 @@ namespace QuasaRo.Core.DataAccess.DataPatches
             // Find returns null when missing and throws if more than one definition shares this
             // name and type.
             DbMetadataDefinition metadataDefinitionRecord = metadataDefinitionRepository
-                .Find("Description", MetadataDefinitionTypes.StandardField);
+                .Find("Description", MetadataDefinitionTypes.System);
 
             // Missing record: create it with the alt text type rather than failing, so the patch
             // also works on fresh data.
@@ -29,8 +29,8 @@ namespace QuasaRo.Core.DataAccess.DataPatches
             {
                 var descriptionMetadataDefinition = new DbMetadataDefinition()
                 {
-                    MetadataDefinitionType = MetadataDefinitionTypes.StandardField,
-                    MetadataType = MetadataTypes.AltText,
+                    MetadataDefinitionType = MetadataDefinitionTypes.System,
+                    MetadataType = MetadataTypes.String,
                     Name = "Description"
                 };
 
@@ -40,7 +40,7 @@ namespace QuasaRo.Core.DataAccess.DataPatches
             {
                 // Existing record: only the metadata type changes; its name and definition type
                 // stay as found.
-                metadataDefinitionRecord.MetadataType = MetadataTypes.AltText;
+                metadataDefinitionRecord.MetadataType = MetadataTypes.String;
                 metadataDefinitionRepository.Update(metadataDefinitionRecord);
             }
         }

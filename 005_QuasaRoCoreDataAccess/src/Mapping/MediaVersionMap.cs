@@ -12,7 +12,7 @@ namespace QuasaRo.Core.DataAccess.Mapping
             ToTable(TableName);
             HasKey(m => m.Id);
             HasMany(m => m.Metadata).WithOptional().HasForeignKey(md => md.VersionId);
-            HasMany(m => m.MediaContentReferences).WithOptional().HasForeignKey(mc => mc.VersionId);
+            HasMany(m => m.MediaContentReferences).WithRequired(mc => mc.MediaVersion).HasForeignKey(mc => mc.VersionId).WillCascadeOnDelete(false);
             HasRequired(m => m.MediaItem).WithMany().HasForeignKey(v => v.MediaItemId);
             // DuplicateVersionId lives only in memory and has no column.
             Ignore(m => m.DuplicateVersionId);

@@ -6,6 +6,7 @@ using System.Data.Entity;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Linq.Expressions;
+using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using System.Data;
 using System.Transactions;
@@ -38,21 +39,21 @@ namespace QuasaRo.Core.DataAccess.Repositories
 
                 // If Valid, NoEnd and Invalid are all set, every row matches, so no date predicate
                 // is added. Otherwise the selected flags are OR-ed into a single predicate.
-                if ((agreementQuery.ValidDateFilter & (AgreementValidDateFilter.Valid | AgreementValidDateFilter.NoEnd | AgreementValidDateFilter.Invalid)) != (AgreementValidDateFilter.Valid | AgreementValidDateFilter.NoEnd | AgreementValidDateFilter.Invalid))
+                if ((agreementQuery.ValidDateFilter & (ValidToDateFilter.ValidSet | ValidToDateFilter.WithoutValidToDate | ValidToDateFilter.Expired)) != (ValidToDateFilter.ValidSet | ValidToDateFilter.WithoutValidToDate | ValidToDateFilter.Expired))
                 {
                     Expression<Func<DbAgreement, bool>> dateFilterExpression = null;
-                    if ((agreementQuery.ValidDateFilter & AgreementValidDateFilter.NoEnd) > 0)
+                    if ((agreementQuery.ValidDateFilter & ValidToDateFilter.WithoutValidToDate) > 0)
                         dateFilterExpression = a => a.ValidToDate == null;
                     // Soon only narrows the result when Valid is also set. It then keeps
                     // agreements ending in the window [now, now + SoonSpan). Soon without Valid
                     // adds nothing here.
-                    if ((agreementQuery.ValidDateFilter & (AgreementValidDateFilter.Soon | AgreementValidDateFilter.Valid)) == (AgreementValidDateFilter.Soon | AgreementValidDateFilter.Valid))
-                        dateFilterExpression = dateFilterExpression.Or(a => a.ValidToDate >= DateTime.UtcNow && a.ValidToDate < soonDate);
-                    else if ((agreementQuery.ValidDateFilter & AgreementValidDateFilter.Valid) > 0)
-                        dateFilterExpression = dateFilterExpression.Or(a => a.ValidToDate >= DateTime.UtcNow);
+                    if ((agreementQuery.ValidDateFilter & (ValidToDateFilter.SoonSet | ValidToDateFilter.ValidSet)) == (ValidToDateFilter.SoonSet | ValidToDateFilter.ValidSet))
+                        dateFilterExpression = Or(dateFilterExpression, a => a.ValidToDate >= DateTime.UtcNow && a.ValidToDate < soonDate);
+                    else if ((agreementQuery.ValidDateFilter & ValidToDateFilter.ValidSet) > 0)
+                        dateFilterExpression = Or(dateFilterExpression, a => a.ValidToDate >= DateTime.UtcNow);
 
-                    if ((agreementQuery.ValidDateFilter & AgreementValidDateFilter.Invalid) > 0)
-                        dateFilterExpression = dateFilterExpression.Or(a => a.ValidToDate < DateTime.UtcNow);
+                    if ((agreementQuery.ValidDateFilter & ValidToDateFilter.Expired) > 0)
+                        dateFilterExpression = Or(dateFilterExpression, a => a.ValidToDate < DateTime.UtcNow);
 
                     if (dateFilterExpression != null)
                         agreements = agreements.Where(dateFilterExpression);

@@ -1,11 +1,8 @@
 using QuasaRo.Common.Data;
-using QuasaRo.Common.Diagnostics;
-using QuasaRo.Common.Json;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
-using QuasaRo.Core.Factories;
 using QuasaRo.Core.Transactions;
 using System;
 using System.Security.Principal;

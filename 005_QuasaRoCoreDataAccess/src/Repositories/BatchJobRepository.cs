@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using QuasaRo.Common.Data.Repository;
 using QuasaRo.Common.Lib.Reflection;
 using QuasaRo.Core.Common.DbEntities;
-using QuasaRo.Core.Common.RepositoryInterfaces;
 
 namespace QuasaRo.Core.DataAccess.Repositories
 {

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
-using QuasaRo.Common.Data.Repository;
 using QuasaRo.Common.Lib;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Exceptions;
-using QuasaRo.Core.Common.RepositoryInterfaces;
 
 namespace QuasaRo.Core.DataAccess.Repositories
 {

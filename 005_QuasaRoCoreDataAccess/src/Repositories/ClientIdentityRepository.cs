@@ -1,10 +1,6 @@
 using System;
 using System.Linq;
-using QuasaRo.Common.Data.Repository;
-using QuasaRo.Common.Lib.Extensions;
 using QuasaRo.Core.Common.DbEntities;
-using QuasaRo.Core.Common.Interfaces.Caching;
-using QuasaRo.Core.Common.RepositoryInterfaces;
 
 namespace QuasaRo.Core.DataAccess.Repositories
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using QuasaRo.Common.Data.Repository;
 using QuasaRo.Common.Data.Caching;
 using QuasaRo.Core.Common.DbEntities;
-using QuasaRo.Core.Common.RepositoryInterfaces;
 
 namespace QuasaRo.Core.DataAccess.Repositories
 {

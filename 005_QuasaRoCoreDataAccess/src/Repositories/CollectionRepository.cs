@@ -1,6 +1,5 @@
 using QuasaRo.Common.Extensions;
 using QuasaRo.Core.Common.DbEntities;
-using QuasaRo.Core.DataAccess.Extensions;
 using QuasaRo.Core.DataAccess.Properties;
 using System.Collections.Generic;
 using System.Data.Entity;

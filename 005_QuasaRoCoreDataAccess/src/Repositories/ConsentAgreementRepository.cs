@@ -1,8 +1,5 @@
-using QuasaRo.Common.Debug;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.DbEntities;
-using QuasaRo.Core.DataAccess.Linq;
-using QuasaRo.Core.DataAccess.Repositories.Query;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;

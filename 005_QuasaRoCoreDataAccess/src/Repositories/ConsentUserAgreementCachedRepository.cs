@@ -1,4 +1,3 @@
-using QuasaRo.Common.Collections;
 using QuasaRo.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using System.Collections.Generic;

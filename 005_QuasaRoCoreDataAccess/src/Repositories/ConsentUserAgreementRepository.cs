@@ -147,7 +147,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 						case ConsentStatus.Disagreed:
 							audit.Description = "Disagreed to consent";
 							break;
-						case ConsentStatus.Undefined:
+						case ConsentStatus.NotSet:
 							audit.Description = "Reset consent state";
 							break;
 					}

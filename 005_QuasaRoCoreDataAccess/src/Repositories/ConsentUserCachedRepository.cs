@@ -1,5 +1,4 @@
 using QuasaRo.Common.Data;
-using QuasaRo.Common.States;
 
 namespace QuasaRo.Core.DataAccess.Repositories
 {
@@ -9,9 +8,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 
     using Microsoft.OData.UriParser;
 
-    using QuasaRo.Common.StateEvents;
     using QuasaRo.Core.Common.DbEntities;
-    using QuasaRo.Core.DataAccess.Repositories.Interfaces;
 
     /// <summary>
     /// Reads and queries pass straight through. Only writes made through this class raise cache

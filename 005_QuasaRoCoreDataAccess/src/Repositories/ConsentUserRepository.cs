@@ -11,7 +11,6 @@ using QuasaRo.Common.Lib;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Services;
-using QuasaRo.Core.ExtensionMethods;
 using QuasaRo.Core.Lib;
 using Microsoft.OData;
 using Microsoft.OData.Edm;
@@ -131,7 +130,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 			var retries = 3;
 			do
 			{
-				var token = RandomUtil.GetRandomString(50, charSet: "abcdefghijklmnopqrstuvwxyz0123456789");
+				var token = RandomUtil.GetRandomString(50, validCharacters: "abcdefghijklmnopqrstuvwxyz0123456789");
 				var conflict = await ctx.ConsentUsers.Where(u => u.AuthToken == token).FirstOrDefaultAsync();
 				if (conflict == null)
 				{
@@ -180,19 +179,19 @@ namespace QuasaRo.Core.DataAccess.Repositories
 						switch (flag)
 						{
 							case ConsentUserAgreementStatusFilterFlag.Accepted:
-								status = ConsentStatus.Accepted;
+								status = ConsentStatus.Agreed;
 								break;
 							case ConsentUserAgreementStatusFilterFlag.WaitingForUserAccept:
-								status = ConsentStatus.WaitingForUserAccept;
+								status = ConsentStatus.NotSet;
 								break;
 							case ConsentUserAgreementStatusFilterFlag.Rejected:
-								status = ConsentStatus.Rejected;
+								status = ConsentStatus.Disagreed;
 								break;
 							case ConsentUserAgreementStatusFilterFlag.WaitingForUserAcceptNewVersion:
 								// WaitingForUserAcceptNewVersion matches agreements still marked
 								// Accepted; the date checks added below narrow them to ones about
 								// to expire.
-								status = ConsentStatus.Accepted;
+								status = ConsentStatus.Agreed;
 								break;
 							default:
 								throw new NotSupportedException($"Queries for for ConsentUserAgreementStatusFilterFlag {flag} is not supported");

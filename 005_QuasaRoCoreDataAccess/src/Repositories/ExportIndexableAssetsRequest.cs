@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using QuasaRo.Common.Data;
 using QuasaRo.Core.Common;
-using QuasaRo.Core.Common.Data.Query;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Common.Lib;
 namespace QuasaRo.Core.DataAccess.Repositories

@@ -97,7 +97,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                     needsRetry = false;
 
                     Log.Debug(String.Format("TrySaveChanges failed. {0} attempts remains...", retryCount)); 
-                    if (db.FindSqlError(SqlErrorNumbers.DEADLOCK_VICTIM) != null)
+                    if (db.FindSqlError(SqlServerErrorNumbers.Deadlock) != null)
                         needsRetry = true;
                     else if (db is DbUpdateConcurrencyException)
                         needsRetry = true;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuasaRo.Common.Data.Caching;
-using QuasaRo.Core.Common.Data.Caching;
 using QuasaRo.Core.Common.DbEntities;
 
 namespace QuasaRo.Core.DataAccess.Repositories

@@ -2,6 +2,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 {
 	using System.Collections.Generic;
 
+	using QuasaRo.Common.Data.Caching;
 	using QuasaRo.Core.Common;
 	using QuasaRo.Core.Common.Analysers;
 	using QuasaRo.Core.Common.DbEntities;

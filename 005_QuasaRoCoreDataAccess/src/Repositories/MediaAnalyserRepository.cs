@@ -9,7 +9,6 @@ namespace QuasaRo.Core.DataAccess.Repositories
 	using QuasaRo.Core.Common.DbEntities;
 	using QuasaRo.Core.Common.Data;
 	using QuasaRo.Core.Common.Logging;
-	using QuasaRo.Core.Resources;
 
 	internal class MediaAnalyserRepository : IvRepositoryBase, IMediaAnalyserRepository
 	{
@@ -62,7 +61,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 			// empty list.
 			foreach (var dbStorageType in this.GetAllMediaAnalyserTypes())
 			{
-				result.Add(new CorePluginInfo<IMediaAnalyser>(dbStorageType.MediaAnalyserTypeId, dbStorageType.Type));
+				result.Add(new CorePluginInfo<IMediaAnalyser>(dbStorageType.MediaAnalyserTypeId, dbStorageType.Type, null, dbStorageType.Priority));
 			}
 
 			return result;

@@ -5,6 +5,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 	using System.Threading.Tasks;
 
     using QuasaRo.Common.Data;
+    using QuasaRo.Common.Data.Caching;
     using QuasaRo.Core.Common;
     using QuasaRo.Core.Common.DbEntities;
 	using QuasaRo.Core.Common.Logging;

@@ -4,10 +4,8 @@ using System.Configuration;
 using System.Data.SqlClient;
 using System.Linq;
 using QuasaRo.Common.Services;
-using QuasaRo.Core.Common.Configuration;
 using QuasaRo.Core.Common.Conversion;
 using QuasaRo.Core.Common.Data;
-using QuasaRo.Core.Common.Data.Converters;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Logging;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using QuasaRo.Common.Data.Caching;
-using QuasaRo.Common.Data.Repository;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;

@@ -21,25 +21,25 @@ namespace QuasaRo.Core.DataAccess.Repositories
         {
             switch (sortOrder)
             {
-                case MediaItemSortOrders.CreatedAsc:
+                case MediaItemSortOrders.DateAdded:
                     return mediaVersions.OrderBy(m => m.Created);
 
-                case MediaItemSortOrders.CreatedDesc:
+                case MediaItemSortOrders.DateAddedDecending:
                     return mediaVersions.OrderByDescending(m => m.Created);
 
-                case MediaItemSortOrders.NameAsc:
+                case MediaItemSortOrders.Name:
                     return mediaVersions.OrderBy(m => m.Name);
 
-                case MediaItemSortOrders.NameDesc:
+                case MediaItemSortOrders.NameDecending:
                     return mediaVersions.OrderByDescending(m => m.Name);
 
-                case MediaItemSortOrders.Id:
+                case MediaItemSortOrders.MediaItemIdDescending:
                     // Unlike the other cases, the Id order is descending. Default and Path both
                     // fall back to ascending id.
                     return mediaVersions.OrderByDescending(m => m.MediaItemId);
 
-                case MediaItemSortOrders.Default:
-                case MediaItemSortOrders.Path:
+                case MediaItemSortOrders.None:
+                case MediaItemSortOrders.MediaItemId:
                     return mediaVersions.OrderBy(m => m.MediaItemId);
 
                 default:
@@ -51,25 +51,25 @@ namespace QuasaRo.Core.DataAccess.Repositories
         {
             switch (sortOrder)
             {
-                case MediaItemSortOrders.CreatedAsc:
+                case MediaItemSortOrders.DateAdded:
                     // Items are sorted by their current version's fields, matching the version
                     // overload.
                     return mediaItems.OrderBy(m => m.MediaVersion.Created);
 
-                case MediaItemSortOrders.CreatedDesc:
+                case MediaItemSortOrders.DateAddedDecending:
                     return mediaItems.OrderByDescending(m => m.MediaVersion.Created);
 
-                case MediaItemSortOrders.NameAsc:
+                case MediaItemSortOrders.Name:
                     return mediaItems.OrderBy(m => m.MediaVersion.Name);
 
-                case MediaItemSortOrders.NameDesc:
+                case MediaItemSortOrders.NameDecending:
                     return mediaItems.OrderByDescending(m => m.MediaVersion.Name);
 
-                case MediaItemSortOrders.Id:
+                case MediaItemSortOrders.MediaItemIdDescending:
                     return mediaItems.OrderByDescending(m => m.MediaItemId);
 
-                case MediaItemSortOrders.Default:
-                case MediaItemSortOrders.Path:
+                case MediaItemSortOrders.None:
+                case MediaItemSortOrders.MediaItemId:
                     return mediaItems.OrderBy(m => m.MediaItemId);
 
                 default:
@@ -372,7 +372,7 @@ SELECT * from @Modifications
                     {
                         foreach (var m in modifications)
                         {
-                            logger?.Warn($"Updated MediaItem {m.MediaItemId} from {m.OldState} to {m.NewState}");
+                            logger?.Warn($"Updated MediaItem {m.MediaItemId} from {m.OldState} to {m.NewState}", null);
                         }
                     }
                     // The last batch may cover fewer than batchSize rows, so progress is capped at

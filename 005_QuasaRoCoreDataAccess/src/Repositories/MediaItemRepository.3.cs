@@ -4,8 +4,6 @@ using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Common.Search;
-using QuasaRo.Core.DataAccess.DbEntities;
-using QuasaRo.Core.DataAccess.DbEntities.Interfaces;
 using QuasaRo.Core.Util;
 using System;
 using System.Collections.Generic;

@@ -1,14 +1,9 @@
 using QuasaRo.Common.Data;
-using QuasaRo.Common.Interop;
-using QuasaRo.Core.Common.Api.Exceptions;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
-using QuasaRo.Core.Common.Extract;
-using QuasaRo.Core.Common.Interop;
 using QuasaRo.Core.Common.Search;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.Configuration;
-using QuasaRo.Core.DataAccess.Search;
 using StructureMap;
 using System;
 using System.Collections.Generic;

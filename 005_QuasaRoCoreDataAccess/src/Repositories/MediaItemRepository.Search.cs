@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Data.Entity;
 using QuasaRo.Common.Data;
@@ -19,6 +20,30 @@ namespace QuasaRo.Core.DataAccess.Repositories {
         }
 
         /// <summary>
+        /// Runs the version search and returns each version's media item with MediaVersion set to
+        /// that version, so an item appears once per matching version.
+        /// </summary>
+        private List<DbMediaItem> SearchByMediaVersion(FindDbMediaItemQuery query, IVContext context) {
+            var versions = CreateSearchQuery(context, query).ToList();
+            return versions.Select(v => {
+                // A copy per version, because versions of one item share one tracked item.
+                var item = v.MediaItem.ShallowCopy();
+                item.Vault = v.MediaItem.Vault;
+                item.Categories = v.MediaItem.Categories;
+                item.MediaShareItems = v.MediaItem.MediaShareItems;
+                item.MediaVersion = v;
+                return item;
+            }).ToList();
+        }
+
+        /// <summary>
+        /// Runs the media item search; the current version is loaded with each item.
+        /// </summary>
+        private List<DbMediaItem> SearchByMediaItem(FindDbMediaItemQuery query, IVContext context) {
+            return CreateSearchQueryByMediaItem(context, query).ToList();
+        }
+
+        /// <summary>
         /// Builds the search as rows of media items, not versions. It only supports the current
         /// version and does not support version ids. Nothing runs until the caller enumerates the
         /// result.
@@ -26,7 +51,7 @@ namespace QuasaRo.Core.DataAccess.Repositories {
         private IQueryable<DbMediaItem> CreateSearchQueryByMediaItem(IVContext context, FindDbMediaItemQueryBase args) {
             // Includes are added before any Where, while the query is still typed for Include.
             // Each flag adds another join to the generated SQL.
-            var queryable = context.MediaItems.Include("MediaVersion");
+            IQueryable<DbMediaItem> queryable = context.MediaItems.Include("MediaVersion");
             if (args.PopulateCategories) {
                 queryable = queryable.Include(m => m.Categories);
             }
@@ -58,7 +83,7 @@ namespace QuasaRo.Core.DataAccess.Repositories {
 
             // This check runs after the state filter is added but before the query is executed, so
             // any filter other than OnlyCurrent always throws.
-            if (args.VersionFilter != VersionFilter.OnlyCurrent) throw new ArgumentException("Cannot Filter on other than Current version");
+            if (args.VersionFilter != VersionFilter.Current) throw new ArgumentException("Cannot Filter on other than Current version");
 
             if (args.VaultsToSearch != null && args.VaultsToSearch.Length > 0)
                 queryable = queryable.Where(m => args.VaultsToSearch.Contains((m.VaultId ?? 0)));
@@ -107,11 +132,11 @@ namespace QuasaRo.Core.DataAccess.Repositories {
             }
 
             if (null != args.IsPublished) {
-                var state = args.IsPublished.Value ? AssetStates.Published : AssetStates.Unpublished;
+                var state = args.IsPublished.Value ? AssetStates.MediaPublished : AssetStates.None;
                 // Only the Published flag is compared, and all other state flags are masked away.
                 // So the false case matches only when the masked value equals
-                // AssetStates.Unpublished.
-                queryable = queryable.Where(v => (v.State & AssetStates.Published) == state);
+                // AssetStates.None.
+                queryable = queryable.Where(v => (v.State & AssetStates.MediaPublished) == state);
             }
 
             var search = args.SearchString;
@@ -146,7 +171,7 @@ namespace QuasaRo.Core.DataAccess.Repositories {
             }
 
             // sort
-            queryable = this.ApplySortOrder(queryable, args.SortOrder);
+            queryable = ApplySortOrder(queryable, args.SortOrder);
             // paging
             if (args.Skip > 0)
                 queryable = queryable.Skip(args.Skip);
@@ -164,7 +189,7 @@ namespace QuasaRo.Core.DataAccess.Repositories {
         /// until the caller enumerates the result.
         /// </summary>
         private IQueryable<DbMediaVersion> CreateSearchQuery(IVContext context, FindDbMediaItemQueryBase args) {
-            var queryable = context.MediaVersions.Include("MediaItem");
+            IQueryable<DbMediaVersion> queryable = context.MediaVersions.Include("MediaItem");
             if (args.PopulateCategories) {
                 queryable = queryable.Include("MediaItem.Categories");
             }
@@ -196,7 +221,7 @@ namespace QuasaRo.Core.DataAccess.Repositories {
 
             // When version ids are given, the current-version filter is skipped, so older versions
             // can be returned.
-            if (!hasVersionId && args.VersionFilter == VersionFilter.OnlyCurrent)
+            if (!hasVersionId && args.VersionFilter == VersionFilter.Current)
                 queryable = queryable.Where(m => m.Id == m.MediaItem.CurrentVersionId);
 
             if (args.VaultsToSearch != null && args.VaultsToSearch.Length > 0)
@@ -251,10 +276,10 @@ namespace QuasaRo.Core.DataAccess.Repositories {
             }
 
             if (null != args.IsPublished) {
-                var state = args.IsPublished.Value ? AssetStates.Published : AssetStates.Unpublished;
+                var state = args.IsPublished.Value ? AssetStates.MediaPublished : AssetStates.None;
                 // Publish state is read from the media item, not the version, so all versions of
                 // one item pass or fail together.
-                queryable = queryable.Where(v => (v.MediaItem.State & AssetStates.Published) == state);
+                queryable = queryable.Where(v => (v.MediaItem.State & AssetStates.MediaPublished) == state);
             }
             var search = args.SearchString;
             if (!string.IsNullOrEmpty(search)) {
@@ -287,7 +312,7 @@ namespace QuasaRo.Core.DataAccess.Repositories {
             }
 
             // sort
-            queryable = this.ApplySortOrder(queryable, args.SortOrder);
+            queryable = ApplySortOrder(queryable, args.SortOrder);
             // paging
             if (args.Skip > 0)
                 queryable = queryable.Skip(args.Skip);

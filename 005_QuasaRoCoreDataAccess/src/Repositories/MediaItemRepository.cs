@@ -80,6 +80,18 @@ namespace QuasaRo.Core.DataAccess.Repositories
                     res = resSorted.ToList();
                 }
 
+                if (query.PopulateDuplicateVersionId)
+                {
+                    foreach (var version in res.Select(i => i.MediaVersion).Where(v => v != null))
+                    {
+                        var contentHashId = version.ContentHashId;
+                        var versionId = version.Id;
+                        version.DuplicateVersionId = contentHashId == null
+                            ? new List<int>()
+                            : context.MediaVersions.Where(v => v.ContentHashId == contentHashId && v.Id != versionId).Select(v => v.Id).ToList();
+                    }
+                }
+
                 return res;
             }
         }

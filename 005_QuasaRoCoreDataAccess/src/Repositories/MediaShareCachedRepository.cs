@@ -1,5 +1,4 @@
 using QuasaRo.Core.Common.DbEntities;
-using QuasaRo.Core.Common.Utilities;
 using System.Collections.Generic;
 
 

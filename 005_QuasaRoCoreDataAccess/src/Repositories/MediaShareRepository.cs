@@ -11,7 +11,6 @@ using QuasaRo.Common.Lib;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Exceptions;
 using QuasaRo.Core.Common.Logging;
-using QuasaRo.Core.DataAccess.Interfaces;
 using QuasaRo.Core.Lib;
 using StructureMap;
 
@@ -19,7 +18,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 {
     /// <summary>
     /// Repository for shared media collections. Share ids are string keys from KeyGenerator, and
-    /// items of a share are marked with AssetStates.OnShare while they are in at least one live
+    /// items of a share are marked with AssetStates.MediaShared while they are in at least one live
     /// share.
     /// </summary>
     internal class MediaShareRepository : IvRepositoryBase, IMediaShareRepository
@@ -77,9 +76,9 @@ namespace QuasaRo.Core.DataAccess.Repositories
                             {
                                 // An item that is already on a share is left alone, so it is not
                                 // reported as affected.
-                                if ((i.State & AssetStates.OnShare) != AssetStates.OnShare)
+                                if ((i.State & AssetStates.MediaShared) != AssetStates.MediaShared)
                                 {
-                                    i.State |= AssetStates.OnShare;
+                                    i.State |= AssetStates.MediaShared;
 
                                     affectedItemIds.Add(i.MediaItemId);
                                 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using QuasaRo.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
-using QuasaRo.Core.DataAccess.Interfaces;
 
 namespace QuasaRo.Core.DataAccess.Repositories
 {

@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using QuasaRo.Common.Data;
-using QuasaRo.Core.Caching.Events;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Exceptions;

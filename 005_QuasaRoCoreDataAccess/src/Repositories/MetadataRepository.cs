@@ -1,5 +1,6 @@
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib.StructureMap;
+using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.DataAccess;
 using System;

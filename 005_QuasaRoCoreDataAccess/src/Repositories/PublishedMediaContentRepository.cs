@@ -9,14 +9,10 @@ using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.License;
-using QuasaRo.Common.Logging;
 using QuasaRo.Common.Properties;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Logging;
-using QuasaRo.Core.Common.Telemetry;
-using QuasaRo.Core.DataAccess.Abstractions;
-using QuasaRo.Core.ImageHandling;
 using QuasaRo.Core.License;
 
 namespace QuasaRo.Core.DataAccess.Repositories
@@ -145,9 +141,9 @@ namespace QuasaRo.Core.DataAccess.Repositories
                         var versionMediaItem = context.MediaVersions.Where(mv => mv.Id == reference.MediaContentReference.VersionId).Join(context.MediaItems, mv => mv.MediaItemId, mi => mi.MediaItemId, (mv, mi) => mi).Single();
 
                         // The flag is OR-ed in, so other state flags on the media item are kept.
-                        if (!versionMediaItem.State.HasFlag(AssetStates.ReadyForUse))
+                        if (!versionMediaItem.State.HasFlag(AssetStates.MediaPublished))
                         {
-                            versionMediaItem.State |= AssetStates.ReadyForUse;
+                            versionMediaItem.State |= AssetStates.MediaPublished;
                             versionMediaItemIdToSetState = versionMediaItem.MediaItemId;
                         }
 

@@ -6,7 +6,6 @@ using System.Linq;
 using QuasaRo.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Logging;
-using QuasaRo.Core.Common.Repositories;
 using QuasaRo.Core.Configuration;
 
 namespace QuasaRo.Core.DataAccess.Repositories
@@ -79,7 +78,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                 foreach (var item in list)
                 {
                     // if it is unset has no real value so don't create any records
-                    if (item.Role == VaultRoles.Unset)
+                    if (item.Role == VaultRoles.None)
                     {
                         continue;
                     }
@@ -146,7 +145,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 
                 // A missing row counts as Unset, so asking for Unset on an absent entry changes
                 // nothing.
-                var role = VaultRoles.Unset;
+                var role = VaultRoles.None;
                 if (exists != null)
                 {
                     role = (VaultRoles)exists.VaultRoleId;
@@ -165,7 +164,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                 else
                 {
                     // Setting a role to Unset removes the row instead of storing Unset.
-                    if (vaultAccess.Role == VaultRoles.Unset)
+                    if (vaultAccess.Role == VaultRoles.None)
                     {
                         context.VaultAccess.Remove(exists);
                     }
@@ -219,6 +218,24 @@ namespace QuasaRo.Core.DataAccess.Repositories
             using (var context = CreateContext())
             {
                 return context.VaultMetadataDefinitions.Any(vm => vm.MetadataDefinitionId == metadataDefinitionsId);
+            }
+        }
+
+        /// <summary>
+        /// Counts the vault's media items that are not deleted, and those of them that are
+        /// published.
+        /// </summary>
+        public virtual VaultStatistics GetStatistics(int vaultId)
+        {
+            using (var context = CreateContext())
+            {
+                var items = context.MediaItems.Where(m => m.VaultId == vaultId && !m.Deleted);
+                return new VaultStatistics
+                {
+                    Id = vaultId,
+                    NoOfItems = items.Count(),
+                    NoOfPublishedItems = items.Count(m => (m.State & AssetStates.MediaPublished) == AssetStates.MediaPublished)
+                };
             }
         }
 

@@ -80,5 +80,10 @@ namespace QuasaRo.Common.Data
 		Image = 20,
 		Zip = 21,
 		DocPdf = 22,
+		Mp4 = 23,
+		AutoNonAlpha = 24,
+		TempPng = 25,
+		DropQuality = 26,
+		DropQualityCmyk = 27,
 	}
 }

@@ -7,7 +7,7 @@ using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Storage;
-using Beldavia.Lib.Reflection;
+using QuasaRo.Common.Lib.Reflection;
 
 namespace QuasaRo.Core.Storage.Default {
 	/// <summary>
@@ -67,6 +67,14 @@ namespace QuasaRo.Core.Storage.Default {
 				TotalLength = whichImage.Length,
 			};
 			return content;
+		}
+
+		public MediaContent ReadMediaContent(DbMediaContentReference reference, MediaContentRequestParameters parameters) {
+			return ReadMediaContent(reference, parameters.Offset, parameters.Length);
+		}
+
+		public bool SupportsFeature(MediaStorageFeature feature) {
+			return feature == MediaStorageFeature.CanReadBinaryContent;
 		}
 
 		public void RemoveMediaContent(DbMediaContentReference reference) {

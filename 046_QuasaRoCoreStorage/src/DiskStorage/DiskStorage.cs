@@ -16,6 +16,8 @@ using QuasaRo.Core.Jobs;
 using QuasaRo.Core.Lib;
 using QuasaRo.Core.Lib.IO;
 using QuasaRo.Core.Storage.Data;
+using QuasaRo.Core.Util;
+using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
 
 namespace QuasaRo.Core.Storage.DiskStorage
 {
@@ -245,7 +247,7 @@ namespace QuasaRo.Core.Storage.DiskStorage
         {
             // Names start with the reference id, which the prefix search in ReadMediaContent
             // relies on.
-            return (contentBase.MediaContentReferenceId + contentBase.Name).MakeValidFileName();
+            return IVStringUtil.MakeValidFileName(contentBase.MediaContentReferenceId + contentBase.Name);
         }
 
         public QuasaRo.Common.Data.StorageLicenseAgreement GetLicenseAgreement()

@@ -6,6 +6,7 @@ using System.Threading;
 using System.ComponentModel;
 using System.Collections.Concurrent;
 using System.Transactions;
+using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common;
@@ -14,7 +15,10 @@ using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.Lib.IO;
-using QuasaRo.Core.Service;
+using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
+using IMediaService = QuasaRo.Core.Common.Services.IMediaService;
+using IMediaVersionService = QuasaRo.Core.Common.Services.IMediaVersionService;
+using IMediaFormatService = QuasaRo.Core.Common.Services.IMediaFormatService;
 using QuasaRo.Core.Storage.Data;
 using QuasaRo.Core.Transactions;
 
@@ -485,7 +489,7 @@ namespace QuasaRo.Core.Storage.FolderStorage
 		    // at least one filter.
 		    var include = folderConfig.Filter.Count == 0;
 			var relevantFilePath = folderConfig.GetLocalPath(fileInfo.FullName);
-			foreach (var filter in folderConfig.Filter)
+			foreach (FolderFilterConfigurationElement filter in folderConfig.Filter)
 			{
 				if (!fileInfo.Matches(filter.Name)) continue;
 			    include = true;
@@ -510,7 +514,7 @@ namespace QuasaRo.Core.Storage.FolderStorage
 		            MediaVersion = new DbMediaVersion
 		            {
 		                Name = fileInfo.Name,
-		                State = MediaItemStates.None,
+		                State = MediaItemStates.CreatedInCore,
 		                Created = DateTime.Now,
 		                CreatedBy = Thread.CurrentPrincipal.Identity.Name
 		            }
@@ -542,7 +546,7 @@ namespace QuasaRo.Core.Storage.FolderStorage
                     var mediaContent = _folderStorage.ReadMediaContent(reference, MediaContentRequestParameters.Stream);
 
                     _metadataService.AnalyzeAndSaveMetadata(reference.MediaVersion, mediaContent);
-                    _metadataService.EnsureMediaInformationInOriginalMediaContentReference(reference);
+                    _metadataService.EnsureMediaInformationInOriginalMediaContentReference(reference, (CorePublishInfo)null);
 
                     Log.Debug("OriginalContentReference updated:" + reference.MediaInformation);
 		        // MetadataAnalyzed is added only after the analysis calls above return without
