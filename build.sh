@@ -32,8 +32,26 @@ PY
   return $rc
 }
 
+# Runs the core host (042) in console mode until Enter/Ctrl+C. The database is QUASARO_CORE_DB (a connection
+# string) or else a fresh SQL Server stand-in; its schema is brought up with the data access's own updater first.
+run_core() {
+  build
+  if [ -z "${QUASARO_CORE_DB:-}" ]; then
+    local port pid
+    read -r port pid _ < <(stubs/SqlServer/start.sh)
+    trap "kill $pid" EXIT
+    QUASARO_CORE_DB="Data Source=127.0.0.1,$port;Initial Catalog=QuasaRo;User ID=sa;Password=sa;Encrypt=false"
+  fi
+  export CUSTOMCONNSTR_Database="$QUASARO_CORE_DB"
+  cd 042_QuasaRoCoreHost/bin/Release/net48
+  csharp -r:QuasaRo.Core.Host.exe -r:QuasaRo.Core.DataAccess.dll \
+    -e 'new QuasaRo.Core.Host.QuasaRoHostService(); QuasaRo.Core.DataAccess.DatabaseSchemeUpdater.UpdateDatabaseScheme();'
+  mono QuasaRo.Core.Host.exe -console
+}
+
 case "${1:-build}" in
   build) build ;;
   test) run_tests ;;
-  *) echo "usage: $0 [build|test]" >&2; exit 2 ;;
+  core) run_core ;;
+  *) echo "usage: $0 [build|test|core]" >&2; exit 2 ;;
 esac

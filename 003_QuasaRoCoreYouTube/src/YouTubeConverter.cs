@@ -99,7 +99,7 @@ namespace QuasaRo.Core.YouTube
             var resizeEffect = effect as QuasaRo.Common.Data.Effects.ResizeEffect;
             if (resizeEffect != null)
             {
-                if (resizeEffect.ResizeMode == ResizeMode.Stretch)
+                if (resizeEffect.ResizeMode == ResizeMode.None)
                 {
                     return true;
                 }
@@ -138,7 +138,7 @@ namespace QuasaRo.Core.YouTube
                 using (var webClient = new WebClient())
                 {
                     // Downloads the service's preview image for the stored id.
-                    byte[] image = webClient.DownloadData("http://img.youtube.com/vi/" + sourceReference.MediaStorageValue + "/0.jpg");
+                    byte[] image = webClient.DownloadData((QuasaRo.Core.Configuration.CoreConfigurationSection.Instance.AppSettings["YouTubeMediaStorage_PreviewImageUrl"] ?? "http://img.youtube.com/vi/") + sourceReference.MediaStorageValue + "/0.jpg");
                     image = ImageConverter.ConvertImage(format, image);
                     return new BinaryHttpMediaContent
                     {

@@ -1,5 +1,10 @@
 using Hangfire;
+using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Common.Scheduler;
+using QuasaRo.Core.Common.Security;
+using QuasaRo.Core.Configuration;
+using QuasaRo.Core.Jobs;
+using QuasaRo.Core.Lib;
 
 namespace QuasaRo.Core.Scheduler.Hangfire
 {
@@ -14,6 +19,23 @@ namespace QuasaRo.Core.Scheduler.Hangfire
     public JobInvoker()
     {
       JobId = JobUtil.GetJobId(typeof(T));
+    }
+
+    public void Run(IJobCancellationToken cancellationToken)
+    {
+      // As in JobUtil.StartJob: skipped in read-only mode, run under the core principal.
+      if (ApplicationSettings.Instance.IsReadOnly)
+      {
+        HangfireScheduledJobEngine.Log.Warn(string.Format("Scheduled Jobs disabled since Application is in ReadOnly mode. Job '{0}' was not started.", JobId));
+        return;
+      }
+
+      QuasaRoCorePrincipal.ImpersonateCurrentThread();
+      using (new Context<ScheduledJobState>(new ScheduledJobState(JobId)))
+      using (var job = new T())
+      {
+        job.Run(new HangfireCancellationTokenWrapper(cancellationToken));
+      }
     }
   }
 }

@@ -5,6 +5,7 @@ using Hangfire;
 using QuasaRo.Common;
 using QuasaRo.Common.Lib.Reflection;
 using QuasaRo.Common.Lib.StructureMap;
+using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Common.Scheduler;
 using QuasaRo.Core.Common.Security;
 using QuasaRo.Core.Common.Services;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using QuasaRo.Common.Lib.IO;
+using QuasaRo.Core.Lib.IO;
 using QuasaRo.Core.Common.Data;
 
 namespace QuasaRo.Core.Azure

@@ -36,9 +36,10 @@ public interface IAzureStorageBlob
     AzureMediaBlobContentSource ReadBlob(string blobName, bool optimizeForwardReadOnly = false);
 
     /// <summary>
-    /// Offset and length are nullable and default to 0.
+    /// Offset and length are nullable and default to 0. With allowExternalUriRanges the source
+    /// also carries a read-only URI of the blob that callers may hand out instead of the stream.
     /// </summary>
-    AzureMediaContentSource GetBlobRange(string blobName, long? offset = 0, long? length = 0, SasBlobHeaders sasBlobHeaders = null, bool optimizeForwardReadOnly = false);
+    AzureMediaContentSource GetBlobRange(string blobName, long? offset = 0, long? length = 0, SasBlobHeaders sasBlobHeaders = null, bool optimizeForwardReadOnly = false, bool allowExternalUriRanges = false);
 
     /// <summary>
     /// Appends to the upload's blob; the stream's read position after the call is not set by this

@@ -17,4 +17,9 @@ public static class SasKeys
     public const string Signature = "sig";
 
     private static IEnumerable<string> _all;
+
+    /// <summary>
+    /// Every SAS parameter name, so a SAS can be stripped from a query string.
+    /// </summary>
+    public static IEnumerable<string> All => _all ?? (_all = new[] { StorageServicesVersion, StartTime, ExpiryTime, Resource, Permissions, IpRange, Protocol, Signature });
 }

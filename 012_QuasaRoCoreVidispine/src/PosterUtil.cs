@@ -127,8 +127,8 @@ namespace QuasaRo.Core.Vidispine
             // Video output posters use JPEG; every type not listed falls back to PNG.
             switch (outputType)
             {
-                case MediaFormatOutputTypes.Jpg:
-                case MediaFormatOutputTypes.AnyImage:
+                case MediaFormatOutputTypes.Jpeg:
+                case MediaFormatOutputTypes.Image:
                 case MediaFormatOutputTypes.Mp4:
                     return "jpeg";
                 default:

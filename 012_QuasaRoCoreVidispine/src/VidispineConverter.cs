@@ -17,6 +17,7 @@ using QuasaRo.Core.Vidispine.Data;
 using QuasaRo.Core.Vidispine.Properties;
 using QuasaRo.Core.Vidispine.Storage;
 using QuasaRo.Vidispine.Common.Data;
+using ContentTypeUtil = QuasaRo.Common.Lib.Web.ContentTypeUtil;
 
 namespace QuasaRo.Core.Vidispine
 {
@@ -57,7 +58,7 @@ namespace QuasaRo.Core.Vidispine
             {
                 // Encoded as PNG even though thumbnails report image/jpeg, so the placeholder
                 // bytes and the content type can disagree.
-                Resources.TemporaryVideoImage.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                Properties.Resources.TemporaryVideoImage.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
                 return stream.ToArray();
             }
         }
@@ -65,7 +66,7 @@ namespace QuasaRo.Core.Vidispine
         private static byte[] LoadDefaultVideo()
         {
             Log.Debug("LoadDefaultVideo");
-            return Resources.TemporaryVideo;
+            return Properties.Resources.TemporaryVideo;
         }
 
         /// <summary>

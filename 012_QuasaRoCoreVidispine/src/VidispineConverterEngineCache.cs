@@ -2,6 +2,7 @@ using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Vidispine.Storage;
+using IMediaStorageService = QuasaRo.Core.Common.Services.IMediaStorageService;
 
 using System.Collections.Concurrent;
 

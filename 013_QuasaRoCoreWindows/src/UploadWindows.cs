@@ -7,9 +7,7 @@ using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib.IO;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.Logging;
-using QuasaRo.Core.Common.Threads;
 using QuasaRo.Core.Configuration;
-using QuasaRo.Core.Web;
 
 namespace QuasaRo.Core.Windows
 {

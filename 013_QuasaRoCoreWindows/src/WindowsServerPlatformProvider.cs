@@ -4,7 +4,6 @@ using System.Configuration.Provider;
 using System.Globalization;
 using QuasaRo.Abstractions;
 using QuasaRo.Core.Common.Logging;
-using QuasaRo.Core.Extensions;
 using QuasaRo.Core.Platform;
 using StructureMap;
 

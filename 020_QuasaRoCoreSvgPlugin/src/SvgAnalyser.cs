@@ -84,15 +84,15 @@ namespace QuasaRo.Core.SvgPlugin
                             metadata.Add(new RawMetadata
                             {
                                 Name = "ImageWidth",
-                                DefinitionType = MetadataDefinitionTypes.Hidden,
-                                Type = MetadataTypes.Number,
+                                DefinitionType = MetadataDefinitionTypes.System,
+                                Type = MetadataTypes.Integer,
                                 Value = sizeInViewBox.Width // hmmm .NET valuepass as object magically works
                             });
                             metadata.Add(new RawMetadata
                             {
                                 Name = "ImageHeight",
-                                DefinitionType = MetadataDefinitionTypes.Hidden,
-                                Type = MetadataTypes.Number,
+                                DefinitionType = MetadataDefinitionTypes.System,
+                                Type = MetadataTypes.Integer,
                                 Value = sizeInViewBox.Height // hmmm .NET valuepass as object magically works
                             });
                         }
@@ -108,15 +108,15 @@ namespace QuasaRo.Core.SvgPlugin
                         metadata.Add(new RawMetadata
                         {
                             Name = "ImageWidth",
-                            DefinitionType = MetadataDefinitionTypes.Hidden,
-                            Type = MetadataTypes.Number,
+                            DefinitionType = MetadataDefinitionTypes.System,
+                            Type = MetadataTypes.Integer,
                             Value = sizeInMeasurements.Width // hmmm .NET valuepass as object magically works
                         });
                         metadata.Add(new RawMetadata
                         {
                             Name = "ImageHeight",
-                            DefinitionType = MetadataDefinitionTypes.Hidden,
-                            Type = MetadataTypes.Number,
+                            DefinitionType = MetadataDefinitionTypes.System,
+                            Type = MetadataTypes.Integer,
                             Value = sizeInMeasurements.Height // hmmm .NET valuepass as object magically works
                         });
                     }
@@ -127,8 +127,8 @@ namespace QuasaRo.Core.SvgPlugin
                         metadata.Add(new RawMetadata
                         {
                             Name = "SvgVersion",
-                            DefinitionType = MetadataDefinitionTypes.Hidden,
-                            Type = MetadataTypes.Text,
+                            DefinitionType = MetadataDefinitionTypes.System,
+                            Type = MetadataTypes.String,
                             Value = svg.SvgVersion // hmmm .NET valuepass as object magically works
                         });
                     }

@@ -11,6 +11,7 @@ using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.Conversion;
+using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
 
 namespace QuasaRo.Core.SvgPlugin
 {

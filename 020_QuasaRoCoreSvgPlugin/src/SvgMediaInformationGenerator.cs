@@ -42,9 +42,9 @@ namespace QuasaRo.Core.SvgPlugin
             // Width and height come from the ImageWidth/ImageHeight metadata the analyser
             // produced; when a definition is missing from the cache the size is left as it was.
             if (_metadataDefinition.Width != null)
-                svgMedia.Width = request.Metadata.GetMetadataValue<int>(_metadataDefinition.Width.MetadataDefinitionId);
+                svgMedia.Width = request.Metadata.GetMetadataValue<int>(_metadataDefinition.Width.MetadataDefinitionId, null, 0);
             if (_metadataDefinition.Height != null)
-                svgMedia.Height = request.Metadata.GetMetadataValue<int>(_metadataDefinition.Height.MetadataDefinitionId);
+                svgMedia.Height = request.Metadata.GetMetadataValue<int>(_metadataDefinition.Height.MetadataDefinitionId, null, 0);
 
             return svgMedia;
         }

@@ -30,7 +30,7 @@ namespace QuasaRo.Core.Service
 
         public virtual IList<AgreementListData> Find( AgreementQuery agreementQuery )
         {
-            ThrowUnlessRole( GlobalRoles.SalesOrDirectoryManager, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
+            ThrowUnlessRole( GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
             IList<DbAgreement> dbAgreements = AgreementRepository.Find( agreementQuery );
             var agreements = dbAgreements?.Select( a => a.ToAgreementListData() ).ToList();
             return agreements ?? new List<AgreementListData>();
@@ -38,25 +38,25 @@ namespace QuasaRo.Core.Service
 
         public virtual Agreement GetById( int id )
         {
-            ThrowUnlessRole( GlobalRoles.SalesOrDirectoryManager, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
+            ThrowUnlessRole( GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
             return AgreementRepository.GetById( id )?.ToAgreement();
         }
 
         public virtual void Delete( int id )
         {
-            ThrowUnlessRole( GlobalRoles.SalesOrDirectoryManager, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
+            ThrowUnlessRole( GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
             // Files are removed before the agreement row itself, so deleting the agreement never
             // happens while file records still point at it.
             AgreementRepository.DeleteFilesOnAgreement( id );
             // Delete returns the assets that were linked to the agreement; they are re-indexed
             // with Update because their agreement data has changed.
             var affectedAssets = AgreementRepository.Delete( id );
-            SearchService.QueueIndexAssets( affectedAssets, IndexDocumentOperationType.Update );
+            SearchService.QueueIndexAssets( affectedAssets, 2 );
         }
 
         public virtual Agreement Save( Agreement agreement )
         {
-            ThrowUnlessRole( GlobalRoles.SalesOrDirectoryManager, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
+            ThrowUnlessRole( GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
             DbAgreement dbAgreement = new DbAgreement( agreement );
 
             // An Id of zero marks a new agreement; any other value is treated as an existing one
@@ -76,7 +76,7 @@ namespace QuasaRo.Core.Service
 
         public virtual void SetMediaItemAgreements( int mediaItemId, IList<int> agreementIds )
         {
-            ThrowUnlessRole( GlobalRoles.SalesOrDirectoryManager, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
+            ThrowUnlessRole( GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
             // Zero and negative ids are rejected before the repository is called, so nothing is
             // written or queued for them.
             if( mediaItemId <= 0 )
@@ -86,19 +86,19 @@ namespace QuasaRo.Core.Service
 
             AgreementRepository.SetMediaItemAgreements( mediaItemId, agreementIds );
             // The media item is queued with Merge even when agreementIds is empty.
-            SearchService.QueueIndexAssets( new[] { mediaItemId }, IndexDocumentOperationType.Merge );
+            SearchService.QueueIndexAssets( new[] { mediaItemId }, 2 );
         }
 
         public virtual async Task<IList<int>> AddMediaItemsToAgreementsAsync( int agreementId, IList<int> mediaItemIds )
         {
-            ThrowUnlessRole( GlobalRoles.SalesOrDirectoryManager, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
+            ThrowUnlessRole( GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
             var affectedMediaItems = await AgreementRepository.AddMediaItemsToAgreementsAsync( agreementId, mediaItemIds );
 
             // The queue call is skipped when nothing changed, for example when every item was
             // already linked.
             if( affectedMediaItems.Count > 0 )
             {
-                SearchService.QueueIndexAssets( affectedMediaItems, IndexDocumentOperationType.Merge );
+                SearchService.QueueIndexAssets( affectedMediaItems, 2 );
             }
 
             return affectedMediaItems;
@@ -106,14 +106,14 @@ namespace QuasaRo.Core.Service
 
         public virtual async Task<IList<int>> RemoveMediaItemsFromAgreementsAsync( int agreementId, IList<int> mediaItemIds )
         {
-            ThrowUnlessRole( GlobalRoles.SalesOrDirectoryManager, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
+            ThrowUnlessRole( GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
             var affectedMediaItems = await AgreementRepository.RemoveMediaItemsFromAgreementsAsync( agreementId, mediaItemIds );
 
             // Only items whose links were actually removed are re-indexed; an empty result queues
             // nothing.
             if( affectedMediaItems.Count > 0 )
             {
-                SearchService.QueueIndexAssets( affectedMediaItems, IndexDocumentOperationType.Merge );
+                SearchService.QueueIndexAssets( affectedMediaItems, 2 );
             }
 
             return affectedMediaItems;
@@ -121,14 +121,14 @@ namespace QuasaRo.Core.Service
 
         public virtual void DeleteAgreementFile( Guid agreementFileId, int agreementId )
         {
-            ThrowUnlessRole( GlobalRoles.SalesOrDirectoryManager, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
+            ThrowUnlessRole( GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
             // The file is addressed by both its own id and the agreement id.
             AgreementRepository.DeleteAgreementFile( agreementFileId, agreementId );
         }
 
         public virtual AgreementFile GetAgreementFile( Guid agreementFileId )
         {
-            ThrowUnlessRole( GlobalRoles.SalesOrDirectoryManager, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
+            ThrowUnlessRole( GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements );
             // Returns null when no file matches the id.
             return AgreementRepository.GetAgreementFile( agreementFileId )?.ToAgreementFile();
         }

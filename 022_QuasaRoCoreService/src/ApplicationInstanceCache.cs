@@ -5,7 +5,6 @@ using System.Configuration;
 using System.Linq;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib.StructureMap;
-using QuasaRo.Core.Abstractions.Media.PublishedContent.Services;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.Analysers;
 using QuasaRo.Core.Common.Cache;
@@ -163,7 +162,7 @@ namespace QuasaRo.Core.Service
                 // ToDictionary throw.
                 IDictionary<string, int> publishingSources = (_lazyPublishingSources ?? (_lazyPublishingSources = new Lazy<IDictionary<string, int>>(() =>
                 {
-                    List<DbPublishingSource> dbPublishingSources = IVObjectFactory.GetInstance<IPublishedMediaContentRepository>().GetPublishingSources();
+                    IList<DbPublishingSource> dbPublishingSources = IVObjectFactory.GetInstance<IPublishedMediaContentRepository>().GetPublishingSources();
                     return dbPublishingSources.ToDictionary(ps => ps.Identifier, ps => ps.PublishingSourceId, StringComparer.InvariantCultureIgnoreCase);
                 }))).Value;
                 return publishingSources;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using QuasaRo.Common.Data;
-using QuasaRo.Common.Lib.Extensions;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.Data;
@@ -103,7 +102,7 @@ namespace QuasaRo.Core.Service
             // default template for that type.
             if (templates == null || !templates.ContainsKey(type) || templates[type] == null)
             {
-                return ConsentAgreementMailTemplateUtil.GetDefaultMailTemplate(type);
+                return ConsentAgreementMailTemplateUtil.GetDefaultMailTemplate(type, null);
             }
             return templates[type];
         }

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using QuasaRo.Common.Data;
-using QuasaRo.Common.Data.Exceptions;
-using QuasaRo.Common.Lib.Extensions;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common;
@@ -95,7 +93,7 @@ namespace QuasaRo.Core.Service
             {
                 // Non-administrators only see vaults they can read, and having no such vault
                 // returns an empty result with no call to the engine.
-                data.VaultsForUser = VaultService.GetVaultRolesForUser(CurrentUser, VaultRoles.Read);
+                data.VaultsForUser = VaultService.GetVaultRolesForUser(CurrentUser, VaultRoles.View);
                 if (!data.VaultsForUser.Any())
                 {
                     return new ODataResponse<Asset>
@@ -133,7 +131,7 @@ namespace QuasaRo.Core.Service
 
             if (!GlobalRoleIdentityService.IsUserInRole(GlobalRoles.Administrator))
             {
-                data.VaultsForUser = VaultService.GetVaultRolesForUser(CurrentUser, VaultRoles.Read);
+                data.VaultsForUser = VaultService.GetVaultRolesForUser(CurrentUser, VaultRoles.View);
                 if (!data.VaultsForUser.Any())
                 {
                     return new ODataResponse<Suggestion>

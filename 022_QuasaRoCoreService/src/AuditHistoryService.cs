@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using QuasaRo.Common.Lib.Extensions;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.Data;
@@ -24,11 +23,11 @@ namespace QuasaRo.Core.Service
             if (historyType == nameof(DbConsentUser) ||
                 historyType == nameof(DbConsentAgreement) ||
                 historyType == nameof(DbConsentUserAgreement) ||
-                historyType == nameof(MediaItemConsentUserAgreements) ||
+                historyType == "MediaItemConsentUserAgreements" ||
                 historyType == nameof(DbMediaItemAgreement) ||
                 historyType == nameof(DbAgreement))
             {
-                ThrowUnlessRole(QuasaRo.Common.Data.GlobalRoles.ConsentAgreementAdministrator, "User not authorized to access audit history");
+                ThrowUnlessRole(QuasaRo.Common.Data.GlobalRoles.AgreementsUser, "User not authorized to access audit history");
             }
             else
             {

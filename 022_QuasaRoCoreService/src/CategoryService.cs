@@ -9,7 +9,7 @@ using QuasaRo.Core.DataAccess;
 
 namespace QuasaRo.Core.Service
 {
-    class CategoryService : ServiceBase, QuasaRo.Core.Common.Services.ICategoryService
+    class CategoryService : ServiceBase, QuasaRo.Common.Services.ICategoryService
     {
         public CategoryService(IServiceContext serviceContext, IServiceFactory serviceFactory, IRepositoryFactory repositoryFactory) : base(serviceContext, serviceFactory, repositoryFactory)
         {
@@ -90,7 +90,7 @@ namespace QuasaRo.Core.Service
 
         public virtual Category Save(Category category)
         {
-            ThrowUnlessRole(GlobalRoles.CategoryEditor, "User not authorized to edit categories");
+            ThrowUnlessRole(GlobalRoles.CategoryAdministrator, "User not authorized to edit categories");
 
             var dbCategory = new DbCategory(category);
 
@@ -112,7 +112,7 @@ namespace QuasaRo.Core.Service
 
         public virtual void Delete(int categoryId)
         {
-            ThrowUnlessRole(GlobalRoles.CategoryEditor, "User not authorized to edit categories");
+            ThrowUnlessRole(GlobalRoles.CategoryAdministrator, "User not authorized to edit categories");
 
             this.CategoryRepository.Delete(categoryId);
             // Assets that referenced the deleted category are reindexed so search no longer shows

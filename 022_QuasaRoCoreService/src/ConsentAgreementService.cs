@@ -66,13 +66,13 @@ namespace QuasaRo.Core.Service
 
 		public virtual async Task<ConsentAgreement> GetAsync(int id)
 		{
-			ThrowUnlessRole(GlobalRoles.ConsentAgreementsAdministrator, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+			ThrowUnlessRole(GlobalRoles.AgreementsUser, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 			return (await ConsentAgreementRepository.GetByIdAsync(id)).ToConsentAgreement();
 		}
 
 		public virtual async Task<ConsentAgreement> CreateAsync(ConsentAgreement consentAgreement)
 		{
-			ThrowUnlessRole(GlobalRoles.ConsentAgreementsAdministrator, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+			ThrowUnlessRole(GlobalRoles.AgreementsUser, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 			OwinContextObject.Update((RequestOperationContext c) => c.Description = "Consent agreement created");
 
 			DbConsentAgreement dbConsentAgreement = new DbConsentAgreement(consentAgreement);
@@ -82,13 +82,13 @@ namespace QuasaRo.Core.Service
 
 		public virtual async Task DeleteAsync(int id)
 		{
-			ThrowUnlessRole(GlobalRoles.ConsentAgreementsAdministrator, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+			ThrowUnlessRole(GlobalRoles.AgreementsUser, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 			await ConsentAgreementRepository.DeleteAsync(id);
 		}
 
 		public virtual async Task<IList<ConsentAgreement>> ListAsync()
 		{
-			ThrowUnlessRole(GlobalRoles.ConsentAgreementsAdministrator, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+			ThrowUnlessRole(GlobalRoles.AgreementsUser, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 			return (await ConsentAgreementRepository.GetAllAsync()).Select(l => l.ToConsentAgreement()).ToList();
 		}
 
@@ -98,7 +98,7 @@ namespace QuasaRo.Core.Service
 		/// </summary>
 		public virtual async Task<int> CreateConsentAgreementFileAsync(int id, string fileName)
 		{
-			ThrowUnlessRole(GlobalRoles.ConsentAgreementsAdministrator, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+			ThrowUnlessRole(GlobalRoles.AgreementsUser, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 
 			var consentAgreement = await ConsentAgreementRepository.GetByIdAsync(id);
 			if (consentAgreement == null)
@@ -152,7 +152,7 @@ namespace QuasaRo.Core.Service
 		/// </summary>
 		public virtual async Task AppendToConsentAgreementFileAsync(int id, int fileId, byte[] data)
 		{
-			ThrowUnlessRole(GlobalRoles.ConsentAgreementsAdministrator, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+			ThrowUnlessRole(GlobalRoles.AgreementsUser, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 
 			var consentAgreement = await ConsentAgreementRepository.GetByIdAsync(id);
 			if (consentAgreement == null)
@@ -199,7 +199,7 @@ namespace QuasaRo.Core.Service
 
 		public virtual async Task CompleteConsentAgreementFileAsync(int id, int fileId)
 		{
-			ThrowUnlessRole(GlobalRoles.ConsentAgreementsAdministrator, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+			ThrowUnlessRole(GlobalRoles.AgreementsUser, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 
 			var consentAgreement = await ConsentAgreementRepository.GetByIdAsync(id);
 			if (consentAgreement == null)
@@ -281,7 +281,7 @@ namespace QuasaRo.Core.Service
 
 		public virtual async Task DeleteConsentAgreementFileAsync(int id, int fileId)
 		{
-			ThrowUnlessRole(GlobalRoles.ConsentAgreementsAdministrator, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+			ThrowUnlessRole(GlobalRoles.AgreementsUser, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 
 			var consentAgreement = await ConsentAgreementRepository.GetByIdAsync(id);
 			if (consentAgreement == null)
@@ -341,7 +341,7 @@ namespace QuasaRo.Core.Service
 		/// </summary>
 		public virtual async Task<ConsentAgreement> UpdateAsync(ConsentAgreement consentAgreement)
 		{
-			ThrowUnlessRole(GlobalRoles.ConsentAgreementsAdministrator, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+			ThrowUnlessRole(GlobalRoles.AgreementsUser, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 			return (await ConsentAgreementRepository.UpdateAsync(consentAgreement.Id, ca =>
 			{
 				bool changed = false;

@@ -22,7 +22,7 @@ namespace QuasaRo.Core.Service
 				return;
 			}
 
-			ThrowUnlessRole(QuasaRo.Common.Data.GlobalRoles.ConsentAgreementsAdministrator, null);
+			ThrowUnlessRole(QuasaRo.Common.Data.GlobalRoles.AgreementsUser, null);
 		}
 
 		private static bool MatchesContextUser(int? consentUserId)

@@ -24,7 +24,7 @@ namespace QuasaRo.Core.Service
 
 		public virtual ConsentAgreementSettings GetSettings()
 		{
-			ThrowUnlessRole(GlobalRoles.ConsentAgreementsAdministrator, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+			ThrowUnlessRole(GlobalRoles.AgreementsUser, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 			return ApplicationInstance.ConsentAgreementSettings;
 		}
 
@@ -34,7 +34,7 @@ namespace QuasaRo.Core.Service
 		/// </summary>
 		public virtual Task SaveSettingsAsync(ConsentAgreementSettings settings)
 		{
-			ThrowUnlessRole(GlobalRoles.ConsentAgreementsAdministrator, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+			ThrowUnlessRole(GlobalRoles.AgreementsUser, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 			DbApplicationSettingsHelper.ConsentAgreementSettings = settings;
 			CacheEventHub.Instance.Notify(this, CacheEventType.ConsentAgreementSettingsModified, null);
 
@@ -46,13 +46,13 @@ namespace QuasaRo.Core.Service
 
 		public virtual ConsentAgreementMailTemplate GetMailTemplate(ConsentAgreementMailTemplateTypes type)
 		{
-			ThrowUnlessRole(GlobalRoles.ConsentAgreementsAdministrator, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+			ThrowUnlessRole(GlobalRoles.AgreementsUser, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 			return ApplicationInstance.GetConsentAgreementMailTemplate(type);
 		}
 
 		public virtual async Task SaveMailTemplateAsync(ConsentAgreementMailTemplateTypes type, ConsentAgreementMailTemplate template)
 		{
-			ThrowUnlessRole(GlobalRoles.ConsentAgreementsAdministrator, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+			ThrowUnlessRole(GlobalRoles.AgreementsUser, Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 
 			// When no dictionary is stored yet, it is treated as empty.
 			var mailTemplates = await DbApplicationSettingsHelper.GetObjectAsync<Dictionary<ConsentAgreementMailTemplateTypes, ConsentAgreementMailTemplate>>(ConsentAgreementMailTemplatesKey) ?? new Dictionary<ConsentAgreementMailTemplateTypes, ConsentAgreementMailTemplate>();

@@ -8,6 +8,7 @@ using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Services;
+using IServiceFactory = QuasaRo.Common.Services.IServiceFactory;
 using QuasaRo.Core.DataAccess;
 
 namespace QuasaRo.Core.Service
@@ -25,7 +26,7 @@ namespace QuasaRo.Core.Service
 
         public virtual ConsentUserAgreementData Get(IConsentUserAgreementKey key)
         {
-            ThrowUnlessRole(GlobalRoles.Production);
+            ThrowUnlessRole(GlobalRoles.AgreementsUser);
             return ApplicationInstance.GetConsentUserAgreement(key);
         }
 
@@ -46,7 +47,7 @@ namespace QuasaRo.Core.Service
             await ConsentUserAgreementRepository.UpdateStateAsync(consentUserId, consentAgreementId, status);
 
             // A Pending status can never complete the set, so the re-read is skipped.
-            if (status != ConsentStatus.Pending)
+            if (status != ConsentStatus.NotSet)
             {
                 // The list is re-read after the update so that the status just written counts in
                 // the check below.
@@ -54,7 +55,7 @@ namespace QuasaRo.Core.Service
 
                 // All() is true for an empty list too, so a user with no agreements also has the
                 // e-mail status reset.
-                if (cuas.All(a => a.Status != ConsentStatus.Pending))
+                if (cuas.All(a => a.Status != ConsentStatus.NotSet))
                 {
                     await ConsentUserRepository.UpdateAsync(consentUserId, dbCu =>
                         dbCu.UpdateInfo(i =>
@@ -66,13 +67,13 @@ namespace QuasaRo.Core.Service
 
         public virtual async Task<List<ConsentUserAgreementData>> GetByMediaItemAsync(int mediaItemId)
         {
-            ThrowUnlessRole(GlobalRoles.Production);
+            ThrowUnlessRole(GlobalRoles.AgreementsUser);
             return (await ConsentUserAgreementRepository.GetByMediaItemAsync(mediaItemId)).Select(c => c.ToConsentUserAgreementData()).ToList();
         }
 
         public virtual async Task<List<ConsentUserAgreementData>> GetByConsentUserAsync(int consentUserId)
         {
-            ThrowUnlessRole(GlobalRoles.Production);
+            ThrowUnlessRole(GlobalRoles.AgreementsUser);
             return (await ConsentUserAgreementRepository.GetByConsentUserAsync(consentUserId)).Select(c => c.ToConsentUserAgreementData()).ToList();
         }
 
@@ -82,7 +83,7 @@ namespace QuasaRo.Core.Service
         /// </summary>
         public virtual async Task<IList<ConsentAgreementState>> GetConsentAgreementStates(int mediaItemId, int consentUserId)
         {
-            ThrowUnlessRole(GlobalRoles.Production);
+            ThrowUnlessRole(GlobalRoles.AgreementsUser);
 
             var states = ApplicationInstance.ConsentUserAgreements.Values.Where(cua => cua.ConsentUserId == consentUserId).Select(cua => new ConsentAgreementState
             {
@@ -112,7 +113,7 @@ namespace QuasaRo.Core.Service
         /// </summary>
         public virtual async Task SetConsentAgreementStateAsync(int mediaItemId, int consentUserId, ConsentAgreementState[] consentAgreementStates)
         {
-            ThrowUnlessRole(GlobalRoles.Production);
+            ThrowUnlessRole(GlobalRoles.AgreementsUser);
 
             await UpdateConsentUserAgreementStatesAsync(consentUserId, consentAgreementStates);
 
@@ -122,7 +123,7 @@ namespace QuasaRo.Core.Service
             // changed.
             if (await ConsentUserAgreementRepository.SetMediaItemConsentUserAgreementsForConsentUserAsync(mediaItemId, consentUserId, consentAgreementIds))
             {
-                SearchService.QueueIndexAssets(new[] { mediaItemId }, IndexType.Metadata);
+                SearchService.QueueIndexAssets(new[] { mediaItemId }, 2);
             }
         }
 
@@ -132,7 +133,7 @@ namespace QuasaRo.Core.Service
         /// </summary>
         public virtual async Task AddConsentAgreementStateAsync(int mediaItemId, int consentUserId, ConsentAgreementState[] consentAgreementStates)
         {
-            ThrowUnlessRole(GlobalRoles.Production);
+            ThrowUnlessRole(GlobalRoles.AgreementsUser);
 
             await UpdateConsentUserAgreementStatesAsync(consentUserId, consentAgreementStates);
 
@@ -140,7 +141,7 @@ namespace QuasaRo.Core.Service
 
             if (await ConsentUserAgreementRepository.AddMediaItemConsentUserAgreementsForConsentUserAsync(mediaItemId, consentUserId, consentAgreementIds))
             {
-                SearchService.QueueIndexAssets(new[] { mediaItemId }, IndexType.Metadata);
+                SearchService.QueueIndexAssets(new[] { mediaItemId }, 2);
             }
         }
 
@@ -213,7 +214,7 @@ namespace QuasaRo.Core.Service
 
         public virtual async Task SetConsentAgreementStateAsync(int consentUserId, int consentAgreementId, ConsentAgreementState consentAgreementState)
         {
-            ThrowUnlessRole(GlobalRoles.Production);
+            ThrowUnlessRole(GlobalRoles.AgreementsUser);
             // The route's agreement id overwrites whatever id the caller put in the state object.
             consentAgreementState.ConsentAgreementId = consentAgreementId;
 
@@ -222,14 +223,14 @@ namespace QuasaRo.Core.Service
 
         public virtual async Task DeleteConsentAgreementStateAsync(int consentUserId, int consentAgreementId)
         {
-            ThrowUnlessRole(GlobalRoles.Production);
+            ThrowUnlessRole(GlobalRoles.AgreementsUser);
 
             // Returns the ids of the media items whose links were removed. Only those items are
             // re-indexed.
             var indexAssetIds = await ConsentUserAgreementRepository.RemoveMediaItemConsentUserAgreementsForConsentUserAgreementAsync(consentUserId, consentAgreementId);
             if (indexAssetIds is not null && indexAssetIds.Count > 0)
             {
-                SearchService.QueueIndexAssets(indexAssetIds, IndexType.Metadata);
+                SearchService.QueueIndexAssets(indexAssetIds, 2);
             }
         }
 

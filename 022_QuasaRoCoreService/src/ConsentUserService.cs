@@ -8,6 +8,7 @@ using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.Extensions.DependencyInjection;
 using QuasaRo.Core.Common.Services;
+using IServiceFactory = QuasaRo.Common.Services.IServiceFactory;
 using QuasaRo.Core.DataAccess;
 using QuasaRo.Core.Lib;
 using Microsoft.Extensions.DependencyInjection;
@@ -28,7 +29,7 @@ namespace QuasaRo.Core.Service
 
         public virtual async Task<ODataResponse<ConsentUser>> Query(ODataUriParser parser)
         {
-            ThrowUnlessRole(GlobalRoles.Production, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+            ThrowUnlessRole(GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
             // An empty result still returns Count 0 rather than null, but Value stays unset.
             ODataResponse<ConsentUser> response = new()
             {
@@ -46,7 +47,7 @@ namespace QuasaRo.Core.Service
 
         public virtual async Task<ConsentUser> GetAsync(int id)
         {
-            ThrowUnlessRole(GlobalRoles.Production, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+            ThrowUnlessRole(GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
             var item = await ConsentUserRepository.GetByIdAsync(id);
             // Returns null when no user has the id.
             return item?.ToConsentUser();
@@ -54,7 +55,7 @@ namespace QuasaRo.Core.Service
 
         public virtual async Task<ConsentUser> CreateAsync(ConsentUser consentUser)
         {
-            ThrowUnlessRole(GlobalRoles.Production, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+            ThrowUnlessRole(GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 
             // The entity is built from the input and read back after CreateAsync, so values set by
             // the repository, such as the id, appear in the result.
@@ -73,13 +74,13 @@ namespace QuasaRo.Core.Service
 
         public virtual async Task<IList<ConsentUser>> ListAsync()
         {
-            ThrowUnlessRole(GlobalRoles.Production, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+            ThrowUnlessRole(GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
             return (await ConsentUserRepository.GetAllAsync()).Select(c => c.ToConsentUser()).ToList();
         }
 
         public virtual async Task<ConsentUser> UpdateAsync(ConsentUser consentUser)
         {
-            ThrowUnlessRole(GlobalRoles.Production, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+            ThrowUnlessRole(GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
 
             bool emailChanged = false;
 

@@ -39,7 +39,7 @@ namespace QuasaRo.Core.Service
             }
 
             // OBS, using a singleton cache XmlFileMetadataDefinitionProvider to improve performance
-            For<IMetadataDefinitionCache>().Use<MetadataDefinitionCache>().LifecycleIs(new SingletonLifecycle());
+            For<IMetadataDefinitionCache>().Use<MetadataDefinitionCache>().LifecycleIs<SingletonLifecycle>();
         }
 
         private Dictionary<Type, Type> FindAllConcreteImplementations(Type baseInterface, params Type[] interfacesToIgnore)

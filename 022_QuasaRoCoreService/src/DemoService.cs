@@ -1,3 +1,4 @@
+using QuasaRo.Core.Common.Logging;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -10,12 +11,17 @@ using QuasaRo.Common.Services;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.DataAccess.Repositories;
 using System.Transactions;
-using IService = QuasaRo.Core.Common.Services.IService;
+using IService = QuasaRo.Common.Services.IService;
 
 namespace QuasaRo.Core.Service
 {
-    internal class DemoService : ServiceBase, Common.Services.IDemoService
+    internal class DemoService : ServiceBase, IDemoService
     {
+        public DemoService(QuasaRo.Core.Common.Services.IServiceContext serviceContext, IServiceFactory serviceFactory, QuasaRo.Core.DataAccess.IRepositoryFactory repositoryFactory)
+            : base(serviceContext, serviceFactory, repositoryFactory)
+        {
+        }
+
         public void SetupDemoContent()
         {
             // Cached repositories are cleared before any reads, so the existence checks below
@@ -23,18 +29,18 @@ namespace QuasaRo.Core.Service
             ClearCache();
             // Everything created below commits together only when Complete is reached; any
             // exception leaves the scope without completing, and nothing is kept.
-            using (var ts = new TransactionScope())
+            using (var ts = new QuasaRo.Core.Transactions.CoreTransactionScope())
             {
-                var titleMetadata = EnsureMetadataDefinition("Title", MetadataDefinitionTypes.MediaItem, MetadataTypes.String);
-                var altTextMetadata = EnsureMetadataDefinition("AltText", MetadataDefinitionTypes.MediaItem, MetadataTypes.String);
-                var favouriteMetadata = EnsureMetadataDefinition("Favourite", MetadataDefinitionTypes.MediaItem, MetadataTypes.Boolean);
-                var priceMetadata = EnsureMetadataDefinition("Price", MetadataDefinitionTypes.MediaItem, MetadataTypes.Decimal);
-                var numberOfDownloadsMetadata = EnsureMetadataDefinition("Number of downloads", MetadataDefinitionTypes.MediaItem, MetadataTypes.Integer);
-                var descriptionMetadata = EnsureMetadataDefinition("Description", MetadataDefinitionTypes.MediaItem, MetadataTypes.LongString);
-                var publishedDateMetadata = EnsureMetadataDefinition("Published date", MetadataDefinitionTypes.MediaItem, MetadataTypes.DateTime);
+                var titleMetadata = EnsureMetadataDefinition("Title", MetadataDefinitionTypes.Custom, MetadataTypes.String);
+                var altTextMetadata = EnsureMetadataDefinition("AltText", MetadataDefinitionTypes.Custom, MetadataTypes.String);
+                var favouriteMetadata = EnsureMetadataDefinition("Favourite", MetadataDefinitionTypes.Custom, MetadataTypes.Boolean);
+                var priceMetadata = EnsureMetadataDefinition("Price", MetadataDefinitionTypes.Custom, MetadataTypes.Decimal);
+                var numberOfDownloadsMetadata = EnsureMetadataDefinition("Number of downloads", MetadataDefinitionTypes.Custom, MetadataTypes.Integer);
+                var descriptionMetadata = EnsureMetadataDefinition("Description", MetadataDefinitionTypes.Custom, MetadataTypes.LongString);
+                var publishedDateMetadata = EnsureMetadataDefinition("Published date", MetadataDefinitionTypes.Custom, MetadataTypes.DateTime);
 
-                var vaultTitleMetadata = EnsureMetadataDefinition("Title", MetadataDefinitionTypes.Vault, MetadataTypes.String);
-                var vaultCaptionMetadata = EnsureMetadataDefinition("Caption", MetadataDefinitionTypes.Vault, MetadataTypes.String);
+                var vaultTitleMetadata = EnsureMetadataDefinition("Title", MetadataDefinitionTypes.Custom, MetadataTypes.String);
+                var vaultCaptionMetadata = EnsureMetadataDefinition("Caption", MetadataDefinitionTypes.Custom, MetadataTypes.String);
 
                 var audioArtistMetadata = EnsureMetadataDefinition("Artist", MetadataDefinitionTypes.Audio, MetadataTypes.String);
                 var audioAlbumMetadata = EnsureMetadataDefinition("Album", MetadataDefinitionTypes.Audio, MetadataTypes.String);
@@ -52,7 +58,7 @@ namespace QuasaRo.Core.Service
 
                 // Only vaults where the current user is a vault manager are counted, so vaults the
                 // user cannot manage do not count toward the three.
-                IList<DbVault> vaults = VaultService.GetVaultsForUser(CurrentUser, VaultRoles.VaultManager);
+                IList<DbVault> vaults = GetVaultsForCurrentUser();
                 int existingNumberOfVaults = 0;
                 if (vaults != null)
                 {
@@ -73,7 +79,7 @@ namespace QuasaRo.Core.Service
                     // The list is reloaded so the new vaults are included. The count is then
                     // checked again, so a creation that did not give the current user manager
                     // access stops the whole run.
-                    vaults = VaultService.GetVaultsForUser(CurrentUser, VaultRoles.VaultManager);
+                    vaults = GetVaultsForCurrentUser();
 
                     if (vaults.Count < numberOfVaultsToCreate)
                     {
@@ -149,12 +155,15 @@ namespace QuasaRo.Core.Service
                     var categories = new List<DbCategory> { subCategoryOne, i % 2 == 0 ? categoryOne : categoryTwo };
                     var mediaItem = new DbMediaItem
                     {
-                        AddedBy = CurrentUser.Username,
-                        DateAdded = DateTime.Now,
-                        Name = "MediaItem " + i + ".jpg",
                         Vault = vault,
+                        VaultId = vault.VaultId,
                         Categories = categories,
-                        MediaItemState = MediaItemStates.Uploaded | MediaItemStates.ValidMetadata | MediaItemStates.ValidContent,
+                        MediaVersion = new DbMediaVersion
+                        {
+                        CreatedBy = CurrentUser.Username,
+                        Created = DateTime.Now,
+                        Name = "MediaItem " + i + ".jpg",
+                        State = MediaItemStates.MediaReadyToUse,
                         Metadata = new List<DbMetadata>
                         {
                             new DbMetadataString(altTextMetadata, "alt " + i),
@@ -179,6 +188,7 @@ namespace QuasaRo.Core.Service
                             new DbMetadataInteger(imageWidthMetadata, i % 2 == 0 ? 1920 : 1600),
                             new DbMetadataInteger(imageHeightMetadata, i % 2 == 0 ? 2560 : 1200),
                         },
+                        }
                     };
                     MediaItemRepository.Create(mediaItem);
                     mediaItems.Add(mediaItem);
@@ -199,11 +209,11 @@ namespace QuasaRo.Core.Service
                     var mediaContentReference = new DbMediaContentReference
                     {
                         MediaFormatId = MediaFormatService.OriginalFormat.Id,
-                        MediaItemId = mediaItem.MediaItemId,
+                        VersionId = mediaItem.MediaVersion.Id,
                         MediaStorageTypeId = fileStorageId,
                         ContentType = "image/jpeg",
                         MediaStorageId = currentFilestorageId++,
-                        Name = mediaItem.Name,
+                        Name = mediaItem.MediaVersion.Name,
                     };
                     MediaContentRepository.Create(mediaContentReference);
                 }
@@ -305,6 +315,12 @@ No, you can't keep letting it get you down<br>
 
 
 
+        private IList<DbVault> GetVaultsForCurrentUser()
+        {
+            var ids = new HashSet<int>(VaultService.GetVaultsForUser(CurrentUser, VaultRoles.FullControl, false, false).Select(v => v.Id));
+            return VaultRepository.GetAll().Where(v => ids.Contains(v.VaultId)).ToList();
+        }
+
         public void ClearCache()
         {
             // This finds every type whose direct base type is a closed CachedRepositoryBase<>.
@@ -314,7 +330,7 @@ No, you can't keep letting it get you down<br>
                                                                               .ToList();
             foreach (var type in allTypes)
             {
-                new CacheHelper(type).Clear();
+                new CacheHelper(QuasaRo.Common.Lib.StructureMap.IVObjectFactory.GetInstance<IObjectCache>(), type).Clear();
                 Log.Debug("Cleared cache for " + type.FullName);
             }
         }
@@ -384,7 +400,7 @@ No, you can't keep letting it get you down<br>
             {
                 Name = name,
                 Description = description,
-                VaultAccess = new List<DbVaultAccess> { new DbVaultAccess { Identity = CurrentUser.Username, VaultRoleId = (int)VaultRoles.VaultManager } },
+                VaultAccess = new List<DbVaultAccess> { new DbVaultAccess { ClaimType = string.Empty, ClaimValue = CurrentUser.Username, VaultRoleId = (int)VaultRoles.FullControl } },
                 MetadataDefinitions = new List<DbVaultMetadataDefinition>
                 {
                     new DbVaultMetadataDefinition(altTextMetadata){IsAltText=true},
@@ -426,16 +442,20 @@ No, you can't keep letting it get you down<br>
         /// This creates one item with its content reference. The reference stores the video id as
         /// MediaStorageValue instead of a numeric storage id, and uses the original format.
         /// </summary>
-        private void CreateYouTubeItem(string title, ICollection<DbMetadata> metadata, string youTubeId, User user, DbVault vault, int youTubeStorageId)
+        private void CreateYouTubeItem(string title, ICollection<DbMetadata> metadata, string youTubeId, IUser user, DbVault vault, int youTubeStorageId)
         {
             var mediaItemYouTube = new DbMediaItem
             {
-                AddedBy = user.Username,
-                DateAdded = DateTime.Now,
-                Name = title,
                 Vault = vault,
+                VaultId = vault.VaultId,
+                MediaVersion = new DbMediaVersion
+                {
+                CreatedBy = user.Username,
+                Created = DateTime.Now,
+                Name = title,
                 Metadata = metadata,
-                MediaItemState = MediaItemStates.Uploaded | MediaItemStates.ValidMetadata | MediaItemStates.ValidContent
+                State = MediaItemStates.MediaReadyToUse
+                }
             };
             // The item must be created first so its MediaItemId is available for the content
             // reference.
@@ -444,9 +464,9 @@ No, you can't keep letting it get you down<br>
             var mediaContentReference = new DbMediaContentReference
             {
                 MediaFormatId = MediaFormatService.OriginalFormat.Id,
-                MediaItemId = mediaItemYouTube.MediaItemId,
+                VersionId = mediaItemYouTube.MediaVersion.Id,
                 MediaStorageTypeId = youTubeStorageId,
-                Name = mediaItemYouTube.Name,
+                Name = mediaItemYouTube.MediaVersion.Name,
                 MediaStorageValue = youTubeId,
                 ContentType = "video/YouTube",
                 

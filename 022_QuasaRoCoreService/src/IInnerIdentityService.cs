@@ -2,6 +2,7 @@ namespace QuasaRo.Core.Service
 {
     using QuasaRo.Common.Data;
     using QuasaRo.Core.Common.Services;
+    using QuasaRo.Common.Services;
 
     /// <summary>
     /// The service provides information about the current user. <br />

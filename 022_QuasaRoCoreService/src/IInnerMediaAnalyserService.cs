@@ -1,10 +1,11 @@
+using QuasaRo.Common.Services;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Services;
 using System.Collections.Generic;
 
 namespace QuasaRo.Core.Service
 {
-    public interface IInnerMediaAnalyserService : IMediaAnalyserService
+    public interface IInnerMediaAnalyserService : IMediaAnalyserService, IServiceBase
     {
         /// <summary>
         /// Gives direct access to media analyser type rows in the database.

@@ -10,7 +10,7 @@ using QuasaRo.Core.Common.Storage;
 
 namespace QuasaRo.Core.Service
 {
-    internal interface IInnerMediaContentService : IMediaContentService
+    internal interface IInnerMediaContentService : IMediaContentService, IServiceBase
     {
         /// <summary>
         /// Returns references keyed by int for the given versions and formats. The flag controls
@@ -63,5 +63,9 @@ namespace QuasaRo.Core.Service
         /// </summary>
         int EnsureIndexedFormatsAreConverted(int[] mediaItemId, ICancellationToken cancellationToken);
         DbMediaContentReference GetMediaVersionContentReference(int versionId, int mediaFormatId, CorePublishInfo publishInfo);
+        /// <summary>
+        /// Gets or creates the unpublished content reference of a version and format.
+        /// </summary>
+        DbMediaContentReference GetOrCreateMediaVersionContentReference(int versionId, int mediaFormatId);
     }
 }

@@ -8,7 +8,7 @@ using QuasaRo.Core.Common.Services;
 
 namespace QuasaRo.Core.Service
 {
-    internal interface IInnerMediaConversionService : IMediaConversionService
+    internal interface IInnerMediaConversionService : IMediaConversionService, IServiceBase
     {
         /// <summary>
         /// Converts the original reference into the target reference and returns the result as
@@ -46,6 +46,6 @@ namespace QuasaRo.Core.Service
         /// Takes the converted reference, its format, the original's media information and publish
         /// info.
         /// </summary>
-        void EnsureMediaInformation(DbMediaContentReference mediaContentReference, MediaFormatBase format, Media originalMediaInformation, CorePublishInfo publishInfo);
+        void EnsureMediaInformation(DbMediaContentReference mediaContentReference, MediaFormatBase format, Media originalMediaInformation, CorePublishInfo publishInfo = null);
     }
 }

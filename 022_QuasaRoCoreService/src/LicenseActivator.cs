@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net;
 using System.Threading.Tasks;
 using QuasaRo.Common.Lib.StructureMap;
@@ -66,6 +67,14 @@ public class LicenseActivator : ILicenseActivator
 	private readonly LicenseActivatorSettings _settings;
 
 	private const string QuasaRoManagementApiUrl = "https://licensing.example/api";
+
+	private const string ManagementApiUrlKey = "iv:licenseActivatorApiUrl";
+
+	/// <summary>
+	/// The licensing server's address: the appSetting iv:licenseActivatorApiUrl, by default
+	/// QuasaRoManagementApiUrl.
+	/// </summary>
+	public static string ManagementApiUrl { get; set; } = ConfigurationManager.AppSettings[ManagementApiUrlKey] ?? QuasaRoManagementApiUrl;
 
 	private IDbApplicationSettingsHelper _dbApplicationSettingsHelper;
 
@@ -142,7 +151,7 @@ public class LicenseActivator : ILicenseActivator
 	private async Task<int> ActivateAsync()
 	{
 		QuasaRoInstanceInfo instanceInfo = IVObjectFactory.GetInstance<ILicenseManager>().GetInstanceInfo(getAllInfo: false);
-		RestClient client = new RestClient(QuasaRoManagementApiUrl);
+		RestClient client = new RestClient(ManagementApiUrl);
 		RestRequest obj = new RestRequest("instancecall/call");
 		obj.AddJsonBody(instanceInfo);
 		RestResponse<int> response = await client.ExecutePostAsync<int>(obj);

@@ -2,8 +2,8 @@ namespace QuasaRo.Core.Service
 {
     using QuasaRo.Common;
     using QuasaRo.Common.Data;
+    using Data = QuasaRo.Common.Data;
     using QuasaRo.Common.Data.Effects;
-    using QuasaRo.Common.Lib.Extensions;
     using QuasaRo.Common.Lib.Reflection;
     using QuasaRo.Common.Services;
     using System;
@@ -24,9 +24,7 @@ namespace QuasaRo.Core.Service
     using QuasaRo.Core.Util;
     using QuasaRo.Common.Lib.StructureMap;
     using QuasaRo.Core.Conversion;
-    using QuasaRo.Core.Service.Implementation;
     using QuasaRo.Common.Lib;
-    using QuasaRo.Common.Cache;
     using QuasaRo.Core.Telemetry;
     using Newtonsoft.Json;
 
@@ -57,7 +55,7 @@ namespace QuasaRo.Core.Service
 
         public virtual void InvalidateConversion(int mediaItemId, IEnumerable<int> mediaFormats)
         {
-            ThrowUnlessRole(GlobalRoles.VaultRead);
+            ThrowUnlessRole(GlobalRoles.Administrator);
             // Zero is treated as no id given.
             if (mediaItemId == 0)
             {
@@ -96,7 +94,7 @@ namespace QuasaRo.Core.Service
 
         public virtual void ClearMediaInformation(int mediaItemId, IEnumerable<int> mediaFormats)
         {
-            ThrowUnlessRole(GlobalRoles.VaultRead);
+            ThrowUnlessRole(GlobalRoles.Administrator);
             if (mediaItemId == 0)
             {
                 throw new ArgumentNullException("mediaItemId");
@@ -202,7 +200,7 @@ namespace QuasaRo.Core.Service
                                     // EnsureMediaInformation throws unless both flags are set, so
                                     // the check avoids logging an error for every unfinished
                                     // version.
-                                    if ((contextMediacontentReference.MediaVersion.State & (VersionState.Stored | VersionState.Analyzed)) == (VersionState.Stored | VersionState.Analyzed))
+                                    if ((contextMediacontentReference.MediaVersion.State & (MediaItemStates.OriginalContentStored | MediaItemStates.MetadataAnalyzed)) == (MediaItemStates.OriginalContentStored | MediaItemStates.MetadataAnalyzed))
                                     {
                                         EnsureMediaInformation(contextMediacontentReference, format, originalMedia, corePublishInfo);
                                     }
@@ -238,7 +236,7 @@ namespace QuasaRo.Core.Service
         public virtual void EnsureMediaInformation(DbMediaContentReference mediaContentReference, MediaFormatBase format, Data.Media originalMediaInformation, CorePublishInfo publishInfo)
         {
             // Media details can only be derived from content that is both stored and analyzed.
-            if ((mediaContentReference.MediaVersion.State & (VersionState.Stored | VersionState.Analyzed)) != (VersionState.Stored | VersionState.Analyzed))
+            if ((mediaContentReference.MediaVersion.State & (MediaItemStates.OriginalContentStored | MediaItemStates.MetadataAnalyzed)) != (MediaItemStates.OriginalContentStored | MediaItemStates.MetadataAnalyzed))
             {
                 throw new ArgumentException("Cannot Ensure media info on a version that is not analyzed and stored");
             }
@@ -289,7 +287,7 @@ namespace QuasaRo.Core.Service
                 // Callers without the original reference get it by version and original format.
                 if (originalMediaReference == null)
                 {
-                    originalMediaReference = MediaContentRepository.GetMediaContentReference(mediaContentReference.VersionId, MediaFormatService.OriginalFormat.Id);
+                    originalMediaReference = MediaContentRepository.GetMediaContentReferenceRaw(mediaContentReference.VersionId, MediaFormatService.OriginalFormat.Id);
                 }
                 var activator = FindMediaConverter(originalMediaReference, format);
                 // This covers both no matching converter and a match without an instance.
@@ -401,8 +399,8 @@ namespace QuasaRo.Core.Service
                 {
                     targetReference.ContentType = mc.ContentType;
                     // Content types with no known output type get the Bitmap extension.
-                    var contentTypeMediaFormatOutputType = mc.ContentType.GetOutputType() ??
-                                                           MediaFormatOutputTypes.Bitmap;
+                    var contentTypeMediaFormatOutputType = MediaFormatExtensions.GetOutputType(mc.ContentType) ??
+                                                           MediaFormatOutputTypes.Bmp;
                     targetReference.Name = mc.Name = MediaNameUtil.GetMediaNameWithoutExtension(targetReference.Name) +
                                                      MediaNameUtil.GetExtension(null, contentTypeMediaFormatOutputType);
                     MediaContentRepository.UpdateReference(targetReference);
@@ -615,7 +613,7 @@ namespace QuasaRo.Core.Service
                     {
                         // Details are derived only when the version is both Analyzed and Stored.
                         // Otherwise the reference is created without them.
-                        if ((mediaVersion.State & (VersionState.Analyzed | VersionState.Stored)) == (VersionState.Analyzed | VersionState.Stored))
+                        if ((mediaVersion.State & (MediaItemStates.MetadataAnalyzed | MediaItemStates.OriginalContentStored)) == (MediaItemStates.MetadataAnalyzed | MediaItemStates.OriginalContentStored))
                         {
                         MediaContentService.PopulateConvertedMediaInformation(mc, mediaInformation, converter, format, publishInfo);
                     }
@@ -631,7 +629,7 @@ namespace QuasaRo.Core.Service
                     // Indexing is queued only when the published row was actually created.
                     if (PublishedMediaContentRepository.Create(published))
                     {
-                        SearchService.QueueIndexAssets(new[] { mediaVersion.MediaItemId }, AssetEventType.MediaContentUpdated);
+                        SearchService.QueueIndexAssets(new[] { mediaVersion.MediaItemId }, 5);
                     }
                     mc.PublishedMediaContentReferenceId = published.PublishedMediaContentReferenceId;
                 }
@@ -681,7 +679,7 @@ namespace QuasaRo.Core.Service
             if (storage == null)
                 throw new ArgumentException($"The system has no storage with id {storageId}", nameof(storageId));
 
-            return MediaConversionRepository.MarkContentInStorageForRegenerate(storageId, this.ApplicationInstance.OriginalFormat.Id);
+            return MediaConversionRepository.MarkContentInStorageForRegenerate(storageId, this.ApplicationInstance.OriginalFormat.Id, null);
         }
 
     }

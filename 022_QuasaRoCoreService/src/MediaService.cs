@@ -123,13 +123,13 @@ namespace QuasaRo.Core.Service
             }
             var findDbMediaItemQuery = new FindDbMediaItemQuery(query);
 
-            var isUserAnAdmin = GlobalRoleIdentityService.IsUserInRole(GlobalRoles.Admin);
+            var isUserAnAdmin = GlobalRoleIdentityService.IsUserInRole(GlobalRoles.Administrator);
 
             var vaultQuery = new VaultQuery();
             if (!isUserAnAdmin)
             {
                 vaultQuery.Populate.CurrentUserRole = true;
-                vaultQuery.Filter.UserMinAccess = VaultRoles.Read;
+                vaultQuery.Filter.UserMinAccess = VaultRoles.View;
                 Log.Verbose("User is not global admin");
             }
             var vaultsForUser = VaultService.Find(vaultQuery);
@@ -290,7 +290,7 @@ namespace QuasaRo.Core.Service
                 {
                     var publishedMediaContentReferencesDictionary = PublishedMediaContentRepository.
                         GetPublishedMediaContentReferenceDictionary(mediaItems.Select(i => i.VersionId).ToList(),
-                        query.Populate.PublishDetails);
+                        query.Populate.PublishDetails, false);
 
                     foreach (var mediaItem in mediaItems)
                     {
@@ -336,7 +336,7 @@ namespace QuasaRo.Core.Service
                         VaultRoles vaultRoles;
                         if (isUserAnAdmin)
                         {
-                            vaultRoles = VaultRoles.Browse | VaultRoles.Read | VaultRoles.Modify;
+                            vaultRoles = VaultRoles.View | VaultRoles.View | VaultRoles.AccessRightsWrite;
                         }
                         else
                         {
@@ -590,7 +590,7 @@ namespace QuasaRo.Core.Service
                             }
 
                             // Check for changes
-                            if ((saveOptions & MediaServiceSaveOptions.VersionAsReadyForUse) > 0 && (dbMediaVersion.State & MediaItemStates.IsReadyForUse) == 0)
+                            if ((saveOptions & MediaServiceSaveOptions.MarkAsOrganized) > 0 && (dbMediaVersion.State & MediaItemStates.MetadataOrganized) == 0)
                             {
                                 // Only set the state if it not already set, otherwise let it be since we don´t want to change the file version unnecessary 
                                 updateVersion = true;
@@ -603,9 +603,9 @@ namespace QuasaRo.Core.Service
                             {
                                 MediaVersionRepository.Update(dbMediaVersion.Id, dbv =>
                                 {
-                                    if ((dbMediaVersion.State & MediaItemStates.IsReadyForUse) == 0)
+                                    if ((dbMediaVersion.State & MediaItemStates.MetadataOrganized) == 0)
                                     {
-                                        dbv.State |= MediaItemStates.IsReadyForUse;
+                                        dbv.State |= MediaItemStates.MetadataOrganized;
                                     }
 
                                     if (mediaItem.Name != null && !Equals(mediaItem.Name, dbv.Name))
@@ -685,7 +685,7 @@ namespace QuasaRo.Core.Service
             foreach (int vaultId in vaultIds)
             {
                 var hasVaultDeletePermission =
-                    (VaultService.GetVaultAccessForUser(CurrentUser, vaultId) & VaultRoles.Modify) != VaultRoles.None;
+                    (VaultService.GetVaultAccessForUser(CurrentUser, vaultId) & VaultRoles.AccessRightsWrite) != VaultRoles.None;
                 if (!hasVaultDeletePermission)
                 {
                     throw new VaultDeniedException("The user is not allowed to delete the items");
@@ -704,7 +704,7 @@ namespace QuasaRo.Core.Service
         public virtual void DeleteMediaItemsAndExpireTrashcan(List<int> mediaItemIds)
         {
             // Only admins should be able to delete the media items and expire the trashcan immediately
-            ThrowUnlessRole(GlobalRoles.Admin);
+            ThrowUnlessRole(GlobalRoles.Administrator);
             if (mediaItemIds == null)
             {
                 throw new ArgumentNullException("mediaItemIds");
@@ -715,7 +715,7 @@ namespace QuasaRo.Core.Service
 
         public virtual void DeleteAllMediaItemsInVault(int vaultId)
         {
-            var hasVaultRights = (VaultService.GetVaultAccessForUser(CurrentUser, vaultId) & VaultRoles.Modify) != VaultRoles.None;
+            var hasVaultRights = (VaultService.GetVaultAccessForUser(CurrentUser, vaultId) & VaultRoles.AccessRightsWrite) != VaultRoles.None;
             if (!hasVaultRights)
             {
                 throw new VaultDeniedException("The user is not allowed to delete the item");
@@ -755,20 +755,20 @@ namespace QuasaRo.Core.Service
 
         public virtual IList<MediaItem> GetDeletedMedia(int skip, int take)
         {
-            ThrowUnlessRole(GlobalRoles.Admin);
+            ThrowUnlessRole(GlobalRoles.Administrator);
             return MediaItemRepository.GetDeletedMedia(skip, take).Select(m => m.ToMediaItem(true)).ToList();
         }
 
         public virtual void UndeleteMedia(int id)
         {
-            ThrowUnlessRole(GlobalRoles.Admin);
+            ThrowUnlessRole(GlobalRoles.Administrator);
             MediaItemRepository.UndeleteMedia(id);
             SearchService.QueueIndexAssets(new[] { id }, 9);
         }
 
         public virtual void QueueForCleanup(int id)
         {
-            ThrowUnlessRole(GlobalRoles.Admin);
+            ThrowUnlessRole(GlobalRoles.Administrator);
             MediaItemRepository.QueueForCleanup(id);
         }
     }

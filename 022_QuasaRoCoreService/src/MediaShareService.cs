@@ -73,7 +73,7 @@ namespace QuasaRo.Core.Service
 				MediaShareRepository.Update(dbMediaShare);
 			}
 
-			SearchService.QueueIndexAssets(updatedMediaItems, LogEntityMajorAction.AddToShare);
+			SearchService.QueueIndexAssets(updatedMediaItems, 3);
 
 			return dbMediaShare.ToMediaShare();
 		}
@@ -204,7 +204,7 @@ namespace QuasaRo.Core.Service
 			if (dbMediaShare.Items?.Any() == true)
 			{
 				var mediaShareItems = dbMediaShare.Items.Select(i => i.MediaItemId).ToList();
-				SearchService.QueueIndexAssets(mediaShareItems, LogEntityMajorAction.RemoveFromShare);
+				SearchService.QueueIndexAssets(mediaShareItems, 3);
 			}
 		}
 
@@ -217,7 +217,7 @@ namespace QuasaRo.Core.Service
 			if (deletedMediaShareItemResult.Any())
 			{
 				//Update the search index
-				SearchService.QueueIndexAssets(deletedMediaShareItemResult, LogEntityMajorAction.RemoveFromShare);
+				SearchService.QueueIndexAssets(deletedMediaShareItemResult, 3);
 			}
 		}
 

@@ -80,12 +80,12 @@ namespace QuasaRo.Core.Service
                 var mediaItemIds = new[] { mediaVersion.MediaItemId };
                 var versionIds = new[] { versionId };
 
-                SearchService.QueueIndexAssets(mediaItemIds, IndexingQueueType.Standard);
+                SearchService.QueueIndexAssets(mediaItemIds, 1);
 
                 // Conversion and area-of-interest jobs are queued only when the stored state holds
                 // every IndexingModes bit and the added state touched at least one of them.
-                if ((mediaVersion.State & MediaItemStates.IndexingModes) == MediaItemStates.IndexingModes
-                    && (state & MediaItemStates.IndexingModes) > 0)
+                if ((mediaVersion.State & MediaItemStates.AnalyzedAndStored) == MediaItemStates.AnalyzedAndStored
+                    && (state & MediaItemStates.AnalyzedAndStored) > 0)
                 {
                     ConvertIndexedFormatsQueueDispatcher.EnqueueConversion(mediaItemIds, false);
                     AreaOfInterestQueueDispatcher.EnqueueAreaOfInterest(versionIds);
@@ -100,13 +100,13 @@ namespace QuasaRo.Core.Service
 
         public void Delete(int versionId)
         {
-            VerifyVaultAccess(versionId, VaultRoles.Edit);
+            VerifyVaultAccess(versionId, VaultRoles.Contribute);
             MediaVersionRepository.Delete(versionId);
         }
 
         public void Undelete(int versionId)
         {
-            VerifyVaultAccess(versionId, VaultRoles.Edit);
+            VerifyVaultAccess(versionId, VaultRoles.Contribute);
             MediaVersionRepository.Undelete(versionId);
         }
 
@@ -116,7 +116,7 @@ namespace QuasaRo.Core.Service
         /// </summary>
         public void CleanupDeleted(int versionId)
         {
-            ThrowUnlessRole(GlobalRoles.SystemAdmin);
+            ThrowUnlessRole(GlobalRoles.Administrator);
 
             var version = MediaVersionRepository.Get(versionId, true)
                 ?? throw new ArgumentException("There is no media version with the supplied id");
@@ -152,7 +152,7 @@ namespace QuasaRo.Core.Service
 
         public void SaveComment(int versionId, string comment)
         {
-            VerifyVaultAccess(versionId, VaultRoles.Edit);
+            VerifyVaultAccess(versionId, VaultRoles.Contribute);
             MediaVersionRepository.Update(versionId, dmv => dmv.Comment = comment);
         }
         
@@ -163,7 +163,7 @@ namespace QuasaRo.Core.Service
         /// </summary>
         public void SetCurrent(int versionId)
         {
-            var version = VerifyVaultAccess(versionId, VaultRoles.Edit);
+            var version = VerifyVaultAccess(versionId, VaultRoles.Contribute);
             var oldVersion = version.MediaItem.CurrentVersionId;
             // Alter runs before the transaction scope is opened, so it is not rolled back if the
             // later steps fail.
@@ -244,7 +244,7 @@ namespace QuasaRo.Core.Service
             // current version. It is skipped if an exception escapes earlier.
             scope.Complete();
 
-            SearchService.QueueIndexAssets(new List<int>() { version.MediaItem.MediaItemId }, IndexingQueueType.HighQualityOnly);
+            SearchService.QueueIndexAssets(new List<int>() { version.MediaItem.MediaItemId }, 1);
         }
 
         /// <summary>
@@ -253,7 +253,7 @@ namespace QuasaRo.Core.Service
         /// </summary>
         public IList<MediaVersion> GetDeletedVersions(int skip, int take)
         {
-            ThrowUnlessRole(GlobalRoles.SystemAdmin);
+            ThrowUnlessRole(GlobalRoles.Administrator);
 
             if (skip < 0)
                 throw new ArgumentOutOfRangeException("skip", "Only positive numbers are allowed");

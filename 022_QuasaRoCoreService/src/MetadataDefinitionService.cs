@@ -37,7 +37,7 @@ namespace QuasaRo.Core.Service
 
         public virtual int Save(MetadataDefinition metadataDefinition)
         {
-            this.ThrowUnlessRole(GlobalRoles.AdminRead);
+            this.ThrowUnlessRole(GlobalRoles.Administrator);
 
             if (metadataDefinition == null)
             {
@@ -49,7 +49,7 @@ namespace QuasaRo.Core.Service
                 throw new ArgumentException("The MetadataType of the MetadataDefinition can not be undefined");
             }
 
-            using (var scope = new CoreTransactionScope(TransactionScopeOption.Required, System.Transactions.IsolationLevel.Unspecified))
+            using (var scope = new CoreTransactionScope(TransactionScopeOption.Required, System.Data.IsolationLevel.Unspecified))
             {
                 if (metadataDefinition.Id <= 0) // NEW
                 {
@@ -86,7 +86,7 @@ namespace QuasaRo.Core.Service
 
         public virtual void Delete(int id)
         {
-            this.ThrowUnlessRole(GlobalRoles.AdminRead);
+            this.ThrowUnlessRole(GlobalRoles.Administrator);
 
             if (id == 0)
             {
@@ -239,7 +239,7 @@ namespace QuasaRo.Core.Service
         {
             UniqueList<DbMetadataDefinition> lst = new UniqueList<DbMetadataDefinition>((a, b) => a.MetadataDefinitionId == b.MetadataDefinitionId);
 
-            FindContext context = FindContext.CurrentInstanceOrDefault();
+            FindContext context = QuasaRo.Core.Lib.Context<FindContext>.CurrentInstanceOrDefault(null);
 
             foreach (var item in query)
             {

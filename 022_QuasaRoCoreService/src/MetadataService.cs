@@ -468,7 +468,7 @@ namespace QuasaRo.Core.Service
 				var mediaItemIds = MediaVersionRepository.Get(versionId).Select(v => v.MediaItemId).Distinct().ToList();
 				var vaultIds = VaultRepository.GetVaultIdsForMediaItems(mediaItemIds);
 				//Test ReadAccess to every media item.
-				if(vaultIds.Select(vaultId => VaultService.GetVaultAccessForUser(CurrentUser, vaultId)).Any(access => access < VaultRoles.Reader))
+				if(vaultIds.Select(vaultId => VaultService.GetVaultAccessForUser(CurrentUser, vaultId)).Any(access => access < VaultRoles.View))
 				{ 
 					throw new VaultDeniedException("At least one of the media items belongs to a vault where the user has no access.");
 				}
@@ -497,7 +497,7 @@ namespace QuasaRo.Core.Service
 			{
 				var access = VaultService.GetVaultAccessForUser(CurrentUser, vaultId);
 				// Write access needs at least Contributor on every vault involved.
-				if(access < VaultRoles.Contributor)
+				if(access < VaultRoles.Contribute)
 				{ 
 					throw new VaultDeniedException(string.Format("Current user has not write access to vault {0}. Current access level is {1}", vaultId, access));
 				}

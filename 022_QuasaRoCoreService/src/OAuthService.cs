@@ -10,6 +10,8 @@ using QuasaRo.Common.Data;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Services;
+using IServiceFactory = QuasaRo.Common.Services.IServiceFactory;
+using OAuthAuthorizationToken = QuasaRo.Core.Common.Data.OAuthAuthorizationToken;
 using QuasaRo.Core.DataAccess;
 using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Core.Lib;
@@ -141,7 +143,7 @@ namespace QuasaRo.Core.Service
 			// Stays in Error, with no code, when the pin is unknown.
 			var info = new OAuthAuthorizationInfo {
 				Code = null,
-				State = OAuthAuthorizationState.Error,
+				State = OAuthAuthorizationState.Invalid,
 				Expires = DateTime.Now
 			};
 			var authToken = OAuthAuthorizationTokenRepository.GetByPin( pin );
@@ -149,7 +151,7 @@ namespace QuasaRo.Core.Service
 				return info;
 			}
 			// The pin exists but has not been approved yet while its ticket data cannot be parsed.
-			info.State = OAuthAuthorizationState.Pending;
+			info.State = OAuthAuthorizationState.Tentative;
 			info.Expires = authToken.Expires;
 			var ticket = IdentityTicket.Parse( authToken.Data );
 			if ( ticket == null ) {
@@ -157,7 +159,7 @@ namespace QuasaRo.Core.Service
 			}
 			// The code is returned only after approval has stored a readable ticket.
 			info.Code = authToken.AuthorizationToken;
-			info.State = OAuthAuthorizationState.Authorized;
+			info.State = OAuthAuthorizationState.Granted;
 			return info;
 		}
 

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using QuasaRo.Common.Data;
 using QuasaRo.Core.Common.Services;
+using IServiceFactory = QuasaRo.Common.Services.IServiceFactory;
 using QuasaRo.Core.DataAccess;
 using Microsoft.OData.UriParser;
 

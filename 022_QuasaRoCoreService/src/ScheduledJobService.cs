@@ -3,6 +3,8 @@ using System.Linq;
 using QuasaRo.Common;
 using QuasaRo.Common.Data;
 using QuasaRo.Core.Common.Services;
+using IServiceFactory = QuasaRo.Common.Services.IServiceFactory;
+using IScheduledJobService = QuasaRo.Common.Services.IScheduledJobService;
 using QuasaRo.Core.DataAccess;
 using QuasaRo.Core.Lib;
 

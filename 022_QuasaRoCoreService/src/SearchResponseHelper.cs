@@ -1,3 +1,4 @@
+using MediaUrlUtil = QuasaRo.Core.Util.MediaUrlUtil;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +10,6 @@ using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Common.Lib.Web;
 using QuasaRo.Common.Serialization;
 using QuasaRo.Core.Common.DbEntities;
-using QuasaRo.Core.Common.Model.Data.Resources.Html;
 using QuasaRo.Core.Common.Search;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.Lib;
@@ -86,7 +86,7 @@ namespace QuasaRo.Core.Service
                             var vaultsForUser = data.VaultsForUser;
                             // A hit whose vault is missing from the map, or a null map, is given
                             // Admin access.
-                            asset.Access = vaultsForUser?[i.VaultId] ?? VaultRoles.Admin;
+                            asset.Access = vaultsForUser?[i.VaultId] ?? VaultRoles.FullControl;
                         }
                         if (i.Conversions?.Length > 0) {
                             asset.Conversions = i.Conversions.Select(conversion => {
@@ -181,7 +181,7 @@ namespace QuasaRo.Core.Service
                                         if (agreement == null) {
                                             // consentUserAgreement not available for rendering. Queue it for reindexing.
                                             // this asset will be indexed after the consentUserAgreement has been retrieved.
-                                            _searchService.QueueIndexAssets(new[] { i.Id }, QueuedOperationPriority.NiceToHave);
+                                            _searchService.QueueIndexAssets(new[] { i.Id }, 20);
                                             continue;
                                         }
                                         symbolHelper.AddConsent(agreement);
@@ -202,7 +202,7 @@ namespace QuasaRo.Core.Service
                                             if (agreement == null) {
                                                 // agreement not available for rendering. Queue it for reindexing.
                                                 // this asset will be indexed after the agreement has been retrieved.
-                                                _searchService.QueueIndexAssets(new[] { i.Id }, QueuedOperationPriority.NiceToHave);
+                                                _searchService.QueueIndexAssets(new[] { i.Id }, 20);
                                                 // The missing id is not cached, so a later hit that
                                                 // refers to it looks it up again and queues its own
                                                 // reindex.
@@ -222,8 +222,8 @@ namespace QuasaRo.Core.Service
                                     var query = new MetadataQuery();
                                     // Only symbol-type definitions that have a SymbolKey can
                                     // produce symbols; any other metadata is skipped.
-                                    query.Filter.MetadataDefinitionType = MetadataDefinitionTypes.Symbol;
-                                    metadataDefinitions = _metadataDefinitionService.FindDbMetadataDefinitions(query)
+                                    query.Filter.MetadataDefinitionType = MetadataDefinitionTypes.Custom;
+                                    metadataDefinitions = _metadataDefinitionService.FindDbMetadataDefinitions(new[] { query })
                                         .Where( x => !string.IsNullOrWhiteSpace( x.SymbolKey ) )
                                         .ToDictionary( x => x.MetadataDefinitionId, x => x );
                                 }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using QuasaRo.Common.Data;
-using QuasaRo.Common.Data.SearchExpression;
 
 namespace QuasaRo.Core.Service
 {

@@ -34,7 +34,7 @@ namespace QuasaRo.Core.Service
         public SearchService(IServiceContext serviceContext, IServiceFactory serviceFactory,
             IRepositoryFactory repositoryFactory) : base(serviceContext, serviceFactory, repositoryFactory)
         {
-            _searchEngine = IVObjectFactory.GetInstance<IAssetSearchEngine>();
+            _searchEngine = IVObjectFactory.TryGetInstance<IAssetSearchEngine>();
 
             // With no indexable formats the two format fields stay null, so later code has to
             // allow for null.
@@ -266,7 +266,7 @@ namespace QuasaRo.Core.Service
                     if (i.Conversions.Any(c => c.MediaInformation == null))
                     {
                         var originalCref = MediaContentService.GetOrCreateMediaVersionContentReference(i.VersionId, MediaFormatService.OriginalFormat.Id);
-                        MetadataService.EnsureMediaInformationInOriginalMediaContentReference(originalCref);
+                        MetadataService.EnsureMediaInformationInOriginalMediaContentReference(originalCref, (CorePublishInfo)null);
                         foreach (var cy in i.Conversions.Where(c => c.MediaInformation == null))
                         {
                             var cref = MediaContentService.GetOrCreateMediaVersionContentReference(i.VersionId, cy.FormatId);
@@ -308,7 +308,7 @@ namespace QuasaRo.Core.Service
                 for (int page = 0; page * limit < mediaItemIds.Count; page++)
                 {
                     IList<int> batch = mediaItemIds.Skip(page * limit).Take(limit).ToArray();
-                    var rId = AddOperationToQueue(QueuedOperations.IndexAsset, new IndexAssetArgument(indexId)
+                    var rId = AddOperationToQueue(QueuedOperations.Assets, new IndexAssetArgument(indexId)
                     {
                         Assets = batch.ToArray()
                     }, priorityOffset);
@@ -328,7 +328,7 @@ namespace QuasaRo.Core.Service
             if (!Enabled) return requestId;
             PerformOperationOnAllIndexes($"queue deleted assets in vault {vaultId}", (indexId) =>
             {
-                var rId = AddOperationToQueue(QueuedOperations.DeleteVault, new IndexAssetArgument(indexId)
+                var rId = AddOperationToQueue(QueuedOperations.RemoveAssetsInVault, new IndexAssetArgument(indexId)
                 {
                     Assets = new[] { vaultId }
                 });
@@ -348,7 +348,7 @@ namespace QuasaRo.Core.Service
             if (!Enabled) return requestId;
             try
             {
-                var rId = AddOperationToQueue(QueuedOperations.ReindexCategory, new IndexAssetArgument()
+                var rId = AddOperationToQueue(QueuedOperations.ReindexAssetsByCategory, new IndexAssetArgument()
                 {
                     Assets = new[] { categoryId }
                 });
@@ -511,7 +511,7 @@ namespace QuasaRo.Core.Service
             if (!Enabled) return requestId;
             try
             {
-                var rId = AddOperationToQueue(QueuedOperations.ReindexCollection, new IndexAssetArgument()
+                var rId = AddOperationToQueue(QueuedOperations.ReindexAssetsByCollection, new IndexAssetArgument()
                 {
                     Assets = new [] { collectionId}
                 });

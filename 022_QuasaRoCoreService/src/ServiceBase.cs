@@ -54,7 +54,7 @@ namespace QuasaRo.Core.Service
         private IInnerMetadataDefinitionService _metadataDefinitionService;
         private IInnerVaultService _vaultService;
         private IInnerLanguageService _languageService;
-        private IMediaStorageService _mediaStorageService;
+        private IInnerMediaStorageService _mediaStorageService;
         private IInnerMediaContentService _mediaContentService;
         private IInnerGlobalRoleIdentityService _globalRoleIdentityService;
         private ITypeRegistrationService _typeRegistrationService;
@@ -238,7 +238,7 @@ namespace QuasaRo.Core.Service
             get { return _languageService ?? (_languageService = CreateService<IInnerLanguageService>()); }
         }
 
-        protected IMediaStorageService MediaStorageService
+        protected IInnerMediaStorageService MediaStorageService
         {
             get { return _mediaStorageService ?? (_mediaStorageService = CreateService<IInnerMediaStorageService>()); }
         }
@@ -365,7 +365,7 @@ namespace QuasaRo.Core.Service
             }
 
             // everyone ok if superuser
-            const GlobalRoles superuserMask = GlobalRoles.SuperUser;
+            const GlobalRoles superuserMask = GlobalRoles.Administrator;
             if ((CurrentUser.GlobalRoles & superuserMask) == superuserMask)
             {
                 return;

@@ -1,3 +1,4 @@
+using QuasaRo.Core.Common.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -78,7 +79,7 @@ namespace QuasaRo.Core.Service
 					}
 				}
 
-				if ((options & VaultServiceSaveOptions.AccessList) > 0)
+				if ((options & VaultServiceSaveOptions.AccessRights) > 0)
 				{
 					vault.AccessList = vault.AccessList ?? new List<VaultAccess>();
 					VaultRepository.UpdateVaultAccess(vault.Id, vault.AccessList.Select(x => new DbVaultAccess(x)).ToList());
@@ -160,7 +161,7 @@ namespace QuasaRo.Core.Service
 			var internalUser = GetUserWithoutImpersonification(user);
 
             VaultRoles vaultRoles;
-            if (GlobalRoleIdentityService.IsUserInRole(internalUser, GlobalRoles.ArchiveAdministrator))
+            if (GlobalRoleIdentityService.IsUserInRole(internalUser, GlobalRoles.Administrator))
             {
                 vaultRoles = VaultRoles.FullControl;
             } else
@@ -171,7 +172,7 @@ namespace QuasaRo.Core.Service
             var coreUser = user as CoreUser;
             if (!string.IsNullOrEmpty(coreUser?.ImpersonatingClient))
             {
-                var isAdmin = GlobalRoleIdentityService.IsUserInRole(new User(coreUser.ImpersonatingClient), GlobalRoles.ArchiveAdministrator);
+                var isAdmin = GlobalRoleIdentityService.IsUserInRole(new User(coreUser.ImpersonatingClient), GlobalRoles.Administrator);
                 if (!isAdmin)
                 {
                     var clientVaultRoles = ApplicationInstance.GlobalRoleHelper.GetVaultRolesForUser(new User(coreUser.ImpersonatingClient), vaultId);
@@ -207,7 +208,7 @@ namespace QuasaRo.Core.Service
 
 		public virtual IDictionary<int, VaultRoles> GetVaultRolesForUser(IUser user, VaultRoles minimumRole)
 		{
-            var vaultRoles = ApplicationInstance.GlobalRoleHelper.GetRolesForUser(user).HasFlag(GlobalRoles.ArchiveAdministrator) 
+            var vaultRoles = ApplicationInstance.GlobalRoleHelper.GetRolesForUser(user).HasFlag(GlobalRoles.Administrator) 
                 ? ApplicationInstance.Vaults.Keys.ToDictionary(v => v, v => VaultRoles.FullControl)
                 : ApplicationInstance.GlobalRoleHelper.GetVaultRolesForUser(user, minimumRole);
 
@@ -223,7 +224,7 @@ namespace QuasaRo.Core.Service
             }
 
             var client = new User(coreUser.ImpersonatingClient);
-            if (GlobalRoleIdentityService.IsUserInRole(client, GlobalRoles.ArchiveAdministrator))
+            if (GlobalRoleIdentityService.IsUserInRole(client, GlobalRoles.Administrator))
             {
                 return vaultRoles;
             }
@@ -252,7 +253,7 @@ namespace QuasaRo.Core.Service
         public virtual IList<Vault> GetVaultsForUser(IUser user, VaultRoles minimumRole, bool populateMetadataDefinitions, bool populateAccessList)
         {
             IList<Vault> vaults;
-            if (ApplicationInstance.GlobalRoleHelper.GetRolesForUser(user).HasFlag(GlobalRoles.ArchiveAdministrator))
+            if (ApplicationInstance.GlobalRoleHelper.GetRolesForUser(user).HasFlag(GlobalRoles.Administrator))
             {
                 vaults = ApplicationInstance.GetVaults(populateMetadataDefinitions, populateAccessList);
             }
@@ -279,7 +280,7 @@ namespace QuasaRo.Core.Service
             }
 
             var client = new User(coreUser.ImpersonatingClient);
-            if (GlobalRoleIdentityService.IsUserInRole(client, GlobalRoles.ArchiveAdministrator))
+            if (GlobalRoleIdentityService.IsUserInRole(client, GlobalRoles.Administrator))
             {
                 return vaults;
             }
@@ -300,13 +301,13 @@ namespace QuasaRo.Core.Service
 
         public virtual IList<Vault> GetDeletedVaults(int skip, int take)
         {
-            ThrowUnlessRole(GlobalRoles.ArchiveAdministrator);
+            ThrowUnlessRole(GlobalRoles.Administrator);
             return VaultRepository.GetDeletedVaults(skip, take).Select(v => v.ToVault()).ToList();
         }
 
         public virtual void UndeleteVault(int id)
         {
-            ThrowUnlessRole(GlobalRoles.ArchiveAdministrator);
+            ThrowUnlessRole(GlobalRoles.Administrator);
             VaultRepository.UndeleteVault(id);
         }
 

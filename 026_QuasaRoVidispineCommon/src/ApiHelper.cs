@@ -16,6 +16,7 @@ using System.Linq;
 using System.Net;
 using System.Web;
 using MediaType = System.Net.Mime.MediaTypeNames;
+using VirtualPathUtility = QuasaRo.Common.Lib.Web.VirtualPathUtility;
 
 namespace QuasaRo.Vidispine.Common
 {

@@ -1,3 +1,4 @@
+using QuasaRo.Core.Lantavan.Play;
 using System.Linq;
 using QuasaRo.Abstractions;
 using QuasaRo.Common.Data;

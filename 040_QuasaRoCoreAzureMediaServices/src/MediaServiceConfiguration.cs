@@ -1,3 +1,4 @@
+using QuasaRo.Core.Lantavan.Play;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using QuasaRo.Common.Serialization;

@@ -1,3 +1,4 @@
+using QuasaRo.Core.Lantavan.Play;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,3 +1,4 @@
+using QuasaRo.Core.Lantavan.Play;
 using QuasaRo.Abstractions;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Effects;

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.ExceptionServices;
 using System.ServiceProcess;
+using System.Threading;
 using QuasaRo.Common.Lib.Configuration.CommandLine;
 using QuasaRo.Common.Lib.Logging;
 using QuasaRo.Common.Lib.Logging.Log4Net;
@@ -36,7 +37,12 @@ namespace QuasaRo.Core.Host
         {
             var hostService = new QuasaRoHostService();
             hostService.ConsoleStart();
-            Console.WriteLine("Started host " + hostService.GetType().FullName);
+            Console.WriteLine("Started host " + hostService.GetType().FullName + ". Press Enter or Ctrl+C to stop.");
+            var stop = new ManualResetEvent(false);
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+            new Thread(() => { if (Console.ReadLine() != null) stop.Set(); }) { IsBackground = true }.Start();
+            stop.WaitOne();
+            hostService.ConsoleStop();
         }
 
         private static void RunWindowsService()

@@ -15,10 +15,11 @@ using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Scheduler;
 using QuasaRo.Core.DataAccess;
 using QuasaRo.Core.DataAccess.Repositories;
-using QuasaRo.Core.Host.Wcf;
 using QuasaRo.Core.Service;
 using QuasaRo.Core.Util;
 using QuasaRo.Common.Services;
+using QuasaRo.Abstractions;
+using QuasaRo.Core.Platform;
 using QuasaRo.Core.Common.Security;
 using System.ServiceProcess;
 using System.Diagnostics;
@@ -50,7 +51,11 @@ namespace QuasaRo.Core.Host
 
             AutoLog = true;
             CanPauseAndContinue = true;
+            // as the web application does it: the object caches the data access uses come first
+            IVObjectFactory.Container.ConfigureObjectCacheAccordingToConfiguration();
             StructureMapBootStrapper<CoreServiceContainerConfigurator>.Bootstrap();
+            // the database context reads its connection string through IConfiguration
+            IVObjectFactory.Container.Configure(x => x.For<IConfiguration>().Use(new DefaultConfiguration()));
             ServiceFactory = new StructureMapServiceFactory();
             Thread.CurrentPrincipal = new QuasaRoCorePrincipal();
 
@@ -156,7 +161,7 @@ namespace QuasaRo.Core.Host
             try
             {
                 var jobs = new List<DbScheduledJob>();
-                var repository = new ScheduledJobRepository();
+                var repository = IVObjectFactory.GetInstance<IScheduledJobRepository>();
                 jobs.AddRange(repository.GetAll().Where(j => j.Interval.HasValue));
                 _jobEngine = new ScheduledJobEngine(new StructureMapRepositoryFactory(), ServiceFactory);
 

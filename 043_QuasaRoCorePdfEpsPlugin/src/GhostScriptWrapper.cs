@@ -7,7 +7,6 @@ using QuasaRo.Common.Lib.Reflection;
 using QuasaRo.Core.Common.Analysers.Data;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.Logging;
-using QuasaRo.Core.Converters;
 
 namespace QuasaRo.Core.PdfEpsPlugin
 {
@@ -36,6 +35,7 @@ namespace QuasaRo.Core.PdfEpsPlugin
                     extension = ".jpeg";
                     break;
                 case MediaFormatOutputTypes.Png:
+                case MediaFormatOutputTypes.TempPng:
                 // The DropQuality output types also render to PNG with alpha. Later processing
                 // handles any quality or colour change.
                 case MediaFormatOutputTypes.DropQuality:

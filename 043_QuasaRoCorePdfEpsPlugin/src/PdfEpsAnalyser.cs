@@ -69,11 +69,11 @@ namespace QuasaRo.Core.PdfEpsPlugin
                         // metadata entry rather than a zero.
                         if (size.Width > 0)
                         {
-                            metaData.Add(new RawMetadata { Name = "ImageWidth", DefinitionType = MetadataDefinitionTypes.Embedded, Type = MetadataTypes.Integer, Value = size.Width });
+                            metaData.Add(new RawMetadata { Name = "ImageWidth", DefinitionType = MetadataDefinitionTypes.System, Type = MetadataTypes.Integer, Value = size.Width });
                         }
                         if (size.Height > 0)
                         {
-                            metaData.Add(new RawMetadata { Name = "ImageHeight", DefinitionType = MetadataDefinitionTypes.Embedded, Type = MetadataTypes.Integer, Value = size.Height });
+                            metaData.Add(new RawMetadata { Name = "ImageHeight", DefinitionType = MetadataDefinitionTypes.System, Type = MetadataTypes.Integer, Value = size.Height });
                         }
                     }
                 }

@@ -19,6 +19,9 @@ using QuasaRo.Core.Configuration;
 using QuasaRo.Core.Conversion;
 using QuasaRo.Core.Util;
 using Size = System.Drawing.Size;
+using IMediaService = QuasaRo.Core.Common.Services.IMediaService;
+using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
+using ContentTypeUtil = QuasaRo.Core.Conversion.ContentTypeUtil;
 
 namespace QuasaRo.Core.PdfEpsPlugin
 {
@@ -197,8 +200,8 @@ namespace QuasaRo.Core.PdfEpsPlugin
 
 					switch (outputType)
 					{
-						case MediaFormatOutputTypes.Webp:
-						case MediaFormatOutputTypes.WebpLossless:
+						case MediaFormatOutputTypes.WebP:
+						case MediaFormatOutputTypes.WebSafeWebP:
 							//need to create a TempPng and then convert to the final format
 							var tempPngFile = PdfEpsExternalConverterClient.ConvertToImage(tempFile.FullName, MediaFormatOutputTypes.TempPng);
 							output = new FileInfo(tempPngFile);
@@ -208,7 +211,7 @@ namespace QuasaRo.Core.PdfEpsPlugin
 							var singleConversion = new BinaryHttpMediaContent {Name = tempPngMediaName, ContentType = "image/png", ContentSource = new FileStreamMediaContentSource(tempPngFile, 0, 0)};
 							return WebPConverter.ConvertContent(singleConversion, imageFormat, areaOfInterest, exportMetadataInfo);
 
-						case MediaFormatOutputTypes.Custom:
+						case MediaFormatOutputTypes.UserDefined:
 							throw imageFormat.CreateNotSupportedOutputTypeException();
 						default:
 							output = new FileInfo(PdfEpsExternalConverterClient.ConvertToImage(tempFile.FullName, outputType));

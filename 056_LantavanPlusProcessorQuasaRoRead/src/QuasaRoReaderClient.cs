@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Lantavan.Plus.Processor.QuasaRo.Reader.Common;
+using RestSharp;
 
 namespace Lantavan.Plus.Processor.QuasaRo.Reader.Client;
 

@@ -15,6 +15,14 @@ namespace QuasaRo.Stubs.SqlServer
         static bool Null(object o) => o == null || o is DBNull;
         static string Now(bool utc) => (utc ? DateTime.UtcNow : DateTime.Now).ToString(ValueConvert.DateFormat, Inv);
 
+        /// <summary>GETDATE()/GETUTCDATE() are datetime: 1/300 s ticks, which a client reads as whole milliseconds.</summary>
+        static string NowDateTime(bool utc)
+        {
+            var t = utc ? DateTime.UtcNow : DateTime.Now;
+            var ticks300 = Math.Round(t.TimeOfDay.TotalMilliseconds * 0.3);
+            return t.Date.AddMilliseconds((long)(ticks300 / 0.3 + 0.5)).ToString(ValueConvert.DateFormat, Inv);
+        }
+
         /// <summary>Object name as the database keeps it: brackets, database and dbo dropped, other schemas folded into the name.</summary>
         public static string ObjName(string s, HashSet<string> schemas)
         {
@@ -137,8 +145,10 @@ namespace QuasaRo.Stubs.SqlServer
 
         public static void Register(SqliteConnection c, Engine engine)
         {
-            c.CreateFunction("__getutcdate", () => Now(true), false);
-            c.CreateFunction("__getdate", () => Now(false), false);
+            c.CreateFunction("__getutcdate", () => NowDateTime(true), false);
+            c.CreateFunction("__getdate", () => NowDateTime(false), false);
+            c.CreateFunction("__sysutcdatetime", () => Now(true), false);
+            c.CreateFunction("__sysdatetime", () => Now(false), false);
             c.CreateFunction("__sysdatetimeoffset", () => DateTimeOffset.Now.ToString(ValueConvert.DateFormat + " zzz", Inv), false);
             c.CreateFunction("__newid", () => Guid.NewGuid().ToString("D").ToUpperInvariant(), false);
             c.CreateFunction<object, object, string>("__json_value", JsonValue, true);

@@ -298,7 +298,8 @@ namespace QuasaRo.Stubs.SqlServer
             switch (token)
             {
                 case 0x3A: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(raw, 0)).AddMinutes(BitConverter.ToUInt16(raw, 2));
-                case 0x3D: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(raw, 0)).AddTicks((long)Math.Round(BitConverter.ToUInt32(raw, 4) * (10000000.0 / 300)));
+                // 1/300 s ticks to whole milliseconds, as SqlClient's SqlDateTime does: a value read back compares equal
+                case 0x3D: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(raw, 0)).AddMilliseconds((long)(BitConverter.ToUInt32(raw, 4) / 0.3 + 0.5));
                 case 0x3B: return BitConverter.ToSingle(raw, 0);
                 case 0x3E: return BitConverter.ToDouble(raw, 0);
                 case 0x7A: return BitConverter.ToInt32(raw, 0) / 10000m;

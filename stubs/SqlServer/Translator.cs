@@ -22,7 +22,7 @@ namespace QuasaRo.Stubs.SqlServer
         static readonly Dictionary<string, string> Renames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             ["ISNULL"] = "ifnull", ["LEN"] = "__len", ["SUBSTRING"] = "substr", ["COUNT_BIG"] = "count", ["GETUTCDATE"] = "__getutcdate",
-            ["GETDATE"] = "__getdate", ["SYSDATETIME"] = "__getdate", ["SYSUTCDATETIME"] = "__getutcdate", ["NEWID"] = "__newid", ["NEWSEQUENTIALID"] = "__newid",
+            ["GETDATE"] = "__getdate", ["SYSDATETIME"] = "__sysdatetime", ["SYSUTCDATETIME"] = "__sysutcdatetime", ["NEWID"] = "__newid", ["NEWSEQUENTIALID"] = "__newid",
             ["JSON_VALUE"] = "__json_value", ["CHARINDEX"] = "__charindex", ["QUOTENAME"] = "__quotename", ["LEFT"] = "__left", ["RIGHT"] = "__right",
             ["DATALENGTH"] = "__datalength", ["YEAR"] = "__year", ["MONTH"] = "__month", ["DAY"] = "__day", ["CEILING"] = "__ceiling", ["FLOOR"] = "__floor",
             ["POWER"] = "__power", ["SPACE"] = "__space", ["REPLICATE"] = "__replicate", ["SERVERPROPERTY"] = "__serverproperty", ["ISJSON"] = "json_valid",

@@ -61,7 +61,7 @@ namespace QuasaRo.Core.YouTube.Storage
             }
 
             // Raw uploads are accepted only when their content type is a video type.
-            if (content is BinaryHttpMediaContent && content.ContentType.IsVideo())
+            if (content is BinaryHttpMediaContent && ContentTypeUtil.IsVideo(content.ContentType))
             {
                 return true;
             }
@@ -108,7 +108,7 @@ namespace QuasaRo.Core.YouTube.Storage
             // marker written after the file.
             string proleog = "--f93dcbA3\r\nContent-Type: application/atom+xml; charset=UTF-8\r\n\r\n" + infoXml + "\r\n--f93dcbA3\r\nContent-Type: video/*\r\nContent-Transfer-Encoding: binary\r\n\r\n";
 
-            WebRequest request = WebRequest.Create("https://uploads.gdata.youtube.com/feeds/api/users/default/uploads");
+            WebRequest request = WebRequest.Create(CoreConfigurationSection.Instance.AppSettings["YouTubeMediaStorage_UploadUrl"] ?? "https://uploads.gdata.youtube.com/feeds/api/users/default/uploads");
             request.Method = "POST";
             request.ContentType = "multipart/related; boundary=f93dcbA3";
             // Uses the token from GetAuthenticationToken; a new token is requested for every
@@ -127,7 +127,7 @@ namespace QuasaRo.Core.YouTube.Storage
                 {
                     // The file is streamed between the metadata part and the closing boundary, so
                     // the write order must not change.
-                    contentStream.CopyStream(requestStream);
+                    IOUtil.CopyStream(contentStream, requestStream);
                 }
                 propBytes = Encoding.UTF8.GetBytes("\r\n--f93dcbA3--");
                 requestStream.Write(propBytes, 0, propBytes.Length);
@@ -165,7 +165,7 @@ namespace QuasaRo.Core.YouTube.Storage
         {
             string username = CoreConfigurationSection.Instance.AppSettings["YouTubeMediaStorage_Username"];
             string password = CoreConfigurationSection.Instance.AppSettings["YouTubeMediaStorage_Password"];
-            WebRequest request = WebRequest.Create("https://www.google.com/accounts/ClientLogin");
+            WebRequest request = WebRequest.Create(CoreConfigurationSection.Instance.AppSettings["YouTubeMediaStorage_ClientLoginUrl"] ?? "https://www.google.com/accounts/ClientLogin");
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
 

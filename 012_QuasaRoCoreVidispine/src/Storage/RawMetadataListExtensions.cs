@@ -16,7 +16,7 @@ namespace QuasaRo.Core.Vidispine.Storage {
         /// Empty or null text adds nothing; text that does not parse throws instead of being
         /// skipped.
         /// </summary>
-        public static void AddIntegerMetadata(this IList<RawMetadata> list, VidispineConfig config, string value, string name, MetadataDefinitionTypes definitionType = MetadataDefinitionTypes.Media) {
+        public static void AddIntegerMetadata(this IList<RawMetadata> list, VidispineConfig config, string value, string name, MetadataDefinitionTypes definitionType = MetadataDefinitionTypes.System) {
 
             if (string.IsNullOrEmpty(value)) {
                 return;
@@ -33,12 +33,12 @@ namespace QuasaRo.Core.Vidispine.Storage {
         }
 
 
-        public static void AddIntegerMetadata(this IList<RawMetadata> list, int value, string name, MetadataDefinitionTypes definitionType = MetadataDefinitionTypes.Media) {
+        public static void AddIntegerMetadata(this IList<RawMetadata> list, int value, string name, MetadataDefinitionTypes definitionType = MetadataDefinitionTypes.System) {
             AddRawMetadata(list, value, name, MetadataTypes.Integer, definitionType);
         }
 
 
-        public static void AddDecimalMetadata(this IList<RawMetadata> list, VidispineConfig config, string value, string name, MetadataDefinitionTypes definitionType = MetadataDefinitionTypes.Media) {
+        public static void AddDecimalMetadata(this IList<RawMetadata> list, VidispineConfig config, string value, string name, MetadataDefinitionTypes definitionType = MetadataDefinitionTypes.System) {
 
             if (string.IsNullOrEmpty(value)) {
                 return;
@@ -55,7 +55,7 @@ namespace QuasaRo.Core.Vidispine.Storage {
         }
 
 
-        public static void AddStringMetadata(this IList<RawMetadata> list, string value, string name, MetadataDefinitionTypes definitionType = MetadataDefinitionTypes.Media) {
+        public static void AddStringMetadata(this IList<RawMetadata> list, string value, string name, MetadataDefinitionTypes definitionType = MetadataDefinitionTypes.System) {
             // Empty strings are dropped just like null ones, so no entry ever holds an empty
             // string.
             if (string.IsNullOrEmpty(value)) {

@@ -27,7 +27,10 @@ using QuasaRo.Core.Vidispine.Resources;
 using QuasaRo.Vidispine.Common;
 using QuasaRo.Vidispine.Common.Configuration;
 using QuasaRo.Vidispine.Common.Data;
-using VidispineException = QuasaRo.Vidispine.Common.VidispineException;
+using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
+using IMediaFormatService = QuasaRo.Core.Common.Services.IMediaFormatService;
+using IMediaVersionService = QuasaRo.Core.Common.Services.IMediaVersionService;
+using TimeSpan = System.TimeSpan;
 
 namespace QuasaRo.Core.Vidispine.Storage
 {
@@ -330,7 +333,7 @@ namespace QuasaRo.Core.Vidispine.Storage
             do
             {
                 jobResult = ApiHelper.Get<JobDocument>("job/" + result.JobId + ";type=PLACEHOLDER_IMPORT?metadata=true");
-                if (jobResult.JobState != JobState.FINISHED)
+                if (jobResult.JobState != JobState.Success)
                 {
                     var vidispineIdData = jobResult.Data.FirstOrDefault(data => data.Key == "itemId");
                     if (vidispineIdData != null)
@@ -350,13 +353,13 @@ namespace QuasaRo.Core.Vidispine.Storage
 
                         Log.Debug("No url retrieved, waiting a bit more.");
                     }
-                    if (jobResult.JobState == JobState.ABORTED)
+                    if (jobResult.JobState == JobState.Failed)
                     {
                         throw new VidispineStorageException("Could not extract the item Id from job " + jobResult.JobId + ")");
                     }
                     Thread.Sleep(1000);
                 }
-            } while (jobResult.JobState != JobState.FINISHED);
+            } while (jobResult.JobState != JobState.Success);
 
             throw new VidispineStorageException("Could not store Vidispine media (Status: " + jobResult.Status + ")");
         }
@@ -505,7 +508,7 @@ namespace QuasaRo.Core.Vidispine.Storage
                 }
 
                 using (IMediaContentSource externalContentSource =
-                    upload.Read(uploadContentId, content.MediaContentReferenceId))
+                    upload.Read(uploadContentId, content.MediaContentReferenceId, null, MediaContentRequestFormat.Stream))
                 {
                     var parameters = new NameValueCollection
                     {
@@ -706,7 +709,7 @@ namespace QuasaRo.Core.Vidispine.Storage
                 // The item id is only looked for while the job is unfinished. A job that is
                 // already FINISHED on the first poll therefore goes straight to the exception
                 // after the loop.
-                if (result.JobState != JobState.FINISHED)
+                if (result.JobState != JobState.Success)
                 {
                     var vidispineIdData = result.Data.FirstOrDefault(data => data.Key == "itemId");
                     if (vidispineIdData != null)
@@ -721,13 +724,13 @@ namespace QuasaRo.Core.Vidispine.Storage
 
                         return;
                     }
-                    if (result.JobState == JobState.ABORTED)
+                    if (result.JobState == JobState.Failed)
                     {
                         throw new VidispineStorageException("Could not extract the item Id from job " + result.JobId + ")");
                     }
                     Thread.Sleep(pollTime);
                 }
-            } while (result.JobState != JobState.FINISHED);
+            } while (result.JobState != JobState.Success);
 
             throw new VidispineStorageException("Could not store Vidispine media (Status: " + result.Status + ")");
         }
@@ -813,7 +816,7 @@ namespace QuasaRo.Core.Vidispine.Storage
                     if (audio != null)
                     {
                         metaDataItems.AddIntegerMetadata((int) audio.Bitrate, "audioBitrate",
-                            MetadataDefinitionTypes.ReadOnlyTextAreaFieldDefinition);
+                            MetadataDefinitionTypes.System);
                     }
 
                     var video = shape.VideoComponent.First();
@@ -822,7 +825,7 @@ namespace QuasaRo.Core.Vidispine.Storage
                         imageWidth = video.Resolution.Width;
                         imageHeight = (uint) video.Resolution.Height;
                         metaDataItems.AddIntegerMetadata((int) video.Bitrate, "videoBitrate",
-                            MetadataDefinitionTypes.ReadOnlyTextAreaFieldDefinition);
+                            MetadataDefinitionTypes.System);
 
                         var rotation = video.Metadata?.FirstOrDefault(m => m.Key == "rotate");
                         if (rotation != null)
@@ -842,13 +845,13 @@ namespace QuasaRo.Core.Vidispine.Storage
                             // If the rotate value is not a number, TryParse leaves 0, and that 0
                             // is what gets stored.
                             metaDataItems.AddIntegerMetadata(rotationProp, "rotate",
-                                MetadataDefinitionTypes.ReadOnlyTextAreaFieldDefinition);
+                                MetadataDefinitionTypes.System);
 
                         }
                         metaDataItems.AddIntegerMetadata((int) imageWidth, "ImageWidth",
-                            MetadataDefinitionTypes.RelatedMediaFormat);
+                            MetadataDefinitionTypes.System);
                         metaDataItems.AddIntegerMetadata((int) imageHeight, "ImageHeight",
-                            MetadataDefinitionTypes.RelatedMediaFormat);
+                            MetadataDefinitionTypes.System);
                     }
                 }
             }
@@ -878,19 +881,19 @@ namespace QuasaRo.Core.Vidispine.Storage
                                     if (imageWidth == 0)
                                     {
                                         metaDataItems.AddIntegerMetadata(ApiHelper.Config, value.StringValue, "ImageWidth",
-                                            MetadataDefinitionTypes.RelatedMediaFormat);
+                                            MetadataDefinitionTypes.System);
                                     }
                                     break;
                                 case "originalHeight":
                                     if (imageHeight == 0)
                                     {
                                         metaDataItems.AddIntegerMetadata(ApiHelper.Config, value.StringValue, "ImageHeight",
-                                            MetadataDefinitionTypes.RelatedMediaFormat);
+                                            MetadataDefinitionTypes.System);
                                     }
                                     break;
                                 case "durationSeconds":
                                     metaDataItems.AddDecimalMetadata(ApiHelper.Config, value.StringValue, "Duration",
-                                        MetadataDefinitionTypes.RelatedMediaFormat);
+                                        MetadataDefinitionTypes.System);
                                     break;
                                 case "originalFormat":
                                 case "itemId":
@@ -899,7 +902,7 @@ namespace QuasaRo.Core.Vidispine.Storage
                                 case "mediaType":
                                 case "durationTimeCode":
                                     metaDataItems.AddStringMetadata(value.StringValue, field.Name,
-                                        MetadataDefinitionTypes.ReadOnlyTextAreaFieldDefinition);
+                                        MetadataDefinitionTypes.System);
                                     break;
                             }
                         }

@@ -1,3 +1,4 @@
+using JsonConverter = QuasaRo.Common.Serialization.JsonConverter;
 using QuasaRo.Abstractions;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Data;

@@ -1,3 +1,5 @@
+using QuasaRo.Core.Common.Data;
+using JsonConverter = QuasaRo.Common.Serialization.JsonConverter;
 using QuasaRo.Abstractions;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Data;
@@ -212,7 +214,7 @@ namespace QuasaRo.Core.Service.Jobs
                     var mediaVersion = versionRepository.Get(versionId, true);
                     // A lifted comparison with a null version is false, so a missing version falls
                     // through to the deletion check below.
-                    if (mediaVersion?.State < MediaStateCode.Enriched)
+                    if (mediaVersion != null && (mediaVersion.State & MediaItemStates.AnalyzedAndStored) != MediaItemStates.AnalyzedAndStored)
                     {
                         continue;
                     }
@@ -225,7 +227,7 @@ namespace QuasaRo.Core.Service.Jobs
 
                     // The 400-wide indexed rendition is what is sent to the service, so size and
                     // format checks apply to it rather than to the original.
-                    var mcr = mediaContentService.GetOrCreateMediaVersionContentReference(versionId, FormatWidth400.Id, null);
+                    var mcr = mediaContentService.GetOrCreateMediaVersionContentReference(versionId, FormatWidth400.Id, (CorePublishInfo)null);
                     if (mcr.Deleted || mcr.MediaVersion?.Deleted == true)
                     {
                         continue;
@@ -262,7 +264,7 @@ namespace QuasaRo.Core.Service.Jobs
 
                     Log.Debug($"Retrieved Uri with Sas token for version {versionId}");
 
-                    var areaOfInterest = CognitiveService.RetrieveAreaOfInterest(media.RedirectUrl);
+                    var areaOfInterest = QuasaRo.Core.CognitiveService.Azure.CognitiveService.RetrieveAreaOfInterest(media.RedirectUrl);
                     var metadata = Metadata.CreateInstance(_areaOfInterestMetadataDefinition);
                     metadata.Value = JsonConvert.SerializeObject(areaOfInterest);
                     var dbMetadata = DbMetadata.CreateMetadataInstance(metadata);
@@ -347,7 +349,7 @@ namespace QuasaRo.Core.Service.Jobs
             // Queue index request is done each time because the Event can be different.
             var searchService = IVObjectFactory.GetInstance<ISearchService>();
             // Called even with an empty list.
-            searchService.QueueIndexAssets(currentVersionLastProcessed, MediaItemUpdateEvent.AoiCalculated);
+            searchService.QueueIndexAssets(currentVersionLastProcessed, 10);
 
             return versionsMediaIdDictionary.Count;
         }

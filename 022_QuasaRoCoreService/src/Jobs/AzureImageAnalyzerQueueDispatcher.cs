@@ -83,7 +83,7 @@ namespace QuasaRo.Core.Service.Jobs
                 IMediaFormatService mediaFormatService = IVObjectFactory.GetInstance<IMediaFormatService>();
                 var thumbnailFormat = new ThumbnailFormat();
                 thumbnailFormat.MediaFormatOutputType = MediaFormatOutputTypes.Png;
-                thumbnailFormat.Effects.Add(new ResizeEffect(400, 0, ResizeMode.Fit));
+                thumbnailFormat.Effects.Add(new ResizeEffect(400, 0, ResizeMode.ScaleToFit));
                 var searchFormat = thumbnailFormat;
                 var query = new MediaFormatQuery{Filter = new MediaFormatFilter{Format = searchFormat}};
                 _formatWidth400Png = mediaFormatService.Find(query).FirstOrDefault();
@@ -196,14 +196,14 @@ namespace QuasaRo.Core.Service.Jobs
                     }
 
                     var contentReference = mediaContentService.GetOrCreateMediaVersionContentReference(
-                        versionId, FormatWidth400.Id, null);
+                        versionId, FormatWidth400.Id, (CorePublishInfo)null);
 
                     // The JPEG rendition is preferred; when its content type is not one the
                     // service accepts, the PNG rendition of the same width is used instead.
                     if (!VerifyImageFormat(contentReference.Media as Image))
                     {
                         contentReference = mediaContentService.GetOrCreateMediaVersionContentReference(
-                            versionId, FormatWidth400Png.Id, null);
+                            versionId, FormatWidth400Png.Id, (CorePublishInfo)null);
                     }
 
                     // A deleted rendition or version is skipped silently, without analysis or
@@ -242,7 +242,7 @@ namespace QuasaRo.Core.Service.Jobs
                     // Get image description from Azure, an existing metadata may have missing info
                     if (metadata == null || string.IsNullOrEmpty(metadata.Value as string))
                     {
-                        result = CognitiveService.AnalyzeImage(content.RedirectUrl);
+                        result = QuasaRo.Core.CognitiveService.Azure.CognitiveService.AnalyzeImage(content.RedirectUrl);
                     }
                     else
                     {
@@ -426,7 +426,7 @@ namespace QuasaRo.Core.Service.Jobs
                 }
             }
 
-            IVObjectFactory.GetInstance<ISearchService>().QueueIndexAssets(currentAssetVersionIds, IndexingOperation.IndexTranslatedContent);
+            IVObjectFactory.GetInstance<ISearchService>().QueueIndexAssets(currentAssetVersionIds, 10);
 
             // Counts saved versions, including those not reindexed.
             return assetVersionIds.Count;

@@ -150,7 +150,7 @@ namespace QuasaRo.Core.Service.Jobs
             var uploadIds = new List<UploadContentId>();
             
             // Find files that are still "Uploading"
-            var request = new FindByStateRequest {State = MediaItemStates.Destroyed, Value = MediaItemStates.Uploading};
+            var request = new FindByStateRequest {State = MediaItemStates.OriginalContentStored, Value = MediaItemStates.CreatedInCore};
             var waitingForDeletion = _mediaVersionRepository.FindByState(request);
             if (waitingForDeletion != null && waitingForDeletion.Count > 0)
             {

@@ -94,7 +94,7 @@ namespace QuasaRo.Core.Service.Jobs
             var emailSender = QuasaRoHostUtil.Services.GetRequiredService<IEmailService>();
             var message = new EmailMessage
                     {
-                        To = new EmailAddress(recipientEmail),
+                        To = new EmailAddress(recipientEmail, null),
                         Subject = Resources.ConsentReportJob_MailSubject,
                         Template = new SendGridTemplate //Should perhaps not be linked to SendGridTemplate
                         {

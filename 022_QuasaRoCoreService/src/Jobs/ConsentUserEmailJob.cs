@@ -91,7 +91,7 @@ namespace QuasaRo.Core.Service.Jobs
 
                         if (timeLeft > TimeSpan.Zero)
                         {
-                            string message = $"Sending email to consent user {user.Id} using email address {user.Email} has failed {info.NoOfEmailErrors} times. Will try again in  {timeLeft.Format()}";
+                            string message = $"Sending email to consent user {user.Id} using email address {user.Email} has failed {info.NoOfEmailErrors} times. Will try again in  {TimeSpanUtil.Format(timeLeft)}";
                             Log.Warn(message);
                             return new SendResponse { Success = false, Message = message };
                         }
@@ -101,7 +101,7 @@ namespace QuasaRo.Core.Service.Jobs
 
             // The email helper runs inside a private OWIN context, so the operation context set
             // below applies only to this send.
-            using (Context<SimpleOwinContext> owinContext = new Context<SimpleOwinContext>(new SimpleOwinContext()))
+            using (QuasaRo.Core.Lib.Context<SimpleOwinContext> owinContext = new QuasaRo.Core.Lib.Context<SimpleOwinContext>(new SimpleOwinContext()))
             {
                 OwinContextObject.Set(new RequestOperationContext { ClientIp = "127.0.0.1", Username = "ConsentUserEmailJob", Description = "Send consent user " + (isReminder ? "reminder" : "invite") + " email" });
                 IEmailService emailService = QuasaRoHostUtil.Services.GetRequiredService<IEmailService>();
@@ -130,7 +130,7 @@ namespace QuasaRo.Core.Service.Jobs
                 return;
             }
 
-            IList<DbConsentUser> list = _consentUserRepository.GetByState(ConsentStatus.Pending);
+            IList<DbConsentUser> list = _consentUserRepository.GetByState(ConsentStatus.NotSet);
 
             // The minimum of one hour keeps the cutoff in the past even when reminders are turned
             // off. Reminder sends then refuse on their own settings check.

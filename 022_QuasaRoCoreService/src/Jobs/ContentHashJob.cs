@@ -98,7 +98,7 @@ namespace QuasaRo.Core.Service.Jobs
                         // not retried in this run.
                         lastMediaItemId = item.MediaItemId;
 
-                        DbMediaContentReference original = mediaContentRepository.GetMediaContentReference(item.Id, mediaFormatService.OriginalFormat.Id);
+                        DbMediaContentReference original = mediaContentRepository.GetMediaContentReferenceRaw(item.Id, mediaFormatService.OriginalFormat.Id);
 
                         if (original == null)
                         {

@@ -25,11 +25,11 @@ namespace QuasaRo.Core.Service.Jobs
         {
             switch (queuedOperation.Operation)
             {
-                case QueuedOperations.EnsureAssetConversion:
+                case QueuedOperations.EnsureAssetConversions:
                     var argument = JsonConverter.Default.Deserialize<EnsureAssetConversionArgument>(queuedOperation.Argument);
                     IVObjectFactory.GetInstance<IInnerMediaContentService>().EnsureIndexedFormatsAreConverted(argument.Assets, cancellationToken);
                     return true;
-                case QueuedOperations.EnsureAllAssetConversion:
+                case QueuedOperations.EnsureAllAssetConversions:
                     EnsureAssetConversionArgument a = JsonConverter.Default.Deserialize<EnsureAssetConversionArgument>(queuedOperation.Argument);
                     // A size of 1 means each call stops after one item has actually been
                     // converted, which keeps every queue pass short.
@@ -87,7 +87,7 @@ namespace QuasaRo.Core.Service.Jobs
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 //Skip deleted entries and non approved entries
-                if ((item.MediaVersion.State & (State.Approved | State.Deleted)) != State.Approved)
+                if (item.MediaVersion.Deleted || (item.MediaVersion.State & MediaItemStates.MetadataOrganized) != MediaItemStates.MetadataOrganized)
                     continue;
 
                 Log.Debug($"Checking item {item.MediaItemId}");
@@ -143,7 +143,7 @@ namespace QuasaRo.Core.Service.Jobs
         {
             IQueuedOperationRepository repo = IVObjectFactory.GetInstance<IQueuedOperationRepository>();
             EnsureAssetConversionArgument arg = new EnsureAssetConversionArgument { Assets = mediaItemId };
-            repo.Create(QueuedOperations.EnsureAssetConversion, arg, delayed: delayed);
+            repo.Create(QueuedOperations.EnsureAssetConversions, arg, delayed: delayed);
             IVObjectFactory.GetInstance<IScheduledJobEngine>().TriggerJob("ProcessQueuedOperationsJob");
         }
 
@@ -152,7 +152,7 @@ namespace QuasaRo.Core.Service.Jobs
             IQueuedOperationRepository repo = IVObjectFactory.GetInstance<IQueuedOperationRepository>();
             // The default StartId of 0 starts the full sweep from the lowest id.
             EnsureAssetConversionArgument arg = new EnsureAssetConversionArgument();
-            repo.Create(QueuedOperations.EnsureAllAssetConversion, arg);
+            repo.Create(QueuedOperations.EnsureAllAssetConversions, arg);
             IVObjectFactory.GetInstance<IScheduledJobEngine>().TriggerJob("ProcessQueuedOperationsJob");
         }
     }

@@ -123,7 +123,7 @@ namespace QuasaRo.Core.Service.Jobs
                 bool canDelete = true;
                 var query = new FindDbMediaItemQuery()
                 {
-                    VersionFilter = VersionFilter.AllVersions,
+                    VersionFilter = VersionFilter.All,
                     MediaItemId = new int[] { itemId },
                 };
                 IList<DbMediaItem> items = mediaItemRepo.Find(query);

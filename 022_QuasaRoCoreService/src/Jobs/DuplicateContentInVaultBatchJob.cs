@@ -30,7 +30,7 @@ namespace QuasaRo.Core.Service.Jobs
       {
          PerformanceTrace trace = new PerformanceTrace();
          logger.UpdateProgress(0, "Initiating job");
-         IVaultService vaultService = IVObjectFactory.GetInstance<IVaultService>();
+         QuasaRo.Core.Common.Services.IVaultService vaultService = IVObjectFactory.GetInstance<QuasaRo.Core.Common.Services.IVaultService>();
          VaultStatisticsQuery statsQuery = new VaultStatisticsQuery();
          statsQuery.Filter.Id = Configuration.VaultId;
          VaultStatistics stats = vaultService.FindStatistics(statsQuery).FirstOrDefault();
@@ -78,11 +78,11 @@ namespace QuasaRo.Core.Service.Jobs
             // Descending id order with a fixed skip keeps paging on the same items. Copies added
             // during the run get higher ids, but they only shift the page if the count read at the
             // start is stale.
-            query.Filter.SortOrder = MediaItemSortOrders.DESCIdOrder;
+            query.Filter.SortOrder = MediaItemSortOrders.MediaItemIdDescending;
             query.Filter.Take = numFetched;
             query.Filter.Skip = offsetToUse;
             query.Populate.MediaFormats.Add(new OriginalFormat());
-            query.Populate.Metadata.Add(new MetadataQuery() { Filter = { MetadataDefinitionType = MetadataDefinitionTypes.VaultSpecific } });
+            query.Populate.Metadata.Add(new MetadataQuery() { Filter = { MetadataDefinitionType = MetadataDefinitionTypes.Custom } });
             List<MediaItem> mediaItems;
             using (var measurement = trace.Measure("QueryAssets"))
             {
@@ -103,7 +103,7 @@ namespace QuasaRo.Core.Service.Jobs
             }
 
             var innerContentService = IVObjectFactory.GetInstance<IInnerMediaContentService>();
-            var originalFormat = IVObjectFactory.GetInstance<IMediaFormatService>().OriginalFormat;
+            var originalFormat = IVObjectFactory.GetInstance<QuasaRo.Core.Common.Services.IMediaFormatService>().OriginalFormat;
             var mcRepo = IVObjectFactory.GetInstance<IMediaContentRepository>();
             var uploadService = IVObjectFactory.GetInstance<QuasaRo.Common.Services.IUploadService>();
             foreach (var mi in mediaItems)
@@ -114,7 +114,7 @@ namespace QuasaRo.Core.Service.Jobs
                DbMediaContentReference dbMediaContentReference;
                using (var measurement = trace.Measure("GetMediaContentReference"))
                {
-                  dbMediaContentReference = mcRepo.GetMediaContentReference(mi.CurrentVersionId, originalFormat.Id);
+                  dbMediaContentReference = mcRepo.GetMediaContentReferenceRaw(mi.CurrentVersionId, originalFormat.Id);
                }
                BinaryHttpMediaContent origContent;
                using (var measurement = trace.Measure("GetMediaContent"))
@@ -158,7 +158,7 @@ namespace QuasaRo.Core.Service.Jobs
                   newMediaItem.Metadata = new List<QuasaRo.Common.Data.Metadata>(mi.Metadata);
                   using (var measurement = trace.Measure("Save"))
                   {
-                     innerMediaService.Save(new List<QuasaRo.Common.Data.MediaItem> { newMediaItem }, MediaServiceSaveOptions.MetadataOnly | MediaServiceSaveOptions.MustBeRoot);
+                     innerMediaService.Save(new List<QuasaRo.Common.Data.MediaItem> { newMediaItem }, MediaServiceSaveOptions.Metadata | MediaServiceSaveOptions.MustBeRoot);
                   }
                }
                remaining--;

@@ -1,13 +1,10 @@
-using QuasaRo.Common.Device;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.CognitiveService.Azure;
-using QuasaRo.Core.CognitiveService.Azure.Entities;
 using QuasaRo.Core.DataAccess.Repositories;
-using QuasaRo.Core.QueueDispatchers;
 using ICancellationToken = QuasaRo.Abstractions.ICancellationToken;
 
 namespace QuasaRo.Core.Service.Jobs

@@ -120,7 +120,7 @@ namespace QuasaRo.Core.Service.Jobs
                 var query = new FindDbMediaItemQuery
                 {
                     VaultsToSearch = config.ScanAssetsInTargetVaultOnly ? new int[] { config.TargetVaultId } : VaultIds,
-                    VersionFilter = QuasaRo.Common.Data.Query.VersionFilter.LatestVersionWithinVault,
+                    VersionFilter = QuasaRo.Common.Data.Query.VersionFilter.Current,
                     SearchString = blobItem.Name,
                 };
                 dbMediaItems = MediaItemRepository.Find(query);
@@ -146,7 +146,7 @@ namespace QuasaRo.Core.Service.Jobs
 
                     newVersion = MediaContentService.StoreContentAsNewVersion(uploadContentId.ToString(), blobItem.Name, null, matchedDbMediaItemId.Value);
                     // The stored version is read back from the repository to get its content hash.
-                    var dbVersion = MediaVersionRepository.Get(newVersion.Id) ?? throw new ApplicationException("");
+                    var dbVersion = MediaVersionRepository.Get(newVersion.Id, false) ?? throw new ApplicationException("");
                     newVersionId = newVersion.Id;
                     // If an existing version with this name has the same content hash, the new
                     // version is dropped and that existing version is used instead.
@@ -216,12 +216,12 @@ namespace QuasaRo.Core.Service.Jobs
                 }
                 if (config.AllowDuplicateAssets || !skipImport)
                 {
-                    MediaService.Save(new[] { asset }, MediaServiceSaveOptions.MetadataOnly);
+                    MediaService.Save(new[] { asset }, MediaServiceSaveOptions.Metadata);
                     Log.Info($"Stored {blobName} in vault {config.TargetVaultId} as media item {asset.Id}");
                 }
                 else
                 {
-                    MediaItemRepository.DeleteItems(new[] { asset.Id });
+                    MediaItemRepository.DeleteItems(new[] { asset.Id }, false);
                 }
 
                 return asset;

@@ -42,7 +42,7 @@ namespace QuasaRo.Core.Service.Jobs {
     }
 
     public class MigrateVidispineVideoToAzureMediaBatchJob : BatchJob<MigrateVidispineVideoToAzureMediaBatchJobConfiguration> {
-        readonly IMediaVersionService _mediaVersionService = IVObjectFactory.GetInstance<IMediaVersionService>();
+        readonly QuasaRo.Common.Services.IMediaVersionService _mediaVersionService = IVObjectFactory.GetInstance<QuasaRo.Common.Services.IMediaVersionService>();
         readonly IInnerMediaContentService _mediaContentService = IVObjectFactory.GetInstance<IInnerMediaContentService>();
 
         readonly IUploadService _uploadService = IVObjectFactory.GetInstance<IUploadService>();

@@ -84,7 +84,7 @@ namespace QuasaRo.Core.Service.Jobs
                 }
 
                 // Frequent media operations are left out of the debug log to keep it small.
-                if (queuedOperation.Operation != QueuedOperationEnum.MediaCreated && queuedOperation.Operation != QueuedOperationEnum.MediaThumbnailUpdated && queuedOperation.Operation != QueuedOperationEnum.MediaLowThumbnailUpdated)
+                if (queuedOperation.Operation != QuasaRo.Common.Data.QueuedOperations.Assets && queuedOperation.Operation != QuasaRo.Common.Data.QueuedOperations.EnsureAssetConversions && queuedOperation.Operation != QuasaRo.Common.Data.QueuedOperations.PreCreateThumb)
                 {
                     Log.Debug($"Processing queued operation {queuedOperation.Id} {queuedOperation.Operation} {queuedOperation.Argument}");
                 }

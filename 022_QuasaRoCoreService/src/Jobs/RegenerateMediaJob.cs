@@ -124,7 +124,7 @@ namespace QuasaRo.Core.Service.Jobs
         {
             Log.Debug($"Trying to regenerate media for {dbMcr.MediaContentReferenceId}/{dbMcr.Name}, version {dbMcr.VersionId}");
 
-            var mediaContentReference = _mediaContentRepository.GetMediaContentReference(dbMcr.VersionId, _originalFormatId);
+            var mediaContentReference = _mediaContentRepository.GetMediaContentReferenceRaw(dbMcr.VersionId, _originalFormatId);
             if (mediaContentReference == null)
             {
                 Log.Warn($"Original Content not found FormatId:{_originalFormatId}");

@@ -4,7 +4,7 @@ using System.Linq;
 using QuasaRo.Abstractions;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib.StructureMap;
-using QuasaRo.Core.Common.Jobs;
+using QuasaRo.Core.Jobs;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.Common.Storage;
 using QuasaRo.Core.DataAccess.Repositories;

@@ -1,6 +1,5 @@
 using QuasaRo.Abstractions;
 using QuasaRo.Common.Data;
-using QuasaRo.Common.Lib.Serialization;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Serialization;
 using QuasaRo.Core.Common.DbEntities;
@@ -34,15 +33,14 @@ namespace QuasaRo.Core.Service.Jobs
 
             switch (queuedOperation.Operation)
             {
-                case QueuedOperations.IndexAssets:
+                case QueuedOperations.Assets:
                     var indexAssetArgument = JsonConverter.Default.Deserialize<IndexAssetArgument>(queuedOperation.Argument);
                     Log.Debug($"Indexing {(indexAssetArgument.Assets.Length == 1 ? $" asset {indexAssetArgument.Assets[0]}" : $"{indexAssetArgument.Assets.Length} assets")}");
                     SearchService.IndexAssets(indexAssetArgument.Assets);
                     return true;
 
-                case QueuedOperations.RemoveAssets:
                 // For both remove operations the ids in Assets are treated as vault ids.
-                case QueuedOperations.RemoveVaultAssets:
+                case QueuedOperations.RemoveAssetsInVault:
                     var removeAssetArgument = JsonConverter.Default.Deserialize<IndexAssetArgument>(queuedOperation.Argument);
                     foreach (var vaultId in removeAssetArgument.Assets)
                     {
@@ -52,7 +50,7 @@ namespace QuasaRo.Core.Service.Jobs
 
                     return true;
 
-                case QueuedOperations.ReindexCategoryAssets:
+                case QueuedOperations.ReindexAssetsByCategory:
                     var categoryReindexArgument = JsonConverter.Default.Deserialize<IndexAssetArgument>(queuedOperation.Argument);
                     foreach (var categoryId in categoryReindexArgument.Assets)
                     {
@@ -62,7 +60,7 @@ namespace QuasaRo.Core.Service.Jobs
 
                     return true;
 
-                case QueuedOperations.ReindexCollectionAssets:
+                case QueuedOperations.ReindexAssetsByCollection:
                     var collectionReindexArgument = JsonConverter.Default.Deserialize<IndexAssetArgument>(queuedOperation.Argument);
                     foreach (var collectionId in collectionReindexArgument.Assets)
                     {
@@ -72,8 +70,7 @@ namespace QuasaRo.Core.Service.Jobs
 
                     return true;
 
-                case QueuedOperations.StartCompleteReindex:
-                case QueuedOperations.CompleteReindex:
+                case QueuedOperations.AllAssets:
                     var indexStatusArgument = new IndexAssetArgument();
                     // An empty argument starts a fresh reindex with default values.
                     if (!string.IsNullOrWhiteSpace(queuedOperation.Argument))
@@ -84,7 +81,7 @@ namespace QuasaRo.Core.Service.Jobs
                     if(indexStatusArgument.IndexInfo == null)
                     {
                         // Without index info the target is a media index built from IndexId.
-                        indexStatusArgument.IndexInfo = new Common.Data.SearchIndexInfo(indexStatusArgument.IndexId, Vidispine.IndexKind.media, null);
+                        indexStatusArgument.IndexInfo = new Common.Data.SearchIndexInfo(indexStatusArgument.IndexId, 0, null);
                     }
 
                     var status = _dbApplicationSettingsHelper.SearchIndexStatus;

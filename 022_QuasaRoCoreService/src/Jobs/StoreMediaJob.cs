@@ -189,8 +189,8 @@ namespace QuasaRo.Core.Service.Jobs
                 {
                     var dbMediaVersions = _mediaVersionRepository.FindByState(new FindByStateRequest
                     {
-                        State = MediaItemStates.Stored,
-                        Value = MediaItemStates.None,
+                        State = MediaItemStates.OriginalContentStored,
+                        Value = MediaItemStates.CreatedInCore,
                     });
 
                     var added = 0;
@@ -234,7 +234,7 @@ namespace QuasaRo.Core.Service.Jobs
                 try
                 {
                     var logicalOriginalFormat = _applicationInstanceCache.OriginalFormat;
-                    var reference = _mediaContentRepository.GetMediaContentReference(mediaVersion.Id, logicalOriginalFormat.Id);
+                    var reference = _mediaContentRepository.GetMediaContentReferenceRaw(mediaVersion.Id, logicalOriginalFormat.Id);
                     if (reference == null)
                     {
                         Log.Debug($"Original media content reference for version {mediaVersion.Id} (format {logicalOriginalFormat.Id} was not found. Can it be marked for delete");
@@ -260,7 +260,7 @@ namespace QuasaRo.Core.Service.Jobs
                             throw;
                         }
 
-                        _mediaVersionService.AddState(reference.VersionId, MediaItemStates.Stored);
+                        _mediaVersionService.AddState(reference.VersionId, MediaItemStates.OriginalContentStored);
                         continue;
                     }
                     var uploads = IVObjectFactory.GetInstance<IUpload>();
@@ -432,7 +432,7 @@ namespace QuasaRo.Core.Service.Jobs
                     // here.
                     if (!BitUtil.IsSet((int)storageUploadHandleType, (int)StorageUploadHandleTypes.VersionHasStorage))
                     {
-                        _mediaVersionService.AddState(mediaVersionTest.Id, MediaItemStates.Stored);
+                        _mediaVersionService.AddState(mediaVersionTest.Id, MediaItemStates.OriginalContentStored);
                     }
 
                     try

@@ -2,7 +2,6 @@ using QuasaRo.Abstractions;
 using QuasaRo.Common.Lib.Data;
 using QuasaRo.Common.Lib.Reflection;
 using QuasaRo.Common.Lib.StructureMap;
-using QuasaRo.Common.ScheduledJob;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Scheduler;
 using QuasaRo.Core.DataAccess;

@@ -26,14 +26,14 @@ namespace QuasaRo.Core.Service.Util
 				case MetadataTypes.DateTime:
 					if (!metadata.DateValue.HasValue) return;
 					break;
-				case MetadataTypes.Double:
+				case MetadataTypes.Decimal:
 					if (!metadata.DoubleValue.HasValue) return;
 					break;
 				case MetadataTypes.Integer:
 					if (metadata.IntegerValue.GetValueOrDefault() == 0) return;
 					break;
-				case MetadataTypes.TextListMultiple:
-				case MetadataTypes.TextListSingle:
+				case MetadataTypes.LongString:
+				case MetadataTypes.String:
 					if (string.IsNullOrWhiteSpace(metadata.Value)) return;
 					break;
 			}

@@ -53,9 +53,9 @@ namespace QuasaRo.Core.Service.Util
 
             var fileInfo = new FileInfo(Path.Combine(tempDir.FullName, ArchivePrefix + archiveKey + ArchiveExtension));
 
-            IMediaContentService contentService = serviceFactory.GetService<IMediaContentService>();
+            QuasaRo.Core.Common.Services.IMediaContentService contentService = serviceFactory.GetService<QuasaRo.Core.Common.Services.IMediaContentService>();
 
-            List<BinaryMediaContentBase> contentsToRelease = new List<BinaryMediaContentBase>();
+            List<BinaryHttpMediaContent> contentsToRelease = new List<BinaryHttpMediaContent>();
             // The archive is written to disk only by Save below, so every entry stream must stay
             // open until then; contents are collected here and disposed only after saving.
             using (ZipFile zipFile = new ZipFile(fileInfo.FullName))
@@ -65,7 +65,7 @@ namespace QuasaRo.Core.Service.Util
                     // This overwrites the format on the caller's reference objects, so the list
                     // comes back changed to mediaFormatId.
                     contentReference.MediaFormatId = mediaFormatId;
-                    var mediaContent = contentService.GetMediaContent(contentReference, 0L, 0L) as BinaryMediaContentBase;
+                    var mediaContent = contentService.GetMediaContent(contentReference, MediaContentRequestParameters.LocalStream) as BinaryHttpMediaContent;
                     // References whose content is missing or not binary are left out of the
                     // archive without notice, so an empty list still gives a valid, empty archive.
                     if (mediaContent != null)
@@ -74,9 +74,9 @@ namespace QuasaRo.Core.Service.Util
 
                         // The media item Id prefix keeps entry names apart when two items share a
                         // name; a repeated name within one archive would still make AddEntry fail.
-                        string fileName = IVStringUtil.MakeValidFileName(string.Format("{0}_{1}", mediaContent.MediaItemId, mediaContent.Name));
+                        string fileName = IVStringUtil.MakeValidFileName(string.Format("{0}_{1}", contentReference.MediaVersion?.MediaItemId ?? contentReference.VersionId, mediaContent.Name));
 
-                        zipFile.AddEntry(fileName, mediaContent.OpenStream());
+                        zipFile.AddEntry(fileName, mediaContent.ContentSource.GetStream());
                     }
                 }
 

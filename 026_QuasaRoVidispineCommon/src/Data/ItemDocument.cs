@@ -1,6 +1,5 @@
 using QuasaRo.Common;
 using QuasaRo.Common.Lib;
-using QuasaRo.Common.Lib.UI.Data.Controls;
 using QuasaRo.Core.Common.Logging;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using QuasaRo.Common.Lib.UI.Data.Controls;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 

@@ -1,6 +1,7 @@
 using System;
 using Newtonsoft.Json;
 using QuasaRo.Common.Serialization;
+using JsonConverter = QuasaRo.Common.Serialization.JsonConverter;
 
 namespace QuasaRo.Vidispine.Common.Data
 {

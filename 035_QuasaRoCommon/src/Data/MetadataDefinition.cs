@@ -25,6 +25,11 @@ namespace QuasaRo.Common.Data
 
         public string SymbolKey { get; set; }
 
+        public bool HasSymbolKey()
+        {
+            return !string.IsNullOrWhiteSpace(SymbolKey);
+        }
+
         /// <summary>
         /// Definitions whose values are copied into this one, by priority. Filled only when the
         /// query asks for it.

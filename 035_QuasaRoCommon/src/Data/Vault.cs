@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using QuasaRo.Common.Security;
 
 namespace QuasaRo.Common.Data
 {
@@ -59,7 +60,7 @@ namespace QuasaRo.Common.Data
     /// The role a claim (user, group, ...) has in a vault.
     /// </summary>
     [Serializable]
-    public class VaultAccess
+    public class VaultAccess : IClaimDescriptor
     {
         public string ClaimType { get; set; }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 
 namespace QuasaRo.Common.Lib
@@ -107,6 +108,20 @@ namespace QuasaRo.Common.Lib
                 return false;
             var text = value.Trim();
             return text.StartsWith("{") && text.EndsWith("}");
+        }
+
+        /// <summary>
+        /// The numbers of a list such as "1, 2,3"; empty entries are skipped, so null or blank
+        /// gives an empty array. A part that is no number throws FormatException.
+        /// </summary>
+        public static int[] ToIntArray(this string value, char separator)
+        {
+            if (value == null)
+                return new int[0];
+            return value.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries)
+                .Where(part => !string.IsNullOrWhiteSpace(part))
+                .Select(part => int.Parse(part.Trim(), CultureInfo.InvariantCulture))
+                .ToArray();
         }
     }
 }

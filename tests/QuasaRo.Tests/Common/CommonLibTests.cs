@@ -115,6 +115,9 @@ namespace QuasaRo.Tests.Common
             Assert.Null(StringUtil.ParseDecimal(" ", true));
             Assert.True(BitUtil.IsSet(7, 3));
             Assert.Equal(4, BitUtil.Set(7, 3, false));
+            Assert.Equal(new[] { 1, 22, 3 }, "1, 22,,3".ToIntArray(','));
+            Assert.Empty(((string)null).ToIntArray(','));
+            Assert.Throws<FormatException>(() => "1,x".ToIntArray(','));
         }
 
         [Fact]

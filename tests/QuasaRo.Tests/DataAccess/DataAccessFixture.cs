@@ -30,8 +30,22 @@ namespace QuasaRo.Tests.DataAccess
 
         public bool Updated { get; }
 
+        static bool _efConfigured;
+
+        /// <summary>One EF configuration per process: the data access's own, set before any context is used.</summary>
+        public static void UseCoreEfConfiguration()
+        {
+            lock (typeof(DataAccessFixture))
+            {
+                if (_efConfigured) return;
+                System.Data.Entity.DbConfiguration.SetConfiguration(new QuasaRo.Core.DataAccess.IVConfiguration());
+                _efConfigured = true;
+            }
+        }
+
         public DataAccessFixture()
         {
+            UseCoreEfConfiguration();
             try
             {
                 // the application's "Database" connection string (the identity tables' context reads it by name too)

@@ -31,16 +31,16 @@ namespace QuasaRo.Tests.WebSecurity
 
         public IdentityDatabaseFixture()
         {
-            var csb = new SqlConnectionStringBuilder(_server.ConnectionString);
-            csb.Remove("Initial Catalog");
-#pragma warning disable 618
-            Database.DefaultConnectionFactory = new SqlConnectionFactory(csb.ConnectionString);
-#pragma warning restore 618
+            QuasaRo.Tests.DataAccess.DataAccessFixture.UseCoreEfConfiguration();
+            // the program's "Database" connection string, which ApplicationDbContext reads by name
+            System.Configuration.ConfigurationManager.ConnectionStrings.Remove("Database");
+            System.Configuration.ConfigurationManager.ConnectionStrings.Add(new System.Configuration.ConnectionStringSettings("Database", _server.ConnectionString, "System.Data.SqlClient"));
             ApplicationDbContext.Upgrade();
         }
 
         public void Dispose()
         {
+            System.Configuration.ConfigurationManager.ConnectionStrings.Remove("Database");
             _server.Dispose();
         }
     }

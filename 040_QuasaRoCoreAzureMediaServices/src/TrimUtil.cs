@@ -1,4 +1,4 @@
-namespace QuasaRo.Core.Lantavan.Play
+namespace QuasaRo.Core.AzureMediaServices
 {
     using QuasaRo.Common.Data.Effects;
     using System;

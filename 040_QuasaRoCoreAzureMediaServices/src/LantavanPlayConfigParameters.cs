@@ -1,6 +1,7 @@
+using QuasaRo.Core.Lantavan.Play;
 using System.Drawing;
 
-namespace QuasaRo.Core.Lantavan.Play
+namespace QuasaRo.Core.AzureMediaServices
 {
     using QuasaRo.Core.Common.Exceptions;
     using System;

@@ -1,0 +1,11 @@
+using QuasaRo.Core.Common.Services;
+
+namespace QuasaRo.Core.Service
+{
+    /// <summary>
+    /// The type registration service contract as the services of the kernel reach it through the service factory.
+    /// </summary>
+    internal interface IInnerTypeRegistrationService : ITypeRegistrationService, IServiceBase
+    {
+    }
+}

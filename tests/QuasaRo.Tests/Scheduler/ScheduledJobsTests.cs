@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Owin.Builder;
+using QuasaRo.Abstractions;
+using QuasaRo.Common.Data;
+using QuasaRo.Common.Lib.StructureMap;
+using QuasaRo.Common.Services;
+using QuasaRo.Core.Common.Data;
+using QuasaRo.Core.Common.DbEntities;
+using QuasaRo.Core.Configuration;
+using QuasaRo.Core.DataAccess.Repositories;
+using QuasaRo.Core.Scheduler.Hangfire;
+using QuasaRo.Core.Service.Jobs;
+using QuasaRo.Tests.DataAccess;
+using QuasaRo.Tests.Service;
+using Xunit;
+using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
+
+namespace QuasaRo.Tests.Scheduler
+{
+    /// <summary>
+    /// The scheduled jobs the data patches register in the ScheduledJobs table, run by the Hangfire engine as the web host
+    /// starts it (its bootstrapper's registrations, then IScheduledJobHelper.Start) and triggered by their ids.
+    /// </summary>
+    [Collection("DataAccess")]
+    public sealed class ScheduledJobsTests : IDisposable
+    {
+        readonly ServiceFixture _f;
+        readonly IScheduledJobEngine _engine;
+
+        public ScheduledJobsTests(DataAccessFixture db)
+        {
+            _f = new ServiceFixture(db);
+            IVObjectFactory.Container.Configure(x =>
+            {
+                x.For<IScheduledJobEngine>().Use(new HangfireScheduledJobEngine());
+                x.For<IScheduledJobHelper>().Use<ScheduledJobHelper>().Singleton();
+                x.For<IDistributedLockFactory>().Use(new HangfireDistributedLockFactory());
+            });
+            IVObjectFactory.GetInstance<IScheduledJobHelper>().Start(new AppBuilder());
+            _engine = IVObjectFactory.GetInstance<IScheduledJobEngine>();
+        }
+
+        public void Dispose() => _engine.ShutDown();
+
+        static void WaitFor(Func<bool> done, string what)
+        {
+            var until = DateTime.UtcNow.AddSeconds(90);
+            while (!done() && DateTime.UtcNow < until) Thread.Sleep(250);
+            Assert.True(done(), what);
+        }
+
+        [Fact]
+        public void BatchJobQueuedAsAtStartIsExecuted()
+        {
+            // what the web host does at start when the media item states were never recalculated
+            var batchJobs = IVObjectFactory.GetInstance<IBatchJobRepository>();
+            batchJobs.Create(new UpdateMediaItemStateBatchJob { Configuration = new UpdateMediaItemStateBatchJob.UpdateMediaItemStateBatchJobConfiguration() }.SerializeToNewDbBatchJob());
+            _engine.TriggerJob(nameof(BatchJobExecutingJob));
+            WaitFor(() => batchJobs.GetJobs<UpdateMediaItemStateBatchJob>(BatchJobStatus.Completed).Any(), "batch job completed");
+        }
+
+        [Fact]
+        public void QueuedOperationIsDispatched()
+        {
+            // a dispatcher the web host registers at start, and an operation queued as its EnqueueConversion queues one
+            ProcessQueuedOperationsJob.RegisterQueueDispatcher(new ConvertIndexedFormatsQueueDispatcher());
+            var queue = IVObjectFactory.GetInstance<IQueuedOperationRepository>();
+            var id = queue.Create(QueuedOperations.EnsureAssetConversions, new EnsureAssetConversionArgument { Assets = new int[0] });
+            _engine.TriggerJob("ProcessQueuedOperationsJob");
+            WaitFor(() => queue.GetById(id) == null, "queued operation handled");
+        }
+
+        [Fact]
+        public void UploadIsStoredByStoreMediaJob()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "quasaro-c004-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "disk"));
+            CoreConfigurationSection.Instance.AppSettings["DiskStorage_SavePath"] = Path.Combine(root, "disk");
+            var uploads = new FolderUpload(root);
+            IVObjectFactory.Container.Configure(x => x.For<IUpload>().Use(uploads));
+            var storages = IVObjectFactory.GetInstance<IMediaContentRepository>();
+            const string diskStorage = "QuasaRo.Core.Storage.DiskStorage.DiskStorage,QuasaRo.Core.Storage";
+            if (!storages.GetMediaStorageTypeId(diskStorage).HasValue)
+            {
+                storages.RegisterMediaStorageType(diskStorage, 1);
+                CacheEventHub.Instance.Notify(this, CacheEventType.MediaStorageCreated);
+            }
+            var vault = _f.Service<IVaultService>().Save(new Vault { Name = "Scheduled" }, VaultServiceSaveOptions.Vault);
+            var content = _f.Service<IMediaContentService>();
+            var upload = _f.Service<IUploadService>().UploadFileContent(new MemoryStream(Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray()), null);
+            var item = content.StoreContentInVault(upload, "data.bin", "application/octet-stream", vault.Id);
+
+            _engine.TriggerJob(StoreMediaJob.JobId);
+            WaitFor(() => content.GetOriginalMediaContentReference(item.MediaVersion.Id).MediaStorageTypeId.HasValue, "original stored");
+        }
+
+        /// <summary>Uploads kept as files in a folder (the platform plug-ins that keep them are not in this build).</summary>
+        sealed class FolderUpload : IUpload
+        {
+            readonly string _folder;
+            public FolderUpload(string folder) { _folder = folder; }
+            string PathOf(UploadContentId id) => Path.Combine(_folder, id.ToString());
+            public UploadContentId Create(Stream content) { var id = new UploadContentId(); Append(content, id); return id; }
+            public UploadContentId CreateFromBlobStorage(Uri uri) => throw new NotSupportedException();
+            public void Append(Stream content, UploadContentId uploadFileId) { using (var f = new FileStream(PathOf(uploadFileId), FileMode.Append)) content.CopyTo(f); }
+            public bool Exists(UploadContentId uploadContentId) => File.Exists(PathOf(uploadContentId));
+            public IMediaContentSource Read(UploadContentId uploadContentId, string mediaContentReferenceId, string distinguisher, MediaContentRequestFormat requestFormat) => new FileStreamMediaContentSource(PathOf(uploadContentId));
+            public bool IsHandledByStorage(UploadContentId uploadContentId) => false;
+            public void Delete(UploadContentId uploadContentId) => File.Delete(PathOf(uploadContentId));
+            public void SetIsHandledByStorage(UploadContentId uploadContentId, bool isHandledByStorage = true) { }
+            public StorageUploadHandleTypes GetStorageUploadHandleType(UploadContentId uploadContentId) => StorageUploadHandleTypes.None;
+            public void SetStorageUploadHandleType(UploadContentId uploadContentId, StorageUploadHandleTypes storageUploadHandleType) { }
+            public Task RemoveOrphanedUploadsAsync(DateTime deadline, List<UploadContentId> pendingUploads, ICancellationToken cancellationToken) => Task.CompletedTask;
+            public void UploadRegisteredAsMediaContent(UploadContentId uploadContentId, string mediaContentReferenceId) { }
+        }
+    }
+}
