@@ -19,6 +19,17 @@ namespace QuasaRo.ContentTransfer.Common
         // web.config or different quasaro.client config path
         private string _quasaroClientConfigPath = null;
         private static string _vaultName = "Importerad media";
+        // where Open takes its client from; null means the SDK client of the client section
+        private readonly Func<Client.Client> _clientSource;
+
+        public Iv4Connection()
+        {
+        }
+
+        public Iv4Connection(Func<Client.Client> clientSource)
+        {
+            _clientSource = clientSource;
+        }
 
         #region Public Properties
         /// <summary>
@@ -87,7 +98,7 @@ namespace QuasaRo.ContentTransfer.Common
 
         public bool Open()
         {
-            this.Client = ClientFactory.GetSdkClient();
+            this.Client = _clientSource != null ? _clientSource() : ClientFactory.GetSdkClient();
             // Returns false rather than throwing when the factory yields no client.
             return this.Client != null;
         }

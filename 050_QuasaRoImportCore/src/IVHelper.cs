@@ -106,17 +106,17 @@ namespace QuasaRo.Import.Core
 			_metadataDefinitionService = Client.CreateChannel<IMetadataDefinitionService>();
 
 			_fileSizeMetadataDefinition =
-				GetSystemMetadataDefinition(MetadataDefinitionTypes.SystemMetadata, "FileSize");
+				GetSystemMetadataDefinition(MetadataDefinitionTypes.System, "FileSize");
 
 			SystemTrayModel.InformUser("Retrieved file size metadata (" + _fileSizeMetadataDefinition.Id + ").");
 
 			_widthMetadataDefinition =
-				GetSystemMetadataDefinition(MetadataDefinitionTypes.SystemMetadata, "ImageWidth");
+				GetSystemMetadataDefinition(MetadataDefinitionTypes.System, "ImageWidth");
 
 			SystemTrayModel.InformUser("Retrieved width metadata (" + _widthMetadataDefinition.Id + ").");
 
 			_heightMetadataDefinition =
-				GetSystemMetadataDefinition(MetadataDefinitionTypes.SystemMetadata, "ImageHeight");
+				GetSystemMetadataDefinition(MetadataDefinitionTypes.System, "ImageHeight");
 
 			SystemTrayModel.InformUser("Retrieved height metadata (" + _heightMetadataDefinition.Id + ").");
 
@@ -277,13 +277,8 @@ namespace QuasaRo.Import.Core
 
 				// Duplicate media item ids take precedence over duplicate version ids. The two are
 				// told apart by the "Id:" prefix.
-				if (mediaItem.DuplicateMediaItemId != null && mediaItem.DuplicateMediaItemId.Count > 0)
-				{
-					result[idx, 9] = mediaItem.DuplicateMediaItemId
-						.Select(i => String.Format("(Id:{0})", i))
-						.Aggregate((a, b) => a + "," + b);
-				}
-				else if (mediaItem.DuplicateVersionId != null && mediaItem.DuplicateVersionId.Count > 0)
+				// (the SDK's MediaItem carries no duplicate media item ids, only version ids)
+				if (mediaItem.DuplicateVersionId != null && mediaItem.DuplicateVersionId.Count > 0)
 				{
 					result[idx, 9] = mediaItem.DuplicateVersionId
 						.Select(i => String.Format("({0})", i))
@@ -483,7 +478,7 @@ namespace QuasaRo.Import.Core
 					{
 						metadataDefinition = new MetadataDefinition
 						{
-							MetadataDefinitionType = MetadataDefinitionTypes.UserMetadataProject,
+							MetadataDefinitionType = MetadataDefinitionTypes.User,
 							Name = metadataName,
 							MetadataType = GetMetadataDefinitionType(metadataValue)
 						};
@@ -595,10 +590,10 @@ namespace QuasaRo.Import.Core
 			// the current culture.
 			if (metadataValue.GetType().Name.Contains("DateTime"))
 			{
-				metadata.Parse(((DateTime) metadataValue).ToString("yyyy-MM-dd HH:mm:ss").Trim());
+				metadata.Value = ((DateTime) metadataValue).ToString("yyyy-MM-dd HH:mm:ss").Trim();
 			}
 			else
-				metadata.Parse(metadataValue.ToString().Trim());
+				metadata.Value = metadataValue.ToString().Trim();
 
 			return true;
 		}
@@ -652,7 +647,7 @@ namespace QuasaRo.Import.Core
 				return MetadataTypes.Integer;
 			}
 
-			return value.Length > 255 ? MetadataTypes.LongText : MetadataTypes.Text;
+			return value.Length > 255 ? MetadataTypes.LongString : MetadataTypes.String;
 		}
 
 		public Vault GetVault(int vaultId)

@@ -22,8 +22,8 @@ namespace ExcelMediaImporter.Excel
       if (filePath != null && !File.Exists(filePath))
         throw new FileNotFoundException("File not found", filePath);
       SystemTrayModel.InformUser("Starting up Excel");
-      // Excel is created from its COM class id rather than through a shared running instance.
-      _application = (Microsoft.Office.Interop.Excel.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+      // A private instance rather than a shared running one (the interop stand-in has no COM class to look up).
+      _application = new Microsoft.Office.Interop.Excel.Application();
       if (filePath == null)
         _workbook = _application.Workbooks.Add(Type.Missing);
       else
@@ -44,18 +44,20 @@ namespace ExcelMediaImporter.Excel
       {
         if(_workbook != null)
         {
-          if(_workbook.Worksheets != null)
+          if(_workbook.Worksheets != null && Marshal.IsComObject(_workbook.Worksheets))
             Marshal.ReleaseComObject(_workbook.Worksheets);
 
           ((Microsoft.Office.Interop.Excel._Workbook)_workbook).Close(0, Type.Missing, Type.Missing);
-          Marshal.ReleaseComObject(_workbook);
+          if (Marshal.IsComObject(_workbook))
+            Marshal.ReleaseComObject(_workbook);
         }
         if (_application != null)
         {
           // Quit and release must come after the workbook is closed, or Excel can be left running
           // in the background.
           _application.Quit();
-          Marshal.ReleaseComObject(_application);
+          if (Marshal.IsComObject(_application))
+            Marshal.ReleaseComObject(_application);
         }
 
       }

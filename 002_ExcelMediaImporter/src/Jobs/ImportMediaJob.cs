@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using ExcelMediaImporter.Excel;
 using ExcelMediaImporter.Storage;
+using QuasaRo.ContentTransfer.Common;
 using QuasaRo.Import.Core;
 using QuasaRo.Import.Core.Models;
 
@@ -69,7 +70,7 @@ namespace ExcelMediaImporter.Jobs
 
       // The connection is opened only after the workbook is disposed, so Excel is closed before
       // the upload runs.
-      connection = new Iv4Connection(LoginModel.Instance);
+      connection = new Iv4Connection(LoginModel.Instance.GetOrCreateClient);
       importInfo.Connection = connection;
 
       var importer = new QuasaRoMediaImporter();

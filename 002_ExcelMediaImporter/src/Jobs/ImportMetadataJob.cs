@@ -160,7 +160,7 @@ namespace ExcelMediaImporter.Jobs
           SystemTrayModel.InformUser("Saving row " + row + "-" + (row + values.GetLength(0)));
 
 
-          var options = MediaServiceSaveOptions.UpdateIndex | MediaServiceSaveOptions.UpdateMetadata | MediaServiceSaveOptions.IgnoreErrors;
+          var options = MediaServiceSaveOptions.UpdateIndex | MediaServiceSaveOptions.Metadata | MediaServiceSaveOptions.Categories | MediaServiceSaveOptions.Vault | MediaServiceSaveOptions.IgnoreErrors;
 
           try
           {

@@ -41,6 +41,14 @@ namespace QuasaRo.Common.Data
 		/// <summary>
 		///		The asset must be a root (not a duplicate)
 		/// </summary>
-		MustBeRoot = 0x20
+		MustBeRoot = 0x20,
+
+		/// <summary>
+		///		Flags of the older service the import tools name; the current service reads
+		///		none of them
+		/// </summary>
+		StoreMedia = 0x40,
+		UpdateIndex = 0x80,
+		IgnoreErrors = 0x100
 	}
 }

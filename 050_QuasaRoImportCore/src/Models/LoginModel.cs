@@ -151,8 +151,7 @@ namespace QuasaRo.Import.Core.Models
             {
                 var mediaFormatService = client.CreateChannel<IMediaFormatService>();
 
-                var queryService = mediaFormatService as IQueryService<MediaFormatBase>;
-                var query = new MediaFormatQuery()
+                                var query = new MediaFormatQuery()
                 {
                     Filter = new MediaFormatFilter()
                     {
@@ -161,7 +160,7 @@ namespace QuasaRo.Import.Core.Models
                     Populate = new MediaFormatPopulationQuery(),
                     IgnoreClientCache = true
                 };
-                var userFormats = queryService.Find(query);
+                var userFormats = mediaFormatService.Find(query);
 
                 UserFormats = new List<MediaFormatBase>() { mediaFormatService.OriginalFormat };
                 UserFormats.AddRange(userFormats);

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Enviroment = QuasaRo.ContentTransfer.Common.Enviroment;
 
 namespace QuasaRo.Import.Core.Storage
 {
@@ -189,13 +190,13 @@ namespace QuasaRo.Import.Core.Storage
                 // If we have categories, also save those
                 if (mediaFile.Categories != null)
                 {
-                    saveOptions |= MediaServiceSaveOptions.AssignCategories;
+                    saveOptions |= MediaServiceSaveOptions.Categories;
                 }
 
                 // If we have metadata, also save those
                 if (mediaFile.Metadata != null)
                 {
-                    saveOptions |= MediaServiceSaveOptions.CreateMetadata;
+                    saveOptions |= MediaServiceSaveOptions.Metadata;
                 }
 
                 // This is for optimization, to not spam the server
