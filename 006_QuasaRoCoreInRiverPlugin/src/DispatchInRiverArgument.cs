@@ -5,6 +5,7 @@ using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Core.InRiverPlugin.Validation;
 using Newtonsoft.Json;
 using QuasaRo.InRiverPlugin.Common.Validation;
+using InRiverEventEnum = QuasaRo.Core.DataExchangePlugin.DataExchangeEventEnum;
 
 namespace QuasaRo.Core.InRiverPlugin {
 

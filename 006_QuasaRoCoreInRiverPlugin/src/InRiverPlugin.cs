@@ -31,9 +31,10 @@ namespace QuasaRo.Core.InRiverPlugin
 
     using QuasaRo.Core.InRiverPlugin.Models;
     using QuasaRo.Core.InRiverPlugin.Validation;
-    using Microsoft.ServiceBus.Messaging;
+    using QuasaRo.DataExchange.Common.Util;
+    using InRiverEventEnum = QuasaRo.Core.DataExchangePlugin.DataExchangeEventEnum;
     using Newtonsoft.Json;
-    using QuasaRo.Core.InRiverPlugin.AdminServiceReference;
+    using QuasaRo.Core.DataExchangePlugin.AdminService;
     using QuasaRo.Common.Lib.Web;
     using QuasaRo.Core.InRiverPlugin.Extensions;
 
@@ -90,7 +91,7 @@ namespace QuasaRo.Core.InRiverPlugin
             {
                 try
                 {
-                    var json = serviceProxy.GetConfigurationJson(Configuration.InstanceIdentity);
+                    var json = serviceProxy.GetConfigurationJson(null, Configuration.InstanceIdentity);
                     Log.Debug("   Remote configuration Json: "+json);
 
                     // Everything after this line reads RemoteConfiguration, so a failed fetch or
@@ -157,7 +158,7 @@ namespace QuasaRo.Core.InRiverPlugin
                     if (!dispatchInRiverArgument.Validate()) continue;
 
                     Log.Verbose($"Enqueuing new MetadataStored event: {dispatchInRiverArgument.EventType}");
-                    _queuedOperationRepository.Create(QueuedOperations.InRiverOperation, dispatchInRiverArgument);
+                    _queuedOperationRepository.Create(QueuedOperations.DispatchInRiver, dispatchInRiverArgument);
                 }
 
                 return;
@@ -169,7 +170,7 @@ namespace QuasaRo.Core.InRiverPlugin
 
             Log.Verbose($"Enqueuing new event: {dispatchInRiverArg.EventType}");
 
-            _queuedOperationRepository.Create(QueuedOperations.InRiverOperation, dispatchInRiverArg);
+            _queuedOperationRepository.Create(QueuedOperations.DispatchInRiver, dispatchInRiverArg);
 
         }
 
@@ -184,7 +185,7 @@ namespace QuasaRo.Core.InRiverPlugin
         {
             switch (queuedOperation.Operation)
             {
-                case (int)QueuedOperations.InRiverOperation: // We start the dispatching
+                case QueuedOperations.DispatchInRiver: // We start the dispatching
                     break;
 
                 default:
@@ -283,7 +284,7 @@ namespace QuasaRo.Core.InRiverPlugin
                     // the same item return at the check above instead of queueing again.
                     cacheMedia.Update();
 
-                    _queuedOperationRepository.Create(QueuedOperations.InRiverOperation, createOrUpdateArgument);
+                    _queuedOperationRepository.Create(QueuedOperations.DispatchInRiver, createOrUpdateArgument);
                     return true;
                 }
 
@@ -359,8 +360,7 @@ namespace QuasaRo.Core.InRiverPlugin
                         if (mb == null)
                         {
                             mb = (MetadataBoolean)(
-                                Metadata.CreateInstance(mddCreated, count: false, markedAsDeleted: false,
-                                 showInMetadataList: false, inheritableHasCount: false)
+                                Metadata.CreateInstance(mddCreated)
                             );
 
                             mb.Value = false;
@@ -368,7 +368,7 @@ namespace QuasaRo.Core.InRiverPlugin
                             // Metadata with a null value is dropped before each save.
                             image.Metadata = image.Metadata.Where(m => m.Value != null).ToList();
                             _mediaService.Save(new List<MediaItem> { image },
-                                 MediaServiceSaveOptions.OnlyMetadata);
+                                 MediaServiceSaveOptions.Metadata);
                         }
 
                         if (mb.BooleanValue == false)
@@ -376,7 +376,7 @@ namespace QuasaRo.Core.InRiverPlugin
                             mb.Value = true;
                             image.Metadata = image.Metadata.Where(m => m.Value != null).ToList();
                             _mediaService.Save(new List<MediaItem> { image },
-                                 MediaServiceSaveOptions.OnlyMetadata); //Update that object has been transfered to IV)
+                                 MediaServiceSaveOptions.Metadata); //Update that object has been transfered to IV)
                             // Any item whose flag was still false is sent as a create even if the
                             // trigger said update, and the flag is set so later changes go out as
                             // updates.
@@ -522,7 +522,7 @@ namespace QuasaRo.Core.InRiverPlugin
             {
                 Filter = new MetadataDefinitionFilter()
                 {
-                    MetadataDefinitionType = MetadataDefinitionTypes.Special,
+                    MetadataDefinitionType = MetadataDefinitionTypes.System,
                     MetadataType = MetadataTypes.Boolean
                 }
             });
@@ -538,7 +538,7 @@ namespace QuasaRo.Core.InRiverPlugin
                     Name = CreatedInInRiverString,
                     Description = "Item is created in Inriver (yes/no)",
                     MetadataType = MetadataTypes.Boolean,
-                    MetadataDefinitionType = MetadataDefinitionTypes.Special
+                    MetadataDefinitionType = MetadataDefinitionTypes.System
                 };
                 _mddService.Save(mdCreatedInInRiver);
             }
@@ -556,20 +556,11 @@ namespace QuasaRo.Core.InRiverPlugin
             {
                 Log.Debug("Sending message to SB: '" + JsonConvert.SerializeObject(evt) + "'");
 
-                var client = QueueClient.CreateFromConnectionString(RemoteConfiguration.QuasaRoSettings.ConnectionStrings.InriverSb);
-
-                // The IvEventType property carries the full type name, which tells the receiver
-                // which contract to deserialize into.
-                var message = new BrokeredMessage(JsonConvert.SerializeObject(evt))
+                using (var client = new ServicebusQueueClient(RemoteConfiguration.QuasaRoSettings.ConnectionStrings.InriverSb))
+                using (var writer = client.CreateQueueWriter())
                 {
-                    Properties =
-                {
-                    {"IvEventType", evt.GetType().FullName}
+                    writer.SendMessage(evt);
                 }
-                };
-
-                client.Send(message);
-                client.Close();
             }
             catch (Exception e)
             {

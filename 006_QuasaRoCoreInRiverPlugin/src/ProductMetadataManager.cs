@@ -5,6 +5,9 @@ using QuasaRo.Client;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Query;
 using QuasaRo.Core.Common.Client;
+using ClientFactory = QuasaRo.Core.Common.Client.ClientFactory;
+using ILanguageService = QuasaRo.Common.Services.ILanguageService;
+using static QuasaRo.Core.InRiverPlugin.InRiverPlugin;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Client.Query;
 using QuasaRo.Core.Common.Logging;
@@ -12,7 +15,7 @@ using QuasaRo.Core.Lib;
 using QuasaRo.InRiverPlugin.Common.Models;
 using Language = QuasaRo.Common.Data.Language;
 using QuasaRo.InRiverPlugin.Common.ServiceBus;
-using Microsoft.ServiceBus.Messaging;
+using QuasaRo.DataExchange.Common.Util;
 using Newtonsoft.Json;
 using static System.Threading.Thread;
 using Monitor = System.Threading.Monitor;
@@ -30,7 +33,7 @@ namespace QuasaRo.Core.InRiverPlugin
     {
         private static ProductMetadataManager _instance;
 
-        private QueueClient SbQueueClient { get; }
+        private ServicebusQueueClient SbQueueClient { get; }
 
         internal static bool InternalUpdateLock = false;
 
@@ -38,7 +41,7 @@ namespace QuasaRo.Core.InRiverPlugin
 
         protected ProductMetadataManager()
         {
-            SbQueueClient = QueueClient.CreateFromConnectionString(RemoteConfiguration.QuasaRoSettings.ConnectionStrings.QuasaroSb);
+            SbQueueClient = new ServicebusQueueClient(RemoteConfiguration.QuasaRoSettings.ConnectionStrings.QuasaroSb);
         }
 
         /// <summary>
@@ -48,14 +51,16 @@ namespace QuasaRo.Core.InRiverPlugin
         /// </summary>
         public void Create()
         {
-            SbQueueClient.OnMessage(message =>
+            SbQueueClient.CreateQueueProcessor(args =>
             {
+                var message = args.Message;
+                args.CompleteMessageAsync(message);
                 using (var context = new MethodCallContext("Metadata was successfully applied."))
                 {
                     try
                     {
                         var evt =
-                       JsonConvert.DeserializeObject<InRiverEvent>(message.GetBody<string>(), new InRiverEventConverter(RemoteConfiguration.QuasaRoSettings));
+                       JsonConvert.DeserializeObject<InRiverEvent>(message.Body.ToString(), new InRiverEventConverter(RemoteConfiguration.QuasaRoSettings));
                         _log.Debug("Converted incoming json: " + JsonConvert.SerializeObject(evt));
 
                         AddOrUpdateMetadata(context, evt);
@@ -65,8 +70,10 @@ namespace QuasaRo.Core.InRiverPlugin
                     catch (Exception ex)
                     {
                         _log.Error(JsonConvert.SerializeObject(context.MethodResult), ex);
+                        return false;
                     }
                 }
+                return true;
             });
         }
 
@@ -110,7 +117,7 @@ namespace QuasaRo.Core.InRiverPlugin
 
             // Only dynamic metadata is handled. dynmdIds holds the definition ids already on the
             // item, so definitions are looked up only among those.
-            var mediaMetadata = mediaItem.Metadata.Where(m => m.DefinitionType == MetadataDefinitionTypes.Dynamic).ToList();
+            var mediaMetadata = mediaItem.Metadata.Where(m => m.DefinitionType == MetadataDefinitionTypes.ThirdParty).ToList();
 
             var dynmdIds = mediaMetadata.Select(mdat => mdat.MetadataDefinitionId).ToArray();
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using QuasaRo.Abstractions;
 using QuasaRo.Common.Data;
-using QuasaRo.Common.Lib.ServiceBus;
+using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.GenericPlugin;
@@ -11,7 +11,7 @@ using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Core.DataExchangePlugin.Configuration;
 using QuasaRo.Core.DataExchangePlugin.Store;
-using QuasaRo.Core.Lib.Threading;
+using QuasaRo.Core.Lib;
 using QuasaRo.Core.Service.Jobs;
 using Newtonsoft.Json;
 
@@ -59,7 +59,7 @@ namespace QuasaRo.Core.DataExchangePlugin
 
         private void Instance_Trigger(object sender, CacheEventArgs e)
         {
-            if (SyncState.CurrentInstanceOrDefault(null) != null && SyncState.CurrentContext.Instance.IgnoreEvent)
+            if (Context<SyncState>.CurrentInstanceOrDefault(null) != null && Context<SyncState>.CurrentContext.Instance.IgnoreEvent)
             {
                 //Ignore all events triggered that is the result of other items being triggered (to avoid a loop)
                 return;
@@ -84,7 +84,7 @@ namespace QuasaRo.Core.DataExchangePlugin
                         var metadata = events.Where(a => a.VersionId == ver).ToList();
                         var arg = new DispatchDataExchangeArgument(cacheEvent, metadata);
                         Log.Verbose($"Enqueuing new MetadataStored event: {arg.EventType}");
-                        _queuedOperationRepository.Create(QueuedOperations.UserDefined_1, arg);
+                        _queuedOperationRepository.Create(QueuedOperations.DispatchDataExchange, arg);
                     }
                 }
                 else
@@ -93,14 +93,14 @@ namespace QuasaRo.Core.DataExchangePlugin
 
                     Log.Verbose($"Enqueuing new event: {arg.EventType}");
 
-                    _queuedOperationRepository.Create(QueuedOperations.UserDefined_1, arg);
+                    _queuedOperationRepository.Create(QueuedOperations.DispatchDataExchange, arg);
                 }
             }
         }
 
         public bool? HandleOperation(DbQueuedOperation queuedOperation, ICancellationToken cancellationToken)
         {
-            if (queuedOperation.Operation != QueuedOperations.UserDefined_1)
+            if (queuedOperation.Operation != QueuedOperations.DispatchDataExchange)
             {
                 // Returns null, not false, so operations of other types are left for other
                 // dispatchers instead of being reported as failed.

@@ -21,6 +21,7 @@ namespace QuasaRo.Core.DataExchangePlugin
     using global::QuasaRo.Core.DataExchangePlugin.AdminService;
     using global::QuasaRo.Core.DataExchangePlugin.Cache;
     using global::QuasaRo.Core.DataExchangePlugin.Configuration;
+    using global::QuasaRo.Core.DataExchangePlugin.Store;
     using global::QuasaRo.Core.DataExchangePlugin.Util;
     using global::QuasaRo.DataExchange.Common.Configuration;
     using global::QuasaRo.DataExchange.Common.Messages;
@@ -283,7 +284,7 @@ namespace QuasaRo.Core.DataExchangePlugin
                     // event that arrives during this step does not queue a second dispatch.
                     cMedia.IsQueued = true;
                     cMedia.Update();
-                    repo.Create(QueuedOperations.ExchangeDispatch, newArgument);
+                    repo.Create(QueuedOperations.DispatchDataExchange, newArgument);
                     return true;
                 }
 
@@ -393,7 +394,7 @@ namespace QuasaRo.Core.DataExchangePlugin
                                                                                     PublishInformation = true,
                                                                                     PublishInfo =
                                                                                         new PublishInfo(
-                                                                                        RemoteConfiguration.QuasaRoSettings.PublishIdentifier)
+                                                                                        RemoteConfiguration.QuasaRoSettings.PublishIdentifier, null)
                                                                                 }
                                            };
 
@@ -508,7 +509,7 @@ namespace QuasaRo.Core.DataExchangePlugin
                 item.Categories.ForEach(cat =>
                 {
                     // Do not add if existing in the feed member list (member sent from server side)
-                    if (RemoteConfiguration.QuasaRoSettings.Members.Where(mbr => mbr.Type == DataExchangeMemberTypes.Category && (mbr.Direction == MemberDirectionTypes.Both || mbr.Direction == MemberDirectionTypes.Inbound)).Any(mbr => mbr.MemberId == cat.Id))
+                    if (RemoteConfiguration.QuasaRoSettings.Members.Where(mbr => mbr.Type == DataExchangeMemberTypes.Category && (mbr.Direction == MemberDirectionTypes.Bidirectional || mbr.Direction == MemberDirectionTypes.Inbound)).Any(mbr => mbr.MemberId == cat.Id))
                     {
                         return;
                     }

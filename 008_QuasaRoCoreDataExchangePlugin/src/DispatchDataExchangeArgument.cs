@@ -2,6 +2,7 @@ using QuasaRo.Common.Data;
 using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.DataExchange.Common.Messages;
 using QuasaRo.DataExchange.Common.Validation;
+using ValidationData = QuasaRo.InRiverPlugin.Common.Validation.ValidationData;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,8 @@
 using Azure.Messaging.ServiceBus;
 using QuasaRo.Client;
+using ClientFactory = QuasaRo.Core.Common.Client.ClientFactory;
+using MethodCallContext = QuasaRo.InRiverPlugin.Common.Models.MethodCallContext;
+using MethodResult = QuasaRo.InRiverPlugin.Common.Models.MethodResult;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Query;
 using QuasaRo.Common.Services;
@@ -75,7 +78,7 @@ namespace QuasaRo.Core.DataExchangePlugin
 
                                 // Tested as a flag, so any event type combining the Error bit
                                 // fails.
-                                if ((hubMessageEvent.EventType & InboundEventType.Error) == InboundEventType.Error)
+                                if ((hubMessageEvent.EventType & InboundEventType.Failure) == InboundEventType.Failure)
                                 {
                                     ctx.Errors.Add(new MethodResult
                                     {
@@ -131,14 +134,14 @@ namespace QuasaRo.Core.DataExchangePlugin
                 current = (MetadataBoolean) Metadata.CreateInstance(mdd);
                 current.Value = false;
                 mediaItem.Metadata.Add(current);
-                _mediaService.Save(new List<MediaItem> {mediaItem}, MediaServiceSaveOptions.None);
+                _mediaService.Save(new List<MediaItem> {mediaItem}, MediaServiceSaveOptions.Default);
             }
 
             // Also saves when the stored value is null, so the flag always ends up explicitly set.
             if (value != current.BooleanValue || current.Value == null) // if they are different
             {
                 current.Value = value;
-                _mediaService.Save(new List<MediaItem> { mediaItem }, MediaServiceSaveOptions.None);
+                _mediaService.Save(new List<MediaItem> { mediaItem }, MediaServiceSaveOptions.Default);
             }
             // Drops null-valued metadata from the returned in-memory item only, after saving.
             mediaItem.Metadata = mediaItem.Metadata.Where(m => m.Value != null).ToList();

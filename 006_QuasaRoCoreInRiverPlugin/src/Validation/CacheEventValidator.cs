@@ -1,5 +1,6 @@
 using QuasaRo.InRiverPlugin.Common.Models;
 using QuasaRo.InRiverPlugin.Common.Validation;
+using InRiverEventEnum = QuasaRo.Core.DataExchangePlugin.DataExchangeEventEnum;
 
 namespace QuasaRo.Core.InRiverPlugin.Validation
 {
@@ -26,7 +27,7 @@ namespace QuasaRo.Core.InRiverPlugin.Validation
                     break;
                 case InRiverEventEnum.MediaItemDeleted:
                 case InRiverEventEnum.DeleteResource:
-                    result = TriggerType.Deleted;
+                    result = TriggerType.Delete;
                     break;
                 case InRiverEventEnum.UpdateResource:
                     result = TriggerType.Update;

@@ -116,7 +116,7 @@ namespace QuasaRo.Core.VaultSynchronization.Models
                 {
                     Id = 0,
                     SourceMetadataDefinitions = null,
-                    MetadataDefinitionType = MetadataDefinitionTypes.DefinitionWithJunctions
+                    MetadataDefinitionType = MetadataDefinitionTypes.SynchronizedUser
                 };
 
                 newDef.Id = _helper.MetadataDefinitionService.Save(newDef);
@@ -309,7 +309,7 @@ namespace QuasaRo.Core.VaultSynchronization.Models
                     Id = 0,
                     SourceMetadataDefinitions = null,
                     Name = prefix + "_" + remoteMdDef.Name,
-                    MetadataDefinitionType = MetadataDefinitionTypes.DefinitionWithJunctions
+                    MetadataDefinitionType = MetadataDefinitionTypes.SynchronizedUser
                 };
 
                 newDef = EnsureLocalMetadataDefinition(newDef);

@@ -16,6 +16,7 @@ using QuasaRo.Core.Common.Exceptions;
 using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Core.VaultSynchronization.Models;
+using QuasaRo.Core.DataExchangePlugin.Util;
 
 namespace QuasaRo.Core.VaultSynchronization.Util {
 
@@ -43,13 +44,13 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
       /// <summary>
       /// Current client ignoring cache.
       /// </summary>
-      internal override Client IvClient {
+      internal override QuasaRo.Client.Client IvClient {
          get {
             // The client cache is disabled so that every query reads the current state of the
             // vault rather than data cached earlier in the run.
             var options = new QuasaRoClientOptions {ClientCache = {Disabled = true}};
             var clientChannel = new CoreClientChannelFactory(new GlobalAdminServiceContext());
-            return new Client(options, (IObjectCache) HttpRuntimeObjectCache.Default, clientChannel);
+            return new QuasaRo.Client.Client(options, (IObjectCache) HttpRuntimeObjectCache.Default, clientChannel);
          }
       }
 
@@ -62,11 +63,11 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
          // searches this list.
          MetadataDefinitions = MetadataDefinitionService.Find(new MetadataDefinitionQuery {
             Filter = new MetadataDefinitionFilter {
-               MetadataDefinitionType = MetadataDefinitionTypes.VaultSync
+               MetadataDefinitionType = MetadataDefinitionTypes.SynchronizedUser
             }
          });
          MddVaultSyncOriginalMediaItemInfo = EnsureMetadataDefinition(new MetadataDefinition()
-            {Name = "VaultSyncOriginalMediaItemInfo", MetadataType = MetadataTypes.LongString, MetadataDefinitionType = MetadataDefinitionTypes.IvCore, Description = "VaultSync: MediaItemInfo in the master instance."});
+            {Name = "VaultSyncOriginalMediaItemInfo", MetadataType = MetadataTypes.LongString, MetadataDefinitionType = MetadataDefinitionTypes.System, Description = "VaultSync: MediaItemInfo in the master instance."});
          // Snapshot of all definitions taken at construction; definitions created later are not in
          // it.
          _dictMetadataDefinitions = IVObjectFactory.GetInstance<IMetadataDefinitionRepository>().GetAll().ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToMetadataDefinition());
@@ -86,8 +87,8 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
                Populate = new MediaItemPopulationQuery {
                   MediaVersion = true,
                   Metadata = new List<MetadataQuery> {
-                     new MetadataQuery {Filter = new MetadataFilter {MetadataDefinitionType = MetadataDefinitionTypes.VaultSync, IsNull = false}},
-                     new MetadataQuery {Filter = new MetadataFilter {MetadataDefinitionType = MetadataDefinitionTypes.IvCore, Name = "VaultSyncOriginalMediaItemInfo"}},
+                     new MetadataQuery {Filter = new MetadataFilter {MetadataDefinitionType = MetadataDefinitionTypes.SynchronizedUser, IsNull = false}},
+                     new MetadataQuery {Filter = new MetadataFilter {MetadataDefinitionType = MetadataDefinitionTypes.System, Name = "VaultSyncOriginalMediaItemInfo"}},
                   },
                   Categories = true
                }
@@ -144,7 +145,7 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
          // IsProcessed is set so that the new item counts as handled in this run.
          var localItem =  new LocalMediaItem(newMediaItem, this) {IsProcessed = true};
          MediaItems.Add(localItem);
-         UpdateMedia(remoteItem, localItem, MediaServiceSaveOptions.WriteVersionInfo);
+         UpdateMedia(remoteItem, localItem, MediaServiceSaveOptions.Metadata);
          return newMediaItem.Id;
       }
 
@@ -168,7 +169,7 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
          // returns only the version.
          var localItem = new LocalMediaItem(new MediaItem { VersionId = newMediaVersion.Id, Id = newMediaVersion.MediaItemId, MediaVersion = newMediaVersion }, this) { IsProcessed = true };
          MediaItems.Add(localItem);
-         UpdateMedia(remoteItem, localItem, MediaServiceSaveOptions.WriteVersionInfo);
+         UpdateMedia(remoteItem, localItem, MediaServiceSaveOptions.Metadata);
       }
 
       /// <summary>
@@ -212,7 +213,7 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
       /// <param name="remoteItem"></param>
       /// <param name="localItem"></param>
       /// <param name="options"></param>
-      public void UpdateMedia(RemoteMediaItem remoteItem, LocalMediaItem localItem, MediaServiceSaveOptions options = MediaServiceSaveOptions.None) {
+      public void UpdateMedia(RemoteMediaItem remoteItem, LocalMediaItem localItem, MediaServiceSaveOptions options = MediaServiceSaveOptions.Default) {
          Log.Info($"Updating local item of remote item with id:{remoteItem.MediaItem.Id}, version id:{remoteItem.MediaItem.VersionId}...");
 
          if (remoteItem.CategoryHashCode != localItem.CategoryHashCode) {
@@ -220,12 +221,12 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
             // Categories applied to the local item are saved in addition to its existing ones
             // instead of replacing them.
             options |= MediaServiceSaveOptions.KeepExistingCategories;
-            options |= MediaServiceSaveOptions.WriteMediaItemInfo;
+            options |= MediaServiceSaveOptions.Metadata | MediaServiceSaveOptions.Categories;
          }
 
          if (remoteItem.MetadataHashCode != localItem.MetadataHashCode) {
             localItem.ApplyMetadata(remoteItem, Config.Identifier);
-            options |= MediaServiceSaveOptions.WriteMediaItemInfo;
+            options |= MediaServiceSaveOptions.Metadata | MediaServiceSaveOptions.Categories;
          }
 
          // Remote info is refreshed even when neither hash differed, so the save records the
@@ -278,7 +279,7 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
                Description = description
             };
             // A vault is created only when no vault has the identifier as its name.
-            _vault = VaultService.Save(vault, VaultServiceSaveOptions.WriteVaultInfo);
+            _vault = VaultService.Save(vault, VaultServiceSaveOptions.Vault);
          } else {
             _vault = vaultsNamedLikeVs.First();
          }

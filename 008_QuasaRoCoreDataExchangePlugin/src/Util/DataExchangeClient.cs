@@ -402,10 +402,10 @@ namespace QuasaRo.Core.DataExchangePlugin.Util
 				case DataExchangeMemberTypes.String:
 					value = value.ToString();
 					break;
-				case DataExchangeMemberTypes.Bool:
+				case DataExchangeMemberTypes.Boolean:
 					value = bool.Parse(value.ToString());
 					break;
-				case DataExchangeMemberTypes.Number:
+				case DataExchangeMemberTypes.Integer:
 					value = int.Parse(value.ToString());
 					break;
 			}

@@ -1,5 +1,6 @@
 using QuasaRo.DataExchange.Common.Configuration;
 using QuasaRo.DataExchange.Common.Validation;
+using ValidationData = QuasaRo.InRiverPlugin.Common.Validation.ValidationData;
 
 namespace QuasaRo.Core.DataExchangePlugin.Validation
 {

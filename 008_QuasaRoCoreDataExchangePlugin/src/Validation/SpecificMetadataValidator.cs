@@ -1,5 +1,6 @@
 using QuasaRo.DataExchange.Common.Configuration;
 using QuasaRo.DataExchange.Common.Validation;
+using ValidationData = QuasaRo.InRiverPlugin.Common.Validation.ValidationData;
 using System.Diagnostics.CodeAnalysis;
 
 namespace QuasaRo.Core.DataExchangePlugin.Validation
@@ -21,11 +22,11 @@ namespace QuasaRo.Core.DataExchangePlugin.Validation
             switch ((DataExchangeEventEnum)data.IvEventType)
             {
                 case DataExchangeEventEnum.CreateResource:
-                    result = TriggerType.Creation;
+                    result = TriggerType.Create;
                     break;
                 case DataExchangeEventEnum.MediaItemDeleted:
                 case DataExchangeEventEnum.DeleteResource:
-                    result = TriggerType.Deletion;
+                    result = TriggerType.Delete;
                     break;
                 case DataExchangeEventEnum.UpdateResource:
                     result = TriggerType.Update;
@@ -36,7 +37,7 @@ namespace QuasaRo.Core.DataExchangePlugin.Validation
                 case DataExchangeEventEnum.MediaItemStored:
                     if (_currEntry.ItemCreated || _currEntry.MediaVersionUpdated || _currEntry.MetadataStored)
                     {
-                        result = _currEntry.ItemCreated ? TriggerType.Creation : TriggerType.Update;
+                        result = _currEntry.ItemCreated ? TriggerType.Create : TriggerType.Update;
                     }
                     _currEntry = null;
                     break;

@@ -87,7 +87,31 @@ namespace QuasaRo.DataExchange.Common.Configuration
         /// Vault
         /// </summary>
         [EnumMember]
-        Vault = 120
+        Vault = 120,
+
+        /// <summary>
+        /// Metadata holding several values, sent as the whole metadata
+        /// </summary>
+        [EnumMember]
+        MultiValuedMetadata = 200,
+
+        /// <summary>
+        /// Boolean telling whether the item is in the category named by the member id
+        /// </summary>
+        [EnumMember]
+        IsInCategory = 201,
+
+        /// <summary>
+        /// Category of the item sent without being a configured member
+        /// </summary>
+        [EnumMember]
+        IncludedCategory = 202,
+
+        /// <summary>
+        /// Metadata holding a comma separated list of categories
+        /// </summary>
+        [EnumMember]
+        CategoryList = 108
     }
 
     /// <summary>

@@ -19,6 +19,7 @@ namespace QuasaRo.DataExchange.Common.Messages
         Failure = 1024,
         MediaCreateFailed = 1034,
         MediaUpdateFailed,
-        MediaDeleteFailed
+        MediaDeleteFailed,
+        FileExistedAtExternalHub = 13
     }
 }

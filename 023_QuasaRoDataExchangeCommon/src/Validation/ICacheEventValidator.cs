@@ -1,4 +1,5 @@
 using QuasaRo.DataExchange.Common.Configuration;
+using QuasaRo.InRiverPlugin.Common.Validation;
 
 namespace QuasaRo.DataExchange.Common.Validation
 {

@@ -40,6 +40,11 @@ namespace QuasaRo.Common.Data
 		/// <summary>
 		///     Processing of the media failed
 		/// </summary>
-		Failed = 8
+		Failed = 8,
+
+		/// <summary>
+		///     Every state flag (any state)
+		/// </summary>
+		All = 15
 	}
 }

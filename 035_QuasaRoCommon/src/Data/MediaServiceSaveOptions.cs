@@ -49,6 +49,11 @@ namespace QuasaRo.Common.Data
 		/// </summary>
 		StoreMedia = 0x40,
 		UpdateIndex = 0x80,
-		IgnoreErrors = 0x100
+		IgnoreErrors = 0x100,
+
+		/// <summary>
+		///		Adds the categories to the asset's existing ones instead of replacing them
+		/// </summary>
+		KeepExistingCategories = 0x200
 	}
 }

@@ -64,6 +64,7 @@ namespace QuasaRo.Common.Data
         FireMetaDataChangedEvent = 3932160,
         FireExportHistoryOperationalUpdated = 4194304,
         FireCreateBearerAfterTranscode = 4456448,
-        OrphanedItemsCleanup = 4718592
+        OrphanedItemsCleanup = 4718592,
+        ChangeVideoServiceTier = 4980736
     }
 }

@@ -1,0 +1,10 @@
+using System;
+
+namespace QuasaRo.Core.VaultSynchronization {
+
+   public class VaultSyncException : Exception {
+
+      public VaultSyncException(string message, Exception innerException) : base(message, innerException) {
+      }
+   }
+}
