@@ -12,6 +12,7 @@ using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.Exceptions;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.Common.Storage;
+using QuasaRo.Core.Configuration;
 using System.Data.Entity;
 using System.Transactions;
 
@@ -79,10 +80,21 @@ namespace QuasaRo.Core.DataAccess.Repositories
         {
             if (string.IsNullOrEmpty(reference.MediaContentReferenceId))
                 reference.MediaContentReferenceId = RandomUtil.GetRandomString(20, 0, IdCharacters);
-            using (var ctx = CreateContext())
+            // Add takes the whole object graph: the version (and its loaded item) stay out of the
+            // insert, the reference points at them by VersionId.
+            var mediaVersion = reference.MediaVersion;
+            reference.MediaVersion = null;
+            try
             {
-                ctx.MediaContentReferences.Add(reference);
-                ctx.SaveChanges();
+                using (var ctx = CreateContext())
+                {
+                    ctx.MediaContentReferences.Add(reference);
+                    ctx.SaveChanges();
+                }
+            }
+            finally
+            {
+                reference.MediaVersion = mediaVersion;
             }
         }
 
@@ -317,19 +329,24 @@ namespace QuasaRo.Core.DataAccess.Repositories
         }
 
         /// <summary>
-        /// References marked as deleted, grouped by media item and version.
+        /// Media items deleted longer ago than the trash threshold (DeleteItems marks the item,
+        /// expireImmediately and QueueForCleanup date it 1900-01-01), each with all of its versions
+        /// and their content references, as MediaItemRepository.CleanUpMediaItem purges them.
         /// </summary>
         public virtual IEnumerable<DeleteDbMediaItemReference> GetAllContentReferencesMarkedForDelete()
         {
+            var deleteDate = DateTime.UtcNow - ApplicationSettings.Instance.TrashcanDeleteThreshold;
             using (var ctx = CreateContext())
             {
-                var list = ctx.MediaContentReferences.AsNoTracking().Include(r => r.MediaVersion).Where(r => r.Deleted).ToList();
-                return list.GroupBy(r => r.MediaVersion.MediaItemId)
-                    .Select(item => new DeleteDbMediaItemReference
+                var itemIds = ctx.MediaItems.Where(m => m.Deleted && m.DeletedDate < deleteDate).Select(m => m.MediaItemId).ToList();
+                var versions = ctx.MediaVersions.Where(v => itemIds.Contains(v.MediaItemId)).Select(v => new { v.Id, v.MediaItemId }).ToList();
+                var versionIds = versions.Select(v => v.Id).ToList();
+                var list = ctx.MediaContentReferences.AsNoTracking().Where(r => versionIds.Contains(r.VersionId)).ToList();
+                return itemIds.Select(id => new DeleteDbMediaItemReference
                     {
-                        MediaItemId = item.Key,
-                        Versions = item.GroupBy(r => r.VersionId)
-                            .Select(v => new DeleteDbMediaVersionReference { VersionId = v.Key, MediaContentReferences = v.ToList() })
+                        MediaItemId = id,
+                        Versions = versions.Where(v => v.MediaItemId == id)
+                            .Select(v => new DeleteDbMediaVersionReference { VersionId = v.Id, MediaContentReferences = list.Where(r => r.VersionId == v.Id).ToList() })
                             .ToList()
                     })
                     .ToList();

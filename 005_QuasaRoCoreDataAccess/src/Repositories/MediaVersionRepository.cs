@@ -254,8 +254,8 @@ namespace QuasaRo.Core.DataAccess.Repositories
 		}
 
         /// <summary>
-        /// Keyset paging: pass the last id returned to get the next page; only non-deleted, failed
-        /// versions without a content hash are returned.
+        /// Keyset paging: pass the last id returned to get the next page; only non-deleted versions
+        /// whose original content is stored and without a content hash are returned.
         /// </summary>
         public virtual List<DbMediaVersion> FindItemsWithoutContentHash(int lastMediaVersionId, int take)
         {
@@ -264,7 +264,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                 return dataContext.MediaVersions.Where(m => m.Deleted == false && 
                                                             m.Id > lastMediaVersionId && 
                                                             m.ContentHashId == null &&
-                                                            m.State == MediaItemStates.Failed)
+                                                            (m.State & MediaItemStates.OriginalContentStored) == MediaItemStates.OriginalContentStored)
                     .OrderBy(m => m.Id)
                     .Take(take)
                     .ToList();

@@ -24,6 +24,7 @@ INSERT INTO dbo.MetadataDefinitionTypes (MetadataDefinitionTypeId, [Name]) VALUE
 INSERT INTO dbo.MetadataDefinitionTypes (MetadataDefinitionTypeId, [Name]) VALUES (15, 'IccProfile')
 INSERT INTO dbo.MetadataDefinitionTypes (MetadataDefinitionTypeId, [Name]) VALUES (16, 'WindowsMedia')
 INSERT INTO dbo.MetadataDefinitionTypes (MetadataDefinitionTypeId, [Name]) VALUES (17, 'PdfDocInfo')
+INSERT INTO dbo.MetadataDefinitionTypes (MetadataDefinitionTypeId, [Name]) VALUES (18, 'Tiff')
 INSERT INTO dbo.MetadataDefinitionTypes (MetadataDefinitionTypeId, [Name]) VALUES (100, 'Dicom')
 INSERT INTO dbo.MetadataDefinitionTypes (MetadataDefinitionTypeId, [Name]) VALUES (101, 'ThirdParty')
 INSERT INTO dbo.MetadataDefinitionTypes (MetadataDefinitionTypeId, [Name]) VALUES (102, 'YouTube')
@@ -112,11 +113,20 @@ GO
 
 -- Plug-in types loaded by assembly-qualified name from QuasaRo.Core.Conversion. The older
 -- MediaAnalyser is swapped for FfProbeAnalyser by data patch 53.
+-- The SVG and PDF/EPS plug-ins (and their media information generators) come from their own assemblies.
 INSERT INTO dbo.MediaAnalyserTypes ([Type], Priority) VALUES ('QuasaRo.Core.Conversion.MediaAnalyser,QuasaRo.Core.Conversion', 14)
 INSERT INTO dbo.MediaAnalyserTypes ([Type], Priority) VALUES ('QuasaRo.Core.Conversion.GenericFileAnalyser,QuasaRo.Core.Conversion', 1)
+INSERT INTO dbo.MediaAnalyserTypes ([Type], Priority) VALUES ('QuasaRo.Core.SvgPlugin.SvgAnalyser,QuasaRo.Core.SvgPlugin', 14)
+INSERT INTO dbo.MediaAnalyserTypes ([Type], Priority) VALUES ('QuasaRo.Core.PdfEpsPlugin.PdfEpsAnalyser,QuasaRo.Core.PdfEpsPlugin', 14)
 GO
 
 INSERT INTO dbo.MediaConverterTypes ([Type], Priority) VALUES ('QuasaRo.Core.Conversion.DefaultIconConverter,QuasaRo.Core.Conversion', 1)
+INSERT INTO dbo.MediaConverterTypes ([Type], Priority) VALUES ('QuasaRo.Core.SvgPlugin.SvgConverter,QuasaRo.Core.SvgPlugin', 10)
+INSERT INTO dbo.MediaConverterTypes ([Type], Priority) VALUES ('QuasaRo.Core.PdfEpsPlugin.PdfEpsConverter,QuasaRo.Core.PdfEpsPlugin', 10)
+GO
+
+INSERT INTO dbo.TypeRegistrations ([Type], Configuration) VALUES ('QuasaRo.Core.SvgPlugin.SvgMediaInformationGenerator,QuasaRo.Core.SvgPlugin', '')
+INSERT INTO dbo.TypeRegistrations ([Type], Configuration) VALUES ('QuasaRo.Core.PdfEpsPlugin.PdfEpsMediaInformationGenerator,QuasaRo.Core.PdfEpsPlugin', '')
 GO
 
 INSERT INTO dbo.ConversionEffectFactoryTypes ([Name], [Type]) VALUES ('Autolevel', 'QuasaRo.Core.Conversion.Effects.AutolevelEffectFactory,QuasaRo.Core.Conversion')

@@ -71,6 +71,26 @@ namespace QuasaRo.Tests.DataAccess
         }
 
         [Fact]
+        public void DeletedItemGoesToCleanUpOnlyWhenItsTrashTimeIsOver()
+        {
+            var vault = new DbVault { Name = "Trash" };
+            Get<IVaultRepository>().Create(vault);
+            var items = Get<IMediaItemRepository>();
+            var item = new DbMediaItem { VaultId = vault.VaultId, MediaVersion = new DbMediaVersion { Name = "old.jpg", Created = DateTime.UtcNow, CreatedBy = "tester" } };
+            items.Create(item);
+            var contents = Get<IMediaContentRepository>();
+            // the reference carries its loaded version and item, as the conversion service builds it
+            contents.Create(new DbMediaContentReference(Get<IMediaVersionRepository>().Get(item.CurrentVersionId.Value, true), 1));
+
+            items.DeleteItems(new[] { item.MediaItemId }, false);
+            Assert.DoesNotContain(contents.GetAllContentReferencesMarkedForDelete(), d => d.MediaItemId == item.MediaItemId);
+            items.QueueForCleanup(item.MediaItemId);
+            var version = contents.GetAllContentReferencesMarkedForDelete().Single(d => d.MediaItemId == item.MediaItemId).Versions.Single();
+            Assert.Equal(item.CurrentVersionId, version.VersionId);
+            Assert.Single(version.MediaContentReferences);
+        }
+
+        [Fact]
         public void MediaFormatIsStoredFoundAndListed()
         {
             var formats = Get<IMediaFormatRepository>();

@@ -97,6 +97,15 @@ namespace QuasaRo.Tests.Scheduler
 
             _engine.TriggerJob(StoreMediaJob.JobId);
             WaitFor(() => content.GetOriginalMediaContentReference(item.MediaVersion.Id).MediaStorageTypeId.HasValue, "original stored");
+
+            var versions = IVObjectFactory.GetInstance<IMediaVersionRepository>();
+            _engine.TriggerJob(nameof(ContentHashJob));
+            WaitFor(() => versions.Get(item.MediaVersion.Id, false).ContentHashId.HasValue, "content hash filled");
+
+            var items = IVObjectFactory.GetInstance<IMediaItemRepository>();
+            items.DeleteItems(new[] { item.Id }, true);
+            _engine.TriggerJob(nameof(CleanUpJob));
+            WaitFor(() => items.IsMediaItemRemoved(item.Id), "deleted item purged");
         }
 
         /// <summary>Uploads kept as files in a folder (the platform plug-ins that keep them are not in this build).</summary>
