@@ -5,6 +5,8 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 XUNIT_VERSION=2.9.3
 NUGET_ROOT="${NUGET_PACKAGES:-$HOME/.nuget/packages}"
+# WinForms tests need a display: under xvfb-run where it is installed
+XVFB_RUN="${XVFB_RUN-$(command -v xvfb-run >/dev/null && echo 'xvfb-run -a')}"
 
 build() {
   dotnet build QuasaRo.sln -c Release -nologo -v q "$@"
@@ -12,21 +14,23 @@ build() {
 
 run_tests() {
   build
-  local dll=tests/QuasaRo.Tests/bin/Release/net48/QuasaRo.Tests.dll
-  mkdir -p tests/results
-  set +e
-  mono "$NUGET_ROOT/xunit.runner.console/$XUNIT_VERSION/tools/net48/xunit.console.exe" "$dll" -noshadow -xml tests/results/results.xml
-  local rc=$?
-  set -e
-  python3 - tests/results/results.xml <<'PY'
+  local dll=tests/QuasaRo.Tests/bin/Release/net48/QuasaRo.Tests.dll rc=0 ns
+  rm -rf tests/results && mkdir -p tests/results
+  # one process per test folder: each starts like a program does (EF configuration, container, config statics)
+  for ns in $(cd tests/QuasaRo.Tests && ls -d */ | tr -d / | grep -v -E '^(bin|obj|results)$'); do
+    timeout 900 ${XVFB_RUN:-} mono "$NUGET_ROOT/xunit.runner.console/$XUNIT_VERSION/tools/net48/xunit.console.exe" "$dll" \
+      -noshadow -namespace "QuasaRo.Tests.$ns" -xml "tests/results/$ns.xml" || rc=1
+  done
+  python3 - tests/results/*.xml <<'PY'
 import sys, xml.etree.ElementTree as ET
-try:
-    root = ET.parse(sys.argv[1]).getroot()
-except Exception:
-    print("0 passed, 1 failed"); sys.exit(0)
 p = f = s = 0
-for a in root.iter('assembly'):
-    p += int(a.get('passed', 0)); f += int(a.get('failed', 0)); s += int(a.get('skipped', 0))
+for path in sys.argv[1:]:
+    try:
+        root = ET.parse(path).getroot()
+    except Exception:
+        f += 1; continue
+    for a in root.iter('assembly'):
+        p += int(a.get('passed', 0)); f += int(a.get('failed', 0)) + int(a.get('errors', 0)); s += int(a.get('skipped', 0))
 print(f"{p} passed, {f} failed, {s} skipped")
 PY
   return $rc
@@ -43,15 +47,104 @@ run_core() {
     QUASARO_CORE_DB="Data Source=127.0.0.1,$port;Initial Catalog=QuasaRo;User ID=sa;Password=sa;Encrypt=false"
   fi
   export CUSTOMCONNSTR_Database="$QUASARO_CORE_DB"
-  cd 042_QuasaRoCoreHost/bin/Release/net48
-  csharp -r:QuasaRo.Core.Host.exe -r:QuasaRo.Core.DataAccess.dll \
-    -e 'new QuasaRo.Core.Host.QuasaRoHostService(); QuasaRo.Core.DataAccess.DatabaseSchemeUpdater.UpdateDatabaseScheme();'
+  if [ -n "${QUASARO_ARTIFACTS:-}" ]; then cd "$QUASARO_ARTIFACTS/bin/QuasaRo.Core.Host/release"; else cd 042_QuasaRoCoreHost/bin/Release/net48; fi
+  # Mono's C# shell runs the schema update from the host's folder (so the host's assemblies, not the framework's
+  # older System.Web.Http, are loaded) with the host's config; the identity tables' data patch (QuasaRo.Web)
+  # connects by the config name "Database"
+  cp "$(dirname "$(command -v mono)")/../lib/mono/4.5/csharp.exe" schema-update.exe
+  cp QuasaRo.Core.Host.exe.config schema-update.exe.config
+  mono schema-update.exe -r:System.Configuration -r:QuasaRo.Core.Host.exe -r:QuasaRo.Core.DataAccess.dll \
+    -e 'System.Configuration.ConfigurationManager.ConnectionStrings.Add(new System.Configuration.ConnectionStringSettings("Database", System.Environment.GetEnvironmentVariable("CUSTOMCONNSTR_Database"), "System.Data.SqlClient")); new QuasaRo.Core.Host.QuasaRoHostService(); try { if (!QuasaRo.Core.DataAccess.DatabaseSchemeUpdater.UpdateDatabaseScheme()) System.Environment.Exit(1); } catch (System.Exception e) { System.Console.Error.WriteLine(e); System.Environment.Exit(1); }'
   mono QuasaRo.Core.Host.exe -console
+}
+
+# Runs the web app (021) under mono-fastcgi-server4 behind nginx until Ctrl+C: builds it, copies the output with
+# Global.asax, web.config, Views/web.config, log4net.config and appsettings.json into a run folder
+# (QUASARO_WEB_DIR, default /tmp/quasaro-web), starts a fresh SQL Server stand-in unless QUASARO_WEB_DB holds a
+# connection string, and serves http://127.0.0.1:QUASARO_WEB_PORT (default 8080); FastCGI on QUASARO_FCGI_PORT (9000).
+run_web() {
+  local port="${QUASARO_WEB_PORT:-8080}" fcgi_port="${QUASARO_FCGI_PORT:-9000}" dir="${QUASARO_WEB_DIR:-/tmp/quasaro-web}"
+  local src=021_QuasaRoUIMvc bindir
+  dotnet build "$src/QuasaRo.UI.Mvc.csproj" -c Release -nologo -v q
+  if [ -n "${QUASARO_ARTIFACTS:-}" ]; then bindir="$QUASARO_ARTIFACTS/bin/QuasaRo.UI.Mvc/release"; else bindir="$src/bin/Release/net48"; fi
+  command -v nginx >/dev/null && command -v fastcgi-mono-server4 >/dev/null || apt-get install -y nginx mono-fastcgi-server4
+  rm -rf "$dir" && mkdir -p "$dir/bin" "$dir/App_Data" "$dir/nginx"
+  cp -r "$bindir"/. "$dir/bin/"
+  cp -r "$src/Global.asax" "$src/web.config" "$src/log4net.config" "$src/appsettings.json" "$src/Views" "$dir/"
+  local pids=()
+  trap 'kill "${pids[@]}" 2>/dev/null' EXIT
+  if [ -z "${QUASARO_WEB_DB:-}" ]; then
+    local sql_port sql_pid
+    read -r sql_port sql_pid _ < <(stubs/SqlServer/start.sh)
+    pids+=("$sql_pid")
+    QUASARO_WEB_DB="Data Source=127.0.0.1,$sql_port;Initial Catalog=QuasaRo;User ID=sa;Password=sa;Encrypt=false"
+  fi
+  # the connection string and the build's binding redirects go into the run folder's web.config
+  python3 - "$dir" "$QUASARO_WEB_DB" <<'PY'
+import sys, os, re
+d, db = sys.argv[1], sys.argv[2]
+path = os.path.join(d, "web.config")
+text = open(path, encoding="utf-8").read()
+text = re.sub(r'(<add name="Database" connectionString=")[^"]*"', lambda m: m.group(1) + db.replace("&", "&amp;") + '"', text)
+redirects = os.path.join(d, "bin", "QuasaRo.UI.Mvc.dll.config")
+if os.path.exists(redirects):
+    m = re.search(r"<runtime>.*</runtime>", open(redirects, encoding="utf-8").read(), re.S)
+    if m:
+        text = text.replace("</configuration>", "  " + m.group(0) + "\n</configuration>")
+open(path, "w", encoding="utf-8").write(text)
+PY
+  cat > "$dir/nginx/nginx.conf" <<CONF
+worker_processes 1;
+pid $dir/nginx/nginx.pid;
+error_log $dir/nginx/error.log;
+events { worker_connections 64; }
+http {
+  access_log $dir/nginx/access.log;
+  client_body_temp_path $dir/nginx/body;
+  fastcgi_temp_path $dir/nginx/fastcgi;
+  proxy_temp_path $dir/nginx/proxy;
+  uwsgi_temp_path $dir/nginx/uwsgi;
+  scgi_temp_path $dir/nginx/scgi;
+  client_max_body_size 2g;
+  server {
+    listen 127.0.0.1:$port;
+    root $dir;
+    location / {
+      fastcgi_pass 127.0.0.1:$fcgi_port;
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param PATH_INFO "";
+      fastcgi_param SERVER_NAME \$host;
+      fastcgi_param HTTP_HOST \$http_host;
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+    }
+  }
+}
+CONF
+  fastcgi-mono-server4 /applications=/:"$dir" /socket=tcp:127.0.0.1:"$fcgi_port" /logfile="$dir/nginx/fastcgi.log" /loglevels=Standard &
+  pids+=($!)
+  nginx -c "$dir/nginx/nginx.conf" -g 'daemon off;' &
+  pids+=($!)
+  echo "QuasaRo web app: http://127.0.0.1:$port/  (run folder $dir)"
+  wait
+}
+
+# Runs the Excel importer (002) on a sheet, with a path from where the script was called:
+#   ./build.sh import media|metadata <sheet.xlsx> [max rows] [api url client identity client password]
+# The login, when given, is kept in the user's settings; the web app (021) must answer at the api url.
+run_import() {
+  local start="$OLDPWD"
+  dotnet build 002_ExcelMediaImporter/ExcelMediaImporter.csproj -c Release -nologo -v q
+  local dir="$PWD/002_ExcelMediaImporter/bin/Release/net48"
+  if [ -n "${QUASARO_ARTIFACTS:-}" ]; then dir="$QUASARO_ARTIFACTS/bin/ExcelMediaImporter/release"; fi
+  cd "$start"
+  mono "$dir/ExcelMediaImporter.exe" "$@"
 }
 
 case "${1:-build}" in
   build) build ;;
   test) run_tests ;;
   core) run_core ;;
-  *) echo "usage: $0 [build|test|core]" >&2; exit 2 ;;
+  import) shift; run_import "$@" ;;
+  web) run_web ;;
+  *) echo "usage: $0 [build|test|core|web]" >&2; exit 2 ;;
 esac

@@ -73,6 +73,13 @@ namespace QuasaRo.EPiServer.Common
         }
 
         /// <summary>
+        /// A cache item with a thumbnail and no original.
+        /// </summary>
+        public MediaCacheItem(int id, int vaultId, Media thumbMedia) : this(id, vaultId, thumbMedia, null)
+        {
+        }
+
+        /// <summary>
         /// VaultRole is not set here and stays null, so it is omitted from the JSON.
         /// </summary>
         public MediaCacheItem(int id, int vaultId, Media thumbMedia, Media originalMedia)

@@ -12,7 +12,7 @@ namespace QuasaRo.Core.Lantavan.Play
 		}
 
 		public LantavanPlayAssetContent(DbMediaContentReference reference, LantavanPlayStorageValue storageValue)
-			: base(reference)
+			: base(reference, null)
 		{
 			// A null storage value leaves MediaStorageValue null instead of throwing.
 			this.MediaStorageValue = storageValue?.ToJson();

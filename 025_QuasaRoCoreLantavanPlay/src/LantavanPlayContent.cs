@@ -12,7 +12,7 @@ namespace QuasaRo.Core.Lantavan.Play
 		public LantavanPlayData MediaPlayerData { get; }
 
 		public LantavanPlayContent(DbMediaContentReference reference, LantavanPlayData data = null)
-			: base(reference)
+			: base(reference, null)
 		{
 			if (data != null)
 			{

@@ -23,7 +23,7 @@ namespace QuasaRo.Core.Lantavan.Play
 		{
 			if (contentType == "application/json")
 			{
-				return originalContentReference.Name.GetMediaNameWithoutExtension();
+				return QuasaRo.Core.Util.MediaNameUtil.GetMediaNameWithoutExtension(originalContentReference.Name);
 			}
 
 			return base.CalculateMediaName(originalContentReference, format, contentType);

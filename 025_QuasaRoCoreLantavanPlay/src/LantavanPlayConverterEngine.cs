@@ -73,7 +73,7 @@ namespace QuasaRo.Core.Lantavan.Play
 			// The cast throws InvalidCastException if the helper returns any other MediaContent
 			// type.
 			var asset = (BinaryHttpMediaContent)Helper.ReadAssetThumbnail(storageValue.AssetId, seconds, conversionReference, MediaContentRequestParameters.LocalStream);
-			MediaContent thumbnail = ImageConverter.ConvertContent(asset, thumbnailFormat);
+			MediaContent thumbnail = ImageConverter.ConvertContent(asset, thumbnailFormat, null);
 
 			return thumbnail;
 		}
@@ -87,7 +87,7 @@ namespace QuasaRo.Core.Lantavan.Play
 		{
 			var videoServiceValue = LantavanPlayStorageValue.Parse(sourceReference.MediaStorageValue) ?? throw new QuasaRoCoreException("Failed to parse MediaServiceStorageValue from sourceReference");
 
-			var baseFileName = sourceReference.Name.GetMediaNameWithoutExtension();
+			var baseFileName = QuasaRo.Core.Util.MediaNameUtil.GetMediaNameWithoutExtension(sourceReference.Name);
 
 			var trim = webMediaFormat?.Effects?.OfType<TrimEffect>().LastOrDefault();
 			if (trim != null)

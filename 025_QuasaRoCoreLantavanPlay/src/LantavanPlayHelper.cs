@@ -13,6 +13,7 @@ using QuasaRo.Core.Conversion;
 using Lantavan.Plus.Play.Client;
 using Lantavan.Plus.Play.Common;
 using Lantavan.Plus.Play.Common.Data;
+using Asset = Lantavan.Plus.Play.Common.Data.Asset;
 using Microsoft.Extensions.Options;
 using Microsoft.WindowsAzure.Storage.Auth;
 using Microsoft.WindowsAzure.Storage.Blob;

@@ -22,12 +22,14 @@ namespace QuasaRo.Core.Lantavan.Play
     using QuasaRo.Core.DataAccess.Repositories;
     using Microsoft.WindowsAzure.Storage.Blob;
     using Newtonsoft.Json;
-    using Lantavan.Plus.Play.Common;
-    using Lantavan.Plus.Play.Common.Data;
+    using global::Lantavan.Plus.Play.Common;
+    using global::Lantavan.Plus.Play.Common.Data;
     using System;
     using System.Collections.Generic;
     using System.Linq;
     using System.Text.RegularExpressions;
+    using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
+    using IMediaFormatService = QuasaRo.Common.Services.IMediaFormatService;
     using Properties;
 
     /// <summary>
@@ -85,7 +87,7 @@ namespace QuasaRo.Core.Lantavan.Play
 
         public static bool CanStoreMediaBasedOnContentType(string contentType)
         {
-            return ContentTypeUtil.IsVideo(contentType);
+            return QuasaRo.Common.Lib.Web.ContentTypeUtil.IsVideo(contentType);
         }
 
         public override void StoreMedia(MediaContent content)
@@ -198,7 +200,7 @@ namespace QuasaRo.Core.Lantavan.Play
             var asset = Helper.GetAsset(assetId);
             // Only the first transcription is checked. A job is requested only when it has no
             // subtitle path yet.
-            var hasSubtitle = (asset.AudioTranscriptions?.FirstOrDefault()?.SubtitlePath).IsNotNullOrEmpty();
+            var hasSubtitle = !string.IsNullOrEmpty(asset.AudioTranscriptions?.FirstOrDefault()?.SubtitlePath);
             if (!hasSubtitle)
             {
                 Helper.Client.EnsureAudioTranscriptionJob(assetId, language);
@@ -446,7 +448,7 @@ namespace QuasaRo.Core.Lantavan.Play
         public void Load(ICorePluginInfo pluginInfo)
         {
             _storageTypeId = pluginInfo.Id;
-            var configuration = JsonConverter.Default.Deserialize<LantavanPlayConfiguration>(pluginInfo.Config);
+            var configuration = QuasaRo.Common.Serialization.JsonConverter.Default.Deserialize<LantavanPlayConfiguration>(pluginInfo.Config);
             Helper = LantavanPlayHelper.Create(configuration);
         }
 

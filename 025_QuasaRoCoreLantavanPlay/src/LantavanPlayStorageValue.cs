@@ -18,7 +18,7 @@ namespace QuasaRo.Core.Lantavan.Play
 
         public string ToJson()
         {
-            return JsonConverter.Default.Serialize(this);
+            return QuasaRo.Common.Serialization.JsonConverter.Default.Serialize(this);
         }
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace QuasaRo.Core.Lantavan.Play
                 return null;
             }
             
-            return JsonConverter.Default.Deserialize<LantavanPlayStorageValue>(json);
+            return QuasaRo.Common.Serialization.JsonConverter.Default.Deserialize<LantavanPlayStorageValue>(json);
         }
     }
 }

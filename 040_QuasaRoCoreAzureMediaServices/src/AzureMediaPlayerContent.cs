@@ -18,7 +18,7 @@ namespace QuasaRo.Core.AzureMediaServices
         /// Given data becomes the stored value as camel-case JSON; without it, the player data is
         /// read back from the reference's stored JSON, so both paths yield the same shape.
         /// </summary>
-        public AzureMediaPlayerContent(DbMediaContentReference reference, AzureMediaPlayerData data = null) : base(reference)
+        public AzureMediaPlayerContent(DbMediaContentReference reference, AzureMediaPlayerData data = null) : base(reference, null)
         {
             if (data != null)
             {

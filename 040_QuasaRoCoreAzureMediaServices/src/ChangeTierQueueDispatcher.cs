@@ -37,7 +37,7 @@ namespace QuasaRo.Core.AzureMediaServices
         /// </summary>
         public bool? HandleOperation(DbQueuedOperation queuedOperation, ICancellationToken cancellationToken)
         {
-            if (queuedOperation.Operation == (int) QueuedOperations.ChangeTier)
+            if (queuedOperation.Operation == QueuedOperations.MediaServiceStorageChangeTier)
             {
                 var argument = ChangeTierOperationArgument.Parse(queuedOperation.Argument);
                 Log.Debug("Start queued operation " + argument.ToJson());
@@ -117,7 +117,7 @@ namespace QuasaRo.Core.AzureMediaServices
                 ToTier = newTier,
                 MediaStorageTypeId = mediaStorageTypeId
             };
-            IVObjectFactory.GetInstance<IQueuedOperationRepository>().Create(QueuedOperations.ChangeTier, argument);
+            IVObjectFactory.GetInstance<IQueuedOperationRepository>().Create(QueuedOperations.MediaServiceStorageChangeTier, argument);
             IVObjectFactory.GetInstance<IScheduledJobEngine>().TriggerJob("ProcessQueuedOperationsJob");
         }
     }

@@ -64,12 +64,12 @@ namespace QuasaRo.Core.AzureMediaServices
 
         public static MediaServiceConfiguration Parse(string json)
         {
-            return JsonConverter.CamelCase.Deserialize<MediaServiceConfiguration>(json);
+            return QuasaRo.Common.Serialization.JsonConverter.CamelCase.Deserialize<MediaServiceConfiguration>(json);
         }
 
         public string ToJson()
         {
-            return JsonConverter.CamelCase.Serialize(this);
+            return QuasaRo.Common.Serialization.JsonConverter.CamelCase.Serialize(this);
         }
     }
 }

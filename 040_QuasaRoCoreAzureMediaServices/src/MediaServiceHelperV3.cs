@@ -30,6 +30,7 @@ using Microsoft.Rest.Azure.OData;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Auth;
 using Microsoft.WindowsAzure.Storage.Blob;
+using Asset = Microsoft.Azure.Management.Media.Models.Asset;
 
 namespace QuasaRo.Core.AzureMediaServices
 {
@@ -96,7 +97,25 @@ namespace QuasaRo.Core.AzureMediaServices
             // constructor runs before the object initializer in CreateAsync assigns the
             // credentials, so reading them here directly would see null. The account is created
             // with HTTPS endpoints.
-            _storageClientLazy = new Lazy<CloudBlobClient>(() => new CloudStorageAccount(StorageCredentials, true).CreateCloudBlobClient());
+            _storageClientLazy = new Lazy<CloudBlobClient>(() => GetStorageAccount(StorageCredentials).CreateCloudBlobClient());
+        }
+
+        /// <summary>
+        /// The account of the "AzureStorage" connection string is reached at that string's endpoints (as
+        /// AzureStorageBlob does), any other account at its public HTTPS endpoints.
+        /// </summary>
+        private static CloudStorageAccount GetStorageAccount(StorageCredentials storageCredentials)
+        {
+            var connectionString = QuasaRo.Abstractions.ConnectionStringUtil.GetConnectionString(AzureStorageBlob.AzureStorageConnectionStringName);
+            if (!string.IsNullOrWhiteSpace(connectionString))
+            {
+                var defaultAccount = CloudStorageAccount.Parse(connectionString);
+                if (defaultAccount.Credentials.AccountName == storageCredentials.AccountName)
+                {
+                    return new CloudStorageAccount(storageCredentials, defaultAccount.BlobStorageUri, defaultAccount.QueueStorageUri, defaultAccount.TableStorageUri, defaultAccount.FileStorageUri);
+                }
+            }
+            return new CloudStorageAccount(storageCredentials, true);
         }
 
         /// <summary>
@@ -304,7 +323,7 @@ namespace QuasaRo.Core.AzureMediaServices
 
                         // The service gets read-only HTTP access through a SAS URL that expires
                         // after 6 hours, so it must fetch the file within that window.
-                        var readonlyToken = blob.GetSharedAccessSignatureUri(SharedAccessBlobPermissions.Read, validFor: TimeSpan.FromHours(6));
+                        var readonlyToken = blob.GetSharedAccessSignatureUri(SharedAccessBlobPermissions.Read, timeUntilExpiry: TimeSpan.FromHours(6));
 
                         var jobInput = new JobInputHttp(files: new List<string>{ readonlyToken.ToString() } , label : inputResource.JobInputLabel);
 
@@ -433,7 +452,7 @@ namespace QuasaRo.Core.AzureMediaServices
                     // Range reads may redirect for every format except CachedStream, which needs
                     // the bytes streamed.
                     bool preferToRedirect = parameters.RequestFormat != MediaContentRequestFormat.CachedStream;
-                    contentSource = azureStorageBlob.GetBlobRange(blobName, parameters.Offset, parameters.Length, preferToRedirect: preferToRedirect);
+                    contentSource = azureStorageBlob.GetBlobRange(blobName, parameters.Offset, parameters.Length, allowExternalUriRanges: preferToRedirect);
                 }
             }
 

@@ -1,15 +1,14 @@
 using System;
-using Valnomex.Azure.AzureMediaServicesListEncodingsProfilesSample;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Html;
 using QuasaRo.Common.Serialization;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.Analysers;
+using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.Conversion;
 using QuasaRo.Core.Util;
-using QuasaRo.Core.Analysers;
 
 namespace QuasaRo.Core.AzureMediaServices
 {

@@ -25,6 +25,9 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
+using IMediaFormatService = QuasaRo.Common.Services.IMediaFormatService;
+using IMediaStorageService = QuasaRo.Core.Common.Services.IMediaStorageService;
 
 namespace QuasaRo.Core.AzureMediaServices
 {

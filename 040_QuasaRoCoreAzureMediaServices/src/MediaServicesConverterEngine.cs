@@ -11,7 +11,6 @@ using QuasaRo.Common.Html;
 using QuasaRo.Common.Lib;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Serialization;
-using QuasaRo.Core.Analysers;
 using QuasaRo.Core.AzureMediaServices.Properties;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.Conversion;
@@ -24,10 +23,10 @@ using QuasaRo.Core.Conversion;
 using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Core.Service;
 using QuasaRo.Core.Util;
+using ImageConverter = QuasaRo.Core.Conversion.ImageConverter;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Microsoft.Rest;
 using Microsoft.Rest.Azure.Authentication;
-using Valnomex.Azure.AzureMediaServicesListEncodingsProfilesSample;
 
 namespace QuasaRo.Core.AzureMediaServices
 {
@@ -149,7 +148,7 @@ namespace QuasaRo.Core.AzureMediaServices
 						// Store information about current key frame interval, to cope with webtools parameter calculation.
 						KeyFrameInterval = TimeSpan.FromSeconds(KeyFrameIntervalSeconds)
 					};
-					var metadata = _metadataRepository.GetByMetadataType(sourceReference.VersionId, MetadataDefinitionTypes.Float);
+					var metadata = _metadataRepository.GetByMetadataType(sourceReference.VersionId, MetadataDefinitionTypes.System);
 					decimal? duration = GetMetadataDecimalValue(metadata, _metadataDefinitionCache.Duration.MetadataDefinitionId);
 					// A missing duration is checked as zero seconds. The check runs before any job
 					// is started.
@@ -372,7 +371,7 @@ namespace QuasaRo.Core.AzureMediaServices
 			string assetName = conversion.AssetName;
 
 			var mediaContentRequestParameters = MediaContentRequestParameters.LocalStream;
-			return ImageConverter.ConvertContent(Helper.ReadAssetPrimaryContent(assetName, conversion.ThumbnailBlobNameInConversionAsset, sourceReference, mediaContentRequestParameters), thumbnailFormat, null, false);
+			return ImageConverter.ConvertContent((BinaryHttpMediaContent)Helper.ReadAssetPrimaryContent(assetName, conversion.ThumbnailBlobNameInConversionAsset, sourceReference, mediaContentRequestParameters), thumbnailFormat, null, false);
 		}
 
 		public MediaContent ConvertVideo(DbMediaContentReference sourceReference, WebMediaFormat webMediaFormat)
@@ -387,7 +386,7 @@ namespace QuasaRo.Core.AzureMediaServices
 			var trimEffect = webMediaFormat?.Effects?.OfType<TrimEffect>().LastOrDefault();
 			if(trimEffect != null)
 			{
-				decimal? duration = GetMetadataDecimalValue(_metadataRepository.GetByMetadataType(sourceReference.VersionId, MetadataDefinitionTypes.Float), _metadataDefinitionCache.Duration.MetadataDefinitionId);
+				decimal? duration = GetMetadataDecimalValue(_metadataRepository.GetByMetadataType(sourceReference.VersionId, MetadataDefinitionTypes.System), _metadataDefinitionCache.Duration.MetadataDefinitionId);
 				if(duration == null)
 				{
 					throw new QuasaRoConversionException("Failed to retrieve duration from video");

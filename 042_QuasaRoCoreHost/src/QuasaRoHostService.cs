@@ -9,6 +9,10 @@ using System.ServiceModel.Description;
 using System.ServiceModel.Web;
 using System.Threading;
 using QuasaRo.Common.Data;
+using QuasaRo.Common.Data.Caching;
+using QuasaRo.Common.Configuration;
+using QuasaRo.Core.Common.Cache;
+using Microsoft.Extensions.Logging.Abstractions;
 using QuasaRo.Common.Lib.Logging;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Core.Common.DbEntities;
@@ -23,6 +27,9 @@ using QuasaRo.Core.Platform;
 using QuasaRo.Core.Common.Security;
 using System.ServiceProcess;
 using System.Diagnostics;
+using Hangfire;
+using Hangfire.SqlServer;
+using QuasaRo.Core.Scheduler.Hangfire;
 
 namespace QuasaRo.Core.Host
 {
@@ -53,9 +60,13 @@ namespace QuasaRo.Core.Host
             CanPauseAndContinue = true;
             // as the web application does it: the object caches the data access uses come first
             IVObjectFactory.Container.ConfigureObjectCacheAccordingToConfiguration();
+            // the micro cache the cached repositories invalidate (the web application's BootstrapQuasaRoCore sets it)
+            MicroCacheFactory.Instance = new MicroCache(new MicroCacheOptions(), NullLogger<MicroCache>.Instance);
             StructureMapBootStrapper<CoreServiceContainerConfigurator>.Bootstrap();
             // the database context reads its connection string through IConfiguration
             IVObjectFactory.Container.Configure(x => x.For<IConfiguration>().Use(new DefaultConfiguration()));
+            // the jobs take their distributed locks as in the web application (storage set in ServiceStartAction)
+            IVObjectFactory.Container.Configure(x => x.For<IDistributedLockFactory>().Use(new HangfireDistributedLockFactory()));
             ServiceFactory = new StructureMapServiceFactory();
             Thread.CurrentPrincipal = new QuasaRoCorePrincipal();
 
@@ -160,6 +171,7 @@ namespace QuasaRo.Core.Host
             Log.Debug("MaxThreads " + poolThreads + ", " + ioThreads);
             try
             {
+                JobStorage.Current = new SqlServerStorage(IVObjectFactory.GetInstance<IConfiguration>().ConnectionString, new SqlServerStorageOptions { PrepareSchemaIfNecessary = true, EnableHeavyMigrations = true });
                 var jobs = new List<DbScheduledJob>();
                 var repository = IVObjectFactory.GetInstance<IScheduledJobRepository>();
                 jobs.AddRange(repository.GetAll().Where(j => j.Interval.HasValue));

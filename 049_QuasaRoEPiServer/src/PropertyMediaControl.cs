@@ -7,14 +7,13 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using EPiServer.Core;
 using EPiServer.Shell.ObjectEditing;
-using EPiServer.UI.WebControls;
 using QuasaRo.Client;
+using QuasaRo.Client.Query;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Effects;
 using QuasaRo.Common.Data.Query;
 using QuasaRo.Common.Services;
 using QuasaRo.EPiServer.Common;
-using Meridium.Lib;
 using EPiEditing = EPiServer.Editor.PageEditing;
 
 namespace QuasaRo.EPiServer
@@ -79,6 +78,14 @@ namespace QuasaRo.EPiServer
         }
 
         #region Editing interface
+
+        /// <summary>
+        /// CMS 7 edits the property in its dojo editor (see PropertyMediaEditorDescriptor), so there are no web-forms
+        /// edit controls to create.
+        /// </summary>
+        protected override void CreateEditControlsInner(HtmlGenericControl table, HtmlGenericControl tr, string virtualPath)
+        {
+        }
 
         protected override string DataToString()
         {
@@ -158,7 +165,7 @@ namespace QuasaRo.EPiServer
                         // thumbnail.
                         query.Populate.MediaFormats.Add(new ImageFormat { });
                         query.Populate.StorageInformation = true;
-                        query.Populate.PublishIdentifier = currentClient.PublishIdentifier;
+                        query.Populate.PublishInfo = new PublishInfo(currentClient.PublishIdentifier, null);
                         var mediaItemQuery = query;
                         var imageService = currentClient.CreateChannel<IMediaService>();
                         var mItem = imageService.Find(mediaItemQuery).FirstOrDefault();

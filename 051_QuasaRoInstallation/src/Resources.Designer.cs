@@ -591,5 +591,23 @@ namespace QuasaRo.Installation {
                 return ResourceManager.GetString("WrongRuntimeVersion", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to QuasaRo Idp Install.
+        /// </summary>
+        public static string QuasaRoIdpInstallTitle {
+            get {
+                return ResourceManager.GetString("QuasaRoIdpInstallTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Register QuasaRo Core In Idp.
+        /// </summary>
+        public static string RegisterQuasaRoCoreInIdpTitle {
+            get {
+                return ResourceManager.GetString("RegisterQuasaRoCoreInIdpTitle", resourceCulture);
+            }
+        }
     }
 }

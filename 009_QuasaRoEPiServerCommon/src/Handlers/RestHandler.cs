@@ -1,4 +1,4 @@
-using QuasaRo.Client.Rest;
+using QuasaRo.Client.Web.Rest;
 
 namespace QuasaRo.EPiServer.Common.Handlers
 {
@@ -24,7 +24,7 @@ namespace QuasaRo.EPiServer.Common.Handlers
 		/// ctor
 		/// </summary>
 		/// <param name="path">path to handler, should start with /</param>
-		public RestHandler(string path) : base(path)
+		public RestHandler(string path) : base(QuasaRo.Client.Configuration.ClientConfigurationSection.Instance.ToOptions(), QuasaRo.Client.ClientFactory.Instance, path)
 		{
 			
 		}

@@ -7,7 +7,7 @@ using System.Web.UI;
 using QuasaRo.Client;
 using QuasaRo.Client.Configuration;
 using QuasaRo.Common;
-using QuasaRo.Common.Lib.Web;
+using QuasaRo.Common.Web;
 
 namespace QuasaRo.EPiServer.Common.Helpers
 {
@@ -215,7 +215,7 @@ namespace QuasaRo.EPiServer.Common.Helpers
                 QuoteString(Translate("/quasaroepiservercms/propertymediaeditor/editorDisabledOriginalToSmall")),
                 QuoteString(Translate("/quasaroepiservercms/propertymediaeditor/editorDisabledNoAccessToMedia")),
                 GenerateScriptForSource("scripts/jquery-1.6.1.min.js"),
-                QuoteString(QuasaRo.Common.Data.Query.MediaItemQuery.DefaultMediaUrlBase),
+                QuoteString(ClientConfigurationSection.Instance.DefaultMediaUrlBase),
                 QuoteString(QuasaRoUiAuthUrl == null ? null : QuasaRoUiAuthUrl.ToString()),
                 GenerateScriptForSource("scripts/spin-min.js"),
                 "<script>var iv_jQuery = $.noConflict(true);</script>",

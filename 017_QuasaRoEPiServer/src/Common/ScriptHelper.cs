@@ -1,7 +1,7 @@
 using System.Text;
 using EPiServer.Framework.Localization;
 using EPiServer.Shell;
-using QuasaRo.Common.Lib.Web;
+using QuasaRo.Common.Web;
 using QuasaRo.EPiServer.Common.Helpers;
 
 namespace QuasaRo.EPiServer.Common

@@ -1,6 +1,5 @@
 using System;
 using System.Web.Mvc;
-using QuasaRo.EPiServer.Common.Diagnostics;
 
 namespace QuasaRo.EPiServer.Stores
 {

@@ -5,6 +5,7 @@ using QuasaRo.Common.Data.Query;
 using QuasaRo.EPiServer.Common;
 using EPiServer.Framework.Localization;
 using QuasaRo.Client;
+using QuasaRo.Client.Configuration;
 
 namespace QuasaRo.EPiServer.Stores
 {
@@ -32,7 +33,7 @@ namespace QuasaRo.EPiServer.Stores
                 DefaultIconUrl = scriptHelper.DefaultIconUrl,
                 EditorUrl = scriptHelper.EditorUrl,
                 IVProxyUrl = scriptHelper.QuasaRoCoreProxyUrl.ToString(),
-                MediaUrlbase = MediaItemQuery.DefaultMediaUrlBase,
+                MediaUrlbase = ClientConfigurationSection.Instance.DefaultMediaUrlBase,
                 IVUIAuthUrl =
                     scriptHelper.QuasaRoUiAuthUrl == null
                         ? null

@@ -7,7 +7,7 @@ namespace QuasaRo.EPiServer.Stores
     public class SearchResultViewModel : MediaItem
     {
         [JsonProperty("Thumbnail")]
-        [ResizeEffect(1, Width = 70, Height = 70, ResizeMode = ResizeMode.ScaleAndCrop)]
+        [ResizeEffect(1, Width = 70, Height = 70, ResizeMode = ResizeMode.ScaleToFill)]
         public Thumbnail Thumbnail { get; set; }
 
         [JsonProperty("OriginalItem")]

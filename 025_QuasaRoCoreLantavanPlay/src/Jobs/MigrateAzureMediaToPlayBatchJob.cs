@@ -20,6 +20,7 @@ using Lantavan.Plus.Play.Common;
 using Lantavan.Plus.Play.Common.Data;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib;
+using IMediaVersionService = QuasaRo.Core.Common.Services.IMediaVersionService;
 
 namespace QuasaRo.Core.Lantavan.Play.Jobs
 {
@@ -271,15 +272,15 @@ namespace QuasaRo.Core.Lantavan.Play.Jobs
         /// <returns>false if the new version is not yet completely stored</returns>
         private bool PostStorageUpdates(DbMediaContentReference sourceOriginalReference, int newVersionId, MediaServiceHelperV3 azureMediaServiceHelper, LantavanPlayHelper playServiceHelper)
         {
-	        var newVersion = _mediaVersionRepository.Get(newVersionId, populateReferences: false);
+	        var newVersion = _mediaVersionRepository.Get(newVersionId, populateMediaItem: false);
 
 	        // State is a flag set; only the Complete bit is tested.
-	        if ((newVersion.State & DbMediaVersionState.Complete) == 0)
+	        if ((newVersion.State & MediaItemStates.OriginalContentStored) == 0)
 	        {
 		        return false;
 	        }
 
-	        var newVersionNewOriginalReference = _mediaContentRepository.GetMediaContentReference(newVersionId, _applicationInstanceCache.OriginalFormat.Id);
+	        var newVersionNewOriginalReference = _mediaContentRepository.GetMediaContentReferenceRaw(newVersionId, _applicationInstanceCache.OriginalFormat.Id);
 	        var newVersionNewOriginalReferenceStorageValue = newVersionNewOriginalReference.MediaStorageValue;
 	        if (string.IsNullOrWhiteSpace(newVersionNewOriginalReferenceStorageValue))
 	        {

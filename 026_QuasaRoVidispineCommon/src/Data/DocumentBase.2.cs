@@ -59,6 +59,11 @@ namespace QuasaRo.Vidispine.Common.Data
         public List<Task> SubTasks;
         [DataMember(Name = "attempts")]
         public int Attempts { get; set; }
+
+        /// <summary>
+        /// The task's step as a number (0 when the step is not one).
+        /// </summary>
+        public int Number => int.TryParse(Step, out var number) ? number : 0;
     }
 
     [DataContract]

@@ -64,6 +64,15 @@ namespace QuasaRo.Installation.Common
             throw new ApplicationException(string.Format("Cannot find a valid EPiServer site with the name {0}", siteName));
         }
 
+        /// <summary>
+        /// Sites hosting the QuasaRo identity provider (QuasaRo.Idp.dll in bin).
+        /// </summary>
+        public List<WebApplication> GetValidIdpApplications()
+        {
+            IIS iis = new IIS(InstallationManager.Create(Guid.NewGuid()));
+            return iis.Sites.Where(o => o.IsSiteWithAssembly("QuasaRo.Idp.dll")).ToList();
+        }
+
         public Site GetSiteByName(string siteName)
         {
             ServerManager serverManager = new ServerManager();

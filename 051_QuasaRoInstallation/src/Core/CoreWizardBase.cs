@@ -212,7 +212,7 @@ namespace QuasaRo.Installation.Core
             if (currentStepIndex == 0)
             {
                 // Create new database
-                if (WizardAction == ActionType.New)
+                if (WizardAction == ActionType.Install)
                 {
                     // A new install always gets a fresh database and login named from the
                     // instance; the installer logs in with Windows authentication and starts with
@@ -254,7 +254,7 @@ namespace QuasaRo.Installation.Core
                 skipNextStep = true;
             }
 
-            TypeOfWizard = WizardAction;
+            TypeOfWizard = (WizardBase.WizardType)WizardAction;
         }
     }
 

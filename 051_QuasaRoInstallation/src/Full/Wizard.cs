@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using EPiServer.Install;
 using EPiServer.Install.UI;
 using EPiServer.Install.WebServer;
-using EPiServer.Install.WebServer.Upgrade;
 using QuasaRo.Installation.Common;
 using QuasaRo.Installation.Common.Interface;
 using QuasaRo.Installation.Common.Util;
@@ -17,7 +16,7 @@ namespace QuasaRo.Installation.Full
     /// properties marked with WizardSummaryItem.
     /// </summary>
     [WizardSummary(ResourcesClass = typeof(Resources), TitleResourceId = "SummaryTitleReadyToInstall")]
-    public class Wizard : CoreWizardBase<ConfigPage>, IIdpWizard
+    public class Wizard : CoreWizardBase<ConfigPage>, IIdpWizard, IUiWizard
     {
         /// <summary>
         /// Implementation of the IEPiSiteRef

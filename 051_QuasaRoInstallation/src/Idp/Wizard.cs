@@ -5,7 +5,8 @@ using System.Windows.Forms;
 using EPiServer.Install.UI;
 using QuasaRo.Installation.Common;
 using QuasaRo.Installation.Idp;
-using QuasaRo.Installation.XmlMergeConfig;
+using QuasaRo.Installation.Common.Interface;
+using QuasaRo.Installation.Common.Util;
 using Microsoft.Web.Administration;
 
 namespace QuasaRo.Installation.Idp
@@ -25,6 +26,29 @@ namespace QuasaRo.Installation.Idp
         {
             get { return ConfigPage.txtSdkUser.Text; }
             set { ConfigPage.txtSdkUser.Text = value; }
+        }
+
+        // The rest of IIdpWizard: the IdP wizard only installs and asks for no SDK password.
+        public ActionType WizardAction { get { return ActionType.Install; } }
+        public string SdkUserPassword { get { return null; } }
+        public string RootInstallationPath { get; set; }
+
+        public string VppPath
+        {
+            get
+            {
+                var node = CurrentEpiSite.Configuration.SelectSingleNode("/configuration/episerver.framework/appData/@basePath");
+                return node != null ? node.Value : null;
+            }
+        }
+
+        public string ProtectedModulesPhysicalPath
+        {
+            get
+            {
+                var node = CurrentEpiSite.Configuration.SelectSingleNode("/configuration/episerver.framework/virtualPathProviders/add[@name='ProtectedAddons']/@physicalPath");
+                return node != null ? this.ExpandEPiServerPathVariables(node.Value) : null;
+            }
         }
 
         public Wizard()

@@ -237,7 +237,7 @@ namespace QuasaRo.Installation.Ui
         {
             base.OnStepChanged(previousStepIndex, currentStepIndex);
             // Keeps TypeOfWizard in step with the chosen action after every page switch.
-            TypeOfWizard = WizardAction;
+            TypeOfWizard = (WizardBase.WizardType)WizardAction;
         }
 
         public string GetAppPoolIdentityAsIdentity(string appPoolName)

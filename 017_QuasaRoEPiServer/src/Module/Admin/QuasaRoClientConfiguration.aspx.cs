@@ -7,7 +7,6 @@ using EPiServer.Framework.Localization;
 using EPiServer.Shell;
 using EPiServer.UI;
 using QuasaRo.Client.Configuration;
-using Meridium.Lib.Reflection;
 
 namespace QuasaRo.EPiServer.Module.Admin
 {

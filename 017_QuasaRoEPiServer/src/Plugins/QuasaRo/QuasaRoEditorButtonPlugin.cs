@@ -3,6 +3,7 @@ using System.Web;
 using EPiServer.Editor.TinyMCE;
 using EPiServer.Framework.Localization;
 using QuasaRo.Client;
+using QuasaRo.Client.Configuration;
 using QuasaRo.Common.Data.Query;
 using QuasaRo.EPiServer.Common;
 using QuasaRo.EPiServer.Common.Helpers;
@@ -40,7 +41,7 @@ namespace QuasaRo.EPiServer.Plugins.QuasaRo
                            {"quasaro_quasaRoUiBaseUrl", scriptHelper.QuasaRoUrl.ToString()},
                            {"quasaro_quasaRoUiIsExternal", ScriptHelperBase.QuasaRoUiIsExternal},
                            {"quasaro_ivCoreProxy", scriptHelper.QuasaRoCoreProxyUrl.ToString()},
-                           {"quasaro_mediaUrlBase", MediaItemQuery.DefaultMediaUrlBase},
+                           {"quasaro_mediaUrlBase", ClientConfigurationSection.Instance.DefaultMediaUrlBase},
                            {"quasaro_ivUiAuthUrl", scriptHelper.QuasaRoUiAuthUrl},
                            {"quasaro_editorUri", scriptHelper.EditorUrl},
                            {"quasaro_publishIdentifier", ClientFactory.SdkPublishIdentifier},

@@ -96,6 +96,11 @@ namespace QuasaRo.Common.Data.Query
         /// </summary>
         public bool PublishDetails { get; set; }
 
+        /// <summary>
+        /// Indicates if the storage information of the media is fetched.
+        /// </summary>
+        public bool StorageInformation { get; set; }
+
         public MediaItemPopulationQuery() { }
 
         /// <summary>
@@ -134,6 +139,7 @@ namespace QuasaRo.Common.Data.Query
             // Copies the obsolete flag so a clone keeps what the caller set.
             Shared = i.Shared;
             MediaVersion = i.MediaVersion;
+            StorageInformation = i.StorageInformation;
         }
 
         /// <summary>

@@ -4,9 +4,7 @@ using QuasaRo.Common.Data;
 using QuasaRo.Client;
 using QuasaRo.Common.Services;
 using QuasaRo.Common.Data.Query;
-using QuasaRo.Common.Data.Transformation;
 using QuasaRo.Common.Data.Effects;
-using QuasaRo.EPiServer.Common.Property;
 
 namespace QuasaRo.EPiServer
 {

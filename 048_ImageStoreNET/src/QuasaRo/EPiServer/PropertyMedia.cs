@@ -180,7 +180,7 @@ namespace QuasaRo.EPiServer
     /// <summary>
     /// Registered with the CMS under the name "Media", with the shared media settings.
     /// </summary>
-    [PageDefinitionTypePlugIn(DisplayName="Media")]
+    [PropertyDefinitionTypePlugIn(DisplayName="Media")]
     [global::EPiServer.Core.PropertySettings.PropertySettingsAttribute(typeof(PropertyMediaSettings), true)]
     public class PropertyMedia : PropertyMedia<MediaReference>
     {

@@ -58,7 +58,7 @@ namespace QuasaRo.EPiServer
 
         protected abstract ResizeMode DefaultThumbnailResizeMode { get; }
 
-        protected abstract ThumbnailFormat DefaultThumbnailFormat { get; }
+        public abstract ThumbnailFormat DefaultThumbnailFormat { get; }
 
         protected string HiddenFieldId
         {
@@ -85,7 +85,7 @@ namespace QuasaRo.EPiServer
         /// Gets the current settings.
         /// </summary>
         /// <value>The current settings.</value>
-        protected PropertyMediaSettings CurrentSettings
+        public PropertyMediaSettings CurrentSettings
         {
             get
             {
@@ -99,6 +99,11 @@ namespace QuasaRo.EPiServer
                     _currentSettingsChecked = true;
                 }
                 return _currentSettings;
+            }
+            set
+            {
+                _currentSettings = value;
+                _currentSettingsChecked = true;
             }
         }
 
@@ -142,6 +147,14 @@ namespace QuasaRo.EPiServer
             get { return _scriptHelper ?? (_scriptHelper = new ScriptHelper()); }
         }
 
+        /// <summary>
+        /// Translates a key of the property's language section (/quasaroepiservercms/propertymedia/).
+        /// </summary>
+        protected static string Translate(string key)
+        {
+            return LanguageManager.Instance.Translate("/quasaroepiservercms/propertymedia/" + key);
+        }
+
         #region Abstractions for implementors
 
         protected abstract void CreateDefaultControlsInner();
@@ -152,7 +165,15 @@ namespace QuasaRo.EPiServer
 
         protected abstract object StringToData(string value);
 
-        protected abstract string RenderThumbnails(ref T value, string virtualPath, String thumbnailCache);
+        public abstract string RenderThumbnails(ref T value, string virtualPath, String thumbnailCache);
+
+        /// <summary>
+        /// Renders the thumbnail cache of the value from the media itself (no cache given yet).
+        /// </summary>
+        public string RenderThumbnails(ref T value, string virtualPath)
+        {
+            return RenderThumbnails(ref value, virtualPath, null);
+        }
 
         #endregion
 
@@ -470,6 +491,20 @@ namespace QuasaRo.EPiServer
         private void HandleAndDisplayErrorMessage(Exception ex)
         {
             Log.Error(ex);
+            var message = GetExceptionErrorMessageString(ex);
+
+            // Show error message if we receive an exception and the user is currently editing the page
+            if (Page.Request.Params["idkeep"] != null)
+            {
+                DisplayErrorMessage(message);
+            }
+        }
+
+        /// <summary>
+        /// The message shown to editors for an error: licence and connection errors get their own text.
+        /// </summary>
+        public static string GetExceptionErrorMessageString(Exception ex)
+        {
             var licenseException = ex as LicenseException;
             var message = ex.Message;
             if (licenseException != null)
@@ -485,11 +520,7 @@ namespace QuasaRo.EPiServer
                 message = LanguageManager.Instance.Translate("/quasaroepiservercms/propertymediaeditor/editorDisabledNoConnection");
             }
 
-            // Show error message if we receive an exception and the user is currently editing the page
-            if (Page.Request.Params["idkeep"] != null)
-            {
-                DisplayErrorMessage(message);
-            }
+            return message;
         }
 
         private void DisplayErrorMessage(string message)
@@ -523,7 +554,7 @@ namespace QuasaRo.EPiServer
         {
             // The original is the image conversion whose format width and height are both 0.
             // Cast<Image> throws if any conversion is not an Image.
-            var original = mediaItem.MediaConversions.Cast<Image>().FirstOrDefault(image => image != null && image.FormatHeight == 0 && image.FormatWidth == 0);
+            var original = mediaItem.MediaConversions.Cast<QuasaRo.Common.Data.Image>().FirstOrDefault(image => image != null && image.FormatHeight == 0 && image.FormatWidth == 0);
             // With a format id exactly one conversion must match, or Single throws. Without one,
             // the first conversion that is neither named "Original" nor the original is used, and
             // First throws if none exists.

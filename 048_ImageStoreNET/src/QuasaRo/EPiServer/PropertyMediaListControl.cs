@@ -14,6 +14,7 @@ using QuasaRo.Common.Data.Query;
 using QuasaRo.EPiServer.Common;
 using QuasaRo.EPiServer.Common.Helpers;
 using QuasaRo.Common.Services;
+using Image = System.Web.UI.WebControls.Image;
 
 namespace QuasaRo.EPiServer
 {
@@ -62,7 +63,7 @@ namespace QuasaRo.EPiServer
 	        get { return ThumbnailResizeMode; }
 	    }
 
-	    protected override ThumbnailFormat DefaultThumbnailFormat
+	    public override ThumbnailFormat DefaultThumbnailFormat
 	    {
 	        get { return LazyMediaListThumbnailFormat.Value; }
 	    }
@@ -195,13 +196,13 @@ namespace QuasaRo.EPiServer
 		}});
 	}});		                     
 	--></script>",
-			Helpers.ScriptHelperBase.QuoteString(HiddenFieldId),
-            Helpers.ScriptHelperBase.QuoteString(ThumbnailHiddenFieldId),
-		    Helpers.ScriptHelperBase.QuoteString(_mediaList.ClientID),
-		    Helpers.ScriptHelperBase.QuoteString(_defaultThumbnail.ClientID),
-		    Helpers.ScriptHelperBase.QuoteString(_aRemove.ClientID),
+			ScriptHelperBase.QuoteString(HiddenFieldId),
+            ScriptHelperBase.QuoteString(ThumbnailHiddenFieldId),
+		    ScriptHelperBase.QuoteString(_mediaList.ClientID),
+		    ScriptHelperBase.QuoteString(_defaultThumbnail.ClientID),
+		    ScriptHelperBase.QuoteString(_aRemove.ClientID),
             thumbnailFormatId,
-            Helpers.ScriptHelperBase.QuoteString(aInsert.ClientID),
+            ScriptHelperBase.QuoteString(aInsert.ClientID),
 		    TargetWidth,
 		    TargetHeight,
             (int)TargetResizeMode,
@@ -217,6 +218,60 @@ namespace QuasaRo.EPiServer
 		{
 			// An empty list gives null, matching what the property saves.
 			return this.Value == null || Value.Count == 0 ? null : Value.ToString();
+		}
+
+		protected override object StringToData(string value)
+		{
+			if (string.IsNullOrEmpty(value))
+				return null;
+			return new MediaReferenceList<T>(value);
+		}
+
+		/// <summary>
+		/// The url of the placeholder thumbnail shown for an empty list.
+		/// </summary>
+		public string GetDefaultThumbnailUrl(string virtualPath)
+		{
+			return VirtualPathUtility.Combine(VirtualPathUtility.AppendTrailingSlash(virtualPath), "images/propertymedia-default.png");
+		}
+
+		/// <summary>
+		/// The thumbnail cache of the list: a json list of <see cref="MediaCacheItem"/>, one per reference that still
+		/// finds its media, with the thumbnail in the format <see cref="GetFormatIdList"/> gives it.
+		/// </summary>
+		public override string RenderThumbnails(ref MediaReferenceList<T> value, string virtualPath, string thumbnailCache)
+		{
+			if (!string.IsNullOrEmpty(thumbnailCache))
+				return thumbnailCache;
+
+			var cacheItems = new List<MediaCacheItem>();
+			if (value != null && value.Count > 0)
+			{
+				var sdkClient = ClientFactory.GetSdkClient();
+				var formatIds = GetFormatIdList(sdkClient, value);
+
+				var query = new MediaItemQuery();
+				foreach (T mediaReference in value)
+					query.Filter.Id.Add(mediaReference.Id);
+				foreach (var formatId in formatIds.Distinct())
+					query.Populate.MediaFormats.Add(new MediaFormatBase { Id = formatId });
+				query.Populate.MediaFormats.Add(new ImageFormat());
+				query.Populate.PublishInfo = new PublishInfo(sdkClient.PublishIdentifier, null);
+
+				var references = value;
+				var mediaItems = sdkClient.CreateChannel<IMediaService>().Find(query).ToList();
+				for (int i = 0; i < value.Count; i++)
+				{
+					var mediaItem = mediaItems.FirstOrDefault(m => m.Id == references[i].Id);
+					if (mediaItem == null)
+					{
+						Log.Error("Cannot find MediaItem with id " + value[i].Id);
+						continue;
+					}
+					cacheItems.Add(CreateMediaCacheItem(mediaItem, formatIds[i]));
+				}
+			}
+			return MediaCacheItem.ToJson(cacheItems);
 		}
 
 	    private int[] GetFormatIdList(Client.Client sdkClient, MediaReferenceList<T> mediaReferences)

@@ -2,7 +2,6 @@ using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using EPiServer.Core.PropertySettings;
-using EPiServer.BaseLibrary.Scheduling;
 using EPiServer.Data.Dynamic;
 using System.Web.UI.HtmlControls;
 using QuasaRo.Common.Data;

@@ -12,7 +12,7 @@ namespace Lantavan.Plus.Play.Common.Data
     public class PlayCreateAssetResponse
     {
         public string AssetId { get; set; }
-        public string JobId { get; set; }
+        public int? JobId { get; set; }
     }
 
     /// <summary>
@@ -49,5 +49,6 @@ namespace Lantavan.Plus.Play.Common.Data
         public string SubtitlePath { get; set; }
         public string Language { get; set; }
         public int Progress { get; set; }
+        public int OriginalAudioStreamIndex { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace QuasaRo.Core.Lantavan.Play
 	{
 		public static void SetUrl(this AuxiliaryContentInfo info, DbMediaContentReference reference, RenderContext renderContext)
 		{
-			var auxFileName = PathUtil.EnsureExtension(reference.Name.MakeRestrictedString(), ".aux." + info.Key);
+			var auxFileName = PathUtil.EnsureExtension(IVStringUtil.MakeRestrictedString(reference.Name), ".aux." + info.Key);
 			// The modified ticks act as a cache buster, so the URL changes whenever the
 			// reference's modification date changes.
 			info.Url = $"{renderContext.CreateAuxiliaryContentUrl(auxFileName)}?modified={reference.DateModified.GetValueOrDefault().Ticks}";

@@ -1,0 +1,69 @@
+using System;
+using System.Configuration;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using QuasaRo.Abstractions;
+using QuasaRo.Common.Data;
+using QuasaRo.Common.Lib.StructureMap;
+using QuasaRo.Core.Common.Data;
+using QuasaRo.Core.Common.DbEntities;
+using QuasaRo.Core.DataAccess;
+using QuasaRo.Core.DataAccess.Repositories;
+using QuasaRo.Core.Host;
+using QuasaRo.Core.Lib;
+using QuasaRo.Tests.DataAccess;
+using QuasaRo.Tests.SqlServer;
+using Xunit;
+
+namespace QuasaRo.Tests.Services
+{
+    public class HostTests
+    {
+        /// <summary>The updater keeps the settings helper (and its connection string) of the first database it saw.</summary>
+        static void ForgetUpdaterSettingsHelper() =>
+            typeof(DatabaseSchemeUpdater).GetField("_dbApplicationSettingsHelper", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+
+        [Fact]
+        public void HostStartPath_RunsJobWithInterval()
+        {
+            DataAccessFixture.UseCoreEfConfiguration();
+            using (var server = new SqlServerFixture())
+            {
+                // the application's "Database" connection string, as DataAccessFixture sets it
+                ConfigurationManager.ConnectionStrings.Remove(DefaultConfiguration.PrimaryConnectionStringName);
+                ConfigurationManager.ConnectionStrings.Add(new ConnectionStringSettings(DefaultConfiguration.PrimaryConnectionStringName, server.ConnectionString, "System.Data.SqlClient"));
+                ForgetUpdaterSettingsHelper();
+                var host = new QuasaRoHostService();
+                try
+                {
+                    // as ./build.sh core does it: the schema (and the scheduled jobs its data patches register), then the host
+                    Assert.True(DatabaseSchemeUpdater.UpdateDatabaseScheme());
+                    var users = IVObjectFactory.GetInstance<IConsentUserRepository>();
+                    var user = new DbConsentUser { FirstName = "Ada", LastName = "L", Email = "ada@example.org" };
+                    using (new Context<SimpleOwinContext>(new SimpleOwinContext()))
+                    {
+                        OwinContextObject.Set(new RequestOperationContext { ClientIp = "127.0.0.1", Username = "tester", Description = "test" });
+                        users.Create(user);
+                        users.Delete(user.Id);
+                    }
+
+                    host.ConsoleStart();
+
+                    // CleanUpConsentUserJob, one of the jobs with an Interval, purges the deleted user
+                    var until = DateTime.UtcNow.AddSeconds(60);
+                    while (!users.IsDeleteCompleteAsync(user.Id).Result && DateTime.UtcNow < until) Thread.Sleep(250);
+                    Assert.True(users.IsDeleteCompleteAsync(user.Id).Result);
+                    Assert.NotNull(IVObjectFactory.GetInstance<IScheduledJobRepository>().GetAll().Single(j => j.Name == "CleanUpConsentUserJob").LastRun);
+                }
+                finally
+                {
+                    host.ConsoleStop();
+                    ForgetUpdaterSettingsHelper();
+                    ConfigurationManager.ConnectionStrings.Remove(DefaultConfiguration.PrimaryConnectionStringName);
+                    IVObjectFactory.Dispose();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using QuasaRo.Core.PlusProcessorPlugin;
+using QuasaRo.Core.PlusProcessorPlugin.Configuration;
+using QuasaRo.Tests.Services;
+using Xunit;
+
+namespace QuasaRo.Tests.Video
+{
+    public sealed class PlusProcessorStandIn : StandIn { public PlusProcessorStandIn() : base("PlusProcessor") { } }
+
+    public class PlusProcessorTests
+    {
+        [Fact]
+        public void ChangedMediaItem_IsSentToTheProcessor()
+        {
+            using (var standIn = new PlusProcessorStandIn())
+            {
+                var instance = new PluginInstance(new PluginConfiguration { Activated = true, ServiceUrl = standIn.BaseUrl, ClientKey = "quasaro", ClientSecret = "secret", Debug = true });
+                // The queued operation as the plug-in stores it for a stored media item, read back from its JSON.
+                var queued = JsonConvert.DeserializeObject<EventArgument>(JsonConvert.SerializeObject(new EventArgument(PluginEvents.UpdateAsset, new IdArgument(42))));
+
+                Assert.True(instance.HandleOperation(null, queued, null));
+
+                var change = (JObject)Assert.Single(JArray.Parse(standIn.Get("/api/quasaro/change")));
+                Assert.Equal(2, (int)change["changeType"]);
+                Assert.Equal(1, (int)change["objectType"]);
+                Assert.Equal(42, (int)change["id"]);
+                Assert.True((bool)change["debugOnly"]);
+            }
+        }
+    }
+}
