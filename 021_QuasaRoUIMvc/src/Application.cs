@@ -20,7 +20,6 @@ using QuasaRo.Core.Configuration;
 using QuasaRo.Core.Conversion;
 using QuasaRo.Core.DataAccess;
 using QuasaRo.Core.DataAccess.Repositories;
-using QuasaRo.Core.Service.Cognitive.Work.Position;
 using QuasaRo.Core.Service.Jobs;
 using QuasaRo.Core.Telemetry;
 using QuasaRo.UI.Mvc.Configuration;
@@ -93,7 +92,7 @@ namespace QuasaRo.UI.Mvc
                 inner.UseConsentUserOperationContext();
             });
 
-            QuasaRo.Web.Security.SecurityManagerFactory.Configure(QuasaRo.Web.Security.SecurityManagerFactoryConfiguration.Parse(Core.Configuration.ApplicationSettings.Instance.SecurityManagerFactoryConfiguration ?? _dbApplicationSettingsHelper.SecurityManagerFactoryConfiguration));
+            QuasaRo.Web.Security.SecurityManagerFactory.Configure(QuasaRo.Web.Security.SecurityManagerFactoryConfiguration.Parse(global::QuasaRo.Core.Configuration.ApplicationSettings.Instance.SecurityManagerFactoryConfiguration ?? _dbApplicationSettingsHelper.SecurityManagerFactoryConfiguration));
             global::QuasaRo.Web.Security.SecurityManagerFactory.Instance.SecurityManager.ConfigureAuth(app);
 
             app.Map("/apiv2", inner =>
@@ -125,10 +124,10 @@ namespace QuasaRo.UI.Mvc
             app.UseIvSecurity(QuasaRoCommonConfigUtil.Options.IdentityPrefix);
             app.UseOperationContext();
 
-            if (Core.Configuration.ApplicationSettings.Instance.IsReadOnly ||
-                Core.Configuration.ApplicationSettings.Instance.DisableJobEngine)
+            if (global::QuasaRo.Core.Configuration.ApplicationSettings.Instance.IsReadOnly ||
+                global::QuasaRo.Core.Configuration.ApplicationSettings.Instance.DisableJobEngine)
             {
-                Log.Warn($"Scheduled jobs are disabled. DisableJobEngine:{Core.Configuration.ApplicationSettings.Instance.DisableJobEngine}, ReadOnly: {Core.Configuration.ApplicationSettings.Instance.IsReadOnly}");
+                Log.Warn($"Scheduled jobs are disabled. DisableJobEngine:{(global::QuasaRo.Core.Configuration.ApplicationSettings.Instance.DisableJobEngine)}, ReadOnly: {(global::QuasaRo.Core.Configuration.ApplicationSettings.Instance.IsReadOnly)}");
             }
             else
             {
@@ -259,7 +258,7 @@ namespace QuasaRo.UI.Mvc
         {
             ProcessQueuedOperationsJob.RegisterQueueDispatcher(new SearchIndexQueueDispatcher());
             if (DatabaseSchemeUpdater.IsUpdateNeeded(false)) return;
-            var searchEngine = IVObjectFactory.GetInstance<Core.Common.Search.IAssetSearchEngine>();
+            var searchEngine = IVObjectFactory.GetInstance<global::QuasaRo.Core.Common.Search.IAssetSearchEngine>();
 
             if (searchEngine?.Enabled != true)
             {
@@ -280,7 +279,7 @@ namespace QuasaRo.UI.Mvc
             if (searchIndexStatus.ActiveIndex == null || searchIndexStatus.ActiveIndex.Version <
                 searchEngine.GetSchemaVersion())
             {
-                if (!searchIndexStatus.SetNextIndex(searchEngine, false))
+                if (!SearchIndexStatusUtil.SetNextIndex(searchIndexStatus, searchEngine, false))
                 {
                     //no valid index to create
                     return;
@@ -306,7 +305,7 @@ namespace QuasaRo.UI.Mvc
             }
 
             searchEngine.EnsureIndexExists(configuration);
-            IVObjectFactory.GetInstance<IQueuedOperationRepository>().Create(QueuedOperations.AssetSearchIndex, new IndexAssetArgument(configuration));
+            IVObjectFactory.GetInstance<IQueuedOperationRepository>().Create(QueuedOperations.AllAssets, new IndexAssetArgument(configuration));
         }
 
         private static void StartDatabaseUpgradeIfNeeded()

@@ -17,7 +17,6 @@ using QuasaRo.Common.Lib;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Web.Extensions.DependencyInjection;
 using QuasaRo.Core;
-using QuasaRo.Core.Api.I2;
 using QuasaRo.Core.Azure;
 using QuasaRo.Core.Common.Extensions;
 using QuasaRo.Core.Common.Extensions.DependencyInjection;
@@ -27,19 +26,15 @@ using QuasaRo.Core.Common.Search;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.Configuration;
 using QuasaRo.Core.DataAccess;
-using QuasaRo.Core.Extensions.DependencyInjection;
 using QuasaRo.Core.License;
 using QuasaRo.Core.Lib.IO;
 using QuasaRo.Core.Mail;
 using QuasaRo.Core.Mail.Extensions.DependencyInjection;
-using QuasaRo.Core.Maintenance;
 using QuasaRo.Core.Platform;
 using QuasaRo.Core.Scheduler.Hangfire;
 using QuasaRo.Core.Search.Azure;
 using QuasaRo.Core.Service;
 using QuasaRo.Core.Service.Jobs;
-using QuasaRo.Core.Telemetry.Extensions.DependencyInjection;
-using QuasaRo.Service.Extensions.DependencyInjection;
 using QuasaRo.UI.Mvc.Areas.Utility.Models;
 using QuasaRo.UI.Mvc.Configuration;
 using QuasaRo.UI.Mvc.Core;
@@ -57,6 +52,8 @@ using Microsoft.Owin.Security.Cookies;
 using Owin;
 using StructureMap;
 using StructureMap.Pipeline;
+using ApplicationSettings = QuasaRo.Core.Configuration.ApplicationSettings;
+using IConfiguration = Microsoft.Extensions.Configuration.IConfiguration;
 
 namespace QuasaRo.UI.Mvc
 {

@@ -5,7 +5,6 @@ using System.Net.Http.Formatting;
 using System.Net.Http.Headers;
 using System.Web.Http;
 using QuasaRo.Core.Common.Extensions.DependencyInjection;
-using QuasaRo.UI.Mvc.Areas.Utility.Utils;
 using QuasaRo.UI.Mvc.Configuration;
 using QuasaRo.UI.Mvc.Lib.Swagger;
 using QuasaRo.Web.Http.ExceptionHandling;

@@ -19,7 +19,7 @@ namespace QuasaRo.UI.Mvc.Controllers
     /// <summary>
     /// Restricted to the CollectionAdmin global role.
     /// </summary>
-    [MvcAuthorize(GlobalRoles.CollectionAdmin)]
+    [MvcAuthorize(GlobalRoles.AgreementsUser)]
     public class AgreementController : ControllerBase
     {
         /// <summary>

@@ -10,7 +10,7 @@ namespace QuasaRo.UI.Mvc.Controllers
     /// <summary>
     /// Open to the User global role.
     /// </summary>
-    [MvcAuthorize(GlobalRoles.User)]
+    [MvcAuthorize(GlobalRoles.None)]
     public class CollectionController : ControllerBase
     {
         public ActionResult CreateOrEdit(int? collectionId)

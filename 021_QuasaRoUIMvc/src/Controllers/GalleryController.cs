@@ -3,12 +3,12 @@ using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib.Web;
 using QuasaRo.Core.Common.Client;
 using QuasaRo.UI.Mvc.Models;
-using QuasaRo.UI.Mvc.Models.Data;
 using QuasaRo.UI.Mvc.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
+using ClientFactory = QuasaRo.Core.Common.Client.ClientFactory;
 
 namespace QuasaRo.UI.Mvc.Controllers
 {

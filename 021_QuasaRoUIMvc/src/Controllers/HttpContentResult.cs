@@ -15,8 +15,6 @@ using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Exceptions;
 using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Configuration;
-using QuasaRo.Core.Lib.Net.Http;
-using QuasaRo.UI.Mvc.Lib.Web.Http;
 using HttpUtility = System.Web.HttpUtility;
 
 namespace QuasaRo.UI.Mvc.Controllers

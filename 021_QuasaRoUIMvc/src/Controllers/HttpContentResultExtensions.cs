@@ -11,7 +11,6 @@ using QuasaRo.Core.Common.Conversion;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Configuration;
-using QuasaRo.Core.Lib.Net.Http;
 
 namespace QuasaRo.UI.Mvc.Controllers
 {

@@ -7,10 +7,7 @@ using Valnomex.CookieStorage;
 
 using QuasaRo.Common.Configuration;
 using QuasaRo.Common.Data;
-using QuasaRo.Common.Diagnostics;
 using QuasaRo.Common.Services;
-using QuasaRo.Common.Text;
-using QuasaRo.Core.BatchProcessing;
 using QuasaRo.UI.Mvc.Core;
 using QuasaRo.UI.Mvc.Filters;
 using QuasaRo.UI.Mvc.Models;

@@ -13,10 +13,8 @@ using QuasaRo.Client.Query;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Effects;
 using QuasaRo.Common.Data.Query;
-using QuasaRo.Common.Data.Search;
 using QuasaRo.Common.Lib;
 using QuasaRo.Common.Lib.StructureMap;
-using QuasaRo.Common.Logging;
 using QuasaRo.Common.Services;
 using QuasaRo.Common.Web;
 using QuasaRo.Core.Common.Data;
@@ -24,7 +22,6 @@ using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Common.Security;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.Configuration;
-using QuasaRo.Core.Search.Azure.Models;
 using QuasaRo.Core.Telemetry;
 using QuasaRo.UI.Mvc.Core;
 using QuasaRo.UI.Mvc.Filters;
@@ -407,13 +404,13 @@ namespace QuasaRo.UI.Mvc.Controllers
                                                 $"metadata/any(m: m/definitionId eq {key} and m/integerValue ge {(!string.IsNullOrEmpty(startValue) ? long.Parse(startValue, NumberStyles.Integer, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) : int.MinValue.ToString())}" +
                                                 $" and m/integerValue le {(!string.IsNullOrEmpty(endValue) ? long.Parse(endValue, NumberStyles.Integer, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) : int.MaxValue.ToString())})");
                                         }
-                                        else if (metadataMetadataOption.MetadataType.Equals(MetadataTypes.Double))
+                                        else if (metadataMetadataOption.MetadataType.Equals(MetadataTypes.Decimal))
                                         {
                                             metadataFilters.Add(
                                                 $"metadata/any(m: m/definitionId eq {key} and m/doubleValue ge {(!string.IsNullOrEmpty(startValue) ? double.Parse(startValue, NumberStyles.Float, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture) : double.MinValue.ToString())}" +
                                                 $" and m/doubleValue le {(!string.IsNullOrEmpty(endValue) ? double.Parse(endValue, NumberStyles.Float, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture) : double.MaxValue.ToString())})");
                                         }
-                                        else if (metadataMetadataOption.MetadataType.Equals(MetadataTypes.Date))
+                                        else if (metadataMetadataOption.MetadataType.Equals(MetadataTypes.DateTime))
                                         {
                                             metadataFilters.Add(
                                                 $"metadata/any(m: m/definitionId eq {key} and m/dateValue ge {(!string.IsNullOrEmpty(startValue) ? DateTime.Parse(startValue).ToString("yyyy-MM-dd") : DateTime.MinValue.ToString("yyyy-MM-dd"))}" +
@@ -468,18 +465,18 @@ namespace QuasaRo.UI.Mvc.Controllers
                     amountToFetch = ApplicationSettings.Instance.SearchPageSize * searchRequestData.RequestedPages;
                 }
 
-                AssetSearchQueryTypes searchQueryType = AssetSearchQueryTypes.Full;
+                AssetSearchQueryTypes searchQueryType = AssetSearchQueryTypes.Wildcard;
                 // The "lucene:" and "simple:" prefixes are matched case-insensitively and removed
                 // before the query is sent. The same stripped query is also left on the request
                 // data.
                 if (searchRequestData.SearchQuery?.ToLower().StartsWith("lucene:") == true)
                 {
-                    searchQueryType = AssetSearchQueryTypes.FullLucene;
+                    searchQueryType = AssetSearchQueryTypes.Lucene;
                     searchRequestData.SearchQuery = searchRequestData.SearchQuery.Substring("LUCENE:".Length);
                 }
                 else if (searchRequestData.SearchQuery?.ToLower().StartsWith("simple:") == true)
                 {
-                    searchQueryType = AssetSearchQueryTypes.FullPhrase;
+                    searchQueryType = AssetSearchQueryTypes.Simple;
                     searchRequestData.SearchQuery = searchRequestData.SearchQuery.Substring("SIMPLE:".Length);
                 }
                 else if (searchRequestData.SearchQuery?.Length > 2
@@ -487,7 +484,7 @@ namespace QuasaRo.UI.Mvc.Controllers
                          && searchRequestData.SearchQuery.EndsWith("\"")
                     )
                 {
-                    searchQueryType = AssetSearchQueryTypes.FullPhrase;
+                    searchQueryType = AssetSearchQueryTypes.Simple;
                 }
 
                 var searchResult = await AssetService.SearchAsync(new AssetsSearchRequest
@@ -519,8 +516,8 @@ namespace QuasaRo.UI.Mvc.Controllers
                     LibraryMediaItem RetriveMediaItem()
                     {
                         var state = AssetStates.None;
-                        if (a.IsShared) state = state | AssetStates.Shared;
-                        if (a.IsPublished) state = state | AssetStates.Published;
+                        if (a.IsShared) state = state | AssetStates.MediaShared;
+                        if (a.IsPublished) state = state | AssetStates.MediaPublished;
 
 
 
@@ -540,11 +537,11 @@ namespace QuasaRo.UI.Mvc.Controllers
                             ContentType = a.ContentType,
                             State = state,
                             OriginalMedia = originalConversion?.ToMedia(),
-                            MediaConversions = a.Conversions?.Select(c => c.ToImage()).ToList(),
+                            MediaConversions = a.Conversions?.Select(c => (Media)c.ToImage()).ToList(),
                             VaultId = a.VaultId,
                             CanBeDownloaded = a.CanBeDownloaded,
                             AssetSymbols = a.Symbols,
-                            Access = a.Access ?? VaultRoles.Reader
+                            Access = a.Access ?? VaultRoles.View
                         };
 
                         AssignThumbs(item, conversions);
@@ -560,11 +557,11 @@ namespace QuasaRo.UI.Mvc.Controllers
                 // with null counted as false.
                 if ((searchResult.Count ?? 0) > 0)
                 {
-                    var visibleVaults = this.Client.Query<Vault>().Include(v => v.CurrentUserRole).Where(v => v.CurrentUserRole >= VaultRoles.Contributor).ToList();
+                    var visibleVaults = this.Client.Query<Vault>().Include(v => v.CurrentUserRole).Where(v => v.CurrentUserRole >= VaultRoles.Contribute).ToList();
 
                     foreach (var libraryItem in returnValue.LibraryMediaItems)
                     {
-                        libraryItem.CanBeMoved = visibleVaults.Count > 1 && libraryItem.Access >= VaultRoles.Contributor;
+                        libraryItem.CanBeMoved = visibleVaults.Count > 1 && libraryItem.Access >= VaultRoles.Contribute;
                         libraryItem.CanBeShared = libraryItem.CanBeDownloaded ?? false;
                     }
                 }
@@ -749,7 +746,7 @@ namespace QuasaRo.UI.Mvc.Controllers
                     // An unspecified direction defaults to newest first for date and A–Z for name.
                     // The default is written back into the sort order object, which may be the
                     // request's own.
-                    if (sortOrder.Direction == LibraryModel.UiMediaItemSortDirections.Unspecified)
+                    if (sortOrder.Direction == LibraryModel.UiMediaItemSortDirections.Default)
                     {
                         sortOrder.Direction = LibraryModel.UiMediaItemSortDirections.Descending;
                     }
@@ -763,7 +760,7 @@ namespace QuasaRo.UI.Mvc.Controllers
                     }
                     break;
                 case LibraryModel.UiMediaItemSortOrders.Name:
-                    if (sortOrder.Direction == LibraryModel.UiMediaItemSortDirections.Unspecified)
+                    if (sortOrder.Direction == LibraryModel.UiMediaItemSortDirections.Default)
                     {
                         sortOrder.Direction = LibraryModel.UiMediaItemSortDirections.Ascending;
                     }
@@ -792,7 +789,7 @@ namespace QuasaRo.UI.Mvc.Controllers
             var mi = query.ToList();
 
 
-            var visibleVaults = Client.Query<Vault>().Include(v => v.CurrentUserRole).Where(v => v.CurrentUserRole >= VaultRoles.Contributor).ToList().Count;
+            var visibleVaults = Client.Query<Vault>().Include(v => v.CurrentUserRole).Where(v => v.CurrentUserRole >= VaultRoles.Contribute).ToList().Count;
 
             if (mi.Count > 0)
             {
@@ -800,7 +797,7 @@ namespace QuasaRo.UI.Mvc.Controllers
                 {
                     // Items already in the lightbox cookie are marked as selected in the results.
                     libraryItem.IsSelected = CommandLineParameters.LightboxItems.Any(selectedItem => selectedItem == libraryItem.Id);
-                    libraryItem.CanBeMoved = visibleVaults > 1 && libraryItem.Access >= VaultRoles.Contributor;
+                    libraryItem.CanBeMoved = visibleVaults > 1 && libraryItem.Access >= VaultRoles.Contribute;
                     libraryItem.CanBeShared = libraryItem.CanBeDownloaded.GetValueOrDefault();
 
                     var coreAssetHelper =
@@ -834,7 +831,7 @@ namespace QuasaRo.UI.Mvc.Controllers
 
                     // Both symbols are inserted at the front, so for a shared video the video
                     // symbol ends up before the shared one.
-                    if ((libraryItem.State & AssetStates.Shared) == AssetStates.Shared)
+                    if ((libraryItem.State & AssetStates.MediaShared) == AssetStates.MediaShared)
                         libraryItem.AssetSymbols.Insert(0, new AssetSymbol { Symbol = "shared-media" });
 
                     if (libraryItem.IsVideo)
@@ -1206,7 +1203,7 @@ namespace QuasaRo.UI.Mvc.Controllers
             if (CommandLineParameters.LightboxItems.Count == 0)
                 return new LightboxModel();
 
-            var visibleVaults = Client.Query<Vault>().Include(v => v.CurrentUserRole).Where(v => v.CurrentUserRole >= VaultRoles.Contributor).ToList().Count;
+            var visibleVaults = Client.Query<Vault>().Include(v => v.CurrentUserRole).Where(v => v.CurrentUserRole >= VaultRoles.Contribute).ToList().Count;
 
             var mediaItems =
                 Client.Load<LightboxMediaItem>(CommandLineParameters.LightboxItems)
@@ -1225,7 +1222,7 @@ namespace QuasaRo.UI.Mvc.Controllers
 
             foreach (var libraryMediaItem in mediaItems)
             {
-                libraryMediaItem.CanBeMoved = visibleVaults > 1 && libraryMediaItem.Access >= VaultRoles.Contributor;
+                libraryMediaItem.CanBeMoved = visibleVaults > 1 && libraryMediaItem.Access >= VaultRoles.Contribute;
                 libraryMediaItem.CanBeShared = libraryMediaItem.CanBeDownloaded ?? false;
             }
 
@@ -1346,7 +1343,7 @@ namespace QuasaRo.UI.Mvc.Controllers
                         Width = validationItem.DeletePreview.Width,
                         WarningMessage = validationItem.PublishInformation == null || validationItem.PublishInformation.Any() == false ? new List<string>() : new List<string>
                         {
-                            Resources.Library.DeletePublishedWarning
+                            global::Resources.Library.DeletePublishedWarning
                         }
                     };
                     var storageInfo = MediaStorageService.GetStorageInfo(id);
@@ -1354,7 +1351,7 @@ namespace QuasaRo.UI.Mvc.Controllers
                     // deleted there.
                     if (storageInfo != null && !storageInfo.CanDeleteContent)
                     {
-                        item.WarningMessage.Add(Resources.Library.DeleteExternalStorageWarning);
+                        item.WarningMessage.Add(global::Resources.Library.DeleteExternalStorageWarning);
                     }
                 }
                 else
@@ -1443,7 +1440,7 @@ namespace QuasaRo.UI.Mvc.Controllers
 
             if (mediaItems.Count > 0)
             {
-                response = Client.Query<Vault>().Include(v=>v.CurrentUserRole).Where(v=> v.CurrentUserRole >= VaultRoles.Contributor).ToList();
+                response = Client.Query<Vault>().Include(v=>v.CurrentUserRole).Where(v=> v.CurrentUserRole >= VaultRoles.Contribute).ToList();
 
                 // For a single item its current vault is left out, since moving there would change
                 // nothing.
@@ -1470,7 +1467,7 @@ namespace QuasaRo.UI.Mvc.Controllers
             foreach (var id in vaultIds)
             {
                 var vault = Client.Query<Vault>().Include(v => v.CurrentUserRole).Where(v => v.Id == id).FirstOrDefault();
-                if (vault?.CurrentUserRole >= VaultRoles.Contributor)
+                if (vault?.CurrentUserRole >= VaultRoles.Contribute)
                 {
                     return Json(true);
                 }
@@ -1531,7 +1528,7 @@ namespace QuasaRo.UI.Mvc.Controllers
             // Administrators can always upload; other users need Contributor access or higher in
             // at least one vault.
             model.HasUploadRights = IvSecurity.IsUserInRole(GlobalRoles.Administrator)
-                         || (model.Vaults != null && model.Vaults.Any(v => v.CurrentUserRole >= VaultRoles.Contributor));
+                         || (model.Vaults != null && model.Vaults.Any(v => v.CurrentUserRole >= VaultRoles.Contribute));
             
             if (model.ToolbarModel == null)
             {
@@ -1568,7 +1565,7 @@ namespace QuasaRo.UI.Mvc.Controllers
         /// Link to consent report
         /// </summary>
         /// <returns></returns>
-        [MvcAuthorize(GlobalRoles.ConsentManager)]
+        [MvcAuthorize(GlobalRoles.AgreementsUser)]
         public ActionResult ConsentReport()
         {
             // The fragment carries the initial tab and filter state for the client-side library
@@ -1580,8 +1577,8 @@ namespace QuasaRo.UI.Mvc.Controllers
         private LibraryMediaItem MapAssetToLibraryItem(Asset a)
         {
             var state = AssetStates.None;
-            if (a.IsShared) state = state | AssetStates.Shared;
-            if (a.IsPublished) state = state | AssetStates.Published;
+            if (a.IsShared) state = state | AssetStates.MediaShared;
+            if (a.IsPublished) state = state | AssetStates.MediaPublished;
 
 
 
@@ -1597,11 +1594,11 @@ namespace QuasaRo.UI.Mvc.Controllers
                 ContentType = a.ContentType,
                 State = state,
                 OriginalMedia = originalConversion?.ToMedia(),
-                MediaConversions = a.Conversions?.Select(c => c.ToImage()).ToList(),
+                MediaConversions = a.Conversions?.Select(c => (Media)c.ToImage()).ToList(),
                 VaultId = a.VaultId,
                 CanBeDownloaded = a.CanBeDownloaded,
                 AssetSymbols = a.Symbols,
-                Access = a.Access ?? VaultRoles.Reader
+                Access = a.Access ?? VaultRoles.View
             };
 
             AssignThumbs(item, conversions);

@@ -7,7 +7,6 @@ using System.Resources;
 using System.Text;
 using System.Web;
 using System.Web.Mvc;
-using QuasaRo.Common.Data.Services;
 using QuasaRo.Common.Lib.Web;
 
 namespace QuasaRo.UI.Mvc.Controllers

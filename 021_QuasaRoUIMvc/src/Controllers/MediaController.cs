@@ -1,3 +1,4 @@
+using QuasaRo.Core;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -11,37 +12,29 @@ using QuasaRo.Common;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Effects;
 using QuasaRo.Common.Data.Query;
-using QuasaRo.Common.Data.Thumbnail;
 using QuasaRo.Common.Extensions;
 using QuasaRo.Common.Html;
 using QuasaRo.Common.Lib.Collections;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Lib.Web;
-using QuasaRo.Common.Serialization.JsonConverter;
+using VirtualPathUtility = System.Web.VirtualPathUtility;
+using QuasaRo.Common.Serialization;
 using QuasaRo.Common.Services;
 using QuasaRo.Common.Util;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.Client;
-using QuasaRo.Core.Common.Comparer;
 using QuasaRo.Core.Common.Data;
-using QuasaRo.Core.Common.Data.Search;
-using QuasaRo.Core.Common.Data.SortExpressions;
-using QuasaRo.Core.Common.Data.Statistics;
 using QuasaRo.Core.Common.DbEntities;
-using QuasaRo.Core.Common.Helpers;
 using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Common.Security;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.Configuration;
-using QuasaRo.Core.DataAccessLayer;
-using QuasaRo.Core.ImageProcessing;
 using QuasaRo.Core.Platform;
 using QuasaRo.Core.Service;
 using QuasaRo.Core.Telemetry;
 using QuasaRo.UI.Mvc.Core;
 using QuasaRo.UI.Mvc.Filters;
 using QuasaRo.UI.Mvc.Models;
-using QuasaRo.UI.Mvc.Results;
 
 namespace QuasaRo.UI.Mvc.Controllers
 {
@@ -144,7 +137,7 @@ namespace QuasaRo.UI.Mvc.Controllers
                                                               {
                                                                   Effects = 
                                                                   {
-                                                                      new ResizeEffect(1200, 630, ResizeMode.FitWithinLetterbox)
+                                                                      new ResizeEffect(1200, 630, ResizeMode.ScaleToFit)
                                                                   }
                                                               }
                                                           },
@@ -474,7 +467,7 @@ namespace QuasaRo.UI.Mvc.Controllers
 
             if(externalLinkModel.MediaFormatId <= 0)
             {
-                List<Effect> effects = DefaultBaseClass.Deserialize<List<Effect>>(externalLinkModel.Effects);
+                List<Effect> effects = JsonConverter.Default.Deserialize<List<Effect>>(externalLinkModel.Effects);
 
                 format = new WebMediaFormat();
                 if(externalLinkModel.InputFormat != null)

@@ -1,3 +1,4 @@
+using QuasaRo.Common.Data.Query;
 using System;
 using System.Web.Mvc;
 

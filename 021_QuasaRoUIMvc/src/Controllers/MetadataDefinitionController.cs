@@ -35,7 +35,7 @@ namespace QuasaRo.UI.Mvc.Controllers
         public ActionResult Create(MetadataDefinitionModel metadataDefinitionModel)
         {
             var mdd = metadataDefinitionModel.ToMetadataDefinition();
-            mdd.MetadataDefinitionType = MetadataDefinitionTypes.Calculated;
+            mdd.MetadataDefinitionType = MetadataDefinitionTypes.Custom;
             mdd.Id = MetadataDefinitionService.Save(mdd);
             metadataDefinitionModel = new MetadataDefinitionModel(mdd);
             return Json(metadataDefinitionModel, JsonRequestBehavior.AllowGet);
@@ -44,7 +44,7 @@ namespace QuasaRo.UI.Mvc.Controllers
         public ActionResult Save(MetadataDefinitionModel metadataDefinitionModel)
         {
             var mdd = metadataDefinitionModel.ToMetadataDefinition();
-            mdd.MetadataDefinitionType = MetadataDefinitionTypes.Calculated;
+            mdd.MetadataDefinitionType = MetadataDefinitionTypes.Custom;
             mdd.Id = MetadataDefinitionService.Save(mdd);
             metadataDefinitionModel = new MetadataDefinitionModel(mdd);
             return Json(metadataDefinitionModel, JsonRequestBehavior.AllowGet);
@@ -63,7 +63,7 @@ namespace QuasaRo.UI.Mvc.Controllers
             var type = (MetadataTypes)Enum.Parse(typeof(MetadataTypes), datatype);
             var mmds = Client.Query<MetadataDefinition>().Where(x => MetadataMappingConfiguration.IsValidMapping(x.MetadataType, type));
             var list = mmds.ToList();
-            list = list.Where(x => x.MetadataDefinitionType != MetadataDefinitionTypes.Calculated && (int)x.MetadataDefinitionType != 2000 && x.Id != MetadataDefinitionCache.Tags.MetadataDefinitionId && x.Id != MetadataDefinitionCache.AzureImageAnalysis.MetadataDefinitionId).ToList();
+            list = list.Where(x => x.MetadataDefinitionType != MetadataDefinitionTypes.Custom && (int)x.MetadataDefinitionType != 2000 && x.Id != MetadataDefinitionCache.Tags.MetadataDefinitionId && x.Id != MetadataDefinitionCache.AzureImageAnalysis.MetadataDefinitionId).ToList();
             list.Sort(CompareMdd);
             var model = list.Count > 0 ? list.Select(x => new MetadataDefinitionModel(x)).ToList() : new List<MetadataDefinitionModel>();
             return Json(model);
@@ -96,7 +96,7 @@ namespace QuasaRo.UI.Mvc.Controllers
 
         public virtual AdminModel CreateModel()
         {
-            var list = Client.Query<MetadataDefinition>().Where(x => x.MetadataDefinitionType == MetadataDefinitionTypes.Calculated)
+            var list = Client.Query<MetadataDefinition>().Where(x => x.MetadataDefinitionType == MetadataDefinitionTypes.Custom)
                 .Include(x => x.SourceMetadataDefinitions).ToList().Select(x => new MetadataDefinitionModel(x)).ToList();
             return new AdminModel
             {

@@ -1,3 +1,4 @@
+using QuasaRo.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,17 +10,17 @@ using QuasaRo.Client.Web;
 using QuasaRo.Common.Configuration;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib.Collections;
-using QuasaRo.Common.Lib.Commands;
-using QuasaRo.Common.Lib.Security;
 using QuasaRo.Common.Lib.Web;
 using QuasaRo.Common.Security;
 using QuasaRo.Common.Security.OAuth;
 using QuasaRo.Core.Common.Client;
-using QuasaRo.Core.Common.Configuration;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Common.Serialization;
+using QuasaRo.UI.Mvc.Security;
+using ClientFactory = QuasaRo.Core.Common.Client.ClientFactory;
+using OAuthAuthorizationToken = QuasaRo.Core.Common.Data.OAuthAuthorizationToken;
 
 namespace QuasaRo.UI.Mvc.Controllers
 {

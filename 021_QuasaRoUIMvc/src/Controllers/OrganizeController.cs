@@ -10,7 +10,6 @@ using QuasaRo.Common.Services;
 using QuasaRo.UI.Mvc.Core;
 using QuasaRo.UI.Mvc.Filters;
 using QuasaRo.UI.Mvc.Models;
-using QuasaRo.UI.Mvc.Models.OrganizeViewModels;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.Services;
 using System.Web.UI;
@@ -55,8 +54,8 @@ namespace QuasaRo.UI.Mvc.Controllers
 			List<OrganizeItem> viewsList = null;
 			if (id == null)
 			{
-				List<OrganizeItem> ready = viewsQ.Where("MediaItemState:" + MediaItemStates.Ready).Take(20).ToList();
-				List<OrganizeItem> pendingAnalysisResultWrite = viewsQ.Where("MediaItemState:" + MediaItemStates.PendingAnalysisResultWrite).Take(20).ToList();
+				List<OrganizeItem> ready = viewsQ.Where("MediaItemState:" + MediaItemStates.AnalyzedAndStored).Take(20).ToList();
+				List<OrganizeItem> pendingAnalysisResultWrite = viewsQ.Where("MediaItemState:" + MediaItemStates.OriginalContentStored).Take(20).ToList();
 				viewsList = ready.Union(pendingAnalysisResultWrite).ToList();
 			}
 			else
@@ -212,7 +211,7 @@ namespace QuasaRo.UI.Mvc.Controllers
 
 			// Check if user has access to all current vaults of all medias 
 			// A userw where currentUserRole: Collaborator (3), Admin (4) should enter here 
-			bool allCurrentVaultsAreOk = Vaults.Any(v => v.CurrentUserRole < VaultRoles.Collaborator);
+			bool allCurrentVaultsAreOk = Vaults.Any(v => v.CurrentUserRole < VaultRoles.Contribute);
 			if (allCurrentVaultsAreOk)
 			{
 				return RedirectToAction("Index", "Library");
@@ -355,15 +354,15 @@ namespace QuasaRo.UI.Mvc.Controllers
 		{
 			try
 			{
-				MediaServiceSaveOptions mediaServiceSaveOptions = MediaServiceSaveOptions.ValidateAgreement | MediaServiceSaveOptions.ValidateNameChange;
+				MediaServiceSaveOptions mediaServiceSaveOptions = MediaServiceSaveOptions.Agreements | MediaServiceSaveOptions.MarkAsOrganized;
 
 				if (model.Items.Any(i => i.Metadata != null))
 				{
-					mediaServiceSaveOptions |= MediaServiceSaveOptions.ValidateMetadata;
+					mediaServiceSaveOptions |= MediaServiceSaveOptions.Metadata;
 				}
 
 				if( model.InMoveFlow ) {
-					mediaServiceSaveOptions |= MediaServiceSaveOptions.ValidateMove;
+					mediaServiceSaveOptions |= MediaServiceSaveOptions.Vault;
 				}
 
 				if (ModelState.IsValid)

@@ -7,7 +7,6 @@ using QuasaRo.Common.Data.Query;
 using QuasaRo.Common.Html;
 using QuasaRo.Common.Lib.Web;
 using QuasaRo.Common.Services;
-using QuasaRo.Common.Utilities;
 using QuasaRo.UI.Mvc.Filters;
 using QuasaRo.UI.Mvc.Models;
 

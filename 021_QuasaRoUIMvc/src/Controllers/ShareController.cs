@@ -8,7 +8,6 @@ using QuasaRo.Client.Query;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Effects;
 using QuasaRo.Common.Data.Query;
-using QuasaRo.Common.TimeUtilities;
 using QuasaRo.Core.Common.Client;
 using QuasaRo.Core.Common.Security;
 using QuasaRo.UI.Mvc.Filters;
@@ -106,7 +105,7 @@ namespace QuasaRo.UI.Mvc.Controllers
                 {
                     Filter =
                         {
-                            MetadataDefinitionType = MetadataDefinitionTypes.TextEditor
+                            MetadataDefinitionType = MetadataDefinitionTypes.Custom
                         }
                 });
 
@@ -203,7 +202,7 @@ namespace QuasaRo.UI.Mvc.Controllers
                 sdk.CreateChannel<Common.Services.IMediaShareService>().FindShareByMediaItemId(mediaItemId);
             // The MyShares check compares creator and logged-in user without regard to case, by
             // lower-casing both.
-            IEnumerable<MediaShare> shareViewScope = filter == FilterOption.MyShares
+            IEnumerable<MediaShare> shareViewScope = filter == FilterOption.My
                                                          ? shares.Where(
                                                              s =>
                                                              s.CreatedBy.ToLower()
@@ -287,7 +286,7 @@ namespace QuasaRo.UI.Mvc.Controllers
             // The list is materialised before the IsFlag check, so the state filter runs in
             // memory. The result holds items from the deleted shares that are not flagged Deleted.
             var idsToUpate = mediaItems.Where(m => itemsInDeletedShares.Contains( m.Id )).ToList()
-                                            .Where(m => !m.State.IsFlag(MediaState.Deleted)).Select(m => m.Id).ToList();
+                                            .Where(m => m.DeletedDate == null).Select(m => m.Id).ToList();
             return Json(new {ReturnCode = 0, Ids = idsToUpate});
         }
 

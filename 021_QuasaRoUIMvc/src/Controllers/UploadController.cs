@@ -1,9 +1,9 @@
+using QuasaRo.UI.Mvc.Util;
 using System;
 using System.Net;
 using System.Web;
 using System.Web.Mvc;
 using QuasaRo.UI.Mvc.Core;
-using QuasaRo.UI.Mvc.Exceptions;
 using QuasaRo.UI.Mvc.Filters;
 using QuasaRo.Web;
 using QuasaRo.Core.Common.Logging;

@@ -7,16 +7,13 @@ using System.Web.Mvc;
 using Microsoft.AspNet.Identity.Owin;
 
 using QuasaRo.Client;
-using QuasaRo.Client.Api;
 using QuasaRo.Client.Query;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Services;
-using QuasaRo.Core.VaultSynchronization;
-using QuasaRo.UI.Mvc.Common;
 using QuasaRo.UI.Mvc.Filters;
 using QuasaRo.UI.Mvc.Models;
+using QuasaRo.UI.Mvc.ModelBinders;
 using QuasaRo.Web.Security;
-using FileGen = QuasaRo.UI.Mvc.Services.FileGenerationParameters;
 
 namespace QuasaRo.UI.Mvc.Controllers {
     [MvcAuthorize]
@@ -44,7 +41,7 @@ namespace QuasaRo.UI.Mvc.Controllers {
                 }
             }
 
-            model.AvailableMetadataDefinitions = this.Client.Query<MetadataDefinition>().Where(x => x.MetadataDefinitionType == MetadataDefinitionType.VaultMetadataField)
+            model.AvailableMetadataDefinitions = this.Client.Query<MetadataDefinition>().Where(x => x.MetadataDefinitionType == MetadataDefinitionTypes.User)
                 .OrderBy(x => x.Name).ToList();
 
             return PartialView("Index", model);

@@ -8,7 +8,6 @@ using QuasaRo.Common.Data.Effects;
 using QuasaRo.Common.Data.Query;
 using QuasaRo.UI.Mvc.Filters;
 using QuasaRo.UI.Mvc.Models;
-using QuasaRo.UI.Mvc.Models.AppSettings;
 
 
 namespace QuasaRo.UI.Mvc.Controllers

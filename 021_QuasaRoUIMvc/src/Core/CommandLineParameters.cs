@@ -21,6 +21,11 @@ namespace QuasaRo.UI.Mvc.Core
     [CookieStorage("CLP", UpdateFromQueryPathRegex = "^(?:/(?:library(?:/(?:index(?:/)?)?)?)?)?$")]
     public class CommandLineParameters : ICookieStorageItem, IInitializable
     {
+        /// <summary>
+        /// The current request's parameters (kept in the "CLP" cookie).
+        /// </summary>
+        public static CommandLineParameters Current => CookieStorage<CommandLineParameters>.Current;
+
         private const string SiteIdentifierName = "SiteIdentifier";
         private const string FormatIdName = "FormatId";
         private const string AdditionalMetadataIdsName = "AdditionalMetadataIds";

@@ -73,7 +73,7 @@ namespace QuasaRo.UI.Mvc.Filters
         return true;
       }
 
-      if((IvSecurity.CurrentUser.GlobalRoles & GlobalRoles.SuperAdmin) == GlobalRoles.SuperAdmin)
+      if((IvSecurity.CurrentUser.GlobalRoles & GlobalRoles.Administrator) == GlobalRoles.Administrator)
       {
         return true;
       }

@@ -1,3 +1,4 @@
+using QuasaRo.Common.Lib;
 using System;
 using System.Web.Mvc;
 using QuasaRo.Common.Lib.Reflection;

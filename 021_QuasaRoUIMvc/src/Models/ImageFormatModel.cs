@@ -2,7 +2,6 @@ using System;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Effects;
 using QuasaRo.Common.Lib;
-using Valnomex.QuasaRo.Lib.Resources;
 
 namespace QuasaRo.UI.Mvc.Models
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using QuasaRo.Client.Interfaces;
 using QuasaRo.Common.Data;
 
 namespace QuasaRo.UI.Mvc.Models

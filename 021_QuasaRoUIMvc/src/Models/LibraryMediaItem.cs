@@ -40,7 +40,7 @@ namespace QuasaRo.UI.Mvc.Models
 				if (cmdLine.FormatId?.Any() == true && cmdLine.FormatId.First() > 0 || cmdLine.InsertMultiple.HasValue)
 					cssClasses.Add("insert");
 
-				if (Access >= AccessFlag.Update)
+				if (Access >= VaultRoles.Contribute)
 					cssClasses.Add("contribute");
 
 				if(CanBeMoved)
@@ -49,7 +49,7 @@ namespace QuasaRo.UI.Mvc.Models
 				if(CanBeShared)
 					cssClasses.Add("share");
 
-				if (State.HasFlag(StateFlag.Shared))
+				if (State.HasFlag(AssetStates.MediaShared))
 					cssClasses.Add("shared");
 
 				if (IsVideo)
@@ -72,13 +72,13 @@ namespace QuasaRo.UI.Mvc.Models
 
 		public bool IsSelected { get; set; }
 
-		[ResizeEffect(ResizeMode.KeepAspectRatio, Width = 200)]
+		[ResizeEffect(ResizeMode = ResizeMode.ScaleToFit, Width = 200)]
 		public Thumbnail ThumbnailSmall { get; set; }
 
-		[ResizeEffect(ResizeMode.KeepAspectRatio, Width = 300)]
+		[ResizeEffect(ResizeMode = ResizeMode.ScaleToFit, Width = 300)]
 		public Thumbnail ThumbnailMedium { get; set; }
 
-		[ResizeEffect(ResizeMode.KeepAspectRatio, Width = 400)]
+		[ResizeEffect(ResizeMode = ResizeMode.ScaleToFit, Width = 400)]
 		public Thumbnail ThumbnailLarge { get; set; }
 
 		public Thumbnail ThumbnailOriginal { get; set; }

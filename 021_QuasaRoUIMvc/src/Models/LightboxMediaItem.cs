@@ -22,7 +22,7 @@ namespace QuasaRo.UI.Mvc.Models
 				if (CanBeDownloaded != true)
 					cssClasses.Add("unavailable");
 
-				if (Access >= AccessFlag.Update)
+				if (Access >= VaultRoles.Contribute)
 					cssClasses.Add("contribute");
 
 				if(CanBeMoved)
@@ -41,7 +41,7 @@ namespace QuasaRo.UI.Mvc.Models
 			}
 		}
 
-		[ResizeEffect(ResizeMode.KeepAspectRatio, Width = 200)]
+		[ResizeEffect(ResizeMode = ResizeMode.ScaleToFit, Width = 200)]
 		public Thumbnail LightboxThumbnail { get; set; }
 
 		public bool CanBeMoved { get; set; }

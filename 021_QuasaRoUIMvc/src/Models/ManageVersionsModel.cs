@@ -2,9 +2,6 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib;
-using QuasaRo.UI.Mvc.Models.Sorting;
-using QuasaRo.UI.Mvc.Utils;
-using Valnomex.QuasaRo.Lib.Resources;
 
 namespace QuasaRo.UI.Mvc.Models;
 

@@ -1,3 +1,4 @@
+using QuasaRo.Core.Common.Logging;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib;
 using QuasaRo.Core.Common.Logging;
@@ -34,7 +35,7 @@ namespace QuasaRo.UI.Mvc.Models
 				}
 				catch (Exception e)
 				{
-					LogUtil.Log.Warn($"Cannot get name from MetadataDefinitionType {MetadataDefinitionType}", e);
+					LogManager.GetLogger(typeof(MetadataDefinitionModel)).Warn($"Cannot get name from MetadataDefinitionType {MetadataDefinitionType}", e);
 					return MetadataDefinitionType.ToString();
 				}
 			}

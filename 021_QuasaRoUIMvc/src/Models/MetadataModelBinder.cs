@@ -1,4 +1,3 @@
-using QuasaRo.Common.Extension;
 using System;
 using System.ComponentModel;
 using System.Web.Mvc;

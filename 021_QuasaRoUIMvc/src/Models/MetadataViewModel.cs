@@ -6,7 +6,6 @@ using QuasaRo.UI.Mvc.Resources;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib;
 using QuasaRo.Common.Lib.Web;
-using Valnomex.QuasaRo.Lib.Resources;
 
 namespace QuasaRo.UI.Mvc.Models;
 

@@ -1,6 +1,5 @@
 using QuasaRo.Client.Descriptors;
 using QuasaRo.Client.Descriptors.Effects;
-using QuasaRo.Client.Descriptors.Transformations;
 using QuasaRo.Common.Data;
 using System;
 
@@ -13,7 +12,7 @@ namespace QuasaRo.UI.Mvc.Models
 		/// <summary>
 		/// Thumbnail is 300 px wide; the height follows the aspect ratio.
 		/// </summary>
-		[ResizeEffect(ResizeMode.KeepAspectRatio, Width = 300)]
+		[ResizeEffect(ResizeMode = ResizeMode.ScaleToFit, Width = 300)]
 		public Thumbnail Thumbnail { get; set; }
 	}
 }

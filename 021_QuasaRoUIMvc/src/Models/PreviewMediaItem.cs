@@ -1,6 +1,5 @@
 using QuasaRo.Client.Descriptors;
 using QuasaRo.Client.Descriptors.Effects;
-using QuasaRo.Client.Descriptors.Transformations;
 using QuasaRo.Common.Data;
 using System;
 
@@ -14,10 +13,10 @@ namespace QuasaRo.UI.Mvc.Models
 		/// Bounded by both 1400 wide and 900 high with the aspect ratio kept; the thumbnail below
 		/// is bounded by width only.
 		/// </summary>
-		[ResizeEffect(ResizeMode.KeepAspectRatio, Width = 1400, Height = 900)]
+		[ResizeEffect(ResizeMode = ResizeMode.ScaleToFit, Width = 1400, Height = 900)]
 		public WebMedia VeryLargeWebMedia { get; set; }
 
-		[ResizeEffect(ResizeMode.KeepAspectRatio, Width = 1200)]
+		[ResizeEffect(ResizeMode = ResizeMode.ScaleToFit, Width = 1200)]
 		public Thumbnail VeryLargeThumb { get; set; }
 	}
 }

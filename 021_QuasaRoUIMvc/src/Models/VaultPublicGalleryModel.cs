@@ -2,10 +2,6 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using QuasaRo.Client;
 using QuasaRo.Common.Data;
-using QuasaRo.UI.Mvc.Models.Data;
-using QuasaRo.UI.Mvc.Models.Sorting;
-using QuasaRo.UI.Mvc.Utils;
-using Valnomex.QuasaRo.Lib.Resources;
 
 namespace QuasaRo.UI.Mvc.Models
 {

@@ -1,6 +1,5 @@
 using QuasaRo.Common;
 using QuasaRo.Common.Data;
-using QuasaRo.Common.Extension;
 using QuasaRo.Common.Lib;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Core.Common;
@@ -94,7 +93,7 @@ namespace QuasaRo.UI.Mvc.Models
 		/// </summary>
 		public SortOrder DefaultSortOrder => _defaultSortOrder ?? (_defaultSortOrder = new SortOrder
 		                                     {
-												 Name = Resources.Library.SortOrderLastUploaded,
+												 Name = global::Resources.Library.SortOrderLastUploaded,
 												 Order = UiMediaItemSortOrders.DateAdded,
 												 Direction = UiMediaItemSortDirections.Descending
 											 });
@@ -110,34 +109,34 @@ namespace QuasaRo.UI.Mvc.Models
 																				  DefaultSortOrder,
 																				  new SortOrder
 													                              {
-																				      Name = Resources.Library.SortOrderLastUploadedAscending,
+																				      Name = global::Resources.Library.SortOrderLastUploadedAscending,
 																				      Order = UiMediaItemSortOrders.DateAdded,
 																				      Direction = UiMediaItemSortDirections.Ascending,
 													                                  Hidden = true
 																				  },
 																				  new SortOrder
 													                              {
-																				      Name = Resources.Library.SortOrderAtoZ,
+																				      Name = global::Resources.Library.SortOrderAtoZ,
 																				      Order = UiMediaItemSortOrders.Name,
 																				      Direction = UiMediaItemSortDirections.Ascending
 																				  },
 																				  new SortOrder
 													                              {
-																				      Name = Resources.Library.SortOrderZtoA,
+																				      Name = global::Resources.Library.SortOrderZtoA,
 																				      Order = UiMediaItemSortOrders.Name,
 																				      Direction = UiMediaItemSortDirections.Descending,
 													                                  Hidden = true
 																				  },
 																				  new SortOrder
 													                              {
-																				      Name = Resources.Library.SortOrderSearchScore,
+																				      Name = global::Resources.Library.SortOrderSearchScore,
 																				      Order = UiMediaItemSortOrders.SearchScore,
 																					  Direction = UiMediaItemSortDirections.Descending,
 													                                  Hidden = true
 																				  },
 																				  new SortOrder
 													                              {
-																				      Name = Resources.Library.SortOrderSearchScoreAscending,
+																				      Name = global::Resources.Library.SortOrderSearchScoreAscending,
 																				      Order = UiMediaItemSortOrders.SearchScore,
 																					  Direction = UiMediaItemSortDirections.Ascending,
 													                                  Hidden = true

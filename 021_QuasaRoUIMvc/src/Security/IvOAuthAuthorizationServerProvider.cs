@@ -144,7 +144,7 @@ namespace QuasaRo.UI.Mvc.Security
                     int expiresInSeconds = Math.Max((int)(authInfo.Expires.Subtract(DateTime.UtcNow)).TotalSeconds, 0);
                     // Only an approved pin reports a remaining lifetime; pending or denied pins
                     // always report 0.
-                    if (authInfo.State != OAuthAuthorizationState.Approved)
+                    if (authInfo.State != OAuthAuthorizationState.Granted)
                         expiresInSeconds = 0;
                     context.Response.Write(JsonConverter.Default.Serialize(new
                     {
@@ -334,18 +334,18 @@ namespace QuasaRo.UI.Mvc.Security
                 var validateResult = await localUserManager.ValidateUserAsync(context.UserName, context.Password);
                 switch (validateResult.Status)
                 {
-                    case ValidateUserStatus.UserNameOrPasswordNotMatching:
+                    case ValidateUserStatus.LoginFailed:
                         throw new OAuthInvalidGrantException("Incorrect resource owner credentials.");
-                    case ValidateUserStatus.IsLockedOut:
+                    case ValidateUserStatus.AccountLockedOut:
                         throw new OAuthInvalidGrantException("Resource owner account is locked out.");
-                    case ValidateUserStatus.IsNotApproved:
+                    case ValidateUserStatus.AccountIsNotApproved:
                         throw new OAuthInvalidGrantException("Resource owner account is not approved.");
                     case ValidateUserStatus.Ok:
                         {
                             var claims = await localUserManager.ValidateUserAndGetClaimsAsync(
                                 new ValidateUserAndGetClaimsRequest(
                                     context.UserName, 
-                                    AuthenticationMethod.EmailAuth));
+                                    AuthenticationMethod.OAuth));
                             var identityTicket = new IdentityTicket
                             {
                                 Claims = claims.ToClaimInfo(),

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using QuasaRo.Common;
 using QuasaRo.Common.Lib.StructureMap;
@@ -114,8 +115,8 @@ namespace QuasaRo.UI.Mvc.Security
                     var claims = await localUserManager.ValidateUserAndGetClaimsAsync(
                         new ValidateUserAndGetClaimsRequest(
                             dbRefreshToken.ResourceOwner, 
-                            AuthenticationMethod.EmailAuth));
-                    if (!claims.HasClaim("http://schemas.quasaro.se/ws/2016/identity/claims/isApproved", "true"))
+                            AuthenticationMethod.OAuth));
+                    if (!claims.Any(c => c.Type == "http://schemas.quasaro.se/ws/2016/identity/claims/isApproved" && c.Value == "true"))
                     {
                         throw new OAuthInvalidGrantException("Resource owner is not approved.");
                     }

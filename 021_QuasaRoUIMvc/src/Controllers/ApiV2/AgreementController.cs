@@ -7,8 +7,6 @@ using QuasaRo.Common.Data.Query;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Service;
-using QuasaRo.Core.Service.InputValidation;
-using QuasaRo.UI.Mvc.Common;
 using QuasaRo.UI.Mvc.Filters;
 using Newtonsoft.Json;
 using ConfigurationManager = System.Configuration.ConfigurationManager;
@@ -81,7 +79,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2 {
         public string DocumentLink { get; set; }
         public string Comment { get; set; }
 
-        public AgreementState State { get { return AgreementState.Inactive.AdjustByExpiration(ValidToDate); } }
+        public AgreementState State { get { return AgreementState.Agreed.AdjustByExpiration(ValidToDate); } }
 
     }
 }

@@ -196,10 +196,10 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
 							AgreementHistoryEventType? eventType = null;
 							switch (currentStatus)
 							{
-								case ConsentStatus.ApprovedByPerson:
+								case ConsentStatus.Agreed:
 									eventType = AgreementHistoryEventType.ConsentApprove;
 									break;
-								case ConsentStatus.DeclinedByPerson:
+								case ConsentStatus.Disagreed:
 									eventType = AgreementHistoryEventType.ConsentReject;
 									break;
 								case ConsentStatus.NotSet:
@@ -287,7 +287,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
 
 			// If no Create or Delete entry changes this value, the agreement is treated as
 			// currently attached with a valid consent.
-			var currentState = AgreementState.ValidPersonConsent;
+			var currentState = AgreementState.Agreed;
 
 			// Collect history events from media item agreement audit history
 			var agreementLogFilter = AuditHistoryRequest.Create<DbMediaItemAgreement>(mediaItemId, agreementId, 0);
@@ -312,8 +312,8 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
 				{
 					case AuditHistoryOperations.Create:
 						eventType = AgreementHistoryEventType.Add;
-						eventState = AgreementState.ValidPersonConsent;
-						currentState = AgreementState.ValidPersonConsent;
+						eventState = AgreementState.Agreed;
+						currentState = AgreementState.Agreed;
 						break;
 
 					case AuditHistoryOperations.Update:
@@ -481,10 +481,10 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
 
 				// An event dated after its own expiry is shown as Invalid. For example, a consent
 				// approved on 5 May with an expiry of 1 May is shown as Invalid.
-				if ((ev.State == AgreementState.Valid || ev.State == AgreementState.ValidPersonConsent)
+				if ((ev.State == AgreementState.Agreed || ev.State == AgreementState.Agreed)
 				    && ev.ValidToDate.HasValue && ev.Date > ev.ValidToDate.Value)
 				{
-					ev.State = AgreementState.Invalid;
+					ev.State = AgreementState.AgreedButExpired;
 				}
 			}
 
@@ -512,7 +512,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
 					{
 						Actor = Actor.SystemActor,
 						Date = ev.ValidToDate.Value,
-						State = AgreementState.Invalid,
+						State = AgreementState.AgreedButExpired,
 						OldState = ev.State,
 						Type = AgreementHistoryEventType.Expired,
 						ValidToDate = ev.ValidToDate
@@ -636,7 +636,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
 					Name = a.AgreementIdentifier,
 					AgreementType = a.LegalBasis.ToAgreementType(),
 					ValidToDate = a.ValidToDate,
-					CurrentState = AgreementState.ValidPersonConsent
+					CurrentState = AgreementState.Agreed
 				};
 
 				if (agreementsRemoved.Contains(a.Id))

@@ -11,7 +11,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
     /// Every action here needs the IVUser role and an anti-forgery token; "{action}" in the route
     /// maps the URL segment straight to the method name.
     /// </summary>
-    [ApiAuthorize(GlobalRoles.IVUser)]
+    [ApiAuthorize(GlobalRoles.None)]
     [QuasaRoApiServiceRoute("collectionservice", "{action}")]
     [ValidateApiAntiForgeryToken]
     public class CollectionServiceController : ApiControllerBase

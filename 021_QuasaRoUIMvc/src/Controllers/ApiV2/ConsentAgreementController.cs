@@ -19,7 +19,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
     /// <summary>
     /// This is the API controller for ConsentAgreement entities.
     /// </summary>
-    [ApiAuthorize(QuasaRo.Common.Data.GlobalRoles.ContentAdministrator)]
+    [ApiAuthorize(QuasaRo.Common.Data.GlobalRoles.AgreementsUser)]
     [QuasaRoApiServiceRoute("consentagreement", null)]
     [ValidateApiAntiForgeryToken]
     public class ConsentAgreementController : ApiControllerBase

@@ -19,7 +19,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
     /// Every action requires the global admin role and a valid anti-forgery token, including the
     /// read-only GET endpoints.
     /// </summary>
-    [ApiAuthorize(GlobalRoles.QuasaRoAdmin)]
+    [ApiAuthorize(GlobalRoles.Administrator)]
     [QuasaRoApiServiceRoute("consentagreementsettings")]
     [ValidateApiAntiForgeryToken]
     public class ConsentAgreementSettingsController : ApiControllerBase
@@ -115,7 +115,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
         {
             // Repeats the class-level admin check inside the action, so the report is refused to
             // non-admins even if this action were reached without the class attribute.
-            ThrowUnlessRole(GlobalRoles.QuasaRoAdmin, null);
+            ThrowUnlessRole(GlobalRoles.Administrator, null);
             // Call service
             var consentReportHelper = new ConsentReportHelper(IVObjectFactory.GetInstance<IApplicationInstanceCache>(),
                 IVObjectFactory.GetInstance<IMediaItemRepository>());

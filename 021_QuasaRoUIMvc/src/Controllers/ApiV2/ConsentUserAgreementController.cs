@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
 using QuasaRo.Common.Data;
-using QuasaRo.Common.Diagnostics;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common.Services;
@@ -16,7 +15,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
     /// Every action requires the GlobalAdmin role and an anti-forgery token, including the GET
     /// endpoints.
     /// </summary>
-    [ApiAuthorize(GlobalRoles.GlobalAdmin)]
+    [ApiAuthorize(GlobalRoles.Administrator)]
     [QuasaRoApiServiceRoute(ServiceName)]
     [ValidateApiAntiForgeryToken]
     public class ConsentUserAgreementController : ApiControllerBase

@@ -15,7 +15,7 @@ using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.UI.Mvc.Filters;
-using Microsoft.AspNet.OData.Builder;
+using Microsoft.OData.ModelBuilder;
 using Microsoft.OData;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
@@ -24,7 +24,7 @@ using Newtonsoft.Json.Serialization;
 
 namespace QuasaRo.UI.Mvc.Controllers.ApiV2
 {
-    [ApiAuthorize(GlobalRoles.SystemOperatorGlobalRole)]
+    [ApiAuthorize(GlobalRoles.AgreementsUser)]
     [QuasaRoApiServiceRoute(ServiceName)]
     [ValidateApiAntiForgeryToken]
     public class ConsentUserController : ApiControllerBase
@@ -189,14 +189,14 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
                 case SendResult.NoContactEmailFoundInConsentUser:
                     responseData = new SendInviteResponse()
                     {
-                        Status = SendInviteStatus.ContactEmailMissingError,
+                        Status = SendInviteStatus.SendFailed,
                         Message = "you were not sent to invitation email as the consent user does not have a contact email"
                     };
                     break;
                 case SendResult.EmailInviteHasBeenSentBefore:
                     responseData = new SendInviteResponse()
                     {
-                        Status = SendInviteStatus.AlreadySentError,
+                        Status = SendInviteStatus.CurrentInviteStillValid,
                         Message = "The invitation email has already been sent, and is valid for " + consentUser.InvitationEmailValidTime().Days + " days",
                         DaysLeftValid = consentUser.InvitationEmailValidTime().Days
                     };
@@ -207,7 +207,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
                     var result = await _consentUserService.SendInviteEmail(consentUser);
                     responseData = new SendInviteResponse()
                     {
-                        Status = SendInviteStatus.Success,
+                        Status = SendInviteStatus.InviteSent,
                         Message = "The invitation email has been sent"
                     };
                     break;

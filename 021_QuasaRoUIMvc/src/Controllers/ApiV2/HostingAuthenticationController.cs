@@ -32,8 +32,8 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
                               {
                                   ProcessStarted = Process.GetCurrentProcess().StartTime.ToUniversalTime(),
                                   Version = GetType().Assembly.GetName().Version.ToString(4),
-                                  ApplicationStarted = Web.Application.Started,
-                                  ApplicationStartupCompleted = Web.Application.ApplicationStartupCompleted
+                                  ApplicationStarted = QuasaRo.UI.Mvc.Application.Started,
+                                  ApplicationStartupCompleted = QuasaRo.UI.Mvc.Application.ApplicationStartupCompleted
                               };
             return Request.CreateJsonCamelCaseResponse<InstanceInfo>(info);
         }
@@ -44,8 +44,8 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
         {
             // Each pair holds the serialized time zone, which can rebuild the zone elsewhere, and
             // its display name for pickers.
-            List<ab<string, string>> timeZones = TimeZoneInfo.GetSystemTimeZones().Select(t => new ab<string, string>(t.ToSerializedString(), t.DisplayName)).ToList();
-            return Request.CreateJsonCamelCaseResponse<List<ab<string, string>>>(timeZones);
+            List<KeyValuePair<string, string>> timeZones = TimeZoneInfo.GetSystemTimeZones().Select(t => new KeyValuePair<string, string>(t.ToSerializedString(), t.DisplayName)).ToList();
+            return Request.CreateJsonCamelCaseResponse<List<KeyValuePair<string, string>>>(timeZones);
         }
 
         [HttpGet]
@@ -87,7 +87,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
         {
             // The cache is cleared before unloading so the new app domain reads settings fresh
             // from the database.
-            DbApplicationSettingsHelper.ClearCache();
+            DbApplicationSettingsHelper.Clear();
             // The unload runs asynchronously, so the 204 below is still sent before the restart.
             HttpRuntime.UnloadAppDomain();
             return Request.CreateResponse(HttpStatusCode.NoContent);

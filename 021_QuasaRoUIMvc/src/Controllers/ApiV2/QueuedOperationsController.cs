@@ -9,7 +9,7 @@ using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Services;
 using QuasaRo.UI.Mvc.Filters;
-using Microsoft.AspNet.OData.Builder;
+using Microsoft.OData.ModelBuilder;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
 

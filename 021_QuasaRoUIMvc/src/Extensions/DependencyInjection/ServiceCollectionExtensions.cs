@@ -21,7 +21,7 @@ namespace QuasaRo.UI.Mvc.Extensions.DependencyInjection
                     var options2 = configuration
                         .GetSection("QuasaRo:Ui:Cors")?
                         .Get<QuasaRoUiCorsOptions>();
-                    options2.CopyPropertyValues(options);
+                    ConfigurationProviderUtil.CopyPropertyValues(options2, options);
                 });
 
             if (configurationAction != null)
@@ -42,7 +42,7 @@ namespace QuasaRo.UI.Mvc.Extensions.DependencyInjection
                     var options2 = configuration
                         .GetSection("QuasaRo:Ui:Common")?
                         .Get<QuasaRoUiCommonOptions>();
-                    options2.CopyPropertyValues(options);
+                    ConfigurationProviderUtil.CopyPropertyValues(options2, options);
                 });
 
             if (configurationAction != null)
@@ -67,7 +67,7 @@ namespace QuasaRo.UI.Mvc.Extensions.DependencyInjection
 
                     if (options2 != null)
                     {
-                        options2.CopyPropertyValues(options);
+                        ConfigurationProviderUtil.CopyPropertyValues(options2, options);
                     }
                     else
                     {

@@ -107,7 +107,7 @@ namespace QuasaRo.UI.Mvc.Areas.Consent.Controllers
       }
 
       // Undefined is not an answer, so it cannot be stored.
-      if (model.Status == ConsentStatus.Undefined)
+      if (model.Status == ConsentStatus.NotSet)
       {
         return new HttpStatusCodeResult(HttpStatusCode.BadRequest, $"Cannot set agreement Status to {model.Status}");
       }

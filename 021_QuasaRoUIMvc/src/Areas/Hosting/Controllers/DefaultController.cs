@@ -6,7 +6,7 @@ namespace QuasaRo.UI.Mvc.Areas.Hosting.Controllers
   /// <summary>
   /// Allows the page to be shown while embedded.
   /// </summary>
-  [MvcAuthorize(isEmbedded: true)]
+  [MvcAuthorize(requireHostManagement: true)]
   public class DefaultController : Controller
   {
     public ActionResult Index()

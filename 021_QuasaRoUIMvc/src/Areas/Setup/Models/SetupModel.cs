@@ -9,6 +9,7 @@ using QuasaRo.UI.Mvc.Areas.Setup.Steps;
 using QuasaRo.UI.Mvc.Areas.Utility.Controllers;
 using QuasaRo.UI.Mvc.Extensions;
 using QuasaRo.Vidispine.Common.Configuration;
+using MediaStorageViewModel = QuasaRo.UI.Mvc.Areas.Setup.Steps.MediaStorageViewModel;
 
 namespace QuasaRo.UI.Mvc.Areas.Setup.Models
 {

@@ -1,5 +1,4 @@
 using QuasaRo.UI.Mvc.Areas.Setup.Models;
-using QuasaRo.UI.Mvc.Models.Admin.Authentication;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Web.Mvc;

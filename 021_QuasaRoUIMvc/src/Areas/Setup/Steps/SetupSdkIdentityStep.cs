@@ -1,8 +1,8 @@
+using QuasaRo.Core.Common.Services;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Core.Service;
-using QuasaRo.Core.Service.Services;
 using QuasaRo.Core.Service.Util;
 using QuasaRo.UI.Mvc.Areas.Setup.Models;
 using System.Web.Mvc;

@@ -13,7 +13,7 @@ namespace QuasaRo.UI.Mvc.Areas.Setup.Steps
     /// </summary>
     public class WebConfigUtil
     {
-        private readonly Configuration _config;
+        private readonly System.Configuration.Configuration _config;
         private ConnectionStringsSection _connectionStrings;
         private RoleManagerSection _roleManager;
         private MembershipSection _membership;

@@ -28,12 +28,12 @@ namespace QuasaRo.UI.Mvc.Areas.Setup.Steps
             return MatchesType(type, "System.Web.Security.SqlMembershipProvider", "System.Web");
         }
 
-        internal static bool IsDefaultMembershipProvider(string type)
+        internal static bool IsDefaultMembershipProvider(this string type)
         {
             return MatchesType(type, "System.Web.Providers.DefaultMembershipProvider", "System.Web.Providers");
         }
 
-        internal static bool IsDefaultRoleProvider(string type)
+        internal static bool IsDefaultRoleProvider(this string type)
         {
             return MatchesType(type, "System.Web.Providers.DefaultRoleProvider", "System.Web.Providers");
         }

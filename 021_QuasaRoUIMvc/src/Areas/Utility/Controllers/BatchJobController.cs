@@ -16,10 +16,10 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
         /// The order is processing, then queued, then the most recently updated job of any status.
         /// The second processing lookup sees a job that started between the first two queries.
         /// </summary>
-        private DbBatchJob RunningJob => BatchJobRepository.GetJobs(BatchJobStatus.Processing).FirstOrDefault()
-                                         ?? BatchJobRepository.GetJobs(BatchJobStatus.Queued).FirstOrDefault()
-                                         ?? BatchJobRepository.GetJobs(BatchJobStatus.Processing).FirstOrDefault()
-                                         ?? BatchJobRepository.GetJobs(null).OrderByDescending(m => m.LastUpdated).FirstOrDefault();
+        private DbBatchJob RunningJob => BatchJobRepository.GetJobs(BatchJobStatus.Processing, null).FirstOrDefault()
+                                         ?? BatchJobRepository.GetJobs(BatchJobStatus.Queued, null).FirstOrDefault()
+                                         ?? BatchJobRepository.GetJobs(BatchJobStatus.Processing, null).FirstOrDefault()
+                                         ?? BatchJobRepository.GetJobs(null, null).OrderByDescending(m => m.LastUpdated).FirstOrDefault();
         
         /// <summary>
         /// Caching for three seconds keeps frequent status polling from querying the repository on

@@ -65,7 +65,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
                     {
                         ClaimValue = model.Id,
                         ClaimType = ClientIdentityClaimType,
-                        Roles = GlobalRoles.Admin
+                        Roles = GlobalRoles.Administrator
                     });
                 }
 
@@ -103,7 +103,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
             {
                 // Roles is a flag set; only the Admin bit decides the checkbox, and other roles
                 // are kept.
-                model.IsGlobalAdmin = (role.Roles & GlobalRoles.Admin) == GlobalRoles.Admin;
+                model.IsGlobalAdmin = (role.Roles & GlobalRoles.Administrator) == GlobalRoles.Administrator;
             }
 
             return View(model);
@@ -145,7 +145,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
                 if (model.IsGlobalAdmin)
                 {
                     // Already admin: role is set to null so that nothing is stored.
-                    if (role != null && (role.Roles & GlobalRoles.Admin) == GlobalRoles.Admin)
+                    if (role != null && (role.Roles & GlobalRoles.Administrator) == GlobalRoles.Administrator)
                     {
                         //no change
                         role = null;
@@ -163,14 +163,14 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
                             };
                         }
 
-                        role.Roles |= GlobalRoles.Admin;
+                        role.Roles |= GlobalRoles.Administrator;
                     }
                 }
                 else if (role != null)
                 {
                     // Revoking clears only the Admin bit, so the entry is kept with any other
                     // roles still set.
-                    role.Roles &= ~GlobalRoles.Admin;
+                    role.Roles &= ~GlobalRoles.Administrator;
                 }
 
                 if (role != null)

@@ -63,7 +63,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
             
             // NotSpecified is the state of the first visit, which only shows the form and skips
             // validation.
-            if (model.State != DuplicateContentViewState.NotSpecified && ModelState.IsValid)
+            if (model.State != DuplicateContentViewState.None && ModelState.IsValid)
             {
                 switch (model.State)
                 {
@@ -103,7 +103,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
                 }
             }
 
-            if (model.State == DuplicateContentViewState.NotSpecified)
+            if (model.State == DuplicateContentViewState.None)
             {
                 model.State = DuplicateContentViewState.Form;
             }

@@ -1,3 +1,4 @@
+using QuasaRo.Core.Lib.IO;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

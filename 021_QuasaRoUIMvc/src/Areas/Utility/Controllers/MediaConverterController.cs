@@ -34,15 +34,15 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
         /// </summary>
         private static readonly Dictionary<string, RegenerateConverterSettings> ConverterMappings = new Dictionary<string, RegenerateConverterSettings> {
             
-            {typeof(Core.SvgPlugin.SvgConverter).AssemblyUnqualifiedName(), new RegenerateConverterSettings("image/svg+xml")},
+            {typeof(global::QuasaRo.Core.SvgPlugin.SvgConverter).AssemblyUnqualifiedName(), new RegenerateConverterSettings("image/svg+xml")},
             
-            {typeof(Core.Conversion.WebPConverter).AssemblyUnqualifiedName(), new RegenerateConverterSettings("image/webp")},
+            {typeof(global::QuasaRo.Core.Conversion.WebPConverter).AssemblyUnqualifiedName(), new RegenerateConverterSettings("image/webp")},
             
-            {typeof(Core.PdfEpsPlugin.PdfEpsConverter).AssemblyUnqualifiedName(), new RegenerateConverterSettings("application/postscript", "application/pdf", "image/eps")},
+            {typeof(global::QuasaRo.Core.PdfEpsPlugin.PdfEpsConverter).AssemblyUnqualifiedName(), new RegenerateConverterSettings("application/postscript", "application/pdf", "image/eps")},
 
-            {typeof(Core.AzureMediaServices.MediaServiceConverter).AssemblyUnqualifiedName(), new RegenerateConverterSettings(typeof(Core.AzureMediaServices.MediaServiceStorage))},
+            {typeof(global::QuasaRo.Core.AzureMediaServices.MediaServiceConverter).AssemblyUnqualifiedName(), new RegenerateConverterSettings(typeof(global::QuasaRo.Core.AzureMediaServices.MediaServiceStorage))},
 
-            {typeof(Core.Lantavan.Play.LantavanPlayConverter).AssemblyUnqualifiedName(), new RegenerateConverterSettings(typeof(Core.Lantavan.Play.LantavanPlayStorage))}
+            {typeof(global::QuasaRo.Core.Lantavan.Play.LantavanPlayConverter).AssemblyUnqualifiedName(), new RegenerateConverterSettings(typeof(global::QuasaRo.Core.Lantavan.Play.LantavanPlayStorage))}
         };
         private IApplicationInstanceCache _applicationInstance;
 

@@ -8,7 +8,6 @@ using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Core.Service.Jobs;
-using QuasaRo.Core.VaultSynchronization;
 
 namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
 {

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Mvc;
-using QuasaRo.Common.Data.Search;
 using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.UI.Mvc.Areas.Utility.Models;
 

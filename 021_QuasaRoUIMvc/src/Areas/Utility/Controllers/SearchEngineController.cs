@@ -35,7 +35,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
 
   public class IndexStatus
   {
-    public Core.Common.Data.SearchIndexInfo Info { get; set; }
+    public global::QuasaRo.Core.Common.Data.SearchIndexInfo Info { get; set; }
     public bool Created { get; set; }
     public IIndexStatistics Statistics { get; set; }
     public IndexTypes IndexType { get; set; }
@@ -135,7 +135,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
       var q = IVObjectFactory.GetInstance<IQueuedOperationRepository>();
       await q.CreateAsync(new DbQueuedOperation
                           {
-                            Operation = Common.Data.QueuedOperations.IndexAsset,
+                            Operation = Common.Data.QueuedOperations.AllAssets,
                             Priority = 1000,
                             Argument = new IndexAssetArgument(info).ToJson()
 
@@ -177,7 +177,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
     [ValidateAntiForgeryToken]
     public async Task<ActionResult> DeleteIndex(DeleteIndexViewModel model)
     {
-      var indexInfo = new Core.Common.Data.SearchIndexInfo(model.IndexId,
+      var indexInfo = new global::QuasaRo.Core.Common.Data.SearchIndexInfo(model.IndexId,
                                                            new AzureSearchEngine().GetSchemaVersion(),
                                                            null);
       await IVObjectFactory.GetInstance<IAssetSearchEngine>().DeleteIndexAsync(indexInfo);
@@ -230,7 +230,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
       return RedirectToAction("Index");
     }
 
-    private Core.Common.Data.SearchIndexInfo GetIndexInfo(int indexId)
+    private global::QuasaRo.Core.Common.Data.SearchIndexInfo GetIndexInfo(int indexId)
     {
       var indexStatus = DbApplicationSettingsHelper.SearchIndexStatus;
 
@@ -258,7 +258,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
 
       var assetSearchEngine = IVObjectFactory.GetInstance<IAssetSearchEngine>();
 
-      Core.Common.Data.SearchIndexStatusUtil.SetNextIndex(indexStatus, assetSearchEngine, true);
+      global::QuasaRo.Core.Common.Data.SearchIndexStatusUtil.SetNextIndex(indexStatus, assetSearchEngine, true);
       var indexInfo = indexStatus.NextIndex;
       //write new index status
       DbApplicationSettingsHelper.SearchIndexStatus = indexStatus;
@@ -269,7 +269,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
       var q = IVObjectFactory.GetInstance<IQueuedOperationRepository>();
       await q.CreateAsync(new DbQueuedOperation
                           {
-                            Operation = Common.Data.QueuedOperations.IndexAsset,
+                            Operation = Common.Data.QueuedOperations.AllAssets,
                             Priority = 1000,
                             Argument = new IndexAssetArgument(indexInfo).ToJson()
 

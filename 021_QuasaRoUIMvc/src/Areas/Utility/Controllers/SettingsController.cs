@@ -62,8 +62,8 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
             model.ProcessStarted = System.Diagnostics.Process.GetCurrentProcess().StartTime;
             model.ApplicationStarted = Application.Started;
             LocalContentCache.Instance.GetCacheFolderFreeSpace(out var total, out var free);
-            model.AzureLocalCache.CacheFolderTotalSpace = total;
-            model.AzureLocalCache.CacheFolderFreeSpace = free;
+            model.AzureLocalCache.CacheFolderTotalSpace = (ulong)total;
+            model.AzureLocalCache.CacheFolderFreeSpace = (ulong)free;
             var securityManagerConfigSection = SecurityManagerFactory.ConnectionStringSettings;
             string conStr = null;
             if (securityManagerConfigSection != null)

@@ -6,6 +6,8 @@ using System.Web.Mvc;
 using QuasaRo.Common.Data;
 using QuasaRo.UI.Mvc.Areas.Utility.Models;
 using QuasaRo.UI.Mvc.Filters;
+using QuasaRo.Core.Common.Logging;
+using User = QuasaRo.UI.Mvc.Areas.Utility.Models.User;
 
 namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
 {
@@ -351,8 +353,8 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
         }
     }
 
-    [MvcAuthorize(GlobalRoles.UtilityAdmin)]
-    public abstract class UtilityController : Controllers.ControllerBase
+    [MvcAuthorize(GlobalRoles.Administrator)]
+    public abstract class UtilityController : QuasaRo.UI.Mvc.Controllers.ControllerBase
     {
 
     }

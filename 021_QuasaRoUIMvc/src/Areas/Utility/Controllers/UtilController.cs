@@ -182,15 +182,15 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
       {
         Batches = new List<IList<ScriptPart>>
         {
-          allScripts.ToList(ScriptSegment.Executable, ScriptType.MSSQL),
-          allScripts.ToList(ScriptSegment.Executable, ScriptType.P),
-          allScripts.ToList(ScriptSegment.Executable, ScriptType.create_db),
-          allScripts.ToList(ScriptSegment.Migration, ScriptType.create_db),
-          allScripts.ToList(ScriptSegment.Migration, ScriptType.MSSQL),
-          allScripts.ToList(ScriptSegment.Migration, ScriptType.P),
-          allScripts.ToList(ScriptSegment.Rollback, ScriptType.P),
-          allScripts.ToList(ScriptSegment.Rollback, ScriptType.create_db),
-          allScripts.ToList(ScriptSegment.Rollback, ScriptType.MSSQL)
+          allScripts.ToList(ScriptSegment.Main, ScriptType.General),
+          allScripts.ToList(ScriptSegment.Main, ScriptType.Procedure),
+          allScripts.ToList(ScriptSegment.Main, ScriptType.Table),
+          allScripts.ToList(ScriptSegment.Pre, ScriptType.Table),
+          allScripts.ToList(ScriptSegment.Pre, ScriptType.General),
+          allScripts.ToList(ScriptSegment.Pre, ScriptType.Procedure),
+          allScripts.ToList(ScriptSegment.Post, ScriptType.Procedure),
+          allScripts.ToList(ScriptSegment.Post, ScriptType.Table),
+          allScripts.ToList(ScriptSegment.Post, ScriptType.General)
         }
       };
 

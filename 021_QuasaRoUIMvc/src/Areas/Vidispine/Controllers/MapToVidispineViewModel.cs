@@ -17,6 +17,8 @@ namespace QuasaRo.UI.Mvc.Areas.Vidispine.Controllers
     {
         NotUsed,
         PartiallyUsed,
-        Used
+        Used,
+        UsedInCurrentContext,
+        UsedInOtherContext
     }
 }

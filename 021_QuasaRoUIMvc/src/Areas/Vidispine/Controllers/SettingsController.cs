@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Mvc;
-using QuasaRo.UI.Mvc.Areas.Vidispine.Models;
+using QuasaRo.UI.Mvc.Models.Vidispine;
 using QuasaRo.Vidispine.Common;
 using QuasaRo.Vidispine.Common.Data;
 

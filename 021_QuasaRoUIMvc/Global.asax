@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="QuasaRo.UI.Mvc.MvcApplication" Language="C#" %>
