@@ -173,6 +173,28 @@ namespace QuasaRo.Core.Service
             await ConsentUserRepository.UpdateAsync(userId, user => user.UpdateInfo(i => i.UserLoggedIn()));
         }
 
+        public virtual Task<SendResult> ValidateSendInviteEmail(Common.DbEntities.DbConsentUser consentUser, bool force)
+        {
+            ThrowUnlessRole(GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+
+            if (string.IsNullOrWhiteSpace(consentUser.Email))
+                return Task.FromResult(SendResult.NoContactEmailFoundInConsentUser);
+            // An invite whose link is still valid is only sent again when forced.
+            if (!force && consentUser.InvitationEmailValidTime() > TimeSpan.Zero)
+                return Task.FromResult(SendResult.EmailInviteHasBeenSentBefore);
+            return Task.FromResult(SendResult.Ok);
+        }
+
+        public virtual async Task<SendResponse> SendInviteEmail(Common.DbEntities.DbConsentUser consentUser)
+        {
+            ThrowUnlessRole(GlobalRoles.AgreementsUser, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);
+
+            using (var emailJob = new Jobs.ConsentUserEmailJob())
+            {
+                return await emailJob.SendInviteEmailAsync(consentUser, ConsentUserInfo.Parse(consentUser.Info), false);
+            }
+        }
+
         public virtual async Task<bool> IsDeleteCompleteAsync(int consentUserId)
         {
             ThrowUnlessRole(GlobalRoles.Administrator, Properties.Resources.AgreementService_UserIsNotAuthorizedToAccessAgreements);

@@ -182,6 +182,9 @@ namespace Leadtools
             }
         }
 
+        /// <summary>Size in bytes of the current page's pixel data that <see cref="Data"/> points at.</summary>
+        public long DataSize => (long)Current.Argb.Length * sizeof(int);
+
         /// <summary>A copy of the current page only.</summary>
         public RasterImage Clone()
         {

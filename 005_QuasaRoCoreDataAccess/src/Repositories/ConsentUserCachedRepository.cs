@@ -151,6 +151,11 @@ namespace QuasaRo.Core.DataAccess.Repositories
             return result;
         }
 
+        public virtual Task<DbConsentUser> GetAsync(int id)
+        {
+            return Repository.GetAsync(id);
+        }
+
         public virtual Task<DbConsentUser> GetByEmailAsync(string email)
         {
             return Repository.GetByEmailAsync(email);

@@ -36,6 +36,11 @@ namespace QuasaRo.Core.DataAccess.Repositories
 			}
 		}
 
+		public Task<DbConsentUser> GetAsync(int id)
+		{
+			return GetByIdAsync(id);
+		}
+
 		public override List<DbConsentUser> GetAll()
 		{
 			using (var ctx = this.CreateContext())

@@ -56,5 +56,10 @@ namespace QuasaRo.Core.DataAccess.Repositories
         /// Delete consent user from the database permanently without obeying the isDeleted column.
         /// </summary>
         void DeletePermanently(int id);
+
+        /// <summary>
+        /// Get a not deleted consent user by id, null when none has the id.
+        /// </summary>
+        Task<DbConsentUser> GetAsync(int id);
     }
 }

@@ -25,6 +25,8 @@ namespace QuasaRo.Core.Common.Data
 
         public ConsentUserAgreementData[] ConsentUserAgreements { get; set; }
 
+        public MediaItem[] MediaItems { get; set; }
+
 
         /// <summary>
         /// Filter flags for this user's consent status, not a single status value.

@@ -53,6 +53,17 @@ namespace QuasaRo.Core.Common.DbEntities
 
         public IList<DbConsentUserAgreement> ConsentUserAgreements { get; set; }
 
+        /// <summary>
+        /// How long the link of the last sent email (its auth token) stays valid; zero when it has expired.
+        /// </summary>
+        public TimeSpan InvitationEmailValidTime()
+        {
+            if (AuthTokenExpires == null)
+                return TimeSpan.Zero;
+            TimeSpan left = AuthTokenExpires.Value - DateTimeOffset.UtcNow;
+            return left > TimeSpan.Zero ? left : TimeSpan.Zero;
+        }
+
         public ConsentUser ToConsentUser()
         {
             // AuthToken itself is not copied to the domain user, only its expiry.

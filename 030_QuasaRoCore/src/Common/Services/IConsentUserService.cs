@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common.Data;
+using QuasaRo.Core.Common.DbEntities;
 using Microsoft.OData.UriParser;
 
 namespace QuasaRo.Core.Common.Services
@@ -33,5 +34,14 @@ namespace QuasaRo.Core.Common.Services
         /// <param name="consentUserId"></param>
         /// <returns></returns>
         Task<bool> IsDeleteCompleteAsync(int consentUserId);
+        /// <summary>
+        /// Checks whether an invitation email can be sent to the consent user; force allows a resend
+        /// while an earlier invite is still valid.
+        /// </summary>
+        Task<SendResult> ValidateSendInviteEmail(DbConsentUser consentUser, bool force);
+        /// <summary>
+        /// Sends the invitation email to the consent user.
+        /// </summary>
+        Task<SendResponse> SendInviteEmail(DbConsentUser consentUser);
     }
 }
