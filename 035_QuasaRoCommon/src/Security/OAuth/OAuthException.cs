@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json;
 
-namespace QuasaRo.UI.Mvc.Security
+namespace QuasaRo.Common.Security.OAuth
 {
     /// <summary>
     /// The error body of an OAuth 2.0 error response (RFC 6749 section 5.2).

@@ -1,4 +1,4 @@
-namespace QuasaRo.UI.Mvc.Security
+namespace QuasaRo.Common.Security.OAuth
 {
     /// <summary>
     /// The standard OAuth 2.0 error codes (RFC 6749 sections 4.1.2.1 and 5.2).
