@@ -10,6 +10,7 @@ using QuasaRo.Client;
 using QuasaRo.Client.Query;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Services;
+using QuasaRo.Core.Service.Jobs;
 using QuasaRo.UI.Mvc.Filters;
 using QuasaRo.UI.Mvc.Models;
 using QuasaRo.UI.Mvc.ModelBinders;
