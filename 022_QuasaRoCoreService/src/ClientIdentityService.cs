@@ -53,6 +53,7 @@ namespace QuasaRo.Core.Service
             };
 
             ClientIdentityRepository.Create(dbIdentity);
+            DataAccess.Repositories.CacheEventHub.Instance.Notify(this, DataAccess.Repositories.CacheEventType.ClientIdentityCreated, dbIdentity.Id);
         }
 
         public virtual UserInfo CurrentUserInfo()
@@ -109,12 +110,14 @@ namespace QuasaRo.Core.Service
                 // Returning true tells the repository the entity changed and should be saved.
                 return true;
             });
+            DataAccess.Repositories.CacheEventHub.Instance.Notify(this, DataAccess.Repositories.CacheEventType.ClientIdentityModified, clientIdentity.Id);
         }
 
         public virtual void Delete(string id)
         {
             this.ThrowUnlessRole(GlobalRoles.Administrator);
             this.ClientIdentityRepository.Delete(id);
+            DataAccess.Repositories.CacheEventHub.Instance.Notify(this, DataAccess.Repositories.CacheEventType.ClientIdentityDeleted, id);
         }
 
     }

@@ -39,7 +39,7 @@ namespace QuasaRo.Core.Service
                 var descriptionMetadata = EnsureMetadataDefinition("Description", MetadataDefinitionTypes.Custom, MetadataTypes.LongString);
                 var publishedDateMetadata = EnsureMetadataDefinition("Published date", MetadataDefinitionTypes.Custom, MetadataTypes.DateTime);
 
-                var vaultTitleMetadata = EnsureMetadataDefinition("Title", MetadataDefinitionTypes.Custom, MetadataTypes.String);
+                var vaultTitleMetadata = titleMetadata; // the same "Title"/Custom row: a second instance of it in one item's metadata fails to attach
                 var vaultCaptionMetadata = EnsureMetadataDefinition("Caption", MetadataDefinitionTypes.Custom, MetadataTypes.String);
 
                 var audioArtistMetadata = EnsureMetadataDefinition("Artist", MetadataDefinitionTypes.Audio, MetadataTypes.String);

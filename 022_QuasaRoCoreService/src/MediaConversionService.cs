@@ -520,6 +520,7 @@ namespace QuasaRo.Core.Service
         public virtual void RegisterMediaConverterType(DbMediaConverterType mediaConverterType)
         {
             MediaConversionRepository.RegisterMediaConverterType(mediaConverterType);
+            DataAccess.Repositories.CacheEventHub.Instance.Notify(this, DataAccess.Repositories.CacheEventType.MediaConverterCreated, mediaConverterType.MediaConverterTypeId);
         }
 
         public virtual DbMediaContentReference CreateConvertedContentReference(DbMediaItem mediaItem, MediaFormatBase format, DbMediaContentReference originalReference, string publishIdentifier)

@@ -253,7 +253,7 @@ namespace QuasaRo.Core.Service
         public virtual IList<Vault> GetVaultsForUser(IUser user, VaultRoles minimumRole, bool populateMetadataDefinitions, bool populateAccessList)
         {
             IList<Vault> vaults;
-            if (ApplicationInstance.GlobalRoleHelper.GetRolesForUser(user).HasFlag(GlobalRoles.Administrator))
+            if (GlobalRoleIdentityService.IsUserInRole(GetUserWithoutImpersonification(user), GlobalRoles.Administrator))
             {
                 vaults = ApplicationInstance.GetVaults(populateMetadataDefinitions, populateAccessList);
             }

@@ -60,12 +60,12 @@ namespace QuasaRo.Common.Serialization
 
             public T Deserialize<T>(string json)
             {
-                return JsonConvert.DeserializeObject<T>(json, _settings);
+                return json == null ? default(T) : JsonConvert.DeserializeObject<T>(json, _settings);
             }
 
             public object Deserialize(string json, Type type)
             {
-                return JsonConvert.DeserializeObject(json, type, _settings);
+                return json == null ? null : JsonConvert.DeserializeObject(json, type, _settings);
             }
         }
     }
