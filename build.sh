@@ -140,11 +140,26 @@ run_import() {
   mono "$dir/ExcelMediaImporter.exe" "$@"
 }
 
+# Runs the installer's example host (examples/InstallHost, 051): builds it and the core host (042), starts a fresh
+# SQL Server stand-in and runs each installer cmdlet as the Deployment Center's scripts would (core files into
+# QUASARO_INSTALL_DIR/Cores/Demo, default /tmp/quasaro-install, its config, the database schema, the client identity,
+# the global role), then shows a wizard page (under xvfb-run where it is installed).
+run_install() {
+  local dir="${QUASARO_INSTALL_DIR:-/tmp/quasaro-install}" exe=examples/InstallHost/bin/Release/net48/InstallHost.exe core=042_QuasaRoCoreHost/bin/Release/net48 port pid
+  dotnet build examples/InstallHost/InstallHost.csproj -c Release -nologo -v q
+  dotnet build 042_QuasaRoCoreHost/QuasaRo.Core.Host.csproj -c Release -nologo -v q
+  if [ -n "${QUASARO_ARTIFACTS:-}" ]; then exe="$QUASARO_ARTIFACTS/bin/InstallHost/release/InstallHost.exe" core="$QUASARO_ARTIFACTS/bin/QuasaRo.Core.Host/release"; fi
+  read -r port pid _ < <(stubs/SqlServer/start.sh)
+  trap "kill $pid" EXIT
+  ${XVFB_RUN:-} mono "$exe" "127.0.0.1,$port" "$core" 005_QuasaRoCoreDataAccess/src/script "$dir"
+}
+
 case "${1:-build}" in
   build) build ;;
   test) run_tests ;;
   core) run_core ;;
   import) shift; run_import "$@" ;;
   web) run_web ;;
+  install) run_install ;;
   *) echo "usage: $0 [build|test|core|web]" >&2; exit 2 ;;
 esac
