@@ -15,6 +15,11 @@ namespace QuasaRo.Core.DataExchangePlugin
         MediaVersionAltered = 49,
         MetadataStored = 15,
 
+        // The names the core's repositories raise these two events under (CacheEventType.MetadataUpdated,
+        // VersionAltered); cache events are matched by name.
+        MetadataUpdated = MetadataStored,
+        VersionAltered = MediaVersionAltered,
+
         CreateResource = 1024,
         UpdateResource = 1025,
         DeleteResource = 1026,

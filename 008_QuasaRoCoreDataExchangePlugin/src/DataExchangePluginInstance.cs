@@ -94,14 +94,15 @@ namespace QuasaRo.Core.DataExchangePlugin
                             client,
                             "admin",
                             "PASSWORD_PLACEHOLDER");
-                    // Blocking on Result keeps the constructor synchronous. Any failure, including
+                    // The synchronous call keeps the constructor synchronous (Mono's WCF reads the reply of the
+                    // Task-based operation under another element name). Any failure, including
                     // a fault from the service, is wrapped below so construction fails as a whole.
                     var json =
-                        client.GetConfigurationJsonAsync(accessTicket, Configuration.InstanceIdentity).Result;
+                        client.GetConfigurationJson(accessTicket, Configuration.InstanceIdentity);
                     Log.Debug("   Remote configuration Json received.");
                     this.RemoteConfiguration =
                         JsonConvert.DeserializeObject<DataExchangeRemoteConfiguration>(
-                            json.Body.GetConfigurationJsonResult);
+                            json);
                 }
                 catch (Exception ex)
                 {

@@ -55,6 +55,7 @@ namespace QuasaRo.Core.Service
                 MediaVersion = version
             };
             MediaItemRepository.Create(mediaItem);
+            CacheEventHub.Instance.Notify(this, CacheEventType.MediaItemCreated, mediaItem.MediaItemId);
 
             CreateOriginalContentReference(version, uploadFileId, filename, contentType);
 

@@ -23,6 +23,7 @@ using QuasaRo.Core.Common.Logging;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.DataAccess;
 using QuasaRo.Core.DataAccess.Entities;
+using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Core.Lib;
 using QuasaRo.Core.Telemetry;
 using QuasaRo.Core.Transactions;
@@ -458,6 +459,7 @@ namespace QuasaRo.Core.Service
         public virtual void Create(DbMediaItem item)
         {
             MediaItemRepository.Create(item);
+            CacheEventHub.Instance.Notify(this, CacheEventType.MediaItemCreated, item.MediaItemId);
         }
         
         /// <summary>
@@ -618,6 +620,7 @@ namespace QuasaRo.Core.Service
 
                             transaction.Complete();
                         }
+                        CacheEventHub.Instance.Notify(this, CacheEventType.MediaItemStored, mediaItem.Id);
                     }
                     var queuedIndexingJobId = SearchService.QueueIndexAssets(mediaItems.Select(m => m.Id).ToList(), 1);
                     return new MediaServiceSaveResponse()
@@ -698,6 +701,7 @@ namespace QuasaRo.Core.Service
         private void DeleteMediaItems(List<int> mediaItemIds, bool expireImmediately)
         {
             MediaItemRepository.DeleteItems(mediaItemIds, expireImmediately);
+            CacheEventHub.Instance.Notify(this, CacheEventType.MediaItemDeleted, mediaItemIds);
                     SearchService.DeleteAssets(mediaItemIds);
         }
 

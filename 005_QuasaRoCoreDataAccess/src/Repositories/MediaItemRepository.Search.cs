@@ -78,7 +78,7 @@ namespace QuasaRo.Core.DataAccess.Repositories {
             // build query
             if (args.MediaItemId != null && args.MediaItemId.Count > 0)
                 queryable = queryable.Where(m => args.MediaItemId.Contains(m.MediaItemId));
-            else
+            else if (args.MediaItemState != MediaItemStates.All)
                 queryable = queryable.Where(m => m.MediaVersion.State == args.MediaItemState);
 
             // This check runs after the state filter is added but before the query is executed, so
@@ -216,7 +216,7 @@ namespace QuasaRo.Core.DataAccess.Repositories {
                 queryable = queryable.Where(m => args.VersionId.Contains(m.Id));
             else if (args.MediaItemId != null && args.MediaItemId.Count > 0)
                 queryable = queryable.Where(m => args.MediaItemId.Contains(m.MediaItemId));
-            else
+            else if (args.MediaItemState != MediaItemStates.All)
                 queryable = queryable.Where(m => m.State == args.MediaItemState);
 
             // When version ids are given, the current-version filter is skipped, so older versions

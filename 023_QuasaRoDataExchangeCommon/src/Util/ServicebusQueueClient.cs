@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Threading.Tasks;
 using Azure.Messaging.ServiceBus;
 using QuasaRo.Common.Lib.Logging;
@@ -19,6 +20,13 @@ namespace QuasaRo.DataExchange.Common.Util
 
         private static readonly ILog Log = LogManager.GetLogger(typeof(ServicebusQueueClient));
 
+        /// <summary>
+        /// Assembly-qualified name of the ServiceBusClient type made for a connection string (through its constructor
+        /// taking the connection string), from the appSetting "quasaro:serviceBusClientType"; unset, the served
+        /// Azure.Messaging.ServiceBus client talks to the namespace the connection string names.
+        /// </summary>
+        public static string ClientType = ConfigurationManager.AppSettings["quasaro:serviceBusClientType"];
+
         private readonly ServiceBusClient _client;
 
         private readonly string _queueName;
@@ -26,7 +34,9 @@ namespace QuasaRo.DataExchange.Common.Util
         public ServicebusQueueClient(string connectionString)
         {
             _queueName = ServiceBusConnectionStringProperties.Parse(connectionString).EntityPath;
-            _client = new ServiceBusClient(connectionString);
+            _client = string.IsNullOrEmpty(ClientType)
+                ? new ServiceBusClient(connectionString)
+                : (ServiceBusClient)Activator.CreateInstance(Type.GetType(ClientType, true), connectionString);
         }
 
         public QueueWriter CreateQueueWriter()
