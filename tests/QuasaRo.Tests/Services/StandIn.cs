@@ -27,7 +27,10 @@ namespace QuasaRo.Tests.Services
             if (!File.Exists(dll))
                 using (var build = Process.Start(new ProcessStartInfo("dotnet", "build \"" + project + "\" -c Release -nologo -v q -p:ArtifactsPath=") { UseShellExecute = false }))
                     build.WaitForExit();
-            _process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" 0") { UseShellExecute = false, RedirectStandardOutput = true });
+            var start = new ProcessStartInfo("dotnet", "\"" + dll + "\" 0") { UseShellExecute = false, RedirectStandardOutput = true };
+            // no configuration file watchers: each takes one of the user's few inotify instances
+            start.EnvironmentVariables["DOTNET_hostBuilder__reloadConfigOnChange"] = "false";
+            _process = Process.Start(start);
             var line = _process.StandardOutput.ReadLine();
             if (line == null || !line.StartsWith("LISTENING ")) throw new InvalidOperationException(name + " stand-in did not start: " + line);
             BaseUrl = "http://127.0.0.1:" + line.Substring(10).Trim();
