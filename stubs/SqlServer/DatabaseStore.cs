@@ -19,6 +19,9 @@ namespace QuasaRo.Stubs.SqlServer
             else Directory.CreateDirectory(Path.GetDirectoryName(_path));
         }
 
+        /// <summary>The session whose open transaction holds each database file's write lock.</summary>
+        public readonly System.Collections.Concurrent.ConcurrentDictionary<string, Engine> Writers = new System.Collections.Concurrent.ConcurrentDictionary<string, Engine>();
+
         public string FileFor(string database)
         {
             if (!_folder) return _path;

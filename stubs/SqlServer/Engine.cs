@@ -33,7 +33,8 @@ namespace QuasaRo.Stubs.SqlServer
         int _tranCount;
         long _tranDescriptor;
         static long _descriptorSeed;
-        long _rowCount, _identity;
+        long _rowCount, _identity, _lastRowid;
+        Engine _host; // the session whose open transaction this one joined (BeginTransaction)
         int _fetchStatus = -1;
         SqlServerException _lastError;
         bool _nocount, _fmtonly;
@@ -79,7 +80,8 @@ namespace QuasaRo.Stubs.SqlServer
 
         public void Dispose()
         {
-            try { if (_tranCount > 0) Exec("ROLLBACK"); } catch { }
+            try { if (_tranCount > 0) Exec(RollbackSql); } catch { }
+            _store.Writers.TryRemove(new KeyValuePair<string, Engine>(_store.FileFor(_db), this));
             _store.ReleaseAll(Owner(true)); _store.ReleaseAll(Owner(false));
             _conn?.Dispose();
         }
@@ -96,7 +98,7 @@ namespace QuasaRo.Stubs.SqlServer
 
         internal void Exec(string sql)
         {
-            if (raw.sqlite3_exec(_h, sql) != raw.SQLITE_OK) throw MapError(sql);
+            lock (_h) if (raw.sqlite3_exec(_h, sql) != raw.SQLITE_OK) throw MapError(sql);
         }
 
         internal List<object[]> Query(string sql)
@@ -120,6 +122,11 @@ namespace QuasaRo.Stubs.SqlServer
 
         /// <summary>Runs one SQLite statement, binding @parameters from the variables; fills rows and column info.</summary>
         void Run(string sql, List<Column> cols, List<object[]> rows, out int changes, out bool hadColumns, bool metadataOnly = false)
+        {
+            lock (_h) RunLocked(sql, cols, rows, out changes, out hadColumns, metadataOnly); // a joined session shares the handle
+        }
+
+        void RunLocked(string sql, List<Column> cols, List<object[]> rows, out int changes, out bool hadColumns, bool metadataOnly)
         {
             changes = 0; hadColumns = false;
             if (raw.sqlite3_prepare_v2(_h, sql, out var st) != raw.SQLITE_OK) throw MapError(sql);
@@ -155,6 +162,7 @@ namespace QuasaRo.Stubs.SqlServer
                     rows?.Add(row);
                 }
                 changes = raw.sqlite3_changes(_h);
+                _lastRowid = raw.sqlite3_last_insert_rowid(_h);
             }
             finally { raw.sqlite3_finalize(st); }
         }
@@ -225,7 +233,7 @@ namespace QuasaRo.Stubs.SqlServer
             }
             if (primary == raw.SQLITE_BUSY || primary == raw.SQLITE_LOCKED)
             {
-                if (_tranCount > 0) { try { Exec("ROLLBACK"); } catch { } TransactionLost(); }
+                if (_tranCount > 0) { try { Exec(RollbackSql); } catch { } TransactionLost(); }
                 return new SqlServerException(1205, 13, $"Transaction (Process ID {_spid}) was deadlocked on lock resources with another process and has been chosen as the deadlock victim. Rerun the transaction.");
             }
             if (msg.StartsWith("no such table: ")) return new SqlServerException(208, 16, $"Invalid object name '{msg.Substring(15)}'.");
@@ -278,7 +286,18 @@ namespace QuasaRo.Stubs.SqlServer
         {
             if (_tranCount == 0)
             {
-                Exec("BEGIN IMMEDIATE");
+                // SQLite has one writer at a time where SQL Server locks rows. When another session's open transaction keeps the
+                // write lock past a short wait (as when a client writes on a second connection beside its own open transaction,
+                // which SQL Server runs without blocking), this transaction joins that one as a savepoint and commits with it.
+                var file = _store.FileFor(_db);
+                raw.sqlite3_busy_timeout(_h, 1000);
+                var rc = raw.sqlite3_exec(_h, "BEGIN IMMEDIATE");
+                raw.sqlite3_busy_timeout(_h, 15000);
+                if ((rc & 0xFF) == raw.SQLITE_BUSY && _store.Writers.TryGetValue(file, out var host) && host != this)
+                    lock (host._h)
+                        if (_store.Writers.TryGetValue(file, out var still) && still == host && raw.sqlite3_get_autocommit(host._h) == 0)
+                        { _host = host; _h = host._h; Exec("SAVEPOINT " + JoinPoint); }
+                if (_host == null) { if (rc != raw.SQLITE_OK) Exec("BEGIN IMMEDIATE"); _store.Writers[file] = this; }
                 _tranDescriptor = System.Threading.Interlocked.Increment(ref _descriptorSeed);
                 _sink.TransactionBegan(_tranDescriptor);
             }
@@ -289,7 +308,8 @@ namespace QuasaRo.Stubs.SqlServer
         {
             if (_tranCount == 0) throw new SqlServerException(3902, 16, "The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.");
             if (--_tranCount > 0) return;
-            Exec("COMMIT");
+            if (_host == null) Exec("COMMIT");
+            Detach();
             _store.ReleaseAll(Owner(false));
             _sink.TransactionEnded(_tranDescriptor, true);
         }
@@ -302,7 +322,7 @@ namespace QuasaRo.Stubs.SqlServer
                 return;
             }
             if (_tranCount == 0) throw new SqlServerException(3903, 16, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-            Exec("ROLLBACK");
+            Exec(RollbackSql);
             TransactionLost();
         }
 
@@ -315,8 +335,19 @@ namespace QuasaRo.Stubs.SqlServer
             _savepoints.Add(name);
         }
 
+        /// <summary>A joined transaction rolls back to its savepoint; its commit leaves its work to the host's commit.</summary>
+        string RollbackSql => _host != null ? "ROLLBACK TO " + JoinPoint : "ROLLBACK";
+        string JoinPoint => Translator.Q("__joined_" + _spid);
+
+        void Detach()
+        {
+            if (_host == null) _store.Writers.TryRemove(new KeyValuePair<string, Engine>(_store.FileFor(_db), this));
+            else { _host = null; _h = _conn.Handle; }
+        }
+
         void TransactionLost()
         {
+            Detach();
             _tranCount = 0;
             _savepoints.Clear();
             _store.ReleaseAll(Owner(false));
@@ -325,7 +356,7 @@ namespace QuasaRo.Stubs.SqlServer
 
         public void ResetConnection(bool keepTransaction)
         {
-            if (!keepTransaction && _tranCount > 0) { try { Exec("ROLLBACK"); } catch { } TransactionLost(); }
+            if (!keepTransaction && _tranCount > 0) { try { Exec(RollbackSql); } catch { } TransactionLost(); }
             _store.ReleaseAll(Owner(true));
             foreach (var r in Query("SELECT name FROM sqlite_temp_master WHERE type = 'table'")) Exec("DROP TABLE temp." + Translator.Q((string)r[0]));
             _cursors.Clear();

@@ -34,7 +34,20 @@ namespace QuasaRo.Stubs.SqlServer
             }
             var into = _tr.OutputInto;
             var intoCols = _tr.OutputIntoColumns;
+            var setVars = _tr.SetVariables;
             Run(sql, cols, rows, out var changes, out var hadColumns);
+            if (setVars != null)
+            {
+                // UPDATE ... SET @v = expr: the variables take the values of the last row updated
+                for (var i = 0; i < setVars.Count && rows.Count > 0; i++)
+                {
+                    var v = LookupVar(setVars[i]) ?? throw new SqlServerException(137, 15, $"Must declare the scalar variable \"{setVars[i]}\".");
+                    v.Value = Coerce(rows[^1][i], v.Type);
+                }
+                _rowCount = changes;
+                _sink.RowCount(changes, _nocount);
+                return;
+            }
             if (into != null)
             {
                 OutputInto(into, intoCols, rows);
@@ -47,7 +60,7 @@ namespace QuasaRo.Stubs.SqlServer
             if (dml || (returnsRows && t.Any(x => x.Is("OUTPUT"))))
             {
                 _rowCount = changes;
-                if (head == "INSERT" && changes > 0) _identity = raw.sqlite3_last_insert_rowid(_h);
+                if (head == "INSERT" && changes > 0) _identity = _lastRowid;
             }
             else _rowCount = rows.Count;
             if (hadColumns)

@@ -179,6 +179,46 @@ namespace QuasaRo.Stubs.SqlServer
             }
         }
 
+        /// <summary>OUTER APPLY (SELECT TOP (1) items FROM ...) AS a: SQLite has no lateral join, so each a.col of the statement becomes
+        /// the correlated subquery (SELECT TOP (1) item FROM ...), NULL when no row matches, and the APPLY is dropped.</summary>
+        public static void RewriteOuterApply(List<Token> t)
+        {
+            for (var i = 0; i + 3 < t.Count; i++)
+            {
+                if (!t[i].Is("OUTER") || !t[i + 1].Is("APPLY") || t[i + 2].Kind != TokKind.LParen || !t[i + 3].Is("SELECT")) continue;
+                var e = MatchParen(t, i + 2);
+                var k = i + 4;
+                var top = TakeTopOne(t, ref k);
+                var from = FindTop(t, k, "FROM");
+                if (top == null || from < 0 || from > e || e + 2 >= t.Count || !t[e + 1].Is("AS") || !t[e + 2].IsIdent) continue;
+                var items = new Dictionary<string, List<Token>>(StringComparer.OrdinalIgnoreCase);
+                foreach (var item in Parser.SplitTop(t.GetRange(k, from - k), TokKind.Comma))
+                    items[item[^1].Text] = item.Count > 2 && item[^2].Is("AS") ? item.GetRange(0, item.Count - 2) : item;
+                var body = t.GetRange(from, e - from);
+                var alias = t[e + 2].Text;
+                t.RemoveRange(i, e + 3 - i);
+                for (var r = 0; r + 2 < t.Count; r++)
+                {
+                    if (!t[r].IsIdent || !string.Equals(t[r].Text, alias, StringComparison.OrdinalIgnoreCase) || t[r + 1].Kind != TokKind.Dot || !items.TryGetValue(t[r + 2].Text, out var expr)) continue;
+                    var sub = new List<Token> { new Token(TokKind.LParen, "("), new Token(TokKind.Word, "SELECT") };
+                    sub.AddRange(top); sub.AddRange(expr); sub.AddRange(body); sub.Add(new Token(TokKind.RParen, ")"));
+                    t.RemoveRange(r, 3); t.InsertRange(r, sub); r += sub.Count - 1;
+                }
+                i--;
+            }
+        }
+
+        /// <summary>TOP (1) or TOP 1 at k: its tokens (k moved past them), else null.</summary>
+        static List<Token> TakeTopOne(List<Token> t, ref int k)
+        {
+            if (!t[k].Is("TOP")) return null;
+            var paren = t[k + 1].Kind == TokKind.LParen;
+            var n = paren ? 4 : 2;
+            if (t[k + n - (paren ? 2 : 1)].Text != "1" || paren && t[k + 3].Kind != TokKind.RParen) return null;
+            k += n;
+            return t.GetRange(k - n, n);
+        }
+
         public static void RewriteTopAndOffset(List<Token> t)
         {
             while (true)
@@ -237,13 +277,17 @@ namespace QuasaRo.Stubs.SqlServer
         /// <summary>Target (and its columns) of the last statement's OUTPUT ... INTO, else null.</summary>
         public string OutputInto;
         public List<string> OutputIntoColumns;
+        /// <summary>Variables the last UPDATE's SET @v = expr assigns, from the RETURNING values in this order, else null.</summary>
+        public List<string> SetVariables;
+        string _setValues;
 
         public string Statement(List<Token> src, out bool returnsRows)
         {
-            OutputInto = null; OutputIntoColumns = null;
+            OutputInto = null; OutputIntoColumns = null; SetVariables = null;
             var t = NormalizeNames(src);
             RemoveHints(t);
             RewriteValuesAliases(t);
+            RewriteOuterApply(t);
             var head = t[0].Upper;
             returnsRows = head == "SELECT" || head == "WITH" && t.Any(x => x.Is("SELECT"));
             if (head == "TRUNCATE") return "DELETE FROM " + Emit(t.Skip(2).ToList());
@@ -293,6 +337,8 @@ namespace QuasaRo.Stubs.SqlServer
             else if (head == "UPDATE") sql = Update(t);
             else if (head == "DELETE") sql = Delete(t);
             else sql = Emit(t);
+            if (SetVariables != null && returning != null) SetVariables = null; // OUTPUT's rows go to the client
+            else if (SetVariables != null) returning = _setValues;
             if (returning != null) sql += " RETURNING " + returning;
             return withPrefix.Count > 0 ? Emit(withPrefix) + " " + sql : sql;
         }
@@ -369,7 +415,10 @@ namespace QuasaRo.Stubs.SqlServer
             var parts = Parser.SplitTop(sets, TokKind.Comma);
             foreach (var p in parts)
                 if (p.Count > 2 && p[1].Kind == TokKind.Dot && p[0].IsIdent) p.RemoveRange(0, 2);
-            var setSql = string.Join(", ", parts.Select(p => Emit(p)));
+            // SET @v = expr assigns the variable, not a column (an UPDATE with only these still touches its rows: rowversion)
+            var vars = parts.Where(p => p.Count > 2 && p[0].Kind == TokKind.Variable && p[1].IsOp("=")).ToList();
+            if (vars.Count > 0) { SetVariables = vars.Select(p => p[0].Text).ToList(); _setValues = string.Join(", ", vars.Select(p => Emit(p.Skip(2).ToList()))); parts = parts.Except(vars).ToList(); }
+            var setSql = parts.Count == 0 ? "rowid = rowid" : string.Join(", ", parts.Select(p => Emit(p)));
             var where = whereIdx >= 0 ? t.GetRange(whereIdx + 1, t.Count - whereIdx - 1) : null;
             if (fromIdx < 0)
             {

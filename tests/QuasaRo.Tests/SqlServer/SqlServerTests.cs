@@ -138,6 +138,46 @@ namespace QuasaRo.Tests.SqlServer
         }
 
         [Fact]
+        public void OuterApplyTakesTheFirstMatchOrNull()
+        {
+            using (var c = Open())
+            {
+                string outer = CreateTable(c), inner = CreateTable(c);
+                Exec(c, $"INSERT INTO {outer}(Name) VALUES ('x'), ('y'); INSERT INTO {inner}(Name, Amount) VALUES ('x', 1), ('x', 2)");
+                using (var cmd = new SqlCommand($"SELECT [a].[Name], [l].[Amount] FROM [dbo].[{outer}] AS [a] OUTER APPLY (SELECT TOP (1) [b].[Amount] AS [Amount] FROM [dbo].[{inner}] AS [b] WHERE [b].[Name] = [a].[Name] ORDER BY [b].[Amount] DESC) AS [l] ORDER BY [a].[Name]", c))
+                using (var r = cmd.ExecuteReader())
+                {
+                    Assert.True(r.Read()); Assert.Equal(2m, r.GetDecimal(1));
+                    Assert.True(r.Read()); Assert.True(r.IsDBNull(1));
+                }
+            }
+        }
+
+        [Fact]
+        public void UpdateSettingOnlyAVariableTouchesTheRowVersion()
+        {
+            using (var c = Open())
+            {
+                Exec(c, "CREATE TABLE [dbo].[Touched]([Id] [int] NOT NULL PRIMARY KEY, [Version] rowversion NOT NULL)");
+                Exec(c, "INSERT INTO [dbo].[Touched]([Id]) VALUES (1)");
+                var old = (byte[])Scalar(c, "SELECT [Version] FROM [dbo].[Touched]");
+                // EF6's update of a row none of whose columns changed
+                using (var cmd = new SqlCommand("declare @p int\r\nupdate [dbo].[Touched]\r\nset @p = 0\r\nwhere (([Id] = @0) and ([Version] = @1))\r\nselect [Version], @p\r\nfrom [dbo].[Touched]\r\nwhere @@ROWCOUNT > 0 and [Id] = @0", c))
+                {
+                    cmd.Parameters.AddWithValue("@0", 1);
+                    cmd.Parameters.AddWithValue("@1", old);
+                    using (var r = cmd.ExecuteReader())
+                    {
+                        Assert.True(r.Read());
+                        Assert.NotEqual(old, (byte[])r[0]);
+                        Assert.Equal(0, r.GetInt32(1));
+                    }
+                    Assert.Null(cmd.ExecuteScalar()); // the old version no longer matches
+                }
+            }
+        }
+
+        [Fact]
         public void BatchWithDeclareIfAndBeginTranUpserts()
         {
             using (var c = Open())

@@ -69,7 +69,7 @@ namespace QuasaRo.Core.Common.Services
         Rejected = Disagreed,
         Accepted = Agreed,
         WithoutConsent = NoAssociatedConsentUserAgreement,
-        AnyConsentUserAgreement = AllStates,
+        AnyConsentUserAgreement = AllStates | Expired, // the consent report's expired consents
         AnySetConsent = NotSet,
         AnyEnabledWithNotGiven = Disagreed,
         WaitingForUserAcceptNewVersion = 128
