@@ -127,6 +127,10 @@ GO
 
 INSERT INTO dbo.TypeRegistrations ([Type], Configuration) VALUES ('QuasaRo.Core.SvgPlugin.SvgMediaInformationGenerator,QuasaRo.Core.SvgPlugin', '')
 INSERT INTO dbo.TypeRegistrations ([Type], Configuration) VALUES ('QuasaRo.Core.PdfEpsPlugin.PdfEpsMediaInformationGenerator,QuasaRo.Core.PdfEpsPlugin', '')
+-- The core's own generators: image size for images (the media information MediaService.Find hands out), a plain
+-- file renderer for the rest; after the plug-ins' generators, which the file generator leaves alone.
+INSERT INTO dbo.TypeRegistrations ([Type], Configuration) VALUES ('QuasaRo.Core.Conversion.ImageInformationGenerator,QuasaRo.Core.Conversion', '')
+INSERT INTO dbo.TypeRegistrations ([Type], Configuration) VALUES ('QuasaRo.Core.Conversion.FileInformationGenerator,QuasaRo.Core.Conversion', '')
 GO
 
 INSERT INTO dbo.ConversionEffectFactoryTypes ([Name], [Type]) VALUES ('Autolevel', 'QuasaRo.Core.Conversion.Effects.AutolevelEffectFactory,QuasaRo.Core.Conversion')
