@@ -69,8 +69,15 @@ run_web() {
   if [ -n "${QUASARO_ARTIFACTS:-}" ]; then bindir="$QUASARO_ARTIFACTS/bin/QuasaRo.UI.Mvc/release"; else bindir="$src/bin/Release/net48"; fi
   command -v nginx >/dev/null && command -v fastcgi-mono-server4 >/dev/null || apt-get install -y nginx mono-fastcgi-server4
   rm -rf "$dir" && mkdir -p "$dir/bin" "$dir/App_Data" "$dir/nginx"
+  # the DiskStorage folder (web.config: quasaro.core DiskStorage_SavePath)
+  mkdir -p "$dir/App_Data/Storage"
   cp -r "$bindir"/. "$dir/bin/"
   cp -r "$src/Global.asax" "$src/web.config" "$src/log4net.config" "$src/appsettings.json" "$src/Views" "$dir/"
+  # the areas' views (Areas/<Area>/Views) where MVC looks for them
+  cp -r "$src/Areas" "$dir/"
+  # the file system is case-sensitive: each view folder and file is also found by its lower-case name (URLs such
+  # as /library/search, paths such as ~/views/error/master.cshtml)
+  for top in "$dir/Views" "$dir/Areas"; do [ -d "$top" ] || continue; find "$top" -depth | while read -r p; do l="$(dirname "$p")/$(basename "$p" | tr A-Z a-z)"; [ -e "$l" ] || ln -s "$(basename "$p")" "$l"; done; done
   local pids=()
   trap 'kill "${pids[@]}" 2>/dev/null' EXIT
   if [ -z "${QUASARO_WEB_DB:-}" ]; then
@@ -86,6 +93,10 @@ d, db = sys.argv[1], sys.argv[2]
 path = os.path.join(d, "web.config")
 text = open(path, encoding="utf-8").read()
 text = re.sub(r'(<add name="Database" connectionString=")[^"]*"', lambda m: m.group(1) + db.replace("&", "&amp;") + '"', text)
+# more connection strings from the environment: QUASARO_WEB_CONN_<name>=<connection string> (e.g. Search)
+for key in sorted(k for k in os.environ if k.startswith("QUASARO_WEB_CONN_")):
+    add = '<add name="%s" connectionString="%s" />' % (key[17:], os.environ[key].replace("&", "&amp;").replace('"', "&quot;"))
+    text = text.replace("</connectionStrings>", "  " + add + "\n  </connectionStrings>", 1)
 redirects = os.path.join(d, "bin", "QuasaRo.UI.Mvc.dll.config")
 if os.path.exists(redirects):
     m = re.search(r"<runtime>.*</runtime>", open(redirects, encoding="utf-8").read(), re.S)
@@ -93,6 +104,10 @@ if os.path.exists(redirects):
         text = text.replace("</configuration>", "  " + m.group(0) + "\n</configuration>")
 open(path, "w", encoding="utf-8").write(text)
 PY
+  # https beside http on QUASARO_WEB_HTTPS_PORT (default 8443) with a self-signed certificate made here: the OAuth
+  # token endpoint (/apiv2/oauth/token) answers only over https; nginx passes HTTPS=on to FastCGI (fastcgi_params)
+  local https_port="${QUASARO_WEB_HTTPS_PORT:-8443}"
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=127.0.0.1 -keyout "$dir/nginx/key.pem" -out "$dir/nginx/cert.pem" 2>/dev/null
   cat > "$dir/nginx/nginx.conf" <<CONF
 worker_processes 1;
 pid $dir/nginx/nginx.pid;
@@ -106,8 +121,13 @@ http {
   uwsgi_temp_path $dir/nginx/uwsgi;
   scgi_temp_path $dir/nginx/scgi;
   client_max_body_size 2g;
+  # the UI's scripts send the anti-forgery pair in the header __ApiRequestVerificationToken
+  underscores_in_headers on;
   server {
     listen 127.0.0.1:$port;
+    listen 127.0.0.1:$https_port ssl;
+    ssl_certificate $dir/nginx/cert.pem;
+    ssl_certificate_key $dir/nginx/key.pem;
     root $dir;
     location / {
       fastcgi_pass 127.0.0.1:$fcgi_port;
@@ -125,6 +145,7 @@ CONF
   nginx -c "$dir/nginx/nginx.conf" -g 'daemon off;' &
   pids+=($!)
   echo "QuasaRo web app: http://127.0.0.1:$port/  (run folder $dir)"
+  echo "QuasaRo web app (https, self-signed): https://127.0.0.1:$https_port/"
   wait
 }
 
@@ -154,12 +175,40 @@ run_install() {
   ${XVFB_RUN:-} mono "$exe" "127.0.0.1,$port" "$core" 005_QuasaRoCoreDataAccess/src/script "$dir"
 }
 
+# Runs the SDK example (examples/SdkExample) against a running web app, with a path from where the script was called:
+#   ./build.sh sdk-example <api url> <client identity> <client password> <file> [vault name]
+# e.g. ./build.sh sdk-example https://127.0.0.1:8443/apiv2/ iv4sdk <the SDK password given at setup> photo.jpg
+run_sdk_example() {
+  local start="$OLDPWD"
+  dotnet build examples/SdkExample/SdkExample.csproj -c Release -nologo -v q
+  local dir="$PWD/examples/SdkExample/bin/Release/net48"
+  if [ -n "${QUASARO_ARTIFACTS:-}" ]; then dir="$QUASARO_ARTIFACTS/bin/SdkExample/release"; fi
+  # the self-signed certificate of ./build.sh web's run folder is trusted (QUASARO_TRUST_CERT)
+  local cert="${QUASARO_WEB_DIR:-/tmp/quasaro-web}/nginx/cert.pem"
+  [ -n "${QUASARO_TRUST_CERT:-}" ] || [ ! -f "$cert" ] || export QUASARO_TRUST_CERT="$cert"
+  cd "$start"
+  mono "$dir/SdkExample.exe" "$@"
+}
+
+# Runs the CMS add-on's example host (examples/CmsHost, 017/009) against a running, set-up web app (./build.sh web):
+#   ./build.sh cms [web app url, default https://127.0.0.1:QUASARO_WEB_HTTPS_PORT/ (its self-signed certificate is accepted)]
+# with QUASARO_SDK_SECRET the password of the SDK client identity iv4sdk given in the web app's setup and
+# QUASARO_CMS_EDITOR the signed-in CMS editor (default admin); the CMS site folder is QUASARO_CMS_DIR (/tmp/quasaro-cms).
+run_cms() {
+  local url="${1:-https://127.0.0.1:${QUASARO_WEB_HTTPS_PORT:-8443}/}" exe=examples/CmsHost/bin/Release/net48/CmsHost.exe
+  dotnet build examples/CmsHost/CmsHost.csproj -c Release -nologo -v q
+  if [ -n "${QUASARO_ARTIFACTS:-}" ]; then exe="$QUASARO_ARTIFACTS/bin/CmsHost/release/CmsHost.exe"; fi
+  mono "$exe" "$url" iv4sdk "${QUASARO_SDK_SECRET:?set QUASARO_SDK_SECRET to the iv4sdk password of the web app setup}" "${QUASARO_CMS_EDITOR:-admin}" 017_QuasaRoEPiServer/module "${QUASARO_CMS_DIR:-/tmp/quasaro-cms}"
+}
+
 case "${1:-build}" in
   build) build ;;
   test) run_tests ;;
   core) run_core ;;
   import) shift; run_import "$@" ;;
+  sdk-example) shift; run_sdk_example "$@" ;;
   web) run_web ;;
   install) run_install ;;
+  cms) shift; run_cms "$@" ;;
   *) echo "usage: $0 [build|test|core|web]" >&2; exit 2 ;;
 esac

@@ -8,8 +8,9 @@ namespace ExcelMediaImporter
 {
   /// <summary>
   /// Runs one import job on a sheet and reports its progress on the console:
-  ///   ExcelMediaImporter media|metadata &lt;sheet.xlsx&gt; [max rows] [api url client identity client password]
-  /// The login, when given, is kept in the user settings for the next run.
+  ///   ExcelMediaImporter media|metadata &lt;sheet.xlsx&gt; [max rows] [api url client identity client password [ignore ssl errors]]
+  /// The login, when given, is kept in the user settings for the next run; "true" as ignore ssl errors accepts a
+  /// self-signed certificate of the web app (the login window's IgnoreSslErrors).
   /// </summary>
   internal static class Program
   {
@@ -18,7 +19,7 @@ namespace ExcelMediaImporter
     {
       if (args.Length < 2 || (args[0] != "media" && args[0] != "metadata"))
       {
-        Console.Error.WriteLine("Usage: ExcelMediaImporter media|metadata <sheet.xlsx> [max rows] [api url client identity client password]");
+        Console.Error.WriteLine("Usage: ExcelMediaImporter media|metadata <sheet.xlsx> [max rows] [api url client identity client password [ignore ssl errors]]");
         return 2;
       }
       BasicConfigurator.Configure();
@@ -28,6 +29,7 @@ namespace ExcelMediaImporter
         LoginModel.Instance.ApiUrl = args[3];
         LoginModel.Instance.ClientIdentity = args[4];
         LoginModel.Instance.ClientPassword = args[5];
+        LoginModel.Instance.IgnoreSslErrors = args.Length > 6 && bool.Parse(args[6]);
       }
 
       if (string.IsNullOrEmpty(LoginModel.Instance.ApiUrl))

@@ -117,6 +117,9 @@ namespace QuasaRo.UI.Mvc
                     Provider = new IvOAuthBearerAuthenticationProvider()
                 });
 
+                // the branch ends the pipeline for /apiv2: the bearer's user becomes the QuasaRo user here too
+                inner.UseIvSecurity(QuasaRoCommonConfigUtil.Options.IdentityPrefix);
+                inner.UseOperationContext();
             });
 
             app.UseCookieStorage<Core.CommandLineParameters>();
@@ -260,6 +263,8 @@ namespace QuasaRo.UI.Mvc
             if (DatabaseSchemeUpdater.IsUpdateNeeded(false)) return;
             var searchEngine = IVObjectFactory.GetInstance<global::QuasaRo.Core.Common.Search.IAssetSearchEngine>();
 
+            // creates the indexed system formats (original, thumbnails) of a new database also without a search engine
+            bool markedForIndexing = MarkFormatsForIndexing();
             if (searchEngine?.Enabled != true)
             {
                 return;
@@ -272,8 +277,6 @@ namespace QuasaRo.UI.Mvc
             {
                 _dbApplicationSettingsHelper.SearchIndexStatus = searchIndexStatus;
             }
-
-            bool markedForIndexing = MarkFormatsForIndexing();
 
             SearchIndexInfo configuration;
             if (searchIndexStatus.ActiveIndex == null || searchIndexStatus.ActiveIndex.Version <

@@ -298,6 +298,8 @@ namespace QuasaRo.UI.Mvc
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomainUnhandledException;
                 // The anti-forgery X-Frame-Options header is turned off so the page can be framed.
                 System.Web.Helpers.AntiForgeryConfig.SuppressXFrameOptionsHeader = true;
+                // the local sign-ins (membership, identity) give a name identifier but no identity provider claim
+                System.Web.Helpers.AntiForgeryConfig.UniqueClaimTypeIdentifier = System.Security.Claims.ClaimTypes.NameIdentifier;
                 ConfigureStructureMap();
 
                 // Applied only for a positive setting and when the cache is the concrete

@@ -6,7 +6,7 @@ namespace QuasaRo.Common.Data
     /// <summary>
     /// Who publishes media (the publishing source's identifier) and details of where, as JSON.
     /// Two instances with the same identifier and details are equal, so a copy that came over the
-    /// wire still compares equal to <see cref="Empty"/>, and so does null (never set).
+    /// wire (a blank identifier stands for none) still compares equal to <see cref="Empty"/>, and so does null (never set).
     /// </summary>
     [Serializable]
     public class PublishInfo : IEquatable<PublishInfo>
@@ -48,7 +48,7 @@ namespace QuasaRo.Common.Data
             {
                 return false;
             }
-            return PublishIdentifier == other.PublishIdentifier && PublishDetails == other.PublishDetails;
+            return (PublishIdentifier ?? "") == (other.PublishIdentifier ?? "") && PublishDetails == other.PublishDetails;
         }
 
         public override bool Equals(object obj)
@@ -60,7 +60,7 @@ namespace QuasaRo.Common.Data
         {
             unchecked
             {
-                return ((PublishIdentifier?.GetHashCode() ?? 0) * 397) ^ (PublishDetails?.GetHashCode() ?? 0);
+                return ((PublishIdentifier ?? "").GetHashCode() * 397) ^ (PublishDetails?.GetHashCode() ?? 0);
             }
         }
 

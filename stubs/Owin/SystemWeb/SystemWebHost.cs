@@ -3,6 +3,10 @@
 // request: the middleware runs at AuthenticateRequest; when the pipeline reaches its end, System.Web goes on to
 // its handler (MVC, Web API...) and the code the middleware has after "await next" runs at EndRequest, before
 // the buffered response is sent. A middleware that answers the request itself ends it (CompleteRequest).
+// Mono's System.Web keeps HttpContext.Current in call-context data that awaited code, which runs in the execution
+// context captured at the await, does not see. The module keeps the request in an AsyncLocal, which flows with the
+// execution context, and sets HttpContext.Current again wherever a captured context of the request is switched in
+// (what ASP.NET's host context does); a fresh value each time makes the next switch a change again.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -131,6 +135,13 @@ namespace Microsoft.Owin.Host.SystemWeb
 
         private static readonly object BuildLock = new object();
         private static AppFunc _app;
+        private static readonly AsyncLocal<RequestScope> CurrentRequest = new AsyncLocal<RequestScope>(args =>
+        {
+            RequestState request = args.CurrentValue?.State;
+            if (!args.ThreadContextChanged || request == null || request.Ended) return;
+            HttpContext.Current = request.Context;
+            CurrentRequest.Value = new RequestScope { State = request };
+        });
         private static bool _registered;
 
         /// <summary>Set to use a pipeline other than the one the startup class builds (tests, hosts without startup discovery).</summary>
@@ -144,6 +155,13 @@ namespace Microsoft.Owin.Host.SystemWeb
                 if (context.Modules.AllKeys.Count(k => context.Modules[k] is OwinHttpModule) > 1 && _registered) return;
                 _registered = true;
             }
+            context.BeginRequest += (sender, e) =>
+            {
+                HttpContext httpContext = ((HttpApplication)sender).Context;
+                var state = new RequestState { Context = httpContext };
+                httpContext.Items[StateKey] = state;
+                CurrentRequest.Value = new RequestScope { State = state };
+            };
             var begin = new EventHandlerTaskAsyncHelper(OnAuthenticateRequestAsync);
             context.AddOnAuthenticateRequestAsync(begin.BeginEventHandler, begin.EndEventHandler);
             var end = new EventHandlerTaskAsyncHelper(OnEndRequestAsync);
@@ -244,7 +262,7 @@ namespace Microsoft.Owin.Host.SystemWeb
         private static async Task OnAuthenticateRequestAsync(object sender, EventArgs e)
         {
             HttpContext httpContext = ((HttpApplication)sender).Context;
-            var state = new RequestState();
+            var state = httpContext.Items[StateKey] as RequestState ?? new RequestState { Context = httpContext };
             IDictionary<string, object> environment = SystemWebEnvironment.Create(httpContext);
             environment[StateKey] = state;
             httpContext.Items[EnvironmentKey] = environment;
@@ -267,15 +285,25 @@ namespace Microsoft.Owin.Host.SystemWeb
             var state = httpContext.Items[StateKey] as RequestState;
             if (state == null || state.Finished || state.Pipeline == null)
             {
+                if (state != null) state.Ended = true;
                 return;
             }
             state.Finished = true;
+            CurrentRequest.Value = null;
             state.Resume.TrySetResult(true);
             await state.Pipeline;
+            state.Ended = true;
+        }
+
+        private sealed class RequestScope
+        {
+            public RequestState State;
         }
 
         private sealed class RequestState
         {
+            public HttpContext Context;
+            public volatile bool Ended;
             public readonly TaskCompletionSource<bool> Exit = new TaskCompletionSource<bool>();
             public readonly TaskCompletionSource<bool> Resume = new TaskCompletionSource<bool>();
             public Task Pipeline;

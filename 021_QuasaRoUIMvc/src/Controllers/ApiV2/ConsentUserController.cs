@@ -157,6 +157,11 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
         public async Task<HttpResponseMessage> CalculateUsage(int id)
         {
             var consent = await _consentUserService.GetAsync(id);
+            // the consent user's media items, with their publishing, which the counts below read
+            consent.MediaItems = IVObjectFactory.GetInstance<QuasaRo.Common.Services.IMediaService>().Find(new QuasaRo.Common.Data.Query.MediaItemQuery
+            {
+                Filter = { ConsentUserId = { id }, MediaItemState = MediaItemStates.All }, Populate = { PublishInformation = true }
+            }).ToArray();
 
             var responseData = new ConsentUserUsage()
             {

@@ -10,7 +10,9 @@ namespace QuasaRo.UI.Mvc.Areas.Setup.Steps
     {
         public override bool IsNeeded()
         {
-            return AuthenticationSetupSettings.CurrentSettings.SelectedAuthenticationMethod == AuthenticationSetupSettings.FormsAuthenticationMethodKey;
+            // none chosen yet: the security manager factory's default is the membership one
+            var method = AuthenticationSetupSettings.CurrentSettings.SelectedAuthenticationMethod;
+            return method == null || method == AuthenticationSetupSettings.FormsAuthenticationMethodKey;
         }
     }
 }

@@ -83,6 +83,7 @@ namespace QuasaRo.UI.Mvc.Areas.Setup.Steps
         {
             var setupSettings = AuthenticationSetupSettings.CurrentSettings;
 
+            setupSettings.SelectedAuthenticationMethod = AuthenticationSetupSettings.FormsAuthenticationMethodKey;
             setupSettings.DefaultMembershipProvider = model.MembershipProvider;
             setupSettings.DefaultRoleManagerProvider = model.RoleManagerProvider;
 

@@ -81,6 +81,8 @@ namespace QuasaRo.UI.Mvc.Areas.Setup.Steps
                     controller.ModelState.AddModelError(string.Format("MediaStorages[{0}].Enabled", i), string.Format("Cannot update storage for type '{0}'({1}). {2}", mediaStorageViewModel.Type, mediaStorageViewModel.MediaStorageTypeId, ex.Message));
                 }
             }
+            // as MediaStorageService does: the cached active storages learn of the registrations
+            CacheEventHub.Instance.Notify(this, CacheEventType.MediaStorageModified);
         }
 
         public override SetupModel CreateModel()

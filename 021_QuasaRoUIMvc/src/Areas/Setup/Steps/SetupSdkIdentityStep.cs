@@ -52,6 +52,8 @@ namespace QuasaRo.UI.Mvc.Areas.Setup.Steps
                 Author = "Valnomex AB",
             };
             clientIdentityRepository.Create(clientIdentity);
+            // as ClientIdentityService.Create does: the cached client identities (IsNeeded read them) learn of it
+            CacheEventHub.Instance.Notify(this, CacheEventType.ClientIdentityCreated, clientIdentity.Id);
         }
     }
 }

@@ -74,13 +74,15 @@ namespace QuasaRo.UI.Mvc.Areas.Setup.Steps
 
             var identity = new QuasaRo.Core.Common.DbEntities.DbGlobalRoleIdentity
             {
-                ClaimType = descriptor.ClaimType,
+                ClaimType = descriptor.ClaimType ?? string.Empty,
                 ClaimValue = descriptor.ClaimValue,
                 DisplayName = descriptor.DisplayName,
                 GlobalRoleId = 1
             };
 
             repository.CreateOrUpdate(identity);
+            // the cached global roles (the steps' IsNeeded read them) learn of the grant
+            QuasaRo.Core.DataAccess.Repositories.CacheEventHub.Instance.Notify(step, QuasaRo.Core.DataAccess.Repositories.CacheEventType.GlobalRoleIdentityModified, identity);
         }
 
     }

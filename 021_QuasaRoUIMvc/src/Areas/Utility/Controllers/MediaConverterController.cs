@@ -131,6 +131,8 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
                     dbConverterType.Type = converterType.AssemblyUnqualifiedName();
 
                     MediaConversionRepository.RegisterMediaConverterType(dbConverterType);
+                    // as MediaConversionService does: the cached active converters learn of it
+                    CacheEventHub.Instance.Notify(this, CacheEventType.MediaConverterCreated, dbConverterType.MediaConverterTypeId);
                     return RedirectToAction("Index");
                 }
                 catch (Exception ex) {

@@ -1,4 +1,3 @@
-// Pending: moves to tests/QuasaRo.Tests/Web/ServiceControllerTests.cs once 021 builds (needs a ProjectReference to 021 and Microsoft.AspNet.WebApi.Core).
 using System;
 using System.Collections.Generic;
 using System.IO;

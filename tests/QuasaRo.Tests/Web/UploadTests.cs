@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace QuasaRo.Tests.Web
+{
+    /// <summary>
+    /// An image uploaded through the UI's upload action is stored, delivered resized, found by the asset search, and
+    /// takes agreements (with their history) and consent users (counted in the consent user's usage).
+    /// </summary>
+    [Collection("WebApp")]
+    public class UploadTests
+    {
+        readonly WebAppFixture _app;
+
+        public UploadTests(WebAppFixture app) { _app = app; }
+
+        [Fact]
+        public void AnUploadedImageIsStoredDeliveredResizedFoundAndTakesAgreementsAndConsent()
+        {
+            using (var session = _app.SignIn())
+            using (var api = _app.ApiClient())
+            {
+                // the image converter is registered by the administrator (Utility/MediaConverter/Add)
+                var registered = session.PostForm("utility/mediaconverter/add", new Dictionary<string, string>
+                {
+                    ["Type"] = "QuasaRo.Core.Conversion.LeadtoolsConverter,QuasaRo.Core.Conversion", ["Priority"] = "100"
+                });
+                Assert.Equal(HttpStatusCode.Found, registered.StatusCode);
+                var vault = Post(api, "vaultservice/Save", new { Vault = new { Name = "Uploads" }, Options = "Vault" });
+
+                var upload = new MultipartFormDataContent();
+                upload.Add(new ByteArrayContent(Png(320, 240)) { Headers = { { "Content-Type", "image/png" } } }, "file", "red.png");
+                var uploaded = session.Send(HttpMethod.Post, $"upload/upload?vaultId={vault["Id"]}&fileName=red.png", upload);
+                Assert.Equal(HttpStatusCode.OK, uploaded.StatusCode);
+
+                // StoreMediaJob analyses and stores the upload; then a 100 px wide conversion is delivered
+                _app.TriggerJob("StoreMediaJob");
+                JToken item = null;
+                for (var i = 0; i < 60 && (item == null || (string)item["MediaConversions"]?.FirstOrDefault()?["Url"] == null); i++)
+                {
+                    Thread.Sleep(2000);
+                    item = Post(api, "mediaservice/Find", JObject.Parse("{'Filter':{'VaultId':[" + vault["Id"] + "],'MediaItemState':'All'},'Populate':{'MediaFormats':[{'$type':'QuasaRo.Common.Data.ImageFormat, QuasaRo.Common','Width':100}]}}"), false)?.FirstOrDefault();
+                }
+                var url = (string)item["MediaConversions"][0]["Url"];
+                Assert.Contains("media/", url);
+                var media = session.Get(url.Substring(url.IndexOf("media/", StringComparison.Ordinal)));
+                Assert.Equal(HttpStatusCode.OK, media.StatusCode);
+                using (var image = Image.FromStream(new MemoryStream(media.Content.ReadAsByteArrayAsync().Result)))
+                    Assert.Equal(100, image.Width);
+
+                var agreement = Post(api, "agreementservice/Save", new { AgreementIdentifier = "Photographer's release", LegalBasis = "Agreement" });
+                var put = api.PutAsync($"apiv2/agreement/mediaitem/{item["Id"]}", Json(new[] { (int)agreement["Id"] })).Result;
+                Assert.Equal(HttpStatusCode.NoContent, put.StatusCode);
+                var history = JToken.Parse(api.GetStringAsync($"apiv2/assets/agreementhistory/{item["Id"]}").Result);
+                Assert.Contains((int)agreement["Id"] + "", history.ToString());
+
+                var consent = Post(api, "consentagreement", new { Name = "Model consent" });
+                var user = Post(api, "consentuser", new { FirstName = "Bo", LastName = "Ek", Email = "bo.ek@example.com" });
+                var given = api.PutAsync($"apiv2/consentuseragreement/mediaitem/{item["Id"]}/{user["id"]}", Json(new[] { new { ConsentAgreementId = (int)consent["id"], Selected = true } })).Result;
+                Assert.Equal(HttpStatusCode.NoContent, given.StatusCode);
+                Assert.Equal(1, (int)JToken.Parse(api.GetStringAsync($"apiv2/consentuser/{user["id"]}/usage").Result)["noOfMediaItems"]);
+
+                // the search index gets the asset through the queued operations
+                JToken found = null;
+                for (var i = 0; i < 30 && !(found?["value"]?.Any() ?? false); i++)
+                {
+                    _app.TriggerJob("ProcessQueuedOperationsJob");
+                    Thread.Sleep(2000);
+                    found = JToken.Parse(api.GetStringAsync("apiv2/assets?search=red").Result);
+                }
+                Assert.Contains(found["value"], a => a.ToString().Contains("red.png"));
+            }
+        }
+
+        static JToken Post(HttpClient api, string path, object body, bool check = true)
+        {
+            var response = api.PostAsync("apiv2/" + path, Json(body)).Result;
+            var text = response.Content.ReadAsStringAsync().Result;
+            if (check) Assert.True(response.IsSuccessStatusCode, path + " answered " + (int)response.StatusCode + ": " + text);
+            return response.IsSuccessStatusCode ? JToken.Parse(text) : null;
+        }
+
+        static StringContent Json(object body) => new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+
+        static byte[] Png(int width, int height)
+        {
+            using (var bitmap = new Bitmap(width, height))
+            using (var stream = new MemoryStream())
+            {
+                using (var graphics = Graphics.FromImage(bitmap)) graphics.Clear(Color.Red);
+                bitmap.Save(stream, ImageFormat.Png);
+                return stream.ToArray();
+            }
+        }
+    }
+}
