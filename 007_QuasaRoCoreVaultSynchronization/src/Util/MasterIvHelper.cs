@@ -52,6 +52,8 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
          var originalFormat = IvClient.CreateChannel<IMediaFormatService>().OriginalFormat;
          using (new BlockStopWatch(span => Log.Info(string.Format("MediaService.Find#master: {0} ms.", (long) span.TotalMilliseconds)))) {
             MediaItems = MediaService.Find(new MediaItemQuery {
+               // content addresses under the REST API, where the SDK user's token is accepted
+               MediaUrlBase = new Uri(_options.GetApiUri(), "mediastreamservice/").ToString(),
                Filter = new MediaItemFilter {VersionFilter = VersionFilter.Current, Skip = skip, Take = take},
                Populate = new MediaItemPopulationQuery {
                   MediaVersion = true,

@@ -66,6 +66,8 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
                MetadataDefinitionType = MetadataDefinitionTypes.SynchronizedUser
             }
          });
+         // the definition below is a System one: without these a second run would create it again
+         MetadataDefinitions.AddRange(MetadataDefinitionService.Find(new MetadataDefinitionQuery {Filter = new MetadataDefinitionFilter {MetadataDefinitionType = MetadataDefinitionTypes.System}}));
          MddVaultSyncOriginalMediaItemInfo = EnsureMetadataDefinition(new MetadataDefinition()
             {Name = "VaultSyncOriginalMediaItemInfo", MetadataType = MetadataTypes.LongString, MetadataDefinitionType = MetadataDefinitionTypes.System, Description = "VaultSync: MediaItemInfo in the master instance."});
          // Snapshot of all definitions taken at construction; definitions created later are not in
@@ -145,7 +147,7 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
          // IsProcessed is set so that the new item counts as handled in this run.
          var localItem =  new LocalMediaItem(newMediaItem, this) {IsProcessed = true};
          MediaItems.Add(localItem);
-         UpdateMedia(remoteItem, localItem, MediaServiceSaveOptions.Metadata);
+         UpdateMedia(remoteItem, localItem, MediaServiceSaveOptions.Metadata | MediaServiceSaveOptions.MarkAsOrganized);
          return newMediaItem.Id;
       }
 
@@ -169,7 +171,7 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
          // returns only the version.
          var localItem = new LocalMediaItem(new MediaItem { VersionId = newMediaVersion.Id, Id = newMediaVersion.MediaItemId, MediaVersion = newMediaVersion }, this) { IsProcessed = true };
          MediaItems.Add(localItem);
-         UpdateMedia(remoteItem, localItem, MediaServiceSaveOptions.Metadata);
+         UpdateMedia(remoteItem, localItem, MediaServiceSaveOptions.Metadata | MediaServiceSaveOptions.MarkAsOrganized);
       }
 
       /// <summary>

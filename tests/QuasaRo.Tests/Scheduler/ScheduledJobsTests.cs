@@ -35,6 +35,12 @@ namespace QuasaRo.Tests.Scheduler
         public ScheduledJobsTests(DataAccessFixture db)
         {
             _f = new ServiceFixture(db);
+            _engine = StartEngine();
+        }
+
+        /// <summary>The scheduled-job engine as the web host starts it.</summary>
+        internal static IScheduledJobEngine StartEngine()
+        {
             IVObjectFactory.Container.Configure(x =>
             {
                 x.For<IScheduledJobEngine>().Use(new HangfireScheduledJobEngine());
@@ -42,7 +48,7 @@ namespace QuasaRo.Tests.Scheduler
                 x.For<IDistributedLockFactory>().Use(new HangfireDistributedLockFactory());
             });
             IVObjectFactory.GetInstance<IScheduledJobHelper>().Start(new AppBuilder());
-            _engine = IVObjectFactory.GetInstance<IScheduledJobEngine>();
+            return IVObjectFactory.GetInstance<IScheduledJobEngine>();
         }
 
         public void Dispose() => _engine.ShutDown();

@@ -34,14 +34,7 @@ namespace QuasaRo.Tests.Video
         {
             _f = new ServiceFixture(db);
             _processor = processor;
-            IVObjectFactory.Container.Configure(x =>
-            {
-                x.For<IScheduledJobEngine>().Use(new HangfireScheduledJobEngine());
-                x.For<IScheduledJobHelper>().Use<ScheduledJobHelper>().Singleton();
-                x.For<IDistributedLockFactory>().Use(new HangfireDistributedLockFactory());
-            });
-            IVObjectFactory.GetInstance<IScheduledJobHelper>().Start(new AppBuilder());
-            _engine = IVObjectFactory.GetInstance<IScheduledJobEngine>();
+            _engine = QuasaRo.Tests.Scheduler.ScheduledJobsTests.StartEngine();
 
             IVObjectFactory.GetInstance<ITypeRegistrationRepository>().Store(new DbTypeRegistration
             {
