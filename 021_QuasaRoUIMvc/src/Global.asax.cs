@@ -19,6 +19,7 @@ namespace QuasaRo.UI.Mvc
         {
             ApplicationBootstrapper.Instance.Start();
 
+            RouteTable.Routes.MapMvcAttributeRoutes(); // before the areas' routes, which would take e.g. /utility/log/{level}
             AreaRegistration.RegisterAllAreas();
             GlobalConfiguration.Configure(WebApiConfig.Register);
 
@@ -27,7 +28,6 @@ namespace QuasaRo.UI.Mvc
 
             RouteCollection routes = RouteTable.Routes;
             routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
-            routes.MapMvcAttributeRoutes();
             routes.MapRoute("Default", "{controller}/{action}/{id}",
                 new { controller = "Library", action = "Index", id = UrlParameter.Optional },
                 new[] { "QuasaRo.UI.Mvc.Controllers" });

@@ -24,6 +24,9 @@ namespace QuasaRo.UI.Mvc.Core
         {
             try
             {
+                // the route's area/namespaces choose among controllers of the same name (Default, Settings)
+                var controllerType = GetControllerType(requestContext, controllerName);
+                if (controllerType != null) return (IController)_container.GetInstance(controllerType);
                 var controller = controllerName.ToLowerInvariant();
                 return _container.GetInstance<IController>(controller);
             }

@@ -43,7 +43,8 @@ namespace QuasaRo.UI.Mvc.Filters
       string cookieToken = "";
       string formToken = "";
 
-      string tokenHeader = request.Headers.Get("__ApiRequestVerificationToken") ?? "";
+      // mono-fastcgi-server4 hands the header on with every '_' as '-'
+      string tokenHeader = request.Headers.Get("__ApiRequestVerificationToken") ?? request.Headers.Get("--ApiRequestVerificationToken") ?? "";
       // The header is expected as "cookieToken:formToken". Anything that does not split into
       // exactly two parts leaves both tokens empty, so validation fails.
       var tokens = tokenHeader.Split(':');
@@ -97,7 +98,7 @@ namespace QuasaRo.UI.Mvc.Filters
       string formToken = "";
 
       IEnumerable<string> tokenHeaders;
-      if(request.Headers.TryGetValues("__ApiRequestVerificationToken", out tokenHeaders))
+      if(request.Headers.TryGetValues("__ApiRequestVerificationToken", out tokenHeaders) || request.Headers.TryGetValues("--ApiRequestVerificationToken", out tokenHeaders))
       {
         // Only the first header value is used when the header is repeated.
         string tokenHeader = tokenHeaders.First();

@@ -10,7 +10,7 @@ namespace QuasaRo.UI.Mvc.Areas.Vidispine
         {
             context.MapRoute(
                 "Vidispine_default",
-                "Vidispine/{controller}/{action}/{id}",
+                "Vidispine/{mediaStorageTypeId}/{controller}/{action}/{id}",
                 new { controller = "Settings", action = "Index", id = UrlParameter.Optional }
             );
         }

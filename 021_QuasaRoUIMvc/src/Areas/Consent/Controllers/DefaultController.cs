@@ -30,7 +30,7 @@ namespace QuasaRo.UI.Mvc.Areas.Consent.Controllers
     /// <summary>
     /// Built lazily once per request from the current principal's claims.
     /// </summary>
-    private AuthenticatedConsentUser ConsentUser => _consentUser ?? (_consentUser = new AuthenticatedConsentUser(User as ClaimsPrincipal));
+    private AuthenticatedConsentUser ConsentUser => _consentUser ?? (_consentUser = new AuthenticatedConsentUser(User as ClaimsPrincipal ?? new ClaimsPrincipal(User.Identity)));
 
     public DefaultController(
       IConsentUserAgreementService consentUserAgreementService,

@@ -1,0 +1,341 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using QuasaRo.Vidispine.Common;
+using QuasaRo.Vidispine.Common.Configuration;
+using QuasaRo.Vidispine.Common.Data;
+using Xunit;
+
+namespace QuasaRo.Tests.Web
+{
+    /// <summary>
+    /// The admin areas' jobs (Areas/Setup, Utility, Consent, Hosting, Vidispine views) the browser's way: each test
+    /// requests the pages, posts their forms (or sends what their scripts send) and checks what the next page shows.
+    /// </summary>
+    [Collection("WebApp")]
+    public class ViewsAdminTests
+    {
+        readonly WebAppFixture _app;
+
+        public ViewsAdminTests(WebAppFixture app) { _app = app; }
+
+        [Fact]
+        public void SetupWizardRefusesAnAdministratorWithoutEmailOrMatchingPasswords()
+        {
+            using (var session = _app.SignIn())
+            {
+                var response = session.PostForm("setup/install/index/configureformsadminuserstep",
+                    Values("Username", "second", "Email", "", "Password", "a-pass-1", "RepeatPassword", "other"));
+                var page = Ok(response);
+                Assert.Contains("Email is required", page);
+                Assert.Contains("Passwords do not match", page);
+            }
+        }
+
+        [Fact]
+        public void UsersRolesAndClientIdentitiesAreCreatedEditedAndDeleted()
+        {
+            using (var session = _app.SignIn())
+            {
+                var role = "Role" + Suffix();
+                Found(session.PostForm("utility/role/create", Values("Role.Name", role)));
+                var user = "user" + Suffix();
+                var edit = Found(session.PostForm("utility/user/create", Values("Username", user, "Email", user + "@example.com", "Password", "User-pass-1", "RepeatPassword", "User-pass-1")));
+                Found(session.PostForm(edit, Values("User.Email", user + "@example.org", "User.RoleIds", role)));
+                var users = Page(session, "utility/user");
+                Assert.Contains(user + "@example.org", users);
+                Assert.Matches("<td>" + user + "</td>(.|\\n)*?<td>" + role + "</td>", users);
+                var id = edit.Substring(edit.LastIndexOf('/') + 1);
+                Found(session.PostForm("utility/user/delete/" + id, null));
+                Assert.DoesNotContain(user + "@example.org", Page(session, "utility/user"));
+                Found(session.PostForm("utility/role/delete/" + role, null));
+                Assert.DoesNotContain(role, Page(session, "utility/role"));
+
+                var client = "client" + Suffix();
+                Found(session.PostForm("utility/clientidentity/create", Values("Id", client, "Secret", "Client-secret-1", "ApplicationName", "Test app", "IsGlobalAdmin", "true")));
+                Found(session.PostForm("utility/clientidentity/edit/" + client, Values("ApplicationName", "Renamed app")));
+                Assert.Contains("Renamed app", Page(session, "utility/clientidentity"));
+                var test = Ok(session.PostForm("utility/clientidentity/testpassword/" + client, Values("Secret", "Client-secret-1")));
+                Assert.Contains("Password validated successfully", test);
+                Found(session.PostForm("utility/clientidentity/delete/" + client, null));
+                Assert.DoesNotContain(client, Page(session, "utility/clientidentity"));
+            }
+        }
+
+        [Fact]
+        public void MediaStorageIsRegisteredGivenAPriorityAndUnregistered()
+        {
+            const string type = "QuasaRo.Core.Storage.FolderStorage.FolderStorage,QuasaRo.Core.Storage";
+            using (var session = _app.SignIn())
+            {
+                var refused = Ok(session.PostForm("utility/mediastorage/add", Values("Type", "No.Such.Storage,Nowhere", "Priority", "1")));
+                Assert.Contains("field-validation-error", refused);
+                Found(session.PostForm("utility/mediastorage/add", Values("Type", type, "Priority", "3")));
+                var list = Page(session, "utility/mediastorage");
+                var row = Regex.Match(list, "name=\"(RegisteredStorageTypes\\[\\d+\\])\\.Type\" type=\"hidden\" value=\"" + Regex.Escape(type) + "\"").Groups[1].Value;
+                var id = Regex.Match(list, "name=\"" + Regex.Escape(row) + "\\.MediaStorageTypeId\" type=\"hidden\" value=\"(\\d+)\"").Groups[1].Value;
+                Found(session.PostForm("utility/mediastorage", Values(row + ".Priority", "44")));
+                Assert.Matches("id=\"storage-" + id + "\"(.|\\n)*?value=\"44\"", Page(session, "utility/mediastorage"));
+                Found(session.PostForm("utility/mediastorage/delete/" + id, null));
+                Assert.DoesNotContain("id=\"storage-" + id + "\"", Page(session, "utility/mediastorage"));
+            }
+        }
+
+        [Fact]
+        public void ConvertersAndInformationGeneratorsAreListed()
+        {
+            using (var session = _app.SignIn())
+            {
+                Assert.Contains("DefaultIconConverter", Page(session, "utility/mediaconverter"));
+                Assert.Contains("id=\"generators\"", Page(session, "utility/mediainformationgenerator"));
+                var regenerate = Page(session, "utility/mediaconverter");
+                var form = regenerate.Substring(regenerate.LastIndexOf("<form", StringComparison.Ordinal));
+                var refused = Ok(session.Send(HttpMethod.Post, "utility/mediaconverter/regeneratecontentformediaitem", WebSession.FormOf(form, Values("id", ""))));
+                Assert.Contains("You must supply an id", refused);
+            }
+        }
+
+        [Fact]
+        public void TestBatchJobRunsAndIsFollowed()
+        {
+            using (var session = _app.SignIn())
+            {
+                Assert.Equal(HttpStatusCode.Found, session.Get("utility/batchjob/queuetestjob").StatusCode);
+                var status = "";
+                for (var i = 0; i < 30 && !status.Contains("TestBatchJob"); i++, Thread.Sleep(1000))
+                    status = Page(session, "utility/batchjob/jobstatus");
+                Assert.Contains("TestBatchJob", status);
+                Assert.Contains("TestBatchJob", Page(session, "utility/batchjob?t=" + Suffix()));
+            }
+        }
+
+        [Fact]
+        public void SettingsCacheMetadataSymbolsAndCognitiveServicesAreSaved()
+        {
+            using (var session = _app.SignIn())
+            {
+                Found(session.PostForm("utility/settings", Values("TrashcanDeleteThreshold", "321", "ApplicationInsights.ConnectionString", "InstrumentationKey=00000000-0000-0000-0000-000000000000")));
+                Assert.Contains("value=\"321\"", Page(session, "utility/settings"));
+                Assert.Contains("field-validation-error", Ok(session.PostForm("utility/settings", Values("TrashcanDeleteThreshold", "0"))));
+
+                Found(session.PostForm("utility/cache", Values("CacheStatisticsEnabled", "true", "save", "save")));
+                Assert.Contains("id=\"cache-statistics\"", Page(session, "utility/cache"));
+                Found(session.PostForm("utility/cache", Values("clearCache", "clearCache")));
+
+                // the last row of the symbols page is the empty one that adds a symbol
+                var row = Regex.Matches(Page(session, "utility/metadatasymbol"), "name=\"(metadataSymbols\\[\\d+\\])\\.MetadataSymbolKey\"");
+                var add = row[row.Count - 1].Groups[1].Value;
+                Found(session.PostForm("utility/metadatasymbol", Values(add + ".MetadataSymbolKey", "flag", add + ".MetadataSymbolDescriptions[0].Name", "Flagged"), "utility/metadatasymbol/save"));
+                Assert.Contains("value=\"Flagged\"", Page(session, "utility/metadatasymbol"));
+
+                Ok(session.PostForm("utility/cognitiveservices", Values("ImageAnalyzerMinConfidence", "42")));
+                Assert.Contains("value=\"42\"", Page(session, "utility/cognitiveservices"));
+            }
+        }
+
+        [Fact]
+        public void LicencePageShowsTheRefusalAndDatabasePagesTheSchema()
+        {
+            using (var session = _app.SignIn())
+            {
+                Assert.Contains("id=\"license-none\"", Page(session, "utility/license"));
+                Assert.Matches("id=\"schema-version\">[1-9]", Page(session, "utility/dbmaintenance"));
+                Assert.Contains("CREATE TABLE", Page(session, "utility/util/rendersql"), StringComparison.OrdinalIgnoreCase);
+            }
+        }
+
+        [Fact]
+        public void TrashCanRestoresAVaultAndIsEmptiedOfAMediaItem()
+        {
+            using (var session = _app.SignIn())
+            {
+                var name = "Trash vault " + Suffix();
+                var id = (int)Json(session.Send(HttpMethod.Post, "vault/save", WebSession.FormOf(Page(session, "vault"), Values("Vault.Name", name))))["Id"];
+                var api = _app.ApiClient();
+                var upload = new MultipartFormDataContent { { new ByteArrayContent(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAgAAAAGCAIAAABxZ0isAAAAEUlEQVR4nGM4ISeHFTEMpAQAaYgwwWSFouIAAAAASUVORK5CYII=")), "file", "trashed.png" } };
+                Ok(session.Send(HttpMethod.Post, "upload/upload?vaultId=" + id + "&fileName=trashed.png", upload));
+                var found = api.PostAsync("apiv2/mediaservice/Find", new StringContent("{'Filter':{'VaultId':[" + id + "],'MediaItemState':'All'}}", Encoding.UTF8, "application/json")).Result;
+                var item = (int)JArray.Parse(WebSession.Text(found))[0]["Id"];
+                Sent(api.PostAsync("apiv2/vaultservice/Delete", JsonBody(id)).Result);
+                var trash = Page(session, "utility/trashcan/vaults");
+                Assert.Contains(name, trash);
+                // what the pages' Restore and Empty buttons send: the id as JSON with the layout's anti-forgery header
+                var token = Regex.Match(trash, "name=\"__ApiRequestVerificationToken\" content=\"([^\"]*)\"").Groups[1].Value;
+                Sent(Script(session, token, "apiv2/vaultservice/UndeleteVault", id));
+                Assert.DoesNotContain(name, Page(session, "utility/trashcan/vaults"));
+
+                Sent(api.PostAsync("apiv2/mediaservice/DeleteMediaItem", JsonBody(item)).Result);
+                Assert.Contains("trashed.png", Page(session, "utility/trashcan/mediaitems"));
+                Sent(Script(session, token, "apiv2/mediaservice/QueueForCleanup", item));
+                _app.TriggerJob("CleanUpJob");
+                var items = "trashed.png";
+                for (var i = 0; i < 30 && items.Contains("trashed.png"); i++, Thread.Sleep(1000))
+                    items = Page(session, "utility/trashcan/mediaitems");
+                Assert.DoesNotContain("trashed.png", items);
+            }
+        }
+
+        static HttpResponseMessage Script(WebSession session, string token, string path, int id) =>
+            session.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonBody(id), Headers = { { "__ApiRequestVerificationToken", token } } }).Result;
+
+        [Fact]
+        public void GenerateContentAsksForConfirmationAndStartsTheJob()
+        {
+            using (var session = _app.SignIn())
+            {
+                var id = (int)Json(session.Send(HttpMethod.Post, "vault/save", WebSession.FormOf(Page(session, "vault"), Values("Vault.Name", "Generated " + Suffix()))))["Id"];
+                var confirm = Ok(session.PostForm("utility/generatecontent/duplicatecontent", Values("SelectedVaultId", id.ToString(), "TargetCountInSelectedVault", "2")));
+                Assert.Contains("id=\"duplicate-confirm\"", confirm);
+                var started = session.Send(HttpMethod.Post, "utility/generatecontent/duplicatecontent", WebSession.FormOf(confirm, null));
+                Assert.Equal(HttpStatusCode.Found, started.StatusCode);
+                // the batch job page is output-cached for 3 s (per query string)
+                Assert.Contains("DuplicateContentInVaultBatchJob", Page(session, "utility/batchjob?t=" + Suffix()));
+            }
+        }
+
+        [Fact]
+        public void SearchEngineReindexIsQueuedAndANewIndexBuilt()
+        {
+            using (var session = _app.SignIn())
+            {
+                var page = Page(session, "utility/searchengine");
+                Assert.Contains("id=\"search-enabled\">True<", page);
+                var index = Regex.Match(page, "QueueReindex\\?indexId=(\\d+)").Groups[1].Value;
+                Found(session.Get("utility/searchengine/queuereindex?indexId=" + index));
+                Assert.Matches("<td>AllAssets</td><td>1000</td><td>[^<]*</td><td>[^<]*&quot;id&quot;:" + index + ",", Page(session, "utility/queuedoperation"));
+                // a new index is made, filled by the queue (processed now) and listed beside the others
+                Found(session.Get("utility/searchengine/buildnewindex"));
+                Assert.Equal(2, Regex.Matches(Page(session, "utility/searchengine"), "class=\"index-status\"").Count);
+            }
+        }
+
+        [Fact]
+        public void LogStreamIsTurnedOnAndShowsTheEntriesThatFollow()
+        {
+            using (var session = _app.SignIn())
+            {
+                // the settings cookie's path is /Utility/LogStream (cookie paths match case-sensitively), as the menu links it
+                Found(session.PostForm("Utility/LogStream", Values("Enabled", "true", "save", "save")));
+                var page = Page(session, "Utility/LogStream");
+                Assert.Matches("checked=\"checked\"[^>]*id=\"Enabled\"", page);
+                var logger = Values("LoggerId", Regex.Match(page, "name=\"LoggerId\" type=\"hidden\" value=\"([^\"]*)\"").Groups[1].Value);
+                Ok(session.Send(HttpMethod.Post, "Utility/LogStream/GetLogEvents", new FormUrlEncodedContent(logger)));
+                Assert.Contains("Logging message on level Warning", Ok(session.Send(HttpMethod.Post, "utility/log/Warning", null)));
+                var events = Ok(session.Send(HttpMethod.Post, "Utility/LogStream/GetLogEvents", new FormUrlEncodedContent(logger)));
+                Assert.Contains("Logging message on level Warning", events);
+            }
+        }
+
+        [Fact]
+        public void ConsentUserSignsInByLinkAndAnswersTheAgreement()
+        {
+            var token = "link" + Suffix();
+            int agreement;
+            using (var db = new System.Data.SqlClient.SqlConnection(_app.DatabaseConnectionString))
+            {
+                db.Open();
+                var insert = db.CreateCommand();
+                insert.CommandText = "INSERT INTO ConsentUsers (FirstName, LastName, Email, AuthToken, AuthTokenExpires, Deleted) VALUES ('Ann', 'Lee', @email, @token, @expires, 0); " +
+                    "INSERT INTO ConsentAgreements (Name, Archived, Locked) VALUES (@name, 0, 0); SELECT MAX(Id) FROM ConsentAgreements";
+                insert.Parameters.AddWithValue("@email", token + "@example.com");
+                insert.Parameters.AddWithValue("@token", token);
+                insert.Parameters.AddWithValue("@expires", DateTimeOffset.UtcNow.AddHours(1));
+                insert.Parameters.AddWithValue("@name", "Photo consent " + token);
+                agreement = Convert.ToInt32(insert.ExecuteScalar());
+                var link = db.CreateCommand();
+                link.CommandText = "INSERT INTO ConsentUserAgreements (ConsentUserId, ConsentAgreementId, Status, DateCreated) SELECT Id, @agreement, 0, @now FROM ConsentUsers WHERE Email = @email";
+                link.Parameters.AddWithValue("@agreement", agreement);
+                link.Parameters.AddWithValue("@now", DateTimeOffset.UtcNow);
+                link.Parameters.AddWithValue("@email", token + "@example.com");
+                link.ExecuteNonQuery();
+            }
+            using (var session = _app.NewSession())
+            {
+                Assert.Contains("id=\"request-link\"", Page(session, "consent/authenticate/requestlink"));
+                Assert.Equal("/consent", session.Get("consent/auth/" + token).Headers.Location.OriginalString);
+                var agreements = Page(session, "consent");
+                Assert.Contains("Photo consent " + token, agreements);
+                Found(session.Send(HttpMethod.Post, "consent/default/consentagreement", WebSession.FormOf(agreements, Values("Id", agreement.ToString(), "Status", "Agreed"))));
+                Assert.Matches("id=\"consent-agreement-" + agreement + "\"(.|\\n)*?<td>Agreed</td>", Page(session, "consent"));
+            }
+        }
+
+        [Fact]
+        public void HostingPageAndItsInstanceInformationAreShown()
+        {
+            using (var session = _app.SignIn())
+            {
+                Assert.Contains("id=\"hosting-settings-form\"", Page(session, "hosting"));
+                Assert.Contains("applicationStarted", Page(session, "apiv2/hosting/instance/info"));
+            }
+        }
+
+        [Fact]
+        public void VideoServerPagesShowItsStorageShapeTagsAndStorages()
+        {
+            using (var standIn = new QuasaRo.Tests.Video.VidispineStandIn())
+            using (var session = _app.SignIn())
+            {
+                var config = new VidispineConfig { BaseUrl = standIn.BaseUrl, Username = "admin", Password = "secret" };
+                var api = new ApiHelper(config);
+                api.Put("shape-tag/quasaro_mp4", null, new TranscodePresetDocument { Name = "quasaro_mp4", Format = "mp4" });
+                config.StorageId = api.Post<StorageDocument>("storage", null, new StorageDocument { Type = "LOCAL", Capacity = 1L << 30 }, "application/json").Id;
+                // the storage type's settings have no page (the app takes them from web.config's video-server section at start)
+                int id;
+                using (var db = new System.Data.SqlClient.SqlConnection(_app.DatabaseConnectionString))
+                {
+                    db.Open();
+                    var insert = db.CreateCommand();
+                    insert.CommandText = "INSERT INTO MediaStorageTypes (Type, Priority, Settings) VALUES (@type, 0, @settings); SELECT MAX(MediaStorageTypeId) FROM MediaStorageTypes";
+                    insert.Parameters.AddWithValue("@type", "QuasaRo.Core.Vidispine.Storage.VidispineMediaStorage,QuasaRo.Core.Vidispine");
+                    insert.Parameters.AddWithValue("@settings", config.ToJson());
+                    id = Convert.ToInt32(insert.ExecuteScalar());
+                }
+                // the setup wizard's storage step saves the storages as listed and reloads the active ones
+                Found(session.PostForm("setup/install/index/configurestoragestep", null));
+                Assert.Contains("href=\"/Vidispine/" + id, Page(session, "utility/mediastorage"));
+                Assert.Contains("Storage " + config.StorageId, Page(session, "vidispine/" + id + "/settings"));
+                Assert.Contains("quasaro_mp4", Page(session, "vidispine/" + id + "/settings/shapetags"));
+                Assert.Contains(config.StorageId, Page(session, "vidispine/" + id + "/storage"));
+                Found(session.PostForm("utility/mediastorage/delete/" + id, null));
+            }
+        }
+
+        static string Suffix() => Guid.NewGuid().ToString("N").Substring(0, 6);
+
+        static Dictionary<string, string> Values(params string[] pairs)
+        {
+            var values = new Dictionary<string, string>();
+            for (var i = 0; i < pairs.Length; i += 2) values[pairs[i]] = pairs[i + 1];
+            return values;
+        }
+
+        static StringContent JsonBody(object value) => new StringContent(JToken.FromObject(value).ToString(), Encoding.UTF8, "application/json");
+
+        static JObject Json(HttpResponseMessage response) => JObject.Parse(Ok(response));
+
+        static string Page(WebSession session, string path) => Ok(session.Get(path));
+
+        static string Ok(HttpResponseMessage response)
+        {
+            var text = WebSession.Text(response);
+            Assert.True(response.StatusCode == HttpStatusCode.OK, response.RequestMessage.RequestUri + " answered " + (int)response.StatusCode + ": " + Regex.Match(text, "id=\"error-message\">([^<]*)").Groups[1].Value);
+            return text;
+        }
+
+        static void Sent(HttpResponseMessage response) =>
+            Assert.True(response.IsSuccessStatusCode, response.RequestMessage.RequestUri + " answered " + (int)response.StatusCode + ": " + WebSession.Text(response));
+
+        /// <summary>The redirect a saved form answers with (its target path).</summary>
+        static string Found(HttpResponseMessage response)
+        {
+            Assert.True(response.StatusCode == HttpStatusCode.Found, response.RequestMessage.RequestUri + " answered " + (int)response.StatusCode + ": " + Regex.Match(WebSession.Text(response), "id=\"error-message\">([^<]*)|field-validation-error[^>]*>([^<]*)").Value);
+            return response.Headers.Location.OriginalString.TrimStart('/');
+        }
+    }
+}
