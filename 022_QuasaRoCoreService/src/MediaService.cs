@@ -302,7 +302,7 @@ namespace QuasaRo.Core.Service
                             var contentUrl = new Uri(query.MediaUrlBase ?? "/", UriKind.RelativeOrAbsolute);
                             mediaItem.PublishInformation = publishedContentReferences.Select(x =>
                             {
-                                var publishInformation = x.ToPublishInformation();
+                                var publishInformation = x.ToPublishInformation(true);
                                 if (publishInformation.Media != null)
                                 {
                                     if (publishInformation.Media.Html == null && !query.Populate.DisableHtml)

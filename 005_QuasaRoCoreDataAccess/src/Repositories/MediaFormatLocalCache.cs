@@ -225,6 +225,8 @@ namespace QuasaRo.Core.DataAccess.Repositories
 				// The factory runs only if this call creates the entry; it decrements baseVersion
 				// to 0, so a value still above 0 means an existing entry was found.
 				var baseVersion = 1U;
+				// a change made in this process is read at the next call, not after the throttle
+				_redisNextTimeCheck = DateTimeOffset.MinValue;
 				ListCacheStatus remoteCacheStatus;
 				if (_cacheHelper.TryGetOrCreate(LocalCacheStatus, () => new ListCacheStatus {BaseVersion = baseVersion--}, out remoteCacheStatus))
 				{
@@ -252,6 +254,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 				// Without an item the current time is used, so other processes still see a newer
 				// Updated and refresh.
 				var updateTime = storedItem?.LastModified ?? DateTime.UtcNow;
+				_redisNextTimeCheck = DateTimeOffset.MinValue;
 				ListCacheStatus remoteCacheStatus;
 				if (_cacheHelper.TryGetOrCreate(LocalCacheStatus, () => new ListCacheStatus {BaseVersion = 1, Updated = updateTime}, out remoteCacheStatus))
 				{

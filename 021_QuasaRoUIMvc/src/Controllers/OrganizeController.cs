@@ -205,7 +205,8 @@ namespace QuasaRo.UI.Mvc.Controllers
 				Include(x => x.Agreements).Include(m => m.DuplicateVersionId).Include(x => x.Metadata.Where(m => m.MetadataDefinitionId == MetadataDefinitionCache.Tags.MetadataDefinitionId)).
 				Include(x => x.Metadata.Where(m => m.MetadataDefinitionId == MetadataDefinitionCache.Description.MetadataDefinitionId));
 
-			List<int> currentAndTargetVaultIds = viewsQ.ToList().Select(v => v.VaultId).Distinct().ToList();
+			// a query of its own: running viewsQ twice would ask its metadata includes twice (the provider keeps one parsed query)
+			List<int> currentAndTargetVaultIds = Client.Query<OrganizeItem>().Where(x => mediaItemIds.Contains(x.Id)).ToList().Select(v => v.VaultId).Distinct().ToList();
 			currentAndTargetVaultIds.Add(vaultId);
 			List<Vault> Vaults = Client.Query<Vault>().Include(v => v.CurrentUserRole).Include(v => v.MetadataDefinitions).Where(v => currentAndTargetVaultIds.Contains(v.Id)).ToList();
 
@@ -354,7 +355,7 @@ namespace QuasaRo.UI.Mvc.Controllers
 		{
 			try
 			{
-				MediaServiceSaveOptions mediaServiceSaveOptions = MediaServiceSaveOptions.Agreements | MediaServiceSaveOptions.MarkAsOrganized;
+				MediaServiceSaveOptions mediaServiceSaveOptions = MediaServiceSaveOptions.Categories | MediaServiceSaveOptions.MarkAsOrganized;
 
 				if (model.Items.Any(i => i.Metadata != null))
 				{

@@ -22,6 +22,8 @@ namespace QuasaRo.UI.Mvc.Core
                 {
                     _user = CoreUser.Create(QuasaRoSdkPrincipal.Default, null);
                     _user.GlobalRoles = GlobalRoles.Administrator;
+                    // the services read global roles by identity: the setup makes "iv4sdk" (no claim type) a global administrator
+                    _user.Identities.Add(_user.Username);
                 }
                 return _user;
             }
