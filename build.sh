@@ -140,8 +140,6 @@ http {
   }
 }
 CONF
-  # Mono's System.Web makes a FileSystemWatcher per config file and compiled view, each an inotify instance (128 per user): poll instead
-  export MONO_MANAGED_WATCHER="${MONO_MANAGED_WATCHER:-1}"
   fastcgi-mono-server4 /applications=/:"$dir" /socket=tcp:127.0.0.1:"$fcgi_port" /logfile="$dir/nginx/fastcgi.log" /loglevels=Standard &
   pids+=($!)
   nginx -c "$dir/nginx/nginx.conf" -g 'daemon off;' &

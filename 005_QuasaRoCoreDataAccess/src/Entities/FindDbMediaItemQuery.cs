@@ -34,6 +34,7 @@ namespace QuasaRo.Core.DataAccess.Entities
             Take = filter.Take;
             PopulateCategories = query.Populate.Categories;
             PopulateShared = query.Populate.Shared;
+            PopulateAgreements = query.Populate.Agreements;
         }
 
         public List<int> MediaFormats { get; set; } = new List<int>();

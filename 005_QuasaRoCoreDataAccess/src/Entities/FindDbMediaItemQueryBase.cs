@@ -46,6 +46,8 @@ namespace QuasaRo.Core.DataAccess.Entities
 
         public bool PopulateShared { get; set; }
 
+        public bool PopulateAgreements { get; set; }
+
         /// <summary>
         /// Fills each found version's DuplicateVersionId with the other versions of the same content hash.
         /// </summary>

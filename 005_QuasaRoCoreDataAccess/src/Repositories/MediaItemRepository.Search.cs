@@ -31,6 +31,7 @@ namespace QuasaRo.Core.DataAccess.Repositories {
                 item.Vault = v.MediaItem.Vault;
                 item.Categories = v.MediaItem.Categories;
                 item.MediaShareItems = v.MediaItem.MediaShareItems;
+                item.Agreements = v.MediaItem.Agreements;
                 item.MediaVersion = v;
                 return item;
             }).ToList();
@@ -57,6 +58,9 @@ namespace QuasaRo.Core.DataAccess.Repositories {
             }
             if (args.PopulateShared) {
                 queryable = queryable.Include(m => m.MediaShareItems);
+            }
+            if (args.PopulateAgreements) {
+                queryable = queryable.Include(m => m.Agreements);
             }
             queryable = queryable.Where(m => !m.Deleted && !m.MediaVersion.Deleted);
 
@@ -195,6 +199,9 @@ namespace QuasaRo.Core.DataAccess.Repositories {
             }
             if (args.PopulateShared) {
                 queryable = queryable.Include("MediaItem.MediaShareItems");
+            }
+            if (args.PopulateAgreements) {
+                queryable = queryable.Include("MediaItem.Agreements");
             }
             queryable = queryable.Where(m => !m.MediaItem.Deleted && !m.Deleted);
 

@@ -133,6 +133,13 @@ namespace QuasaRo.Tests.Web
                 var other = Page(session, "library/search?X-Requested-With=XMLHttpRequest&SearchQuery=searchable&SelectedVaultIds=" + NewVault(session, "Empty vault"));
                 Assert.DoesNotContain("id=\"media-" + id + "\"", other);
                 Assert.DoesNotContain("id=\"media-" + id + "\"", Page(session, "library/search?X-Requested-With=XMLHttpRequest&SearchQuery=searchable&PageNo=1"));
+                // the database search, which the library uses while the search engine is off
+                Assert.Equal(HttpStatusCode.Found, session.Get("utility/searchengine/setsearchdisabled?disabled=true").StatusCode);
+                try
+                {
+                    Assert.Contains("id=\"media-" + id + "\"", Page(session, "library/search?X-Requested-With=XMLHttpRequest&SearchQuery=searchable&SelectedVaultIds=" + vault));
+                }
+                finally { session.Get("utility/searchengine/setsearchdisabled?disabled=false"); }
             }
         }
 

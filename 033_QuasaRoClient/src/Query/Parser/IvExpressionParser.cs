@@ -130,7 +130,7 @@ namespace QuasaRo.Client.Query.Parser
 				}
 				return true;
 			});
-			var firstArgument = arguments[0];
+			var firstArgument = arguments.FirstOrDefault();
 			switch (extensionMethod)
 			{
 				case EnumerableExtensionMethod.Include:
