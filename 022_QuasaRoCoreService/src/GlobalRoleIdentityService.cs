@@ -96,6 +96,7 @@ internal class GlobalRoleIdentityService : ServiceBase, IInnerGlobalRoleIdentity
 				DbGlobalRoleIdentity db = new DbGlobalRoleIdentity(identity);
 				GlobalRoleIdentityRepository.CreateOrUpdate(db);
 			}
+			DataAccess.Repositories.CacheEventHub.Instance.Notify(this, DataAccess.Repositories.CacheEventType.GlobalRoleIdentityModified, identity);
 			// This check runs after the write, inside the transaction, so a change that would
 			// strip the caller's own Administrator role throws and the scope is never completed.
 			if ((GetRolesForCurrentUser() & GlobalRoles.Administrator) == GlobalRoles.None)
@@ -108,6 +109,7 @@ internal class GlobalRoleIdentityService : ServiceBase, IInnerGlobalRoleIdentity
 		catch
 		{
 			(GlobalRoleIdentityRepository as ICachedRepository)?.ClearCache();
+			DataAccess.Repositories.CacheEventHub.Instance.Notify(this, DataAccess.Repositories.CacheEventType.GlobalRoleIdentityModified, identity);
 			throw;
 		}
 	}

@@ -228,7 +228,8 @@ namespace QuasaRo.Core.DataAccess.Repositories
 				// a change made in this process is read at the next call, not after the throttle
 				_redisNextTimeCheck = DateTimeOffset.MinValue;
 				ListCacheStatus remoteCacheStatus;
-				if (_cacheHelper.TryGetOrCreate(LocalCacheStatus, () => new ListCacheStatus {BaseVersion = baseVersion--}, out remoteCacheStatus))
+				// a status made here starts above the version 1 a list loaded without one holds, so the delete reaches it
+				if (_cacheHelper.TryGetOrCreate(LocalCacheStatus, () => new ListCacheStatus {BaseVersion = 1 + baseVersion--}, out remoteCacheStatus))
 				{
 					if (baseVersion > 0)
 					{

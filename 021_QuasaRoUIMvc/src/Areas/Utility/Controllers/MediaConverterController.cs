@@ -96,6 +96,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
                         if(existingMatching.Priority != converterType.Priority) {
                             existingMatching.Priority = converterType.Priority;
                             MediaConversionRepository.UpdateMediaConverterType(existingMatching);
+                            CacheEventHub.Instance.Notify(this, CacheEventType.MediaConverterModified, existingMatching.MediaConverterTypeId);
                         }
                     }
                 }
@@ -166,6 +167,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
         public ActionResult Delete(DeleteMediaConverterViewModel model) {
             // No existence check is done here; the id comes from the posted form.
             MediaConversionRepository.DeleteMediaConverterType(model.MediaConverterTypeId);
+            CacheEventHub.Instance.Notify(this, CacheEventType.MediaConverterModified, model.MediaConverterTypeId);
             return RedirectToAction("Index");
         }
 

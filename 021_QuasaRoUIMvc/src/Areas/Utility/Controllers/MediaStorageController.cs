@@ -152,6 +152,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
                         {
                             convType.Priority = converterType.Priority;
                             MediaContentRepository.UpdateMediaStorageType(convType);
+                            CacheEventHub.Instance.Notify(this, CacheEventType.MediaStorageModified, convType.MediaStorageTypeId);
                         }
                     }
                 }
@@ -189,6 +190,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
                     // name, the same form the migration actions compare against.
                     model.Type = instance.GetType().AssemblyUnqualifiedName();
                     MediaContentRepository.RegisterMediaStorageType(model.Type, model.Priority);
+                    CacheEventHub.Instance.Notify(this, CacheEventType.MediaStorageCreated);
                     return RedirectToAction("Index");
                 }
                 catch (Exception ex)
@@ -448,6 +450,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
             if (ModelState.IsValid)
             {
                 MediaContentRepository.UnregisterMediaStorageType(model.MediaStorageTypeId);
+                CacheEventHub.Instance.Notify(this, CacheEventType.MediaStorageModified, model.MediaStorageTypeId);
                 return RedirectToAction("Index");
             }
             return View(model);
