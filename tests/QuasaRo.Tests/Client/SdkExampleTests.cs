@@ -3,8 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Threading.Tasks;
-using Hangfire;
-using Hangfire.SqlServer;
 using QuasaRo.Core.Service.Jobs;
 using QuasaRo.Tests.Web;
 using Xunit;
@@ -26,8 +24,7 @@ namespace QuasaRo.Tests.Client
             var output = new StringWriter();
             // the web app's StoreMediaJob stores the upload; it is run as its job monitor runs it, not in 10 minutes
             var run = Task.Run(() => SdkExample.Program.Run(_app.BaseUrl + "apiv2/", WebAppFixture.ClientId, WebAppFixture.ClientSecret, file, "SDK example", output));
-            var jobs = new RecurringJobManager(new SqlServerStorage(_app.DatabaseConnectionString, new SqlServerStorageOptions { PrepareSchemaIfNecessary = false }));
-            while (!run.Wait(5000)) jobs.Trigger(StoreMediaJob.JobId);
+            while (!run.Wait(5000)) _app.TriggerJob(StoreMediaJob.JobId);
             File.Delete(file);
 
             var item = run.Result;

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Hangfire;
-using Hangfire.SqlServer;
-using Microsoft.Owin.Builder;
 using Newtonsoft.Json;
 using QuasaRo.Abstractions;
 using QuasaRo.Common.Data;
@@ -19,7 +16,6 @@ using QuasaRo.Core.Common.GenericPlugin;
 using QuasaRo.Core.Common.Security;
 using QuasaRo.Core.Configuration;
 using QuasaRo.Core.DataAccess.Repositories;
-using QuasaRo.Core.Scheduler.Hangfire;
 using QuasaRo.Core.Service.Jobs;
 using QuasaRo.Core.VaultSynchronization;
 using QuasaRo.Core.VaultSynchronization.Models;
@@ -141,8 +137,7 @@ namespace QuasaRo.Tests.Exchange
             value.Value = "From the master";
             item.Metadata = new List<Metadata> { value };
             master.MediaService.Save(new List<MediaItem> { item }, MediaServiceSaveOptions.Metadata | MediaServiceSaveOptions.MarkAsOrganized);
-            var masterJobs = new RecurringJobManager(new SqlServerStorage(_app.DatabaseConnectionString, new SqlServerStorageOptions { PrepareSchemaIfNecessary = false }));
-            WaitFor(() => { masterJobs.Trigger(StoreMediaJob.JobId); return master.UpdateMediaItems(0, 0); }, n => n == 1, "the master's item is ready");
+            WaitFor(() => { _app.TriggerJob(StoreMediaJob.JobId); return master.UpdateMediaItems(0, 0); }, n => n == 1, "the master's item is ready");
 
             // the plug-in's row, then the plug-in created as the web host's start creates the generic plug-ins (the
             // other plug-ins' rows of this database are left out); its first start queues every instance

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading;
-using Microsoft.Owin.Builder;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QuasaRo.Abstractions;
@@ -10,7 +9,6 @@ using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.GenericPlugin;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.DataAccess.Repositories;
-using QuasaRo.Core.Scheduler.Hangfire;
 using QuasaRo.Core.Service.Jobs;
 using QuasaRo.Tests.DataAccess;
 using QuasaRo.Tests.Service;

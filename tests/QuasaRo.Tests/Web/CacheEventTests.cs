@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using Xunit;
+using static QuasaRo.Tests.Web.WebPages;
 
 namespace QuasaRo.Tests.Web
 {
@@ -47,22 +48,5 @@ namespace QuasaRo.Tests.Web
             Found(session.PostForm("utility/" + page + "/delete/" + id, null));
             Assert.DoesNotContain("<tr><td>" + id + "</td>", Page(session, "utility/" + page));
         }
-
-        static Dictionary<string, string> Values(params string[] pairs)
-        {
-            var values = new Dictionary<string, string>();
-            for (var i = 0; i < pairs.Length; i += 2) values[pairs[i]] = pairs[i + 1];
-            return values;
-        }
-
-        static string Page(WebSession session, string path)
-        {
-            var response = session.Get(path);
-            Assert.True(response.StatusCode == HttpStatusCode.OK, path + " answered " + (int)response.StatusCode);
-            return WebSession.Text(response);
-        }
-
-        static void Found(HttpResponseMessage response) =>
-            Assert.True(response.StatusCode == HttpStatusCode.Found, response.RequestMessage.RequestUri + " answered " + (int)response.StatusCode);
     }
 }

@@ -10,6 +10,7 @@ using QuasaRo.Vidispine.Common;
 using QuasaRo.Vidispine.Common.Configuration;
 using QuasaRo.Vidispine.Common.Data;
 using Xunit;
+using static QuasaRo.Tests.Web.WebPages;
 
 namespace QuasaRo.Tests.Web
 {
@@ -308,18 +309,9 @@ namespace QuasaRo.Tests.Web
 
         static string Suffix() => Guid.NewGuid().ToString("N").Substring(0, 6);
 
-        static Dictionary<string, string> Values(params string[] pairs)
-        {
-            var values = new Dictionary<string, string>();
-            for (var i = 0; i < pairs.Length; i += 2) values[pairs[i]] = pairs[i + 1];
-            return values;
-        }
-
         static StringContent JsonBody(object value) => new StringContent(JToken.FromObject(value).ToString(), Encoding.UTF8, "application/json");
 
         static JObject Json(HttpResponseMessage response) => JObject.Parse(Ok(response));
-
-        static string Page(WebSession session, string path) => Ok(session.Get(path));
 
         static string Ok(HttpResponseMessage response)
         {
@@ -330,12 +322,5 @@ namespace QuasaRo.Tests.Web
 
         static void Sent(HttpResponseMessage response) =>
             Assert.True(response.IsSuccessStatusCode, response.RequestMessage.RequestUri + " answered " + (int)response.StatusCode + ": " + WebSession.Text(response));
-
-        /// <summary>The redirect a saved form answers with (its target path).</summary>
-        static string Found(HttpResponseMessage response)
-        {
-            Assert.True(response.StatusCode == HttpStatusCode.Found, response.RequestMessage.RequestUri + " answered " + (int)response.StatusCode + ": " + Regex.Match(WebSession.Text(response), "id=\"error-message\">([^<]*)|field-validation-error[^>]*>([^<]*)").Value);
-            return response.Headers.Location.OriginalString.TrimStart('/');
-        }
     }
 }

@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static QuasaRo.Tests.Web.WebPages;
 
 namespace QuasaRo.Tests.Web
 {
@@ -273,21 +274,6 @@ namespace QuasaRo.Tests.Web
         }
 
         // --- helpers: the forms and script requests of the pages
-
-        static string Page(WebSession session, string path)
-        {
-            var response = session.Get(path);
-            var text = WebSession.Text(response);
-            Assert.True(response.StatusCode == HttpStatusCode.OK, path + " answered " + (int)response.StatusCode + ": " + text);
-            return text;
-        }
-
-        static Dictionary<string, string> Values(params string[] pairs)
-        {
-            var values = new Dictionary<string, string>();
-            for (var i = 0; i < pairs.Length; i += 2) values[pairs[i]] = pairs[i + 1];
-            return values;
-        }
 
         static FormUrlEncodedContent Form(params string[] pairs) =>
             new FormUrlEncodedContent(Enumerable.Range(0, pairs.Length / 2).Select(i => new KeyValuePair<string, string>(pairs[2 * i], pairs[2 * i + 1])));

@@ -396,4 +396,31 @@ namespace QuasaRo.Tests.Web
 
     [CollectionDefinition("WebApp")]
     public class WebAppCollection : ICollectionFixture<WebAppFixture> { }
+
+    /// <summary>The page requests and form values the browser-way tests share (<c>using static</c>).</summary>
+    public static class WebPages
+    {
+        public static Dictionary<string, string> Values(params string[] pairs)
+        {
+            var values = new Dictionary<string, string>();
+            for (var i = 0; i < pairs.Length; i += 2) values[pairs[i]] = pairs[i + 1];
+            return values;
+        }
+
+        /// <summary>The page at path, which must answer 200.</summary>
+        public static string Page(WebSession session, string path)
+        {
+            var response = session.Get(path);
+            var text = WebSession.Text(response);
+            Assert.True(response.StatusCode == HttpStatusCode.OK, path + " answered " + (int)response.StatusCode + ": " + text);
+            return text;
+        }
+
+        /// <summary>The redirect a saved form answers with (its target path).</summary>
+        public static string Found(HttpResponseMessage response)
+        {
+            Assert.True(response.StatusCode == HttpStatusCode.Found, response.RequestMessage.RequestUri + " answered " + (int)response.StatusCode + ": " + Regex.Match(WebSession.Text(response), "id=\"error-message\">([^<]*)|field-validation-error[^>]*>([^<]*)").Value);
+            return response.Headers.Location.OriginalString.TrimStart('/');
+        }
+    }
 }
