@@ -17,9 +17,19 @@ run_tests() {
   local dll=tests/QuasaRo.Tests/bin/Release/net48/QuasaRo.Tests.dll rc=0 ns
   rm -rf tests/results && mkdir -p tests/results
   # one process per test folder: each starts like a program does (EF configuration, container, config statics)
+  # Mono can crash (SIGSEGV) unloading the tests' app domain after they finished, before the results are written:
+  # such a folder (killed by a signal, no results file) runs once more; a failed test writes its results and is not run again
   for ns in $(cd tests/QuasaRo.Tests && ls -d */ | tr -d / | grep -v -E '^(bin|obj|results)$'); do
-    timeout 900 ${XVFB_RUN:-} mono "$NUGET_ROOT/xunit.runner.console/$XUNIT_VERSION/tools/net48/xunit.console.exe" "$dll" \
-      -noshadow -namespace "QuasaRo.Tests.$ns" -xml "tests/results/$ns.xml" || rc=1
+    for attempt in 1 2; do
+      local run=0
+      timeout 900 ${XVFB_RUN:-} mono "$NUGET_ROOT/xunit.runner.console/$XUNIT_VERSION/tools/net48/xunit.console.exe" "$dll" \
+        -noshadow -namespace "QuasaRo.Tests.$ns" -xml "tests/results/$ns.xml" || run=$?
+      if [ $run -gt 128 ] && [ ! -f "tests/results/$ns.xml" ] && [ $attempt -eq 1 ]; then
+        echo "QuasaRo.Tests.$ns: crashed without results (exit $run), run again"; continue
+      fi
+      [ $run -eq 0 ] || rc=1
+      break
+    done
   done
   python3 - tests/results/*.xml <<'PY'
 import sys, xml.etree.ElementTree as ET
