@@ -6,10 +6,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static QuasaRo.Tests.Web.WebPages;
 
 namespace QuasaRo.Tests.Web
 {
@@ -59,14 +59,14 @@ namespace QuasaRo.Tests.Web
                     Assert.Equal(100, image.Width);
 
                 var agreement = Post(api, "agreementservice/Save", new { AgreementIdentifier = "Photographer's release", LegalBasis = "Agreement" });
-                var put = api.PutAsync($"apiv2/agreement/mediaitem/{item["Id"]}", Json(new[] { (int)agreement["Id"] })).Result;
+                var put = api.PutAsync($"apiv2/agreement/mediaitem/{item["Id"]}", JsonBody(new[] { (int)agreement["Id"] })).Result;
                 Assert.Equal(HttpStatusCode.NoContent, put.StatusCode);
                 var history = JToken.Parse(api.GetStringAsync($"apiv2/assets/agreementhistory/{item["Id"]}").Result);
                 Assert.Contains((int)agreement["Id"] + "", history.ToString());
 
                 var consent = Post(api, "consentagreement", new { Name = "Model consent" });
                 var user = Post(api, "consentuser", new { FirstName = "Bo", LastName = "Ek", Email = "bo.ek@example.com" });
-                var given = api.PutAsync($"apiv2/consentuseragreement/mediaitem/{item["Id"]}/{user["id"]}", Json(new[] { new { ConsentAgreementId = (int)consent["id"], Selected = true } })).Result;
+                var given = api.PutAsync($"apiv2/consentuseragreement/mediaitem/{item["Id"]}/{user["id"]}", JsonBody(new[] { new { ConsentAgreementId = (int)consent["id"], Selected = true } })).Result;
                 Assert.Equal(HttpStatusCode.NoContent, given.StatusCode);
                 Assert.Equal(1, (int)JToken.Parse(api.GetStringAsync($"apiv2/consentuser/{user["id"]}/usage").Result)["noOfMediaItems"]);
 
@@ -84,13 +84,11 @@ namespace QuasaRo.Tests.Web
 
         static JToken Post(HttpClient api, string path, object body, bool check = true)
         {
-            var response = api.PostAsync("apiv2/" + path, Json(body)).Result;
+            var response = api.PostAsync("apiv2/" + path, JsonBody(body)).Result;
             var text = response.Content.ReadAsStringAsync().Result;
             if (check) Assert.True(response.IsSuccessStatusCode, path + " answered " + (int)response.StatusCode + ": " + text);
             return response.IsSuccessStatusCode ? JToken.Parse(text) : null;
         }
-
-        static StringContent Json(object body) => new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
 
         static byte[] Png(int width, int height)
         {

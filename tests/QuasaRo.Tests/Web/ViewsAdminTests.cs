@@ -309,8 +309,6 @@ namespace QuasaRo.Tests.Web
 
         static string Suffix() => Guid.NewGuid().ToString("N").Substring(0, 6);
 
-        static StringContent JsonBody(object value) => new StringContent(JToken.FromObject(value).ToString(), Encoding.UTF8, "application/json");
-
         static JObject Json(HttpResponseMessage response) => JObject.Parse(Ok(response));
 
         static string Ok(HttpResponseMessage response)

@@ -407,6 +407,9 @@ namespace QuasaRo.Tests.Web
             return values;
         }
 
+        /// <summary>A JSON request body, as the pages' scripts and the REST clients send it.</summary>
+        public static StringContent JsonBody(object value) => new StringContent(JToken.FromObject(value).ToString(), Encoding.UTF8, "application/json");
+
         /// <summary>The page at path, which must answer 200.</summary>
         public static string Page(WebSession session, string path)
         {
