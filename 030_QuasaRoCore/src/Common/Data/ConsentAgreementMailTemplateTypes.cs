@@ -22,10 +22,10 @@ namespace QuasaRo.Core.Common.Data
         Invite = ConsentToUser,
         Reminder = ConsentReminderToUser,
         ConsentUserLoginLink = ConsentLoginRenewal,
-        // Kinds of mail of later versions.
-        AccessLinkReSent,
-        ConsentEntityInvited,
-        VaultOwnerInvited
+        // Names of later versions for the same kinds of mail (ConsentEmailHelper records the sends by them).
+        AccessLinkReSent = ConsentLoginRenewal,
+        ConsentEntityInvited = ConsentToUser,
+        VaultOwnerInvited = ConsentReminderToUser
 
     }
 }
