@@ -12,11 +12,12 @@ namespace QuasaRo.UI.Mvc.Util
     public static class RecaptchaUtil
     {
         /// <summary>
-        /// appSettings key of the verification endpoint; the public reCAPTCHA endpoint when unset.
+        /// appSettings key of the reCAPTCHA service's address (its widget script api.js and its api/siteverify);
+        /// the public service when unset.
         /// </summary>
-        public const string VerifyUrlKey = "iv:recaptchaVerifyUrl";
+        public const string UrlKey = "iv:recaptchaUrl";
 
-        private const string DefaultVerifyUrl = "https://www.google.com/recaptcha/api/siteverify";
+        public static string ServiceUrl => ConfigurationManager.AppSettings[UrlKey] ?? "https://www.google.com/recaptcha/";
 
         private static readonly HttpClient HttpClient = new HttpClient();
 
@@ -33,7 +34,7 @@ namespace QuasaRo.UI.Mvc.Util
             }
 
             string secret = IVObjectFactory.GetInstance<IDbApplicationSettingsHelper>().RecaptchaSecretString;
-            string url = ConfigurationManager.AppSettings[VerifyUrlKey] ?? DefaultVerifyUrl;
+            string url = ServiceUrl + "api/siteverify";
             var content = new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 { "secret", secret },
