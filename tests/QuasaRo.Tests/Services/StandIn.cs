@@ -53,4 +53,6 @@ namespace QuasaRo.Tests.Services
     public sealed class ComputerVisionStandIn : StandIn { public ComputerVisionStandIn() : base("ComputerVision") { } }
 
     public sealed class TranslatorStandIn : StandIn { public TranslatorStandIn() : base("Translator") { } }
+
+    public sealed class RecaptchaStandIn : StandIn { public RecaptchaStandIn() : base("Recaptcha") { } }
 }

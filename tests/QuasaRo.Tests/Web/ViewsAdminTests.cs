@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -45,8 +46,10 @@ namespace QuasaRo.Tests.Web
             {
                 var role = "Role" + Suffix();
                 Found(session.PostForm("utility/role/create", Values("Role.Name", role)));
+                Assert.Contains("<td>" + role + "</td><td>" + role + "</td>", Page(session, "utility/role"));
                 var user = "user" + Suffix();
                 var edit = Found(session.PostForm("utility/user/create", Values("Username", user, "Email", user + "@example.com", "Password", "User-pass-1", "RepeatPassword", "User-pass-1")));
+                Assert.Matches("value=\"" + role + "\"[^>]*/> " + role + "</label>", Page(session, edit));
                 Found(session.PostForm(edit, Values("User.Email", user + "@example.org", "User.RoleIds", role)));
                 var users = Page(session, "utility/user");
                 Assert.Contains(user + "@example.org", users);
@@ -233,38 +236,59 @@ namespace QuasaRo.Tests.Web
         }
 
         [Fact]
-        public void ConsentUserSignsInByLinkAndAnswersTheAgreement()
+        public void InvitedConsentUserSignsInByTheMailedLinkAndAnswersTheAgreement()
         {
-            var token = "link" + Suffix();
-            int agreement;
-            using (var db = new System.Data.SqlClient.SqlConnection(_app.DatabaseConnectionString))
-            {
-                db.Open();
-                var insert = db.CreateCommand();
-                insert.CommandText = "INSERT INTO ConsentUsers (FirstName, LastName, Email, AuthToken, AuthTokenExpires, Deleted) VALUES ('Ann', 'Lee', @email, @token, @expires, 0); " +
-                    "INSERT INTO ConsentAgreements (Name, Archived, Locked) VALUES (@name, 0, 0); SELECT MAX(Id) FROM ConsentAgreements";
-                insert.Parameters.AddWithValue("@email", token + "@example.com");
-                insert.Parameters.AddWithValue("@token", token);
-                insert.Parameters.AddWithValue("@expires", DateTimeOffset.UtcNow.AddHours(1));
-                insert.Parameters.AddWithValue("@name", "Photo consent " + token);
-                agreement = Convert.ToInt32(insert.ExecuteScalar());
-                var link = db.CreateCommand();
-                link.CommandText = "INSERT INTO ConsentUserAgreements (ConsentUserId, ConsentAgreementId, Status, DateCreated) SELECT Id, @agreement, 0, @now FROM ConsentUsers WHERE Email = @email";
-                link.Parameters.AddWithValue("@agreement", agreement);
-                link.Parameters.AddWithValue("@now", DateTimeOffset.UtcNow);
-                link.Parameters.AddWithValue("@email", token + "@example.com");
-                link.ExecuteNonQuery();
-            }
+            var api = _app.ApiClient();
+            var email = "ann" + Suffix() + "@example.com";
+            var agreement = (int)Json(api.PostAsync("apiv2/consentagreement", JsonBody(new { Name = "Photo consent " + email })).Result)["id"];
+            var user = ConsentUser(api, email);
+            // linking the user locks the agreement (its text can no longer be edited)
+            Sent(api.PutAsync($"apiv2/consentuseragreement/{user}/{agreement}", JsonBody(new { })).Result);
+            Sent(api.PostAsync($"apiv2/consentuser/{user}/sendinvite", null).Result);
             using (var session = _app.NewSession())
             {
-                Assert.Contains("id=\"request-link\"", Page(session, "consent/authenticate/requestlink"));
-                Assert.Equal("/consent", session.Get("consent/auth/" + token).Headers.Location.OriginalString);
+                Assert.Equal("/consent", session.Get(MailedLink(email)).Headers.Location.OriginalString);
                 var agreements = Page(session, "consent");
-                Assert.Contains("Photo consent " + token, agreements);
-                Found(session.Send(HttpMethod.Post, "consent/default/consentagreement", WebSession.FormOf(agreements, Values("Id", agreement.ToString(), "Status", "Agreed"))));
-                Assert.Matches("id=\"consent-agreement-" + agreement + "\"(.|\\n)*?<td>Agreed</td>", Page(session, "consent"));
+                Assert.Contains("Photo consent " + email, agreements);
+                Assert.Contains("class=\"consent-form\"", agreements);
+                Found(session.Send(HttpMethod.Post, "consent/default/consentagreement", WebSession.FormOf(agreements, Values("Status", "Disagreed"))));
+                Assert.Matches("id=\"consent-agreement-" + agreement + "\"(.|\\n)*?<td>Disagreed</td>", Page(session, "consent"));
+            }
+            var answered = JArray.Parse(api.GetStringAsync($"apiv2/consentuseragreement/consentuser/{user}").Result);
+            Assert.Equal(2, (int)answered.Single(a => (int)a["consentAgreementId"] == agreement)["status"]);
+        }
+
+        [Fact]
+        public void ConsentUserAsksForANewLinkPastTheCaptcha()
+        {
+            var email = "bo" + Suffix() + "@example.com";
+            ConsentUser(_app.ApiClient(), email);
+            using (var session = _app.NewSession())
+            {
+                var form = Page(session, "consent/authenticate/requestlink");
+                Assert.Contains("src=\"" + _app.CaptchaUrl + "api.js\"", form);
+                // what the widget script (api.js) does when its box is ticked: a token for the page's site key
+                string token;
+                using (var client = new WebClient())
+                    token = client.UploadString(_app.CaptchaUrl + "api/token?k=" + Regex.Match(form, "data-sitekey=\"([^\"]*)\"").Groups[1].Value, "");
+                var answer = WebSession.FormOf(form, Values("Email", email, "g-recaptcha-response", token));
+                Assert.Contains("id=\"request-link-result\"", Ok(session.Send(HttpMethod.Post, "consent/authenticate/requestlink", answer)));
+                Assert.Equal("/consent", session.Get(MailedLink(email)).Headers.Location.OriginalString);
+                // a token is good for one answer only
+                Assert.Contains("Invalid captcha", Ok(session.Send(HttpMethod.Post, "consent/authenticate/requestlink", WebSession.FormOf(form, Values("Email", email, "g-recaptcha-response", token)))));
             }
         }
+
+        /// <summary>A consent user made through the REST API, with the public site URL (Hosting page) its mailed links start with.</summary>
+        int ConsentUser(HttpClient api, string email)
+        {
+            Sent(api.PostAsync("apiv2/hosting/instance/settings", JsonBody(new { publicSiteUrl = _app.BaseUrl.ToString() })).Result);
+            return (int)Json(api.PostAsync("apiv2/consentuser", JsonBody(new { FirstName = "Ann", LastName = "Lee", Email = email })).Result)["id"];
+        }
+
+        /// <summary>The sign-in link of the last mail the mail stand-in received for the address.</summary>
+        string MailedLink(string email) =>
+            (string)JArray.Parse(_app.Mail.Get("/v3/received")).Last(m => (string)m["personalizations"][0]["to"][0]["email"] == email)["personalizations"][0]["dynamic_template_data"]["consent_button_link"];
 
         [Fact]
         public void HostingPageAndItsInstanceInformationAreShown()

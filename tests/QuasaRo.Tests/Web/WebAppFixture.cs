@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using QuasaRo.Tests.Plugins;
+using QuasaRo.Tests.Services;
 using Xunit;
 
 namespace QuasaRo.Tests.Web
@@ -20,7 +21,8 @@ namespace QuasaRo.Tests.Web
     /// Runs the web app (021) the way `./build.sh web` does, by running that script in the background with free
     /// ports of 127.0.0.1 (http, https, FastCGI) and a run folder of its own (under $QUASARO_ARTIFACTS when set,
     /// else the temp folder); the script starts a fresh SQL Server stand-in, nginx and mono-fastcgi-server4. Asset
-    /// search goes to the search index stand-in (connection string "Search"). Once the app answers, the fixture
+    /// search goes to the search index stand-in (connection string "Search"), mail to the mail stand-in (MailService
+    /// settings from the environment), the captcha to the reCAPTCHA stand-in (appSetting iv:recaptchaUrl). Once the app answers, the fixture
     /// completes the setup wizard on the empty database by posting the wizard's own forms: database schema, object
     /// cache, forms sign-in, first administrator, SDK client identity, default DiskStorage.
     /// </summary>
@@ -38,6 +40,12 @@ namespace QuasaRo.Tests.Web
         readonly Process _script;
         readonly StringBuilder _log = new StringBuilder();
         readonly SearchServiceStandIn _search;
+        readonly StandIn _captcha;
+
+        /// <summary>The mail stand-in the app sends its mails to (GET /v3/received lists them).</summary>
+        public StandIn Mail { get; }
+        /// <summary>The reCAPTCHA stand-in the app's pages and captcha check use.</summary>
+        public string CaptchaUrl => _captcha.BaseUrl + "/recaptcha/";
 
         /// <summary>https://127.0.0.1:port/ (self-signed certificate, accepted by this process).</summary>
         public Uri BaseUrl { get; }
@@ -62,6 +70,8 @@ namespace QuasaRo.Tests.Web
             HttpUrl = new Uri($"http://127.0.0.1:{ports[0]}/");
             BaseUrl = new Uri($"https://127.0.0.1:{ports[1]}/");
             _search = new SearchServiceStandIn();
+            Mail = new MailServerStandIn();
+            _captcha = new RecaptchaStandIn();
 
             var start = new ProcessStartInfo("bash", "build.sh web")
             {
@@ -72,6 +82,12 @@ namespace QuasaRo.Tests.Web
             start.EnvironmentVariables["QUASARO_FCGI_PORT"] = ports[2].ToString();
             start.EnvironmentVariables["QUASARO_WEB_DIR"] = RunDir;
             start.EnvironmentVariables["QUASARO_WEB_CONN_Search"] = "service=" + _search.BaseUrl + ";index=assets;apikey=key";
+            // the app's configuration reads the environment too (appsettings.json's MailService section)
+            start.EnvironmentVariables["MailService__SendGridApiKey"] = "SG.test";
+            start.EnvironmentVariables["MailService__SenderEmailAddress"] = "noreply@quasaro.test";
+            start.EnvironmentVariables["MailService__SenderName"] = "QuasaRo";
+            start.EnvironmentVariables["MailService__SendGridConsentTemplateId"] = "d-consent";
+            start.EnvironmentVariables["MailService__SendGridHost"] = Mail.BaseUrl;
             // the script's build leaves no MSBuild or compiler server behind
             start.EnvironmentVariables["MSBUILDDISABLENODEREUSE"] = "1";
             start.EnvironmentVariables["UseSharedCompilation"] = "false";
@@ -89,8 +105,9 @@ namespace QuasaRo.Tests.Web
                 {
                     if (_script.HasExited || DateTime.UtcNow > deadline) throw Failure("./build.sh web did not start");
                 }
-                DatabaseConnectionString = Regex.Match(File.ReadAllText(Path.Combine(RunDir, "web.config")),
-                    "<add name=\"Database\" connectionString=\"([^\"]*)\"").Groups[1].Value.Replace("&amp;", "&");
+                var config = File.ReadAllText(Path.Combine(RunDir, "web.config"));
+                DatabaseConnectionString = Regex.Match(config, "<add name=\"Database\" connectionString=\"([^\"]*)\"").Groups[1].Value.Replace("&amp;", "&");
+                File.WriteAllText(Path.Combine(RunDir, "web.config"), new Regex("</appSettings>").Replace(config, "  <add key=\"iv:recaptchaUrl\" value=\"" + CaptchaUrl + "\" />\n  </appSettings>", 1));
                 CompleteSetup(deadline);
             }
             catch
@@ -311,6 +328,8 @@ namespace QuasaRo.Tests.Web
             }
             catch (InvalidOperationException) { }
             _search.Dispose();
+            Mail.Dispose();
+            _captcha.Dispose();
             try { Directory.Delete(RunDir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
     }
