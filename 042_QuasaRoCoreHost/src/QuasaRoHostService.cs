@@ -12,6 +12,7 @@ using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Caching;
 using QuasaRo.Common.Configuration;
 using QuasaRo.Core.Common.Cache;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuasaRo.Common.Lib.Logging;
 using QuasaRo.Common.Lib.StructureMap;
@@ -63,8 +64,12 @@ namespace QuasaRo.Core.Host
             // the micro cache the cached repositories invalidate (the web application's BootstrapQuasaRoCore sets it)
             MicroCacheFactory.Instance = new MicroCache(new MicroCacheOptions(), NullLogger<MicroCache>.Instance);
             StructureMapBootStrapper<CoreServiceContainerConfigurator>.Bootstrap();
-            // the database context reads its connection string through IConfiguration
-            IVObjectFactory.Container.Configure(x => x.For<IConfiguration>().Use(new DefaultConfiguration()));
+            // as the web application does it: the platform provider the config names (upload and zip folders, and the
+            // IConfiguration the database context reads its connection string through)
+            ServerPlatformService.ConfigureDependencyContainer(IVObjectFactory.Container);
+            // the jobs' logging (QuasaRo.Core.Common.Logging, set by the web application's BootstrapQuasaRoCore)
+            // writes through the host's log4net configuration
+            Core.Common.Logging.LogManager.Configure(LoggerFactory.Create(logging => logging.AddLog4Net(new Log4NetProviderOptions { ExternalConfigurationSetup = true, LoggerRepository = log4net.LogManager.GetRepository().Name })));
             // the jobs take their distributed locks as in the web application (storage set in ServiceStartAction)
             IVObjectFactory.Container.Configure(x => x.For<IDistributedLockFactory>().Use(new HangfireDistributedLockFactory()));
             ServiceFactory = new StructureMapServiceFactory();
