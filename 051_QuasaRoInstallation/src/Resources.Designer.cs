@@ -386,7 +386,7 @@ namespace QuasaRo.Installation {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to .\Cores.
+        ///   Looks up a localized string similar to .\Cores\{0}.
         /// </summary>
         public static string QuasaRoDefaultInstanceFolder {
             get {

@@ -136,10 +136,12 @@ namespace InstallHost
                 Console.WriteLine("Wizard \"" + wizard.Title + "\": core instance " + page.InstanceName + " (" + page.InstanceFolderPath + ")");
                 Console.WriteLine("  Next with an empty IdP address: " + (wizard.Next() ? "accepted" : "refused, \"" + errors.GetError(idpUrl) + "\""));
                 Application.DoEvents();
-                using (var picture = new System.Drawing.Bitmap(wizard.Width, wizard.Height))
+                // the window's client area (without a window manager there is no frame around it)
+                var area = wizard.RectangleToScreen(wizard.ClientRectangle);
+                using (var picture = new System.Drawing.Bitmap(area.Width, area.Height))
                 {
                     using (var graphics = System.Drawing.Graphics.FromImage(picture))
-                        graphics.CopyFromScreen(wizard.Location, System.Drawing.Point.Empty, wizard.Size);
+                        graphics.CopyFromScreen(area.Location, System.Drawing.Point.Empty, area.Size);
                     picture.Save("wizard-page.png", System.Drawing.Imaging.ImageFormat.Png);
                 }
                 page.IdpBaseUri = new Uri("https://127.0.0.1/IdentityProvider/");

@@ -83,6 +83,7 @@ namespace EPiServer.Install.UI
         private readonly Button _back = new Button { Text = "< Back" };
         private readonly Button _next = new Button { Text = "Next >" };
         private readonly Button _cancel = new Button { Text = "Cancel" };
+        private readonly FlowLayoutPanel _buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 40 };
         private UserControl _summaryPage;
         private int _current;
 
@@ -92,12 +93,11 @@ namespace EPiServer.Install.UI
         {
             Width = 640;
             Height = 500;
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 40 };
-            buttons.Controls.Add(_cancel);
-            buttons.Controls.Add(_next);
-            buttons.Controls.Add(_back);
+            _buttons.Controls.Add(_cancel);
+            _buttons.Controls.Add(_next);
+            _buttons.Controls.Add(_back);
             Controls.Add(_pagePanel);
-            Controls.Add(buttons);
+            Controls.Add(_buttons);
             _back.Click += (s, e) => GoTo(_current - 1, false);
             _next.Click += (s, e) => Next();
             _cancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
@@ -212,8 +212,14 @@ namespace EPiServer.Install.UI
                 FillSummary();
             }
             _pagePanel.Controls.Clear();
-            _pages[_current].Dock = DockStyle.Fill;
-            _pagePanel.Controls.Add(_pages[_current]);
+            var page = _pages[_current];
+            if (page.Dock != DockStyle.Fill)
+            {
+                // the window takes the size the page needs: its designed size, scaled to the font (it only grows)
+                ClientSize = new Size(Math.Max(ClientSize.Width, page.Width), Math.Max(ClientSize.Height, page.Height + _buttons.Height));
+            }
+            page.Dock = DockStyle.Fill;
+            _pagePanel.Controls.Add(page);
             _back.Enabled = _current > 0;
             _next.Text = _current == _pages.Count - 1 ? "Finish" : "Next >";
             if (previous != _current)

@@ -68,5 +68,13 @@ namespace QuasaRo.Tests.Installation
             wizard.ConfigPage.IdpBaseUri = new Uri("https://idp.example.local/");
             Assert.True(wizard.Next());
         }
+
+        [Fact]
+        public void Core_wizard_places_a_new_instance_in_a_folder_of_its_own_name()
+        {
+            // below .\Cores, where the "Register Idp in Core" page lists the instances
+            var wizard = new QuasaRo.Installation.Core.Wizard { InstanceName = "Demo2" };
+            Assert.Equal(@".\Cores\Demo2", wizard.InstanceFolder);
+        }
     }
 }
