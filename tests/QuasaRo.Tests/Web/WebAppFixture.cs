@@ -258,7 +258,7 @@ namespace QuasaRo.Tests.Web
             if (line != null) lock (_log) _log.AppendLine(line);
         }
 
-        static string FindRepository()
+        internal static string FindRepository()
         {
             var repo = Environment.GetEnvironmentVariable("QUASARO_REPO");
             if (!string.IsNullOrEmpty(repo)) return repo;
