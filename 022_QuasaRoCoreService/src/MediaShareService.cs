@@ -114,7 +114,7 @@ namespace QuasaRo.Core.Service
 			// Only the Url and GroupId of caller-supplied publish details survive. Text and User
 			// are always taken from the share and the current user. If the details fail to parse,
 			// both values become null instead of failing the request.
-			if (!string.IsNullOrWhiteSpace(query.Populate.PublishInfo.PublishDetails))
+			if (!string.IsNullOrWhiteSpace(query.Populate.PublishInfo?.PublishDetails))
 			{
 				try
 				{
