@@ -1163,7 +1163,7 @@ namespace QuasaRo.UI.Mvc.Controllers
             // route with the archive key.
             var zipRelativeFilePath =  MediaContentService.CreateZipArchive(ids, formatId);
             
-            return Redirect(Url.HttpRouteUrl("ZipArchiveHandler", new { key = zipRelativeFilePath, filename = $"{zipRelativeFilePath}.zip" }));
+            return Redirect(Url.HttpRouteUrl("ZipArchiveHandler", new { id = zipRelativeFilePath, name = $"{zipRelativeFilePath}.zip" }));
         }
 
 

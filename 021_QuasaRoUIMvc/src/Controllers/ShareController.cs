@@ -182,7 +182,7 @@ namespace QuasaRo.UI.Mvc.Controllers
             }
 
             fileName = fileName + ".zip";
-            return Redirect(Url.HttpRouteUrl("ZipArchiveHandler", new { filePath, fileName }));
+            return Redirect(Url.HttpRouteUrl("ZipArchiveHandler", new { id = filePath, name = fileName }));
         }
 
         [HttpPost]

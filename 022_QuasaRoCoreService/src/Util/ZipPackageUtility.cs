@@ -1,5 +1,6 @@
 namespace QuasaRo.Core.Service.Util
 {
+    using QuasaRo.Common.Lib.IO;
     using QuasaRo.Common.Services;
     using QuasaRo.Core.Common.Data;
     using QuasaRo.Core.Common.DbEntities;
@@ -24,7 +25,7 @@ namespace QuasaRo.Core.Service.Util
         /// Determines the path to the folder where archives with images will be generated. <br />
         /// Uses the configuration file to find this value.
         /// </summary>
-        internal static string ArchivePath = CoreConfigurationSection.Instance.ZipArchiveFolder;
+        internal static string ArchivePath = IOUtil.GetFolderPath(CoreConfigurationSection.Instance.ZipArchiveFolder, false);
 
         /// <summary>
         /// Determines the prefix of the archive name for image packing. <br />
