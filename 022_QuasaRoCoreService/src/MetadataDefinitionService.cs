@@ -237,7 +237,9 @@ namespace QuasaRo.Core.Service
 
         public virtual IList<DbMetadataDefinition> FindDbMetadataDefinitions(IEnumerable<MetadataQuery> query)
         {
-            UniqueList<DbMetadataDefinition> lst = new UniqueList<DbMetadataDefinition>((a, b) => a.MetadataDefinitionId == b.MetadataDefinitionId);
+            // A definition that several queries match (e.g. IsNull false and IsDefinedInVault) is listed once;
+            // FindContext.CalculateIsNullFilter combines those queries' filters.
+            UniqueList<DbMetadataDefinition> lst = new UniqueList<DbMetadataDefinition>((a, b) => a.MetadataDefinitionId == b.MetadataDefinitionId, true);
 
             FindContext context = QuasaRo.Core.Lib.Context<FindContext>.CurrentInstanceOrDefault(null);
 
