@@ -47,6 +47,8 @@ namespace QuasaRo.Core.Service
         public virtual MediaItem StoreContentInVault(string uploadFileId, string filename, string contentType, int vaultId)
         {
             ThrowUnlessVaultRole(vaultId, VaultRoles.Contribute);
+            // The upload is checked before the item is made, so a missing upload leaves no item behind.
+            ThrowUnlessUploadExists(new UploadContentId(uploadFileId));
 
             var version = CreateVersion(filename);
             var mediaItem = new DbMediaItem
@@ -107,11 +109,7 @@ namespace QuasaRo.Core.Service
                 throw new ArgumentException(Resources.MediaContentService_CreateOriginalContentReference_MediaContent_must_contain_a_name, "filename");
             }
             var uploadContentId = new UploadContentId(uploadFileId);
-            var uploads = IVObjectFactory.GetInstance<IUpload>();
-            if (!uploads.Exists(uploadContentId))
-            {
-                throw new FileNotFoundException("Could not find uploaded file with id " + uploadContentId);
-            }
+            var uploads = ThrowUnlessUploadExists(uploadContentId);
 
             var reference = new DbMediaContentReference
             {
@@ -126,6 +124,16 @@ namespace QuasaRo.Core.Service
             MediaContentRepository.Create(reference);
             uploads.UploadRegisteredAsMediaContent(uploadContentId, reference.MediaContentReferenceId);
             return reference;
+        }
+
+        private static IUpload ThrowUnlessUploadExists(UploadContentId uploadContentId)
+        {
+            var uploads = IVObjectFactory.GetInstance<IUpload>();
+            if (!uploads.Exists(uploadContentId))
+            {
+                throw new FileNotFoundException("Could not find uploaded file with id " + uploadContentId);
+            }
+            return uploads;
         }
 
         public virtual void AnalyzeAndUpdateUploadedMedia(DbMediaContentReference mcRef, IUpload upload, UploadContentId uploadContentId, BinaryHttpMediaContent cont)
