@@ -76,6 +76,15 @@ namespace QuasaRo.Tests.Web
         }
 
         [Fact]
+        public void StoringAnUnknownUploadLeavesTheVaultAsItWas()
+        {
+            var vault = (int)Send(HttpMethod.Post, "vaultservice/Save", new { Vault = new { Name = "Unknown upload " + Guid.NewGuid().ToString("N") }, Options = "Vault" })["Id"];
+            Send(HttpMethod.Post, "mediacontentservice/StoreContentInVault", new { uploadFileId = Guid.NewGuid().ToString("N"), filename = "missing.png", contentType = "image/png", vaultId = vault }, HttpStatusCode.InternalServerError);
+            var found = Send(HttpMethod.Post, "mediaservice/Find", JObject.Parse("{'Filter':{'VaultId':[" + vault + "],'MediaItemState':'All'},'Populate':{'MediaFormats':[{'$type':'QuasaRo.Common.Data.ImageFormat, QuasaRo.Common','Width':100}]}}"));
+            Assert.Empty(found);
+        }
+
+        [Fact]
         public void AssetSearchAndSuggestFindNothingForAnUnknownWord()
         {
             Assert.True((bool)Send(HttpMethod.Get, "assets/info")["SearchEnabled"]);

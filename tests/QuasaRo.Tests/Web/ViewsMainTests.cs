@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Ionic.Zip;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static QuasaRo.Tests.Web.WebPages;
@@ -176,6 +178,37 @@ namespace QuasaRo.Tests.Web
         }
 
         [Fact]
+        public void ShareServiceGivesTheSharesItemsWithoutPublishInfo()
+        {
+            using (var session = _app.SignIn())
+            using (var api = _app.ApiClient())
+            {
+                var id = UploadedItem(session, NewVault(session, "Share get vault"), "got.png");
+                var share = NewShare(session, "Got share", id);
+                // the SDK's Get with no query (MediaShareServiceClientProxy sends {id, query})
+                var got = Json(api.PostAsync("apiv2/mediashareservice/get", JsonBody(new { id = share, query = (object)null })).Result);
+                Assert.Contains(got["Items"], i => (int)i["Id"] == id);
+            }
+        }
+
+        [Fact]
+        public void SeveralItemsDownloadAsOneZipFromTheLibraryAndFromTheirShare()
+        {
+            using (var session = _app.SignIn())
+            {
+                var vault = NewVault(session, "Zip vault");
+                var first = UploadedItem(session, vault, "zip-one.png");
+                var second = UploadedItem(session, vault, "zip-two.png");
+                Assert.Equal(2, ZipEntries(session, session.Get($"library/downloadmediaitems?mediaItemIds={first},{second}&formatId=1")));
+                // written under the web app's own App_Data
+                Assert.NotEmpty(Directory.GetFiles(Path.Combine(_app.RunDir, "App_Data", "Zip"), "*.zip"));
+                var share = NewShare(session, "Zip share", first, second);
+                using (var anonymous = _app.NewSession())
+                    Assert.Equal(2, ZipEntries(anonymous, anonymous.Get("share/downloadzip/" + share)));
+            }
+        }
+
+        [Fact]
         public void PublishGivesALinkThatThePublishListShows()
         {
             using (var session = _app.SignIn())
@@ -214,6 +247,28 @@ namespace QuasaRo.Tests.Web
                 var created = Json(session.Send(HttpMethod.Post, "metadatadefinition/create", WebSession.FormOf(form, Values("Name", "Photographer", "MetadataType", "String"))));
                 Assert.Equal("Photographer", (string)created["Name"]);
                 Assert.Contains("Photographer", Page(session, "metadatadefinition"));
+            }
+        }
+
+        [Fact]
+        public void MetadataPanelShowsADefinitionOfTheVaultSetInOrganize()
+        {
+            using (var session = _app.SignIn())
+            using (var api = _app.ApiClient())
+            {
+                var page = Page(session, "metadatadefinition");
+                var form = Regex.Match(page, "<div id=\"definition-new\">.*?</form>", RegexOptions.Singleline).Value;
+                var name = "Location " + Guid.NewGuid().ToString("N").Substring(0, 6);
+                var definition = (int)Json(session.Send(HttpMethod.Post, "metadatadefinition/create", WebSession.FormOf(form, Values("Name", name, "MetadataType", "String"))))["Id"];
+                // the vault page offers User definitions only, so the vault takes the custom one through the REST API
+                var vault = (int)Json(api.PostAsync("apiv2/vaultservice/Save", JsonBody(new { Vault = new { Name = name, MetadataDefinitions = new[] { new { MetadataDefinition = new { Id = definition } } } }, Options = "Vault, MetadataDefinitions" })).Result)["Id"];
+                var id = UploadedItem(session, vault, "located.png");
+                var items = Page(session, "organize/items/" + id);
+                var field = Regex.Match(items, "name=\"(Items\\[0\\]\\.Metadata\\[\\d+\\])\\.Type\" value=\"MetadataString\" />\\s*<label>\\s*" + name).Groups[1].Value;
+                Assert.Equal(HttpStatusCode.Found, session.Send(HttpMethod.Post, "organize/items/" + id, WebSession.FormOf(items, Values(field + ".StringValue", "North pier"))).StatusCode);
+                var panel = Page(session, "library/metadata/" + id);
+                Assert.Contains(name, panel);
+                Assert.Contains("North pier", panel);
             }
         }
 
@@ -307,6 +362,24 @@ namespace QuasaRo.Tests.Web
         }
 
         const string ClientSecret = "views-secret-1";
+
+        /// <summary>A share of the items made in the share dialog (Share/New, Share/Create); its id.</summary>
+        static string NewShare(WebSession session, string title, params int[] items)
+        {
+            var dialog = Page(session, "share/new?" + string.Join("&", items.Select(i => "MediaItemId=" + i)));
+            var created = Json(session.Send(HttpMethod.Post, "share/create", WebSession.FormOf(dialog, Values("Title", title, "MediaFormatId", "1"))));
+            return ((string)created["Url"]).Split('/').Last();
+        }
+
+        /// <summary>The number of entries of the zip a download action redirects to (MediaController.GetZipArchive).</summary>
+        static int ZipEntries(WebSession session, HttpResponseMessage download)
+        {
+            Assert.True(download.StatusCode == HttpStatusCode.Found, download.RequestMessage.RequestUri + " answered " + (int)download.StatusCode + ": " + WebSession.Text(download));
+            var zip = session.Get(download.Headers.Location.OriginalString.TrimStart('/'));
+            Assert.Equal("application/zip", zip.Content.Headers.ContentType?.MediaType);
+            using (var archive = ZipFile.Read(new MemoryStream(zip.Content.ReadAsByteArrayAsync().Result)))
+                return archive.Count;
+        }
 
         static int NewVault(WebSession session, string name)
         {
