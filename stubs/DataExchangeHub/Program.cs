@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -31,16 +30,7 @@ var instances = new Dictionary<string, (string Description, string Configuration
 var tickets = new Dictionary<string, string>();
 var calls = new JsonArray();
 
-X509Certificate2 certificate;
-using (var rsa = RSA.Create(2048))
-{
-    var request = new CertificateRequest("CN=127.0.0.1, O=DataExchangeHub stand-in", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-    var names = new SubjectAlternativeNameBuilder();
-    names.AddIpAddress(IPAddress.Loopback);
-    request.CertificateExtensions.Add(names.Build());
-    using (var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1)))
-        certificate = X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
-}
+var certificate = SelfSignedCertificate.Make("CN=127.0.0.1, O=DataExchangeHub stand-in");
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();

@@ -1,16 +1,22 @@
 // Stand-in for the Microsoft.Graph 1-4 request-builder API (GraphServiceClient, Groups/Users/
 // Applications collection requests with $filter, MemberOf, pages with NextPageRequest), which no
 // registry serves. It does not go over HTTP: requests are answered from the directory data held in
-// GraphServiceClient.Directory (a test or a local stand-in fills it). $filter supports the forms
-// the callers send: "Prop eq 'value'" and "startsWith(Prop,'value')", case-insensitive, with ''
-// for a quote. Pages hold at most Directory.PageSize items. Only the members callers use.
+// GraphServiceClient.Directory, which a test sets, or else is read once from the JSON file the connection string
+// "GraphDirectory" names (a path, relative to the application's folder or absolute; none, an empty directory):
+// {"Users": [{"Id", "DisplayName", "UserPrincipalName", "Mail"}], "Groups": [{"Id", "DisplayName", "Description",
+// "Mail"}], "Applications": [{"AppId", "DisplayName", "AppRoles": [{"Id", "DisplayName", "Value", "IsEnabled"}]}]}.
+// $filter supports the forms the callers send: "Prop eq 'value'" and "startsWith(Prop,'value')",
+// case-insensitive, with '' for a quote. Pages hold at most Directory.PageSize items. Only the members callers use.
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 
 namespace Microsoft.Graph
 {
@@ -81,11 +87,27 @@ namespace Microsoft.Graph
         public List<Application> Applications { get; } = new List<Application>();
         /// <summary>User id to the directory objects (groups, roles) the user is a member of.</summary>
         public Dictionary<string, List<DirectoryObject>> MemberOf { get; } = new Dictionary<string, List<DirectoryObject>>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The directory of a JSON file (a path relative to the application's folder or absolute); empty without one.</summary>
+        public static GraphDirectory Read(string file)
+        {
+            var directory = new GraphDirectory();
+            if (string.IsNullOrEmpty(file)) return directory;
+            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
+            if (File.Exists(path)) JsonConvert.PopulateObject(File.ReadAllText(path), directory);
+            return directory;
+        }
     }
 
     public class GraphServiceClient
     {
-        public static GraphDirectory Directory { get; set; } = new GraphDirectory();
+        private static GraphDirectory _directory;
+
+        public static GraphDirectory Directory
+        {
+            get { return _directory ?? (_directory = GraphDirectory.Read(ConfigurationManager.ConnectionStrings["GraphDirectory"]?.ConnectionString)); }
+            set { _directory = value; }
+        }
 
         public GraphServiceClient(IAuthenticationProvider authenticationProvider)
         {

@@ -364,10 +364,12 @@ namespace Microsoft.Owin.Host.SystemWeb
 
         private static IFormCollection ReadForm(HttpRequest request)
         {
+            // as Katana's host reads it: without ASP.NET's request validation (a WS-Federation wresult holds XML)
+            var form = request.Unvalidated.Form;
             var store = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
-            foreach (string key in request.Form.AllKeys.Where(k => k != null))
+            foreach (string key in form.AllKeys.Where(k => k != null))
             {
-                store[key] = request.Form.GetValues(key);
+                store[key] = form.GetValues(key);
             }
             return new FormCollection(store);
         }

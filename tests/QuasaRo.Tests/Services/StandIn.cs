@@ -7,8 +7,8 @@ namespace QuasaRo.Tests.Services
 {
     /// <summary>
     /// Starts one of the HTTP stand-ins in stubs/ (MailServer, ComputerVision, Translator) on a free port of 127.0.0.1
-    /// and stops it afterwards; builds it first when its dll is missing. The stubs folder is found above the test dll,
-    /// or given by QUASARO_STUBS (for builds into another artifacts folder).
+    /// (with the arguments given after the port) and stops it afterwards; builds it first when its dll is missing. The
+    /// stubs folder is found above the test dll, or given by QUASARO_STUBS (for builds into another artifacts folder).
     /// </summary>
     public class StandIn : IDisposable
     {
@@ -16,7 +16,7 @@ namespace QuasaRo.Tests.Services
 
         public string BaseUrl { get; }
 
-        protected StandIn(string name)
+        protected StandIn(string name, string arguments = null)
         {
             var stubs = Environment.GetEnvironmentVariable("QUASARO_STUBS");
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
@@ -27,7 +27,7 @@ namespace QuasaRo.Tests.Services
             if (!File.Exists(dll))
                 using (var build = Process.Start(new ProcessStartInfo("dotnet", "build \"" + project + "\" -c Release -nologo -v q -p:ArtifactsPath=") { UseShellExecute = false }))
                     build.WaitForExit();
-            var start = new ProcessStartInfo("dotnet", "\"" + dll + "\" 0") { UseShellExecute = false, RedirectStandardOutput = true };
+            var start = new ProcessStartInfo("dotnet", "\"" + dll + "\" 0 " + arguments) { UseShellExecute = false, RedirectStandardOutput = true };
             // no configuration file watchers: each takes one of the user's few inotify instances
             start.EnvironmentVariables["DOTNET_hostBuilder__reloadConfigOnChange"] = "false";
             _process = Process.Start(start);
