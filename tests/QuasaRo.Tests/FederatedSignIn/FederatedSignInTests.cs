@@ -59,27 +59,41 @@ namespace QuasaRo.Tests.FederatedSignIn
         }
 
         /// <summary>Switches the sign-in method as a hosting administrator does (REST call, restart) and waits until the
-        /// site root sends the browser to the identity provider.</summary>
+        /// restarted app's site root sends the browser to the identity provider.</summary>
         public void Switch(string type, string configuration)
         {
+            var started = Until(() => { using (var api = App.ApiClient()) return Started(api); });
             using (var api = App.ApiClient())
             {
                 Assert.Equal(HttpStatusCode.NoContent, api.PostAsync("apiv2/hosting/authentication/securityfactoryconfiguration", JsonBody(new { type, configuration })).Result.StatusCode);
                 Assert.Equal(HttpStatusCode.NoContent, api.PutAsync("apiv2/hosting/instance/restart", null).Result.StatusCode);
             }
-            var deadline = DateTime.UtcNow.AddMinutes(5);
             using (var session = App.NewSession())
-                while (true)
+                Until(() =>
                 {
-                    try
-                    {
-                        if (session.Get("").Headers.Location?.OriginalString.StartsWith(IdentityProvider.Url) == true) return;
-                    }
-                    catch (AggregateException) { }
-                    if (DateTime.UtcNow > deadline) throw new TimeoutException("the site root does not lead to the identity provider after the restart");
-                    Thread.Sleep(3000);
-                }
+                    using (var api = App.ApiClient())
+                        return Started(api) != started && session.Get("").Headers.Location?.OriginalString.StartsWith(IdentityProvider.Url) == true ? "" : null;
+                });
         }
+
+        /// <summary>What get answers, asked again while it fails or answers null (the app restarts), for up to 5 minutes.</summary>
+        static T Until<T>(Func<T> get) where T : class
+        {
+            var deadline = DateTime.UtcNow.AddMinutes(5);
+            while (true)
+            {
+                try
+                {
+                    var value = get();
+                    if (value != null) return value;
+                }
+                catch (Exception) when (DateTime.UtcNow < deadline) { }
+                if (DateTime.UtcNow > deadline) throw new TimeoutException("the app did not restart with the new sign-in method");
+                Thread.Sleep(3000);
+            }
+        }
+
+        static string Started(HttpClient api) => JObject.Parse(api.GetStringAsync("apiv2/hosting/instance/info").Result)["applicationStarted"].ToString();
 
         /// <summary>
         /// Signs in as a browser does: the site root leads to the identity provider, whose page posts the token back to
