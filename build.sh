@@ -96,13 +96,14 @@ run_web() {
     pids+=("$sql_pid")
     QUASARO_WEB_DB="Data Source=127.0.0.1,$sql_port;Initial Catalog=QuasaRo;User ID=sa;Password=sa;Encrypt=false"
   fi
-  # the connection string and the build's binding redirects go into the run folder's web.config
+  # the connection string, the Ghostscript stand-in's folder and the build's binding redirects go into the run folder's web.config
   python3 - "$dir" "$QUASARO_WEB_DB" <<'PY'
 import sys, os, re
 d, db = sys.argv[1], sys.argv[2]
 path = os.path.join(d, "web.config")
 text = open(path, encoding="utf-8").read()
 text = re.sub(r'(<add name="Database" connectionString=")[^"]*"', lambda m: m.group(1) + db.replace("&", "&amp;") + '"', text)
+text = text.replace('"iv:ghostScriptPath" value="stubs/Ghostscript"', '"iv:ghostScriptPath" value="%s"' % os.path.abspath("stubs/Ghostscript"))
 # more connection strings from the environment: QUASARO_WEB_CONN_<name>=<connection string> (e.g. Search)
 for key in sorted(k for k in os.environ if k.startswith("QUASARO_WEB_CONN_")):
     add = '<add name="%s" connectionString="%s" />' % (key[17:], os.environ[key].replace("&", "&amp;").replace('"', "&quot;"))

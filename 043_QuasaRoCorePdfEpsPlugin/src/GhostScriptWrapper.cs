@@ -36,6 +36,8 @@ namespace QuasaRo.Core.PdfEpsPlugin
                     break;
                 case MediaFormatOutputTypes.Png:
                 case MediaFormatOutputTypes.TempPng:
+                // WebSafe (JPEG or GIF by transparency) is chosen by the image converter from the PNG with alpha.
+                case MediaFormatOutputTypes.WebSafe:
                 // The DropQuality output types also render to PNG with alpha. Later processing
                 // handles any quality or colour change.
                 case MediaFormatOutputTypes.DropQuality:

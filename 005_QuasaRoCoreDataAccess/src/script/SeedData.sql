@@ -114,13 +114,16 @@ GO
 -- Plug-in types loaded by assembly-qualified name from QuasaRo.Core.Conversion. The older
 -- MediaAnalyser is swapped for FfProbeAnalyser by data patch 53.
 -- The SVG and PDF/EPS plug-ins (and their media information generators) come from their own assemblies.
+-- LeadtoolsAnalyser and LeadtoolsConverter are the core's image plug-ins (the converter at the priority the demo data gives it).
 INSERT INTO dbo.MediaAnalyserTypes ([Type], Priority) VALUES ('QuasaRo.Core.Conversion.MediaAnalyser,QuasaRo.Core.Conversion', 14)
+INSERT INTO dbo.MediaAnalyserTypes ([Type], Priority) VALUES ('QuasaRo.Core.Conversion.LeadtoolsAnalyser,QuasaRo.Core.Conversion', 14)
 INSERT INTO dbo.MediaAnalyserTypes ([Type], Priority) VALUES ('QuasaRo.Core.Conversion.GenericFileAnalyser,QuasaRo.Core.Conversion', 1)
 INSERT INTO dbo.MediaAnalyserTypes ([Type], Priority) VALUES ('QuasaRo.Core.SvgPlugin.SvgAnalyser,QuasaRo.Core.SvgPlugin', 14)
 INSERT INTO dbo.MediaAnalyserTypes ([Type], Priority) VALUES ('QuasaRo.Core.PdfEpsPlugin.PdfEpsAnalyser,QuasaRo.Core.PdfEpsPlugin', 14)
 GO
 
 INSERT INTO dbo.MediaConverterTypes ([Type], Priority) VALUES ('QuasaRo.Core.Conversion.DefaultIconConverter,QuasaRo.Core.Conversion', 1)
+INSERT INTO dbo.MediaConverterTypes ([Type], Priority) VALUES ('QuasaRo.Core.Conversion.LeadtoolsConverter,QuasaRo.Core.Conversion', 100)
 INSERT INTO dbo.MediaConverterTypes ([Type], Priority) VALUES ('QuasaRo.Core.SvgPlugin.SvgConverter,QuasaRo.Core.SvgPlugin', 10)
 INSERT INTO dbo.MediaConverterTypes ([Type], Priority) VALUES ('QuasaRo.Core.PdfEpsPlugin.PdfEpsConverter,QuasaRo.Core.PdfEpsPlugin', 10)
 GO

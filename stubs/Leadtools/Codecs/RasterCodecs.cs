@@ -225,7 +225,11 @@ namespace Leadtools.Codecs
 
         void SaveBitmap(Bitmap bitmap, RasterImage image, Stream stream, ImageFormat encoder)
         {
-            bitmap.SetResolution(image.XResolution, image.YResolution);
+            // a JPEG whose JFIF density has no units loads with resolution 0, which GDI+ refuses: the encoder's own is kept
+            if (image.XResolution > 0 && image.YResolution > 0)
+            {
+                bitmap.SetResolution(image.XResolution, image.YResolution);
+            }
             if (Options.Save.Tags && (encoder == ImageFormat.Jpeg || encoder == ImageFormat.Tiff))
             {
                 foreach (var tag in image.Tags)
