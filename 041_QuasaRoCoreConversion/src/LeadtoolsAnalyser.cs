@@ -117,14 +117,14 @@ namespace QuasaRo.Core.Conversion
 								result.Add(new RawMetadata
 								{
 									Name = "ImageWidth",
-									DefinitionType = MetadataDefinitionTypes.Image,
+									DefinitionType = MetadataDefinitionTypes.System,
 									Value = image.Width,
 									Type = MetadataTypes.Integer
 								});
 								result.Add(new RawMetadata
 								{
 									Name = "ImageHeight",
-									DefinitionType = MetadataDefinitionTypes.Image,
+									DefinitionType = MetadataDefinitionTypes.System,
 									Value = image.Height,
 									Type = MetadataTypes.Integer
 								});

@@ -142,6 +142,7 @@ namespace QuasaRo.Core.Conversion {
                     type == MediaFormatOutputTypes.Tiff || type == MediaFormatOutputTypes.Png ||
                     type == MediaFormatOutputTypes.Gif || type == MediaFormatOutputTypes.WebP ||
                     type == MediaFormatOutputTypes.WebPAnimated ||
+                    type == MediaFormatOutputTypes.WebSafe ||
                     type == MediaFormatOutputTypes.Bmp || type == MediaFormatOutputTypes.UserDefined) {
                 return true;
             }
@@ -623,6 +624,8 @@ namespace QuasaRo.Core.Conversion {
                 // Original keeps GIF as 8-bpp GIF and any JPEG variant as JPEG 4:2:2; everything
                 // else becomes 32-bpp PNG. This matches the extensions chosen in
                 // CalculateMediaName.
+                // WebSafe keeps a GIF, JPEG or PNG source's type and makes anything else PNG, as its content type says.
+                case MediaFormatOutputTypes.WebSafe:
                 case MediaFormatOutputTypes.Original:
                     if (saveParamters.OutputFormat == RasterImageFormat.Gif) {
                         saveParamters.OutputFormat = RasterImageFormat.Gif;

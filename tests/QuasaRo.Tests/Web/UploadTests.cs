@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -30,33 +29,31 @@ namespace QuasaRo.Tests.Web
             using (var session = _app.SignIn())
             using (var api = _app.ApiClient())
             {
-                // the image converter is registered by the administrator (Utility/MediaConverter/Add)
-                var registered = session.PostForm("utility/mediaconverter/add", new Dictionary<string, string>
-                {
-                    ["Type"] = "QuasaRo.Core.Conversion.LeadtoolsConverter,QuasaRo.Core.Conversion", ["Priority"] = "100"
-                });
-                Assert.Equal(HttpStatusCode.Found, registered.StatusCode);
+                // the image analyser and converter come with the setup (seed data); nothing is registered by hand
                 var vault = Post(api, "vaultservice/Save", new { Vault = new { Name = "Uploads" }, Options = "Vault" });
 
                 var upload = new MultipartFormDataContent();
-                upload.Add(new ByteArrayContent(Png(320, 240)) { Headers = { { "Content-Type", "image/png" } } }, "file", "red.png");
-                var uploaded = session.Send(HttpMethod.Post, $"upload/upload?vaultId={vault["Id"]}&fileName=red.png", upload);
+                // System.Drawing's JPEG: JFIF density without units
+                upload.Add(new ByteArrayContent(Jpeg(320, 240)) { Headers = { { "Content-Type", "image/jpeg" } } }, "file", "red.jpg");
+                var uploaded = session.Send(HttpMethod.Post, $"upload/upload?vaultId={vault["Id"]}&fileName=red.jpg", upload);
                 Assert.Equal(HttpStatusCode.OK, uploaded.StatusCode);
 
-                // StoreMediaJob analyses and stores the upload; then a 100 px wide conversion is delivered
+                // StoreMediaJob analyses and stores the upload; then a 100 px wide conversion (aspect kept) is delivered and the
+                // original's media information carries its size
                 _app.TriggerJob("StoreMediaJob");
                 JToken item = null;
                 for (var i = 0; i < 60 && (item == null || (string)item["MediaConversions"]?.FirstOrDefault()?["Url"] == null); i++)
                 {
                     Thread.Sleep(2000);
-                    item = Post(api, "mediaservice/Find", JObject.Parse("{'Filter':{'VaultId':[" + vault["Id"] + "],'MediaItemState':'All'},'Populate':{'MediaFormats':[{'$type':'QuasaRo.Common.Data.ImageFormat, QuasaRo.Common','Width':100}]}}"), false)?.FirstOrDefault();
+                    item = Post(api, "mediaservice/Find", JObject.Parse("{'Filter':{'VaultId':[" + vault["Id"] + "],'MediaItemState':'All'},'Populate':{'MediaFormats':[{'$type':'QuasaRo.Common.Data.ImageFormat, QuasaRo.Common','Width':100},{'$type':'QuasaRo.Common.Data.OriginalFormat, QuasaRo.Common'}]}}"), false)?.FirstOrDefault();
                 }
+                Assert.Equal(new[] { 320, 240 }, new[] { (int)item["MediaConversions"][1]["Width"], (int)item["MediaConversions"][1]["Height"] });
                 var url = (string)item["MediaConversions"][0]["Url"];
                 Assert.Contains("media/", url);
                 var media = session.Get(url.Substring(url.IndexOf("media/", StringComparison.Ordinal)));
                 Assert.Equal(HttpStatusCode.OK, media.StatusCode);
                 using (var image = Image.FromStream(new MemoryStream(media.Content.ReadAsByteArrayAsync().Result)))
-                    Assert.Equal(100, image.Width);
+                    Assert.Equal(new[] { 100, 75 }, new[] { image.Width, image.Height });
 
                 var agreement = Post(api, "agreementservice/Save", new { AgreementIdentifier = "Photographer's release", LegalBasis = "Agreement" });
                 var put = api.PutAsync($"apiv2/agreement/mediaitem/{item["Id"]}", JsonBody(new[] { (int)agreement["Id"] })).Result;
@@ -78,7 +75,7 @@ namespace QuasaRo.Tests.Web
                     Thread.Sleep(2000);
                     found = JToken.Parse(api.GetStringAsync("apiv2/assets?search=red").Result);
                 }
-                Assert.Contains(found["value"], a => a.ToString().Contains("red.png"));
+                Assert.Contains(found["value"], a => a.ToString().Contains("red.jpg"));
             }
         }
 
@@ -90,13 +87,13 @@ namespace QuasaRo.Tests.Web
             return response.IsSuccessStatusCode ? JToken.Parse(text) : null;
         }
 
-        static byte[] Png(int width, int height)
+        static byte[] Jpeg(int width, int height)
         {
             using (var bitmap = new Bitmap(width, height))
             using (var stream = new MemoryStream())
             {
                 using (var graphics = Graphics.FromImage(bitmap)) graphics.Clear(Color.Red);
-                bitmap.Save(stream, ImageFormat.Png);
+                bitmap.Save(stream, ImageFormat.Jpeg);
                 return stream.ToArray();
             }
         }
