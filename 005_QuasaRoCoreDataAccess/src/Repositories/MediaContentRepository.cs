@@ -204,7 +204,6 @@ namespace QuasaRo.Core.DataAccess.Repositories
         public virtual IList<CorePluginInfo<IMediaStorage>> GetActiveMediaStorages()
         {
             return GetAllStorageTypes()
-                .OrderBy(s => s.Priority)
                 .Select(s => new CorePluginInfo<IMediaStorage>(s.MediaStorageTypeId, s.Type, s.Settings, s.Priority))
                 .ToList();
         }
@@ -324,7 +323,8 @@ namespace QuasaRo.Core.DataAccess.Repositories
         {
             using (var ctx = CreateContext())
             {
-                return ctx.MediaStorageTypes.AsNoTracking().ToList();
+                // Highest priority first, as the converters' list: the first storage that accepts content stores it.
+                return ctx.MediaStorageTypes.AsNoTracking().OrderByDescending(s => s.Priority).ToList();
             }
         }
 

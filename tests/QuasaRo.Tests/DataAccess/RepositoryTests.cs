@@ -102,6 +102,24 @@ namespace QuasaRo.Tests.DataAccess
         }
 
         [Fact]
+        public void StorageTypesAreListedHighestPriorityFirst()
+        {
+            var storages = Get<IMediaContentRepository>();
+            var low = storages.RegisterMediaStorageType("Test.LowStorage,Test", 2);
+            var high = storages.RegisterMediaStorageType("Test.HighStorage,Test", 7);
+            try
+            {
+                var ids = storages.GetAllStorageTypes().Select(s => s.MediaStorageTypeId).Where(id => id == low || id == high);
+                Assert.Equal(new[] { high, low }, ids);
+            }
+            finally
+            {
+                storages.UnregisterMediaStorageType(low);
+                storages.UnregisterMediaStorageType(high);
+            }
+        }
+
+        [Fact]
         public void AgreementChangesAreWrittenToAuditHistory()
         {
             using (RequestContext())
