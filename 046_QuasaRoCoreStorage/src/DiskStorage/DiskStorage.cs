@@ -76,9 +76,9 @@ namespace QuasaRo.Core.Storage.DiskStorage
 
         public MediaContent ReadMediaContent(DbMediaContentReference reference, MediaContentRequestParameters parameters)
         {
-            if (parameters.RequestFormat == MediaContentRequestFormat.Stream)
+            if (parameters.RequestFormat == MediaContentRequestFormat.UriWithSasToken)
             {
-                // Stream-format requests are not served here; callers get null.
+                // Link requests are not served here (a file has no shared-access URL); callers get null.
                 return null;
             }
 

@@ -67,6 +67,9 @@ namespace QuasaRo.Tests.DataAccess
             Assert.Equal("disk1photo.jpg", StorageData.Parse(reference.MediaStorageValue).RelativePath);
             Assert.Equal(Bytes, File.ReadAllBytes(Path.Combine(folder, "disk1photo.jpg")));
             Assert.Equal(Bytes, Read(storage, reference, MediaContentRequestParameters.LocalStream));
+            // the request of the Utility's "Move content" job; a file has no shared-access link
+            Assert.Equal(Bytes, Read(storage, reference, MediaContentRequestParameters.Stream));
+            Assert.Null(storage.ReadMediaContent(reference, MediaContentRequestParameters.UriWithSasToken));
             storage.RemoveMediaContent(reference);
             Assert.False(File.Exists(Path.Combine(folder, "disk1photo.jpg")));
         }
