@@ -63,8 +63,6 @@ namespace QuasaRo.Abstractions
         UriWithSasToken,
         AzureBlobOrLocalStream,
         // Members the storages, uploads and jobs of later versions ask for.
-        All,
-        AsBytes,
         BinaryOrFile,
         CachedStream,
         Download,
@@ -74,7 +72,11 @@ namespace QuasaRo.Abstractions
         Memory,
         Meta,
         NetworkPath,
-        ReadOnlyOnce,
-        RedirectUrl
+        RedirectUrl,
+        // Later names of the members above: what StoreMediaJob and the analysis ask an upload for (the Azure
+        // upload's blob, which the Play and media-services storages copy, or the local file), and a local copy.
+        All = AzureBlobOrLocalStream,
+        ReadOnlyOnce = AzureBlobOrLocalStream,
+        AsBytes = LocalStream
     }
 }

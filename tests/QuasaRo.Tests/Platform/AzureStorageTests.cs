@@ -91,9 +91,10 @@ namespace QuasaRo.Tests.Platform
             Assert.Equal(StorageUploadHandleTypes.DoesNotExist, upload.GetStorageUploadHandleType(new UploadContentId()));
             Assert.Throws<NotSupportedException>(() => upload.Read(id, "r", null, MediaContentRequestFormat.Stream));
 
-            // the upload's blob source carries a readable URI, so the storage copies it server-side
+            // the upload's blob source (what StoreMediaJob asks for; the Play and media-services storages need it)
+            // carries a readable URI, so the storage copies it server-side
             var storage = CreateStorage();
-            var reference = Store(storage, upload.Read(id, "r", null, MediaContentRequestFormat.ReadOnlyOnce));
+            var reference = Store(storage, Assert.IsAssignableFrom<IAzureBlobMediaContentSource>(upload.Read(id, "r", null, MediaContentRequestFormat.All)));
             Assert.Equal(Content, Read(storage.ReadMediaContent(reference, MediaContentRequestParameters.Stream)));
 
             var orphan = upload.Create(new MemoryStream(Content));
