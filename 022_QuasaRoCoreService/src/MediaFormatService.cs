@@ -151,6 +151,12 @@ namespace QuasaRo.Core.Service
                     exampleDbFormat.SystemFormat = true;
                     dbFormat = MediaFormatRepository.Find(exampleDbFormat);
                 }
+                // A template without a name describes a system format, made on first use as FindFormats does:
+                // callers such as the video information generators take the one format they ask for.
+                if (dbFormat == null && example.Name == null && !example.SystemFormat.HasValue)
+                {
+                    return new List<MediaFormatBase> { EnsureSystemFormat(example.Clone()) };
+                }
                 dbFormats = dbFormat == null ? new DbMediaFormat[0] : new[] { dbFormat };
             }
 

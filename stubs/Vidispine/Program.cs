@@ -138,6 +138,18 @@ class Server
 
     static JsonObject Read(byte[] body) => body.Length == 0 ? new JsonObject() : JsonNode.Parse(body).AsObject();
 
+    // A document sent as XML (the server's own schema) in its JSON form: an element with children is an object,
+    // a repeated element or one of the schema's lists (channel, stream, preset, profile) an array, a number a number.
+    static JsonNode FromXml(System.Xml.Linq.XElement element)
+    {
+        if (!element.HasElements) return int.TryParse(element.Value, out var number) ? JsonValue.Create(number) : long.TryParse(element.Value, out var big) ? JsonValue.Create(big) : JsonValue.Create(element.Value);
+        var result = new JsonObject();
+        foreach (var group in element.Elements().GroupBy(e => e.Name.LocalName))
+            result[group.Key] = group.Count() > 1 || new[] { "channel", "stream", "preset", "profile" }.Contains(group.Key)
+                ? Arr(group.Select(FromXml)) : FromXml(group.First());
+        return result;
+    }
+
     public (int, object) Handle(string method, string path, IQueryCollection query, IHeaderDictionary headers, byte[] body)
     {
         // Matrix parameters (";type=RAW_IMPORT", ";first=1;number=10") are read off each segment.
@@ -235,7 +247,8 @@ class Server
         lock (_lock)
         {
             if (segments.Length == 1) return (200, Obj(("uri", Arr(_shapeTags.Keys.Select(k => (JsonNode)k)))));
-            if (method == "PUT" || method == "POST") { var tag = Read(body); tag["name"] ??= segments[1]; _shapeTags[segments[1]] = tag; return (200, tag.DeepClone()); }
+            if (segments.Length > 2 && segments[2] == "script") { (_shapeTags.TryGetValue(segments[1], out var scripted) ? scripted : throw new KeyNotFoundException("No shape tag " + segments[1]))["script"] = System.Text.Encoding.UTF8.GetString(body); return (200, null); }
+            if (method == "PUT" || method == "POST") { var tag = body.Length > 0 && body[0] == '<' ? FromXml(System.Xml.Linq.XElement.Parse(System.Text.Encoding.UTF8.GetString(body))).AsObject() : Read(body); tag["name"] ??= segments[1]; _shapeTags[segments[1]] = tag; return (200, tag.DeepClone()); }
             if (method == "DELETE") { _shapeTags.Remove(segments[1]); return (200, null); }
             return _shapeTags.TryGetValue(segments[1], out var found) ? (200, found.DeepClone()) : (404, "No shape tag " + segments[1]);
         }
@@ -243,7 +256,8 @@ class Server
 
     (int, object) ItemCall(string method, string[] segments, IQueryCollection query, Dictionary<string, string> matrix)
     {
-        if (segments.Length == 1)
+        // "item" and "item/" list the items
+        if (segments.Length == 1 || (segments.Length == 2 && segments[1] == ""))
         {
             var first = matrix.TryGetValue("first", out var f) ? int.Parse(f) : 1;
             var number = matrix.TryGetValue("number", out var n) ? int.Parse(n) : 100;

@@ -6,7 +6,7 @@ namespace QuasaRo.Common.Data
     /// A format that transforms the video itself (trim, resize, ...).
     /// </summary>
     [Serializable]
-    public class VideoFormat : TransformableFormat
+    public class VideoFormat : WebMediaFormat
     {
         public VideoFormat()
         {

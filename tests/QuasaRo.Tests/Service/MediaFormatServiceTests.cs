@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Effects;
@@ -36,6 +37,20 @@ namespace QuasaRo.Tests.Service
 
             Assert.True(formats.OriginalFormat.Id > 0);
             Assert.NotEqual(formats.OriginalFormat.Id, square.Id);
+        }
+
+        /// <summary>The video information generators ask Find(..).Single() for the poster and web-video formats.</summary>
+        [Fact]
+        public void VideoFormatsAreTheOneFoundForTheirTemplate()
+        {
+            var formats = _f.Service<IMediaFormatService>();
+            var poster = new ThumbnailFormat { MediaFormatOutputType = MediaFormatOutputTypes.AutoNonAlpha };
+            foreach (var template in new MediaFormatBase[] { poster, new VideoFormat { Effects = { new ChangeOutputFormatEffect("video/mp4") } } })
+            {
+                var found = Assert.Single(formats.Find(new MediaFormatQuery { Filter = { Format = template } }));
+                Assert.Equal(found.Id, formats.FindFormats(new List<MediaFormatBase> { template.Clone() }).Single().Id);
+                Assert.Equal(found.Id, Assert.Single(formats.Find(new MediaFormatQuery { Filter = { Format = template.Clone() } })).Id);
+            }
         }
 
         [Fact]
