@@ -223,7 +223,7 @@ namespace QuasaRo.Core.Service.Jobs
                     try
                     {
                         content = mediaContentService.GetMediaContent(contentReference,
-                            new MediaContentRequestParameters(MediaContentRequestFormat.Download)) as ExternalMediaContent;
+                            new MediaContentRequestParameters(MediaContentRequestFormat.UriWithSasToken, sasTokenDuration: 60)) as ExternalMediaContent;
                     }
                     catch (ContentNotFoundException e)
                     {
