@@ -103,6 +103,12 @@ d, db = sys.argv[1], sys.argv[2]
 path = os.path.join(d, "web.config")
 text = open(path, encoding="utf-8").read()
 text = re.sub(r'(<add name="Database" connectionString=")[^"]*"', lambda m: m.group(1) + db.replace("&", "&amp;") + '"', text)
+# the setup wizard saves web.config with ConfigurationSaveMode.Minimal, which under Mono drops the settings of a section
+# machine.config also has (appSettings) unless they changed in that save; kept in appSettings.config (configSource)
+# they stay, as that save does not write an unchanged section's file
+m = re.search(r"^  <appSettings>.*?</appSettings>\n", text, re.S | re.M)
+open(os.path.join(d, "appSettings.config"), "w", encoding="utf-8").write(m.group(0).lstrip())
+text = text.replace(m.group(0), '  <appSettings configSource="appSettings.config" />\n')
 # more connection strings from the environment: QUASARO_WEB_CONN_<name>=<connection string> (e.g. Search)
 for key in sorted(k for k in os.environ if k.startswith("QUASARO_WEB_CONN_")):
     add = '<add name="%s" connectionString="%s" />' % (key[17:], os.environ[key].replace("&", "&amp;").replace('"', "&quot;"))

@@ -227,7 +227,7 @@ namespace QuasaRo.Tests.Web
         }
 
         /// <summary>Repeats a request while the app restarts (503, 504, or a redirect to the same URL).</summary>
-        HttpResponseMessage Retry(Func<HttpResponseMessage> send, DateTime deadline)
+        internal HttpResponseMessage Retry(Func<HttpResponseMessage> send, DateTime deadline)
         {
             while (true)
             {
@@ -258,7 +258,7 @@ namespace QuasaRo.Tests.Web
             if (line != null) lock (_log) _log.AppendLine(line);
         }
 
-        static string FindRepository()
+        internal static string FindRepository()
         {
             var repo = Environment.GetEnvironmentVariable("QUASARO_REPO");
             if (!string.IsNullOrEmpty(repo)) return repo;
