@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
@@ -43,15 +44,20 @@ namespace QuasaRo.Tests.Web
             foreach (var add in XDocument.Load(Path.Combine(WebAppFixture.FindRepository(), "021_QuasaRoUIMvc", "web.config")).Root.Element("appSettings").Elements("add"))
                 Assert.Equal((string)add.Attribute("value"), settings[(string)add.Attribute("key")]?.Value);
 
+            // the app's restart (its answer may be cut off by the unload); the new app domain starts Hangfire again
+            var log = Path.Combine(_app.RunDir, "App_Data", "logs", "QuasaRo.UI.Mvc.log");
+            Func<int> starts = () => Regex.Matches(File.ReadAllText(log), "Starting Hangfire Server").Count;
+            var before = starts();
             using (var admin = _app.SignIn())
-                Found(admin.Get("utility/settings/restart"));
-            Thread.Sleep(5000);
-            var clip = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");
-            Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -f lavfi -i testsrc=size=64x48:rate=10 -t 2 -c:v mpeg4 \"{clip}\"") { UseShellExecute = false }).WaitForExit();
+                admin.Get("utility/settings/restart");
             using (var session = _app.NewSession())
             {
-                _app.Retry(() => session.Get("account/login"), DateTime.UtcNow.AddMinutes(5));
+                for (var i = 0; i < 60 && (_app.Retry(() => session.Get("account/login"), DateTime.UtcNow.AddMinutes(5)).StatusCode != HttpStatusCode.OK || starts() == before); i++)
+                    Thread.Sleep(5000);
             }
+            Assert.True(starts() > before, "the app did not restart");
+            var clip = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");
+            Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -f lavfi -i testsrc=size=64x48:rate=10 -t 2 -c:v mpeg4 \"{clip}\"") { UseShellExecute = false }).WaitForExit();
             using (var session = _app.SignIn())
             using (var api = _app.ApiClient())
             {
@@ -63,19 +69,22 @@ namespace QuasaRo.Tests.Web
 
                 // StoreMediaJob analyses and stores the upload
                 _app.TriggerJob("StoreMediaJob");
-                JToken metadata = null;
-                for (var i = 0; i < 60 && metadata?.Any(m => (string)m["Name"] == "Duration") != true; i++)
+                JToken item = null;
+                for (var i = 0; i < 60 && item?["Metadata"]?.Any(m => (string)m["Name"] == "Duration") != true; i++)
                 {
                     Thread.Sleep(2000);
                     var found = api.PostAsync("apiv2/mediaservice/Find", JsonBody(JObject.Parse("{'Filter':{'VaultId':[" + vault["Id"] + "],'MediaItemState':'All'},'Populate':{'Metadata':[{'Filter':{'MetadataDefinitionType':'System'}}]}}"))).Result;
-                    metadata = JToken.Parse(found.Content.ReadAsStringAsync().Result).FirstOrDefault()?["Metadata"];
+                    item = JToken.Parse(found.Content.ReadAsStringAsync().Result).FirstOrDefault();
                 }
+                // the video leaves the other tests' organize page (no converter gives it media information)
+                if (item != null) api.PostAsync("apiv2/mediaservice/DeleteMediaItem", JsonBody((int)item["Id"])).Wait();
+                var metadata = item?["Metadata"];
                 Func<string, JToken> value = name => metadata?.FirstOrDefault(m => (string)m["Name"] == name)?["Value"];
                 Assert.InRange((double?)value("Duration") ?? 0, 1.9, 2.2);
                 Assert.Equal(64, (int?)value("ImageWidth"));
                 Assert.Equal(48, (int?)value("ImageHeight"));
             }
-            Assert.DoesNotContain("Failed to setup ffprobe", File.ReadAllText(Path.Combine(_app.RunDir, "App_Data", "logs", "QuasaRo.UI.Mvc.log")));
+            Assert.DoesNotContain("Failed to setup ffprobe", File.ReadAllText(log));
         }
     }
 }
