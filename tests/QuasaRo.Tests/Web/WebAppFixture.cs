@@ -244,7 +244,7 @@ namespace QuasaRo.Tests.Web
         }
 
         /// <summary>Repeats a request while the app restarts (503, 504, or a redirect to the same URL).</summary>
-        HttpResponseMessage Retry(Func<HttpResponseMessage> send, DateTime deadline)
+        internal HttpResponseMessage Retry(Func<HttpResponseMessage> send, DateTime deadline)
         {
             while (true)
             {
