@@ -48,7 +48,7 @@ namespace QuasaRo.Core.Service
 			};
 			// Reuses the row from RegisterPinCode when the pin exists, so approving a pin fills in
 			// that row rather than adding a second one.
-			var oAuthToken = OAuthAuthorizationTokenRepository.GetByPin( authToken.PinCode ) ?? new DbOAuthAuthorizationToken();
+			var oAuthToken = ( authToken.PinCode == null ? null : OAuthAuthorizationTokenRepository.GetByPin( authToken.PinCode ) ) ?? new DbOAuthAuthorizationToken();
 			// Keeps an existing authorization token, so approving the same pin twice hands back
 			// the same code.
 			oAuthToken.AuthorizationToken = oAuthToken.AuthorizationToken ?? GenerateAuthorizeToken();

@@ -6,6 +6,8 @@ using QuasaRo.Core.Common.Data;
 using OAuthAuthorizationToken = QuasaRo.Core.Common.Data.OAuthAuthorizationToken;
 using QuasaRo.Core.Common.Security.OAuth;
 using QuasaRo.Tests.DataAccess;
+using QuasaRo.Common.Lib.StructureMap;
+using QuasaRo.Core.DataAccess.Repositories;
 using Xunit;
 using IClientIdentityService = QuasaRo.Core.Common.Services.IClientIdentityService;
 using IOAuthService = QuasaRo.Core.Common.Services.IOAuthService;
@@ -47,6 +49,20 @@ namespace QuasaRo.Tests.Service
 
             clients.Delete("gallery-app");
             Assert.Null(clients.LookupIdentity("gallery-app", "s3cret"));
+        }
+
+        [Fact]
+        public void TwoCodesGrantedBeforeEitherIsExchangedAreEachTheirOwn()
+        {
+            // the code flow's authorizations carry no pin; each must get a row of its own
+            var oauth = _f.Service<IOAuthService>();
+            var first = oauth.RegisterAuthorizationToken(new OAuthAuthorizationToken { ClientId = "code-app", RedirectUri = "https://a.example/cb", Claims = new List<ClaimInfo> { new ClaimInfo(ClaimTypes.Name, "anna") } });
+            var second = oauth.RegisterAuthorizationToken(new OAuthAuthorizationToken { ClientId = "code-app", RedirectUri = "https://a.example/cb", Claims = new List<ClaimInfo> { new ClaimInfo(ClaimTypes.Name, "bert") } });
+            Assert.NotEqual(first, second);
+            // what the token endpoint's code provider reads back when each code is exchanged
+            var codes = IVObjectFactory.GetInstance<IOAuthAuthorizationTokenRepository>();
+            Assert.Contains("anna", codes.GetByToken(first).Data);
+            Assert.Contains("bert", codes.GetByToken(second).Data);
         }
     }
 }
