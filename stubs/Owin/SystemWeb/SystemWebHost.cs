@@ -14,6 +14,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
@@ -142,7 +143,7 @@ namespace Microsoft.Owin.Host.SystemWeb
             HttpContext.Current = request.Context;
             CurrentRequest.Value = new RequestScope { State = request };
         });
-        private static bool _registered;
+        private static readonly ConditionalWeakTable<HttpApplication, OwinHttpModule> Hooked = new ConditionalWeakTable<HttpApplication, OwinHttpModule>();
 
         /// <summary>Set to use a pipeline other than the one the startup class builds (tests, hosts without startup discovery).</summary>
         public static Action<global::Owin.IAppBuilder> Configuration { get; set; }
@@ -151,9 +152,12 @@ namespace Microsoft.Owin.Host.SystemWeb
         {
             lock (BuildLock)
             {
-                // One module per HttpApplication instance; a module listed in web.config and registered at start would run twice.
-                if (context.Modules.AllKeys.Count(k => context.Modules[k] is OwinHttpModule) > 1 && _registered) return;
-                _registered = true;
+                // One module per HttpApplication instance; a module listed in web.config and registered at start would run
+                // the pipeline twice. Mono fills the application's Modules only after every module's Init, so the
+                // application itself is recorded.
+                OwinHttpModule first;
+                if (Hooked.TryGetValue(context, out first)) return;
+                Hooked.Add(context, this);
             }
             context.BeginRequest += (sender, e) =>
             {

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -44,6 +46,20 @@ namespace QuasaRo.Tests.Web
                 Assert.Contains(user["claims"], c => (string)c["value"] == WebAppFixture.ClientId);
             }
             Assert.Throws<System.InvalidOperationException>(() => _app.GetToken(WebAppFixture.ClientId, "wrong"));
+        }
+
+        [Fact]
+        public void TheJobMonitorAndTokensAnswerOnceEachOnOneConnection()
+        {
+            // the OWIN pipeline runs once a request: a second run wrote the page or the token answer twice
+            using (var session = _app.SignIn())
+            {
+                for (var i = 0; i < 20; i++)
+                {
+                    Assert.Single(Regex.Matches(WebPages.Page(session, "jobmonitor/"), "</html>").Cast<Match>());
+                    Assert.NotEmpty(_app.GetToken(session: session));
+                }
+            }
         }
     }
 }
