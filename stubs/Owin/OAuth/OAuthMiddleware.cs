@@ -407,7 +407,7 @@ namespace Microsoft.Owin.Security.OAuth
             return ticket;
         }
 
-        /// <summary>Answers 400 with the error as JSON, unless the provider already set an error status (such as 401).</summary>
+        /// <summary>The endpoint's own error answer: 400 with the error as JSON, whatever status the provider set (a 401 would be a cookie middleware's to challenge).</summary>
         private Task SendErrorAsJsonAsync(Provider.BaseValidatingContext<OAuthAuthorizationServerOptions> validatingContext)
         {
             string error = validatingContext.HasError ? validatingContext.Error : "invalid_request";
@@ -415,10 +415,7 @@ namespace Microsoft.Owin.Security.OAuth
             if (!string.IsNullOrEmpty(validatingContext.ErrorDescription)) body["error_description"] = validatingContext.ErrorDescription;
             if (!string.IsNullOrEmpty(validatingContext.ErrorUri)) body["error_uri"] = validatingContext.ErrorUri;
             byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body));
-            if (Response.StatusCode < 400)
-            {
-                Response.StatusCode = 400;
-            }
+            Response.StatusCode = 400;
             Response.ContentType = "application/json;charset=UTF-8";
             Response.Headers.Set("Cache-Control", "no-cache");
             Response.Headers.Set("Pragma", "no-cache");

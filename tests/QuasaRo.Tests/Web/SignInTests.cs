@@ -45,7 +45,9 @@ namespace QuasaRo.Tests.Web
                 var user = JObject.Parse(api.GetStringAsync("apiv2/account/user").Result);
                 Assert.Contains(user["claims"], c => (string)c["value"] == WebAppFixture.ClientId);
             }
-            Assert.Throws<System.InvalidOperationException>(() => _app.GetToken(WebAppFixture.ClientId, "wrong"));
+            // a wrong secret gets the token endpoint's own error answer, once, and no sign-in redirect
+            var refused = Assert.Throws<System.InvalidOperationException>(() => _app.GetToken(WebAppFixture.ClientId, "wrong"));
+            Assert.StartsWith("token endpoint answered 400: {\"error\":\"invalid_client\",\"error_description\":\"Incorrect client credentials.\"}\n", refused.Message);
         }
 
         [Fact]
