@@ -48,6 +48,8 @@ namespace QuasaRo.UI.Mvc
         public static readonly DateTime Started = DateTime.UtcNow;
 
         public static DateTime? ApplicationStartupCompleted;
+        /// <summary>The OAuth server's options as its middleware completed them (token formats); the implicit flow issues its tokens with them.</summary>
+        public static OAuthAuthorizationServerOptions OAuthServerOptions { get; private set; }
         private static IDbApplicationSettingsHelper _dbApplicationSettingsHelper;
         public static void Start(IAppBuilder app)
         {
@@ -98,7 +100,7 @@ namespace QuasaRo.UI.Mvc
             app.Map("/apiv2", inner =>
             {
                 var oauthBearerProvider = new IvOAuthAccessTokenProvider();
-                inner.UseOAuthAuthorizationServer(new OAuthAuthorizationServerOptions
+                inner.UseOAuthAuthorizationServer(OAuthServerOptions = new OAuthAuthorizationServerOptions
                 {
                     AllowInsecureHttp = false,
                     TokenEndpointPath = new PathString("/oauth/token"),

@@ -2,6 +2,7 @@ using QuasaRo.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Web;
 using System.Web.Mvc;
 using QuasaRo.Client;
 using QuasaRo.Client.Authentication;
@@ -191,11 +192,16 @@ namespace QuasaRo.UI.Mvc.Controllers
 				queryParametersStartSymbol = "#";
 				appendAuthorizationCodeResponse = dictionary =>
 				{
-					var channelFactory = (HttpRestClientChannelFactory)ClientFactory.GetCurrentUserClient().ClientChannelFactory;
-					var token = ((IvOAuthTokenUtil)channelFactory.AuthUtil).RequestAccessToken();
+					// the app's own OAuth server issues the token, with the signed-in user's claims as a code of the code flow holds them
+					var options = global::QuasaRo.UI.Mvc.Application.OAuthServerOptions;
+					var identity = new System.Security.Claims.ClaimsIdentity(ClaimsUtil.GetClaims(AuthenticatedUser.Principal, false), options.AuthenticationType);
+					identity.AddClaim(new System.Security.Claims.Claim("http://schemas.quasaro.se/ws/2016/identity/claims/clientId", model.Client.Id));
+					var ticket = new Microsoft.Owin.Security.AuthenticationTicket(identity, new Microsoft.Owin.Security.AuthenticationProperties { ExpiresUtc = DateTimeOffset.UtcNow.Add(options.AccessTokenExpireTimeSpan) });
+					var token = new Microsoft.Owin.Security.Infrastructure.AuthenticationTokenCreateContext(HttpContext.GetOwinContext(), options.AccessTokenFormat, ticket);
+					options.AccessTokenProvider.Create(token);
 					dictionary.Add("access_token", token.Token);
-					dictionary.Add("token_type", token.TokenType);
-					dictionary.Add("expires_in", token.ExpiresIn.ToString());
+					dictionary.Add("token_type", "bearer");
+					dictionary.Add("expires_in", ((long)options.AccessTokenExpireTimeSpan.TotalSeconds).ToString());
 				};
 				break;
 			case "code":

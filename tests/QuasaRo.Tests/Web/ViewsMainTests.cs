@@ -261,6 +261,20 @@ namespace QuasaRo.Tests.Web
         }
 
         [Fact]
+        public void TheImplicitFlowGivesATokenThatWorksOnTheApi()
+        {
+            using (var session = _app.SignIn())
+            {
+                var path = "oauth/authorize?client_id=" + NewClient(session, "Viewer app") + "&response_type=token&redirect_uri=" + Uri.EscapeDataString("https://example.org/callback");
+                var allowed = session.Send(HttpMethod.Post, path, WebSession.FormOf(Page(session, path), Values("allow", "allow")));
+                Assert.Equal(HttpStatusCode.Found, allowed.StatusCode);
+                var token = Regex.Match(allowed.Headers.Location.OriginalString, "^https://example.org/callback#access_token=([^&]+)&token_type=bearer&expires_in=3600$").Groups[1].Value;
+                var user = JObject.Parse(_app.ApiClient(Uri.UnescapeDataString(token)).GetStringAsync("apiv2/account/user").Result);
+                Assert.Equal(WebAppFixture.AdminEmail, (string)user["email"]);
+            }
+        }
+
+        [Fact]
         public void DeviceActivationAsksForThePinAndRefusesAnUnknownOne()
         {
             using (var session = _app.SignIn())
