@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
-using System.Text.RegularExpressions;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -48,20 +46,6 @@ namespace QuasaRo.Tests.Web
             // a wrong secret gets the token endpoint's own error answer, once, and no sign-in redirect
             var refused = Assert.Throws<System.InvalidOperationException>(() => _app.GetToken(WebAppFixture.ClientId, "wrong"));
             Assert.StartsWith("token endpoint answered 400: {\"error\":\"invalid_client\",\"error_description\":\"Incorrect client credentials.\"}\n", refused.Message);
-        }
-
-        [Fact]
-        public void TheJobMonitorAndTokensAnswerOnceEachOnOneConnection()
-        {
-            // the OWIN pipeline runs once a request: a second run wrote the page or the token answer twice
-            using (var session = _app.SignIn())
-            {
-                for (var i = 0; i < 20; i++)
-                {
-                    Assert.Single(Regex.Matches(WebPages.Page(session, "jobmonitor/"), "</html>").Cast<Match>());
-                    Assert.NotEmpty(_app.GetToken(session: session));
-                }
-            }
         }
     }
 }

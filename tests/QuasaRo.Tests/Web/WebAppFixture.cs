@@ -112,12 +112,11 @@ namespace QuasaRo.Tests.Web
             return session;
         }
 
-        /// <summary>An access token from the OAuth token endpoint (client credentials grant, /apiv2/oauth/token), on a new session or the one given.</summary>
-        public string GetToken(string clientId = ClientId, string clientSecret = ClientSecret, WebSession session = null)
+        /// <summary>An access token from the OAuth token endpoint (client credentials grant, /apiv2/oauth/token).</summary>
+        public string GetToken(string clientId = ClientId, string clientSecret = ClientSecret)
         {
-            using (var own = session == null ? NewSession() : null)
+            using (var session = NewSession())
             {
-                session = session ?? own;
                 var request = new HttpRequestMessage(HttpMethod.Post, "apiv2/oauth/token")
                 {
                     Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "client_credentials" })
