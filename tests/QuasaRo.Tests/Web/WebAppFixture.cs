@@ -107,7 +107,8 @@ namespace QuasaRo.Tests.Web
                 }
                 var config = File.ReadAllText(Path.Combine(RunDir, "web.config"));
                 DatabaseConnectionString = Regex.Match(config, "<add name=\"Database\" connectionString=\"([^\"]*)\"").Groups[1].Value.Replace("&amp;", "&");
-                File.WriteAllText(Path.Combine(RunDir, "web.config"), new Regex("</appSettings>").Replace(config, "  <add key=\"iv:recaptchaUrl\" value=\"" + CaptchaUrl + "\" />\n  </appSettings>", 1));
+                var appSettings = Path.Combine(RunDir, "appSettings.config");
+                File.WriteAllText(appSettings, File.ReadAllText(appSettings).Replace("</appSettings>", "  <add key=\"iv:recaptchaUrl\" value=\"" + CaptchaUrl + "\" />\n</appSettings>"));
                 CompleteSetup(deadline);
             }
             catch
