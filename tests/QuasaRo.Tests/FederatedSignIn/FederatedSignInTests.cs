@@ -62,9 +62,8 @@ namespace QuasaRo.Tests.FederatedSignIn
         /// restarted app's site root sends the browser to the identity provider.</summary>
         public void Switch(string type, string configuration)
         {
-            // the token endpoint at times answers with a broken body (stubs/Owin, also under forms sign-in): asked again
             string started;
-            using (var api = Until(() => App.ApiClient()))
+            using (var api = App.ApiClient())
             {
                 started = Started(api);
                 Assert.Equal(HttpStatusCode.NoContent, api.PostAsync("apiv2/hosting/authentication/securityfactoryconfiguration", JsonBody(new { type, configuration })).Result.StatusCode);

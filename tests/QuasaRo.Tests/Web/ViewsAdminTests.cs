@@ -242,9 +242,12 @@ namespace QuasaRo.Tests.Web
             var email = "ann" + Suffix() + "@example.com";
             var agreement = (int)Json(api.PostAsync("apiv2/consentagreement", JsonBody(new { Name = "Photo consent " + email })).Result)["id"];
             var user = ConsentUser(api, email);
-            // linking the user locks the agreement (its text can no longer be edited)
+            // linking the user locks the agreement (its text can no longer be edited) and has ConsentUserEmailJob send an
+            // invite; the invite sent after that one carries the user's token
             Sent(api.PutAsync($"apiv2/consentuseragreement/{user}/{agreement}", JsonBody(new { })).Result);
+            Mails(email, 1);
             Sent(api.PostAsync($"apiv2/consentuser/{user}/sendinvite", null).Result);
+            Mails(email, 2);
             using (var session = _app.NewSession())
             {
                 Assert.Equal("/consent", session.Get(MailedLink(email)).Headers.Location.OriginalString);
@@ -287,6 +290,13 @@ namespace QuasaRo.Tests.Web
         }
 
         /// <summary>The sign-in link of the last mail the mail stand-in received for the address.</summary>
+        /// <summary>Waits (up to a minute) until the mail stand-in holds <paramref name="count"/> mails to <paramref name="email"/>.</summary>
+        void Mails(string email, int count)
+        {
+            for (var i = 0; i < 60 && JArray.Parse(_app.Mail.Get("/v3/received")).Count(m => (string)m["personalizations"][0]["to"][0]["email"] == email) < count; i++)
+                Thread.Sleep(1000);
+        }
+
         string MailedLink(string email) =>
             (string)JArray.Parse(_app.Mail.Get("/v3/received")).Last(m => (string)m["personalizations"][0]["to"][0]["email"] == email)["personalizations"][0]["dynamic_template_data"]["consent_button_link"];
 
