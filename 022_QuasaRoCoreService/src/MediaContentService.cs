@@ -286,6 +286,11 @@ namespace QuasaRo.Core.Service
                     throw new QuasaRoCoreException("Cannot find media format " + mediaFormatId);
                 }
                 var original = GetOriginalMediaContentReference(versionId);
+                // the rendition's media information is made from the original's, once the version is analysed and stored
+                if ((version.State & MediaItemStates.AnalyzedAndStored) == MediaItemStates.AnalyzedAndStored)
+                {
+                    MetadataService.EnsureMediaInformationInOriginalMediaContentReference(original, (CorePublishInfo)null);
+                }
                 // Creates the reference and, with publish info, its published reference.
                 reference = MediaConversionService.CreateConvertedContentReference(version, format, original, publishInfo);
                 if (reference == null)

@@ -89,6 +89,8 @@ namespace QuasaRo.Tests.Service
             {
                 content.StoreContent(original, new BinaryHttpMediaContent(original, source));
             }
+            // StoreMediaJob then marks the version stored (here without queuing its follow-up jobs)
+            IVObjectFactory.GetInstance<IMediaVersionRepository>().AddState(original.VersionId, MediaItemStates.OriginalContentStored);
             return item;
         }
 
@@ -117,6 +119,8 @@ namespace QuasaRo.Tests.Service
             var thumb = _f.Service<IMediaFormatService>().GetIndexedFormat(IndexFormat.Square50);
             var reference = content.GetOrCreateMediaVersionContentReference(item.MediaVersion.Id, thumb.Id, (CorePublishInfo)null);
             Assert.Null(reference.MediaStorageTypeId);
+            // its media information comes from the analysed original's before it is converted (the image analysis checks its size)
+            Assert.Equal(50, Assert.IsType<Image>(reference.Media).Width);
 
             using (var converted = (BinaryHttpMediaContent)content.GetMediaContent(reference, MediaContentRequestParameters.LocalStream))
             using (var image = System.Drawing.Image.FromStream(converted.ContentSource.GetStream()))
