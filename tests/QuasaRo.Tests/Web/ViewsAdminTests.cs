@@ -289,16 +289,20 @@ namespace QuasaRo.Tests.Web
             return (int)Json(api.PostAsync("apiv2/consentuser", JsonBody(new { FirstName = "Ann", LastName = "Lee", Email = email })).Result)["id"];
         }
 
-        /// <summary>The sign-in link of the last mail the mail stand-in received for the address.</summary>
+        /// <summary>The mails the mail stand-in received for the address, oldest first.</summary>
+        JToken[] MailsTo(string email) =>
+            JArray.Parse(_app.Mail.Get("/v3/received")).Where(m => (string)m["personalizations"][0]["to"][0]["email"] == email).ToArray();
+
         /// <summary>Waits (up to a minute) until the mail stand-in holds <paramref name="count"/> mails to <paramref name="email"/>.</summary>
         void Mails(string email, int count)
         {
-            for (var i = 0; i < 60 && JArray.Parse(_app.Mail.Get("/v3/received")).Count(m => (string)m["personalizations"][0]["to"][0]["email"] == email) < count; i++)
+            for (var i = 0; i < 60 && MailsTo(email).Length < count; i++)
                 Thread.Sleep(1000);
         }
 
+        /// <summary>The sign-in link of the last mail the mail stand-in received for the address.</summary>
         string MailedLink(string email) =>
-            (string)JArray.Parse(_app.Mail.Get("/v3/received")).Last(m => (string)m["personalizations"][0]["to"][0]["email"] == email)["personalizations"][0]["dynamic_template_data"]["consent_button_link"];
+            (string)MailsTo(email).Last()["personalizations"][0]["dynamic_template_data"]["consent_button_link"];
 
         [Fact]
         public void HostingPageAndItsInstanceInformationAreShown()
