@@ -157,7 +157,9 @@ http {
   }
 }
 CONF
-  fastcgi-mono-server4 /applications=/:"$dir" /socket=tcp:127.0.0.1:"$fcgi_port" /logfile="$dir/nginx/fastcgi.log" /loglevels=Standard &
+  # Mono's System.Web takes an inotify instance per watched folder (web.config, bin, each compiled view's folder): at the
+  # user's limit (128, shared by every app) the watcher throws and the app ends; Mono's polling watcher takes none
+  MONO_MANAGED_WATCHER=1 fastcgi-mono-server4 /applications=/:"$dir" /socket=tcp:127.0.0.1:"$fcgi_port" /logfile="$dir/nginx/fastcgi.log" /loglevels=Standard &
   pids+=($!)
   nginx -c "$dir/nginx/nginx.conf" -g 'daemon off;' &
   pids+=($!)
