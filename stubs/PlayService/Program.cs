@@ -1,7 +1,9 @@
 // Stands in for the Play video service's API on 127.0.0.1, in memory. POST /api/token with Basic credentials (any id
 // and secret) gives {accessToken, tokenType: "Bearer"}; every /api/... call below needs that bearer token (401 without).
-// POST /api/assets {containerName, blobName} makes an asset of a blob in the service's storage and returns {assetId,
-// jobId}. Nothing is encoded here: the job finishes at once and the asset is published under
+// POST /api/assets {containerName, blobName} makes an asset of a blob in the service's storage (connection string
+// "AzureStorage", e.g. from CUSTOMCONNSTR_AzureStorage: the account its callers read assets from) and returns {assetId,
+// jobId}: the blob is copied into the asset's own container asset-<id> (the caller may delete it then), which GET of the
+// asset names, and DELETE removes. Nothing is encoded here: the job finishes at once and the asset is published under
 // <stand-in>/streams/<id>/manifest.m3u8 (jobStatus Finished = 2, jobProgress 100). GET/DELETE /api/assets/<id>;
 // POST /api/assets/<id>/tracks {key, fileContent, kind, name, language, disabled}, GET/DELETE .../tracks/<key>;
 // POST /api/assets/<id>/transcription {languageCode} starts a transcription that never completes (no speech engine);
@@ -15,11 +17,14 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json.Nodes;
+using Azure.Storage.Blobs;
+using Azure.Storage.Blobs.Specialized;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -42,6 +47,8 @@ bool Authorized(HttpContext ctx)
     return header.StartsWith("Bearer ") && tokens.ContainsKey(header.Substring(7));
 }
 
+BlobContainerClient AssetContainer(string id) => new BlobServiceClient(app.Configuration.GetConnectionString("AzureStorage")).GetBlobContainerClient("asset-" + id);
+
 IResult Error(int code, string message) => Results.Json(new JsonObject { ["code"] = code, ["message"] = message }, statusCode: code);
 
 app.MapPost("/api/token", (HttpContext ctx) =>
@@ -63,10 +70,13 @@ app.MapPost("/api/assets", async (HttpContext ctx) =>
     if (string.IsNullOrEmpty(container) || string.IsNullOrEmpty(blob)) return Error(400, "containerName and blobName are required");
     var id = Guid.NewGuid().ToString("N");
     var jobId = System.Threading.Interlocked.Increment(ref jobs);
+    var own = AssetContainer(id);
+    await own.CreateAsync();
+    await (await own.GetBlobClient(blob).StartCopyFromUriAsync(own.GetParentBlobServiceClient().GetBlobContainerClient(container).GetBlobClient(blob).Uri)).WaitForCompletionAsync();
     assets[id] = new JsonObject
     {
         ["id"] = id,
-        ["containerName"] = container,
+        ["containerName"] = own.Name,
         ["originalBlobName"] = blob,
         ["uploadContainerName"] = container,
         ["uploadBlobName"] = blob,
@@ -87,6 +97,7 @@ app.MapDelete("/api/assets/{id}", (HttpContext ctx, string id) =>
 {
     if (!Authorized(ctx)) return Results.StatusCode(401);
     if (!assets.TryRemove(id, out _)) return Error(404, "Asset " + id + " not found");
+    AssetContainer(id).DeleteIfExists();
     foreach (var key in tracks.Keys.Where(k => k.StartsWith(id + "/"))) tracks.TryRemove(key, out _);
     return Results.Ok();
 });

@@ -9,6 +9,7 @@ using QuasaRo.Common.Services;
 using QuasaRo.Core.Azure;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.Data;
+using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Configuration;
 using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Core.Lantavan.Play;
@@ -82,6 +83,34 @@ namespace QuasaRo.Tests.Video
                 var synced = LantavanPlayStorageValue.Parse(repository.GetMediaContentReference(original.MediaContentReferenceId).MediaStorageValue);
                 Assert.Equal(stored.AssetId, synced.AssetId);
                 Assert.Equal(play.BaseUrl + "/streams/" + stored.AssetId + "/manifest.m3u8", synced.Url);
+            }
+        }
+
+        [Fact]
+        public void VideoStoredInPlay_IsReadBackAfterItsUploadIsDeleted()
+        {
+            using (var play = new PlayServiceStandIn())
+            {
+                // the Azure platform's upload, stored in Play as StoreMediaJob does it: the storage takes the upload's
+                // blob, then the job deletes the upload (the storage marked it a normal transfer)
+                var upload = new UploadAzure();
+                IVObjectFactory.Container.Configure(x => x.For<IUpload>().Use(upload));
+                var bytes = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
+                var id = upload.Create(new MemoryStream(bytes));
+                var reference = new DbMediaContentReference { MediaContentReferenceId = Guid.NewGuid().ToString("N"), Name = "clip.mp4", ContentType = "video/mp4", MediaStorageValue = id.ToString() };
+                var storage = new LantavanPlayStorage();
+                storage.Load(new CorePluginInfoConfig { Id = 0, Config = "{\"serviceUrl\":\"" + play.BaseUrl + "\",\"clientId\":\"quasaro\",\"clientSecret\":\"secret\"}" });
+                var video = new BinaryHttpMediaContent(reference, upload.Read(id, reference.MediaContentReferenceId, null, MediaContentRequestFormat.All)) { ContentType = "video/mp4" };
+                storage.StoreMedia(video);
+                Assert.Equal(StorageUploadHandleTypes.NormalTransfer, upload.GetStorageUploadHandleType(id));
+                upload.Delete(id);
+
+                reference.MediaStorageValue = video.MediaStorageValue;
+                using (var read = new MemoryStream())
+                {
+                    ((BinaryHttpMediaContent)storage.ReadMediaContent(reference, MediaContentRequestParameters.Stream)).ContentSource.GetStream().CopyTo(read);
+                    Assert.Equal(bytes, read.ToArray());
+                }
             }
         }
     }
