@@ -1,6 +1,7 @@
 // Stand-in for the media-services management SDK's client (Microsoft.Azure.Management.Media): the service is retired and
 // can't be had, so each account (subscription, resource group, name) lives in this process's memory. Assets, transforms,
 // jobs, streaming locators and asset filters are kept as sent; nothing encodes, so a job stays Queued until canceled.
+// An asset is also named in its container's metadata, so a new process (a restart) finds the account's assets again.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -47,7 +48,7 @@ namespace Microsoft.Azure.Management.Media
             {
                 throw new ValidationException("SubscriptionId, resourceGroupName and accountName are required");
             }
-            return Accounts.GetOrAdd(SubscriptionId + "/" + resourceGroupName + "/" + accountName, _ => new Account(accountName));
+            return Accounts.GetOrAdd(SubscriptionId + "/" + resourceGroupName + "/" + accountName, key => new Account(key, accountName));
         }
 
         internal static ErrorResponseException NotFound(string what) => new ErrorResponseException(HttpStatusCode.NotFound, what + " was not found");
@@ -58,12 +59,18 @@ namespace Microsoft.Azure.Management.Media
 
         internal class Account
         {
-            public Account(string name)
+            public Account(string key, string name)
             {
+                Key = key;
                 Name = name;
                 StreamingEndpoints.Add(new StreamingEndpoint { Name = "default", HostName = name + ".streaming.media.azure.net" });
+                foreach (var asset in AttachedStorage.ListAssets(key))
+                {
+                    Assets[asset.Name] = asset;
+                }
             }
 
+            public string Key { get; }
             public string Name { get; }
             public readonly object Sync = new object();
             public readonly Dictionary<string, Asset> Assets = new Dictionary<string, Asset>(StringComparer.OrdinalIgnoreCase);
@@ -78,24 +85,59 @@ namespace Microsoft.Azure.Management.Media
     /// <summary>
     /// The storage account attached to the media service: the account of the "AzureStorage" connection string
     /// (config or CUSTOMCONNSTR_AzureStorage), reached at that string's endpoints. Assets in other accounts get no
-    /// container here.
+    /// container here. An asset's container carries the media service's key, the asset's name and creation time in
+    /// its metadata.
     /// </summary>
     internal static class AttachedStorage
     {
-        public static Microsoft.WindowsAzure.Storage.Blob.CloudBlobContainer GetContainer(Asset asset)
+        static Microsoft.WindowsAzure.Storage.CloudStorageAccount Account()
         {
             var connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["AzureStorage"]?.ConnectionString
                                    ?? Environment.GetEnvironmentVariable("CUSTOMCONNSTR_AzureStorage");
-            if (string.IsNullOrWhiteSpace(connectionString) || string.IsNullOrEmpty(asset.Container))
+            return string.IsNullOrWhiteSpace(connectionString) ? null : Microsoft.WindowsAzure.Storage.CloudStorageAccount.Parse(connectionString);
+        }
+
+        public static Microsoft.WindowsAzure.Storage.Blob.CloudBlobContainer GetContainer(Asset asset)
+        {
+            var account = Account();
+            if (account == null || string.IsNullOrEmpty(asset.Container))
             {
                 return null;
             }
-            var account = Microsoft.WindowsAzure.Storage.CloudStorageAccount.Parse(connectionString);
             if (!string.Equals(account.Credentials.AccountName, asset.StorageAccountName, StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
             return account.CreateCloudBlobClient().GetContainerReference(asset.Container);
+        }
+
+        public static void Save(string mediaService, Asset asset)
+        {
+            var container = GetContainer(asset);
+            if (container != null)
+            {
+                container.CreateIfNotExists();
+                container.Metadata["mediaservice"] = mediaService;
+                container.Metadata["asset"] = asset.Name;
+                container.Metadata["created"] = asset.Created.ToString("o");
+                container.SetMetadata();
+            }
+        }
+
+        public static IEnumerable<Asset> ListAssets(string mediaService)
+        {
+            var account = Account();
+            return account == null ? Enumerable.Empty<Asset>() : account.CreateCloudBlobClient()
+                .ListContainers(null, Microsoft.WindowsAzure.Storage.Blob.ContainerListingDetails.Metadata)
+                .Where(c => c.Metadata.TryGetValue("mediaservice", out var key) && string.Equals(key, mediaService, StringComparison.OrdinalIgnoreCase))
+                .Select(c => new Asset
+                {
+                    Name = c.Metadata["asset"],
+                    Container = c.Name,
+                    StorageAccountName = account.Credentials.AccountName,
+                    Created = DateTime.Parse(c.Metadata["created"], null, System.Globalization.DateTimeStyles.RoundtripKind),
+                    LastModified = c.Properties.LastModified?.UtcDateTime ?? DateTime.UtcNow
+                }).ToList();
         }
     }
 
@@ -149,7 +191,7 @@ namespace Microsoft.Azure.Management.Media
                 asset.Container = string.IsNullOrEmpty(parameters.Container) ? asset.Container ?? "asset-" + assetName : parameters.Container;
                 asset.StorageAccountName = parameters.StorageAccountName ?? asset.StorageAccountName;
                 asset.LastModified = now;
-                AttachedStorage.GetContainer(asset)?.CreateIfNotExists();
+                AttachedStorage.Save(account.Key, asset);
                 return asset;
             }
         }
