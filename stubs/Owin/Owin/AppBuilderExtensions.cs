@@ -52,10 +52,13 @@ namespace Owin
             if (pathMatch.HasValue && pathMatch.Value.EndsWith("/", StringComparison.Ordinal))
                 throw new ArgumentException("Path must not end with a '/'", nameof(pathMatch));
 
+            // the middleware goes in before the branch is made (as Katana's), so a stage marker of the branch comes after it
+            Func<IDictionary<string, object>, Task> branch = null;
+            app.Use(typeof(MapMiddleware), new Func<IDictionary<string, object>, Task>(env => branch(env)), pathMatch);
             IAppBuilder branchBuilder = app.New();
             configuration(branchBuilder);
-            var branch = (Func<IDictionary<string, object>, Task>)branchBuilder.Build(typeof(Func<IDictionary<string, object>, Task>));
-            return app.Use(typeof(MapMiddleware), branch, pathMatch);
+            branch = (Func<IDictionary<string, object>, Task>)branchBuilder.Build(typeof(Func<IDictionary<string, object>, Task>));
+            return app;
         }
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for the Owin / Microsoft.Owin (Katana) packages, which no registry serves:
 // Microsoft.Owin.Host.SystemWeb. OwinHttpModule runs the application's OWIN pipeline inside the System.Web
-// request: the middleware runs at AuthenticateRequest; when the pipeline reaches its end, System.Web goes on to
+// request: the middleware runs at AuthenticateRequest, the middleware after the last stage marker at
+// PreHandlerExecute (Katana's stage of unmarked middleware); when the pipeline reaches its end, System.Web goes on to
 // its handler (MVC, Web API...) and the code the middleware has after "await next" runs at EndRequest, before
 // the buffered response is sent. A middleware that answers the request itself ends it (CompleteRequest).
 // Mono's System.Web keeps HttpContext.Current in call-context data that awaited code, which runs in the execution
@@ -15,6 +16,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Security.Claims;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
@@ -49,10 +51,12 @@ namespace Owin
     public static class IntegratedPipelineExtensions
     {
         internal const string StageMarkersKey = "integratedpipeline.StageMarkers";
+        internal const string StageMarkerKey = "integratedpipeline.StageMarker";
 
         /// <summary>
-        /// Records the stage; this host runs the whole pipeline at AuthenticateRequest, so the middleware
-        /// before a marker of Authenticate or later runs no later than the marker asks.
+        /// Records the stage and hands it to the host's marker (StageMarkerKey); this host runs the pipeline up to the
+        /// last marker at AuthenticateRequest, so the middleware before a marker of Authenticate or later runs no later
+        /// than the marker asks, and the rest at PreHandlerExecute.
         /// </summary>
         public static IAppBuilder UseStageMarker(this IAppBuilder app, string stageName)
         {
@@ -64,6 +68,7 @@ namespace Owin
                 app.Properties[StageMarkersKey] = markers = new List<string>();
             }
             markers.Add(stageName);
+            if (app.Properties.TryGetValue(StageMarkerKey, out value)) ((Action<IAppBuilder, string>)value)(app, stageName);
             return app;
         }
 
@@ -168,6 +173,7 @@ namespace Microsoft.Owin.Host.SystemWeb
             };
             var begin = new EventHandlerTaskAsyncHelper(OnAuthenticateRequestAsync);
             context.AddOnAuthenticateRequestAsync(begin.BeginEventHandler, begin.EndEventHandler);
+            context.PreRequestHandlerExecute += OnPreRequestHandlerExecute;
             var end = new EventHandlerTaskAsyncHelper(OnEndRequestAsync);
             context.AddOnEndRequestAsync(end.BeginEventHandler, end.EndEventHandler);
         }
@@ -197,6 +203,7 @@ namespace Microsoft.Owin.Host.SystemWeb
                         var builder = new AppBuilder();
                         builder.Properties[AppBuilder.DefaultAppKey] = (AppFunc)ContinueToSystemWeb;
                         builder.Properties["host.AppName"] = HttpRuntime.AppDomainAppId;
+                        builder.Properties[global::Owin.IntegratedPipelineExtensions.StageMarkerKey] = StageMarker(builder);
                         (Configuration ?? FindStartup())(builder);
                         _app = (AppFunc)builder.Build(typeof(AppFunc));
                     }
@@ -273,14 +280,53 @@ namespace Microsoft.Owin.Host.SystemWeb
             httpContext.Items[StateKey] = state;
 
             state.Pipeline = App(environment);
-            Task first = await Task.WhenAny(state.Pipeline, state.Exit.Task);
+            await RunUntilSystemWebAsync((HttpApplication)sender, state, state.Paused.Task);
+        }
+
+        /// <summary>Runs the middleware after the last stage marker; waits for it, as Mono's System.Web does not wait for an asynchronous handler of this event.</summary>
+        private static void OnPreRequestHandlerExecute(object sender, EventArgs e)
+        {
+            var state = ((HttpApplication)sender).Context.Items[StateKey] as RequestState;
+            if (state == null || !state.Paused.Task.IsCompleted) return;
+            // a fresh value: switching to the paused pipeline's context is a change, which sets HttpContext.Current there
+            CurrentRequest.Value = new RequestScope { State = state };
+            state.PreHandler.TrySetResult(true);
+            RunUntilSystemWebAsync((HttpApplication)sender, state, state.Exit.Task).GetAwaiter().GetResult();
+        }
+
+        private static async Task RunUntilSystemWebAsync(HttpApplication application, RequestState state, Task paused)
+        {
+            Task first = await Task.WhenAny(state.Pipeline, state.Exit.Task, paused);
             if (first == state.Pipeline || state.Pipeline.IsCompleted)
             {
                 // Answered by the middleware: System.Web's handler does not run.
                 state.Finished = true;
                 await state.Pipeline;
-                ((HttpApplication)sender).CompleteRequest();
+                application.CompleteRequest();
             }
+        }
+
+        /// <summary>
+        /// As Katana's: a marker, a branch's too, puts a decoupler into the main pipeline where it stands; the last one
+        /// (which Build meets first) hands the middleware after it to PreHandlerExecute.
+        /// </summary>
+        private static Action<global::Owin.IAppBuilder, string> StageMarker(global::Owin.IAppBuilder app)
+        {
+            bool split = false;
+            return (builder, stageName) => app.Use(new Func<AppFunc, AppFunc>(next =>
+            {
+                if (split || stageName == "PreHandlerExecute") return next;
+                split = true;
+                return env => AfterLastStageMarker(env, next);
+            }));
+        }
+
+        /// <summary>The middleware after the last stage marker waits for PreHandlerExecute; a request ended before skips it.</summary>
+        private static async Task AfterLastStageMarker(IDictionary<string, object> environment, AppFunc next)
+        {
+            var state = (RequestState)environment[StateKey];
+            state.Paused.TrySetResult(true);
+            if (await state.PreHandler.Task) await next(environment);
         }
 
         private static async Task OnEndRequestAsync(object sender, EventArgs e)
@@ -294,6 +340,7 @@ namespace Microsoft.Owin.Host.SystemWeb
             }
             state.Finished = true;
             CurrentRequest.Value = null;
+            state.PreHandler.TrySetResult(false);
             state.Resume.TrySetResult(true);
             await state.Pipeline;
             state.Ended = true;
@@ -310,6 +357,8 @@ namespace Microsoft.Owin.Host.SystemWeb
             public volatile bool Ended;
             public readonly TaskCompletionSource<bool> Exit = new TaskCompletionSource<bool>();
             public readonly TaskCompletionSource<bool> Resume = new TaskCompletionSource<bool>();
+            public readonly TaskCompletionSource<bool> Paused = new TaskCompletionSource<bool>();
+            public readonly TaskCompletionSource<bool> PreHandler = new TaskCompletionSource<bool>();
             public Task Pipeline;
             public bool ReachedEnd;
             public bool Finished;
@@ -417,7 +466,8 @@ namespace Microsoft.Owin.Host.SystemWeb
                     value = _context.Response.StatusDescription;
                     return true;
                 case "server.User":
-                    value = _context.User;
+                    // from PostAuthenticateRequest on, System.Web's RolePrincipal: on Mono no ClaimsPrincipal (as on .NET), so one over its identity
+                    value = _context.User == null || _context.User is ClaimsPrincipal ? _context.User : new ClaimsPrincipal(_context.User);
                     return true;
                 default:
                     return _store.TryGetValue(key, out value);

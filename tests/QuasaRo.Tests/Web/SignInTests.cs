@@ -1,11 +1,13 @@
+using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace QuasaRo.Tests.Web
 {
-    /// <summary>Sign-in through the forms sign-in (Account/Login) and the OAuth token endpoint, against the running app.</summary>
+    /// <summary>Sign-in through the forms sign-in (Account/Login) and the OAuth token endpoint, and whom the job monitor lets in, against the running app.</summary>
     [Collection("WebApp")]
     public class SignInTests
     {
@@ -46,6 +48,33 @@ namespace QuasaRo.Tests.Web
             // a wrong secret gets the token endpoint's own error answer, once, and no sign-in redirect
             var refused = Assert.Throws<System.InvalidOperationException>(() => _app.GetToken(WebAppFixture.ClientId, "wrong"));
             Assert.StartsWith("token endpoint answered 400: {\"error\":\"invalid_client\",\"error_description\":\"Incorrect client credentials.\"}\n", refused.Message);
+        }
+
+        [Fact]
+        public void TheJobMonitorRefusesAnonymousVisitorsAndUsersWhoAreNotGlobalAdministrators()
+        {
+            using (var anonymous = _app.NewSession())
+            {
+                // the dashboard's 401, which the cookie sign-in turns into its redirect (an Ajax request keeps the 401)
+                foreach (var path in new[] { "jobmonitor/", "jobmonitor/recurring" })
+                {
+                    var refused = anonymous.Get(path);
+                    Assert.Equal(HttpStatusCode.Found, refused.StatusCode);
+                    Assert.Contains("/Account/Login?ReturnUrl=", refused.Headers.Location.OriginalString);
+                }
+                var ajax = new HttpRequestMessage(HttpMethod.Get, "jobmonitor/recurring");
+                ajax.Headers.Add("X-Requested-With", "XMLHttpRequest");
+                Assert.Equal(HttpStatusCode.Unauthorized, anonymous.Client.SendAsync(ajax).Result.StatusCode);
+            }
+            var user = "monitor" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var admin = _app.SignIn())
+            {
+                Assert.Contains("Recurring Jobs", WebPages.Page(admin, "jobmonitor/recurring"));
+                WebPages.Found(admin.PostForm("utility/user/create", WebPages.Values("Username", user, "Email", user + "@example.com",
+                    "Password", "User-pass-1", "RepeatPassword", "User-pass-1", "IsApproved", "true")));
+            }
+            using (var session = _app.SignIn(user, "User-pass-1"))
+                Assert.Equal(HttpStatusCode.Forbidden, session.Get("jobmonitor/").StatusCode);
         }
     }
 }
