@@ -104,11 +104,12 @@ public class UploadWindows : IUpload
     }
 
     /// <summary>
-    /// The Temporary attribute is used as the only marker that storage has taken over the upload.
+    /// The ReadOnly attribute is used as the only marker that storage has taken over the upload (Mono on Linux keeps it,
+    /// as the file's write permission, but drops Temporary).
     /// </summary>
     public bool IsHandledByStorage(UploadContentId uploadContentId)
     {
-        return File.GetAttributes(Path.Combine(UploadFolder, uploadContentId.ToString())).HasFlag(FileAttributes.Temporary);
+        return File.GetAttributes(Path.Combine(UploadFolder, uploadContentId.ToString())).HasFlag(FileAttributes.ReadOnly);
     }
 
     public void Delete(UploadContentId uploadContentId)
@@ -130,7 +131,7 @@ public class UploadWindows : IUpload
     public void SetIsHandledByStorage(UploadContentId uploadContentId, bool isHandledByStorage = true)
     {
         var filename = Path.Combine(UploadFolder, uploadContentId.ToString());
-        File.SetAttributes(filename, isHandledByStorage ? FileAttributes.Temporary : FileAttributes.Normal);
+        File.SetAttributes(filename, isHandledByStorage ? FileAttributes.ReadOnly : FileAttributes.Normal);
     }
 
     /// <summary>

@@ -214,10 +214,9 @@ namespace QuasaRo.Core.Service
                 StoreContent(reference, content);
                 return;
             }
+            // the storage has stored it and reports where (e.g. the video server's item id once its import ran)
             content.MediaStorageTypeId = reference.MediaStorageTypeId;
             content.MediaStorageId = reference.MediaStorageId;
-            content.MediaStorageValue = reference.MediaStorageValue;
-            storage.StoreMedia(content);
             MediaContentRepository.UpdateReference(reference.MediaContentReferenceId, r =>
             {
                 r.MediaStorageValue = content.MediaStorageValue;
@@ -287,7 +286,8 @@ namespace QuasaRo.Core.Service
                 }
                 var original = GetOriginalMediaContentReference(versionId);
                 // the rendition's media information is made from the original's, once the version is analysed and stored
-                if ((version.State & MediaItemStates.AnalyzedAndStored) == MediaItemStates.AnalyzedAndStored)
+                // (not while a generator makes the original's: the renditions it makes for it, e.g. a video's poster, go without)
+                if (_generatingOriginalInformation == 0 && (version.State & MediaItemStates.AnalyzedAndStored) == MediaItemStates.AnalyzedAndStored)
                 {
                     MetadataService.EnsureMediaInformationInOriginalMediaContentReference(original, (CorePublishInfo)null);
                 }
@@ -614,9 +614,21 @@ namespace QuasaRo.Core.Service
                 Metadata = dbMetadatas ?? new List<DbMetadata>(),
                 CorePublishInfo = publishInfo
             };
-            var media = Generate(g => g.GenerateOriginalMediaInformation(request), reference);
+            Media media;
+            _generatingOriginalInformation++;
+            try
+            {
+                media = Generate(g => g.GenerateOriginalMediaInformation(request), reference);
+            }
+            finally
+            {
+                _generatingOriginalInformation--;
+            }
             SetMediaInformation(reference, media, publishInfo);
         }
+
+        // how many originals' media information the generators make on this thread (GetOrCreateMediaVersionContentReference)
+        [ThreadStatic] private static int _generatingOriginalInformation;
 
         public virtual void PopulateConvertedMediaInformation(DbMediaContentReference reference, Media originalInformation, IMediaConverterBase converter, IMediaFormat format, CorePublishInfo publishInfo)
         {

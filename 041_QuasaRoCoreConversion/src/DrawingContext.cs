@@ -40,8 +40,10 @@ internal sealed class DrawingContext : IDisposable {
 
         var bmp = new Bitmap(width, height, PixelFormat.Format32bppArgb);
         
-        // Copying the resolution keeps the DPI set on the first bitmap through every redraw.
-        bmp.SetResolution(orgBitmap.HorizontalResolution, orgBitmap.VerticalResolution);
+        // Copying the resolution keeps the DPI set on the first bitmap through every redraw. Mono's libgdiplus reads a
+        // JPEG without density units (e.g. a video server's poster) as 0 dpi, which SetResolution refuses: the default stays.
+        if (orgBitmap.HorizontalResolution > 0 && orgBitmap.VerticalResolution > 0)
+            bmp.SetResolution(orgBitmap.HorizontalResolution, orgBitmap.VerticalResolution);
         return bmp;
 
     }

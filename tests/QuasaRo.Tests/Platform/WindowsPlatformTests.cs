@@ -58,8 +58,10 @@ namespace QuasaRo.Tests.Platform
             {
                 Assert.Equal("first second", reader.ReadToEnd());
             }
-            // the handled-by-storage marker is the file's Temporary attribute, which Mono on Linux does not keep
+            // a storage that takes the upload over (the video server's upload worker) marks it so; Mono on Linux keeps the marker
             Assert.Equal(StorageUploadHandleTypes.None, upload.GetStorageUploadHandleType(id));
+            upload.SetStorageUploadHandleType(id, StorageUploadHandleTypes.HandledByAWorkerProcess);
+            Assert.Equal(StorageUploadHandleTypes.All, upload.GetStorageUploadHandleType(id));
             Assert.False(upload.Exists(new UploadContentId("../" + id)));
             upload.Delete(id);
             Assert.False(upload.Exists(id));

@@ -46,6 +46,17 @@ namespace QuasaRo.Tests.Video
             public T GetService<T>() where T : IService => (T)new ProxyGenerator().CreateInterfaceProxyWithoutTarget(typeof(T), this);
         }
 
+        /// <summary>The stand-in with the shape tags the imports transcode to and a storage: the settings of a storage type on it.</summary>
+        internal static VidispineConfig Server(VidispineStandIn standIn)
+        {
+            var config = new VidispineConfig { BaseUrl = standIn.BaseUrl, Username = "admin", Password = "secret", ImportTag = "quasaro_mp4,quasaro_webm" };
+            var api = new ApiHelper(config);
+            api.Put("shape-tag/quasaro_mp4", null, new TranscodePresetDocument { Name = "quasaro_mp4", Format = "mp4" });
+            api.Put("shape-tag/quasaro_webm", null, new TranscodePresetDocument { Name = "quasaro_webm", Format = "webm" });
+            config.StorageId = api.Post<StorageDocument>("storage", null, new StorageDocument { Type = "LOCAL", Capacity = 1L << 30 }, "application/json").Id;
+            return config;
+        }
+
         static MediaContent ConvertWhenReady(VidispineConverter converter, DbMediaContentReference reference, MediaFormatBase format)
         {
             for (var i = 0; ; i++)
@@ -66,11 +77,7 @@ namespace QuasaRo.Tests.Video
             Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -f lavfi -i testsrc=size=64x48:rate=10 -t 3 -c:v mpeg4 \"{clip}\"") { UseShellExecute = false }).WaitForExit();
             using (var standIn = new VidispineStandIn())
             {
-                var config = new VidispineConfig { BaseUrl = standIn.BaseUrl, Username = "admin", Password = "secret", ImportTag = "quasaro_mp4,quasaro_webm" };
-                var api = new ApiHelper(config);
-                api.Put("shape-tag/quasaro_mp4", null, new TranscodePresetDocument { Name = "quasaro_mp4", Format = "mp4" });
-                api.Put("shape-tag/quasaro_webm", null, new TranscodePresetDocument { Name = "quasaro_webm", Format = "webm" });
-                config.StorageId = api.Post<StorageDocument>("storage", null, new StorageDocument { Type = "LOCAL", Capacity = 1L << 30 }, "application/json").Id;
+                var config = Server(standIn);
 
                 var core = new Core();
                 var storage = new VidispineMediaStorage();

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
@@ -45,18 +44,8 @@ namespace QuasaRo.Tests.Web
                 // (./build.sh web makes iv:ghostScriptPath's stubs/Ghostscript absolute)
                 Assert.EndsWith((string)add.Attribute("value"), settings[(string)add.Attribute("key")]?.Value);
 
-            // the app's restart (its answer may be cut off by the unload); the new app domain starts Hangfire again
             var log = Path.Combine(_app.RunDir, "App_Data", "logs", "QuasaRo.UI.Mvc.log");
-            Func<int> starts = () => Regex.Matches(File.ReadAllText(log), "Starting Hangfire Server").Count;
-            var before = starts();
-            using (var admin = _app.SignIn())
-                admin.Get("utility/settings/restart");
-            using (var session = _app.NewSession())
-            {
-                for (var i = 0; i < 60 && (_app.Retry(() => session.Get("account/login"), DateTime.UtcNow.AddMinutes(5)).StatusCode != HttpStatusCode.OK || starts() == before); i++)
-                    Thread.Sleep(5000);
-            }
-            Assert.True(starts() > before, "the app did not restart");
+            _app.Restart();
             var clip = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");
             Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -f lavfi -i testsrc=size=64x48:rate=10 -t 2 -c:v mpeg4 \"{clip}\"") { UseShellExecute = false }).WaitForExit();
             using (var session = _app.SignIn())

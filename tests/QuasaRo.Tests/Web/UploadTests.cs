@@ -1,4 +1,6 @@
 using System;
+using System.Data.SqlClient;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -7,6 +9,8 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using QuasaRo.Tests.Video;
+using QuasaRo.Vidispine.Common;
 using Xunit;
 using static QuasaRo.Tests.Web.WebPages;
 
@@ -76,6 +80,75 @@ namespace QuasaRo.Tests.Web
                     found = JToken.Parse(api.GetStringAsync("apiv2/assets?search=red").Result);
                 }
                 Assert.Contains(found["value"], a => a.ToString().Contains("red.jpg"));
+            }
+        }
+
+        /// <summary>
+        /// A video on the video server (stubs/Vidispine with its storage, converter and information generator, as the README
+        /// sets them up): StoreMediaJob stores the upload there, and its 100 px wide poster is delivered by the app.
+        /// </summary>
+        [Fact]
+        public void AnUploadedVideoOnTheVideoServerIsDeliveredAsAPoster()
+        {
+            var clip = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");
+            Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -f lavfi -i testsrc=size=160x120:rate=10 -t 3 -c:v mpeg4 \"{clip}\"") { UseShellExecute = false }).WaitForExit();
+            using (var standIn = new VidispineStandIn())
+            {
+                var config = VidispineTests.Server(standIn);
+                var server = new ApiHelper(config);
+                // the storage type (above DiskStorage) with its settings, the converter (above the others) and the generator row,
+                // which the app reads when it starts
+                string storage, converter;
+                using (var db = new SqlConnection(_app.DatabaseConnectionString))
+                {
+                    db.Open();
+                    var insert = new SqlCommand("INSERT INTO MediaStorageTypes (Type, Priority, Settings) VALUES (@storage, 50, @settings); " +
+                        "INSERT INTO MediaConverterTypes (Type, Priority) VALUES (@converter, 200); INSERT INTO TypeRegistrations ([Type], Configuration) VALUES (@generator, ''); " +
+                        "SELECT MAX(MediaStorageTypeId) FROM MediaStorageTypes; SELECT MAX(MediaConverterTypeId) FROM MediaConverterTypes", db);
+                    insert.Parameters.AddWithValue("@storage", "QuasaRo.Core.Vidispine.Storage.VidispineMediaStorage,QuasaRo.Core.Vidispine");
+                    insert.Parameters.AddWithValue("@settings", config.ToJson());
+                    insert.Parameters.AddWithValue("@converter", "QuasaRo.Core.Vidispine.VidispineConverter,QuasaRo.Core.Vidispine");
+                    insert.Parameters.AddWithValue("@generator", "QuasaRo.Core.Vidispine.VidispineMediaInformationGenerator,QuasaRo.Core.Vidispine");
+                    using (var ids = insert.ExecuteReader())
+                    {
+                        ids.Read(); storage = ids[0].ToString();
+                        ids.NextResult(); ids.Read(); converter = ids[0].ToString();
+                    }
+                }
+                _app.Restart();
+                using (var session = _app.SignIn())
+                using (var api = _app.ApiClient())
+                {
+                    var vault = Post(api, "vaultservice/Save", new { Vault = new { Name = "Video server" }, Options = "Vault" });
+                    var upload = new MultipartFormDataContent();
+                    upload.Add(new ByteArrayContent(File.ReadAllBytes(clip)) { Headers = { { "Content-Type", "video/mp4" } } }, "file", "clip.mp4");
+                    Assert.Equal(HttpStatusCode.OK, session.Send(HttpMethod.Post, $"upload/upload?vaultId={vault["Id"]}&fileName=clip.mp4", upload).StatusCode);
+                    File.Delete(clip);
+
+                    // StoreMediaJob sends it to the server; the storage records the item id while the import job runs (a second)
+                    _app.TriggerJob("StoreMediaJob");
+                    for (var i = 0; i < 60 && !JObject.Parse(server.Get("job"))["job"].Any(j => (string)j["type"] == "RAW_IMPORT" && (string)j["status"] == "FINISHED"); i++)
+                        Thread.Sleep(2000);
+                    // the poster's media information is made from the original's, whose generator makes the player's renditions
+                    JToken item = null;
+                    for (var i = 0; i < 60 && (string)item?["MediaConversions"]?.FirstOrDefault()?["Url"] == null; i++)
+                    {
+                        Thread.Sleep(2000);
+                        item = Post(api, "mediaservice/Find", JObject.Parse("{'Filter':{'VaultId':[" + vault["Id"] + "],'MediaItemState':'All'},'Populate':{'MediaFormats':[{'$type':'QuasaRo.Common.Data.ImageFormat, QuasaRo.Common','Width':100}]}}")).FirstOrDefault();
+                    }
+                    // the server makes the poster from its transcoded item (503 meanwhile)
+                    var url = (string)item["MediaConversions"][0]["Url"];
+                    HttpResponseMessage poster = null;
+                    for (var i = 0; i < 60 && (poster = session.Get(url.Substring(url.IndexOf("media/", StringComparison.Ordinal)))).StatusCode == HttpStatusCode.ServiceUnavailable; i++)
+                        Thread.Sleep(2000);
+                    Assert.Equal(HttpStatusCode.OK, poster.StatusCode);
+                    using (var image = Image.FromStream(new MemoryStream(poster.Content.ReadAsByteArrayAsync().Result)))
+                        Assert.Equal(new[] { 100, 75 }, new[] { image.Width, image.Height });
+
+                    api.PostAsync("apiv2/mediaservice/DeleteMediaItem", JsonBody((int)item["Id"])).Wait();
+                    Found(session.PostForm("utility/mediastorage/delete/" + storage, null));
+                    Found(session.PostForm("utility/mediaconverter/delete/" + converter, null));
+                }
             }
         }
 

@@ -166,6 +166,25 @@ namespace QuasaRo.Tests.Web
             new Hangfire.RecurringJobManager(storage).Trigger(jobName);
         }
 
+        /// <summary>
+        /// Restarts the app (Utility > Settings > restart; its answer may be cut off by the unload) and waits until the new
+        /// app domain answers and has started Hangfire again.
+        /// </summary>
+        public void Restart()
+        {
+            var log = Path.Combine(RunDir, "App_Data", "logs", "QuasaRo.UI.Mvc.log");
+            Func<int> starts = () => Regex.Matches(File.ReadAllText(log), "Starting Hangfire Server").Count;
+            var before = starts();
+            using (var admin = SignIn())
+                admin.Get("utility/settings/restart");
+            using (var session = NewSession())
+            {
+                for (var i = 0; i < 60 && (Retry(() => session.Get("account/login"), DateTime.UtcNow.AddMinutes(5)).StatusCode != HttpStatusCode.OK || starts() == before); i++)
+                    Thread.Sleep(5000);
+            }
+            if (starts() == before) throw Failure("the app did not restart");
+        }
+
         /// <summary>Drives the setup wizard from its first needed step to the end (the redirect to the site root).</summary>
         void CompleteSetup(DateTime deadline)
         {
