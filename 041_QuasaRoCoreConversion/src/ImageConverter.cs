@@ -58,6 +58,7 @@ public class ImageConverter {
             case MediaFormatOutputTypes.WebSafe:
             case MediaFormatOutputTypes.Jpeg:
             case MediaFormatOutputTypes.ThumbnailImage:
+            case MediaFormatOutputTypes.AutoNonAlpha:
                 ImageCodecInfo = GetEncoder(ImageFormat.Jpeg);
 
                 // A new EncoderParameters holds exactly one slot, which the quality parameter

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using QuasaRo.Tests.Video;
@@ -85,7 +86,8 @@ namespace QuasaRo.Tests.Web
 
         /// <summary>
         /// A video on the video server (stubs/Vidispine with its storage, converter and information generator, as the README
-        /// sets them up): StoreMediaJob stores the upload there, and its 100 px wide poster is delivered by the app.
+        /// sets them up): StoreMediaJob stores the upload there, and its 100 px wide poster is delivered by the app, as is the
+        /// poster of its HTML player (output type AutoNonAlpha), whose two sources lead to the server's files.
         /// </summary>
         [Fact]
         public void AnUploadedVideoOnTheVideoServerIsDeliveredAsAPoster()
@@ -137,13 +139,22 @@ namespace QuasaRo.Tests.Web
                         item = Post(api, "mediaservice/Find", JObject.Parse("{'Filter':{'VaultId':[" + vault["Id"] + "],'MediaItemState':'All'},'Populate':{'MediaFormats':[{'$type':'QuasaRo.Common.Data.ImageFormat, QuasaRo.Common','Width':100}]}}")).FirstOrDefault();
                     }
                     // the server makes the poster from its transcoded item (503 meanwhile)
-                    var url = (string)item["MediaConversions"][0]["Url"];
-                    HttpResponseMessage poster = null;
-                    for (var i = 0; i < 60 && (poster = session.Get(url.Substring(url.IndexOf("media/", StringComparison.Ordinal)))).StatusCode == HttpStatusCode.ServiceUnavailable; i++)
-                        Thread.Sleep(2000);
-                    Assert.Equal(HttpStatusCode.OK, poster.StatusCode);
-                    using (var image = Image.FromStream(new MemoryStream(poster.Content.ReadAsByteArrayAsync().Result)))
+                    Func<string, Image> poster = url =>
+                    {
+                        HttpResponseMessage response = null;
+                        for (var i = 0; i < 60 && (response = session.Get(url.Substring(url.IndexOf("media/", StringComparison.Ordinal)))).StatusCode == HttpStatusCode.ServiceUnavailable; i++)
+                            Thread.Sleep(2000);
+                        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                        return Image.FromStream(new MemoryStream(response.Content.ReadAsByteArrayAsync().Result));
+                    };
+                    using (var image = poster((string)item["MediaConversions"][0]["Url"]))
                         Assert.Equal(new[] { 100, 75 }, new[] { image.Width, image.Height });
+                    // the player's own poster (a ThumbnailFormat of output type AutoNonAlpha) beside its two sources
+                    var player = (string)Post(api, "mediaservice/Find", JObject.Parse("{'Filter':{'VaultId':[" + vault["Id"] + "],'MediaItemState':'All'},'Populate':{'MediaFormats':[{'$type':'QuasaRo.Common.Data.VideoFormat, QuasaRo.Common'}]}}"))[0]["MediaConversions"][0]["Html"];
+                    using (var image = poster(Regex.Match(player, "poster=\"([^\"]*)\"").Groups[1].Value))
+                        Assert.Equal(new[] { 160, 120 }, new[] { image.Width, image.Height });
+                    var sources = Regex.Matches(player, "<source src=\"/(media/[^\"]*)\"").Cast<Match>().Select(source => session.Get(source.Groups[1].Value).StatusCode).ToArray();
+                    Assert.Equal(new[] { HttpStatusCode.Found, HttpStatusCode.Found }, sources);
 
                     api.PostAsync("apiv2/mediaservice/DeleteMediaItem", JsonBody((int)item["Id"])).Wait();
                     Found(session.PostForm("utility/mediastorage/delete/" + storage, null));
