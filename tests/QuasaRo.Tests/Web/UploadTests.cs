@@ -131,12 +131,14 @@ namespace QuasaRo.Tests.Web
                     _app.TriggerJob("StoreMediaJob");
                     for (var i = 0; i < 60 && !JObject.Parse(server.Get("job"))["job"].Any(j => (string)j["type"] == "RAW_IMPORT" && (string)j["status"] == "FINISHED"); i++)
                         Thread.Sleep(2000);
+                    // the vault's item with its conversion to the given media format
+                    Func<string, JToken> find = format => Post(api, "mediaservice/Find", JObject.Parse("{'Filter':{'VaultId':[" + vault["Id"] + "],'MediaItemState':'All'},'Populate':{'MediaFormats':[" + format + "]}}")).FirstOrDefault();
                     // the poster's media information is made from the original's, whose generator makes the player's renditions
                     JToken item = null;
                     for (var i = 0; i < 60 && (string)item?["MediaConversions"]?.FirstOrDefault()?["Url"] == null; i++)
                     {
                         Thread.Sleep(2000);
-                        item = Post(api, "mediaservice/Find", JObject.Parse("{'Filter':{'VaultId':[" + vault["Id"] + "],'MediaItemState':'All'},'Populate':{'MediaFormats':[{'$type':'QuasaRo.Common.Data.ImageFormat, QuasaRo.Common','Width':100}]}}")).FirstOrDefault();
+                        item = find("{'$type':'QuasaRo.Common.Data.ImageFormat, QuasaRo.Common','Width':100}");
                     }
                     // the server makes the poster from its transcoded item (503 meanwhile)
                     Func<string, Image> poster = url =>
@@ -150,7 +152,7 @@ namespace QuasaRo.Tests.Web
                     using (var image = poster((string)item["MediaConversions"][0]["Url"]))
                         Assert.Equal(new[] { 100, 75 }, new[] { image.Width, image.Height });
                     // the player's own poster (a ThumbnailFormat of output type AutoNonAlpha) beside its two sources
-                    var player = (string)Post(api, "mediaservice/Find", JObject.Parse("{'Filter':{'VaultId':[" + vault["Id"] + "],'MediaItemState':'All'},'Populate':{'MediaFormats':[{'$type':'QuasaRo.Common.Data.VideoFormat, QuasaRo.Common'}]}}"))[0]["MediaConversions"][0]["Html"];
+                    var player = (string)find("{'$type':'QuasaRo.Common.Data.VideoFormat, QuasaRo.Common'}")["MediaConversions"][0]["Html"];
                     using (var image = poster(Regex.Match(player, "poster=\"([^\"]*)\"").Groups[1].Value))
                         Assert.Equal(new[] { 160, 120 }, new[] { image.Width, image.Height });
                     var sources = Regex.Matches(player, "<source src=\"/(media/[^\"]*)\"").Cast<Match>().Select(source => session.Get(source.Groups[1].Value).StatusCode).ToArray();
