@@ -24,12 +24,22 @@ namespace ExcelMediaImporter.Excel
       SystemTrayModel.InformUser("Starting up Excel");
       // A private instance rather than a shared running one (the interop stand-in has no COM class to look up).
       _application = new Microsoft.Office.Interop.Excel.Application();
-      if (filePath == null)
-        _workbook = _application.Workbooks.Add(Type.Missing);
-      else
-        _workbook = _application.Workbooks.Open(filePath, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-          Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-          Type.Missing, Type.Missing, Type.Missing);
+      try
+      {
+        if (filePath == null)
+          _workbook = _application.Workbooks.Add(Type.Missing);
+        else
+          _workbook = _application.Workbooks.Open(filePath, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
+            Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
+            Type.Missing, Type.Missing, Type.Missing);
+      }
+      catch
+      {
+        _application.Quit();
+        if (Marshal.IsComObject(_application))
+          Marshal.ReleaseComObject(_application);
+        throw;
+      }
     }
 
     public void Dispose()
