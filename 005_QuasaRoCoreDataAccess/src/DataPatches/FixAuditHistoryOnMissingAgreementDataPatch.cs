@@ -79,7 +79,7 @@ namespace QuasaRo.Core.DataAccess.DataPatches
 						var existingMediaItemAgreements = ctx.AuditHistory.Where(a => a.Table == nameof(DbMediaItemAgreement) && a.Operation == AuditHistoryOperations.Create).Select(a => new { Key1 = a.Key1, Key2 = a.Key2 }).ToList();
 						// Grouped as media item id, then agreement id, so checking one pair costs
 						// two dictionary lookups.
-						var existingMediaItemAuditItems = existingMediaItemAgreements.GroupBy(a => a.Key1).ToDictionary(g => g.Key, g => g.ToDictionary(a => a.Key2, a => a.Key2));
+						var existingMediaItemAuditItems = existingMediaItemAgreements.GroupBy(a => a.Key1).ToDictionary(g => g.Key, g => g.Select(a => a.Key2).Distinct().ToDictionary(k => k, k => k));
 						logger.Log($"Checking Media item Agreements audit. Found {allMediaItemAgreements.Count} media item agreements and {existingMediaItemAgreements.Count} existing Create audits for {nameof(DbMediaItemAgreement)}.");
 						using (var auditInsertBatch = new DbAuditHistoryInsertBatch())
 						{
