@@ -127,6 +127,11 @@ INNER JOIN [dbo].[Memberships] m ON m.ApplicationId = u.ApplicationId AND u.User
 insert into [dbo].AspNetRoles (Id,Name)
 select RoleId, RoleName from [dbo].Roles
 ");
+                        await con.ExecuteNonQueryAsync(transaction, @"
+insert into [dbo].AspNetUserRoles (UserId,RoleId)
+select ur.UserId, ur.RoleId from [dbo].UsersInRoles ur
+inner join [dbo].AspNetUsers u on u.Id = ur.UserId
+");
                         transaction.Commit();
                     }
                     catch (Exception)
