@@ -171,7 +171,7 @@ namespace QuasaRo.Core.DataAccess
             Uri uri;
             if (!Uri.TryCreate(identifier, UriKind.Absolute, out uri))
             {
-                return identifier;
+                return identifier.StartsWith("www.") ? identifier.Substring(4) : identifier;
             }
 
             identifier = uri.Host;
