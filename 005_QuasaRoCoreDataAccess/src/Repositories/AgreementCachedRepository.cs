@@ -76,6 +76,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
         public virtual void DeleteAgreementFile(Guid agreementFileId, int agreementId)
         {
             Repository.DeleteAgreementFile(agreementFileId, agreementId);
+            Cache.Remove(AgreementFileCacheKey + agreementFileId.ToString());
             NotifyCacheChange(CacheEventType.AgreementFileDeleted, agreementId);
         }
 
@@ -115,11 +116,13 @@ namespace QuasaRo.Core.DataAccess.Repositories
         public virtual void DeleteFilesOnAgreement(int agreementId)
         {
             Repository.DeleteFilesOnAgreement(agreementId);
+            Cache.RemoveStartsWith(AgreementFileCacheKey);
+            NotifyCacheChange(CacheEventType.AgreementFileDeleted, agreementId);
         }
 
         public virtual DbAgreementFile GetAgreementFile(Guid agreementFileId)
         {
-            // Cached without an explicit expiry, and no event handled here removes this key.
+            // Cached without an explicit expiry; DeleteAgreementFile removes this key directly.
             return Cache.GetOrCreate(AgreementFileCacheKey + agreementFileId.ToString(),
                () => Repository.GetAgreementFile(agreementFileId));
         }
