@@ -91,7 +91,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                     // it as stored.
                     _.SaveChanges();
 
-                    var auditHistory = AuditUtil.CreateAuditHistory<DbAgreement>(AuditHistoryOperations.MediaItemAgreementCreate, null, agreement);
+                    var auditHistory = AuditUtil.CreateAuditHistory<DbAgreement>(AuditHistoryOperations.Create, null, agreement);
                     this.AuditHistoryRepository.Create(auditHistory);
                     scope.Complete();
                 }
@@ -140,7 +140,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
             using (var _ = this.CreateContext())
             {
                 var idParameter = new SqlParameter("@agreementId", System.Data.SqlDbType.Int) { Value = id };
-                var mediaItemIdsSql = _.Database.SqlQuery<int>("SELECT MediaItemId from MediaItemAgreements WHERE AgreementId=@agreementId", idParameter);
+                var mediaItemIdsSql = _.Database.SqlQuery<int>("SELECT MediaItemId from MediaItemAgreements WHERE AgreementId=@agreementId", idParameter).ToArray();
                 var agreement = _.Agreements.Where(m => m.Id == id).FirstOrDefault();
                 if (agreement == null)
                     throw new ArgumentException("There does not exist an agreement with the supplied id", "id");
