@@ -198,8 +198,8 @@ namespace QuasaRo.Core.DataAccess.Repositories
         }
 
         /// <summary>
-        /// A category may be at most three levels deep. The check only looks at the stored parent
-        /// and grandparent, not at any children the category brings with it.
+        /// A category may be at most three levels deep. The check looks at the stored parent,
+        /// grandparent and stored children, not at any children the category brings with it.
         /// </summary>
         private void ValidateLevelCount(DbCategory category)
         {
@@ -211,13 +211,18 @@ namespace QuasaRo.Core.DataAccess.Repositories
 
             using (IVContext context = CreateContext())
             {
+                int categoryId = category.CategoryId;
                 // Get category.Parent
                 DbCategory parent = context.Categories.FirstOrDefault(x => x.CategoryId == category.ParentCategoryId);
                 // A parent that is not found is treated as a top-level parent, so no error is
                 // raised.
                 if ((parent == null) || (parent.ParentCategoryId == null))
                 {
-                    // Category.Parent is top and no error
+                    // Category.Parent is top, so the category may have children but no grandchildren
+                    if (context.Categories.Any(x => x.ParentCategoryId == categoryId && x.Categories.Any()))
+                    {
+                        throw new CategoryLevelsException("Can not have more than three levels of categories");
+                    }
                     return;
                 }
 
@@ -230,7 +235,11 @@ namespace QuasaRo.Core.DataAccess.Repositories
                     throw new CategoryLevelsException("Can not have more than three levels of categories");
                 }
 
-                // Category is at third level
+                // Category is at third level, so it may have no children
+                if (context.Categories.Any(x => x.ParentCategoryId == categoryId))
+                {
+                    throw new CategoryLevelsException("Can not have more than three levels of categories");
+                }
                 return;
             }
         }
