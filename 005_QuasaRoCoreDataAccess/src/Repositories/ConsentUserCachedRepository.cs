@@ -162,11 +162,14 @@ namespace QuasaRo.Core.DataAccess.Repositories
         }
 
         /// <summary>
-        /// No cache event is raised here, although this call returns a changed user.
+        /// Modified is raised for the user after the new token has been stored.
         /// </summary>
-        public virtual Task<DbConsentUser> GenerateNewAccessTokenAsync(int userId, DateTimeOffset expires)
+        public virtual async Task<DbConsentUser> GenerateNewAccessTokenAsync(int userId, DateTimeOffset expires)
         {
-            return Repository.GenerateNewAccessTokenAsync(userId, expires);
+            var result = await Repository.GenerateNewAccessTokenAsync(userId, expires).ConfigureAwait(false);
+            NotifyCacheChange(CacheEventType.Modified, userId);
+
+            return result;
         }
 
         public virtual Task<DbConsentUser> GetByAuthTokenAsync(string authToken)
