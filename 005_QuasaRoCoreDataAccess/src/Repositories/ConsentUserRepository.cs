@@ -119,12 +119,15 @@ namespace QuasaRo.Core.DataAccess.Repositories
 		{
 			// Compares in lower case so the e-mail lookup does not depend on letter case; it also
 			// finds users marked as deleted.
-			return await this.CreateContext().ConsentUsers.Where(u => u.Email.ToLower() == email.ToLower()).FirstOrDefaultAsync();
+			using (var ctx = this.CreateContext())
+			{
+				return await ctx.ConsentUsers.Where(u => u.Email.ToLower() == email.ToLower()).FirstOrDefaultAsync();
+			}
 		}
 
 		public virtual async Task<DbConsentUser> GenerateNewAccessTokenAsync(int userId, DateTimeOffset expires)
 		{
-			var ctx = this.CreateContext();
+			using var ctx = this.CreateContext();
 			// The lookup does not filter on Deleted, so a user marked for deletion can still get a
 			// new token.
 			var user = await ctx.ConsentUsers.Where(c => c.Id == userId).FirstOrDefaultAsync();
@@ -153,7 +156,10 @@ namespace QuasaRo.Core.DataAccess.Repositories
 		{
 			// The token lookup is case-insensitive and ignores the Deleted flag; expiry is not
 			// checked here.
-			return await this.CreateContext().ConsentUsers.Where(u => u.AuthToken.ToLower() == authToken.ToLower()).FirstOrDefaultAsync();
+			using (var ctx = this.CreateContext())
+			{
+				return await ctx.ConsentUsers.Where(u => u.AuthToken.ToLower() == authToken.ToLower()).FirstOrDefaultAsync();
+			}
 		}
 
 		public virtual async Task<ODataResponse<DbConsentUser>> QueryAsync(ODataUriParser parser)
