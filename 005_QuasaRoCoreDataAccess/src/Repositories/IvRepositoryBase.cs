@@ -112,13 +112,14 @@ namespace QuasaRo.Core.DataAccess.Repositories
 
                         switch (originalState)
                         {
-                            // Reload then re-mark Deleted so the next attempt still issues the
-                            // delete against the refreshed state.
+                            // Reload then, if the row still exists, re-mark Deleted so the next
+                            // attempt still issues the delete against the refreshed state.
                             case EntityState.Deleted:
                                 {
                                     //delete operation was overriden by other transaction, it's already deleted, just synchronize memory state
                                     entry.Reload();
-                                    entry.State = EntityState.Deleted;
+                                    if (entry.State != EntityState.Detached)
+                                        entry.State = EntityState.Deleted;
                                     break;
                                 }
                             case EntityState.Modified:
