@@ -96,8 +96,8 @@ namespace QuasaRo.Core.DataAccess.Repositories
 			{
 				PopulateLocalCache();
 			}
-			// Read without the lock; the dictionary may be mutated in place by a later incremental
-			// update.
+			// Read without the lock; writers replace the dictionary with a new copy instead of
+			// mutating it in place.
 			return _dict;
 		}
 		public void Add(int id, DbMediaFormat format)
@@ -110,7 +110,9 @@ namespace QuasaRo.Core.DataAccess.Repositories
 					// Somebody else has added this id. Don't bother with it. (_dict[id] = format didn't make sense).
 					return;
 				}
-				_dict.Add(id, format);
+				var dict = new Dictionary<int, DbMediaFormat>(_dict);
+				dict.Add(id, format);
+				_dict = dict;
 			}
 		}
 
@@ -187,16 +189,17 @@ namespace QuasaRo.Core.DataAccess.Repositories
 					// Fetches only formats modified since the last known time and upserts them;
 					// deletions are handled by a full reload instead.
 					var formats = _repository.GetAll(_dictCacheStatus.Updated);
+					var dict = new Dictionary<int, DbMediaFormat>(_dict);
 					DateTime? newestUpdated = null;
 					foreach (var format in formats)
 					{
-						if (_dict.ContainsKey(format.Id))
+						if (dict.ContainsKey(format.Id))
 						{
-							_dict[format.Id] = format;
+							dict[format.Id] = format;
 						}
 						else
 						{
-							_dict.Add(format.Id, format);
+							dict.Add(format.Id, format);
 						}
 						if (!newestUpdated.HasValue || format.LastModified > newestUpdated.Value)
 						{
@@ -206,6 +209,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 					// Make sure to use the remote Updated first because that is
 					// what we are copying and it needs to be the same key as in remote
 					// to avoid reload next time
+					_dict = dict;
 					_dictCacheStatus.Updated = remoteCacheStatus?.Updated ?? newestUpdated;
 #pragma warning disable CS0618 // Type or member is obsolete
 					_dictCacheStatus.LocalCacheUpdated = DateTime.UtcNow;
