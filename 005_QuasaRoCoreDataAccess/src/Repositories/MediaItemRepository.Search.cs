@@ -11,12 +11,11 @@ namespace QuasaRo.Core.DataAccess.Repositories {
     internal partial class MediaItemRepository {
 
         /// <summary>
-        /// CreateSearchQuery applies Skip and Take, so when they are set this counts only the rows
-        /// on the requested page, not every match.
+        /// Counts every match of the search, ignoring Skip and Take, so the total covers all pages.
         /// </summary>
         public virtual int SearchCount(FindDbMediaItemQueryBase args) {
             using (var context = this.CreateContext())
-                return CreateSearchQuery(context, args).Count();
+                return CreateSearchQuery(context, args, false).Count();
         }
 
         /// <summary>
@@ -193,6 +192,10 @@ namespace QuasaRo.Core.DataAccess.Repositories {
         /// until the caller enumerates the result.
         /// </summary>
         private IQueryable<DbMediaVersion> CreateSearchQuery(IVContext context, FindDbMediaItemQueryBase args) {
+            return CreateSearchQuery(context, args, true);
+        }
+
+        private IQueryable<DbMediaVersion> CreateSearchQuery(IVContext context, FindDbMediaItemQueryBase args, bool applyPaging) {
             IQueryable<DbMediaVersion> queryable = context.MediaVersions.Include("MediaItem");
             if (args.PopulateCategories) {
                 queryable = queryable.Include("MediaItem.Categories");
@@ -321,11 +324,11 @@ namespace QuasaRo.Core.DataAccess.Repositories {
             // sort
             queryable = ApplySortOrder(queryable, args.SortOrder);
             // paging
-            if (args.Skip > 0)
+            if (applyPaging && args.Skip > 0)
                 queryable = queryable.Skip(args.Skip);
-            // A Take of 0 or less means no limit. SearchCount therefore counts everything only
-            // when Take and Skip are 0.
-            if (args.Take > 0)
+            // A Take of 0 or less means no limit. SearchCount builds the query without paging, so
+            // it counts every match.
+            if (applyPaging && args.Take > 0)
                 queryable = queryable.Take(args.Take);
 
             return queryable;
