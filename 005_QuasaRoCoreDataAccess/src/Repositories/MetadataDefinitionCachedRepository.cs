@@ -33,6 +33,11 @@ namespace QuasaRo.Core.DataAccess.Repositories
                     // GetAll keeps serving its copy.
                     Cache.RemoveStartsWith(CacheKey);
                     MicroCacheFactory.Instance.Invalidate(CacheKey);
+                    if (type == CacheEventType.MetadataDefinitionDeleted)
+                    {
+                        // Deleting a definition also removes its mappings.
+                        Cache.RemoveStartsWith(MappingCacheKey);
+                    }
                     break;
                 case CacheEventType.MetadataMappingCreated:
                 case CacheEventType.MetadataMappingDeleted:
