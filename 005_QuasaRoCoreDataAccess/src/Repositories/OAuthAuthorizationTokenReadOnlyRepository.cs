@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using QuasaRo.Core.Common.DbEntities;
 
@@ -17,6 +18,8 @@ namespace QuasaRo.Core.DataAccess.Repositories
 		/// live until deleted or cleared, since nothing here purges expired ones.
 		/// </summary>
 		private static readonly ConcurrentDictionary<int, DbOAuthAuthorizationToken> Tokens = new ConcurrentDictionary<int, DbOAuthAuthorizationToken>();
+
+		private static int nextId;
 
 		public IRepositoryFactory RepositoryFactory
 		{
@@ -36,8 +39,12 @@ namespace QuasaRo.Core.DataAccess.Repositories
 			// keeps a caller-supplied Expires.
 			item.Expires = DateTime.UtcNow.Add(OAuthAuthorizationTokenRepository.ValidTime);
 			item.AuthorizationToken = OAuthAuthorizationTokenRepository.GenerateUniqueAuthorizeToken();
-			// TryAdd fails when the Id is already present, so two items with the same Id (for
-			// example both left at 0) cannot both be stored.
+			// An Id left at 0 is given the next number; TryAdd fails when the Id is already
+			// present, so two items with the same Id cannot both be stored.
+			if (item.Id == 0)
+			{
+				item.Id = Interlocked.Increment(ref nextId);
+			}
 			if (!Tokens.TryAdd(item.Id, item))
 			{
 				throw new ApplicationException("Failed to create token");
