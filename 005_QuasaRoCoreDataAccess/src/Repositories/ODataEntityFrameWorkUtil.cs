@@ -246,7 +246,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 					var left = Expression.Property(parameterExpression, dbProperty.Name);
 					// Converting to the exact property type keeps Expression.Equal from failing on
 					// a mismatched type, for example an Int64 constant against an Int32 property.
-					var right = Expression.Constant(ConvertValue(constant.Value, dbProperty.PropertyType));
+					var right = Expression.Constant(ConvertValue(constant.Value, dbProperty.PropertyType), dbProperty.PropertyType);
 					return Expression.Equal(left, right);
 				case BinaryOperatorKind.Or:
 					var orLeftExpression = GenerateExpression(parameterExpression, binaryNode.Left, context);
@@ -273,7 +273,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 		{
 			if (value is ODataEnumValue enumValue)
 			{
-				var type = propertyType;
+				var type = Nullable.GetUnderlyingType(propertyType) ?? propertyType;
 				if (!type.IsEnum)
 				{
 					type = Type.GetType(enumValue.TypeName);
@@ -287,8 +287,14 @@ namespace QuasaRo.Core.DataAccess.Repositories
 				value = EnumUtil.ParseValidEnum(type, enumValue.Value);
 			}
 
-			// Convert.ChangeType fails for Nullable<> targets and for an enum target with an
-			// integer value, so such properties throw here.
+			// Nullable<> targets convert to their underlying type. Convert.ChangeType fails for an
+			// enum target with an integer value, so such properties throw here.
+			var underlyingType = Nullable.GetUnderlyingType(propertyType);
+			if (underlyingType != null)
+			{
+				return value == null ? null : Convert.ChangeType(value, underlyingType);
+			}
+
 			return Convert.ChangeType(value, propertyType);
 		}
 
