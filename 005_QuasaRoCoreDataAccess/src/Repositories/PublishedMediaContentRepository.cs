@@ -113,9 +113,10 @@ namespace QuasaRo.Core.DataAccess.Repositories
                 }
             }
 
-            // Stays 0 unless this call set the ReadyForUse flag; it decides both the return value
-            // and the cache notification.
+            // Stays 0 unless this call set the ReadyForUse flag; it decides the cache
+            // notification.
             int versionMediaItemIdToSetState = 0;
+            bool created = false;
 
             // Up to three attempts, retried only when the random id collides with an existing
             // primary key. If all three collide the loop ends without saving and the method
@@ -150,6 +151,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                         // The new reference and the media item state are saved in one call, so
                         // both are stored or neither is.
                         TrySaveContextChanges(context);
+                        created = true;
 
                         break;
                     }
@@ -169,7 +171,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
             }
 
             if (versionMediaItemIdToSetState<= 0)
-                return false;
+                return created;
 
             // The cache notice is sent only after the save succeeded and the context is disposed,
             // so listeners read the new state.
