@@ -35,11 +35,11 @@ namespace QuasaRo.Core.DataAccess.Repositories
                 Operation = operation,
                 Argument = serializedArgument,
                 Started = started,
-                Priority = GetDefaultPriority(operation) + priorityOffset
+                Priority = (int)Math.Min((long)GetDefaultPriority(operation) + priorityOffset, int.MaxValue)
             };
             // A delayed item is pushed 3000 behind its default, so FireLifeCycleEvent at 10
             // becomes 3010 and runs after OrphanedItemsCleanup at 3000.
-            if (delayed == true) dbItem.Priority += 3000; // higher = lower priority
+            if (delayed == true) dbItem.Priority = (int)Math.Min((long)dbItem.Priority + 3000, int.MaxValue); // higher = lower priority
             
             Create(dbItem);
             // When a pending duplicate already exists, this is that item's id, not a new row.
@@ -82,7 +82,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
             }
 
             // Operations not listed get int.MaxValue and are picked last; adding a positive offset
-            // or the delay to this value overflows int.
+            // or the delay to this value stays at int.MaxValue.
             return int.MaxValue;
         }
 
@@ -108,14 +108,14 @@ namespace QuasaRo.Core.DataAccess.Repositories
         }
 
         /// <summary>
-        /// This async path counts matches whether started or not and leaves item.Id unset on a
+        /// This async path counts only pending matches and leaves item.Id unset on a
         /// duplicate, unlike the synchronous Create.
         /// </summary>
         public override async Task CreateAsync(DbQueuedOperation item)
         {
             using (var ctx = CreateContext())
             {
-                var existing = await ctx.QueuedOperations.CountAsync(i => i.Operation == item.Operation && i.Argument == item.Argument);
+                var existing = await ctx.QueuedOperations.CountAsync(i => i.Operation == item.Operation && i.Argument == item.Argument && i.Started == null);
                 if (existing > 0) return;
                 
                 ctx.QueuedOperations.Add(item);
