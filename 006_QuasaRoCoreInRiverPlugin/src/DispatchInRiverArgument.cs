@@ -152,10 +152,9 @@ namespace QuasaRo.Core.InRiverPlugin {
                     break;
 
                 case InRiverEventEnum.MetadataStored:
-                    // All over an empty sequence is true, so an event whose version ids match no
-                    // cached item still counts as changed. MetadataArg must be non-null for this
-                    // event type.
-                    if(this.MetadataArg.Select(a => a.VersionId).Distinct().SelectMany(v => inRiverMediaItems.Where(m => m.VersionId == v).Select(m => m.Id)).All(i => mediaItemIds.Contains(i))) {
+                    // Counts as changed only when some version id matches a cached item.
+                    // MetadataArg must be non-null for this event type.
+                    if(this.MetadataArg.Select(a => a.VersionId).Distinct().SelectMany(v => inRiverMediaItems.Where(m => m.VersionId == v).Select(m => m.Id)).Any(i => mediaItemIds.Contains(i))) {
                         hasChanged = true;
                     }
 
