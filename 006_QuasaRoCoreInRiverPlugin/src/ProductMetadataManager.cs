@@ -37,6 +37,8 @@ namespace QuasaRo.Core.InRiverPlugin
 
         internal static bool InternalUpdateLock = false;
 
+        private static readonly object InternalUpdateLockObject = new object();
+
         private readonly ILog _log = LogManager.GetLogger(typeof(ProductMetadataManager));
 
         protected ProductMetadataManager()
@@ -264,19 +266,19 @@ namespace QuasaRo.Core.InRiverPlugin
             }
 
             // Instances that never received a value are dropped before saving.
-            mediaItem.Metadata = mediaMetadata.Where(m => m.Value != null).ToList();
+            mediaItem.Metadata = mediaItem.Metadata.Where(m => m.DefinitionType != MetadataDefinitionTypes.ThirdParty).Concat(mediaMetadata.Where(m => m.Value != null)).ToList();
 
             try
             {
                 // The save runs inside a SyncState context with IgnoreEvent set, under
-                // InternalUpdateLock. It waits up to 200 seconds for the lock, then fails.
+                // a shared static lock. It waits up to 200 seconds for the lock, then fails.
                 var syncState = new SyncState { IgnoreEvent = true };
 
                 using (new Context<SyncState>(syncState))
                 {
                     bool lockTaken = false;
 
-                    Monitor.TryEnter(InternalUpdateLock, TimeSpan.FromSeconds(200.0), ref lockTaken);
+                    Monitor.TryEnter(InternalUpdateLockObject, TimeSpan.FromSeconds(200.0), ref lockTaken);
 
                     if (!lockTaken)
                     {
@@ -293,9 +295,9 @@ namespace QuasaRo.Core.InRiverPlugin
             {
                 // Exit only when the lock is held, because TryEnter may have timed out or the body
                 // may have thrown before entering.
-                if (Monitor.IsEntered(InternalUpdateLock))
+                if (Monitor.IsEntered(InternalUpdateLockObject))
                 {
-                    Monitor.Exit(InternalUpdateLock);
+                    Monitor.Exit(InternalUpdateLockObject);
                 }
             }
         }
