@@ -230,7 +230,7 @@ namespace QuasaRo.Core.DataExchangePlugin.Cache
         {
             // An id absent from the loaded list still falls back to a search, which then fails and
             // returns null.
-            int? versionId = MediaItems.FirstOrDefault(m => m.Id == mediaId)?.CurrentVersionId;
+            int? versionId = MediaItems?.FirstOrDefault(m => m.Id == mediaId)?.CurrentVersionId;
 
             if (versionId.HasValue)
             {
