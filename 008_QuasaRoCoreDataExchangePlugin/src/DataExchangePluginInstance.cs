@@ -48,7 +48,7 @@ namespace QuasaRo.Core.DataExchangePlugin
 
         internal static Client IvClient;
 
-        private static Uri _ivBaseUri;
+        private Uri _ivBaseUri;
 
         private static IMetadataDefinitionService _mddService;
 
@@ -113,8 +113,7 @@ namespace QuasaRo.Core.DataExchangePlugin
             _ivBaseUri = new Uri(RemoteConfiguration.QuasaRoSettings.IvAuthentication.QuasaroUiUrl);
 
             // These services are static and are resolved only by the first instance in the
-            // process. Later instances reuse them, and _ivBaseUri is overwritten by whichever
-            // instance was built last.
+            // process. Later instances reuse them.
             if (IvClientFactory == null)
             {
                 IvClientFactory = new CoreClientFactory();
