@@ -56,7 +56,6 @@ namespace QuasaRo.Core.InRiverPlugin
             SbQueueClient.CreateQueueProcessor(args =>
             {
                 var message = args.Message;
-                args.CompleteMessageAsync(message);
                 using (var context = new MethodCallContext("Metadata was successfully applied."))
                 {
                     try
@@ -66,6 +65,8 @@ namespace QuasaRo.Core.InRiverPlugin
                         _log.Debug("Converted incoming json: " + JsonConvert.SerializeObject(evt));
 
                         AddOrUpdateMetadata(context, evt);
+                        // Completed only once handling has succeeded.
+                        args.CompleteMessageAsync(message).GetAwaiter().GetResult();
 
                         _log.Debug(JsonConvert.SerializeObject(context.MethodResult));
                     }

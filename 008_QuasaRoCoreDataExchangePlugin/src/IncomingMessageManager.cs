@@ -52,9 +52,6 @@ namespace QuasaRo.Core.DataExchangePlugin
                     try
                     {
                         var quasaroEvent = args.Message.ToQuasaroEvent();
-                        // Completed before it is handled and without being awaited, so a message
-                        // that later fails is not redelivered.
-                        args.CompleteMessageAsync(args.Message);
 
                         switch (quasaroEvent)
                         {
@@ -96,6 +93,8 @@ namespace QuasaRo.Core.DataExchangePlugin
                                 _log.Debug(hubMessageEvent.StatusMessage);
                                 break;
                         }
+                        // Completed only once handling has succeeded.
+                        args.CompleteMessageAsync(args.Message).GetAwaiter().GetResult();
                         _log.Debug(JsonConvert.SerializeObject(ctx.MethodResult));
                     }
                     catch (Exception e)
