@@ -179,9 +179,9 @@ namespace QuasaRo.EPiServer.Common
         {
             unchecked
             {
-                // The hash uses the list's own GetHashCode, while Equals compares effects by
-                // content, so equal instances can hash differently.
-                return ((_effects != null ? _effects.GetHashCode() : 0) * 397) ^ _id;
+                // The hash uses only the id, since Equals compares effects by content and treats
+                // a null list and an empty one as equal.
+                return _id;
             }
         }
 
@@ -284,8 +284,12 @@ namespace QuasaRo.EPiServer.Common
                 }
             }
 
-            // Clears only the own flag; the effects list's flag is not reset here.
+            // Clears the own flag and the effects list's flag.
             retval._isModified = false;
+            if (retval._effects != null)
+            {
+                retval._effects.IsModified = false;
+            }
             return retval;
         }
 
@@ -298,7 +302,13 @@ namespace QuasaRo.EPiServer.Common
             retval = jObject == null ? new T() : jObject.ToObject<T>(serializer);
             // A JSON null token yields null from ToObject, which is replaced by a new empty
             // instance.
-            return retval??new T();
+            retval = retval??new T();
+            retval._isModified = false;
+            if (retval._effects != null)
+            {
+                retval._effects.IsModified = false;
+            }
+            return retval;
         }
     }
 }
