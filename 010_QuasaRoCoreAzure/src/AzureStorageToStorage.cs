@@ -68,9 +68,16 @@ namespace QuasaRo.Core.Azure
             do
             {
                 // Each pass waits delayTime and then asks for fresh attributes, which carry
-                // CopyState. WhenAny lets the limit cut the wait short, and it does not rethrow
-                // faults of either task.
-                await Task.WhenAny(Task.Delay(delayTime.Value, cancellationToken).ContinueWith((t) => targetBlob.FetchAttributesAsync(accessCondition: null, options: _storageParameters.BlobRequestOptions, operationContext: _storageParameters.OperationContext, cancellationToken: cancellationToken).ExecuteWithLoggingAsync(Log, () => $"Unable to fetch blob attributes for '{targetBlob.Uri.AbsoluteUri}'.", cancellationToken: cancellationToken), cancellationToken), maxRunTimeTask);
+                // CopyState. WhenAny lets the limit cut the wait short; a finished fetch is then
+                // awaited so that its faults are rethrown.
+                var pollTask = Task.Delay(delayTime.Value, cancellationToken).ContinueWith((t) => targetBlob.FetchAttributesAsync(accessCondition: null, options: _storageParameters.BlobRequestOptions, operationContext: _storageParameters.OperationContext, cancellationToken: cancellationToken).ExecuteWithLoggingAsync(Log, () => $"Unable to fetch blob attributes for '{targetBlob.Uri.AbsoluteUri}'.", cancellationToken: cancellationToken), cancellationToken).Unwrap();
+                await Task.WhenAny(pollTask, maxRunTimeTask);
+                if (!pollTask.IsCompleted)
+                {
+                    continue;
+                }
+
+                await pollTask;
                 // Reset on every pass, so only the state read in this pass can cause a throw.
                 error = null;
 
