@@ -182,7 +182,7 @@ public class UploadAzure : IUpload
         // A null LastModified compares false and is kept. Blobs gone since listing would show up
         // here as null results.
         var filesWithinExpirationDate = tasks.Select(t => t.Result).ToList()
-                                             .Where(blobInfo => blobInfo.LastModified < deadline)
+                                             .Where(blobInfo => blobInfo != null && blobInfo.LastModified < deadline)
                                              .ToList();
 
         var deleteTasks = new List<Task>();
