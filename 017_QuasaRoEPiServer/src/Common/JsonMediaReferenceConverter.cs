@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using EPiServer.ServiceLocation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -22,6 +23,11 @@ namespace QuasaRo.EPiServer.Common
             try
             {
                 MediaReference mediaReference;
+                // A value written as a string holds the JSON text of the reference or list.
+                if (reader.TokenType == JsonToken.String)
+                {
+                    reader = new JsonTextReader(new StringReader((string)reader.Value));
+                }
                 // Single references are read from a JSON object; any other handled type is read as
                 // an array of references.
                 if (typeof(MediaReference).IsAssignableFrom(objectType))
