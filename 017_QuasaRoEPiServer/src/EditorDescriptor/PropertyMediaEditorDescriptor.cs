@@ -30,7 +30,7 @@ namespace QuasaRo.EPiServer.EditorDescriptor
                 var settings = (PropertyMediaSettings)propertyMedia.GetSetting(typeof(PropertyMediaSettings));
 
                 metadata.AdditionalValues.Add("DropTargetType", "QuasaRoMedia");
-                this.ClientEditingClass = "quasaro.editors.PropertyMediaSelector";
+                metadata.ClientEditingClass = "quasaro.editors.PropertyMediaSelector";
                 var fullPath = new List<string>();
                 // Fills fullPath with the property names from the content root down to this
                 // property, e.g. property Image inside block Teaser gives [Teaser, Image].
@@ -56,7 +56,7 @@ namespace QuasaRo.EPiServer.EditorDescriptor
             {
                 // Entries already added before the failure stay in the configurations; only the
                 // editing class and errorMessage are set here.
-                this.ClientEditingClass = "quasaro.editors.PropertyMediaErrorWidget";
+                metadata.ClientEditingClass = "quasaro.editors.PropertyMediaErrorWidget";
                 var msg = PropertyMediaControlBase<PropertyMedia>.GetExceptionErrorMessageString(ex);
                 metadata.EditorConfiguration.Add("errorMessage", string.Format("[{0}]", msg));
             }

@@ -65,7 +65,7 @@ namespace QuasaRo.EPiServer.EditorDescriptor
                 // mediaReference is passed by ref, so the value later given to the overlay is the
                 // one after this call, which may have changed.
                 var thumbnailCache = containerControl.RenderThumbnails(ref mediaReference, epiServerCommonPath); 
-                ClientEditingClass = "quasaro.editors.PropertyMediaSelector";
+                metadata.ClientEditingClass = "quasaro.editors.PropertyMediaSelector";
                 metadata.EditorConfiguration.Add("width", propertySettings.Width);
                 metadata.EditorConfiguration.Add("height", propertySettings.Height);
                 metadata.EditorConfiguration.Add("resizeMode", propertySettings.ResizeMode);
@@ -89,7 +89,7 @@ namespace QuasaRo.EPiServer.EditorDescriptor
             {
                 // Keys added before a later failure remain in EditorConfiguration next to the
                 // error message.
-                ClientEditingClass = "quasaro.editors.PropertyMediaErrorWidget";
+                metadata.ClientEditingClass = "quasaro.editors.PropertyMediaErrorWidget";
                 string exceptionString = PropertyMediaControlBase<PropertyMedia>.GetExceptionErrorMessageString(ex);
                 metadata.EditorConfiguration.Add("errorMessage", string.Format("[{0}]", exceptionString));
             }
