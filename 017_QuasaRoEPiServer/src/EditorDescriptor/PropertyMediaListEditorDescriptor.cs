@@ -26,7 +26,7 @@ namespace QuasaRo.EPiServer.EditorDescriptor
 
                 metadata.AdditionalValues.Add("DropTargetType", "QuasaRoMedia");
 
-                ClientEditingClass = "quasaro.editors.PropertyMediaListSelector";
+                metadata.ClientEditingClass = "quasaro.editors.PropertyMediaListSelector";
 
                 // Collects the property's path through nested content so the client can address
                 // it, joined with the scope separator.
@@ -52,7 +52,7 @@ namespace QuasaRo.EPiServer.EditorDescriptor
             {
                 // Any failure swaps in the error widget, with the message wrapped in square
                 // brackets.
-                ClientEditingClass = "quasaro.editors.PropertyMediaErrorWidget";
+                metadata.ClientEditingClass = "quasaro.editors.PropertyMediaErrorWidget";
                 var errorMessage = PropertyMediaControlBase<PropertyMedia>.GetExceptionErrorMessageString(ex);
                 metadata.EditorConfiguration.Add("errorMessage", string.Format( "[{0}]", errorMessage));
             }

@@ -67,7 +67,7 @@ namespace QuasaRo.EPiServer.EditorDescriptor
                 var thumbnailCache = containerControl.RenderThumbnails(ref mediaList, epiServerCommonPath);
                 var defaultThumb = containerControl.GetDefaultThumbnailUrl(epiServerCommonPath);
 
-                ClientEditingClass = "quasaro.editors.PropertyMediaListSelector";
+                metadata.ClientEditingClass = "quasaro.editors.PropertyMediaListSelector";
                 metadata.EditorConfiguration.Add("width", propertySettings.Width);
                 metadata.EditorConfiguration.Add("height", propertySettings.Height);
                 metadata.EditorConfiguration.Add("resizeMode", propertySettings.ResizeMode);
@@ -85,7 +85,7 @@ namespace QuasaRo.EPiServer.EditorDescriptor
             {
                 // If the exception came from a later step, configuration keys added before the
                 // throw remain in EditorConfiguration next to the error message.
-                ClientEditingClass = "quasaro.editors.PropertyMediaErrorWidget";
+                metadata.ClientEditingClass = "quasaro.editors.PropertyMediaErrorWidget";
                 string exceptionString = PropertyMediaControlBase<PropertyMedia>.GetExceptionErrorMessageString(ex);
                 metadata.EditorConfiguration.Add("errorMessage", string.Format("[{0}]", exceptionString));
             }
