@@ -31,24 +31,27 @@ namespace QuasaRo.EPiServer.Stores
                 originalQueryable = originalQueryable.Where(x => x.Categories.ContainsAll(categories));
             }
             Log.Debug("Get " + query + " skip: " + start + " Take:" + take);
-            var enableClientCacheOriginalValue = ClientConfigurationSection.Instance.EnableClientCache;
             List<SearchResultViewModel> resultList;
-            try
+            lock (EnableClientCacheLock)
             {
-                // Client cache is turned off for this search and restored in finally even if the
-                // query throws; the setting is shared, so concurrent requests see the change.
-                ClientConfigurationSection.Instance.EnableClientCache = false;
-                resultList = originalQueryable
-                    .SearchFor(query)
-                    .OrderByDescending(x => x.DateAdded)
-                    .Skip(start)
-                    .Take(take + 1)
-                    .ToList();
+                var enableClientCacheOriginalValue = ClientConfigurationSection.Instance.EnableClientCache;
+                try
+                {
+                    // Client cache is turned off for this search and restored in finally even if the
+                    // query throws; the setting is shared, so concurrent requests see the change.
+                    ClientConfigurationSection.Instance.EnableClientCache = false;
+                    resultList = originalQueryable
+                        .SearchFor(query)
+                        .OrderByDescending(x => x.DateAdded)
+                        .Skip(start)
+                        .Take(take + 1)
+                        .ToList();
+                }
+                finally
+                {
+                    ClientConfigurationSection.Instance.EnableClientCache = enableClientCacheOriginalValue;
+                }
             }
-            finally
-            {
-                ClientConfigurationSection.Instance.EnableClientCache = enableClientCacheOriginalValue;
-            }   
 
             // An empty result gives end start-1 and total start, e.g. start 0 gives end -1 and
             // total 0.
@@ -75,6 +78,7 @@ namespace QuasaRo.EPiServer.Stores
             return new JsonResult { Data = resultList, JsonRequestBehavior = JsonRequestBehavior.AllowGet };
         }
         static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(QuasaRoBrowserStore));
+        static readonly object EnableClientCacheLock = new object();
 
     }
 }
