@@ -77,7 +77,8 @@ namespace QuasaRo.Core.SvgPlugin
             }
 
             // Read XML 
-            var svgDoc = XDocument.Load(binaryHttpMediaContent.ContentSource.GetStream());
+            var svgStream = binaryHttpMediaContent.ContentSource.GetStream();
+            var svgDoc = XDocument.Load(svgStream);
             if (svgDoc.Root == null)
                 throw new ApplicationException("Svg document is incorrect. Does not contain a root xml element");
 
@@ -111,6 +112,9 @@ namespace QuasaRo.Core.SvgPlugin
             // the XML declaration may differ from the upload.
             cc.ContentType = sourceReference.Media.ContentType;
             cc.ContentSource = new BufferedMediaContentSource(Encoding.UTF8.GetBytes(svgDoc.ToString()));
+            // The original is replaced, so the stream it was read from is closed; where the
+            // original itself is handed back, its stream stays open for the caller.
+            svgStream.Dispose();
             return cc;
 
         }
