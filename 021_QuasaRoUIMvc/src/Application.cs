@@ -273,8 +273,8 @@ namespace QuasaRo.UI.Mvc
             }
 
             var searchIndexStatus = _dbApplicationSettingsHelper.SearchIndexStatus;
-            if (searchEngine.UpdateIndexInfoConfig(searchIndexStatus.PreviousIndex) ||
-                searchEngine.UpdateIndexInfoConfig(searchIndexStatus.ActiveIndex) ||
+            if (searchEngine.UpdateIndexInfoConfig(searchIndexStatus.PreviousIndex) |
+                searchEngine.UpdateIndexInfoConfig(searchIndexStatus.ActiveIndex) |
                 searchEngine.UpdateIndexInfoConfig(searchIndexStatus.NextIndex))
             {
                 _dbApplicationSettingsHelper.SearchIndexStatus = searchIndexStatus;
