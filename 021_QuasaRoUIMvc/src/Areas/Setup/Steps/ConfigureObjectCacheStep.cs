@@ -95,7 +95,7 @@ namespace QuasaRo.UI.Mvc.Areas.Setup.Steps
                 hasChanges = true;
             }
             var selectedCacheSettings = config.GetObjectCacheProvider(selectedCacheProviderName);
-            if (selectedCacheSettings == null)
+            if (selectedCacheSettings == null && config.QuasaRoCommon != null)
             {
                 // The indexer throws KeyNotFoundException for a name that is neither configured
                 // nor built in.
