@@ -31,8 +31,8 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
             clientIdentitites.ForEach(c =>
             {
                 // A client counts as a global admin when any role entry has its id as the claim
-                // value and the client claim type.
-                c.IsGlobalAdmin = globalRoleIdentities.Any(r => r.ClaimValue == c.Id && r.ClaimType == ClientIdentityClaimType);
+                // value, the client claim type and the Admin bit set.
+                c.IsGlobalAdmin = globalRoleIdentities.Any(r => r.ClaimValue == c.Id && r.ClaimType == ClientIdentityClaimType && (r.Roles & GlobalRoles.Administrator) == GlobalRoles.Administrator);
             });
 
 
@@ -85,15 +85,15 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
             }
 
 
-            // This lookup filters with an empty claim type while the POST action filters by the
-            // client claim type. SingleOrDefault throws if more than one entry matches.
+            // This lookup filters by the client claim type, as the POST action does.
+            // SingleOrDefault throws if more than one entry matches.
             var role =
                 GlobalRoleIdentityService.Find(new GlobalRoleIdentityQuery()
                 {
                     Filter =
                     {
                         ClaimValue = id,
-                        ClaimType = string.Empty
+                        ClaimType = ClientIdentityClaimType
                     }
                 }).SingleOrDefault();
 
