@@ -29,14 +29,13 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
         [HttpPost]
         public ActionResult GetRunningJob()
         {
-            // Nothing here checks for null; if no duplicate job is processing or queued, reading
-            // job.Status throws.
+            // If no duplicate job is processing or queued, the fields come back as null.
             var job = RunningJob;
             return Json(new
             {
-                Status = job.Status,
-                Message = TranslateUtil.ExpandMarkdown(job.Message),
-                Progress = job.Progress
+                Status = job?.Status,
+                Message = job == null ? null : TranslateUtil.ExpandMarkdown(job.Message),
+                Progress = job?.Progress
             });
         }
 
