@@ -100,7 +100,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
         {
             var text = $"Logging message on level {level}";
             Log.Log(level, (Exception)null, text);
-            return Json(new { text }, JsonRequestBehavior.DenyGet);
+            return Json(new { text }, JsonRequestBehavior.AllowGet);
         }
     }
 }
