@@ -129,7 +129,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
     /// </summary>
     public ActionResult QueryMedia(int page = 0, int pageSize = 50, string orderBy = "")
     {
-      var query = ClientFactory.GetCurrentUserClient().Query<MediaItem>().Take(pageSize).Skip(page * pageSize);
+      var query = ClientFactory.GetCurrentUserClient().Query<MediaItem>();
       switch (orderBy.ToLower())
       {
         case "id":
@@ -163,7 +163,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
         Page = page,
         PageSize = pageSize,
         OrderBy = orderBy,
-        Items = query.ToList()
+        Items = query.Skip(page * pageSize).Take(pageSize).ToList()
       };
 
       return View(m);
