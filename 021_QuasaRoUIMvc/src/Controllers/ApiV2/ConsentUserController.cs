@@ -62,7 +62,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
         [ResponseType(typeof(ODataResponse<ConsentUser>))]
         public async Task<HttpResponseMessage> ListAsync()
         {
-            var prefixLength = Request.GetRequestContext().VirtualPathRoot +
+            var prefixLength = Request.GetRequestContext().VirtualPathRoot.TrimEnd('/') + "/" +
                                Request.GetRequestContext().RouteData.Values["apiPath"] + "/";
             // Assumes the request path starts with the virtual root plus the "apiPath" route value
             // and a slash; removing that prefix leaves a path such as "consentuser?$top=10" for

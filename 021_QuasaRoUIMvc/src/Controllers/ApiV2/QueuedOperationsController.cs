@@ -49,7 +49,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
             // "?$top=5".
             string appPath = Request.GetRequestContext().VirtualPathRoot;
             object apiPath = Request.GetRequestContext().RouteData.Values["apiPath"];
-            string pathPrefix = $"{appPath}{apiPath}/";
+            string pathPrefix = $"{appPath.TrimEnd('/')}/{apiPath}/";
             // Assumes the request path begins with that prefix; Substring throws when it is
             // shorter.
             string path = Request.RequestUri.PathAndQuery.Substring(pathPrefix.Length);
