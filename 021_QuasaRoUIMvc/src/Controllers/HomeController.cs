@@ -21,7 +21,7 @@ namespace QuasaRo.UI.Mvc.Controllers
             Session.Abandon();
             System.Web.Security.FormsAuthentication.SignOut();
             string returnUrl = Request.QueryString["ReturnUrl"] ?? "/util/logout.aspx";
-            return Redirect(returnUrl);
+            return Redirect(Url.IsLocalUrl(returnUrl) ? returnUrl : "/util/logout.aspx");
         }
     }
 }
