@@ -116,11 +116,11 @@ namespace QuasaRo.UI.Mvc.Controllers
                         Rfc822DateTimeUtil.ToString(binaryContent.LastModified.ToUniversalTime()));
 
                     response.AddHeader("Accept-Ranges", "bytes");
-                    // Offset 100, Length 50 and TotalLength 1000 give "bytes 100-150/1000". A
+                    // Offset 100, Length 50 and TotalLength 1000 give "bytes 100-149/1000". A
                     // negative total is written as "*".
                     if (source.Offset > 0 || source.Length != source.TotalLength)
                     {
-                        response.AddHeader("Content-Range", "bytes " + source.Offset + "-" + (source.Offset + source.Length) + "/" + (source.TotalLength >= 0 ? source.TotalLength.ToString(System.Globalization.CultureInfo.InvariantCulture) : "*"));
+                        response.AddHeader("Content-Range", "bytes " + source.Offset + "-" + (source.Offset + source.Length - 1) + "/" + (source.TotalLength >= 0 ? source.TotalLength.ToString(System.Globalization.CultureInfo.InvariantCulture) : "*"));
                     }
 
                     // A one-hour timeout gives Expires one hour from now in UTC and
