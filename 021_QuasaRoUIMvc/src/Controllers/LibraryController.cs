@@ -407,8 +407,8 @@ namespace QuasaRo.UI.Mvc.Controllers
                                         else if (metadataMetadataOption.MetadataType.Equals(MetadataTypes.Decimal))
                                         {
                                             metadataFilters.Add(
-                                                $"metadata/any(m: m/definitionId eq {key} and m/doubleValue ge {(!string.IsNullOrEmpty(startValue) ? double.Parse(startValue, NumberStyles.Float, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture) : double.MinValue.ToString())}" +
-                                                $" and m/doubleValue le {(!string.IsNullOrEmpty(endValue) ? double.Parse(endValue, NumberStyles.Float, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture) : double.MaxValue.ToString())})");
+                                                $"metadata/any(m: m/definitionId eq {key} and m/doubleValue ge {(!string.IsNullOrEmpty(startValue) ? double.Parse(startValue, NumberStyles.Float, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture) : double.MinValue.ToString("R", CultureInfo.InvariantCulture))}" +
+                                                $" and m/doubleValue le {(!string.IsNullOrEmpty(endValue) ? double.Parse(endValue, NumberStyles.Float, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture) : double.MaxValue.ToString("R", CultureInfo.InvariantCulture))})");
                                         }
                                         else if (metadataMetadataOption.MetadataType.Equals(MetadataTypes.DateTime))
                                         {
