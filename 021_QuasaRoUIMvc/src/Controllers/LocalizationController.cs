@@ -39,14 +39,14 @@ namespace QuasaRo.UI.Mvc.Controllers
                     // Keys and values are JavaScript-encoded so that quotes or newlines in
                     // translations cannot break the script.
                     sb.AppendFormat("{1}'{0}':{{", HttpUtility.JavaScriptStringEncode(resourceType), first ? "" : ",");
-                    // With fallback enabled, missing translations come from the parent or neutral
-                    // culture.
-                    var resourceSet = rm.GetResourceSet(cultureInfo, true, true);
+                    // Keys come from the neutral set; each value is looked up with fallback, so missing
+                    // translations come from the parent or neutral culture.
+                    var resourceSet = rm.GetResourceSet(CultureInfo.InvariantCulture, true, true);
                     var first2 = true;
                     foreach (DictionaryEntry entry in resourceSet)
                     {
                         sb.AppendFormat("{2}'{0}':'{1}'", HttpUtility.JavaScriptStringEncode(entry.Key.ToString()),
-                            HttpUtility.JavaScriptStringEncode(entry.Value.ToString()), first2 ? "" : ",");
+                            HttpUtility.JavaScriptStringEncode(rm.GetObject(entry.Key.ToString(), cultureInfo).ToString()), first2 ? "" : ",");
                         first2 = false;
                     }
                     sb.Append("}");
