@@ -258,6 +258,7 @@ namespace QuasaRo.UI.Mvc.Controllers
 				return RedirectToPostSave(mediaServiceSaveResponse);
 			}
 
+			model.AllCategories = CategoryService.GetCategories();
 			return View("Index", model);
 		}
 
