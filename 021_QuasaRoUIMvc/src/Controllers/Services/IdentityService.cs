@@ -54,7 +54,7 @@ namespace QuasaRo.UI.Mvc.Controllers.Services
             Log.Debug(string.Format("FindIdentities({0}, {1})", searchString, maxHits));
 
             // first normalize glob pattern
-            var pattern = searchString.Replace('*', '%');
+            var pattern = (searchString ?? "%").Replace('*', '%');
 
             // then make actual regex pattern
             var rexpattern = !string.IsNullOrEmpty(searchString) ? MakeRegexPattern(searchString) : ".";
