@@ -136,11 +136,11 @@ namespace QuasaRo.UI.Mvc.Controllers
                     };
             foreach (MediaItem mediaItem in share.Items)
             {
-                // Only items with at least four conversions get an og:image tag, and the tag uses
-                // the fourth entry. Items with fewer conversions are skipped silently.
-                if (mediaItem.MediaConversions != null && mediaItem.MediaConversions.Count >= 4)
+                // Only items with at least three conversions get an og:image tag, and the tag uses
+                // the third entry. Items with fewer conversions are skipped silently.
+                if (mediaItem.MediaConversions != null && mediaItem.MediaConversions.Count >= 3)
                 {
-                    var meta = new Meta("og:image", mediaItem.MediaConversions[3].Url);
+                    var meta = new Meta("og:image", mediaItem.MediaConversions[2].Url);
                     viewShareModel.MetaList.Add(meta);
                 }
             }
