@@ -24,6 +24,7 @@ namespace QuasaRo.UI.Mvc.Controllers
             return View("Index", model);
         }
 
+        [HttpPost]
         public ActionResult Delete(TemporaryModel model)
         {
             var query = new MediaItemQuery();
