@@ -30,6 +30,8 @@ namespace QuasaRo.UI.Mvc.Controllers
             return View(model);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult RemoveConvertedContent(int id)
         {
             var svc = Client.CreateChannel<IMediaConversionService>();
@@ -37,6 +39,8 @@ namespace QuasaRo.UI.Mvc.Controllers
             return RedirectToAction("ViewConversions", new { id });
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult ClearMediaInformation(int id)
         {
             var svc = Client.CreateChannel<IMediaConversionService>();
