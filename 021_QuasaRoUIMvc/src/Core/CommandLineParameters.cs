@@ -291,15 +291,15 @@ namespace QuasaRo.UI.Mvc.Core
         }
 
         /// <summary>
-        /// Also true when the lightbox or upload batch list was changed in place. Setting false
-        /// clears those list flags as well.
+        /// Also true when the lightbox, upload batch or additional metadata list was changed in
+        /// place. Setting false clears those list flags as well.
         /// </summary>
         [JsonIgnore]
         public bool IsDirty
         {
             get
             {
-                return _isDirty || (_lightBoxItems != null && _lightBoxItems.IsModified) || (_uploadedMediaBatch != null && (_uploadedMediaBatch.IsModified));
+                return _isDirty || (_lightBoxItems != null && _lightBoxItems.IsModified) || (_uploadedMediaBatch != null && (_uploadedMediaBatch.IsModified)) || (_additionalMetadataIds != null && _additionalMetadataIds.IsModified);
             }
             set
             {
@@ -312,6 +312,10 @@ namespace QuasaRo.UI.Mvc.Core
                     if (_uploadedMediaBatch != null)
                     {
                         _uploadedMediaBatch.IsModified = false;
+                    }
+                    if (_additionalMetadataIds != null)
+                    {
+                        _additionalMetadataIds.IsModified = false;
                     }
                 }
                 _isDirty = value;
