@@ -100,6 +100,7 @@ namespace QuasaRo.UI.Mvc.Core
                 {
                     response.StatusCode = (int)((HttpWebResponse)ex.Response).StatusCode;
                     response.StatusDescription = ((HttpWebResponse)ex.Response).StatusDescription;
+                    ex.Response.Close();
                 }
                 else
                 {
@@ -124,6 +125,7 @@ namespace QuasaRo.UI.Mvc.Core
                 {
                     case "Content-Disposition":
                     case "Content-Type":
+                    case "Content-Encoding":
                     case "ETag":
                     case "Date":
                     case "Cache-Control":
