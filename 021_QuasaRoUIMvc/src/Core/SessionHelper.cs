@@ -31,7 +31,7 @@ namespace QuasaRo.UI.Mvc.Core
                         {
                             if (HttpContext.Current != null)
                             {
-                                _current = new SessionHelper(HttpContext.Current.Session);
+                                return new SessionHelper(HttpContext.Current.Session);
                             }
                         }
                     }
