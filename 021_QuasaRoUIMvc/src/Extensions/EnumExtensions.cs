@@ -44,7 +44,7 @@ namespace QuasaRo.UI.Mvc.Extensions
                        },
                 "Value",
                 "Text",
-                self);
+                Convert.ToInt32(self, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture));
         }
     }
 }
