@@ -8,7 +8,7 @@ using System.Web.Http.Controllers;
 namespace QuasaRo.UI.Mvc.Filters
 {
   [global::System.AttributeUsage(global::System.AttributeTargets.Class | global::System.AttributeTargets.Method, AllowMultiple = true)]
-  public class ApiAuthorizeAttribute : AuthorizeAttribute
+  public class ApiAuthorizeAttribute : System.Web.Http.AuthorizeAttribute
   {
     public GlobalRoles MinimumRole
     {
