@@ -334,6 +334,12 @@ namespace QuasaRo.UI.Mvc.Filters
                 return;
             }
 
+            // JSON results keep their own response body.
+            if (filterContext.Result is JsonResult)
+            {
+                return;
+            }
+
             var statusCode = filterContext.HttpContext.Response.StatusCode;
             // An explicit HttpStatusCodeResult takes precedence over the response's current status
             // code.
