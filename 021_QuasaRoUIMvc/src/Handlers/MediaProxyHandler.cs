@@ -161,6 +161,7 @@ namespace QuasaRo.UI.Mvc.Handlers
                 {
                     response.StatusCode = (int)sourceResponse.StatusCode;
                     response.StatusDescription = sourceResponse.StatusDescription;
+                    sourceResponse.Close();
                 }
                 else
                 {
