@@ -11,6 +11,10 @@ namespace QuasaRo.UI.Mvc.Models
         public object BindModel(ControllerContext controllerContext, ModelBindingContext bindingContext)
         {
             var valueResult = bindingContext.ValueProvider.GetValue(bindingContext.ModelName);
+            if (valueResult == null)
+            {
+                return null;
+            }
             ModelState modelState = new ModelState { Value = valueResult };
 
             decimal? actualValue = null;
