@@ -101,8 +101,13 @@ namespace QuasaRo.UI.Mvc.Security.Management
                 throw new QuasaRoException("Key expired...");
             }
 
-            // A successful sign-in still leaves the key in the dictionary until it expires or is
-            // swept. The identity is built with fixed values apart from the username.
+            // A successful sign-in consumes the key, so each challenge can be used only once.
+            // The identity is built with fixed values apart from the username.
+            if (!ManagementSignInRequests.TryRemove(model.Key, out sid))
+            {
+                throw new QuasaRoException("Key not found");
+            }
+
             return new ClaimsIdentity(new List<Claim>
             {
                 new Claim(ClaimTypes.NameIdentifier, "8B2152E7-C085-4DA8-9CC0-F085C8E66EEA"),
