@@ -299,6 +299,12 @@ namespace QuasaRo.Core.Service
 				throw new QuasaRoCoreException("Cannot delete a consent agreement file when its consent agreement is archived");
 			}
 
+			var existing = await ConsentAgreementFileRepository.GetByIdAsync(fileId);
+			if (existing != null && existing.ConsentAgreementId != id)
+			{
+				throw new QuasaRoCoreException($"Consent agreement file {fileId} does not belong to consent agreement {id}");
+			}
+
 			// The blob is deleted before the row.
 			var blobContainer = await GetBlobContainerAsync();
 			await blobContainer.DeleteAsync(fileId.ToString());
