@@ -124,7 +124,7 @@ namespace QuasaRo.Core.Service
                 else
                 {
                     // Otherwise the existing categories are matched by exact name. Any of the
-                    // three names that is not found stays null and is still added to the item's
+                    // three names that is not found stays null and is left out of the item's
                     // category list.
                     foreach (var category in CategoryRepository.GetThreeLevelsOfCategories())
                     {
@@ -152,7 +152,7 @@ namespace QuasaRo.Core.Service
                 for (int i = 0; i < vaults.Count; i++)
                 {
                     var vault = vaults[i];
-                    var categories = new List<DbCategory> { subCategoryOne, i % 2 == 0 ? categoryOne : categoryTwo };
+                    var categories = new List<DbCategory> { subCategoryOne, i % 2 == 0 ? categoryOne : categoryTwo }.Where(c => c != null).ToList();
                     var mediaItem = new DbMediaItem
                     {
                         Vault = vault,
