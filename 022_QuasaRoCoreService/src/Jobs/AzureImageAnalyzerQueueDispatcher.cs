@@ -307,18 +307,17 @@ namespace QuasaRo.Core.Service.Jobs
                             // Set tag translations
                             if (tagTranslationsNeeded > 0)
                             {
-                                // Offsets assume the tags passing minConfidence are the first
-                                // tagTranslationsNeeded entries of Tags. If a lower-confidence tag
-                                // precedes a higher one, translations attach to different tags
-                                // than were sent.
+                                // Offsets follow the tags passing minConfidence in their list
+                                // order, the same tags and order that were sent.
+                                var tagsToTranslate = result.Tags.Where(t => t.Confidence >= minConfidence).ToList();
                                 for (int i = 0; i < tagTranslationsNeeded; i++)
                                 {
-                                    if (result.Tags[i].Translations == null)
+                                    if (tagsToTranslate[i].Translations == null)
                                     {
-                                        result.Tags[i].Translations = new List<TranslatedText>();
+                                        tagsToTranslate[i].Translations = new List<TranslatedText>();
                                     }
 
-                                    result.Tags[i].Translations.Add(new TranslatedText
+                                    tagsToTranslate[i].Translations.Add(new TranslatedText
                                     {
                                         Language = translations[i + categoryTranslationsNeeded].Translations.First().To,
                                         TranslatedNames = translations[i + categoryTranslationsNeeded].Translations.First().Text
@@ -330,16 +329,17 @@ namespace QuasaRo.Core.Service.Jobs
                             if (captionTranslationsNeeded > 0)
                             {
                                 // Same offset rule as tags: captions passing minConfidence are
-                                // assumed to lead the list, and their translations start after all
+                                // taken in list order, and their translations start after all
                                 // category and tag entries.
+                                var captionsToTranslate = result.Description.Captions.Where(c => c.Confidence >= minConfidence).ToList();
                                 for (int i = 0; i < captionTranslationsNeeded; i++)
                                 {
-                                    if (result.Description.Captions[i].Translations == null)
+                                    if (captionsToTranslate[i].Translations == null)
                                     {
-                                        result.Description.Captions[i].Translations = new List<TranslatedText>();
+                                        captionsToTranslate[i].Translations = new List<TranslatedText>();
                                     }
 
-                                    result.Description.Captions[i].Translations.Add(new TranslatedText
+                                    captionsToTranslate[i].Translations.Add(new TranslatedText
                                     {
                                         Language = translations[i + categoryTranslationsNeeded + tagTranslationsNeeded].Translations.First().To,
                                         TranslatedNames = translations[i + categoryTranslationsNeeded + tagTranslationsNeeded].Translations.First().Text
@@ -364,13 +364,14 @@ namespace QuasaRo.Core.Service.Jobs
                 {
                     // Image-specific errors skip only this version; URL, argument and timeout
                     // errors rethrow and end up postponing the whole operation. Any other code is
-                    // swallowed without a log.
+                    // logged and skips only this version.
                     switch (e.Code)
                     {
                         case "InvalidImageSize":
                         case "InvalidImageFormat":
                         case "FailedToProcess":
                         case "InternalServerError":
+                        default:
                             Log.Warn(string.Format("Problem with API call for asset {0}, [{1} - {2}]", versionId, e.Code,
                                 e.Message), e);
                             break;
