@@ -142,7 +142,7 @@ namespace QuasaRo.Core.Service.Jobs
                     mi = MediaItemRepository.GetMediaItem(matchedDbMediaItemId.Value) ?? throw new ApplicationException($"Could not retrieve DbMediaItem with id: {matchedDbMediaItemId.Value}!");
                     mediaItem = mi.ToMediaItem();
 
-                    var matchingDbMediaVersions = dbMediaItems.Select(itm => itm.MediaVersion).Where(ver => ver.Name == blobItem.Name);
+                    var matchingDbMediaVersions = dbMediaItems.Where(itm => itm.MediaItemId == matchedDbMediaItemId).Select(itm => itm.MediaVersion).Where(ver => ver.Name == blobItem.Name);
 
                     newVersion = MediaContentService.StoreContentAsNewVersion(uploadContentId.ToString(), blobItem.Name, null, matchedDbMediaItemId.Value);
                     // The stored version is read back from the repository to get its content hash.
