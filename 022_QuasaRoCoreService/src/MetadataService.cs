@@ -53,9 +53,9 @@ namespace QuasaRo.Core.Service
 				{
 					continue;
 				}
-				// A definition counts as present when a row exists for it whose value is null or
-				// whose text is non-empty; only a row with an empty string counts as missing.
-				if(!metadataList.Any(x => x.MetadataDefinitionId == definition.MetadataDefinition.Id && (x.Value==null || x.Value.ToString().Length > 0)))
+				// A definition counts as present when a row exists for it whose value is not null
+				// and whose text is non-empty; a null value or an empty string counts as missing.
+				if(!metadataList.Any(x => x.MetadataDefinitionId == definition.MetadataDefinition.Id && (x.Value!=null && x.Value.ToString().Length > 0)))
 				{
 					throw new MandatoryMetadataException(string.Format("Missing mandatory metadata value for DbMediaVersion {0} and DbMetadataDefinition {1}",item.CurrentVersionId, definition.MetadataDefinition.Id));
 				}
