@@ -234,7 +234,7 @@ namespace QuasaRo.Core.CognitiveService.Azure
                     return resp.ReadAllContentAsString();
                 }
             }
-            catch (WebException wex)
+            catch (WebException wex) when (wex.Response != null)
             {
                 // Error responses such as 4xx are read as ordinary bodies, so the JSON code and
                 // message reach the caller. If there is no response, for example on a timeout,
@@ -243,7 +243,7 @@ namespace QuasaRo.Core.CognitiveService.Azure
             }
             catch (Exception ex)
             {
-                // Only non-web failures are wrapped, with the request URL kept for diagnosis.
+                // Non-web failures and web failures without a response are wrapped, with the request URL kept for diagnosis.
                 throw new CognitiveServicesException(
                     $"Exception during Cognitive Services API call '{req.RequestUri}'.",
                     ex);
