@@ -343,7 +343,15 @@ namespace QuasaRo.Core.Lantavan.Play.Jobs
 	        // point.
 	        _mediaVersionService.SetCurrent(newVersionId);
 	        Configuration.ItemsCopied += 1;
-	        RemoveVersion(sourceOriginalReference.VersionId);
+	        try
+	        {
+		        RemoveVersion(sourceOriginalReference.VersionId);
+	        }
+	        catch (System.Exception e)
+	        {
+		        Log.Warn($"Failed to remove version {sourceOriginalReference.VersionId}", e);
+		        Configuration.IssuedWarnings += 1;
+	        }
 	        return true;
         }
 
