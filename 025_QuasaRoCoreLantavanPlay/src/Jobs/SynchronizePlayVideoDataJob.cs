@@ -150,7 +150,7 @@ public class SynchronizePlayVideoDataJob : IScheduledJob2, IDisposable
                 var vd = JsonConvert.DeserializeObject<LantavanPlayData>(item.MediaStorageValue);
                 // Sources.Single() throws unless the descriptor holds exactly one source; a null
                 // descriptor or null Sources is skipped instead.
-                if (vd != null && vd.Sources != null && vd.Sources.Single().Src != asset.ManifestUrl)
+                if (!string.IsNullOrEmpty(asset.ManifestUrl) && vd != null && vd.Sources != null && vd.Sources.Single().Src != asset.ManifestUrl)
                 {
                     Log.Info($"Updating json manifest, version {originalReference.VersionId}/{originalReference.MediaContentReferenceId} => manifest url: '{asset.ManifestUrl}'");
                     var data = new LantavanPlayData
