@@ -202,12 +202,16 @@ namespace QuasaRo.Vidispine.Common
             try
             {
                 // RestCall goes through InnerRestCall, which catches the WebException and throws
-                // VidispineApiException instead. That exception isn't caught here, so it
-                // propagates.
+                // VidispineApiException instead. That exception is caught below.
                 var res = RestCall("DELETE", restSegments, queryParameters, acceptType, contentType);
                 if (string.IsNullOrEmpty(res)) return null;
                 if (returnType != null) return DeserializeObject(res, returnType);
                 return res;
+            }
+            catch (VidispineNotFoundApiException)
+            {
+                Log.Verbose($"Vidispine DELETE ({restSegments}) was not found, already deleted.");
+                return null;
             }
             catch (WebException ex)
             {
