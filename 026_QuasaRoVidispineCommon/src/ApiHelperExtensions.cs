@@ -85,9 +85,7 @@ namespace QuasaRo.Vidispine.Common
         // Io
         public static Stream Download(this IApiHelper api, string vidispineId, string shapeTag = "original")
         {
-            // When the URI list comes back null, FirstOrDefault throws, not the
-            // VidispineApiException below.
-            var uri = api.GetItemUriList(vidispineId, shapeTag).FirstOrDefault();
+            var uri = api.GetItemUriList(vidispineId, shapeTag)?.FirstOrDefault();
 
             if (uri == null) throw new VidispineApiException("Uri list for item " + vidispineId + " and shapeTag " + shapeTag + " is empty");
 
@@ -169,7 +167,7 @@ namespace QuasaRo.Vidispine.Common
             // Asks the server to send the file with the reference's name as the download filename.
             var contentDisposition = "attachment; filename=\"" + reference.Name + "\"";
 
-            var uri = api.GetItemUriList(data.Id, data.Tag ?? "original", contentDisposition).FirstOrDefault();
+            var uri = api.GetItemUriList(data.Id, data.Tag ?? "original", contentDisposition)?.FirstOrDefault();
 
             if (uri == null) throw new TemporaryConversionException("Uri list for media content reference " + reference.MediaContentReferenceId + " and storage value " + reference.MediaStorageValue + " is empty");
 
