@@ -52,6 +52,8 @@ namespace QuasaRo.Vidispine.Common.Data
 
         public int GetFreeSpacePercentage()
         {
+          if (Capacity == 0)
+            return 0;
           return (int)(100 * FreeCapacity / Capacity);
         }
     }
