@@ -255,7 +255,12 @@ namespace QuasaRo.Web.Security
         public override MembershipUser GetUser(string username, bool userIsOnline)
         {
             _current.Username = username;
-            return _current.MembershipUser;
+            var membershipUser = _current.MembershipUser;
+            if (userIsOnline && membershipUser != null)
+            {
+                return _current.Provider.GetUser(username, true);
+            }
+            return membershipUser;
         }
 
         /// <summary>
