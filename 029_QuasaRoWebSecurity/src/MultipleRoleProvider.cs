@@ -58,17 +58,12 @@ namespace QuasaRo.Web.Security
 
         public RoleProvider CurrentProvider
         {
-            // The application's default membership provider is tried first; only when it has no
-            // mapping is the store resolved for the current user used, and then the first role
-            // store.
+            // The store resolved for the current user is tried first; only when it has no
+            // mapping is the application's default membership provider used, and then the first
+            // role store.
             get
             {
-                var router = MembershipToRoleProvider(Membership.Provider.Name);
-                if ( router != null )
-                {
-                    return router;
-                }
-
+                RoleProvider router;
                 if ( MembershipProvider != null )
                 {
                     router = MembershipToRoleProvider( MembershipProvider.Current.Provider.Name );
@@ -77,6 +72,12 @@ namespace QuasaRo.Web.Security
                         return router;
                         
                     }
+                }
+
+                router = MembershipToRoleProvider(Membership.Provider.Name);
+                if ( router != null )
+                {
+                    return router;
                 }
                 return DefaultProvider;
             }
