@@ -58,7 +58,7 @@ namespace QuasaRo.Core.Common.Data
 
     /// <summary>
     /// Sizes the buffer from stream.Length, so the stream must be seekable. It rewinds to the start
-    /// before reading, and a single Read call fills the buffer.
+    /// before reading, and reads until the buffer is full or the stream ends.
     /// </summary>
     private static byte[] ReadStream(Stream stream)
     {
@@ -72,7 +72,16 @@ namespace QuasaRo.Core.Common.Data
       {
         stream.Position = 0;
       }
-      stream.Read(content, 0, content.Length);
+      int total = 0;
+      while(total < content.Length)
+      {
+        int read = stream.Read(content, total, content.Length - total);
+        if(read <= 0)
+        {
+          break;
+        }
+        total += read;
+      }
       return content;
     }
 
