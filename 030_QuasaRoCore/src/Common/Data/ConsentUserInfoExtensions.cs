@@ -71,9 +71,8 @@ namespace QuasaRo.Core.Common.Data
 
         public static bool ResetEmailStatus(this ConsentUserInfo info)
         {
-            // Because || short-circuits, the error status is reset only when there was no invite
-            // status to reset.
-            return info.ResetConsentInviteStatus() || info.ResetEmailErrorStatus();
+            // The non-short-circuit | runs both resets, so the error status is always reset too.
+            return info.ResetConsentInviteStatus() | info.ResetEmailErrorStatus();
         }
 
         public static bool ResetConsentInviteStatus(this ConsentUserInfo info)
