@@ -40,7 +40,7 @@ public static class DbMetadataExtensions
         // caller's culture, for example "2021-03-05 14:07:09".
         if (source.MetadataDefinition.MetadataType == MetadataTypes.DateTime)
         {
-            target.Value = ((DateTime?)source.Value).Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            target.Value = ((DateTime?)source.Value)?.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         }
         else
         {
@@ -68,7 +68,7 @@ public static class DbMetadataExtensions
                 return true;
             case MetadataTypes.Decimal:
             {
-                decimal value2 = ((decimal?)source.Value).Value;
+                decimal value2 = ((decimal?)source.Value).GetValueOrDefault();
                 // Negative numbers are refused; zero maps to false and any positive value, such as
                 // 0.5, to true.
                 if (value2 < decimal.Zero)
@@ -80,7 +80,7 @@ public static class DbMetadataExtensions
             }
             case MetadataTypes.Integer:
             {
-                int value = ((int?)source.Value).Value;
+                int value = ((int?)source.Value).GetValueOrDefault();
                 if (value < 0)
                 {
                     return false;
@@ -232,7 +232,7 @@ public static class DbMetadataExtensions
             {
                 // Invariant parsing is tried first; any offset in the text is applied and the
                 // result is converted to UTC.
-                if (DateTime.TryParse(source.Value.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var result))
+                if (DateTime.TryParse(source.Value?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var result))
                 {
                     target.Value = result;
                     break;
@@ -240,7 +240,7 @@ public static class DbMetadataExtensions
                 // Exact formats cover colon-separated dates and compact forms such as "20210305"
                 // or "210305" that the general parse rejects.
                 string[] formats = new string[8] { "yyyy-MM-dd HH:mm:ss zzz", "yyyy:MM:ddTHH:mm:sszzz", "yyyy:MM:dd HH:mm:ss", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd", "yyyyMMdd", "yy-MM-dd", "yyMMdd" };
-                if (!DateTime.TryParseExact(source.Value.ToString(), formats, provider ?? CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var result2))
+                if (!DateTime.TryParseExact(source.Value?.ToString(), formats, provider ?? CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var result2))
                 {
                     return false;
                 }
