@@ -577,9 +577,8 @@ namespace QuasaRo.Core.Configuration
             _threadPoolMinWorkers = null;
             _threadPoolMinIocp = null;
             _trashcanDeleteThreshold = null;
-            // Set to true here rather than null, so after Reset this property returns true without
-            // reading configuration.
-            _enableXmpAnalysis = true;
+            // Cleared like the others, so after Reset this property reads configuration again.
+            _enableXmpAnalysis = null;
             _cleanUpJobThrottle = null;
             _hostManagementServer = null;
             _ffProbePath = null;
