@@ -60,13 +60,16 @@ namespace QuasaRo.Core.DataAccess.Repositories
         }
 
         /// <summary>
-        /// Two instances compare equal when their hash codes match, so Equals must stay in step
-        /// with GetHashCode. A null argument never matches, because the null-conditional yields
-        /// null.
+        /// Two instances compare equal when their identifiers and formatted values match, so Equals
+        /// must stay in step with GetHashCode. A null argument never matches, because the type test
+        /// fails.
         /// </summary>
         public override bool Equals(object obj)
         {
-            return GetHashCode() == obj?.GetHashCode();
+            return obj is MetadataInfo other
+                && VersionId == other.VersionId
+                && MetadataDefinitionId == other.MetadataDefinitionId
+                && $"{Value ?? "null"}" == $"{other.Value ?? "null"}";
         }
     }
 
