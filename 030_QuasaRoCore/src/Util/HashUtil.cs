@@ -17,7 +17,8 @@ namespace QuasaRo.Core.Util
             // stream has to be seekable.
             stream.Position = 0;
 
-            var sha1Hex = HashAlgorithm.ComputeHash(stream);
+            byte[] sha1Hex;
+            lock (HashAlgorithm) sha1Hex = HashAlgorithm.ComputeHash(stream);
 
             // The digest is returned as Base64 text, not hex.
             return Convert.ToBase64String(sha1Hex);
@@ -27,7 +28,8 @@ namespace QuasaRo.Core.Util
         {
             if (data == null) throw new ArgumentNullException("data");
 
-            var sha1Hex = HashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(data));
+            byte[] sha1Hex;
+            lock (HashAlgorithm) sha1Hex = HashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(data));
 
             return Convert.ToBase64String(sha1Hex);
         }
