@@ -44,7 +44,7 @@ namespace QuasaRo.Client.Authentication
             string sharedKey = RandomUtil.GetRandomString(20, 3);
             string salt = RandomUtil.GetRandomString(10, 0);
 
-            string h = AuthTokenUtil.Encrypt(sharedKey, ClientConfigurationSection.Instance.Authentication.IdentityProvider.Certificate);
+            string h = AuthTokenUtil.Encrypt(sharedKey, ClientConfiguration.Authentication.IdentityProvider.Certificate);
             var authToken = new AuthToken
             {
                 Username = ClientConfiguration.Authentication.SdkIdentity.Key,
