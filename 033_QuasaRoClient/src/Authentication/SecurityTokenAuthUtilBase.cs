@@ -44,7 +44,7 @@ namespace QuasaRo.Client.Authentication
             {
                 _token = IssueSecurityToken();
                 // Example: a token valid to 10:00 gets TokenExpires 09:58.
-                TokenExpires = _token.ValidTo.Subtract(new TimeSpan(0, TokenExpirationMarginalInMinutes, 0));
+                TokenExpires = _token.ValidTo.ToLocalTime().Subtract(new TimeSpan(0, TokenExpirationMarginalInMinutes, 0));
             }
 
             return _token;
