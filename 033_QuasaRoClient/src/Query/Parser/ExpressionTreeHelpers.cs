@@ -110,8 +110,8 @@ namespace QuasaRo.Client.Query.Parser
             Expression leftExp = be.Left, rightExp = be.Right;
             leftExp = ExpressionTreeHelpers.RemoveConvert(leftExp);
             rightExp = ExpressionTreeHelpers.RemoveConvert(rightExp);
-            // The member may be on either side of the ==. Once the left side is a member access,
-            // the right side is not examined.
+            // The member may be on either side of the ==. When the left side does not match the
+            // member, the right side is examined.
             if (leftExp.NodeType == ExpressionType.MemberAccess)
             {
                 var member = (MemberExpression)leftExp;
@@ -123,7 +123,7 @@ namespace QuasaRo.Client.Query.Parser
                     return GetValueFromExpression<T>(rightExp);
                 }
             }
-            else if (rightExp.NodeType == ExpressionType.MemberAccess)
+            if (rightExp.NodeType == ExpressionType.MemberAccess)
             {
                 var member = (MemberExpression)rightExp;
                 var memberDeclaringType2 = member.Member.DeclaringType;
