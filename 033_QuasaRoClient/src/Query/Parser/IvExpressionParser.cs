@@ -568,7 +568,7 @@ namespace QuasaRo.Client.Query.Parser
 						}
 						if (type == typeof(bool))
 						{
-							var newBoolExpression = Expression.MakeBinary(ExpressionType.Equal, m, Expression.Constant(true));
+							var newBoolExpression = Expression.MakeBinary(ExpressionType.Equal, m, Expression.Constant(true, m.Type));
 							foreach (var map in GetMappings(IvQueryMapping.Equals))
 							{
 								if (ExpressionTreeHelpers.IsMemberEqualsValueExpression(newBoolExpression, ElementType, map.Key))
