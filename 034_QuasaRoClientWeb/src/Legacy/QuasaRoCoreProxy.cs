@@ -176,6 +176,7 @@ namespace QuasaRo.Client.Web.Legacy
 
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
+                        response.Close();
                         if (!forceNewAuthToken)
                         {
                             PerformRealRequest(context, location, content, true);
@@ -188,6 +189,7 @@ namespace QuasaRo.Client.Web.Legacy
                     }
                     proxyResponse.StatusCode = (int)response.StatusCode;
                     proxyResponse.StatusDescription = response.StatusDescription;
+                    response.Close();
                 }
                 else
                 {
