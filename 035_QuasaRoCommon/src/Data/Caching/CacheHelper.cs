@@ -163,9 +163,9 @@ namespace QuasaRo.Common.Data.Caching
         public static bool TryGet<T>(this CacheHelper helper, string name, out T value)
         {
             bool result = helper.TryGet(name, out object intermediateValue);
-            // The cast throws if the cached object is not a T; a miss with a null value throws for
-            // value types.
-            value = (T)intermediateValue;
+            // The cast throws if the cached object is not a T; a miss gives the default of T (the
+            // in-process caches report a miss as true with a null value).
+            value = intermediateValue == null ? default(T) : (T)intermediateValue;
             return result;
         }
     }
