@@ -259,14 +259,13 @@ namespace QuasaRo.Common.Data.Caching
                 // Records that never set IsHit are counted as misses.
                 if (IsHit)
                 {
-                    // ElapsedTicks here are Stopwatch ticks, while the statistics divide by
-                    // TimeSpan ticks; the millisecond figures match only where both tick rates are
-                    // equal.
-                    _cacheEntryStatistics.CacheHits.AddSample(_stopwatch.ElapsedTicks);
+                    // Elapsed.Ticks are TimeSpan ticks, matching the divisor used by the
+                    // statistics.
+                    _cacheEntryStatistics.CacheHits.AddSample(_stopwatch.Elapsed.Ticks);
                 }
                 else
                 {
-                    _cacheEntryStatistics.CacheMisses.AddSample(_stopwatch.ElapsedTicks);
+                    _cacheEntryStatistics.CacheMisses.AddSample(_stopwatch.Elapsed.Ticks);
                 }
 
                 _stopwatch = null;
