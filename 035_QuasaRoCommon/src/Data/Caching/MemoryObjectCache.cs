@@ -143,9 +143,9 @@ namespace QuasaRo.Common.Data.Caching
                 }
 
                 // A hit restarts only the sliding window. An entry created with an absolute
-                // expiration is stored again with sliding expiration only, so that absolute expiry
-                // is lost.
-                if (sliding != CacheHelper.NoSlidingExpiration)
+                // expiration is not stored again, so its absolute expiry is kept.
+                if (sliding != CacheHelper.NoSlidingExpiration &&
+                    (absoluteExpirationFunc == null || absoluteExpirationFunc(resultT) == CacheHelper.NoAbsoluteExpiration))
                 {
                     Replace(name, sliding, CacheHelper.NoAbsoluteExpiration, resultT);
                 }
@@ -170,7 +170,8 @@ namespace QuasaRo.Common.Data.Caching
                         sliding = slidingExpirationFunc(resultT);
                     }
 
-                    if (sliding != CacheHelper.NoSlidingExpiration)
+                    if (sliding != CacheHelper.NoSlidingExpiration &&
+                        (absoluteExpirationFunc == null || absoluteExpirationFunc(resultT) == CacheHelper.NoAbsoluteExpiration))
                     {
                         Replace(name, sliding, CacheHelper.NoAbsoluteExpiration, resultT);
                     }
@@ -227,7 +228,8 @@ namespace QuasaRo.Common.Data.Caching
                     sliding = slidingExpirationFunc(resultT);
                 }
 
-                if (sliding != CacheHelper.NoSlidingExpiration)
+                if (sliding != CacheHelper.NoSlidingExpiration &&
+                    (absoluteExpirationFunc == null || absoluteExpirationFunc(resultT) == CacheHelper.NoAbsoluteExpiration))
                 {
                     Replace(name, sliding, CacheHelper.NoAbsoluteExpiration, resultT);
                 }
@@ -253,7 +255,8 @@ namespace QuasaRo.Common.Data.Caching
                         sliding = slidingExpirationFunc(resultT);
                     }
 
-                    if (sliding != CacheHelper.NoSlidingExpiration)
+                    if (sliding != CacheHelper.NoSlidingExpiration &&
+                        (absoluteExpirationFunc == null || absoluteExpirationFunc(resultT) == CacheHelper.NoAbsoluteExpiration))
                     {
                         Replace(name, sliding, CacheHelper.NoAbsoluteExpiration, resultT);
                     }

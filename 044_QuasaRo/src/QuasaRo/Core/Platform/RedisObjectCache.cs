@@ -104,7 +104,7 @@ return keys
             if(slidingExpirationFunc != null) {
                 se = slidingExpirationFunc(value);
             }
-            if(se == CacheHelper.NoSlidingExpiration) {
+            if(se == CacheHelper.NoSlidingExpiration || (absoluteExpirationFunc != null && absoluteExpirationFunc(value) != CacheHelper.NoAbsoluteExpiration)) {
                 return true;
             }
 
@@ -167,7 +167,7 @@ return keys
             if(slidingExpirationFunc != null) {
                 slidingExpiration = slidingExpirationFunc(value);
             }
-            if(slidingExpiration == CacheHelper.NoSlidingExpiration) {
+            if(slidingExpiration == CacheHelper.NoSlidingExpiration || (absoluteExpirationFunc != null && absoluteExpirationFunc(value) != CacheHelper.NoAbsoluteExpiration)) {
                 return value;
             }
 
