@@ -42,9 +42,9 @@ namespace QuasaRo.Common.Data.Display
                 string baseUrl = context.BaseUrl;
                 if (!string.IsNullOrEmpty(baseUrl))
                 {
-                    // Attributes.Add is used here rather than EnsureAttribute, so binding the same
-                    // instance twice adds "poster" a second time.
-                    Attributes.Add("poster", new AttributeValue(AttributeBindName.None, $"{baseUrl}{UrlEncodeWhiteSpace(PosterMediaKeyAndName)}", false, false));
+                    // The poster is set by key rather than through EnsureAttribute, so binding the same
+                    // instance twice replaces "poster" with the current value.
+                    Attributes["poster"] = new AttributeValue(AttributeBindName.None, $"{baseUrl}{UrlEncodeWhiteSpace(PosterMediaKeyAndName)}", false, false);
                 }
             }
 
