@@ -5,7 +5,7 @@ namespace QuasaRo.Common.Data.Effects
 {
     /// <summary>
     /// The KnownType list lets the data contract serializer accept these subclasses.
-    /// ChangeOutputFormatEffect is not in the list.
+    /// ChangeOutputFormatEffect is in the list.
     /// </summary>
     [Serializable]
     [KnownType(typeof(CropEffect))]
@@ -14,6 +14,7 @@ namespace QuasaRo.Common.Data.Effects
     [KnownType(typeof(UnsharpMaskEffect))]
     [KnownType(typeof(CompressionQualityEffect))]
     [KnownType(typeof(ExportMetadataEffect))]
+    [KnownType(typeof(ChangeOutputFormatEffect))]
     public abstract class Effect : ICloneable
     {
         /// <summary>
