@@ -92,9 +92,9 @@ namespace QuasaRo.Common.Data.Query
             VersionFilter = i.VersionFilter;
             VersionId = new List<int>(i.VersionId);
             SearchString = i.SearchString;
-            // VaultId and CategoryId are assigned by reference, so the copy and the source share
-            // the same list object.
-            VaultId = i.VaultId;
+            // VaultId is copied into a new list; CategoryId is assigned by reference, so the copy
+            // and the source share that list object.
+            VaultId = new List<int>(i.VaultId);
             // CategoryId has no lazy initializer and may be null here; wrapping it in new List
             // would throw in that case.
             CategoryId = i.CategoryId;
