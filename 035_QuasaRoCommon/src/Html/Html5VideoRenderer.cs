@@ -40,7 +40,7 @@ namespace QuasaRo.Common.Html
                 tag.SetAttribute("controls");
             }
 
-            if (context.Get(ContextKey.Autoplay, true))
+            if (context.Get(ContextKey.Autoplay, false))
             {
                 tag.SetAttribute("autoplay");
             }
