@@ -68,7 +68,7 @@ namespace QuasaRo.Common.Html
 
             if (context.Get(ContextKey.Dynamic, false))
             {
-                initializeScript = "<script type=\"text/javascript\">QuasaRo.AzureMediaPlayer.setupAsync(\"" + id + "\");</script>";
+                initializeScript = "<script type=\"text/javascript\">QuasaRo.AzureMediaPlayer.setupAsync(\"" + System.Web.HttpUtility.JavaScriptStringEncode(id) + "\");</script>";
             }
 
             return tag + initializeScript;

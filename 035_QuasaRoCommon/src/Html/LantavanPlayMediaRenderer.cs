@@ -84,7 +84,7 @@ namespace QuasaRo.Common.Html
 			// The script is placed straight after the video element so that the element exists
 			// when setup runs.
 			var call = "<script type=\"text/javascript\">" +
-						"LantavanPlusPlay.Player.setupAsync(\"" + playerId + "\");" +
+						"LantavanPlusPlay.Player.setupAsync(\"" + System.Web.HttpUtility.JavaScriptStringEncode(playerId) + "\");" +
 				"</script>";
 			var @return = output + call;
 			return @return;
