@@ -88,14 +88,17 @@ namespace QuasaRo.Common.Lib.ComponentModel
             }
 
             // Repeated calls for the same value return the same cached instance.
-            if (EnumDescriptors.ContainsKey(item))
+            lock (EnumDescriptors)
             {
-                return EnumDescriptors[item];
-            }
+                if (EnumDescriptors.ContainsKey(item))
+                {
+                    return EnumDescriptors[item];
+                }
 
-            var enumDescriptor = new EnumDescriptor(item);
-            EnumDescriptors.Add(item, enumDescriptor);
-            return enumDescriptor;
+                var enumDescriptor = new EnumDescriptor(item);
+                EnumDescriptors.Add(item, enumDescriptor);
+                return enumDescriptor;
+            }
         }
 
         public static IList<EnumDescriptor> Parse(Type type)
