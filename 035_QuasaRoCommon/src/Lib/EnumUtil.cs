@@ -104,10 +104,10 @@ namespace QuasaRo.Common.Lib
 			}
 
 			// In C#, adding two short, byte, ushort or sbyte values yields an int, so those
-			// branches return a boxed int.
+			// branches cast the sum back to the original type.
 			if (originalValue is short)
 			{
-				return (short)originalValue + (short)valueToAdd;
+				return (short)((short)originalValue + (short)valueToAdd);
 			}
 			if (originalValue is int)
 			{
@@ -119,11 +119,11 @@ namespace QuasaRo.Common.Lib
 			}
 			if (originalValue is byte)
 			{
-				return (byte)originalValue + (byte)valueToAdd;
+				return (byte)((byte)originalValue + (byte)valueToAdd);
 			}
 			if (originalValue is ushort)
 			{
-				return (ushort)originalValue + (ushort)valueToAdd;
+				return (ushort)((ushort)originalValue + (ushort)valueToAdd);
 			}
 			if (originalValue is uint)
 			{
@@ -135,7 +135,7 @@ namespace QuasaRo.Common.Lib
 			}
 			if (originalValue is sbyte)
 			{
-				return (sbyte)originalValue + (sbyte)valueToAdd;
+				return (sbyte)((sbyte)originalValue + (sbyte)valueToAdd);
 			}
 			throw new NotSupportedException("Cannot Add values of type " + originalValue.GetType().FullName);
 		}
