@@ -61,20 +61,20 @@ namespace QuasaRo.Common.Lib.Logging
 
         public void Debug(object message, Exception exception)
         {
-            Log(Level.Debug, message, exception);
+            Log(log4net.Core.Level.Debug, message, exception);
         }
 
         public void Warn(object message, Exception exception)
         {
-            Log(Level.Warn, message, exception);
+            Log(log4net.Core.Level.Warn, message, exception);
         }
 
         public void Error(object message, Exception exception)
         {
-            Log(Level.Error, message, exception);
+            Log(log4net.Core.Level.Error, message, exception);
         }
 
-        private void Log(Level level, object message, Exception exception = null)
+        private void Log(log4net.Core.Level level, object message, Exception exception = null)
         {
             _logger.Logger.Log(LoggerType, level, message, exception);
         }
