@@ -78,15 +78,19 @@ namespace QuasaRo.Common.Lib
 		public static string GetRandomLetterAndDigitString(int length, params string[] notValidValues)
 		{
 			var sb = new StringBuilder(length);
-
-			for (var i = 0; i < length; i++)
+			string randomString;
+			while (true)
 			{
-				sb.Append(GetRandomLetterAndDigit());
-			}
+				for (var i = 0; i < length; i++)
+				{
+					sb.Append(GetRandomLetterAndDigit());
+				}
 
-			var randomString = sb.ToString();
-			if (!IsValidValue(randomString, notValidValues))
-			{
+				randomString = sb.ToString();
+				if (IsValidValue(randomString, notValidValues))
+				{
+					break;
+				}
 				sb.Remove(0, length);
 			}
 
