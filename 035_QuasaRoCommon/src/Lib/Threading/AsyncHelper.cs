@@ -26,7 +26,7 @@ namespace QuasaRo.Common.Lib.Threading
 		{
 #pragma warning disable CS0618 // warning category: deprecated
 			// Wait for task to complete
-			func().ConfigureAwait(continueOnCapturedContext: false).GetAwaiter().GetResult();
+			TaskFactory.StartNew(func).Unwrap().ConfigureAwait(continueOnCapturedContext: false).GetAwaiter().GetResult();
 #pragma warning restore CS0618 // warning category: deprecated
 		}
 
