@@ -99,9 +99,10 @@ namespace QuasaRo.Common.Lib.Web
 				nYr += nYr < 80 ? 2000 : 1900;
 			}
 
-			// Month is not range-checked here, so an invalid month makes the DateTime constructor
-			// throw instead of returning false.
-			if (nStage < 4 || nDay > 31 || nHr > 23 || nMin > 59 || nSec > 59)
+			// Month and day are range-checked against the calendar, so an invalid date returns
+			// false.
+			if (nStage < 4 || nDay > 31 || nHr > 23 || nMin > 59 || nSec > 59
+				|| nMonth < 1 || nMonth > 12 || nDay < 1 || nDay > DateTime.DaysInMonth(nYr, nMonth))
 			{
 				return false;
 			}
