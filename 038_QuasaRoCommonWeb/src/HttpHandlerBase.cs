@@ -54,6 +54,12 @@ namespace QuasaRo.Common.Web
                     SendAccessDeniedResponse(contextBase);
                     return;
                 }
+                if (this.DenyAnonymous && contextBase.Request.HttpMethod == "OPTIONS" && contextBase.User?.Identity?.IsAuthenticated != true)
+                {
+                    // An anonymous preflight gets an empty answer; the protected handler does not run.
+                    contextBase.ApplicationInstance.CompleteRequest();
+                    return;
+                }
 
                 this.ProcessRequest(contextBase);
             }

@@ -42,6 +42,12 @@ namespace QuasaRo.Common.Lib.Web
                     // the subclass handler from running.
                     return;
                 }
+                if (DenyAnonymous && httpContext.Request.HttpMethod == "OPTIONS" && httpContext.User?.Identity?.IsAuthenticated != true)
+                {
+                    // An anonymous preflight gets an empty answer; the protected handler does not run.
+                    httpContext.ApplicationInstance.CompleteRequest();
+                    return;
+                }
                 ProcessRequest(httpContext);
             }
             catch (Exception ex)
