@@ -35,7 +35,10 @@ namespace QuasaRo.Common.Lib.Web
 		{
 			foreach (string key in collection.AllKeys)
 			{
-				yield return new KeyValuePair<string, string>(key, collection.Get(key));
+				foreach (string value in collection.GetValues(key))
+				{
+					yield return new KeyValuePair<string, string>(key, value);
+				}
 			}
 		}
 
