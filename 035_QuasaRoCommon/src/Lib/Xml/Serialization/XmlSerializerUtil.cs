@@ -142,15 +142,15 @@ namespace QuasaRo.Common.Lib.Xml.Serialization
 		    // full; a repeat writes only a reference.
 		    if( newItem )
 		    {
-				// The refId is written as an attribute, so the writer must still be positioned
-				// inside an open start element.
-				if (writer != null)
-				    writer.WriteAttributeString("refId", id.ToString());
-
 			    return true;
 		    }
 
 		    // write object reference instead
+			// The refId is written as an attribute, so the writer must still be positioned
+			// inside an open start element.
+			if (writer != null && o != null)
+			    writer.WriteAttributeString("refId", id.ToString());
+
 		    return false;
 	    }
 
@@ -621,7 +621,7 @@ namespace QuasaRo.Common.Lib.Xml.Serialization
 				return Convert.ToUInt64(data);
 
 			if (typeof(char).Equals(type))
-				return Convert.ToChar(data);
+				return (char) XmlConvert.ToUInt16(data);
 
 			if (typeof(bool).Equals(type))
 				return Convert.ToBoolean(data);
@@ -644,6 +644,9 @@ namespace QuasaRo.Common.Lib.Xml.Serialization
 
 			if (typeof(Guid).Equals(type))
 				return new Guid(data);
+
+			if (type.IsEnum)
+				return EnumUtil.Parse(type, data);
 
 			if (typeof(byte[]).Equals(type))
 				return Convert.FromBase64String(data);
@@ -946,6 +949,8 @@ namespace QuasaRo.Common.Lib.Xml.Serialization
 				// An assembly-qualified name resolves directly; otherwise a reflection search
 				// limited to the base type is used.
 				var type = Type.GetType(xsiType, false);
+				if (type != null && baseType != null && !baseType.IsAssignableFrom(type))
+					type = null;
 				if (type == null)
 				{
 					var types = ReflectionUtil.LookupType(xsiType, baseType);
@@ -1130,7 +1135,10 @@ namespace QuasaRo.Common.Lib.Xml.Serialization
 			// Complex values would call XmlSerializer inside an attribute and fail, so this is
 			// meant for the simple types only.
 			writer.WriteStartAttribute(name);
-			SerializeObject(writer, value);
+			if (value is string str)
+				writer.WriteString(str);
+			else
+				SerializeObject(writer, value);
 			writer.WriteEndAttribute();
 		}
 
