@@ -110,8 +110,8 @@ namespace QuasaRo.Common.Web
             var response = context.Response;
             response.StatusCode = (int)HttpStatusCode.InternalServerError;
             response.StatusDescription = "Internal server error";
-            // The exception text goes into the response body that the client receives.
-            WriteToResponse(context, ex.ToSimpleExceptionString());
+            // Only a generic message goes into the response body that the client receives.
+            WriteToResponse(context, "Internal server error");
             context.ApplicationInstance.CompleteRequest();
         }
 

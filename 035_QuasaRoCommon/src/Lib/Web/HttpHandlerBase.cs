@@ -88,7 +88,7 @@ namespace QuasaRo.Common.Lib.Web
             response.StatusCode = (int)HttpStatusCode.InternalServerError;
             response.StatusDescription = "Internal server error";
 
-            WriteToResponse(context, ex.ToSimpleExceptionString());
+            WriteToResponse(context, "Internal server error");
             context.ApplicationInstance.CompleteRequest();
         }
 
