@@ -74,12 +74,13 @@ namespace QuasaRo.ContentTransfer.Common
 
         private void AppendColoredLogMessage(LoggingEvent loggingEvent)
         {
-            // Log events can arrive on worker threads; Invoke marshals to the UI thread and blocks
-            // until the append is done.
+            // Log events can arrive on worker threads; BeginInvoke queues the append on the UI thread
+            // without waiting for it.
             if (_richTextBox.InvokeRequired)
             {
+                loggingEvent.Fix = FixFlags.All;
                 var x = new AppendColoredLogMessageCallback(AppendColoredLogMessage);
-                _richTextBox.Invoke(x, new object[] { loggingEvent });
+                _richTextBox.BeginInvoke(x, new object[] { loggingEvent });
             }
             else
             {
