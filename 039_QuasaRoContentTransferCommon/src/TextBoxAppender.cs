@@ -40,7 +40,14 @@ namespace QuasaRo.ContentTransfer.Common
                 }
                 form.FormClosing += (s, e) => { _textBox = null; };
             }
-            _textBox.AppendText(loggingEvent.RenderedMessage + Environment.NewLine);
+            var textBox = _textBox;
+            var message = loggingEvent.RenderedMessage + Environment.NewLine;
+            if (textBox.InvokeRequired)
+            {
+                textBox.BeginInvoke((MethodInvoker)(() => textBox.AppendText(message)));
+                return;
+            }
+            textBox.AppendText(message);
         }
     }
 }
