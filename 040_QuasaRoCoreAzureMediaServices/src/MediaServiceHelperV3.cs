@@ -699,7 +699,8 @@ namespace QuasaRo.Core.AzureMediaServices
                 // the filter is named "trim_1235-3000". Trims that round to the same hundredth
                 // share one filter.
                 var trimStart = (long)Math.Round(trim.Start * 100, 0, MidpointRounding.AwayFromZero);
-                var trimStop = (long)Math.Round(trim.Stop * 100, 0, MidpointRounding.AwayFromZero);
+                bool openEnded = trim.Stop <= 0 || trim.Stop >= Double.MaxValue;
+                var trimStop = openEnded ? 0 : (long)Math.Round(trim.Stop * 100, 0, MidpointRounding.AwayFromZero);
                 var presentationFilterName = $"trim_{trimStart}-{trimStop}";
                 AssetFilter presentationFilter = null;
 
@@ -732,7 +733,7 @@ namespace QuasaRo.Core.AzureMediaServices
                         Timescale = 10000,
                         //Timestamp ticks are currently in 100ns but this only allows for 10000 without precisison loss
                         StartTimestamp = trimStart * 100,
-                        EndTimestamp = trimStop * 100
+                        EndTimestamp = openEnded ? (long?)null : trimStop * 100
                     }
                 };
 
@@ -880,8 +881,8 @@ namespace QuasaRo.Core.AzureMediaServices
                 else
                 {
                     //we have to compare checksum, might be different
-                    await sourceBlob.FetchAttributesAsync(cancellationToken);
-                    await targetBlob.FetchAttributesAsync(cancellationToken);
+                    await sourceBlob.FetchAttributesAsync(cancellationToken).ConfigureAwait(false);
+                    await targetBlob.FetchAttributesAsync(cancellationToken).ConfigureAwait(false);
 
                     // With equal sizes, Content-MD5 decides. Two blobs that both lack an MD5
                     // compare equal, and no copy is made.
@@ -899,7 +900,7 @@ namespace QuasaRo.Core.AzureMediaServices
                 if (deleteBlob)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    await targetBlob.DeleteAsync(cancellationToken);
+                    await targetBlob.DeleteAsync(cancellationToken).ConfigureAwait(false);
 
                 }
             }
@@ -913,7 +914,7 @@ namespace QuasaRo.Core.AzureMediaServices
 
             if (uploadBlob)
             {
-                await CopyBlobAsync(sourceBlob, targetBlob, cancellationToken);
+                await CopyBlobAsync(sourceBlob, targetBlob, cancellationToken).ConfigureAwait(false);
             }
 
             return new MediaServiceStorageValue
@@ -964,7 +965,7 @@ namespace QuasaRo.Core.AzureMediaServices
 
             CloudBlockBlob targetBlob = targetContainer.GetBlockBlobReference(sourceBlob.Name);
 
-            await CopyBlobAsync(sourceBlob, targetBlob, cancellationToken);
+            await CopyBlobAsync(sourceBlob, targetBlob, cancellationToken).ConfigureAwait(false);
 
             return new MediaServiceStorageValue
             {
