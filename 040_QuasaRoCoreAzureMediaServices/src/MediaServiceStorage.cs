@@ -559,7 +559,7 @@ namespace QuasaRo.Core.AzureMediaServices
                 if (!aux.IsDisabled())
                 {
                     var kind = aux.Properties.Get("kind");
-                    switch (kind.ToLowerInvariant())
+                    switch (kind?.ToLowerInvariant())
                     {
                         case "captions":
                         case "subtitles":
