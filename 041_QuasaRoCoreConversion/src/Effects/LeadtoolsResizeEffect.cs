@@ -83,7 +83,7 @@ namespace QuasaRo.Core.Conversion.Effects
             {
                 // Transparency comes from the source info, and the bit depth is the source's, not
                 // the current image's.
-                if (sourceImageInfo.CodecsImageInfo.HasAlpha || image.Transparent)
+                if ((sourceImageInfo.CodecsImageInfo != null && sourceImageInfo.CodecsImageInfo.HasAlpha) || image.Transparent)
                 {
                     //if <= 8 bits per pixel, we use nearest neighbour, as it add an additional color to the color table.
                     //Nearest neighbour does not add an additional color, as it works on the indexed values, which means
