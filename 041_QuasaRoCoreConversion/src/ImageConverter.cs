@@ -146,6 +146,7 @@ public class ImageConverter {
 
     public byte[] ConvertImage(TransformableFormat format, byte[] imageBytes) {
         using var helper = new ConverterHelper(imageBytes);
+        helper.Quality = Quality;
         return ConvertImage(format, helper);
     }
 
@@ -180,12 +181,12 @@ public class ImageConverter {
 
     /// <summary>
     /// Holds the working bitmap. Each drawing step swaps Bitmap for a new target, and disposing
-    /// that context disposes the previous bitmap. Dispose releases the final bitmap only when the
-    /// helper loaded the original.
+    /// that context disposes the previous bitmap. Dispose releases the final bitmap when the helper
+    /// loaded the original or created the final bitmap itself.
     /// </summary>
     private sealed class ConverterHelper : IDisposable {
 
-        private readonly bool _disposeBitmap;
+        private bool _disposeBitmap;
 
         public bool IsTransparent { get; private set; }
         public Bitmap Bitmap { get; private set; }
@@ -331,6 +332,7 @@ public class ImageConverter {
             // Bitmap now points at the blank target. The old bitmap is reachable only as
             // ctx.SourceBitmap until the context is disposed.
             Bitmap = ctx.Bitmap;
+            _disposeBitmap = true;
 
             if (ShouldBackgroundBePainted) {
                 // The target is cleared before the caller draws, so transparent source pixels
@@ -346,6 +348,7 @@ public class ImageConverter {
             var clone = Bitmap.MakeTransparentGif(backgroundColor);
             Bitmap.Dispose();
             Bitmap = clone;
+            _disposeBitmap = true;
         }
 
         /// <summary>
@@ -357,7 +360,7 @@ public class ImageConverter {
                 return;
             }
 
-            var ctx = CreateNewDrawingContext();
+            using var ctx = CreateNewDrawingContext();
             ctx.Graphics.DrawImage(ctx.SourceBitmap, new Point());
         }
     }
@@ -581,7 +584,8 @@ public class ImageConverter {
         // neither Quality nor Dpi.
         if (useContentFormat) {
             using var stream = content.ContentSource.GetStream();
-            converter = new ImageConverter(Image.FromStream(stream).RawFormat);
+            using var image = Image.FromStream(stream);
+            converter = new ImageConverter(image.RawFormat);
             Track.AddElapsedMetric("ConverterFromContentFormat");
         }
 
