@@ -712,11 +712,11 @@ namespace QuasaRo.Core.Conversion
                 case RasterTagMetadataDataType.SShort:
                     return (int)tag.ToInt16()[0];
                 case RasterTagMetadataDataType.SLong:
-                    return tag.ToInt32();
+                    return tag.ToInt32()[0];
                 case RasterTagMetadataDataType.Double:
-                    return tag.ToDouble();
+                    return tag.ToDouble()[0];
                 case RasterTagMetadataDataType.Float:
-                    return tag.ToSingle();
+                    return (double)tag.ToSingle()[0];
                 // Rational values become text rather than numbers, which matches the String type
                 // declared for them in GetMetadataTypeInner.
                 case RasterTagMetadataDataType.Rational:
