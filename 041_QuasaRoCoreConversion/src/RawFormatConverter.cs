@@ -117,7 +117,8 @@ namespace QuasaRo.Core.Conversion
                 // usable preview this exception routes Convert to the fallback converter.
                 if (!RawFormatUtil.TryExtractEmbeddedJpegStream(content, out var embeddedJpegStream))
                     throw new ConverterException("Couldn't extract an embedded JPEG stream from '" + content.ContentSource.Name + "'.");
-                var bmp = new Bitmap(embeddedJpegStream);
+                using (var bmp = new Bitmap(embeddedJpegStream))
+                {
                 // Orientation is read from the raw file's IFD0 rather than from the preview, and
                 // copied onto the bitmap before conversion so the output keeps it.
                 contentStream.Position = 0;
@@ -136,7 +137,8 @@ namespace QuasaRo.Core.Conversion
                     // Writes every EXIF tag of the bitmap to the Info log, one line per tag, on
                     // each conversion.
                     ExifUtil.GetExifTagStrings(bmp).ForEach(s => Log.Info(s));
-                    imageData = imageConverter.ConvertImage(format, bmp, areaOfInterest);
+                }
+                imageData = imageConverter.ConvertImage(format, bmp, areaOfInterest);
                 }
 
                 var result = new BinaryHttpMediaContent
