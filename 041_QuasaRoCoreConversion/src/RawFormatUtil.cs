@@ -223,21 +223,25 @@ namespace QuasaRo.Core.Conversion
 
         private static RasterTagMetadataDataType getType(object data)
         {
-            // Array values match no case and are typed Undefined, although getBytes still writes
-            // their elements.
+            // Array values take the type of their elements; unlisted values are typed Undefined.
             switch (data.GetType().Name)
             {
                 case "UInt16":
+                case "UInt16[]":
                     return RasterTagMetadataDataType.Short;
                 case "UInt32":
+                case "UInt32[]":
                     return RasterTagMetadataDataType.Long;
                 case "Int16":
+                case "Int16[]":
                     return RasterTagMetadataDataType.SShort;
                 case "Int32":
+                case "Int32[]":
                     return RasterTagMetadataDataType.SLong;
                 case "StringValue":
                     return RasterTagMetadataDataType.Ascii;
                 case "Rational":
+                case "Rational[]":
                     return RasterTagMetadataDataType.SRational;
                 default:
                     return RasterTagMetadataDataType.Undefined;
