@@ -304,6 +304,7 @@ namespace QuasaRo.Core.Host.Jobs
                 // first check that item has correct state. it means that metadata and thumb has been created and file is ok
                 if ((item.MediaItemState & MediaItemStates.ValidFile) == MediaItemStates.ValidFile)
                 {
+                    bool fileStored = false;
                     //Closing the file before the file has been stored lead to a lot of data duplicates in our database. 
                     //That is why we use a using here.
                     using (TransactionScope transactionScope = new TransactionScope(TransactionScopeOption.Required, new TransactionOptions { IsolationLevel = IsolationLevel.ReadUncommitted }))
@@ -342,29 +343,34 @@ namespace QuasaRo.Core.Host.Jobs
                                 }
 
 
-                                // delete the file from the upload folder
-                                try
-                                {
-                                    if ((File.GetAttributes(filePath) & FileAttributes.Temporary) == FileAttributes.Temporary)
-                                    {
-                                        Log.Debug("Not removing file " + filePath + " since it is temporary - should be removed by storage plugin.");
-                                    }
-                                    else
-                                    {
-                                        File.SetAttributes(filePath, FileAttributes.Normal);
-                                        File.Delete(filePath);
-                                        Log.Debug("File stored and deleted");
-                                    }
-                                }
-                                catch (UnauthorizedAccessException e)
-                                {
-                                    Log.Warn("Cannot remove file " + filePath + ", will continue anyway. " + e.Message, e);
-                                }
-
-                                RemoveEntryFromRetryCache(filePath);
+                                fileStored = true;
                             }
                         }
                         transactionScope.Complete();
+                    }
+
+                    if (fileStored)
+                    {
+                        // delete the file from the upload folder
+                        try
+                        {
+                            if ((File.GetAttributes(filePath) & FileAttributes.Temporary) == FileAttributes.Temporary)
+                            {
+                                Log.Debug("Not removing file " + filePath + " since it is temporary - should be removed by storage plugin.");
+                            }
+                            else
+                            {
+                                File.SetAttributes(filePath, FileAttributes.Normal);
+                                File.Delete(filePath);
+                                Log.Debug("File stored and deleted");
+                            }
+                        }
+                        catch (UnauthorizedAccessException e)
+                        {
+                            Log.Warn("Cannot remove file " + filePath + ", will continue anyway. " + e.Message, e);
+                        }
+
+                        RemoveEntryFromRetryCache(filePath);
                     }
                 }
                 return true;
