@@ -230,6 +230,9 @@ namespace QuasaRo.Core.Host.OAuth
                 throw new OAuthInvalidGrantException("The supplied redirect_uri does not match the registered code");
             }
 
+            // A code is redeemed once.
+            _oAuthAuthorizationTokenRepository.Delete(authorizationToken.Id);
+
             var identityTicket = IdentityTicket.Parse(authorizationToken.Data);
             AccessToken accessToken = GenerateAccessToken(identityTicket);
             accessToken.RefreshToken = CreateRefreshToken(clientIdentity.Id, identityTicket);
