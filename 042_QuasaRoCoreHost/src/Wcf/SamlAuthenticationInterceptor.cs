@@ -281,8 +281,8 @@ namespace QuasaRo.Core.Host.Wcf
 			}
 			catch (Exception e)
 			{
-				// The message carries the whole token XML.
-				throw new QuasaRoCoreException(string.Format("Cannot parse auth xml token: '{0}'", xml), e);
+				// The message does not carry the token XML.
+				throw new QuasaRoCoreException("Cannot parse auth xml token", e);
 			}
 		}
 
