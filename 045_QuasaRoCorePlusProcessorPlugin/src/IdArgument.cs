@@ -34,13 +34,13 @@ namespace QuasaRo.Core.PlusProcessorPlugin
         public int Id => Ids.FirstOrDefault();
 
         /// <summary>
-        /// An empty Ids list makes First throw here; ids [3,7] print as "objectIds=[3,7]".
+        /// An empty Ids list prints as "objectIds=[]"; ids [3,7] print as "objectIds=[3,7]".
         /// </summary>
         public override string ToString()
         {
             var idsstr = Ids.Count > 1
                 ? Ids.Select(i => i.ToString()).Aggregate((i1, i2) => i1 + "," + i2)
-                : Ids.First().ToString();
+                : string.Join(",", Ids);
 
             return $"objectIds=[{idsstr}]";
         }
