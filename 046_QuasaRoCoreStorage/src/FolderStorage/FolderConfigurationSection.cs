@@ -69,7 +69,7 @@ namespace QuasaRo.Core.Storage.FolderStorage
         AddItemName = "include", 
         ClearItemsName = "clear", 
         RemoveItemName = "remove", 
-        CollectionType = ConfigurationElementCollectionType.BasicMap)]
+        CollectionType = ConfigurationElementCollectionType.AddRemoveClearMap)]
     public class FolderFilterConfigurationElementCollection: ConfigurationElementCollection
     {
         protected override ConfigurationElement CreateNewElement()
