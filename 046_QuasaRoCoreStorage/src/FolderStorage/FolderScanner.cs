@@ -41,6 +41,7 @@ namespace QuasaRo.Core.Storage.FolderStorage
 		private readonly FolderStorage _folderStorage;
 		private readonly IMetadataService _metadataService;
 		private List<RestartableFileWatcher> _watchers;
+		private int _pulseQueued;
 
 	    public FolderScanner(int folderStorageTypeId, FolderStorage folderStorage)
 		{
@@ -195,19 +196,31 @@ namespace QuasaRo.Core.Storage.FolderStorage
 		private void FileChanged(FileSystemEventArgs args, FolderConfigurationElement config)
 		{
 			_changes.Enqueue(new FolderStoreFileChange {Path = args.FullPath, FolderConfigId = config.Id, ChangeType = args.ChangeType});
-			lock (_monitorChangesLock)
-			{
-				Monitor.Pulse(_monitorChangesLock);
-			}
+			PulseChanges();
 		}
 
 		private void FileRenamed(RenamedEventArgs args, FolderConfigurationElement config)
 		{
 			_changes.Enqueue(new FolderStoreFileChange { Path = args.FullPath, OldPath = args.OldFullPath, FolderConfigId = config.Id, ChangeType = args.ChangeType });
-			lock (_monitorChangesLock)
+			PulseChanges();
+		}
+
+		private void PulseChanges()
+		{
+			// The pulse waits for the lock on a pool thread, so the watcher thread never blocks.
+			// Only one such pulse is pending at a time.
+			if (Interlocked.Exchange(ref _pulseQueued, 1) == 1)
 			{
-				Monitor.Pulse(_monitorChangesLock);
+				return;
 			}
+			ThreadPool.QueueUserWorkItem(state =>
+			{
+				lock (_monitorChangesLock)
+				{
+					Interlocked.Exchange(ref _pulseQueued, 0);
+					Monitor.Pulse(_monitorChangesLock);
+				}
+			});
 		}
 
 		/// <summary>
@@ -364,6 +377,7 @@ namespace QuasaRo.Core.Storage.FolderStorage
 		private void ScanAllFolders(CancelEventArgs e)
 		{
 			Log.Debug("DoWork started, waiting for lock");
+			var worker = _folderScanWorker;
 			lock (_monitorChangesLock)
 			{
 				Log.Debug("Lock achieved, starting work.");
@@ -372,8 +386,9 @@ namespace QuasaRo.Core.Storage.FolderStorage
 					Thread.CurrentThread.Priority = ThreadPriority.BelowNormal;
 					foreach (var folder in FolderStorageConfigurationHelper.Folders)
 					{
-						if (e.Cancel)
+						if (e.Cancel || (worker != null && worker.CancellationPending))
 						{
+							e.Cancel = true;
 							return;
 						}
 						Log.Debug(string.Format("Starting scan of folder {0}, {1}, to vault {2}", folder.Id, folder.Path, folder.VaultId));
@@ -383,7 +398,7 @@ namespace QuasaRo.Core.Storage.FolderStorage
 							if (Directory.Exists(folderPath))
 							{
 								var referencesWithoutFiles = IterateAllMissingFilesAndAddThem(e, folder,
-									IterateAllFiles(folderPath, e));
+									IterateAllFiles(folderPath, e).TakeWhile(file => !(e.Cancel = e.Cancel || (worker != null && worker.CancellationPending))));
 
 								if (e.Cancel)
 								{
