@@ -115,10 +115,10 @@ namespace QuasaRo.Core.Translator.Azure
             }
             catch (WebException we)
             {
-                // Non-success status codes return the error body as if it were a result, which
-                // then reaches the JSON deserializer. If the WebException carries no response,
-                // Response is null.
-                return we.Response.ReadAllContentAsString();
+                // Non-success status codes and failures with no response are wrapped with the
+                // request URL; any error body is added to the message.
+                var body = we.Response != null ? we.Response.ReadAllContentAsString() : null;
+                throw new System.Exception(string.Format("Exception during Azure Translator API call '{0}'. {1}", httpRequest.RequestUri, body), we);
             }
             catch (System.Exception e)
             {
