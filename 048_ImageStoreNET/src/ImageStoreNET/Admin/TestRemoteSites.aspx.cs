@@ -40,14 +40,14 @@ namespace ImageStoreNET.Admin
                     try
                     {
                         TestClient client = new TestClient(site, "/ImageStoreNET/WS/AuthenticationService/AuthenticationService.asmx");
-                        // The reply text is written into the label as HTML without encoding.
-                        OutuptLabel.Text += "<span style=\"color:green;\">" + client.Test() + "</span><br />";
+                        // The reply text is HTML-encoded before it is written into the label.
+                        OutuptLabel.Text += "<span style=\"color:green;\">" + Server.HtmlEncode(client.Test()) + "</span><br />";
                     }
                     catch (Exception ex)
                     {
                         // A failure for one site is shown in red and the loop continues with the
                         // next site.
-                        OutuptLabel.Text += "<span style=\"color:red;\">" + ex.Message + "</span><br />";
+                        OutuptLabel.Text += "<span style=\"color:red;\">" + Server.HtmlEncode(ex.Message) + "</span><br />";
                     }
                     OutuptLabel.Text = OutuptLabel.Text ?? "";
                 }
