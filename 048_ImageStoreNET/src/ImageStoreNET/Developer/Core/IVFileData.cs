@@ -447,7 +447,7 @@ namespace ImageStoreNET.Developer.Core
             }
             else if ("ImageType".Equals(property.GetType().ToString()) || "ImageStoreNET.ImageType".Equals(property.GetType().ToString()))
             {
-                url = ((PropertyString)property).Value.ToString();
+                url = ((PropertyString)property).Value == null ? null : ((PropertyString)property).Value.ToString();
                 if (url != null && url.IndexOf("?") > -1)
                 {
                     string axImageQueryString = url.Substring(url.IndexOf("?") + 1);
