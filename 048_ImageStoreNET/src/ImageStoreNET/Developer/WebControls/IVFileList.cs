@@ -216,8 +216,11 @@ namespace ImageStoreNET.Developer.WebControls
 						}
 
 					if (fdc[i].IsImage)
-						_imageTemplate.InstantiateIn(wrapper);
-					else
+					{
+						if (_imageTemplate!=null)
+							_imageTemplate.InstantiateIn(wrapper);
+					}
+					else if (_documentTemplate!=null)
 						_documentTemplate.InstantiateIn(wrapper);
 					this.Controls.Add(wrapper);
 					nr++;
