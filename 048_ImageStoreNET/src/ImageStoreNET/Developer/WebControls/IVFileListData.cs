@@ -231,10 +231,12 @@ namespace ImageStoreNET.Developer.WebControls
                 PopulateFiles(_fileDataCollection);
 				// Filters attach in pre-sort, sort, post-sort order and run as one multicast call,
 				// so skipping and limiting apply to the sorted list.
+				IVFileFilterEventHandler attachedFilters = _filterEventHandler;
 				CreatePreSortFilters();
 				CreateSortFilters();
 				CreatePostSortFilters();
 				ExecFilters(_fileDataCollection);
+				_filterEventHandler = attachedFilters;
 			}
 		}
 
@@ -336,8 +338,8 @@ namespace ImageStoreNET.Developer.WebControls
 		}
 
 		/// <summary>
-		/// Handlers are never removed after a run, so each later load adds the built-in sort, skip
-		/// and count filters again alongside the earlier ones.
+		/// Filters created during a load are detached after that run, so each later load adds the
+		/// built-in sort, skip and count filters afresh; handlers attached from outside remain.
 		/// </summary>
 		public event IVFileFilterEventHandler Filter
 		{
