@@ -65,7 +65,7 @@ namespace ImageStoreNET.Developer.WebControls
 					{
 						this._fileIds[i] = StringUtil.ToInt(fileIds[i]);
 					}
-				}else if(PropertyData.Value == null){
+				}else if(this._fileIds == null && PropertyData.Value == null){
                     // If there is no stored value, the result is an empty array rather than null.
                     this._fileIds = new Int32[0];
                 }
