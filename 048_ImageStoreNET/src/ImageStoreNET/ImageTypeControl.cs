@@ -337,7 +337,11 @@ namespace ImageStoreNET
 
             UrlBuilder _urlBuilder = UrlBuilder.ParseUrl(url);
 
-            // ParseUrl is assumed to return non-null here; a null result would throw.
+            // A URL that cannot be parsed is not an edited image.
+            if (_urlBuilder == null)
+            {
+                return false;
+            }
             ConversionFormat _conversionFormat = DataFactory.Instance.AllConversionFormats.GetConversionFormatByConversionFormatId(_urlBuilder.ConversionFormatId);
             string _fileName;
             // Non-original conversion formats keep edited copies in a folder per format id;
