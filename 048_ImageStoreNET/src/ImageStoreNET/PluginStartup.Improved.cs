@@ -177,6 +177,10 @@ namespace ImageStoreNET
 			EPiServer.DataFactory.Instance.DeletingPage += QuasaRo_OnDeletingPage;
 			EPiServer.DataFactory.Instance.CreatedPage += QuasaRo_OnSavedPage;
 			EPiServer.DataFactory.Instance.CreatingPage += QuasaRo_OnSavingPage;	
+
+			UrlRewriteModule.HttpRewriteInit += UrlRewriteModule_RewriteInit;
+
+			HtmlRewriteToExternal.HtmlRewriteInit += HtmlRewriteToExternal_HtmlRewriteInit;
 			
 			// The delegate is kept in a field so the same instance is attached to the mirroring
 			// exporter. RemoveEventHandler needs that same instance to detach it.
@@ -372,10 +376,10 @@ namespace ImageStoreNET
 	
 		private static void DeleteUsedImages(int pageId)
 		{
-			// pageId 12 gives the key "pageId=12&". No work page id is included, so the call is
+			// pageId 12 gives the key "PageId=12&". No work page id is included, so the call is
 			// meant to cover every version of the page.
 			DataFactory.Instance.UsedImagesProvider.ClearUsedImagesInfo(DataFactory.Instance.ISecurity.SitePrefix(),
-				"pageId=" + pageId + "&");
+				"PageId=" + pageId + "&");
 		}
 
 		private void AddUsedImagesFromPropertyValue(PropertyData data, UsedImageList usedImages, int pageId, int workPageId)
