@@ -76,9 +76,9 @@ namespace MeridiumEPiServerLinkEditor
             string textLink = "false";
             // The mere presence of a property named after the editor id plus "HideImageLinks"
             // hides image links; the property's value is not read.
-            if (editor.CurrentPage.Property[editor.ID + "HideImageLinks"] != null)
+            if (editor.CurrentPage != null && editor.CurrentPage.Property[editor.ID + "HideImageLinks"] != null)
                 imageLink = "true";
-            if (editor.CurrentPage.Property[editor.ID + "HideTextLinks"] != null)
+            if (editor.CurrentPage != null && editor.CurrentPage.Property[editor.ID + "HideTextLinks"] != null)
                 textLink = "true";
 
             // Builds the client call. A missing icon path becomes the JavaScript literal false
