@@ -923,6 +923,11 @@ namespace QuasaRo.EPiServer6.Data
                 originalImageFilename = mxo.OriginalFileName;
                 fileSize = mxo.FileSize;
             }
+            else
+            {
+                // Without the sidecar the image keeps the name it has in the package.
+                imageFilename = imageFileName.Substring(imageFileName.LastIndexOf("/") + 1);
+            }
 
             User systemUser = DataFactory.Instance.SystemUser;
 
@@ -954,10 +959,11 @@ namespace QuasaRo.EPiServer6.Data
                     DataFactory.Instance.GetDataObject(id, out dob);
                     if (dob.Filename == imageFilename || dob.PhysicalFileSize == fileSize)
                     {
-                        // mxo is read here without a null check. A null value throws, and the
-                        // caller catches and logs it.
-                        SetCategories(dob, mxo.CategoryCollection);
-                        SetMetaData(dob, mxo.MetaDateCollection);
+                        if (mxo != null)
+                        {
+                            SetCategories(dob, mxo.CategoryCollection);
+                            SetMetaData(dob, mxo.MetaDateCollection);
+                        }
 
                         ValidatePath(folder, folder + "\\" + imageFilename);
                         FileInfo fi = new FileInfo(folder + "\\" + imageFilename);
@@ -1001,7 +1007,7 @@ namespace QuasaRo.EPiServer6.Data
                 int albumId;
                 try
                 {
-                    albumId = ImportAlbum(mxo.AlbumPath, mxo.AlbumDescription);
+                    albumId = mxo != null ? ImportAlbum(mxo.AlbumPath, mxo.AlbumDescription) : DataFactory.Instance.RootAlbum.Id;
                     id2 = DataFactory.Instance.ImportFileIntoDatabase(imageFilename, originalImageFilename, dateAdded, albumId).ToString();
                     if (_log.IsDebugEnabled) _log.Debug("File imported: " + imageFilename + ", " + originalImageFilename + ", " + dateAdded + ", " + albumId);
                 }
@@ -1014,8 +1020,11 @@ namespace QuasaRo.EPiServer6.Data
 
                 DataObject dob;
                 DataFactory.Instance.GetDataObject(int.Parse(id2), out dob);
-                SetCategories(dob, mxo.CategoryCollection);
-                SetMetaData(dob, mxo.MetaDateCollection);
+                if (mxo != null)
+                {
+                    SetCategories(dob, mxo.CategoryCollection);
+                    SetMetaData(dob, mxo.MetaDateCollection);
+                }
             }
             if (_log.IsDebugEnabled) _log.Debug("ID: " + id2);
 
