@@ -320,8 +320,9 @@ namespace QuasaRo.EPiServer6.Mirroring
 
 
         /// <summary>
-        /// On export, tags the first unexported reference by appending "?exp=" plus the mirroring
-        /// virtual path and the file name. Later methods detect and strip that marker.
+        /// On export, tags the first unexported reference with a site-relative URL by appending
+        /// "?exp=" plus the mirroring virtual path and the file name. Later methods detect and
+        /// strip that marker.
         /// </summary>
         public RawProperty SetImageFileName(RawProperty rawProperty, string filename)
         {
@@ -351,7 +352,7 @@ namespace QuasaRo.EPiServer6.Mirroring
                         }
 
                         //Parse the attribute with our own UrlBuilder
-                        if (src != null)
+                        if (src != null && src.Value.StartsWith("/"))
                         {
                             // EnsureSlashAtEnd keeps the path and file name separated whether or
                             // not the configured path ends in "/".
@@ -459,6 +460,10 @@ namespace QuasaRo.EPiServer6.Mirroring
                             src = (element.Attributes["src"]);
                         }
 
+                        // Only site-relative references are exported (see GetExportingFile).
+                        if (src != null && !src.Value.StartsWith("/"))
+                            continue;
+
                         //Parse the attribute with our own UrlBuilder
                         if (src != null)
                         {
@@ -468,6 +473,7 @@ namespace QuasaRo.EPiServer6.Mirroring
                                 DataObject image;
                                 DataFactory.Instance.GetDataObject(builder.Id, out image);
                          
+                                if (image == null) return null;
                                 foreach (ConversionFormat format in image.Album.ConversionFormats)
                                 {
                                     if (format.ConversionFormatId == builder.ConversionFormatId)
@@ -476,6 +482,7 @@ namespace QuasaRo.EPiServer6.Mirroring
                                     }
                                 }
                             }
+                            return null;
                             
                         }
                         else
