@@ -31,11 +31,10 @@ namespace QuasaRo.EPiServer6
         /// </summary>
         public bool IsPageDeleted(string pageIdentity)
         {
-            var pageRef = ParsePageIdentity(pageIdentity);
             PageData page;
             try
             {
-                page = GetPageNoAccess(pageRef);
+                page = GetPageNoAccess(ParsePageIdentity(pageIdentity));
             }
             catch
             {
@@ -51,11 +50,10 @@ namespace QuasaRo.EPiServer6
         public bool IsSystemPage(string pageIdentity)
         {
             var sysPages = new List<string>() {"SysRoot", "SysRecycleBin"};
-            var pageRef = ParsePageIdentity(pageIdentity);
             PageData page;
             try
             {
-                page = GetPageNoAccess(pageRef);
+                page = GetPageNoAccess(ParsePageIdentity(pageIdentity));
             }
             catch
             {
@@ -105,7 +103,7 @@ namespace QuasaRo.EPiServer6
                 {
                     usage +=
                         "<a href='" + ImageStoreNET.Classes.Data.DataFactory.Instance.IConfig.EditUrl() + "/?id=" + pageRef.ID + "_" + pageRef.WorkID +
-                        "' target=\"_IS_POPUP_EDIT\">" + page.PageName + "</a> [" + pageRef.ID + "-" + pageRef.WorkID + "] ";
+                        "' target=\"_IS_POPUP_EDIT\">" + HttpUtility.HtmlEncode(page.PageName) + "</a> [" + pageRef.ID + "-" + pageRef.WorkID + "] ";
                     // The status is compared against translated text, so the comparison depends on
                     // the current UI language matching both sides.
                     var status = GetFileStatus(image);
