@@ -25,7 +25,10 @@ namespace QuasaRo.EPiServer.Common
         {
             try
             {
-                var item = JObject.Load(reader);
+                var token = JToken.Load(reader);
+                var item = token.Type == JTokenType.String
+                    ? JObject.Parse((string)token)
+                    : (JObject)token;
 
 
                 var result = MediaReferenceBase.Parse<MediaReference>(item);
