@@ -30,13 +30,13 @@ namespace QuasaRo.EPiServer.Stores
                 .SearchFor(query)
                 .OrderByDescending(x => x.DateAdded)
                 .Skip(range.Start)
-                .Take(pageSize);
+                .Take(pageSize + 1);
 
             var list = filteredResult.ToList();
 
-            // A full page is taken to mean more results exist, and the last item is dropped from
-            // the response.
-            var hasMoreResults = list.Count == pageSize;
+            // One item beyond the page is fetched to tell whether more results exist, and that
+            // extra item is dropped from the response.
+            var hasMoreResults = list.Count > pageSize;
             var first = range.Start;
             var last = first + list.Count - 1;
             var total = last + 1;
@@ -44,6 +44,7 @@ namespace QuasaRo.EPiServer.Stores
             if (hasMoreResults)
             {
                 list.Remove(list.Last());
+                last--;
                 // The total is only an estimate, padded by 24 so the client keeps requesting
                 // further pages.
                 total += 24;
