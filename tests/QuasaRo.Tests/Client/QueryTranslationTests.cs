@@ -57,6 +57,11 @@ namespace QuasaRo.Tests.Client
                 var metadataFilter = populate["Metadata"].Single()["Filter"];
                 Assert.Equal((12, true), ((int)metadataFilter["MetadataDefinitionId"], (bool)metadataFilter["IsDefinedInVault"]));
                 Assert.Contains("\"GroupId\":\"g\"", (string)populate["PublishInfo"]["PublishDetails"]);
+
+                // a captured value may stand on the left of ==
+                var vault = 2;
+                api.CreateClient().Query<MediaItem>().Where(x => vault == x.VaultId).ToList();
+                Assert.Equal(new[] { 2 }, JObject.Parse(api.Requests.Last().Body)["Filter"]["VaultId"].ToObject<int[]>());
             }
         }
 

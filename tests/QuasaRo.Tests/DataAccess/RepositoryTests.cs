@@ -179,6 +179,11 @@ namespace QuasaRo.Tests.DataAccess
             // it was marked started, so it is not due again before the timeout
             Assert.Null(queue.GetNextUpdate(TimeSpan.FromMinutes(10)));
             Assert.True(queue.Delete(next.Id));
+
+            // an operation the priority list does not name has the lowest priority, and a delay keeps it there
+            var delayed = queue.Create(QueuedOperations.ReindexAssetsByCategory, "8", null, true);
+            Assert.Equal(int.MaxValue, queue.GetById(delayed).Priority);
+            Assert.True(queue.Delete(delayed));
         }
 
         [Fact]

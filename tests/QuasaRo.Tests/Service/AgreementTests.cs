@@ -1,10 +1,12 @@
 using System.Linq;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Query;
+using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Services;
+using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Core.Lib;
 using QuasaRo.Tests.DataAccess;
 using Xunit;
@@ -42,6 +44,11 @@ namespace QuasaRo.Tests.Service
 
                 agreements.Delete(agreement.Id);
                 Assert.Null(agreements.GetById(agreement.Id));
+
+                // deleting an agreement answers the items it was linked to, which the service re-indexes
+                var second = agreements.Save(new Agreement { AgreementIdentifier = "Model release 8", LegalBasis = LegalBasis.Consent });
+                agreements.SetMediaItemAgreements(item.Id, new[] { second.Id });
+                Assert.Equal(new[] { item.Id }, IVObjectFactory.GetInstance<IAgreementRepository>().Delete(second.Id));
             }
         }
     }

@@ -63,6 +63,8 @@ namespace QuasaRo.Tests.Web
                 var client = "client" + Suffix();
                 Found(session.PostForm("utility/clientidentity/create", Values("Id", client, "Secret", "Client-secret-1", "ApplicationName", "Test app", "IsGlobalAdmin", "true")));
                 Found(session.PostForm("utility/clientidentity/edit/" + client, Values("ApplicationName", "Renamed app")));
+                // the edit form, saved as shown, keeps the client a global administrator
+                Assert.Contains("<td>True</td>", Regex.Match(Page(session, "utility/clientidentity"), "<tr id=\"client-" + client + "\">.*?</tr>", RegexOptions.Singleline).Value);
                 Assert.Contains("Renamed app", Page(session, "utility/clientidentity"));
                 var test = Ok(session.PostForm("utility/clientidentity/testpassword/" + client, Values("Secret", "Client-secret-1")));
                 Assert.Contains("Password validated successfully", test);
@@ -192,6 +194,8 @@ namespace QuasaRo.Tests.Web
         {
             using (var session = _app.SignIn())
             {
+                // the page asks for the running job before any has started
+                Ok(session.Send(HttpMethod.Post, "utility/generatecontent/getrunningjob", null));
                 var id = (int)Json(session.Send(HttpMethod.Post, "vault/save", WebSession.FormOf(Page(session, "vault"), Values("Vault.Name", "Generated " + Suffix()))))["Id"];
                 var confirm = Ok(session.PostForm("utility/generatecontent/duplicatecontent", Values("SelectedVaultId", id.ToString(), "TargetCountInSelectedVault", "2")));
                 Assert.Contains("id=\"duplicate-confirm\"", confirm);
@@ -230,6 +234,7 @@ namespace QuasaRo.Tests.Web
                 var logger = Values("LoggerId", Regex.Match(page, "name=\"LoggerId\" type=\"hidden\" value=\"([^\"]*)\"").Groups[1].Value);
                 Ok(session.Send(HttpMethod.Post, "Utility/LogStream/GetLogEvents", new FormUrlEncodedContent(logger)));
                 Assert.Contains("Logging message on level Warning", Ok(session.Send(HttpMethod.Post, "utility/log/Warning", null)));
+                Assert.Contains("Logging message on level Information", Ok(session.Get("utility/log/Information")));
                 var events = Ok(session.Send(HttpMethod.Post, "Utility/LogStream/GetLogEvents", new FormUrlEncodedContent(logger)));
                 Assert.Contains("Logging message on level Warning", events);
             }
