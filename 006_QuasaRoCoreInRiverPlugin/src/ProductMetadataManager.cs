@@ -35,9 +35,7 @@ namespace QuasaRo.Core.InRiverPlugin
 
         private ServicebusQueueClient SbQueueClient { get; }
 
-        internal static bool InternalUpdateLock = false;
-
-        private static readonly object InternalUpdateLockObject = new object();
+        internal static readonly object InternalUpdateLock = new object();
 
         private readonly ILog _log = LogManager.GetLogger(typeof(ProductMetadataManager));
 
@@ -272,14 +270,14 @@ namespace QuasaRo.Core.InRiverPlugin
             try
             {
                 // The save runs inside a SyncState context with IgnoreEvent set, under
-                // a shared static lock. It waits up to 200 seconds for the lock, then fails.
+                // InternalUpdateLock. It waits up to 200 seconds for the lock, then fails.
                 var syncState = new SyncState { IgnoreEvent = true };
 
                 using (new Context<SyncState>(syncState))
                 {
                     bool lockTaken = false;
 
-                    Monitor.TryEnter(InternalUpdateLockObject, TimeSpan.FromSeconds(200.0), ref lockTaken);
+                    Monitor.TryEnter(InternalUpdateLock, TimeSpan.FromSeconds(200.0), ref lockTaken);
 
                     if (!lockTaken)
                     {
@@ -296,9 +294,9 @@ namespace QuasaRo.Core.InRiverPlugin
             {
                 // Exit only when the lock is held, because TryEnter may have timed out or the body
                 // may have thrown before entering.
-                if (Monitor.IsEntered(InternalUpdateLockObject))
+                if (Monitor.IsEntered(InternalUpdateLock))
                 {
-                    Monitor.Exit(InternalUpdateLockObject);
+                    Monitor.Exit(InternalUpdateLock);
                 }
             }
         }

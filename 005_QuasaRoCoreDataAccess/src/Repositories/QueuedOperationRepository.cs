@@ -30,16 +30,16 @@ namespace QuasaRo.Core.DataAccess.Repositories
             {
                 serializedArgument = JsonConvert.SerializeObject(argument);
             }
+            // A delayed item is pushed 3000 behind its default, so FireLifeCycleEvent at 10
+            // becomes 3010 and runs after OrphanedItemsCleanup at 3000.
+            long priority = (long)GetDefaultPriority(operation) + priorityOffset + (delayed == true ? 3000 : 0); // higher = lower priority
             var dbItem = new DbQueuedOperation
             {
                 Operation = operation,
                 Argument = serializedArgument,
                 Started = started,
-                Priority = (int)Math.Min((long)GetDefaultPriority(operation) + priorityOffset, int.MaxValue)
+                Priority = (int)Math.Min(priority, int.MaxValue)
             };
-            // A delayed item is pushed 3000 behind its default, so FireLifeCycleEvent at 10
-            // becomes 3010 and runs after OrphanedItemsCleanup at 3000.
-            if (delayed == true) dbItem.Priority = (int)Math.Min((long)dbItem.Priority + 3000, int.MaxValue); // higher = lower priority
             
             Create(dbItem);
             // When a pending duplicate already exists, this is that item's id, not a new row.

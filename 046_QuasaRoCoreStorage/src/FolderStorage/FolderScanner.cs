@@ -378,6 +378,8 @@ namespace QuasaRo.Core.Storage.FolderStorage
 		{
 			Log.Debug("DoWork started, waiting for lock");
 			var worker = _folderScanWorker;
+			// A cancelled worker cancels the scan: its steps read e.Cancel.
+			bool Cancelled() => e.Cancel = e.Cancel || (worker != null && worker.CancellationPending);
 			lock (_monitorChangesLock)
 			{
 				Log.Debug("Lock achieved, starting work.");
@@ -386,9 +388,8 @@ namespace QuasaRo.Core.Storage.FolderStorage
 					Thread.CurrentThread.Priority = ThreadPriority.BelowNormal;
 					foreach (var folder in FolderStorageConfigurationHelper.Folders)
 					{
-						if (e.Cancel || (worker != null && worker.CancellationPending))
+						if (Cancelled())
 						{
-							e.Cancel = true;
 							return;
 						}
 						Log.Debug(string.Format("Starting scan of folder {0}, {1}, to vault {2}", folder.Id, folder.Path, folder.VaultId));
@@ -398,7 +399,7 @@ namespace QuasaRo.Core.Storage.FolderStorage
 							if (Directory.Exists(folderPath))
 							{
 								var referencesWithoutFiles = IterateAllMissingFilesAndAddThem(e, folder,
-									IterateAllFiles(folderPath, e).TakeWhile(file => !(e.Cancel = e.Cancel || (worker != null && worker.CancellationPending))));
+									IterateAllFiles(folderPath, e).TakeWhile(file => !Cancelled()));
 
 								if (e.Cancel)
 								{

@@ -63,9 +63,10 @@ namespace QuasaRo.Tests.Web
                 var client = "client" + Suffix();
                 Found(session.PostForm("utility/clientidentity/create", Values("Id", client, "Secret", "Client-secret-1", "ApplicationName", "Test app", "IsGlobalAdmin", "true")));
                 Found(session.PostForm("utility/clientidentity/edit/" + client, Values("ApplicationName", "Renamed app")));
+                var clients = Page(session, "utility/clientidentity");
+                Assert.Contains("Renamed app", clients);
                 // the edit form, saved as shown, keeps the client a global administrator
-                Assert.Contains("<td>True</td>", Regex.Match(Page(session, "utility/clientidentity"), "<tr id=\"client-" + client + "\">.*?</tr>", RegexOptions.Singleline).Value);
-                Assert.Contains("Renamed app", Page(session, "utility/clientidentity"));
+                Assert.Contains("<td>True</td>", Regex.Match(clients, "<tr id=\"client-" + client + "\">.*?</tr>", RegexOptions.Singleline).Value);
                 var test = Ok(session.PostForm("utility/clientidentity/testpassword/" + client, Values("Secret", "Client-secret-1")));
                 Assert.Contains("Password validated successfully", test);
                 Found(session.PostForm("utility/clientidentity/delete/" + client, null));

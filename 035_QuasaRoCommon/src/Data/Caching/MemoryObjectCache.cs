@@ -144,8 +144,7 @@ namespace QuasaRo.Common.Data.Caching
 
                 // A hit restarts only the sliding window. An entry created with an absolute
                 // expiration is not stored again, so its absolute expiry is kept.
-                if (sliding != CacheHelper.NoSlidingExpiration &&
-                    (absoluteExpirationFunc == null || absoluteExpirationFunc(resultT) == CacheHelper.NoAbsoluteExpiration))
+                if (RestartsSliding(sliding, absoluteExpirationFunc, resultT))
                 {
                     Replace(name, sliding, CacheHelper.NoAbsoluteExpiration, resultT);
                 }
@@ -170,8 +169,7 @@ namespace QuasaRo.Common.Data.Caching
                         sliding = slidingExpirationFunc(resultT);
                     }
 
-                    if (sliding != CacheHelper.NoSlidingExpiration &&
-                        (absoluteExpirationFunc == null || absoluteExpirationFunc(resultT) == CacheHelper.NoAbsoluteExpiration))
+                    if (RestartsSliding(sliding, absoluteExpirationFunc, resultT))
                     {
                         Replace(name, sliding, CacheHelper.NoAbsoluteExpiration, resultT);
                     }
@@ -228,8 +226,7 @@ namespace QuasaRo.Common.Data.Caching
                     sliding = slidingExpirationFunc(resultT);
                 }
 
-                if (sliding != CacheHelper.NoSlidingExpiration &&
-                    (absoluteExpirationFunc == null || absoluteExpirationFunc(resultT) == CacheHelper.NoAbsoluteExpiration))
+                if (RestartsSliding(sliding, absoluteExpirationFunc, resultT))
                 {
                     Replace(name, sliding, CacheHelper.NoAbsoluteExpiration, resultT);
                 }
@@ -255,8 +252,7 @@ namespace QuasaRo.Common.Data.Caching
                         sliding = slidingExpirationFunc(resultT);
                     }
 
-                    if (sliding != CacheHelper.NoSlidingExpiration &&
-                        (absoluteExpirationFunc == null || absoluteExpirationFunc(resultT) == CacheHelper.NoAbsoluteExpiration))
+                    if (RestartsSliding(sliding, absoluteExpirationFunc, resultT))
                     {
                         Replace(name, sliding, CacheHelper.NoAbsoluteExpiration, resultT);
                     }
@@ -292,6 +288,11 @@ namespace QuasaRo.Common.Data.Caching
             TryToRemoveLock(name, nameLock);
             return (T)result;
         }
+
+        /// <summary>Whether a hit stores the entry again to restart its sliding window (see GetOrCreate).</summary>
+        private static bool RestartsSliding<T>(TimeSpan sliding, Func<T, DateTime> absoluteExpirationFunc, T value) =>
+            sliding != CacheHelper.NoSlidingExpiration &&
+            (absoluteExpirationFunc == null || absoluteExpirationFunc(value) == CacheHelper.NoAbsoluteExpiration);
 
         public bool TryGetOrCreate<T>(string name,
                                       Func<T, TimeSpan> slidingExpirationFunc,
