@@ -143,7 +143,7 @@ namespace QuasaRo.Import.Core
 				// exact, case-sensitive matches.
 				if (coldef.Name != "*") items = items.Where(m => m.Name == coldef.Name).ToList();
 
-				_metadataDefinitions.AddRange(items);
+				_metadataDefinitions.AddRange(items.Where(m => !_metadataDefinitions.Any(d => d.Id == m.Id)).ToList());
 			}
 
 			SystemTrayModel.InformUser("Retrieved " + _metadataDefinitions.Count + " user metadata.");
@@ -165,8 +165,8 @@ namespace QuasaRo.Import.Core
 
 			foreach (var x in _metadataDefinitions)
 			{
-				// Add throws if two preset columns return the same definition, for example a "*"
-				// column and a named column of the same type.
+				// Each definition is kept once even when two preset columns return it, for example
+				// a "*" column and a named column of the same type.
 				_userMetadataIndex.Add(x.Id, idx++);
 			}
 
@@ -558,9 +558,10 @@ namespace QuasaRo.Import.Core
 				var str = metadataValue as string;
 				if (str != null)
 				{
-					// Only "1", "TRUE" and "SANT" count as true, compared case-sensitively; any
-					// other string is false.
-					metadata.Value = str == "1" || str == "TRUE" || str == "SANT";
+					// Only "1", "TRUE" in any case and "SANT" count as true, ignoring surrounding
+					// whitespace; any other string is false.
+					var s = str.Trim();
+					metadata.Value = s == "1" || string.Equals(s, "TRUE", StringComparison.OrdinalIgnoreCase) || s == "SANT";
 				}
 				else
 				{
