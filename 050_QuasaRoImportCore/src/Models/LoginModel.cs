@@ -111,6 +111,8 @@ namespace QuasaRo.Import.Core.Models
             {
                 log.Error("Connection problems!", e);
 
+                _client = null; // The client could not be set up, so it is recreated on the next call
+
                 throw e;
             }
             finally
