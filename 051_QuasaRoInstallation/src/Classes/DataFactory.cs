@@ -448,8 +448,6 @@ namespace QuasaRo.Installation.Classes
                 cmd.ExecuteNonQuery();
                 cmd.CommandText = "UPDATE IS_DataObjects SET User_ID = User_ID * -1";
                 cmd.ExecuteNonQuery();
-                cmd.CommandText = "UPDATE IS_UserSessions SET User_ID = User_ID * -1";
-                cmd.ExecuteNonQuery();
                 cmd.CommandText = "UPDATE IS_Orders SET UserId = UserId * -1";
                 cmd.ExecuteNonQuery();
                 cmd.CommandText = "UPDATE IS_UsersGroups SET UserID = UserID * -1";
@@ -465,9 +463,9 @@ namespace QuasaRo.Installation.Classes
 
                 foreach (User user in userlist)
                 {
-                  // Users whose EPiID reads as 0 are skipped here. Their rows keep the negated ID
+                  // Users whose EPiID reads as 0 or below are skipped here. Their rows keep the negated ID
                   // after IS_Users is dropped below.
-                  if (user.EPiID != 0)
+                  if (user.EPiID > 0)
                   {
                     cmd.CommandText = "UPDATE IS_UserRights SET User_ID = " + user.EPiID + " WHERE User_ID = -" + user.ID;
                     cmd.ExecuteNonQuery();
@@ -520,7 +518,7 @@ namespace QuasaRo.Installation.Classes
                 rdr.Close();
                 foreach (User user in grouplist)
                 {
-                  if (user.EPiID != 0)
+                  if (user.EPiID > 0)
                   {
                     cmd.CommandText = "UPDATE IS_UsersGroups SET GroupID = " + user.EPiID + " WHERE GroupID = -" + user.ID;
                     cmd.ExecuteNonQuery();
@@ -701,6 +699,15 @@ namespace QuasaRo.Installation.Classes
                 cmd.CommandText = "update IS_Groups set EPiID = " + newGroup.EPiID + " where Group_ID = " + oldGroup.ID;
                 cmd.ExecuteNonQuery();
 
+                // move memberships of the duplicate group to the kept group
+                cmd.Parameters.AddWithValue("@keptID", oldGroup.ID);
+                cmd.Parameters.AddWithValue("@duplicateID", newGroup.ID);
+                cmd.CommandText = "delete from IS_UsersGroups where GroupID = @duplicateID and UserID in( select UserID from IS_UsersGroups where GroupID = @keptID )";
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = "update IS_UsersGroups set GroupID = @keptID where GroupID = @duplicateID";
+                cmd.ExecuteNonQuery();
+                cmd.Parameters.Clear();
+
                 // delete duplicate group
                 cmd.CommandText = "delete from IS_Groups where Group_ID = " + newGroup.ID;
                 cmd.ExecuteNonQuery();
@@ -822,6 +829,15 @@ namespace QuasaRo.Installation.Classes
                 cmd.CommandText = "delete from IS_UserSessions where User_ID = " + newUser.ID;
                 // Sessions of the removed user are deleted rather than moved to the kept user.
                 cmd.ExecuteNonQuery(); 
+
+                // move group memberships of the duplicate user to the kept user
+                cmd.Parameters.AddWithValue("@keptID", oldUser.ID);
+                cmd.Parameters.AddWithValue("@duplicateID", newUser.ID);
+                cmd.CommandText = "delete from IS_UsersGroups where UserID = @duplicateID and GroupID in( select GroupID from IS_UsersGroups where UserID = @keptID )";
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = "update IS_UsersGroups set UserID = @keptID where UserID = @duplicateID";
+                cmd.ExecuteNonQuery();
+                cmd.Parameters.Clear();
 
                 // delete duplicate user
                 cmd.CommandText = "delete from IS_Users where User_ID = " + newUser.ID;
