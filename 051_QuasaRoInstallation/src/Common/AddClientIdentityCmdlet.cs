@@ -24,6 +24,8 @@ namespace QuasaRo.Installation.Common
 
         protected override void ProcessRecord()
         {
+           if (CommandRuntime != null && !ShouldProcess(Username, "Add client identity"))
+              return;
            new CommonInstallationManager(InstallationManager).AddClientIdentity(
               SqlServerName,
               SqlServerPort,

@@ -25,6 +25,8 @@ namespace QuasaRo.Installation.Common
 
         protected override void ProcessRecord()
         {
+            if (CommandRuntime != null && !ShouldProcess(DatabaseName, "Execute SQL merge scripts"))
+                return;
             new CommonInstallationManager(InstallationManager).ExecuteEPiSqlMergeScript(SqlServerName, SqlServerPort, DatabaseName, LoginName, LoginPassword, ScriptPath,
                                                                             BackupDatabase);
 

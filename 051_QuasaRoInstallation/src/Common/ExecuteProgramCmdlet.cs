@@ -43,6 +43,8 @@ namespace QuasaRo.Installation.Common
 
         protected override void ProcessRecord()
         {
+            if (CommandRuntime != null && !ShouldProcess(Executeable, "Execute program"))
+                return;
             try
             {
                 var startInfo = new ProcessStartInfo(Executeable, Arguments)

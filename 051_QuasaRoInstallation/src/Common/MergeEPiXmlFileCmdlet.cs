@@ -36,6 +36,8 @@ namespace QuasaRo.Installation.Common
         /// </summary>
         protected override void ProcessRecord()
         {
+            if (CommandRuntime != null && !ShouldProcess(DestinationFilePath, "Merge XML file"))
+                return;
             if (!String.IsNullOrEmpty(SourceXml))
             {
                 var manager = new CommonInstallationManager(InstallationManager);

@@ -36,6 +36,8 @@ namespace QuasaRo.Installation.Common
 
         protected override void ProcessRecord()
         {
+            if (CommandRuntime != null && !ShouldProcess(DirectoryPath, "Remove directory"))
+                return;
             new CommonInstallationManager(InstallationManager).RemoveDirectory(DirectoryPath,
                                                                                FailIfNotEmpty.ToBool(),
                                                                                ForceDelete.ToBool(),

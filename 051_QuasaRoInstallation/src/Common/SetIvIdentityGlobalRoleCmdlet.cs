@@ -25,6 +25,8 @@ namespace QuasaRo.Installation.Common
         /// </summary>
         protected override void ProcessRecord()
         {
+            if (CommandRuntime != null && !ShouldProcess(Identity, "Set global role"))
+                return;
             var cim = new CommonInstallationManager(InstallationManager);
             cim.SetIvIdentityGlobalRole(SqlServerName, SqlServerPort, DatabaseName, LoginName, LoginPassword, Identity, GlobalRole);
 
