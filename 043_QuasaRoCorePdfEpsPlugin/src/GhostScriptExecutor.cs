@@ -141,13 +141,13 @@ namespace QuasaRo.Core.PdfEpsPlugin
             process.ErrorDataReceived += (sender, args) =>
                 {
                     if (!string.IsNullOrEmpty(args.Data))
-                        outputBuilder.AppendLine(args.Data);
+                        lock (outputBuilder) outputBuilder.AppendLine(args.Data);
                 };
 
             process.OutputDataReceived += (sender, args) =>
                 {
                     if (!string.IsNullOrEmpty(args.Data))
-                        outputBuilder.AppendLine(args.Data);
+                        lock (outputBuilder) outputBuilder.AppendLine(args.Data);
                 };
             process.Start();
 

@@ -63,8 +63,8 @@ namespace QuasaRo.Installation.Common
 
                 // Stdout and stderr go into one buffer, so their lines may interleave. The final
                 // null event of each stream appends an empty line.
-                p.ErrorDataReceived += (sender, args) => outputBuilder.AppendLine(args.Data);
-                p.OutputDataReceived += (sender, args) => outputBuilder.AppendLine(args.Data);
+                p.ErrorDataReceived += (sender, args) => { lock (outputBuilder) { outputBuilder.AppendLine(args.Data); } };
+                p.OutputDataReceived += (sender, args) => { lock (outputBuilder) { outputBuilder.AppendLine(args.Data); } };
                 p.Start();
 
                 // The streams are read asynchronously, which avoids a deadlock when the child
