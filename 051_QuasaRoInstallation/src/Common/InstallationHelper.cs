@@ -700,7 +700,7 @@ namespace QuasaRo.Installation.Common
             var store = new X509Store(location);
             store.Open(OpenFlags.ReadOnly);
             X509Certificate foundCert =
-                store.Certificates.Find(X509FindType.FindByThumbprint, ByteArrayToString(binding.CertificateHash), true).OfType
+                store.Certificates.Find(X509FindType.FindByThumbprint, ByteArrayToString(binding.CertificateHash), false).OfType
                     <X509Certificate>().FirstOrDefault();
             store.Close();
 
