@@ -90,6 +90,14 @@ namespace QuasaRo.Installation.Common
             _directoryBackup.Create();
             CopyDirectoriesWithContent(_directoryToRemove, _directoryBackup);
 
+            // The backup keeps the original attributes; read-only flags are cleared on the
+            // original so the recursive delete can remove it.
+            foreach (var file in GetAllReadOnlyFiles(_directoryToRemove, true))
+            {
+                file.Attributes &= ~FileAttributes.ReadOnly;
+            }
+            _directoryToRemove.Attributes &= ~FileAttributes.ReadOnly;
+
             // Delete(true) runs only after the full copy has succeeded, so a failed copy leaves
             // the original in place.
             _directoryToRemove.Delete(true);
@@ -166,6 +174,10 @@ namespace QuasaRo.Installation.Common
                 // path when parents were climbed.
                 _directoryToRemove.Create();
                 CopyDirectoriesWithContent(_directoryBackup, _directoryToRemove);
+                foreach (var file in GetAllReadOnlyFiles(_directoryBackup, true))
+                {
+                    file.Attributes &= ~FileAttributes.ReadOnly;
+                }
                 _directoryBackup.Delete(true);
             }
 
