@@ -15,10 +15,11 @@ namespace QuasaRo.Installation.Common
         readonly string _identity;
         readonly int _globalRole;
         /// <summary>
-        /// Null when the identity had no row before Install, or when Install failed before reading
-        /// it. Rollback then only deletes the row.
+        /// Null when the identity had no row before Install; Rollback then only deletes the row.
+        /// Rollback leaves the row alone when Install failed before reading it.
         /// </summary>
         private int? _backupGlobalRole;
+        private bool _backupRead;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="SetIvIdentityGlobalRoleInstaller"/> class.
@@ -48,6 +49,7 @@ namespace QuasaRo.Installation.Common
             {
                 // Read before writing so that Rollback can put the previous value back.
                 _backupGlobalRole = GetCurrentGlobalRole();
+                _backupRead = true;
                 ProgressReporter.WriteProgress(ProgressType.Verbose, "Backup old GlobalRole: " + _backupGlobalRole.GetValueOrDefault());
 
                 SetGlobalRole(_globalRole);
@@ -78,6 +80,10 @@ namespace QuasaRo.Installation.Common
         public override void Rollback(IDictionary savedState)
         {
             base.Rollback(savedState);
+            if (!_backupRead)
+            {
+                return;
+            }
             ProgressReporter.WriteProgress(ProgressType.Verbose, "Restoring old GlobalRole: " + _backupGlobalRole.GetValueOrDefault());
             // A null backup deletes the identity's row and inserts nothing.
             SetGlobalRole(_backupGlobalRole);
