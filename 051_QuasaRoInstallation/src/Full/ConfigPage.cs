@@ -235,7 +235,7 @@ namespace QuasaRo.Installation.Full
 
                 Uri SUri = new Uri("http://0.0.0.0");
                 try { SUri = new Uri(string.Format(@"{0}:{1}", this.txtServiceUrl.Text, this.txtPort.Text)); }
-                catch (UriFormatException) { this.ErrorProvider.SetError(this.txtServiceUrl, Resources.ValidUrlRequired); }
+                catch (UriFormatException) { this.ErrorProvider.SetError(this.txtServiceUrl, Resources.ValidUrlRequired); errCount++; }
 
                 // These checks run only for Install: the service name and instance folder must not
                 // exist, and the port must be free.
@@ -381,8 +381,8 @@ namespace QuasaRo.Installation.Full
                         // resynced after the override.
                         this._wizard.WizardAction = this.cbSitePath.Action;
                         this._installationHelper.ReportException(QuasaRo.Installation.Common.IvReportReason.IvError_ConfigurationFileMissing);
+                        return;
                     }
-                    return;
                 }
 
                 try
