@@ -95,10 +95,17 @@ namespace QuasaRo.Installation.Full
                 // last one visited, which is the match only when one was found.
                 CoreService = core.Find(core1 =>
                 {
-                    CorePath = Path.GetDirectoryName(installationHelper.GetExecutionPathForService(core1));
-                    string baseUrl = installationHelper.GetServiceBaseUrlForCore(CorePath, "QuasaRo.Core.Host.exe.config");
-                    baseUrl = baseUrl.Trim('/');
-                    return baseUrl == ServiceUrl;
+                    try
+                    {
+                        CorePath = Path.GetDirectoryName(installationHelper.GetExecutionPathForService(core1));
+                        string baseUrl = installationHelper.GetServiceBaseUrlForCore(CorePath, "QuasaRo.Core.Host.exe.config");
+                        baseUrl = baseUrl.Trim('/');
+                        return baseUrl == ServiceUrl;
+                    }
+                    catch (Exception)
+                    {
+                        return false;
+                    }
                 });
             }
             catch (Exception)
