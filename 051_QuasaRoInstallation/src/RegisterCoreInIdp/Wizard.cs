@@ -47,7 +47,7 @@ namespace QuasaRo.Installation.RegisterCoreInIdp
             
             // Built from the base URI's path so a core hosted under a virtual directory keeps that
             // prefix; relative to the base this would resolve to the same host.
-            var testImageUrl = webRoot.AbsolutePath + "MediaStreamService/Media/TestImage/image.jpg";
+            var testImageUrl = webRoot.AbsolutePath.TrimEnd('/') + "/MediaStreamService/Media/TestImage/image.jpg";
 
             var testImageEndpoint = new Uri(webRoot, testImageUrl);
 
