@@ -134,6 +134,12 @@ namespace QuasaRo.Installation.RegisterIdpInCore
                 errors++;
             }
 
+            if (cbCoreInstances.SelectedItem == null)
+            {
+                errorProvider1.SetError(cbCoreInstances, Resources.ValueRequired);
+                errors++;
+            }
+
             e.Error = errors > 0;
         }
 

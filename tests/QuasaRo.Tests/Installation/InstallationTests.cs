@@ -66,6 +66,10 @@ namespace QuasaRo.Tests.Installation
             Assert.Equal(0, wizard.CurrentStepIndex);
 
             wizard.ConfigPage.IdpBaseUri = new Uri("https://idp.example.local/");
+            Assert.False(wizard.Next()); // no core instance selected
+            var instances = (System.Windows.Forms.ComboBox)typeof(QuasaRo.Installation.RegisterIdpInCore.ConfigPage)
+                .GetField("cbCoreInstances", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(wizard.ConfigPage);
+            instances.SelectedIndex = instances.Items.Add(new DirectoryInfo(Path.GetTempPath()));
             Assert.True(wizard.Next());
         }
 
