@@ -78,7 +78,11 @@ namespace QuasaRo.Web.Security.Identity
         public async Task CreateRoleAsync(string name)
         {
             IdentityRole role = new IdentityRole(name);
-            await CreateAsync(role);
+            IdentityResult result = await CreateAsync(role);
+            if (!result.Succeeded)
+            {
+                throw new QuasaRoException(result.Errors.Csv());
+            }
         }
 
         public async Task DeleteRoleAsync(string roleId)
