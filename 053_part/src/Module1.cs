@@ -525,11 +525,11 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Reads the first float of the rect, the same field ReadRectLeft reads.
+    /// Reads the second float of the rect, 4 bytes past the field ReadRectLeft reads.
     /// </summary>
     internal static unsafe float ReadRectTop(SkRect* rect)
     {
-        return *(float*)rect;
+        return *(float*)((byte*)rect + 4);
     }
 
     /// <summary>
