@@ -46,11 +46,11 @@ namespace Valnomex.Azure
                 // when both child fields are non-empty.
                 return "subscriptions/" + SubscriptionId
                        + "/resourceGroups/" + ResourceGroup
-                       + "/providers/" + Provider
+                       + (string.IsNullOrEmpty(Provider) ? "" : "/providers/" + Provider
                        + "/" + Name
                        + (string.IsNullOrEmpty(ChildType) || string.IsNullOrEmpty(ChildName)
                            ? ""
-                           : "/" + ChildType + "/" + ChildName);
+                           : "/" + ChildType + "/" + ChildName));
             }
         }
 
@@ -145,9 +145,9 @@ namespace Valnomex.Azure
             // These checks rely on the numeric order of AzureResourceId values.
             if (leftPart > AzureResourceId.Subscription)
                 sb.Append("/resourceGroups/" + ResourceGroup);
-            if (leftPart > AzureResourceId.ResourceGroup)
+            if (leftPart > AzureResourceId.ResourceGroup && Provider != null)
                 sb.Append("/providers/" + Provider);
-            if (leftPart > AzureResourceId.Provider)
+            if (leftPart > AzureResourceId.Provider && Name != null)
                 sb.Append("/" + Name);
             // Only leftPart = Child adds the child pair, and only when both child fields are
             // non-null.
