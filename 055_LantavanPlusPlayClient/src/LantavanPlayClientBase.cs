@@ -306,8 +306,17 @@ namespace Lantavan.Plus.Play.Client
 
             if (response != null && response.ContentType == "application/json" && response.Content != null)
             {
-                var apiError = response.Content.Parse<ApiError>();
-                if (apiError != null)
+                ApiError apiError = null;
+                try
+                {
+                    apiError = response.Content.Parse<ApiError>();
+                }
+                catch (Exception)
+                {
+                    apiError = null;
+                }
+
+                if (apiError?.Message != null)
                 {
                     throw new ApiErrorException(apiError.Message, apiError.Code, apiError.DetailedMessage);
                 }

@@ -307,9 +307,18 @@ public abstract class QuasaRoReaderClientBase : IDisposable
 
         if (response is { ContentType: "application/json", Content: not null })
         {
-            var error = JsonUtil.Parse<ApiError>(response.Content);
+            ApiError? error = null;
+
+            try
+            {
+                error = JsonUtil.Parse<ApiError>(response.Content);
+            }
+            catch (Exception)
+            {
+                error = null;
+            }
             
-            if (error is not null)
+            if (error is { Message: not null })
             {
                 throw new ApiErrorException(error.Message, error.Code, error.DetailedMessage);    
             }
