@@ -133,18 +133,26 @@ namespace QuasaRo.Tests.Import
             using (var book = new XLWorkbook())
             {
                 var ws = book.Worksheets.Add("Import");
-                ws.Cell(1, 1).Value = "Id"; ws.Cell(1, 2).Value = "Name"; ws.Cell(1, 3).Value = "Vault"; ws.Cell(1, 4).Value = "Categories"; ws.Cell(1, 5).Value = "Colour";
-                ws.Cell(2, 1).Value = stored.Id; ws.Cell(2, 2).Value = "new.png"; ws.Cell(2, 3).Value = _vault; ws.Cell(2, 4).Value = "Colours/Blue"; ws.Cell(2, 5).Value = "blue";
+                ws.Cell(1, 1).Value = "Id"; ws.Cell(1, 2).Value = "Name"; ws.Cell(1, 3).Value = "Vault"; ws.Cell(1, 4).Value = "Categories"; ws.Cell(1, 5).Value = "Colour"; ws.Cell(1, 6).Value = "Approved";
+                ws.Cell(2, 1).Value = stored.Id; ws.Cell(2, 2).Value = "new.png"; ws.Cell(2, 3).Value = _vault; ws.Cell(2, 4).Value = "Colours/Blue"; ws.Cell(2, 5).Value = "blue"; ws.Cell(2, 6).Value = "true";
                 book.SaveAs(sheet);
             }
 
-            RunJob(new ImportMetadataJob { InputFile = sheet });
+            // the importer's preset: a "*" column and a named column of the same metadata type
+            var preset = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Presets", "Twice.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(preset));
+            File.WriteAllText(preset, "{\"MetadataSettings\":{\"Columns\":[{\"Name\":\"*\",\"MetadataType\":\"System\"},{\"Name\":\"FileSize\",\"MetadataType\":\"System\"}]}}");
+            var presetBefore = LoginModel.Instance.Preset;
+            LoginModel.Instance.Preset = "Twice";
+            try { RunJob(new ImportMetadataJob { InputFile = sheet }); }
+            finally { LoginModel.Instance.Preset = presetBefore; File.Delete(preset); }
 
             var id = stored.Id;
             var item = LoginModel.Instance.GetOrCreateClient().Query<MediaItem>().Where(x => x.Id == id).Where("MediaItemState:All").Include(x => x.Categories).Include(x => x.Metadata).IgnoreClientCache().Single();
             Assert.Equal("new.png", item.Name);
             Assert.Equal("Blue", item.Categories.Single().Name);
             Assert.Equal("blue", item.Metadata.Single(m => m.Name == "Colour").Value);
+            Assert.Equal(true, item.Metadata.Single(m => m.Name == "Approved").Value);
         }
 
         public void Dispose()
