@@ -92,10 +92,7 @@ namespace QuasaRo.Installation.Common
 
             // The backup keeps the original attributes; read-only flags are cleared on the
             // original so the recursive delete can remove it.
-            foreach (var file in GetAllReadOnlyFiles(_directoryToRemove, true))
-            {
-                file.Attributes &= ~FileAttributes.ReadOnly;
-            }
+            ClearReadOnly(_directoryToRemove);
             _directoryToRemove.Attributes &= ~FileAttributes.ReadOnly;
 
             // Delete(true) runs only after the full copy has succeeded, so a failed copy leaves
@@ -148,13 +145,7 @@ namespace QuasaRo.Installation.Common
 
             if (_directoryBackup != null)
             {
-                foreach (var file in GetAllReadOnlyFiles(_directoryBackup, true))
-                {
-                    // Read-only files would make the recursive delete fail, so the flag is cleared
-                    // first.
-                    file.Attributes &= ~FileAttributes.ReadOnly;
-
-                }
+                ClearReadOnly(_directoryBackup);
                 _directoryBackup.Delete(true);
             }
 
@@ -174,16 +165,25 @@ namespace QuasaRo.Installation.Common
                 // path when parents were climbed.
                 _directoryToRemove.Create();
                 CopyDirectoriesWithContent(_directoryBackup, _directoryToRemove);
-                foreach (var file in GetAllReadOnlyFiles(_directoryBackup, true))
-                {
-                    file.Attributes &= ~FileAttributes.ReadOnly;
-                }
+                ClearReadOnly(_directoryBackup);
                 _directoryBackup.Delete(true);
             }
 
             if (_tempPath != null)
             {
                 _tempPath.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Read-only files would make the recursive delete fail, so the flag is cleared first on
+        /// every entry below dir.
+        /// </summary>
+        private static void ClearReadOnly(DirectoryInfo dir)
+        {
+            foreach (var file in GetAllReadOnlyFiles(dir, true))
+            {
+                file.Attributes &= ~FileAttributes.ReadOnly;
             }
         }
 
