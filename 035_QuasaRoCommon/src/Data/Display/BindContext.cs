@@ -66,8 +66,7 @@ namespace QuasaRo.Common.Data.Display
                 return null;
             }
 
-            var baseUrl = GetMatchingPathSegment(url, "publishedmedia") ?? GetMatchingPathSegment(url, "media");
-            return baseUrl;
+            return GetMatchingPathSegment(url, "publishedmedia") ?? GetMatchingPathSegment(url, "media");
         }
 
         /// <summary>

@@ -1303,8 +1303,7 @@ namespace QuasaRo.Common.Lib.Xml.Serialization
 			// writer above.
 			using (StreamReader reader = new StreamReader(path))
 			{
-				T xmlResult = DeserializeFromXml<T>(reader.ReadToEnd());
-				return xmlResult;
+				return DeserializeFromXml<T>(reader.ReadToEnd());
 			}
 		}
 

@@ -41,8 +41,7 @@ namespace QuasaRo.Core.Platform {
             var binaryFormatter = new BinaryFormatter();
             using (var memoryStream = new MemoryStream(stream))
             {
-                var result = (T)binaryFormatter.Deserialize(memoryStream);
-                return result;
+                return (T)binaryFormatter.Deserialize(memoryStream);
             }
         }
     }

@@ -219,17 +219,15 @@ return keys
         }
 
         public string GetInfo() {
-            var result = _helper.InvokeRedis((con) => {
+            return _helper.InvokeRedis((con) => {
                                                             var redisResult = con.GetDatabase().ScriptEvaluate("return redis.call('INFO')");
-                                                            var str = $@"# Connection
+                                                            return $@"# Connection
 Url: {_helper.GetRedisServerUrl()}
 Connection: {con}
 IsConnected: {con.IsConnected}
 
 {redisResult}";
-                                                            return str;
                                                         });
-            return result;
         }
     }
 }
