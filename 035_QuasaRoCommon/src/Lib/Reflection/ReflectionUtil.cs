@@ -833,9 +833,9 @@ namespace QuasaRo.Common.Lib.Reflection
             {
                 // Matches from baseType's own assembly take precedence; other assemblies are
                 // searched only when it yields none.
-                var types1 = LookupType(typeName, baseType, baseType.Assembly);
-                if (types1 != null && types1.Count > 0)
-                    return types1;
+                var types = LookupType(typeName, baseType, baseType.Assembly);
+                if (types != null && types.Count > 0)
+                    return types;
             }
 
             Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
@@ -847,10 +847,10 @@ namespace QuasaRo.Common.Lib.Reflection
                 if (baseType != null && assembly == baseType.Assembly)
                     continue;
 
-                var types1 = LookupType(typeName, baseType, assembly);
+                var types = LookupType(typeName, baseType, assembly);
 
-                if (types1 != null && types1.Count > 0)
-                    list.AddRange(types1);
+                if (types != null && types.Count > 0)
+                    list.AddRange(types);
             }
 
             // Returns null rather than an empty list when nothing matches.

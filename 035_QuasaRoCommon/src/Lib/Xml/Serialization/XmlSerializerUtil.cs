@@ -899,12 +899,12 @@ namespace QuasaRo.Common.Lib.Xml.Serialization
 				{
 					// xsi:type on the wrapper names a derived type; it is resolved against the
 					// declared type so the serializer for that exact type is used.
-					var type2 = reader.GetAttribute("type", "http://www.w3.org/2001/XMLSchema-instance");
-					if (!string.IsNullOrEmpty(type2))
+					var xsiType = reader.GetAttribute("type", "http://www.w3.org/2001/XMLSchema-instance");
+					if (!string.IsNullOrEmpty(xsiType))
 					{
-						type = FindTypeByXsiType(type2, type);
+						type = FindTypeByXsiType(xsiType, type);
 						if (type == null)
-							throw new Exception($"Cannot deserialize xsi:type {type2}. No type with that name was found.");
+							throw new Exception($"Cannot deserialize xsi:type {xsiType}. No type with that name was found.");
 					}
 
 					// Steps into the wrapper so the serializer sees its own root element, and the
@@ -912,11 +912,11 @@ namespace QuasaRo.Common.Lib.Xml.Serialization
 					reader.ReadStartElement();
 				}
 
-				var result2 = GetSerializer(type).Deserialize(reader);
+				var deserialized = GetSerializer(type).Deserialize(reader);
 				if (expectWrapperElement)
 					reader.ReadEndElement();
 				reader.MoveToContent();
-				return result2;
+				return deserialized;
 				#endregion
 			}
 			catch (Exception e)
