@@ -279,18 +279,18 @@ namespace QuasaRo.Common.Security
 
         public static string Encrypt( string key, X509Certificate2 certificate )
         {
-            var bosikey = Encoding.UTF8.GetBytes( key );
+            var keybytes = Encoding.UTF8.GetBytes( key );
             var rsaencryptionkey = (System.Security.Cryptography.RSACryptoServiceProvider)certificate.PublicKey.Key;
-            var rsaencrypted = rsaencryptionkey.Encrypt( bosikey, true );
+            var rsaencrypted = rsaencryptionkey.Encrypt( keybytes, true );
             return Convert.ToBase64String( rsaencrypted );
         }
 
         public static string Decrypt( string chiper, X509Certificate2 certificate )
         {
             var input = Convert.FromBase64String( chiper );
-            var rsassss = (System.Security.Cryptography.RSACryptoServiceProvider)certificate.PrivateKey;
+            var rsadecryptionkey = (System.Security.Cryptography.RSACryptoServiceProvider)certificate.PrivateKey;
             // This is the private key here.
-            var decrypted = rsassss.Decrypt( input, true );
+            var decrypted = rsadecryptionkey.Decrypt( input, true );
             return Encoding.UTF8.GetString( decrypted );
         }
 
