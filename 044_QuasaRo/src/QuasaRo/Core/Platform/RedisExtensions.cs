@@ -5,12 +5,12 @@ using StackExchange.Redis;
 namespace QuasaRo.Core.Platform {
     static class RedisExtensions {
         public static bool TryGet<T>(this IDatabase cache, string key, out T value) {
-            var str = (byte[])cache.StringGet(key);
-            if (str == null) {
+            var bytes = (byte[])cache.StringGet(key);
+            if (bytes == null) {
                 value = default(T);
                 return false;
             }
-            value = Deserialize<T>(str);
+            value = Deserialize<T>(bytes);
             return true;
         }
 
@@ -34,12 +34,12 @@ namespace QuasaRo.Core.Platform {
             }
         }
 
-        static T Deserialize<T>(byte[] stream) {
-            if (stream == null) {
+        static T Deserialize<T>(byte[] bytes) {
+            if (bytes == null) {
                 return default(T);
             }
             var binaryFormatter = new BinaryFormatter();
-            using (var memoryStream = new MemoryStream(stream))
+            using (var memoryStream = new MemoryStream(bytes))
             {
                 return (T)binaryFormatter.Deserialize(memoryStream);
             }

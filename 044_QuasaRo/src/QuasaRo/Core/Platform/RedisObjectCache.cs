@@ -82,13 +82,13 @@ return keys
                     return true;
                 }
                 if(value != null) {
-                    var ae = CacheHelper.NoAbsoluteExpiration;
+                    var absoluteExpiration = CacheHelper.NoAbsoluteExpiration;
                     if(absoluteExpirationFunc != null) {
-                        ae = absoluteExpirationFunc(value);
+                        absoluteExpiration = absoluteExpirationFunc(value);
                     }
-                    if(ae != CacheHelper.NoAbsoluteExpiration) {
+                    if(absoluteExpiration != CacheHelper.NoAbsoluteExpiration) {
                         try {
-                            _helper.KeyExpire(name, ae.ToUniversalTime());
+                            _helper.KeyExpire(name, absoluteExpiration.ToUniversalTime());
                         } catch(Exception ex) {
                             Log.Error("Failed to Set absolute Expire for cache with key '" + name + "'", ex);
                             return true;
@@ -100,16 +100,16 @@ return keys
                 return true;
             }
 
-            var se = CacheHelper.NoSlidingExpiration;
+            var slidingExpiration = CacheHelper.NoSlidingExpiration;
             if(slidingExpirationFunc != null) {
-                se = slidingExpirationFunc(value);
+                slidingExpiration = slidingExpirationFunc(value);
             }
-            if(se == CacheHelper.NoSlidingExpiration || (absoluteExpirationFunc != null && absoluteExpirationFunc(value) != CacheHelper.NoAbsoluteExpiration)) {
+            if(slidingExpiration == CacheHelper.NoSlidingExpiration || (absoluteExpirationFunc != null && absoluteExpirationFunc(value) != CacheHelper.NoAbsoluteExpiration)) {
                 return true;
             }
 
             try {
-                _helper.KeyExpire(name, DateTime.UtcNow.Add(se).ToUniversalTime());
+                _helper.KeyExpire(name, DateTime.UtcNow.Add(slidingExpiration).ToUniversalTime());
             } catch(Exception ex) {
                 Log.Error("Failed to Set sliding Expire for cache with key '" + name + "'", ex);
             }
