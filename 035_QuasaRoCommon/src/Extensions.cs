@@ -67,9 +67,9 @@ namespace QuasaRo.Common.Web.Modules
         /// <param name="app"></param>
         public void Init( HttpApplication app )
         {
-            // The handler is attached to EndRequest even though its name suggests
-            // PreSendRequestHeaders; the header must be added before headers are sent.
-            app.EndRequest += app_PreSendRequestHeaders;
+            // The handler is attached to EndRequest; the header must be added before headers are
+            // sent.
+            app.EndRequest += app_EndRequest;
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace QuasaRo.Common.Web.Modules
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void app_PreSendRequestHeaders( object sender, EventArgs e )
+        private void app_EndRequest( object sender, EventArgs e )
         {
             try
             {

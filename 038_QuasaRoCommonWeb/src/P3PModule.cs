@@ -34,13 +34,13 @@ namespace QuasaRo.Common.Web
         {
             // I really wanted to attach the handler to "PreSendContent" but .NET
             // just won't let you do it
-            app.EndRequest += new EventHandler(app_PreSendRequestHeaders);
+            app.EndRequest += new EventHandler(app_EndRequest);
         }
 
         /// <summary>
         /// Event handler that actually creates the P3P header
         /// </summary>
-        private void app_PreSendRequestHeaders(object sender, EventArgs e)
+        private void app_EndRequest(object sender, EventArgs e)
         {
             // if we haven't already added it, and there are cookies being sent
             // add the header (this module is designed to ensure that the header
