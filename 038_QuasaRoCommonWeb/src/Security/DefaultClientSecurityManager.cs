@@ -75,8 +75,8 @@ namespace QuasaRo.Common.Web.Security
                                 // Group SIDs are turned into "DOMAIN\name" account names. If a SID
                                 // cannot be mapped, an exception is thrown and the claim is
                                 // skipped.
-                                var groupSid = new SecurityIdentifier(claim.Value).Translate(typeof(NTAccount)).ToString();
-                                list.Add(groupSid);
+                                var groupAccountName = new SecurityIdentifier(claim.Value).Translate(typeof(NTAccount)).ToString();
+                                list.Add(groupAccountName);
                             } catch (Exception ex)
                             {
                                 _logger?.LogDebug("Failed to translate groupSid claim " + claim.Value, ex);
