@@ -23,10 +23,10 @@ namespace QuasaRo.Core.Telemetry
 			}
 
 			// Outside a request or without a referrer the value stored is null.
-			var reference = HttpContext.Current?.Request.UrlReferrer?.ToString();
+			var referrer = HttpContext.Current?.Request.UrlReferrer?.ToString();
 
 			// Add throws if a "Referer" property is already present.
-			requestTelemetry.Properties.Add(HeaderNameDefault, reference);
+			requestTelemetry.Properties.Add(HeaderNameDefault, referrer);
 		}
 	}
 }
