@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Web;
 
 namespace QuasaRo.Common.Web
@@ -216,7 +217,7 @@ namespace QuasaRo.Common.Web
         {
             // serialize result and write to client
             var jsonData = JsonConvert.SerializeObject(data);
-            response.StatusCode = 200;
+            response.StatusCode = (int)HttpStatusCode.OK;
             context.Response.ContentType = "application/json; charset=utf-8";
             context.Response.Write(jsonData);
         }
