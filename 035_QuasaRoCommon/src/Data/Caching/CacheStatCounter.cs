@@ -179,10 +179,10 @@ namespace QuasaRo.Common.Data.Caching
                     // averages 10 and 2 ms over 5 calls give 40 ms.
                     int totalCount = CacheHits.Count + CacheMisses.Count;
 
-                    double cachedTotalTime = CacheMisses.AverageTime * totalCount;
-                    double uncachedTotalTime = CacheHits.AverageTime * totalCount;
+                    double uncachedTotalTime = CacheMisses.AverageTime * totalCount;
+                    double cachedTotalTime = CacheHits.AverageTime * totalCount;
 
-                    return cachedTotalTime - uncachedTotalTime;
+                    return uncachedTotalTime - cachedTotalTime;
                 }
             }
 
