@@ -24,11 +24,11 @@ namespace QuasaRo.Common.Configuration
             stack.Push(new Tuple<string, Type, object, object>(path, typeof(T), a, b));
             while (stack.Count > 0)
             {
-                var kvp = stack.Pop();
-                var keyPath = kvp.Item1;
-                var itemType = kvp.Item2;
-                var aValue = kvp.Item3;
-                var bValue = kvp.Item4;
+                var entry = stack.Pop();
+                var keyPath = entry.Item1;
+                var itemType = entry.Item2;
+                var aValue = entry.Item3;
+                var bValue = entry.Item4;
                 // A null in b produces no key, so this diff can never reset a value to null.
                 if (bValue == null)
                 {
