@@ -1235,7 +1235,7 @@ namespace QuasaRo.Common.Lib.Xml.Serialization
 		/// <returns></returns>
 		public static T DeserializeFromXml<T>(string xml) where T : class
 		{
-			return DeserializeFromXml<T>(xml, (XmlSerializer)null);
+			return DeserializeFromXml<T>(xml, null);
 		}
 
 
