@@ -114,8 +114,7 @@ namespace QuasaRo.Core.Conversion
             var newNameCore = MediaNameUtil.GetMediaNameWithoutExtension(originalContentReference.Name);
             var outputType = format.CalculateOutputType();
             var newExtension = MediaNameUtil.GetExtension(".png", outputType);
-            var sourceMediaName = newNameCore + newExtension;
-            return sourceMediaName;
+            return newNameCore + newExtension;
         }
     }
 }

@@ -48,10 +48,9 @@ namespace QuasaRo.Core.Conversion
                 // rather than an exception.
                 if (format == null)
                     return null;
-                using (var content1 = ServiceFactory.GetService<IMediaContentService>().GetMediaContent(sourceReference,
+                using (var content = ServiceFactory.GetService<IMediaContentService>().GetMediaContent(sourceReference,
                     MediaContentRequestParameters.LocalStream) as BinaryHttpMediaContent)
                 {
-                    BinaryHttpMediaContent content = content1;
                     if (content == null)
                     {
                         Log.Debug("Content is null, perhaps content is not readable");

@@ -43,9 +43,7 @@ namespace QuasaRo.Core.Common
                 var call = Expression.Call(method, param, profileTypeArg);
                 var returnedLmbda = Expression.Lambda(typeof(Func<,>).MakeGenericType(pluginType, pluginType), call, param);
 
-                IInterceptor obj = Activator.CreateInstance(interceptorType, returnedLmbda, null) as IInterceptor;
-
-                yield return obj;
+                yield return Activator.CreateInstance(interceptorType, returnedLmbda, null) as IInterceptor;
             }
         }
     }

@@ -32,13 +32,12 @@ public class DbQueuedOperation : IItem<int>
 		queuedOperation.Operation = Operation;
 		queuedOperation.Started = Started;
 		queuedOperation.Priority = Priority;
-		QueuedOperation queuedOperation2 = queuedOperation;
 		// Blank arguments leave Argument unset; other text must be a JSON object or JObject.Parse
 		// throws.
 		if (!string.IsNullOrWhiteSpace(Argument))
 		{
-			queuedOperation2.Argument = JObject.Parse(Argument);
+			queuedOperation.Argument = JObject.Parse(Argument);
 		}
-		return queuedOperation2;
+		return queuedOperation;
 	}
 }

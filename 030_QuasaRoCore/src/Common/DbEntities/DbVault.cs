@@ -65,16 +65,15 @@ public class DbVault
 		vault.Description = Description;
 		vault.Settings = JsonConverter.Default.Deserialize<VaultSettings>(Settings);
 		vault.DeletedDate = DeletedDate;
-		Vault vault2 = vault;
 		if (populateMetadataDefinitions)
 		{
-			vault2.MetadataDefinitions = MetadataDefinitions.Select((DbVaultMetadataDefinition m) => m.ToVaultMetadataDefnintion()).ToList();
+			vault.MetadataDefinitions = MetadataDefinitions.Select((DbVaultMetadataDefinition m) => m.ToVaultMetadataDefnintion()).ToList();
 		}
 		// Access entries are mapped only when asked for and when the collection is loaded.
 		if (populateAccessList && VaultAccess != null)
 		{
-			vault2.AccessList = VaultAccess.Select((DbVaultAccess va) => va.ToVaultAccess()).ToList();
+			vault.AccessList = VaultAccess.Select((DbVaultAccess va) => va.ToVaultAccess()).ToList();
 		}
-		return vault2;
+		return vault;
 	}
 }

@@ -56,12 +56,11 @@ public class DbVaultMetadataDefinition
 	{
 		VaultMetadataDefinition vaultMetadataDefinition = new VaultMetadataDefinition();
 		vaultMetadataDefinition.IsMandatory = IsMandatory;
-		VaultMetadataDefinition vaultMetadataDefinition2 = vaultMetadataDefinition;
 		// Without a loaded definition, a stub carrying only the id is returned.
-		vaultMetadataDefinition2.MetadataDefinition = ((MetadataDefinition == null) ? new MetadataDefinition
+		vaultMetadataDefinition.MetadataDefinition = ((MetadataDefinition == null) ? new MetadataDefinition
 		{
 			Id = MetadataDefinitionId
 		} : MetadataDefinition.ToMetadataDefinition());
-		return vaultMetadataDefinition2;
+		return vaultMetadataDefinition;
 	}
 }
