@@ -146,11 +146,11 @@ namespace QuasaRo.Core.Conversion
                     // 7 gives 07 00 and stores 07.
                     return BitConverter.GetBytes((short)Convert.ToByte(value));
                 case ExifDataTypes.Short:
-                    return BitConverter.GetBytes((short)Convert.ToInt16(value));
+                    return BitConverter.GetBytes(Convert.ToInt16(value));
                 case ExifDataTypes.UShort:
-                    return BitConverter.GetBytes((ushort)Convert.ToUInt16(value));
+                    return BitConverter.GetBytes(Convert.ToUInt16(value));
                 case ExifDataTypes.Long:
-                    return BitConverter.GetBytes((int)Convert.ToInt32(value));
+                    return BitConverter.GetBytes(Convert.ToInt32(value));
                 case ExifDataTypes.ULong:
                     return BitConverter.GetBytes(Convert.ToUInt32(value));
                 case ExifDataTypes.Single:

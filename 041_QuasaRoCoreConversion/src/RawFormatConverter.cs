@@ -127,10 +127,10 @@ namespace QuasaRo.Core.Conversion
                 if (exifjpg.ContainsTag(ExifDirectoryBase.TagOrientation))
                 {
                     var jpgOrientation = exifjpg.GetUInt16(ExifDirectoryBase.TagOrientation);                        
-                    ExifUtil.SetOrAddExifTag(bmp, (int)ExifDirectoryBase.TagOrientation, ExifDataTypes.UShort,
+                    ExifUtil.SetOrAddExifTag(bmp, ExifDirectoryBase.TagOrientation, ExifDataTypes.UShort,
                         jpgOrientation);
 
-                    ExifUtil.SetOrAddExifTag(bmp, (int)ExifDirectoryBase.TagSoftware, ExifDataTypes.Ascii,
+                    ExifUtil.SetOrAddExifTag(bmp, ExifDirectoryBase.TagSoftware, ExifDataTypes.Ascii,
                         "QuasaRo v5.20.74");
 
                     // Writes every EXIF tag of the bitmap to the Info log, one line per tag, on

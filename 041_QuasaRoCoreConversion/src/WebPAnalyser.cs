@@ -160,7 +160,7 @@ namespace QuasaRo.Core.Conversion
                 return null;
             }
 
-            var value = dir.GetObject((int)item.Type);
+            var value = dir.GetObject(item.Type);
 
             if (value == null)
             {
