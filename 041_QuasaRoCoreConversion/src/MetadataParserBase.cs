@@ -103,21 +103,21 @@ namespace QuasaRo.Core.Conversion
         {
             // A zero denominator yields this text instead of throwing.
             if (denominator == 0) return "Division by zero";
-            int flag = 0;
+            int negativeParts = 0;
             if (numerator < 0)
             {
                 // Math.Abs throws OverflowException for long.MinValue.
                 numerator = Math.Abs(numerator);
-                flag++;
+                negativeParts++;
             }
             if (denominator < 0)
             {
                 denominator = Math.Abs(denominator);
-                flag++;
+                negativeParts++;
             }
 
             // The result is negative only when exactly one part was negative: -1/-4 gives "1/4".
-            var negative = flag == 1 ? "-" : "";
+            var negative = negativeParts == 1 ? "-" : "";
             // Exact quotients print as integers, so 10/2 gives "5".
             if (numerator % denominator == 0) return negative + (numerator / denominator);
 

@@ -68,14 +68,14 @@ public static class DbMetadataExtensions
                 return true;
             case MetadataTypes.Decimal:
             {
-                decimal value2 = ((decimal?)source.Value).GetValueOrDefault();
+                decimal decimalValue = ((decimal?)source.Value).GetValueOrDefault();
                 // Negative numbers are refused; zero maps to false and any positive value, such as
                 // 0.5, to true.
-                if (value2 < decimal.Zero)
+                if (decimalValue < decimal.Zero)
                 {
                     return false;
                 }
-                target.Value = value2 > decimal.Zero;
+                target.Value = decimalValue > decimal.Zero;
                 return true;
             }
             case MetadataTypes.Integer:
@@ -130,21 +130,21 @@ public static class DbMetadataExtensions
         {
             case MetadataTypes.Boolean:
             {
-                bool? flag = (bool?)source.Value;
-                if (flag.HasValue)
+                bool? boolValue = (bool?)source.Value;
+                if (boolValue.HasValue)
                 {
-                    target.Value = (flag.Value ? 1 : 0);
+                    target.Value = (boolValue.Value ? 1 : 0);
                 }
                 break;
             }
             case MetadataTypes.Decimal:
             {
-                decimal? num3 = (decimal?)source.Value;
-                if (num3.HasValue)
+                decimal? decimalValue = (decimal?)source.Value;
+                if (decimalValue.HasValue)
                 {
                     // The cast truncates toward zero, so 3.9 becomes 3 and -3.9 becomes -3; values
                     // outside the Int32 range throw.
-                    target.Value = (int)num3.Value;
+                    target.Value = (int)decimalValue.Value;
                 }
                 break;
             }
@@ -194,10 +194,10 @@ public static class DbMetadataExtensions
                 break;
             case MetadataTypes.Integer:
             {
-                int? num = (int?)source.Value;
-                if (num.HasValue)
+                int? intValue = (int?)source.Value;
+                if (intValue.HasValue)
                 {
-                    target.Value = (decimal)num.Value;
+                    target.Value = (decimal)intValue.Value;
                 }
                 break;
             }
@@ -240,11 +240,11 @@ public static class DbMetadataExtensions
                 // Exact formats cover colon-separated dates and compact forms such as "20210305"
                 // or "210305" that the general parse rejects.
                 string[] formats = new string[8] { "yyyy-MM-dd HH:mm:ss zzz", "yyyy:MM:ddTHH:mm:sszzz", "yyyy:MM:dd HH:mm:ss", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd", "yyyyMMdd", "yy-MM-dd", "yyMMdd" };
-                if (!DateTime.TryParseExact(source.Value?.ToString(), formats, provider ?? CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var result2))
+                if (!DateTime.TryParseExact(source.Value?.ToString(), formats, provider ?? CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var exactResult))
                 {
                     return false;
                 }
-                target.Value = result2;
+                target.Value = exactResult;
                 break;
             }
             default:
