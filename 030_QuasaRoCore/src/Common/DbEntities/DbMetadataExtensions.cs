@@ -14,7 +14,6 @@ public static class DbMetadataExtensions
     public static bool TryAssignValue(this DbMetadata target, DbMetadata source, IFormatProvider provider)
     {
         MetadataTypes metadataType = target.MetadataDefinition.MetadataType;
-        bool result = false;
         switch (metadataType)
         {
             case MetadataTypes.Boolean:
@@ -29,7 +28,7 @@ public static class DbMetadataExtensions
             case MetadataTypes.String:
                 return target.TryAssignAsString(source, provider);
             default:
-                return result;
+                return false;
         }
     }
 
