@@ -186,7 +186,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                         // 547 is the SQL Server constraint-violation error. A failure on the media
                         // item foreign key means the media item does not exist, so it is raised as
                         // ItemNotFoundException. Every other SQL error is rethrown unchanged.
-                        var fkEx = x.FindSqlError(547);
+                        var fkEx = x.FindSqlError(SqlServerErrorNumbers.SqlStatementConflictedWithConstraint);
                         if (fkEx != null && fkEx.Message.Contains("FK_MediaItemAgreement_MediaItems"))
                             throw new QuasaRo.Core.Common.Exceptions.ItemNotFoundException("MediaItem with id " + mediaItemId + " does not exist.", x);
                         throw;
@@ -229,7 +229,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                 // A foreign key failure against the agreements table means the agreement id does
                 // not exist. The link is skipped without an audit row and without an error, so one
                 // unknown agreement does not abort the whole batch.
-                var fkEx = sqlEx.FindSqlError(547);
+                var fkEx = sqlEx.FindSqlError(SqlServerErrorNumbers.SqlStatementConflictedWithConstraint);
                 if (fkEx != null && fkEx.Message.Contains("FK_MediaItemAgreements_Agreements"))
                     return;
                 throw;
@@ -252,7 +252,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
             {
                 // Same rule as the synchronous version: a missing agreement is skipped silently,
                 // and any other SQL error propagates.
-                var fkEx = sqlEx.FindSqlError(547);
+                var fkEx = sqlEx.FindSqlError(SqlServerErrorNumbers.SqlStatementConflictedWithConstraint);
                 if (fkEx != null && fkEx.Message.Contains("FK_MediaItemAgreements_Agreements"))
                     return;
                 throw;

@@ -157,7 +157,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                             // Error 547 is a foreign-key violation. A category id that does not
                             // exist is skipped silently, so the item keeps only the valid
                             // categories.
-                            SqlError fkViolation = ex.FindSqlError(547);
+                            SqlError fkViolation = ex.FindSqlError(SqlServerErrorNumbers.SqlStatementConflictedWithConstraint);
                             if (fkViolation != null && fkViolation.Message.Contains("FK_MediaItemCategory_Categories"))
                             {
                                 continue;
@@ -168,7 +168,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                 }
                 catch (SqlException ex)
                 {
-                    SqlError fkViolation = ex.FindSqlError(547);
+                    SqlError fkViolation = ex.FindSqlError(SqlServerErrorNumbers.SqlStatementConflictedWithConstraint);
                     // A missing media item fails on the first insert. By then its existing links
                     // have already been deleted.
                     if (fkViolation != null && fkViolation.Message.Contains("FK_MediaItemCategory_MediaItems"))

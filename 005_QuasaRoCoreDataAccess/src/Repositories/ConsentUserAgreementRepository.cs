@@ -38,7 +38,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 					// 2627 is the SQL Server unique-constraint violation number. Only a duplicate
 					// on this table's primary key is turned into a false result; every other
 					// failure is rethrown and the transaction is not completed.
-					var sqlError = e.FindSqlError(2627);
+					var sqlError = e.FindSqlError(SqlServerErrorNumbers.ConstraintViolation);
 					if (sqlError == null)
 						throw;
 

@@ -250,7 +250,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 			catch (Exception ex)
 			{
 				//Translate some common exceptions
-				var sqlError = ex.FindSqlError(2627);
+				var sqlError = ex.FindSqlError(SqlServerErrorNumbers.ConstraintViolation);
 				if (sqlError != null)
 				{
 					if (sqlError.Message.Contains("UC_Email"))
@@ -269,7 +269,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 			catch (Exception ex)
 			{
 				//Translate some common exceptions
-				var sqlError = ex.FindSqlError(2627);
+				var sqlError = ex.FindSqlError(SqlServerErrorNumbers.ConstraintViolation);
 				if (sqlError != null)
 				{
 					if (sqlError.Message.Contains("UC_Email"))

@@ -107,7 +107,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 
                         // SQL error 547 is a foreign key violation. Here it means a referenced
                         // media item does not exist.
-                        var sqlError = sqlEx.FindSqlError(547);
+                        var sqlError = sqlEx.FindSqlError(SqlServerErrorNumbers.SqlStatementConflictedWithConstraint);
                         if ((sqlError?.Message != null) && sqlError.Message.Contains("FK_MediaShareItems_MediaItems"))
                         {
                             throw new QuasaRoCoreException("Cannot create MediaShare. One or more of the supplied MediaItem does not exist.");
@@ -115,7 +115,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 
                         // SQL error 2627 is a primary key or unique violation. Any other SQL error
                         // is rethrown unchanged.
-                        sqlError = sqlEx.FindSqlError(2627);
+                        sqlError = sqlEx.FindSqlError(SqlServerErrorNumbers.ConstraintViolation);
                         if (sqlError?.Message == null)
                         {
                             throw;

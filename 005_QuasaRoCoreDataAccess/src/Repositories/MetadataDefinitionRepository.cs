@@ -38,7 +38,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
             {
                 // Only SQL error 2601 on the type-and-name unique index is handled; any other
                 // failure is rethrown unchanged.
-                var sqlEx = ex.FindSqlError(2601);
+                var sqlEx = ex.FindSqlError(SqlServerErrorNumbers.CannotInserDuplicateKey);
                 if (sqlEx == null || !sqlEx.Message.Contains("UNIQUE_MetadataDefinitionType_Name"))
                     throw;
 

@@ -100,7 +100,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 					// 2627 is the SQL Server unique-constraint violation; only a clash on
 					// PK_OAuthRefreshTokens triggers a retry with a new token, and any other error
 					// is rethrown.
-					var sqlException = dbException.FindSqlError(2627);
+					var sqlException = dbException.FindSqlError(SqlServerErrorNumbers.ConstraintViolation);
 					if (sqlException?.Message != null && sqlException.Message.Contains("PK_OAuthRefreshTokens"))
 					{
 						continue;

@@ -161,7 +161,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                     // 2627 is the SQL Server error for a duplicate key in a primary key or unique
                     // constraint. Only a duplicate on this table's primary key is retried; any
                     // other update error is rethrown.
-                    var sqlEx = ex.FindSqlError(2627);
+                    var sqlEx = ex.FindSqlError(SqlServerErrorNumbers.ConstraintViolation);
                     if (sqlEx != null && sqlEx.Message != null && sqlEx.Message.Contains("PK_PublishedMediaContentReference"))
                     {
                         continue;

@@ -21,7 +21,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
         /// </summary>
         private bool CreateDuplicatedTypeHandler(DbTypeRegistration item, Exception exception)
         {
-            var dbError = (exception as DbUpdateException)?.FindSqlError(50000);
+            var dbError = (exception as DbUpdateException)?.FindSqlError(SqlServerErrorNumbers.CustomError);
             var message = dbError?.Message;
 
             if (message == null || !message.Contains("ValidateUniqueType"))

@@ -31,7 +31,7 @@ namespace QuasaRo.Core.Storage.SmallMediaStorage
             {
                 // SQL error 2627 is a unique key violation. When it names PK_SmallMediaContents,
                 // the id already exists and is reported as ItemAlreadyCreatedException.
-                var error = e.FindSqlError( 2627 );
+                var error = e.FindSqlError( SqlServerErrorNumbers.ConstraintViolation );
                 if ( error?.Message != null && error.Message.Contains( "PK_SmallMediaContents" ) )
                     throw new ItemAlreadyCreatedException( "Cannot create SmallMediaContent with id " + data.MediaContentReferenceId + ". This SmallMediaContent already exists", e );
 
@@ -120,7 +120,7 @@ namespace QuasaRo.Core.Storage.SmallMediaStorage
                     keepTrying = false;
 
                     Log.Debug( "TrySaveChanges failed. " + e.Message, e );
-                    if (e.FindSqlError( 1205 ) != null)
+                    if (e.FindSqlError( SqlServerErrorNumbers.Deadlock ) != null)
                         // Ex 1205: Deadlock victim. Rerun the transaction
                         keepTrying = true;
                     // only certain type of errors warrant a retry
