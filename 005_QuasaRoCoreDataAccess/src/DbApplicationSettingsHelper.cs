@@ -120,8 +120,7 @@ namespace QuasaRo.Core.DataAccess
                 // A missing row gives null, which GetValue replaces with the default. A NULL Value
                 // gives DBNull, which fails this cast, so the catch in GetValue returns the
                 // default.
-                var res = (string)sqlCommand.ExecuteScalar();
-                return res;
+                return (string)sqlCommand.ExecuteScalar();
             });
         }
 
@@ -130,8 +129,7 @@ namespace QuasaRo.Core.DataAccess
             return await GetValueAsync(key, defaultValue, async sqlCommand =>
             {
                 sqlCommand.CommandText = "SELECT Value FROM ApplicationSettings WHERE [Key]=@key";
-                var res = (string)await sqlCommand.ExecuteScalarAsync();
-                return res;
+                return (string)await sqlCommand.ExecuteScalarAsync();
             });
         }
 

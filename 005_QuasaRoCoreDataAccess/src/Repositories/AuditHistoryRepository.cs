@@ -154,9 +154,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                     queryable = queryable.Take( request.Take.Value );
                 }
 
-                var list = await queryable.ToListAsync();
-
-                return list;
+                return await queryable.ToListAsync();
             }
         }
 

@@ -45,8 +45,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 		{
 			using (IVContext ctx = CreateContext())
 			{
-				List<DbConsentAgreement> entity = ctx.ConsentAgreements.Include(c => c.Files).ToList();
-				return entity;
+				return ctx.ConsentAgreements.Include(c => c.Files).ToList();
 			}
 		}
 
@@ -54,8 +53,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 		{
 			using (IVContext ctx = CreateContext())
 			{
-				List<DbConsentAgreement> entity = await ctx.ConsentAgreements.Include(c => c.Files).ToListAsync();
-				return entity;
+				return await ctx.ConsentAgreements.Include(c => c.Files).ToListAsync();
 			}
 		}
 		#endregion

@@ -18,8 +18,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
             using (IVContext context = CreateContext())
             {
                 // Highest priority first. ToList runs the query before the context is disposed.
-                var types = context.MediaEditorTypes.OrderByDescending(x => x.Priority).ToList();
-                return types;
+                return context.MediaEditorTypes.OrderByDescending(x => x.Priority).ToList();
             }
         }
 

@@ -279,8 +279,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
         {
             using (var context = CreateContext())
             {
-                var mediaItems = context.MediaItems.Where(m => m.VaultId == vaultId && !m.Deleted).ToList();
-                return mediaItems;
+                return context.MediaItems.Where(m => m.VaultId == vaultId && !m.Deleted).ToList();
             }
         }
 

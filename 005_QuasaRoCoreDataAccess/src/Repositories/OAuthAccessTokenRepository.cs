@@ -32,8 +32,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                 // returned, at the cost of a delete statement per call.
                 context.Database.ExecuteSqlCommand("DELETE FROM OAuthAccessTokens WHERE Expires < GETUTCDATE()");
 
-                var returnValue = context.OAuthAccessTokens.Find(accessToken);
-                return returnValue;
+                return context.OAuthAccessTokens.Find(accessToken);
             }
         }
 

@@ -14,8 +14,7 @@ namespace QuasaRo.Core.Storage.FolderStorage
             if ( string.IsNullOrEmpty(pattern))
                 return false;
             pattern = pattern.Replace(".", "\\.").Replace("*", ".*");
-            var match = Regex.IsMatch(fi.FullName, pattern, RegexOptions.IgnoreCase);
-            return match;
+            return Regex.IsMatch(fi.FullName, pattern, RegexOptions.IgnoreCase);
         }
     }
 }

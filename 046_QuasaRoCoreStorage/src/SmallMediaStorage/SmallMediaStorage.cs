@@ -85,8 +85,7 @@ namespace QuasaRo.Core.Storage.SmallMediaStorage
             // TotalLength is always the full stored size and Offset is where the slice starts, so
             // a partial response can report its position.
             var source = new BufferedMediaContentSource(buffer) { TotalLength = data.Content.Length, Offset = range.Offset };
-            var content = new BinaryHttpMediaContent(reference, source);
-            return content;
+            return new BinaryHttpMediaContent(reference, source);
         }
 
         public void Init(IServiceFactory serviceFactory)
@@ -111,9 +110,7 @@ namespace QuasaRo.Core.Storage.SmallMediaStorage
                 return false;
             // Content that is not BinaryHttpMediaContent gives a null comparison, which is false,
             // so it is refused. Content of exactly MaxStorageLength bytes is accepted.
-            var storeMedia = (content as BinaryHttpMediaContent)?.ContentSource.TotalLength <= MaxStorageLength;
-
-            return storeMedia;
+            return (content as BinaryHttpMediaContent)?.ContentSource.TotalLength <= MaxStorageLength;
         }
 
         public bool CanDeleteContent()
