@@ -81,10 +81,10 @@ namespace QuasaRo.Core.Scheduler.Hangfire
     /// </summary>
     public void AddOrUpdateJob(ScheduledJob job)
     {
-      IJobInvoker jobHelper2;
+      IJobInvoker jobInvoker;
       try
       {
-        jobHelper2 = JobUtil.GetJobInvoker(job);
+        jobInvoker = JobUtil.GetJobInvoker(job);
       }
       catch (Exception ex)
       {
@@ -99,7 +99,7 @@ namespace QuasaRo.Core.Scheduler.Hangfire
         TimeZone = _localTimeZone
       };
 
-      if (jobHelper2 == null)
+      if (jobInvoker == null)
       {
         if (!JobUtil.IsValid(job))
         {
@@ -126,7 +126,7 @@ namespace QuasaRo.Core.Scheduler.Hangfire
         // A cron expression takes precedence over Interval.
         if (!string.IsNullOrEmpty(job.Cron))
         {
-          RecurringJob.AddOrUpdate(jobHelper2.JobId, () => jobHelper2.Run(JobCancellationToken.Null), job.Cron, recurringJobOptions);
+          RecurringJob.AddOrUpdate(jobInvoker.JobId, () => jobInvoker.Run(JobCancellationToken.Null), job.Cron, recurringJobOptions);
         }
         else
         {
@@ -135,11 +135,11 @@ namespace QuasaRo.Core.Scheduler.Hangfire
 
           if (job.Interval == 0)
           {
-            BackgroundJob.Enqueue(() => jobHelper2.Run(JobCancellationToken.Null));
+            BackgroundJob.Enqueue(() => jobInvoker.Run(JobCancellationToken.Null));
           }
           else
           {
-            RecurringJob.AddOrUpdate(jobHelper2.JobId, () => jobHelper2.Run(JobCancellationToken.Null), JobUtil.MinToCron(job.Interval.Value), recurringJobOptions);
+            RecurringJob.AddOrUpdate(jobInvoker.JobId, () => jobInvoker.Run(JobCancellationToken.Null), JobUtil.MinToCron(job.Interval.Value), recurringJobOptions);
           }
         }
       }

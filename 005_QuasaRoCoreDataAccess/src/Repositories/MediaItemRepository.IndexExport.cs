@@ -462,11 +462,11 @@ INNER JOIN PublishedMediaContentReferences pmcr on mcr.MediaContentReferenceId =
                                         Items = g.Select(i => i).ToList()
                                     };
 
-                var values2 = newCollection.ToDictionary(c => c.Key, c => c.Items);
+                var itemsByKey = newCollection.ToDictionary(c => c.Key, c => c.Items);
 
-                foreach (int key in values2.Keys)
+                foreach (int key in itemsByKey.Keys)
                 {
-                    populate(key, values2[key].ToArray());
+                    populate(key, itemsByKey[key].ToArray());
                 }
             }
         }

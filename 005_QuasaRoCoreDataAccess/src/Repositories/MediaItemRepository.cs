@@ -38,14 +38,14 @@ namespace QuasaRo.Core.DataAccess.Repositories
                 var searchByItem = query.SortOrder == MediaItemSortOrders.None && query.MediaItemId != null && query.MediaItemId.Count > 0;
 
                 // Zero here means no deferred skip or take.
-                int skipV1 = 0, takeV1 = 0;
+                int deferredSkip = 0, deferredTake = 0;
                 if (searchByItem || searchByVersions)
                 {
-                    // If the custom paging is performed, move the paging parameters to the skipV1 and takeV1, and
+                    // If the custom paging is performed, move the paging parameters to the deferredSkip and deferredTake, and
                     // perform the paging after the media versions are converted to media items.
                     if (query.Skip > 0)
                     {
-                        skipV1 = query.Skip;
+                        deferredSkip = query.Skip;
                         // This changes the caller's query object, so after Find returns, its Skip
                         // and Take read as zero.
                         query.Skip = 0;
@@ -53,7 +53,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 
                     if (query.Take > 0)
                     {
-                        takeV1 = query.Take;
+                        deferredTake = query.Take;
                         query.Take = 0;
                     }
                 }
@@ -67,7 +67,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                     res = SearchByMediaItem(query, context);
 
                 // Return the items in the requested order and apply the deferred paging.
-                if ((res.Count > 1 || skipV1 > 0) && (searchByItem || searchByVersions))
+                if ((res.Count > 1 || deferredSkip > 0) && (searchByItem || searchByVersions))
                 {
                     // Join yields results in the order of the requested ids. An id requested twice
                     // yields its result twice, and an id with no match is dropped. When both item
@@ -75,8 +75,8 @@ namespace QuasaRo.Core.DataAccess.Repositories
                     var resSorted = searchByItem ?
                         query.MediaItemId.Join(res, (i) => i, (o) => o.MediaItemId, (i, o) => o)
                         : query.VersionId.Join(res, (i) => i, (o) => o.MediaVersion.Id, (i, o) => o);
-                    if (skipV1 > 0) resSorted = resSorted.Skip(skipV1);
-                    if (takeV1 > 0) resSorted = resSorted.Take(takeV1);
+                    if (deferredSkip > 0) resSorted = resSorted.Skip(deferredSkip);
+                    if (deferredTake > 0) resSorted = resSorted.Take(deferredTake);
                     res = resSorted.ToList();
                 }
 

@@ -102,15 +102,15 @@ namespace QuasaRo.Core.Storage.DiskStorage
                 {
                     filename = paths[0];
                     var cs = _serviceFactory.GetService<IMediaContentService>();
-                    var ref2 = cs.GetDbMediaContentReference(reference.MediaContentReferenceId);
+                    var dbReference = cs.GetDbMediaContentReference(reference.MediaContentReferenceId);
                     // Parse returns null for blank or non-JSON values, so a fresh StorageData is
                     // used then.
-                    var sd = StorageData.Parse(ref2.MediaStorageValue) ?? new StorageData();
+                    var sd = StorageData.Parse(dbReference.MediaStorageValue) ?? new StorageData();
                     // Storing the found name means the next read opens the file directly without
                     // the prefix search.
                     sd.RelativePath = Path.GetFileName(filename);
-                    ref2.MediaStorageValue = sd.ToJson();
-                    cs.UpdateReference(ref2);
+                    dbReference.MediaStorageValue = sd.ToJson();
+                    cs.UpdateReference(dbReference);
                 }
             }
 

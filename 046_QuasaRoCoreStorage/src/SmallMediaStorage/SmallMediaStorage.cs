@@ -127,10 +127,10 @@ namespace QuasaRo.Core.Storage.SmallMediaStorage
             var httpMedia = (BinaryHttpMediaContent) content;
             // The entire content is loaded into memory before it is written.
             byte[] buffer = httpMedia.ContentSource.GetBytes();
-            var content2 = new SmallMediaContent { MediaContentReferenceId = content.MediaContentReferenceId, Content = buffer};
+            var smallMediaContent = new SmallMediaContent { MediaContentReferenceId = content.MediaContentReferenceId, Content = buffer};
 
             // since this method is called encapsulated inside a transaction, we don't need a transaction here
-            Repository.CreateOrUpdate(content2);
+            Repository.CreateOrUpdate(smallMediaContent);
         }
 
         public StorageLicenseAgreement GetLicenseAgreement()
