@@ -63,11 +63,9 @@ namespace QuasaRo.Core.DataAccess.Repositories
                 // Add third level categories
                 foreach (int id in idsToRemove)
                 {
-                    // A copy of the loop variable is kept for the query's lambda.
-                    int id1 = id;
                     // Only two levels below the given category are removed, which matches the
                     // three-level limit from ValidateLevelCount.
-                    foreach (DbCategory thirdLevel in context.Categories.Where(x => x.ParentCategoryId == id1))
+                    foreach (DbCategory thirdLevel in context.Categories.Where(x => x.ParentCategoryId == id))
                     {
                         context.Categories.Remove(thirdLevel);
                     }
