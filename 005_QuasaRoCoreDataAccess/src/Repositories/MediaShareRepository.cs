@@ -269,12 +269,12 @@ namespace QuasaRo.Core.DataAccess.Repositories
             {
                 // Only shares with an ExpiryDate are considered, and the date is compared with UTC
                 // now.
-                var expiredExpiredIds = context.MediaShares.Include(x => x.Items).Where(x => !x.Deleted && x.ExpiryDate != null && x.ExpiryDate <= DateTime.UtcNow).Select(s=>s.Id).ToList();
-                var maybeOtherSharesId = new List<int>();
-                foreach(var shareId in expiredExpiredIds)
+                var expiredShareIds = context.MediaShares.Include(x => x.Items).Where(x => !x.Deleted && x.ExpiryDate != null && x.ExpiryDate <= DateTime.UtcNow).Select(s=>s.Id).ToList();
+                var mediaItemIds = new List<int>();
+                foreach(var shareId in expiredShareIds)
                 {
                     // Item ids are collected before Delete, while the share items still exist.
-                    maybeOtherSharesId.AddRange(context.MediaShareItems.Where(x => x.MediaShareId == shareId).Select(s=>s.MediaItemId));
+                    mediaItemIds.AddRange(context.MediaShareItems.Where(x => x.MediaShareId == shareId).Select(s=>s.MediaItemId));
                     // Delete uses its own context and saves immediately, so the query below on
                     // this context sees these shares as deleted.
                     Delete(shareId);
@@ -287,7 +287,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                     context.MediaShares.Remove(ms);
                 }
                 TrySaveContextChanges(context);
-                return maybeOtherSharesId;
+                return mediaItemIds;
             }
         }
 

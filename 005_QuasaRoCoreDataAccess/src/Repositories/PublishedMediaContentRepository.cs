@@ -436,9 +436,9 @@ namespace QuasaRo.Core.DataAccess.Repositories
                             {
                                 originalReference.PublishDetails = new List<DbPublishDetails>();
                             }
-                            foreach (var dbPublishDetailse in redirectedPublicReference.PublishDetails)
+                            foreach (var publishDetail in redirectedPublicReference.PublishDetails)
                             {
-                                originalReference.PublishDetails.Add(dbPublishDetailse);
+                                originalReference.PublishDetails.Add(publishDetail);
                             }
                         }
                     }
@@ -506,9 +506,9 @@ namespace QuasaRo.Core.DataAccess.Repositories
                             {
                                 originalReference.PublishDetails = new List<DbPublishDetails>();
                             }
-                            foreach (var dbPublishDetailse in redirectedPublicReference.PublishDetails)
+                            foreach (var publishDetail in redirectedPublicReference.PublishDetails)
                             {
-                                originalReference.PublishDetails.Add(dbPublishDetailse);
+                                originalReference.PublishDetails.Add(publishDetail);
                             }
                         }
                     }
