@@ -50,7 +50,7 @@ namespace QuasaRo.Core.Service
                 MediaItemId = mediaItemId,
                 PopulatePublishedMediaContentReferences = true
             };
-            return MediaContentRepository.FindMediaContentReferences(query).Select(m => ((DbMediaContentReference)m).ToMediaContentReference()).ToList();
+            return MediaContentRepository.FindMediaContentReferences(query).Select(m => m.ToMediaContentReference()).ToList();
         }
 
         public virtual void InvalidateConversion(int mediaItemId, IEnumerable<int> mediaFormats)
