@@ -114,8 +114,7 @@ namespace QuasaRo.Core.Service
             var response = await AssetSearchEngine.SearchAsync(DbApplicationSettingsHelper.SearchIndexStatus.ActiveIndex, request);
 
             var hlp = new SearchResponseHelper(MediaContentService, AgreementRepository, MetadataDefinitionService, SearchService, request, ApplicationInstance);
-            var res = hlp.ProcessSearchResponse(response, data);
-            return res;
+            return hlp.ProcessSearchResponse(response, data);
         }
 
         public virtual async Task<ODataResponse<Suggestion>> SuggestAsync(AssetsSearchRequest request)

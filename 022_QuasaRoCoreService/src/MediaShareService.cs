@@ -178,9 +178,7 @@ namespace QuasaRo.Core.Service
 
 			var mediaShareIds = item.MediaShareItems.Select(mi => mi.MediaShareId).ToList();
 
-			var mediaShares = MediaShareRepository.Get(mediaShareIds).Select(dbms => dbms.ToMediaShare());
-
-			return mediaShares;
+			return MediaShareRepository.Get(mediaShareIds).Select(dbms => dbms.ToMediaShare());
 		}
 
 		public virtual void Delete(string shareId)

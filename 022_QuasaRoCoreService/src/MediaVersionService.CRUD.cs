@@ -261,11 +261,9 @@ namespace QuasaRo.Core.Service
             if (take < 0)
                 throw new ArgumentOutOfRangeException("take", "Only positive numbers are allowed");
 
-            var deletedVersions = MediaVersionRepository.ListDeleted(true, true, skip, take)
+            return MediaVersionRepository.ListDeleted(true, true, skip, take)
             .Select(i => i.ToMediaVersion(true))
             .ToList();            
-
-            return deletedVersions;
         }
     }
 }

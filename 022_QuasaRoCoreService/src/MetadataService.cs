@@ -479,8 +479,7 @@ namespace QuasaRo.Core.Service
 
 		public virtual DbMetadata GetMetadata(int versionId, int metadataDefinitionId)
 		{
-			DbMetadata result = MetadataRepository.Get(versionId, metadataDefinitionId); ;
-			return result;
+			return MetadataRepository.Get(versionId, metadataDefinitionId);
 		}
 
 		public virtual void SaveMetadata(IList<DbMetadata> metadata)

@@ -386,8 +386,7 @@ namespace QuasaRo.Core.Service
         private int AddOperationToQueue(QueuedOperations operation, IndexAssetArgument arg, int priorityOffset = 0)
         {
             if (arg == null) throw new ArgumentNullException(nameof(arg));
-            var id = QueuedOperationRepository.Create(operation, arg, priorityOffset: priorityOffset);
-            return id;
+            return QueuedOperationRepository.Create(operation, arg, priorityOffset: priorityOffset);
         }
 
 
