@@ -29,12 +29,12 @@ internal class GlobalRoleIdentityService : ServiceBase, IInnerGlobalRoleIdentity
 		{
 			// The denial message names the user by their identities joined with commas, falls back
 			// to the username when there are none, and shows "<null>" when no user is set.
-			string text = ((CurrentUser == null) ? "<null>" : ((CurrentUser.Identities.Count <= 0) ? CurrentUser.Username : CurrentUser.Identities.Aggregate((string a, string b) => a + "," + b)));
-			throw new UnauthorizedAccessException("User '" + text + "' is not member of the Administrator Global role and is not allowed to view identity items.");
+			string userDescription = ((CurrentUser == null) ? "<null>" : ((CurrentUser.Identities.Count <= 0) ? CurrentUser.Username : CurrentUser.Identities.Aggregate((string a, string b) => a + "," + b)));
+			throw new UnauthorizedAccessException("User '" + userDescription + "' is not member of the Administrator Global role and is not allowed to view identity items.");
 		}
 		string claimType = query.Filter.ClaimType;
 		string claimValue = query.Filter.ClaimValue;
-		IEnumerable<DbGlobalRoleIdentity> enumerable;
+		IEnumerable<DbGlobalRoleIdentity> identities;
 		// A claim value selects a single identity by exact key, so the result holds zero or one
 		// item.
 		if (!string.IsNullOrEmpty(claimValue))
@@ -45,11 +45,11 @@ internal class GlobalRoleIdentityService : ServiceBase, IInnerGlobalRoleIdentity
 			{
 				list.Add(dbGlobalRoleIdentity);
 			}
-			enumerable = list;
+			identities = list;
 		}
 		else
 		{
-			enumerable = GlobalRoleIdentityRepository.FindByRole(query.Filter.Roles ?? GlobalRoles.None);
+			identities = GlobalRoleIdentityRepository.FindByRole(query.Filter.Roles ?? GlobalRoles.None);
 		}
 		// Role filtering runs on both paths, so an exact-key hit is also dropped when it shares no
 		// role bit with the filter. Example: filter 0b0110 against stored 0b0001 gives 0, so the
@@ -57,7 +57,7 @@ internal class GlobalRoleIdentityService : ServiceBase, IInnerGlobalRoleIdentity
 		GlobalRoles matchingRoles = query.Filter.Roles ?? GlobalRoles.None;
 		if (matchingRoles != GlobalRoles.None)
 		{
-			enumerable = (from dbGlobalRoleIdentity in enumerable
+			identities = (from dbGlobalRoleIdentity in identities
 				where ((int)matchingRoles & dbGlobalRoleIdentity.GlobalRoleId) != 0
 				select dbGlobalRoleIdentity).ToList();
 		}
@@ -65,13 +65,13 @@ internal class GlobalRoleIdentityService : ServiceBase, IInnerGlobalRoleIdentity
 		// disable each step.
 		if (query.Filter.Skip > 0)
 		{
-			enumerable = enumerable.Skip(query.Filter.Skip);
+			identities = identities.Skip(query.Filter.Skip);
 		}
 		if (query.Filter.Take > 0)
 		{
-			enumerable = enumerable.Take(query.Filter.Take);
+			identities = identities.Take(query.Filter.Take);
 		}
-		return (from db in enumerable
+		return (from db in identities
 			select db.ToGlobalRoleIdentity()).ToList();
 	}
 
@@ -140,16 +140,16 @@ internal class GlobalRoleIdentityService : ServiceBase, IInnerGlobalRoleIdentity
 		{
 			return rolesForUser;
 		}
-		GlobalRoles rolesForUser2 = ApplicationInstance.GlobalRoleHelper.GetRolesForUser(new User(impersonatingClient));
-		if ((rolesForUser2 & GlobalRoles.Administrator) == GlobalRoles.Administrator)
+		GlobalRoles rolesForClient = ApplicationInstance.GlobalRoleHelper.GetRolesForUser(new User(impersonatingClient));
+		if ((rolesForClient & GlobalRoles.Administrator) == GlobalRoles.Administrator)
 		{
 			return rolesForUser;
 		}
 		if ((rolesForUser & GlobalRoles.Administrator) == GlobalRoles.Administrator)
 		{
-			return rolesForUser2;
+			return rolesForClient;
 		}
-		return rolesForUser2 & rolesForUser;
+		return rolesForClient & rolesForUser;
 	}
 
 	public virtual bool IsUserInRole(IUser user, GlobalRoles roles)
