@@ -38,8 +38,8 @@ namespace QuasaRo.Core.Service
 			DbApplicationSettingsHelper.ConsentAgreementSettings = settings;
 			CacheEventHub.Instance.Notify(this, CacheEventType.ConsentAgreementSettingsModified, null);
 
-			var job = IVObjectFactory.GetInstance<IScheduledJobHelper>();
-			job.SetJobs();
+			var scheduledJobHelper = IVObjectFactory.GetInstance<IScheduledJobHelper>();
+			scheduledJobHelper.SetJobs();
 
 			return Task.CompletedTask;
 		}

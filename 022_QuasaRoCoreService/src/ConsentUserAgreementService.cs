@@ -175,7 +175,7 @@ namespace QuasaRo.Core.Service
                     {
                         // New rows get no explicit Status. Their initial status comes from the
                         // entity or the database defaults.
-                        var dbConsentUserAgreement1 = new DbConsentUserAgreement
+                        var newDbConsentUserAgreement = new DbConsentUserAgreement
                         {
                             ConsentUserId = consentUserId,
                             ConsentAgreementId = cua.ConsentAgreementId,
@@ -183,7 +183,7 @@ namespace QuasaRo.Core.Service
                         };
                         // The flag is set only when CreateAsync reports success, so a row that was
                         // not created triggers no e-mail.
-                        if (await ConsentUserAgreementRepository.CreateAsync(dbConsentUserAgreement1))
+                        if (await ConsentUserAgreementRepository.CreateAsync(newDbConsentUserAgreement))
                         {
                             // Created a new ConsentUserAgreement triggers
                             triggerProcessQueuedOperationsJob = true;

@@ -371,17 +371,17 @@ namespace QuasaRo.Core.Service
                 if (mc == null)
                 {
                     Log.Debug("Unknown Content!");
-                    var em = format as TransformableFormat;
-                    if (em == null)
+                    var transformableFormat = format as TransformableFormat;
+                    if (transformableFormat == null)
                     {
-                        em = new ImageFormat()
+                        transformableFormat = new ImageFormat()
                         {
                             Width = 256,
                             Height = 256
                         };
                         Log.Debug("Conversion is not a TransformableFormat, using default conversion");
                     }
-                    var bmc = ConversionUtil.GeneratNonConvertibleContent(em, originalReference.Name, UnknownImage);
+                    var bmc = ConversionUtil.GeneratNonConvertibleContent(transformableFormat, originalReference.Name, UnknownImage);
                     bmc.VersionId = targetReference.VersionId;
                     bmc.MediaContentReferenceId = targetReference.MediaContentReferenceId;
                     bmc.MediaFormatId = targetReference.MediaFormatId;

@@ -267,12 +267,12 @@ namespace QuasaRo.Core.Service
                     {
                         var originalCref = MediaContentService.GetOrCreateMediaVersionContentReference(i.VersionId, MediaFormatService.OriginalFormat.Id);
                         MetadataService.EnsureMediaInformationInOriginalMediaContentReference(originalCref, (CorePublishInfo)null);
-                        foreach (var cy in i.Conversions.Where(c => c.MediaInformation == null))
+                        foreach (var conversion in i.Conversions.Where(c => c.MediaInformation == null))
                         {
-                            var cref = MediaContentService.GetOrCreateMediaVersionContentReference(i.VersionId, cy.FormatId);
-                            var format = _formats[cy.FormatId];
+                            var cref = MediaContentService.GetOrCreateMediaVersionContentReference(i.VersionId, conversion.FormatId);
+                            var format = _formats[conversion.FormatId];
                             MediaConversionService.EnsureMediaInformation(cref, format, originalCref.Media);
-                            cy.MediaInformation = cref.MediaInformation;
+                            conversion.MediaInformation = cref.MediaInformation;
                         }
                     }
                 }

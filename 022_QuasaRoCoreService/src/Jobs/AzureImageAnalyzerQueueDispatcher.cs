@@ -97,11 +97,11 @@ namespace QuasaRo.Core.Service.Jobs
             {
                 case QueuedOperations.EnsureAzureImageAnalyzer:
                     Log.Debug("EnsureAzureImageAnalyzer");
-                    var argument1 =
+                    var argument =
                         JsonConverter.Default.Deserialize<EnsureAzureImageAnalyzerArgument>(queuedOperation.Argument);
                     int numberOfAnalyzedImages =
-                        EnsureAzureImageAnalyzer(argument1.Versions, argument1.UiLang, cancellationToken);
-                    Log.Debug(string.Format("Ensured ImageAnalyzer for {0} versions. Analyzed image data for {1} versions.", argument1.Versions.Length, numberOfAnalyzedImages));
+                        EnsureAzureImageAnalyzer(argument.Versions, argument.UiLang, cancellationToken);
+                    Log.Debug(string.Format("Ensured ImageAnalyzer for {0} versions. Analyzed image data for {1} versions.", argument.Versions.Length, numberOfAnalyzedImages));
                     return true;
                 // Returns false for this operation without doing any work.
                 case QueuedOperations.EnsureAllAzureImageAnalyzer:
