@@ -68,7 +68,7 @@ namespace QuasaRo.Core.Host.Wcf
                 {
                     Log.Debug("Adding serializer behavior for " + d.Address + ", " + o.Name);
                     DataContractSerializerOperationBehavior wh = 
-                        o.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                        o.Behaviors.Find<DataContractSerializerOperationBehavior>();
                     if(wh == null)
                     {
                         wh = new DataContractSerializerOperationBehavior(o);

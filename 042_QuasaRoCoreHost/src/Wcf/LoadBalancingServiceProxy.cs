@@ -26,7 +26,7 @@ namespace QuasaRo.Core.Host.Wcf
             foreach (OperationDescription o in Endpoint.Contract.Operations)
             {
                 DataContractSerializerOperationBehavior wh =
-                    o.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                    o.Behaviors.Find<DataContractSerializerOperationBehavior>();
                 if (wh == null)
                 {
                     wh = new DataContractSerializerOperationBehavior(o);
