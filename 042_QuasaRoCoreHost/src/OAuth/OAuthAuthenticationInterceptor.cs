@@ -261,8 +261,7 @@ namespace QuasaRo.Core.Host.OAuth
                 }
             }
 
-            AccessToken accessToken = GenerateAccessToken(identityTicket);
-            return accessToken;
+            return GenerateAccessToken(identityTicket);
         }
 
         private AccessToken ProcessPasswordGrantRequest(HttpRequestMessageProperty request, NameValueCollection parameters)

@@ -24,8 +24,7 @@ namespace QuasaRo.Core.Host.Wcf {
             var toUri = requestMessage.Headers.To;
             // This is a suffix match on the path, so "/upload" also matches "/imageupload". Case
             // is ignored under the current culture.
-            var matches = requestMessageProperty.Method == "POST" && toUri.LocalPath.EndsWith(endOfUrl, StringComparison.CurrentCultureIgnoreCase);
-            return matches;
+            return requestMessageProperty.Method == "POST" && toUri.LocalPath.EndsWith(endOfUrl, StringComparison.CurrentCultureIgnoreCase);
         }
 
         protected static string Truncate(string s, int maxLength = 100) {

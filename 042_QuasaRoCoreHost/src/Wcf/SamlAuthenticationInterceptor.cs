@@ -250,8 +250,7 @@ namespace QuasaRo.Core.Host.Wcf
 				return null;
 			}
 
-			var securityToken = ParseToken(encryptedToken);
-			return securityToken;
+			return ParseToken(encryptedToken);
 		}
 
 		private static string Truncate(string s, int maxLength = 100)
