@@ -292,34 +292,34 @@ namespace QuasaRo.Core.Host.OAuth
                 throw new OAuthInvalidRequestException("Missing refresh_token parameter.");
             }
 
-            DbOAuthRefreshToken accessToken = _oAuthRefreshTokenRepository.GetById(refreshToken);
-            if (accessToken == null)
+            DbOAuthRefreshToken dbRefreshToken = _oAuthRefreshTokenRepository.GetById(refreshToken);
+            if (dbRefreshToken == null)
             {
                 throw new OAuthInvalidGrantException("Refresh token does not exists.");
             }
 
-            if (accessToken.Expires.HasValue && accessToken.Expires < DateTime.Now)
+            if (dbRefreshToken.Expires.HasValue && dbRefreshToken.Expires < DateTime.Now)
             {
                 throw new OAuthInvalidGrantException("Refresh token has expired.");
             }
 
-            if (!string.Equals(accessToken.ClientIdentity, clientIdentity.Id, StringComparison.InvariantCultureIgnoreCase))
+            if (!string.Equals(dbRefreshToken.ClientIdentity, clientIdentity.Id, StringComparison.InvariantCultureIgnoreCase))
             {
                 throw new OAuthInvalidGrantException("Refresh token do not belong to the authenticated client.");
             }
 
-            IdentityTicket identityTicket = IdentityTicket.Parse(accessToken.Data);
+            IdentityTicket identityTicket = IdentityTicket.Parse(dbRefreshToken.Data);
             if (identityTicket == null || identityTicket.ShouldPopulateRoles)
             {
                 // Pick up any changes made to the user
-                MembershipUser user = Membership.GetUser(accessToken.ResourceOwner, true);
+                MembershipUser user = Membership.GetUser(dbRefreshToken.ResourceOwner, true);
                 if (user == null) { throw new OAuthInvalidGrantException("Resource owner does not exist."); }
                 if (!user.IsApproved) { throw new OAuthInvalidGrantException("Resource owner is not approved."); }
                 if (user.IsLockedOut) { throw new OAuthInvalidGrantException("Resource owner is locked out."); }
             }
 
             if (identityTicket == null)
-                identityTicket = new IdentityTicket { Username = accessToken.ResourceOwner, ShouldPopulateRoles = true };
+                identityTicket = new IdentityTicket { Username = dbRefreshToken.ResourceOwner, ShouldPopulateRoles = true };
 
             var newAccessToken = GenerateAccessToken(identityTicket);
             newAccessToken.RefreshToken = refreshToken;
@@ -388,10 +388,10 @@ namespace QuasaRo.Core.Host.OAuth
                 return refreshToken.RefreshToken;
             }
 
-            DbOAuthRefreshToken accessToken = _oAuthRefreshTokenRepository.CreateRefreshToken(
+            DbOAuthRefreshToken newRefreshToken = _oAuthRefreshTokenRepository.CreateRefreshToken(
                 clientKey, identityTicket.Username, userRolesCsv, refreshExpiration);
 
-            return accessToken.RefreshToken;
+            return newRefreshToken.RefreshToken;
         }
 
         private static void SendResponse(

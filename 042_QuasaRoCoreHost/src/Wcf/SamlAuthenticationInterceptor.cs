@@ -315,10 +315,10 @@ namespace QuasaRo.Core.Host.Wcf
 				{
 					// The description goes into the HTTP status line, which cannot hold CR or LF,
 					// so only the text before the first line break is kept.
-					var is13 = statusDescription.IndexOfAny(new[] { '\n', '\r' });
-					if (is13 > 0)
+					var lineBreakIndex = statusDescription.IndexOfAny(new[] { '\n', '\r' });
+					if (lineBreakIndex > 0)
 					{
-						statusDescription = statusDescription.Substring(0, is13);
+						statusDescription = statusDescription.Substring(0, lineBreakIndex);
 					}
 					prop.StatusDescription = statusDescription;
 				}
