@@ -173,7 +173,7 @@ namespace QuasaRo.Core.CognitiveService.Azure
                 {
                     // HttpUtility's NameValueCollection URL-encodes the values when it is turned
                     // into a string.
-                    nameValue[key.ToString()] = queryParameters[key.ToString()];
+                    nameValue[key] = queryParameters[key];
                 }
 
                 queryString = $@"{nameValue}";
