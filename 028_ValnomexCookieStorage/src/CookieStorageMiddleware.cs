@@ -257,8 +257,7 @@ namespace Valnomex.CookieStorage
             var data = json.Length > 300
                 ? Zip(json)
                 : Encoding.UTF8.GetBytes(json);
-            var httpCookie = Convert.ToBase64String(data);
-            return httpCookie;
+            return Convert.ToBase64String(data);
         }
 
         private static byte[] Zip(string text)

@@ -64,8 +64,7 @@ namespace Valnomex.CookieStorage
             var cookiesSection = ConfigurationManager.GetSection("system.web/httpCookies") as HttpCookiesSection;
             // Read through the section's property table: Mono's System.Web has no SameSite property
             // (System.Web.SameSiteMode), and naming it fails the whole method there.
-            sameSiteMode = ParseSameSiteMode(cookiesSection?.ElementInformation.Properties["sameSite"]?.Value?.ToString());
-            return sameSiteMode;
+            return ParseSameSiteMode(cookiesSection?.ElementInformation.Properties["sameSite"]?.Value?.ToString());
         }
 
         /// <summary>

@@ -1227,9 +1227,7 @@ namespace QuasaRo.UI.Mvc.Controllers
             }
 
 
-            var returnValue = new LightboxModel { Items = mediaItems };
-
-            return returnValue;
+            return new LightboxModel { Items = mediaItems };
         }
 
         /// <summary>

@@ -395,15 +395,14 @@ namespace QuasaRo.UI.Mvc.Controllers
             byte[] partialBytes = new byte[length];
             Array.Copy(source.GetBytes(), offset, partialBytes, 0, length);
 
-            BinaryHttpMediaContent res = new BinaryHttpMediaContent(binaryHttpMediaContent)
-                                         {
-                                             ContentSource = new BufferedMediaContentSource(partialBytes)
-                                                             {
-                                                                 Offset = offset,
-                                                                 TotalLength = source.TotalLength
-                                                             }
-                                         };
-            return res;
+            return new BinaryHttpMediaContent(binaryHttpMediaContent)
+                   {
+                       ContentSource = new BufferedMediaContentSource(partialBytes)
+                                       {
+                                           Offset = offset,
+                                           TotalLength = source.TotalLength
+                                       }
+                   };
         }
         
         [Authorize, HttpPost, Route("media-get-externalLink")]

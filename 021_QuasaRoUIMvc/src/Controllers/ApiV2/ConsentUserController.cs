@@ -209,7 +209,7 @@ namespace QuasaRo.UI.Mvc.Controllers.ApiV2
                 // Every other validation result leads to a send. The send result is not used, and
                 // the response always reports Success.
                 default:
-                    var result = await _consentUserService.SendInviteEmail(consentUser);
+                    await _consentUserService.SendInviteEmail(consentUser);
                     responseData = new SendInviteResponse()
                     {
                         Status = SendInviteStatus.InviteSent,

@@ -136,8 +136,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
 
                     if (!ModelState.IsValid)
                     {
-                        res= View(model);
-                        return res;
+                        return View(model);
                     }
 
                     if (model.User.IsApproved != user.IsApproved)
@@ -163,8 +162,7 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
 
                     if (!ModelState.IsValid)
                     {
-                        res= View(model);
-                        return res;
+                        return View(model);
                     }
                     try
                     {
@@ -199,12 +197,10 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
 
                     if (!ModelState.IsValid)
                     {
-                        res= View(model);
-                        return res;
+                        return View(model);
                     }
 
-                    res= RedirectToAction("index");
-                    return res;
+                    return RedirectToAction("index");
                 }
 
                 res= View(model);
