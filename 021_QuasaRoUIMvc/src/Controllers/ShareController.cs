@@ -208,7 +208,7 @@ namespace QuasaRo.UI.Mvc.Controllers
                                                              s.CreatedBy.ToLower()
                                                              ==
                                                              Request.ServerVariables["AUTH_USER"].ToLower())
-                                                         : (IEnumerable<MediaShare>)shares;
+                                                         : shares;
             // Search is a case-insensitive substring match on the name. An empty or null search
             // string leaves the list unfiltered.
             shareViewScope = !string.IsNullOrEmpty(searchString) ? shareViewScope.Where(s=>s.Name.ToLower().Contains(searchString.ToLower())) : shareViewScope;
