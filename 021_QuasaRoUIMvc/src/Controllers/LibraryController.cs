@@ -597,11 +597,11 @@ namespace QuasaRo.UI.Mvc.Controllers
             libraryMediaItem.ThumbnailLarge = images.SingleOrDefault(i => i.MediaFormatId == _largeThumbFormatId.Value);
 
             if (libraryMediaItem.ThumbnailSmall == null)
-                libraryMediaItem.ThumbnailSmall = FindClosestThumb(images, 200);
+                libraryMediaItem.ThumbnailSmall = FindClosestThumb(images, IndexFormatUtil.SmallThumbWidth);
             if (libraryMediaItem.ThumbnailMedium == null)
-                libraryMediaItem.ThumbnailMedium = FindClosestThumb(images, 300);
+                libraryMediaItem.ThumbnailMedium = FindClosestThumb(images, IndexFormatUtil.MediumThumbWidth);
             if (libraryMediaItem.ThumbnailLarge == null)
-                libraryMediaItem.ThumbnailLarge = FindClosestThumb(images, 400);
+                libraryMediaItem.ThumbnailLarge = FindClosestThumb(images, IndexFormatUtil.LargeThumbWidth);
         }
 
         private Thumbnail FindClosestThumb(List<Common.Data.Image> images, int thumbnailWidth)
