@@ -246,8 +246,8 @@ namespace QuasaRo.UI.Mvc
 
             if (String.IsNullOrEmpty(vidispineConfigs[0].Settings))
             {
-                var s = config.ToVidispineConfig();
-                var settings = s.ToJson();
+                var vidispineConfig = config.ToVidispineConfig();
+                var settings = vidispineConfig.ToJson();
 
                 mediaContentRepository.UpdateMediaStorageSettings(vidispineConfigs[0].MediaStorageTypeId, settings);
             }

@@ -408,9 +408,9 @@ namespace QuasaRo.UI.Mvc
                 if (rtle != null)
                 {
                     var stringBuilder = new StringBuilder(rtle.Message + Environment.NewLine);
-                    foreach (var e1 in rtle.LoaderExceptions)
+                    foreach (var loaderException in rtle.LoaderExceptions)
                     {
-                        stringBuilder.AppendLine(e1.Message);
+                        stringBuilder.AppendLine(loaderException.Message);
                     }
                     FailInitialization(stringBuilder.ToString(), exception);
                 }

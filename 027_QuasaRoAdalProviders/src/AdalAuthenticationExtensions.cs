@@ -116,9 +116,9 @@ namespace QuasaRo.Adal.Providers
                 var httpsPrefix = Uri.UriSchemeHttps + Uri.SchemeDelimiter;
                 if (!requestAuth.StartsWith(httpsPrefix, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    var tmp = requestAuth.Split(new[] {Uri.SchemeDelimiter}, StringSplitOptions.None);
-                    if (tmp.Length != 2) throw new Exception("unable to parse requestAuth " + requestAuth);
-                    requestAuth = httpsPrefix + tmp[1];
+                    var parts = requestAuth.Split(new[] {Uri.SchemeDelimiter}, StringSplitOptions.None);
+                    if (parts.Length != 2) throw new Exception("unable to parse requestAuth " + requestAuth);
+                    requestAuth = httpsPrefix + parts[1];
                 }
             }
             

@@ -42,12 +42,12 @@ namespace QuasaRo.UI.Mvc.Controllers
                     // Keys come from the neutral set; each value is looked up with fallback, so missing
                     // translations come from the parent or neutral culture.
                     var resourceSet = rm.GetResourceSet(CultureInfo.InvariantCulture, true, true);
-                    var first2 = true;
+                    var firstEntry = true;
                     foreach (DictionaryEntry entry in resourceSet)
                     {
                         sb.AppendFormat("{2}'{0}':'{1}'", HttpUtility.JavaScriptStringEncode(entry.Key.ToString()),
-                            HttpUtility.JavaScriptStringEncode(rm.GetObject(entry.Key.ToString(), cultureInfo).ToString()), first2 ? "" : ",");
-                        first2 = false;
+                            HttpUtility.JavaScriptStringEncode(rm.GetObject(entry.Key.ToString(), cultureInfo).ToString()), firstEntry ? "" : ",");
+                        firstEntry = false;
                     }
                     sb.Append("}");
                     first = false;

@@ -32,7 +32,7 @@ namespace QuasaRo.UI.Mvc.Controllers
         [ValidateAntiForgeryToken]
         public ActionResult Create(ShareModel model)
         {
-            var f = ClientFactory.GetCurrentUserClient();
+            var userClient = ClientFactory.GetCurrentUserClient();
             // Characters outside the allowed set are stripped from the title, so the stored name
             // can differ from what the user typed. A null or empty title passes through unchanged.
             string title = ReplaceIllegalUrlCharacters(model.Title);
@@ -45,7 +45,7 @@ namespace QuasaRo.UI.Mvc.Controllers
                             };
 
             // Storing the share fills in share.Id, which the link on the next line needs.
-            f.Store(share);
+            userClient.Store(share);
 
             string url = Url.Action("index", "share", new { id = share.Id });
 

@@ -18,10 +18,10 @@ namespace QuasaRo.UI.Mvc.Extensions.DependencyInjection
                 .AddOptions<QuasaRoUiCorsOptions>()
                 .Configure<IConfiguration>((options, configuration) =>
                 {
-                    var options2 = configuration
+                    var sectionOptions = configuration
                         .GetSection("QuasaRo:Ui:Cors")?
                         .Get<QuasaRoUiCorsOptions>();
-                    ConfigurationProviderUtil.CopyPropertyValues(options2, options);
+                    ConfigurationProviderUtil.CopyPropertyValues(sectionOptions, options);
                 });
 
             if (configurationAction != null)
@@ -39,10 +39,10 @@ namespace QuasaRo.UI.Mvc.Extensions.DependencyInjection
                 .AddOptions<QuasaRoUiCommonOptions>()
                 .Configure<IConfiguration>((options, configuration) =>
                 {
-                    var options2 = configuration
+                    var sectionOptions = configuration
                         .GetSection("QuasaRo:Ui:Common")?
                         .Get<QuasaRoUiCommonOptions>();
-                    ConfigurationProviderUtil.CopyPropertyValues(options2, options);
+                    ConfigurationProviderUtil.CopyPropertyValues(sectionOptions, options);
                 });
 
             if (configurationAction != null)
@@ -61,13 +61,13 @@ namespace QuasaRo.UI.Mvc.Extensions.DependencyInjection
                 .AddOptions<QuasaRoUiAllowedFilesOptions>()
                 .Configure<IConfiguration>((options, configuration) =>
                 {
-                    var options2 = configuration
+                    var sectionOptions = configuration
                         .GetSection("QuasaRo:Ui:AllowedFiles")?
                         .Get<QuasaRoUiAllowedFilesOptions>();
 
-                    if (options2 != null)
+                    if (sectionOptions != null)
                     {
-                        ConfigurationProviderUtil.CopyPropertyValues(options2, options);
+                        ConfigurationProviderUtil.CopyPropertyValues(sectionOptions, options);
                     }
                     else
                     {

@@ -66,16 +66,16 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
 					// When the blob is missing, it is uploaded from the local test file before the
 					// iterations run, so every blob-based test reads the same bytes.
 					var storage = new AzureStorageBlob("quasaromedia");
-					var c = "/images/test/" + image;
+					var blobName = "/images/test/" + image;
 					using (ITrackMeasureEvent ev = Track.StartMeasureEvent("Check blob exists"))
 					{
-						if (!storage.BlobExists(c))
+						if (!storage.BlobExists(blobName))
 						{
 							ev.AddElapsedMetric("Blob is missing");
 							using (FileStream fstream = System.IO.File.OpenRead(testImageFile))
 							{
 								ev.Properties.Add("Uploaded size", fstream.Length.ToString());
-								storage.UploadFromStream(c, fstream, "image/jpeg");
+								storage.UploadFromStream(blobName, fstream, "image/jpeg");
 							}
 
 							long upload = ev.AddElapsedMetric("Blob uploaded");
@@ -96,22 +96,22 @@ namespace QuasaRo.UI.Mvc.Areas.Utility.Controllers
 
 						if (model.TestLeadtoolsMemoryStream)
 						{
-							TestLeadtoolsReadUsingMemoryStream(storage, c, stats, model);
+							TestLeadtoolsReadUsingMemoryStream(storage, blobName, stats, model);
 						}
 
 						if (model.TestGdiMemoryStream)
 						{
-							TestGdiUsingMemoryStream(storage, c, stats, model);
+							TestGdiUsingMemoryStream(storage, blobName, stats, model);
 						}
 
 						if (model.TestLeadtoolsAzureStream)
 						{
-							TestLeadtoolsUsingAzureStream(storage, c, stats, model);
+							TestLeadtoolsUsingAzureStream(storage, blobName, stats, model);
 						}
 
 						if (model.TestLeadtoolsBufferedStream)
 						{
-							TestLeadtoolsUsingBufferedStream(storage, c, stats, model);
+							TestLeadtoolsUsingBufferedStream(storage, blobName, stats, model);
 						}
 					}
 
