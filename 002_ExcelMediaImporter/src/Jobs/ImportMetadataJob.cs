@@ -264,7 +264,7 @@ namespace ExcelMediaImporter.Jobs
         // Subtracting 1 makes A..Z map to 0..25, since this numbering has no zero digit.
         modulo = (dividend - 1) % 26;
         columnName = Convert.ToChar(65 + modulo).ToString() + columnName;
-        dividend = (int)((dividend - modulo) / 26);
+        dividend = (dividend - modulo) / 26;
       }
 
       return columnName;

@@ -50,7 +50,7 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
             // vault rather than data cached earlier in the run.
             var options = new QuasaRoClientOptions {ClientCache = {Disabled = true}};
             var clientChannel = new CoreClientChannelFactory(new GlobalAdminServiceContext());
-            return new QuasaRo.Client.Client(options, (IObjectCache) HttpRuntimeObjectCache.Default, clientChannel);
+            return new QuasaRo.Client.Client(options, HttpRuntimeObjectCache.Default, clientChannel);
          }
       }
 

@@ -61,23 +61,23 @@ namespace QuasaRo.Client.Rest
 		/// </summary>
 		protected void Post(string name, object argument = null)
 		{
-			((IRestClientProxyInvoker)ClientProxyInvoker).Post(name, argument, typeof(void), Version);
+			ClientProxyInvoker.Post(name, argument, typeof(void), Version);
 		}
 
 		protected T Post<T>(string name, object argument = null)
 		{
 			// The cast throws if the invoker returns an object not assignable to T.
-			return (T)((IRestClientProxyInvoker)ClientProxyInvoker).Post(name, argument, typeof(T), Version);
+			return (T)ClientProxyInvoker.Post(name, argument, typeof(T), Version);
 		}
 
 		protected T Get<T>(string name)
 		{
-			return (T)((IRestClientProxyInvoker)ClientProxyInvoker).Get(name, typeof(T), Version);
+			return (T)ClientProxyInvoker.Get(name, typeof(T), Version);
 		}
 
 		protected void CallDelete(string name)
 		{
-			((IRestClientProxyInvoker)ClientProxyInvoker).Call(name, "DELETE", null, typeof(void), Version);
+			ClientProxyInvoker.Call(name, "DELETE", null, typeof(void), Version);
 		}
 	}
 }

@@ -42,7 +42,7 @@ namespace QuasaRo.Client.Query.Parser
 		{
 			// The cache key must cover every field that changes the server result, or different
 			// queries would share a cached entry.
-			MediaQuery<TMediaFormat> q = (MediaQuery<TMediaFormat>)Query;
+			MediaQuery<TMediaFormat> q = Query;
 
 			var pi = new PublishInfo( Client.PublishIdentifier, q.PublishDetailsData );
 			string publishIdHash = pi.PublishIdentifier + "#" + pi.PublishDetails;
@@ -161,7 +161,7 @@ namespace QuasaRo.Client.Query.Parser
 			// SystemFormat false.
 			if( format.Id > 0 )
 			{
-				sb.Append( string.Format( ":{0}", (int)format.Id ) );
+				sb.Append( string.Format( ":{0}", format.Id ) );
 				return;
 			}
 			else if( !string.IsNullOrEmpty( format.Name ) )

@@ -16,7 +16,7 @@ namespace QuasaRo.Client.Query.Parser
       // Id.
       AddMapping<int>(IvQueryMapping.Equals, x => x.Id, (xp, args) =>
       {
-        Query.Filter.Id = (int?) ExpressionTreeHelpers.GetValueFromEqualsExpression<int?, Vault, int>(
+        Query.Filter.Id = ExpressionTreeHelpers.GetValueFromEqualsExpression<int?, Vault, int>(
           (BinaryExpression) xp, x => x.Id);
         return null;
       });
