@@ -127,8 +127,7 @@ namespace QuasaRo.Client
 					description.Behaviors.Add(webInvokeAttribute);
 				}
 			}
-			var channel = factory.CreateChannel();
-			return channel;
+			return factory.CreateChannel();
 		}
 
 		private IUploadService CreateUploadServiceChannel(QuasaRoCoreConfigurationElement config) {
@@ -145,8 +144,7 @@ namespace QuasaRo.Client
 			var uri = new Uri(new Uri(config.CurrentAddress), type);
 			var endpointAddress = new EndpointAddress(uri, EndpointIdentity.CreateDnsIdentity(config.Identity));
 			var factory = new ChannelFactory<IUploadService>(httpBinding, endpointAddress) {Endpoint = {Behaviors = {new WebHttpBehavior(), new IvOAuthClientEndpointBehavior(_authUtil)}}};
-			var channel = factory.CreateChannel();
-			return channel;
+			return factory.CreateChannel();
 		}
 	}
 }

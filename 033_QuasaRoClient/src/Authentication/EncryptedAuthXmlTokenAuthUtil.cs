@@ -31,8 +31,7 @@ namespace QuasaRo.Client.Authentication
                 var rootUri = new Uri(root);
                 // The trailing slash keeps the last root segment when the page name is appended.
                 string absolutePath = VirtualPathUtility.AppendTrailingSlash(rootUri.AbsolutePath) + "encryptedissue.aspx";
-                var absoluteUri = new Uri(rootUri, absolutePath);
-                return absoluteUri;
+                return new Uri(rootUri, absolutePath);
             }
             throw new ApplicationException("Unknown url " + url + ". Cannot find issue.svc in url");
         }

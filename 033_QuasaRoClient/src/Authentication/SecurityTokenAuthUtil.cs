@@ -146,8 +146,7 @@ namespace QuasaRo.Client.Authentication
             if (receiveStream == null) return null;
 
             byte[] bytes = receiveStream.ToArray();
-            var responseString = Encoding.UTF8.GetString(bytes);
-            return responseString;
+            return Encoding.UTF8.GetString(bytes);
         }
 
         private static WSTrustChannelFactory CreateFactory(Uri identityProviderAddress,

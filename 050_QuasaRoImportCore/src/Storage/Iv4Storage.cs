@@ -263,9 +263,7 @@ namespace QuasaRo.Import.Core.Storage
             var result = input;
             var match = Regex.Match(input, @"^(.*)\$\{(\w+)\}(.*)$");
 
-            var contains = match.Success;
-
-            if (contains)
+            if (match.Success)
             {
                 switch (match.Groups[2].Value.ToLower())
                 {

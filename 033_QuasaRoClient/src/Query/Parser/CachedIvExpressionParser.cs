@@ -61,8 +61,7 @@ namespace QuasaRo.Client.Query.Parser
             {
                 return this.Cache.GetOrCreate(cacheKey, this.CachePolicy.SlidingExpiration, this.CachePolicy.AbsoluteExpiration, () =>
                 {
-                    var queryResult = this.GetNotCachedResultFromServer(type);
-                    return queryResult;
+                    return this.GetNotCachedResultFromServer(type);
                 });
             }
         }

@@ -144,10 +144,8 @@ namespace QuasaRo.Client.Query.Parser
             // unboxes, so the result's runtime type has to fit T exactly.
             if (expression.NodeType == ExpressionType.MemberAccess || expression.NodeType == ExpressionType.Call)
             {
-                var c = default(T);
                 var f = Expression.Lambda(expression).Compile();
-                c = (T)f.DynamicInvoke();
-                return c;
+                return (T)f.DynamicInvoke();
             }
             if (expression.NodeType == ExpressionType.Constant)
             {
@@ -157,10 +155,8 @@ namespace QuasaRo.Client.Query.Parser
             // as a single array value.
             if (expression.NodeType == ExpressionType.NewArrayInit)
             {
-                var c = default(T);
                 var f = Expression.Lambda(expression).Compile();
-                c = (T)f.DynamicInvoke();
-                return c;
+                return (T)f.DynamicInvoke();
             }
             throw new InvalidQueryException($"The expression type {expression.NodeType} is not supported to obtain a value.");
         }

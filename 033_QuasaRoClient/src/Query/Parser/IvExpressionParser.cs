@@ -509,8 +509,7 @@ namespace QuasaRo.Client.Query.Parser
 			// AndAlso is walked through so that each side can be removed on its own.
 			if (be.NodeType == ExpressionType.AndAlso)
 			{
-				var leftAndRight = VisitBinaryInner(be);
-				return leftAndRight;
+				return VisitBinaryInner(be);
 			}
 			if (be.NodeType == ExpressionType.Equal)
 			{
