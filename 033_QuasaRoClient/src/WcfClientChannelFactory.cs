@@ -117,7 +117,7 @@ namespace QuasaRo.Client
             }
             // Quotas are raised to Int32.MaxValue so large payloads are not rejected by default
             // reader limits.
-            wcfBinding.MaxReceivedMessageSize = 2147483647; // 2 Gb
+            wcfBinding.MaxReceivedMessageSize = Int32.MaxValue; // 2 Gb
             wcfBinding.ReaderQuotas.MaxArrayLength = Int32.MaxValue;
             wcfBinding.ReaderQuotas.MaxStringContentLength = Int32.MaxValue;
             wcfBinding.ReaderQuotas.MaxBytesPerRead = Int32.MaxValue;

@@ -16,7 +16,7 @@ namespace QuasaRo.Client.Rest
 		{
 			// Version 0 is passed explicitly to keep the old overload's behaviour while routing
 			// through the versioned one.
-			return Post(proxy, name, arg, returnType, (ApiVersion)0);
+			return Post(proxy, name, arg, returnType, ApiVersion.V0);
 		}
 
 		/// <summary>
@@ -36,7 +36,7 @@ namespace QuasaRo.Client.Rest
 			Type returnType)
 		{
 			// Same as the obsolete Post: version 0 keeps the old behaviour.
-			return Get(proxy, name, returnType, (ApiVersion)0);
+			return Get(proxy, name, returnType, ApiVersion.V0);
 		}
 
 		/// <summary>
