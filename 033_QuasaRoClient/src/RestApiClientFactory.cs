@@ -215,8 +215,8 @@ namespace QuasaRo.Client
 
             private static string CalculateKey(IEnumerable<Claim> claims)
             {
-                var en = claims.Select(c => c.Type + "=" + c.Value).Csv();
-                var bytesToHash = Encoding.UTF8.GetBytes(en);
+                var claimList = claims.Select(c => c.Type + "=" + c.Value).Csv();
+                var bytesToHash = Encoding.UTF8.GetBytes(claimList);
                 using (var sha256 = SHA256.Create())
                 {
                     return Convert.ToBase64String(sha256.ComputeHash(bytesToHash));

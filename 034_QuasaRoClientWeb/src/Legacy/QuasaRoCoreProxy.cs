@@ -122,44 +122,44 @@ namespace QuasaRo.Client.Web.Legacy
                     var coreUrl = VirtualPathUtility.AppendTrailingSlash(GetCoreUrl(context));
                     if (loc != null && loc.StartsWith(coreUrl, StringComparison.OrdinalIgnoreCase))
                     {
-                        var path2 = loc.Substring(coreUrl.Length);
-                        var newLoc = GetHandlerBaseUrl(request.RawUrl) + path2;
+                        var relativeLocation = loc.Substring(coreUrl.Length);
+                        var newLoc = GetHandlerBaseUrl(request.RawUrl) + relativeLocation;
 
                         proxyResponse.RedirectLocation = newLoc;
                     }
                 }
 
-                using (var sm = response.GetResponseStream())
+                using (var responseStream = response.GetResponseStream())
                 {
-                    if (sm == null)
+                    if (responseStream == null)
                         throw new QuasaRoException("Cannot get response stream from sourceResponse");
 
                     var chunked = response.Headers[HttpResponseHeader.TransferEncoding] == "chunked";
 
-                    using (var s2 = proxyResponse.OutputStream)
+                    using (var outputStream = proxyResponse.OutputStream)
                     {
-                        var sbuf = new byte[65535];
+                        var buffer = new byte[65535];
                         int read;
 
-                        while ((read = sm.Read(sbuf, 0, sbuf.Length)) > 0)
+                        while ((read = responseStream.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             if (chunked)
                             {
-                                s2.WriteIntAsHex(read);
-                                s2.WriteNewLine();
+                                outputStream.WriteIntAsHex(read);
+                                outputStream.WriteNewLine();
                             }
-                            s2.Write(sbuf, 0, read);
+                            outputStream.Write(buffer, 0, read);
                             if (chunked)
                             {
-                                s2.WriteNewLine();
+                                outputStream.WriteNewLine();
                             }
                         }
 
                         if (chunked)
                         {
-                            s2.WriteIntAsHex(0);
-                            s2.WriteNewLine();
-                            s2.WriteNewLine();
+                            outputStream.WriteIntAsHex(0);
+                            outputStream.WriteNewLine();
+                            outputStream.WriteNewLine();
                         }
                     }
                 }

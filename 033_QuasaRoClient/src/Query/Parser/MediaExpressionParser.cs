@@ -202,11 +202,11 @@ namespace QuasaRo.Client.Query.Parser
 
 		private Expression ParseIdsIn( Expression xp, IList<Expression> args )
 		{
-			IEnumerable<int> i = ExpressionTreeHelpers.GetValueFromExpression<IEnumerable<int>>( xp );
+			IEnumerable<int> ids = ExpressionTreeHelpers.GetValueFromExpression<IEnumerable<int>>( xp );
 
-			if( i != null )
+			if( ids != null )
 			{
-				Query.Filter.Id.AddRange( i.ToArray() );
+				Query.Filter.Id.AddRange( ids.ToArray() );
 			}
 			return null;
 		}

@@ -34,11 +34,11 @@ namespace QuasaRo.Client.Query.Parser
 
 		public override IQueryable GetResultFromServer( System.Type type )
 		{
-			IMediaFormatService s = Client.CreateChannel<IMediaFormatService>();
+			IMediaFormatService mediaFormatService = Client.CreateChannel<IMediaFormatService>();
 
 			// Every result is cast to T, so a returned format of another type throws when
 			// enumerated.
-			return s.Find( Query ).Cast<T>().AsQueryable();
+			return mediaFormatService.Find( Query ).Cast<T>().AsQueryable();
 		}
 
 		private Expression ParseIdEquals( Expression xp, IList<Expression> args )
