@@ -84,10 +84,10 @@ namespace QuasaRo.Core.InRiverPlugin
                     Name = "AdminServiceSoap"
                 };
 
-            var ub = new UriBuilder(Configuration.InstanceUrl);
-            var a = new EndpointAddress(ub.Uri.ToUrl());
+            var uriBuilder = new UriBuilder(Configuration.InstanceUrl);
+            var endpointAddress = new EndpointAddress(uriBuilder.Uri.ToUrl());
 
-            using (var serviceProxy = new AdminServiceSoapClient(myBinding, a))
+            using (var serviceProxy = new AdminServiceSoapClient(myBinding, endpointAddress))
             {
                 try
                 {
@@ -205,11 +205,11 @@ namespace QuasaRo.Core.InRiverPlugin
                 //////////////////////
                 foreach (var trigger in RemoteConfiguration.QuasaRoSettings.Triggers)
                 {
-                    foreach (var valid in trigger.Validations)
+                    foreach (var validation in trigger.Validations)
                     {
                         // Each validation gets the type returned by the one before it, so with
                         // several triggers the last validation that runs decides the final type.
-                        type = valid.Instance.Validate(validationData, valid.Parameter.ToArray(), type);
+                        type = validation.Instance.Validate(validationData, validation.Parameter.ToArray(), type);
                     }
                 }
 
@@ -222,8 +222,8 @@ namespace QuasaRo.Core.InRiverPlugin
                     // argument for this is list of metadata argument objects.
                     case InRiverEventEnum.MetadataStored:
                         // A metadata event with an empty argument list falls back to version 0.
-                        var metaArgs = JsonConvert.DeserializeObject<List<MetadataArgument>>(validationData.Json).FirstOrDefault()?.VersionId ?? default(int);
-                        cacheMedia = InRiverCache.GetMediaByVersion(metaArgs, true);
+                        var versionId = JsonConvert.DeserializeObject<List<MetadataArgument>>(validationData.Json).FirstOrDefault()?.VersionId ?? default(int);
+                        cacheMedia = InRiverCache.GetMediaByVersion(versionId, true);
                         break;
                     //New media item is created (but will not be published) or all sorts of other updates
                     case InRiverEventEnum.MediaItemStored:

@@ -47,10 +47,10 @@ namespace QuasaRo.Core.VaultSynchronization.Models
                         MediaItem.Metadata.Sort((md, md1) => string.Compare(md.Name, md1.Name, System.StringComparison.Ordinal));
                         // Name and value are joined without a separator, so name "AB" with value
                         // "C" and name "A" with value "BC" both give "ABC".
-                        var t = MediaItem.Metadata
+                        var aggregate = MediaItem.Metadata
                             .Select(md => $"{md.Name}{md.Value}")
                             .Aggregate((s1, s2) => s1 + "," + s2);
-                        _metadataHashCode = ComputeHash(Encoding.UTF8.GetBytes(t));
+                        _metadataHashCode = ComputeHash(Encoding.UTF8.GetBytes(aggregate));
                     }
                     else
                     {
@@ -87,8 +87,8 @@ namespace QuasaRo.Core.VaultSynchronization.Models
                             (c, c1) => string.Compare(c.Name, c1.Name, System.StringComparison.Ordinal));
                         // Only names go into the hash, so moving a category to another parent
                         // without renaming it leaves the hash unchanged.
-                        var t = MediaItem.Categories.Select(c => c.Name ?? "").Aggregate((s1, s2) => s1 + "," + s2);
-                        _categoryHashCode = ComputeHash(Encoding.UTF8.GetBytes(t));
+                        var aggregate = MediaItem.Categories.Select(c => c.Name ?? "").Aggregate((s1, s2) => s1 + "," + s2);
+                        _categoryHashCode = ComputeHash(Encoding.UTF8.GetBytes(aggregate));
                     }
                     else
                     {

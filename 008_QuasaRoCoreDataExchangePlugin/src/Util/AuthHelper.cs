@@ -38,9 +38,9 @@ namespace QuasaRo.Core.DataExchangePlugin.Util
 
             // The same value is also sent as a SOAP header in the service's namespace, so it
             // reaches the service whether it reads transport headers or message headers.
-            var hh = MessageHeader.CreateHeader("Authorization", @"http://www.valnomex.se/dataexchange/v1/", authHeader);
+            var header = MessageHeader.CreateHeader("Authorization", @"http://www.valnomex.se/dataexchange/v1/", authHeader);
 
-            OperationContext.Current.OutgoingMessageHeaders.Add(hh);
+            OperationContext.Current.OutgoingMessageHeaders.Add(header);
 
         }
         /// <summary>

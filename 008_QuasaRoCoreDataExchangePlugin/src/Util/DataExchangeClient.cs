@@ -311,13 +311,13 @@ namespace QuasaRo.Core.DataExchangePlugin.Util
 			var root = leaf;
 			// Builds the path by prepending each ancestor's name, for example leaf "c" under "b"
 			// under "a" gives "a|b|c".
-			var sb = root.Name ?? "";
+			var path = root.Name ?? "";
 			while (root.ParentId != 0)
 			{
 				root = inflated.GetParent(root);
-				sb = root.Name + "|" + sb;
+				path = root.Name + "|" + path;
 			}
-			return sb.Trim('|');
+			return path.Trim('|');
 		}
 
 		public static IEnumerable<string> GetCategoryRefs(this IEnumerable<Category> source, bool toLower = false)
