@@ -79,8 +79,8 @@ namespace QuasaRo.ContentTransfer.Common
             if (_richTextBox.InvokeRequired)
             {
                 loggingEvent.Fix = FixFlags.All;
-                var x = new AppendColoredLogMessageCallback(AppendColoredLogMessage);
-                _richTextBox.BeginInvoke(x, new object[] { loggingEvent });
+                var callback = new AppendColoredLogMessageCallback(AppendColoredLogMessage);
+                _richTextBox.BeginInvoke(callback, new object[] { loggingEvent });
             }
             else
             {

@@ -163,11 +163,11 @@ namespace QuasaRo.Import.Core
 			var idx = _columnNames.Count;
 			_userMetadataIndex = new Dictionary<int, int>();
 
-			foreach (var x in _metadataDefinitions)
+			foreach (var definition in _metadataDefinitions)
 			{
 				// Each definition is kept once even when two preset columns return it, for example
 				// a "*" column and a named column of the same type.
-				_userMetadataIndex.Add(x.Id, idx++);
+				_userMetadataIndex.Add(definition.Id, idx++);
 			}
 
 			var mnames = _metadataDefinitions.Select(u => u.Name).ToList();
@@ -424,9 +424,9 @@ namespace QuasaRo.Import.Core
 					// is fetched in smaller pieces. Example: skip 100, take 50 splits into 100/25
 					// and 125/25; an odd take of 5 splits into 2 and 3, so no item is lost.
 					var newTake = currentSlice.Take / 2;
-					var newNeg = currentSlice.Take - newTake;
+					var secondTake = currentSlice.Take - newTake;
 					var firstNewSlice = new Slice(currentSlice.Skip, newTake);
-					var secondNewSlice = new Slice(currentSlice.Skip + newTake, newNeg);
+					var secondNewSlice = new Slice(currentSlice.Skip + newTake, secondTake);
 					Log.Debug(
 						$"Timeout occured on mediaitem request:{currentSlice}, splitting into two requests {firstNewSlice}, {secondNewSlice}");
 					// The second half is pushed first so the first half pops first, which keeps

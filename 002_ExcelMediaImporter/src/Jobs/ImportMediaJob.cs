@@ -50,9 +50,9 @@ namespace ExcelMediaImporter.Jobs
         dynamic endCell = sheet.Cells[headerCell.Row - 1 + importInfo.MaxNumberOfMedia, headerCell.Column + 5];
         dynamic excelScope = sheet.Range[headerCell, endCell];
         int exceptionCount = 0;
-        foreach (dynamic o in excelScope.Rows)
+        foreach (dynamic row in excelScope.Rows)
         {
-          Microsoft.Office.Interop.Excel.Range range = o;
+          Microsoft.Office.Interop.Excel.Range range = row;
           try
           {
             importInfo.ImportJobList.Add(new ImportJob(range));

@@ -119,7 +119,7 @@ namespace ExcelMediaImporter.Jobs
                 vaultId = helper.EnsureVault(vaultName);
               }
               var categoryNames = values[valuesRow, categoriesColumn] as string;
-              var cat = helper.CategoryHelper.ParseCategories(categoryNames);
+              var categories = helper.CategoryHelper.ParseCategories(categoryNames);
 
               var valuesDictionary = new Dictionary<string, object>();
               foreach (int tagColumn in tagDefinitions.Keys)
@@ -140,8 +140,8 @@ namespace ExcelMediaImporter.Jobs
                 VaultId = vaultId.GetValueOrDefault(),
 
               };
-              if (cat != null)
-                mediaItem.Categories = cat.ToList();
+              if (categories != null)
+                mediaItem.Categories = categories.ToList();
 
               if (metadataList != null)
                 mediaItem.Metadata = metadataList.ToList();
@@ -193,11 +193,11 @@ namespace ExcelMediaImporter.Jobs
                   if (serverException.ServerStackTrace.Contains("ValidateMandatoryMetadataForItem"))
                   {
                     // Special exception handling for when mandatory metadata are empty
-                    Vault v = helper.GetVault(mediaItem.VaultId);
+                    Vault vault = helper.GetVault(mediaItem.VaultId);
 
                     // Lists the mandatory definitions of the item's vault whose value in this row
                     // is null.
-                    var missingValues = v?.MetadataDefinitions.Where(m => m.IsMandatory)
+                    var missingValues = vault?.MetadataDefinitions.Where(m => m.IsMandatory)
                       .Where(m => mediaItem.Metadata.Any(md => md.MetadataDefinitionId == m.MetadataDefinition.Id && md.IsNull))
                       .ToList();
 
