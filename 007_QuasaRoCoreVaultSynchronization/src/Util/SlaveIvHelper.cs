@@ -200,11 +200,11 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
          string fileId = null;
          // The source is buffered into a seekable MemoryStream and rewound before upload, since
          // the incoming stream may not support seeking. The whole file is held in memory.
-         using (var stream2 = new MemoryStream()) {
-            stream.CopyTo(stream2);
-            stream2.Position = 0;
+         using (var seekableStream = new MemoryStream()) {
+            stream.CopyTo(seekableStream);
+            seekableStream.Position = 0;
             // fileId is still null here, so the upload always starts a new file.
-            fileId = UploadService.UploadFileContent(stream2, fileId);
+            fileId = UploadService.UploadFileContent(seekableStream, fileId);
          }
          return fileId;
       }
