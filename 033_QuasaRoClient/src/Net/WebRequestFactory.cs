@@ -10,8 +10,8 @@ namespace QuasaRo.Client.Net
     public IHttpWebRequest Create(Uri url)
     {
       // The "as" cast yields null for non-HTTP schemes, and the wrapper is then built around null.
-      var httpWebWrequest = WebRequest.Create(url) as HttpWebRequest;
-      return new HttpWebRequestWrapper(httpWebWrequest);
+      var httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
+      return new HttpWebRequestWrapper(httpWebRequest);
     }
 
     public IHttpWebRequest Create(string url)

@@ -254,7 +254,7 @@ namespace QuasaRo.Client.Query.Parser
                 // a comparer. Single throws if the match count is not one.
                 case EnumerableExtensionMethod.OrderBy:
                     {
-                        var lista = Expression.Parameter(typeof(IEnumerable<T>), "list");
+                        var listParameter = Expression.Parameter(typeof(IEnumerable<T>), "list");
                         var operation = (typeof(Enumerable)
                             .GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly)
                             .Single(m =>
@@ -279,17 +279,17 @@ namespace QuasaRo.Client.Query.Parser
                                         operation,
                                         new Expression[]
                                         {
-                                            lista,
+                                            listParameter,
                                             Expression.Lambda<Func<T, TKey>>(Expression.Constant(default(TKey), typeof(TKey)), x)
                                         }),
-                                    lista);
+                                    listParameter);
                     }
                     break;
                 // This case mirrors OrderBy, with the same filter for the two-parameter overload
                 // without a comparer.
                 case EnumerableExtensionMethod.OrderByDescending:
                     {
-                        var lista = Expression.Parameter(typeof(IEnumerable<T>), "list");
+                        var listParameter = Expression.Parameter(typeof(IEnumerable<T>), "list");
                         var operation = (typeof(Enumerable)
                             .GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly)
                             .Single(m =>
@@ -314,10 +314,10 @@ namespace QuasaRo.Client.Query.Parser
                                     operation,
                                     new Expression[]
                                     {
-                                        lista,
+                                        listParameter,
                                         Expression.Lambda<Func<T, TKey>>(Expression.Constant(default(TKey), typeof(TKey)), x)
                                     }),
-                                lista);
+                                listParameter);
                     }
                     break;
                 case EnumerableExtensionMethod.Take:
