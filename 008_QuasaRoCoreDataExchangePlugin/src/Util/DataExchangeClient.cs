@@ -151,10 +151,10 @@ namespace QuasaRo.Core.DataExchangePlugin.Util
 		{
 			foreach (var cat in range)
 			{
-				var exists = source.FirstOrDefault(c => cat.Id == c.Id);
-				if (exists != null)
+				var existing = source.FirstOrDefault(c => cat.Id == c.Id);
+				if (existing != null)
 				{
-					source.Remove(exists);
+					source.Remove(existing);
 				}
 			}
 
@@ -169,16 +169,16 @@ namespace QuasaRo.Core.DataExchangePlugin.Util
 		/// </summary>
 		public static IEnumerable<CategoryInfo> GetCategoriesByRef(this List<Category> source, string categoryRef, bool createIfMissing = false)
 		{
-			var arr = categoryRef.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries );
+			var names = categoryRef.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries );
 
-			if (arr.Length == 0)
+			if (names.Length == 0)
 				return null;
 
 			var categories = new List<CategoryInfo>();
 			var deflated = source.Deflate();
 			var cat0 = new CategoryInfo
 			{
-				Category = deflated.FirstOrDefault(c => c.Name.ToLower() == arr[0].ToLower() && c.ParentId == 0)
+				Category = deflated.FirstOrDefault(c => c.Name.ToLower() == names[0].ToLower() && c.ParentId == 0)
 			};
 			if (cat0.Category == null)
 			{
@@ -186,25 +186,25 @@ namespace QuasaRo.Core.DataExchangePlugin.Util
 				{
 					// Missing levels get fixed negative placeholder Ids so a created child can
 					// point at its not-yet-created parent; Create marks which ones need creating.
-					cat0.Category = new Category { Id = -1000001, Name = arr[0], ParentId = 0 };
+					cat0.Category = new Category { Id = -1000001, Name = names[0], ParentId = 0 };
 					cat0.Create = true;
 				}
 				else
 					return null;
 			}
 			categories.Add(cat0);
-			if (arr.Length == 1)
+			if (names.Length == 1)
 				return categories;
 
 			var cat1 = new CategoryInfo
 			{
-				Category = deflated.FirstOrDefault(c => c.Name.ToLower() == arr[1].ToLower() && c.ParentId == cat0.Category.Id) 
+				Category = deflated.FirstOrDefault(c => c.Name.ToLower() == names[1].ToLower() && c.ParentId == cat0.Category.Id) 
 			};
 			if (cat1.Category == null)
 			{
 				if (createIfMissing)
 				{
-					cat1.Category = new Category { Id = -1000002, Name = arr[1], ParentId = cat0.Category.Id };
+					cat1.Category = new Category { Id = -1000002, Name = names[1], ParentId = cat0.Category.Id };
 					cat1.Create = true;
 				}
 				else
@@ -212,18 +212,18 @@ namespace QuasaRo.Core.DataExchangePlugin.Util
 			}
 			categories.Add(cat1);
 
-			if (arr.Length == 2)
+			if (names.Length == 2)
 				return categories;
 
 			var cat2 = new CategoryInfo
 			{
-				Category = deflated.FirstOrDefault(c => c.Name.ToLower() == arr[2].ToLower() && c.ParentId == cat1.Category.Id)
+				Category = deflated.FirstOrDefault(c => c.Name.ToLower() == names[2].ToLower() && c.ParentId == cat1.Category.Id)
 			};
 			if (cat2.Category == null)
 			{
 				if (createIfMissing)
 				{
-					cat2.Category = new Category { Id = -1000003, Name = arr[2], ParentId = cat1.Category.Id };
+					cat2.Category = new Category { Id = -1000003, Name = names[2], ParentId = cat1.Category.Id };
 					cat2.Create = true;
 				}
 				else
