@@ -140,7 +140,7 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
          var mediaItem = remoteItem.MediaItem;
          var media = mediaItem.MediaConversions[0];
          // A null fileId is not checked here, unlike in UploadNewMediaVersion.
-         string fileId = _uploadStream(stream);
+         string fileId = UploadStream(stream);
 
          Log.Info(string.Format("Media was uploaded ({0}). Storing media in vault {1} (id: {2}).", fileId, _vault.Name, _vault.Id));
          var newMediaItem = MediaContentService.StoreContentInVault(fileId, mediaItem.Name, media.ContentType, _vault.Id);
@@ -160,7 +160,7 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
       public void UploadNewMediaVersion(RemoteMediaItem remoteItem, Stream stream, int localMediaItemId) {
          var mediaItem = remoteItem.MediaItem;
          var media = mediaItem.MediaConversions[0];
-         string fileId = _uploadStream(stream);
+         string fileId = UploadStream(stream);
          if (fileId == null) {
             Log.Error("Upload of media failed, fileId=null!");
             return;
@@ -196,7 +196,7 @@ namespace QuasaRo.Core.VaultSynchronization.Util {
          }
       }
 
-      private string _uploadStream(Stream stream) {
+      private string UploadStream(Stream stream) {
          string fileId = null;
          // The source is buffered into a seekable MemoryStream and rewound before upload, since
          // the incoming stream may not support seeking. The whole file is held in memory.
