@@ -399,10 +399,10 @@ namespace QuasaRo.Installation.Common
                     var entryElement =
                             coreConfigDoc.Root.XPathSelectElement("/configuration/connectionStrings/add [@name='QuasaRo.Core.DataAccess.IVContext']");
                     
-                    var eltnodes = entryElement.Attribute("connectionString");
+                    var attribute = entryElement.Attribute("connectionString");
                     
-                    if (eltnodes != null) 
-                        return eltnodes.Value;
+                    if (attribute != null) 
+                        return attribute.Value;
                 }
                 catch (Exception)
                 {
@@ -427,8 +427,8 @@ namespace QuasaRo.Installation.Common
                     var entryElement =
                         coreConfigDoc.Root.XPathSelectElement("/configuration/quasaro.core/appSettings/add [@key='ServiceBaseUrl']");
 
-                    var eltnodes = entryElement.Attribute("value");
-                    if (eltnodes != null) return eltnodes.Value;
+                    var attribute = entryElement.Attribute("value");
+                    if (attribute != null) return attribute.Value;
                 }
                 catch (Exception)
                 {
@@ -452,8 +452,8 @@ namespace QuasaRo.Installation.Common
                     var entryElement =
                         coreConfigDoc.Root.XPathSelectElement("/configuration/quasaro.core/appSettings/add [@key='UploadFolder']");
 
-                    var eltnodes = entryElement.Attribute("value");
-                    if (eltnodes != null) return eltnodes.Value;
+                    var attribute = entryElement.Attribute("value");
+                    if (attribute != null) return attribute.Value;
                 }
                 catch (Exception)
                 {
@@ -477,8 +477,8 @@ namespace QuasaRo.Installation.Common
                     var entryElement =
                         coreConfigDoc.Root.XPathSelectElement("/configuration/quasaro.core/appSettings/add [@key='DiskStorage_SavePath']");
 
-                    var eltnodes = entryElement.Attribute("value");
-                    if (eltnodes != null) return eltnodes.Value;
+                    var attribute = entryElement.Attribute("value");
+                    if (attribute != null) return attribute.Value;
                 }
                 catch (Exception)
                 {
@@ -502,8 +502,8 @@ namespace QuasaRo.Installation.Common
                     var entryElement =
                         coreConfigDoc.Root.XPathSelectElement("/configuration/quasaro.core/appSettings/add [@key='ZipArchiveFolder']");
 
-                    var eltnodes = entryElement.Attribute("value");
-                    if (eltnodes != null) return eltnodes.Value;
+                    var attribute = entryElement.Attribute("value");
+                    if (attribute != null) return attribute.Value;
                 }
                 catch (Exception)
                 {
@@ -650,16 +650,16 @@ namespace QuasaRo.Installation.Common
         public void SetupMachineKeys(IUiWizard uiWizard)
         {
             MachineKeySection machineKeySection;
-            string couvito = System.IO.Path.Combine(uiWizard.CurrentEpiSite.PhysicalPath, "web.config");
-            string tkeysPath = System.IO.Path.Combine(System.IO.Path.Combine(UiBasePath, uiWizard.CurrentEpiSite.SiteName), "web.config");
+            string siteConfigPath = System.IO.Path.Combine(uiWizard.CurrentEpiSite.PhysicalPath, "web.config");
+            string uiConfigPath = System.IO.Path.Combine(System.IO.Path.Combine(UiBasePath, uiWizard.CurrentEpiSite.SiteName), "web.config");
 
-            MachineKeySection keysCouvito = GetSystemWebMachineKey(couvito);
-            MachineKeySection keysTkeys = GetSystemWebMachineKey(tkeysPath);
+            MachineKeySection siteMachineKey = GetSystemWebMachineKey(siteConfigPath);
+            MachineKeySection uiMachineKey = GetSystemWebMachineKey(uiConfigPath);
 
-            if (keysCouvito != null)
-                machineKeySection = keysCouvito;
-            else if (keysTkeys != null)
-                machineKeySection = keysTkeys;
+            if (siteMachineKey != null)
+                machineKeySection = siteMachineKey;
+            else if (uiMachineKey != null)
+                machineKeySection = uiMachineKey;
             else
                 machineKeySection = GenerateNewMachineKeySection();
 
@@ -672,8 +672,8 @@ namespace QuasaRo.Installation.Common
         {
             try
             {
-                string tmpoopi = FileVersionInfo.GetVersionInfo(physicalPath).FileVersion;
-                return new Version(tmpoopi);
+                string fileVersion = FileVersionInfo.GetVersionInfo(physicalPath).FileVersion;
+                return new Version(fileVersion);
             }
             catch (Exception)
             {
@@ -779,19 +779,19 @@ namespace QuasaRo.Installation.Common
 
         public void ReportException(IvReportReason reason)
         {
-            string dingdong = "";
+            string message = "";
 
             switch (reason)
             {
                 case IvReportReason.IvError_ConfigurationFileMissing:
-                    dingdong = "A Configurationfile were not found- or was corrupted! Installation/Upgrade is not possible.\r\n";
+                    message = "A Configurationfile were not found- or was corrupted! Installation/Upgrade is not possible.\r\n";
                     break;
 
             }
 
-            if (!string.IsNullOrEmpty(dingdong))
+            if (!string.IsNullOrEmpty(message))
             {
-                MessageBox.Show(dingdong, "Installation Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(message, "Installation Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
 
@@ -799,14 +799,14 @@ namespace QuasaRo.Installation.Common
             switch (reason)
             {
                 case IvReportReason.IvWarning_IdpEnterManualSdkUser:
-                    dingdong = "A Configurationfile were not found.\r\nPlease, enter the Quasaro Client identity manually...";
+                    message = "A Configurationfile were not found.\r\nPlease, enter the Quasaro Client identity manually...";
                     break;
 
             }
 
-            if (!string.IsNullOrEmpty(dingdong))
+            if (!string.IsNullOrEmpty(message))
             {
-                MessageBox.Show(dingdong, "Installation Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(message, "Installation Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 

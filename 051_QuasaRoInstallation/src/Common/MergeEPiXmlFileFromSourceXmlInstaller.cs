@@ -37,10 +37,10 @@ namespace QuasaRo.Installation.Common
                 _taskProgressHelper = value;
                 foreach (var item in Installers)
                 {
-                    var appSettingInstaller = item as MergeEPiXmlFileFromSourceXmlInstaller;
-                    if (appSettingInstaller != null)
+                    var mergeInstaller = item as MergeEPiXmlFileFromSourceXmlInstaller;
+                    if (mergeInstaller != null)
                     {
-                        appSettingInstaller.TaskProgressHelper = value;
+                        mergeInstaller.TaskProgressHelper = value;
                     }
                 }
             }

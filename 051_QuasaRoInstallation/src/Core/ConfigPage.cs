@@ -54,7 +54,7 @@ namespace QuasaRo.Installation.Core
             // counted.
             this.ErrorProvider.Clear();
             int validationErrors = 0;
-            var interopHelper = new InstallationHelper();
+            var installationHelper = new InstallationHelper();
 
             // These checks apply only to a new instance. On upgrade the name, folder and port
             // already belong to the selected service.
@@ -66,7 +66,7 @@ namespace QuasaRo.Installation.Core
                     validationErrors += this.Validator.ValidateNotEmpty(this.txtServiceUserPasswordOtherAccount);
                 }
 
-                if (interopHelper.DoesServiceExist(this.txtInstanceName.Text))
+                if (installationHelper.DoesServiceExist(this.txtInstanceName.Text))
                 {
                     this.ErrorProvider.SetError(this.txtInstanceName, Resources.ServiceAlreadyExists);
                     validationErrors++;
@@ -86,7 +86,7 @@ namespace QuasaRo.Installation.Core
                     validationErrors += this.Validator.ValidateNotEmpty(this.txtIpAddressSpecified);
                 }
 
-                if (interopHelper.IsPortInUse(this.txtPort.Text))
+                if (installationHelper.IsPortInUse(this.txtPort.Text))
                 {
                     this.ErrorProvider.SetError(this.txtPort, Resources.PortIsInUse);
                     validationErrors++;
@@ -116,8 +116,8 @@ namespace QuasaRo.Installation.Core
 
             try
             {
-                var m = new Uri(string.Format("{0}:{1}", this.txtServiceUrl.Text, this.txtPort.Text));
-                if (m.Scheme != Uri.UriSchemeHttps)
+                var serviceUri = new Uri(string.Format("{0}:{1}", this.txtServiceUrl.Text, this.txtPort.Text));
+                if (serviceUri.Scheme != Uri.UriSchemeHttps)
                 {
                     throw new UriFormatException();
                 }
@@ -272,13 +272,13 @@ namespace QuasaRo.Installation.Core
             // get enabled state of clientIdentity and serviceUser components
             var isInstall = this.cbCoreSelector.SelectedItem == null;
             // True for instances below 4.4, e.g. 4.3 gives true and 4.4 gives false.
-            var v44 = item != null && item.Version != null && item.Version.Major <= 4 && item.Version.Minor < 4;
+            var isOlderThan44 = item != null && item.Version != null && item.Version.Major <= 4 && item.Version.Minor < 4;
 
             // enable the instance settings only for a new installation
             this.txtInstanceName.Enabled = this.txtServiceUrl.Enabled = this.txtIpAddressSpecified.Enabled = this.txtPort.Enabled = this.rbIpAddressUseAll.Enabled = this.rbIpAddressUseSpecified.Enabled = this.rbServerUserNetworkService.Enabled = this.rbServiceUserOtherAccount.Enabled = isInstall;
             // On upgrade the API key settings are editable only for instances below 4.4. Further
             // down they are also enabled when "iv4sdk" is not registered.
-            this.gpClientIdentitySettings.Enabled = isInstall ? true : v44;
+            this.gpClientIdentitySettings.Enabled = isInstall ? true : isOlderThan44;
 
             // Secret and administrator are cleared on every selection so values never carry over
             // from another instance.

@@ -286,14 +286,14 @@ namespace QuasaRo.Installation.Core
         public ValidatingSqlServerControl(WizardBase wizard)
             : base(wizard)
         {
-            wizard.ValidatingStep += Wizard_ValidatingStep2;
+            wizard.ValidatingStep += ValidateSqlServerVersion;
         }
 
         /// <summary>
         /// Runs for every wizard step, so it returns at once unless this control is the page being
         /// validated.
         /// </summary>
-        private void Wizard_ValidatingStep2(object sender, StepValidationEventArgs e)
+        private void ValidateSqlServerVersion(object sender, StepValidationEventArgs e)
         {
             if (this != e.CurrentPage)
                 return;
@@ -348,8 +348,8 @@ namespace QuasaRo.Installation.Core
         {
             // Connects to master with the installer credentials and a 10 second timeout, so the
             // check works before the product database exists.
-            var f = new EPiServer.Install.SqlServer.SqlServerConnectionFactory() { ServerName = this.SQLServerName, ServerPort = this.SQLServerPort, ConnectionTimeout = 10, DatabaseName = "master", UseWindowsAuthentication = this.InstallerUseWindowsAuthentication, SQLServerLoginName = this.InstallerLoginName, SQLServerLoginPassword = this.InstallerLoginPassword };
-            return f.ConnectionString;
+            var connectionFactory = new EPiServer.Install.SqlServer.SqlServerConnectionFactory() { ServerName = this.SQLServerName, ServerPort = this.SQLServerPort, ConnectionTimeout = 10, DatabaseName = "master", UseWindowsAuthentication = this.InstallerUseWindowsAuthentication, SQLServerLoginName = this.InstallerLoginName, SQLServerLoginPassword = this.InstallerLoginPassword };
+            return connectionFactory.ConnectionString;
         }
 
         private Version GetSqlServerVersion(string connectionstring)
@@ -359,12 +359,12 @@ namespace QuasaRo.Installation.Core
                 var cmd = cn.CreateCommand();
                 cmd.CommandText = "SELECT @@VERSION";
                 cn.Open();
-                var cmdExecuteScalar
+                var versionText
                     = cmd.ExecuteScalar() as string;
                 cmd.Dispose();
                 cn.Close();
 
-                if (string.IsNullOrEmpty(cmdExecuteScalar))
+                if (string.IsNullOrEmpty(versionText))
                 {
                     throw new ApplicationException("Cannot get version string from db");
                 }
@@ -372,10 +372,10 @@ namespace QuasaRo.Installation.Core
                 // The first four-part number in the @@VERSION text is taken, e.g. "Microsoft SQL
                 // Server 2008 R2 ... 10.50.1600.1 ..." yields 10.50.1600.1.
                 var matchVersionNumber
-                    = System.Text.RegularExpressions.Regex.Match(cmdExecuteScalar, @"\d+\.\d+\.\d+\.\d+");
+                    = System.Text.RegularExpressions.Regex.Match(versionText, @"\d+\.\d+\.\d+\.\d+");
                 if (!matchVersionNumber.Success)
                 {
-                    throw new ApplicationException("Cannot parse versionnumber from sql server version string '" + cmdExecuteScalar + "'");
+                    throw new ApplicationException("Cannot parse versionnumber from sql server version string '" + versionText + "'");
                 }
 
                 var version = new Version(matchVersionNumber.Groups[0].Value);

@@ -233,8 +233,8 @@ namespace QuasaRo.Installation.Full
                     errCount++;
                 }
 
-                Uri SUri = new Uri("http://0.0.0.0");
-                try { SUri = new Uri(string.Format(@"{0}:{1}", this.txtServiceUrl.Text, this.txtPort.Text)); }
+                Uri serviceUri = new Uri("http://0.0.0.0");
+                try { serviceUri = new Uri(string.Format(@"{0}:{1}", this.txtServiceUrl.Text, this.txtPort.Text)); }
                 catch (UriFormatException) { this.ErrorProvider.SetError(this.txtServiceUrl, Resources.ValidUrlRequired); errCount++; }
 
                 // These checks run only for Install: the service name and instance folder must not
@@ -289,7 +289,7 @@ namespace QuasaRo.Installation.Full
                     // If IsCoreLocal throws, only tmpErrCount goes up. No error is counted and the
                     // message below is not set, so a failed check does not block the step.
                     tmpErrCount = errCount;
-                    try { errCount += this._installationHelper.IsCoreLocal(SUri) ? 0 : 1; }
+                    try { errCount += this._installationHelper.IsCoreLocal(serviceUri) ? 0 : 1; }
                     catch (Exception) { tmpErrCount++; }
                     
                     if (tmpErrCount < errCount)

@@ -119,7 +119,7 @@ namespace QuasaRo.Installation.Full
         /// </summary>
         public void SetQuasaRoVersion()
         {
-            var setting = (WebApplication)Item;
+            var webApplication = (WebApplication)Item;
 
             // read dll assembly version info for service tier
             try
@@ -135,7 +135,7 @@ namespace QuasaRo.Installation.Full
             try
             {
                 // The UI is looked for under a fixed folder named after the IIS site.
-                string pathToUi = Path.Combine(@"C:\QuasaRo\Ui", setting.SiteName);
+                string pathToUi = Path.Combine(@"C:\QuasaRo\Ui", webApplication.SiteName);
                 var assembly = Path.Combine(pathToUi, @"bin\QuasaRo.UI.Mvc.dll");
                 UiVersion = new Version(FileVersionInfo.GetVersionInfo(assembly).FileVersion);
             }
