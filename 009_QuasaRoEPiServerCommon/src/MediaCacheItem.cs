@@ -125,8 +125,8 @@ namespace QuasaRo.EPiServer.Common
                 // here are dropped even if the subclass derives from Media.
                 if (PropertiesToKeep.ContainsKey(member.DeclaringType))
                 {
-                    var x = PropertiesToKeep[member.DeclaringType];
-                    if (x.Any(a => string.Equals(a,member.Name)))
+                    var keptNames = PropertiesToKeep[member.DeclaringType];
+                    if (keptNames.Any(name => string.Equals(name,member.Name)))
                     {
                         return base.CreateProperty(member, memberSerialization);
                     }

@@ -168,8 +168,8 @@ namespace QuasaRo.EPiServer
                         query.Populate.PublishInfo = new PublishInfo(currentClient.PublishIdentifier, null);
                         var mediaItemQuery = query;
                         var imageService = currentClient.CreateChannel<IMediaService>();
-                        var mItem = imageService.Find(mediaItemQuery).FirstOrDefault();
-                        if (mItem == null)
+                        var mediaItem = imageService.Find(mediaItemQuery).FirstOrDefault();
+                        if (mediaItem == null)
                             throw new ApplicationException("Cannot find MediaItem with id " + (Value != null ? Value.Id.ToString() : "null"));
 
                         //Use current user client to load Vault-object to read VaultRole
@@ -177,10 +177,10 @@ namespace QuasaRo.EPiServer
                         // The service client has no notion of the editor, so the vault is loaded
                         // as the current user to get that user's role.
                         Vault vault = currentUserClient
-                            .Load<Vault>(mItem.VaultId)
+                            .Load<Vault>(mediaItem.VaultId)
                             .Include(x => x.CurrentUserRole)
                             .Single();
-                        cacheItem = CreateMediaCacheItem(mItem);
+                        cacheItem = CreateMediaCacheItem(mediaItem);
                         cacheItem.VaultRole = vault.CurrentUserRole;
                     }
                     catch (QuasaRo.Common.License.LicenseException)

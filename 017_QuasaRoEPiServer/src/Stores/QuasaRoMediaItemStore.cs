@@ -34,28 +34,28 @@ namespace QuasaRo.EPiServer.Stores
             }
 
             var mediaService = client.CreateChannel<IMediaService>();
-            MediaItem mi = mediaService.Find(query).FirstOrDefault();
-            if (mi == null)
+            MediaItem mediaItem = mediaService.Find(query).FirstOrDefault();
+            if (mediaItem == null)
             {
                 // An unknown id throws instead of returning an empty result.
                 throw new ApplicationException("Cannot find MediaItem with id " + id);
             }
 
-            var client2 = ClientFactory.GetCurrentUserClient();
-            var vault = client2.Load<Vault>(mi.VaultId).Include( v => v.CurrentUserRole ).Single();
+            var userClient = ClientFactory.GetCurrentUserClient();
+            var vault = userClient.Load<Vault>(mediaItem.VaultId).Include( v => v.CurrentUserRole ).Single();
 
             // Single throws unless exactly one conversion has width and height 0, and Cast throws
             // if any conversion is not an Image.
-            var image = mi.MediaConversions.Cast<Image>().Single(f => f.FormatWidth == 0 && f.FormatHeight == 0);
+            var image = mediaItem.MediaConversions.Cast<Image>().Single(f => f.FormatWidth == 0 && f.FormatHeight == 0);
 
             Media formatMedia = null;
             if (formatId.HasValue)
             {
                 // Throws if the requested format's conversion is absent or appears more than once.
-                formatMedia = mi.MediaConversions.Single(f => f.MediaFormatId == formatId.Value);
+                formatMedia = mediaItem.MediaConversions.Single(f => f.MediaFormatId == formatId.Value);
             }
 
-            var data = new MediaCacheItem(mi.Id, mi.VaultId, formatMedia, image) {VaultRole = vault.CurrentUserRole};
+            var data = new MediaCacheItem(mediaItem.Id, mediaItem.VaultId, formatMedia, image) {VaultRole = vault.CurrentUserRole};
             return new JsonResult
                        {
                            Data = data,

@@ -301,12 +301,12 @@ namespace QuasaRo.EPiServer
 	                continue;
 	            }
 
-	            var f = new ThumbnailFormat();
-                f.Effects.AddRange(mediaReference.Effects);
+	            var effectsFormat = new ThumbnailFormat();
+                effectsFormat.Effects.AddRange(mediaReference.Effects);
                 // The reference's own effects come first, then the thumbnail resize, so the
                 // thumbnail is cut from the already edited image.
-                f.Effects.Add(thumbEffect);
-	            formats.Add(f);
+                effectsFormat.Effects.Add(thumbEffect);
+	            formats.Add(effectsFormat);
 
                 indexList[i] = formats.Count - 1;
 	        }
