@@ -91,8 +91,7 @@ namespace QuasaRo.EPiServer
         {
             if (this.Value != null)
             {
-                T value = this.Value;
-                return value.ToString();
+                return this.Value.ToString();
             }
             return null;
         }
@@ -166,9 +165,8 @@ namespace QuasaRo.EPiServer
                         query.Populate.MediaFormats.Add(new ImageFormat { });
                         query.Populate.StorageInformation = true;
                         query.Populate.PublishInfo = new PublishInfo(currentClient.PublishIdentifier, null);
-                        var mediaItemQuery = query;
                         var imageService = currentClient.CreateChannel<IMediaService>();
-                        var mediaItem = imageService.Find(mediaItemQuery).FirstOrDefault();
+                        var mediaItem = imageService.Find(query).FirstOrDefault();
                         if (mediaItem == null)
                             throw new ApplicationException("Cannot find MediaItem with id " + (Value != null ? Value.Id.ToString() : "null"));
 

@@ -14,8 +14,7 @@ namespace QuasaRo.EPiServer.Common
             // A media reference list is checked first, since it is not itself a MediaReference.
             if (typeof(MediaReferenceList<MediaReference>).IsAssignableFrom(objectType)) return true;
 
-            var isMediaReferenceType = typeof(MediaReference).IsAssignableFrom(objectType);
-            return isMediaReferenceType;
+            return typeof(MediaReference).IsAssignableFrom(objectType);
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)

@@ -38,7 +38,7 @@ namespace QuasaRo.EPiServer.Stores
                 var defaultThumbnailFormat = propertyMediaControl.DefaultThumbnailFormat;
                 var mediaReferenceValue = IvProperty.Value as MediaReference;
 
-                int defaultThumbnailFormatId = (int) defaultThumbnailFormat.Id;
+                int defaultThumbnailFormatId = defaultThumbnailFormat.Id;
                 // Width, height and resize mode all 0 mean no size was asked for, so the default
                 // thumbnail format id is kept. Otherwise a format is derived whose effect list
                 // starts with the resize, followed by the default format's own effects.
@@ -50,7 +50,7 @@ namespace QuasaRo.EPiServer.Stores
                     effects.AddRange(propertyMediaControl.DefaultThumbnailFormat.Effects);
 
                     var thumbFormat = MediaFormatUtil.GetThumbnailFormatWithEffects(effects);
-                    defaultThumbnailFormatId = (int) thumbFormat.Id;
+                    defaultThumbnailFormatId = thumbFormat.Id;
                 }
 
                 propertyMediaControl.CurrentSettings = new PropertyMediaSettings

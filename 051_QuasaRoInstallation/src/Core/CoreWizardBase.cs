@@ -378,8 +378,7 @@ namespace QuasaRo.Installation.Core
                     throw new ApplicationException("Cannot parse versionnumber from sql server version string '" + versionText + "'");
                 }
 
-                var version = new Version(matchVersionNumber.Groups[0].Value);
-                return version;
+                return new Version(matchVersionNumber.Groups[0].Value);
             }
         }
 

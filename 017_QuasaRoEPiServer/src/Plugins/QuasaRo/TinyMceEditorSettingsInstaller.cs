@@ -198,8 +198,7 @@ namespace QuasaRo.EPiServer.Plugins.QuasaRo
 
         private static PropertySettingsWrapper GetQuasaRoSetting<T>(IPropertySettingsRepository propertySettings)
         {
-            var isQuasaRoSetting = propertySettings.GetGlobals(typeof(T)).FirstOrDefault(settingsWrapper => settingsWrapper.DisplayName.Contains(QuasaRoDisplayKey));
-            return isQuasaRoSetting;
+            return propertySettings.GetGlobals(typeof(T)).FirstOrDefault(settingsWrapper => settingsWrapper.DisplayName.Contains(QuasaRoDisplayKey));
         }
     }
 }
