@@ -7,6 +7,7 @@ using QuasaRo.Client.Configuration;
 using QuasaRo.Common.Data.Query;
 using QuasaRo.EPiServer.Common;
 using QuasaRo.EPiServer.Common.Helpers;
+using QuasaRo.EPiServer.Common.Plugins.QuasaRo;
 
 namespace QuasaRo.EPiServer.Plugins.QuasaRo
 {
@@ -15,7 +16,7 @@ namespace QuasaRo.EPiServer.Plugins.QuasaRo
     /// </summary>
     [TinyMCEPluginButton(
         GroupName = "quasaro",
-        ButtonSortIndex = 16,
+        ButtonSortIndex = TinyMceQuasaRoPluginSettings.OpenEditorButtonSortIndex,
         ButtonName = "quasaroEditorButton",
         PlugInName = "quasaro",
         IconUrl = "editor/tinymce/plugins/quasaro/quasaroeditorbutton.png",
@@ -66,7 +67,7 @@ namespace QuasaRo.EPiServer.Plugins.QuasaRo
     /// </summary>
     [TinyMCEPluginButton(
         GroupName = "quasaro",
-        ButtonSortIndex = 15,
+        ButtonSortIndex = TinyMceQuasaRoPluginSettings.OpenIvButtonSortIndex,
         ButtonName = "quasaroButton",
         PlugInName = "quasaro",
         IconUrl = "editor/tinymce/plugins/quasaro/quasaroeditorplugin.png",
