@@ -13,8 +13,7 @@ namespace QuasaRo.EPiServer.Common
     {
         public override bool CanConvert(Type objectType)
         {
-            var result = (typeof(MediaReference).IsAssignableFrom(objectType));
-            return result;
+            return typeof(MediaReference).IsAssignableFrom(objectType);
         }
 
         public override object ReadJson(
@@ -31,8 +30,7 @@ namespace QuasaRo.EPiServer.Common
                     : (JObject)token;
 
 
-                var result = MediaReferenceBase.Parse<MediaReference>(item);
-                return result;
+                return MediaReferenceBase.Parse<MediaReference>(item);
             }
             catch (Exception)
             {

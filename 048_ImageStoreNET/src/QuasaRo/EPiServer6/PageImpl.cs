@@ -327,8 +327,7 @@ namespace QuasaRo.EPiServer6
 
         private static PageData GetPageNoAccess(PageReference pr)
         {
-            var page = DataFactory.Instance.GetPage(pr);
-            return page;
+            return DataFactory.Instance.GetPage(pr);
         }
 
 

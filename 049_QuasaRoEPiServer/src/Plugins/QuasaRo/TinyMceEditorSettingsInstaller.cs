@@ -78,11 +78,11 @@ namespace QuasaRo.EPiServer.Plugins.QuasaRo
             //if we have to modify the collection, optionally create a copy. We don't want to update default with quasaro buttons automatically
             if (createCopy)
             {
-                var tmp = wrapper.Copy();
+                var copy = wrapper.Copy();
                 // The " (QuasaRo)" suffix is what GetQuasaRoSetting looks for, so later runs
                 // update this copy instead of copying again.
-                tmp.DisplayName += " (QuasaRo)";
-                wrapper = tmp;
+                copy.DisplayName += " (QuasaRo)";
+                wrapper = copy;
             }
             var imgVaultSettings = (TinyMCESettings)wrapper.PropertySettings;
 

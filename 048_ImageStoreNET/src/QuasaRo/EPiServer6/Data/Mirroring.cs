@@ -639,8 +639,7 @@ namespace QuasaRo.EPiServer6.Data
         /// </summary>
         private static bool ContainsScope(ImageScopes scope1, ImageScopes scope2)
         {
-            bool containsScope = ((scope1 & scope2) == scope1);
-            return containsScope;
+            return ((scope1 & scope2) == scope1);
         }
 
         /// <summary>
@@ -738,8 +737,7 @@ namespace QuasaRo.EPiServer6.Data
             //evaluate if the file already exists
             if (HostingEnvironment.VirtualPathProvider.FileExists(virtualPath))
             {
-                VirtualFile vf = HostingEnvironment.VirtualPathProvider.GetFile(virtualPath);
-                return vf;
+                return HostingEnvironment.VirtualPathProvider.GetFile(virtualPath);
             }
             long ticks = System.DateTime.Now.Ticks;
 
