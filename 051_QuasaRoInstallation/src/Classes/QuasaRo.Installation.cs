@@ -15,7 +15,7 @@ namespace QuasaRo.Installation.Classes
         public IVFileObject this[int i]
         {
             get { return (IVFileObject)List[i]; }
-            set { List[i] = (object)value; }
+            set { List[i] = value; }
         }
 
 
@@ -26,13 +26,13 @@ namespace QuasaRo.Installation.Classes
 
         public int Add(IVFileObject iVFileObject)
         {
-            return List.Add((object)iVFileObject);
+            return List.Add(iVFileObject);
         }
 
         public void Remove(IVFileObject iVFileObject)
         {
             // CollectionBase throws ArgumentException when the item is not in the list.
-            List.Remove((object)iVFileObject);
+            List.Remove(iVFileObject);
         }
 
         public int GetIndex(IVFileObject iVFileObject)
@@ -56,7 +56,7 @@ namespace QuasaRo.Installation.Classes
         /// </summary>
         public void Insert(int index, IVFileObject iVFileObject)
         {
-            List.Insert(index, (object)iVFileObject);
+            List.Insert(index, iVFileObject);
         }
 
         /// <summary>
