@@ -248,10 +248,10 @@ namespace QuasaRo.EPiServer
 
                         var mediaCacheItemBase = CreateMediaCacheItem(mediaItem);
 
-						var client2 = ClientFactory.GetCurrentUserClient();
+						var userClient = ClientFactory.GetCurrentUserClient();
 						// The vault is loaded with the current user's client rather than the SDK
 						// client, so the cached role reflects what this editor may do.
-						Vault vault = client2.Load<Vault>(mediaItem.VaultId).
+						Vault vault = userClient.Load<Vault>(mediaItem.VaultId).
 							Include(x => x.CurrentUserRole).
 							Single();
 						mediaCacheItemBase.VaultRole = vault.CurrentUserRole;
