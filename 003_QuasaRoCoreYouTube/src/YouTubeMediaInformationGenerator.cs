@@ -27,15 +27,13 @@ namespace QuasaRo.Core.YouTube
 
             // The service does not report real dimensions here, so the fixed 640x390 player size
             // is used.
-            var video = new Video
+            return new Video
             {
                 Width = YouTubeConverter.VideoOriginalSize.Width,
                 Height = YouTubeConverter.VideoOriginalSize.Height,
                 ContentType = YouTubeContent.YouTubeContentType,
                 RendererId = "65456BEE-FF46-4631-A724-21E73E5A6A62",
             };
-
-            return video;
         }
 
         public Media GenerateConvertedMediaInformation(ConvertedMediaInformationRequest request)

@@ -84,8 +84,7 @@ public class UploadAzure : IUpload
     public bool Exists(UploadContentId uploadContentId)
     {
         var blobName = GetBlobName(uploadContentId);
-        var exists = AzureStorageBlob.BlobExists(blobName);
-        return exists;
+        return AzureStorageBlob.BlobExists(blobName);
     }
 
     public IMediaContentSource Read(UploadContentId uploadContentId, string mediaContentReferenceId, string distinguisher, MediaContentRequestFormat requestFormat)

@@ -261,8 +261,7 @@ namespace QuasaRo.Core.Vidispine
                 Name = Path.ChangeExtension(sourceReference.Name, "." + format)
             };
 
-            var content = ImageConverter.ConvertContent(sourcePoster, thumbnailFormat, null, false);
-            return content;
+            return ImageConverter.ConvertContent(sourcePoster, thumbnailFormat, null, false);
         }
 
         public override bool CanConvert(DbMediaContentReference sourceReference, MediaFormatBase targetFormat)

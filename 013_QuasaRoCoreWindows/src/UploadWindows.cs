@@ -99,8 +99,7 @@ public class UploadWindows : IUpload
 
     public IMediaContentSource Read(UploadContentId uploadContentId, string mediaContentReferenceId, string distinguisher, MediaContentRequestFormat requestFormat)
     {
-        var s = new LocalFileStreamMediaContentSource(Path.Combine(UploadFolder, uploadContentId.ToString()), distinguisher);
-        return s;
+        return new LocalFileStreamMediaContentSource(Path.Combine(UploadFolder, uploadContentId.ToString()), distinguisher);
     }
 
     /// <summary>

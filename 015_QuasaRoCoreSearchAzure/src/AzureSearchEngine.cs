@@ -141,7 +141,7 @@ namespace QuasaRo.Core.Search.Azure
 
 		private static Core.Common.Search.IndexOperationResponse CreateIndexOperationResponse(ODataResponse<IndexDocumentResponseItem> oDataResponse)
 		{
-			var response = new Core.Common.Search.IndexOperationResponse()
+			return new Core.Common.Search.IndexOperationResponse()
 			{
 				Documents = oDataResponse.Value.Select(r => new IndexDocumentResponse()
 				{
@@ -151,8 +151,6 @@ namespace QuasaRo.Core.Search.Azure
 					Success = r.Status
 				}).ToList()
 			};
-
-			return response;
 		}
 
 		public async Task IndexAssetAsync(SearchIndexInfo indexInfo, IIndexableAsset asset)
@@ -517,11 +515,9 @@ namespace QuasaRo.Core.Search.Azure
 
 			// The digits after the prefix become the id, e.g. "assets-12" gives 12; a digit run
 			// too large for an int would throw.
-			var list = indexes.Select(i => new AzureSearchEngineIndex(int.Parse(i.Name.Substring(IndexBaseName.Length))))
+			return indexes.Select(i => new AzureSearchEngineIndex(int.Parse(i.Name.Substring(IndexBaseName.Length))))
 								 .Cast<IAssetSearchEngineIndex>()
 								 .ToList();
-
-			return list;
 		}
 	}
 }

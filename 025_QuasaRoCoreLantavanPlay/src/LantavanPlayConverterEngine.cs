@@ -73,9 +73,7 @@ namespace QuasaRo.Core.Lantavan.Play
 			// The cast throws InvalidCastException if the helper returns any other MediaContent
 			// type.
 			var asset = (BinaryHttpMediaContent)Helper.ReadAssetThumbnail(storageValue.AssetId, seconds, conversionReference, MediaContentRequestParameters.LocalStream);
-			MediaContent thumbnail = ImageConverter.ConvertContent(asset, thumbnailFormat, null);
-
-			return thumbnail;
+			return ImageConverter.ConvertContent(asset, thumbnailFormat, null);
 		}
 
 		public MediaContent ConvertVideo(DbMediaContentReference sourceReference, WebMediaFormat webMediaFormat)
@@ -144,12 +142,10 @@ namespace QuasaRo.Core.Lantavan.Play
 				Name = baseFileName + ".json",
 				ContentType = "application/json",
 			};
-			var content = new LantavanPlayContent(conversionReference, mediaPlayerData)
+			return new LantavanPlayContent(conversionReference, mediaPlayerData)
 			{
 				LastModified = conversionReference.DateModified ?? DateTime.UtcNow
 			};
-
-			return content;
 		}
 
 		public MediaContent GetOriginalContent(DbMediaContentReference sourceReference)

@@ -378,13 +378,12 @@ namespace QuasaRo.Core.Lantavan.Play
                                                             ") was found");
             }
 
-            var rv = new BinaryHttpMediaContent
+            return new BinaryHttpMediaContent
             {
                 ContentType = auxiliaryContent.ContentType,
                 ETag = auxiliaryContent.ETag,
                 ContentSource = new BufferedMediaContentSource(auxiliaryContent.Data)
             };
-            return rv;
         }
 
         /// <summary>

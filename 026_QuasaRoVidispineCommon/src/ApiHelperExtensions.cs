@@ -276,8 +276,7 @@ namespace QuasaRo.Vidispine.Common
             };
 
             // Search is sent as a PUT with the query document in the body.
-            var list = api.Put<ItemListDocument>($"item;first={skip + 1};number={take}", queryParameters, query);
-            return list;
+            return api.Put<ItemListDocument>($"item;first={skip + 1};number={take}", queryParameters, query);
         }
 
         public static void DeleteItem(this IApiHelper api, string id)

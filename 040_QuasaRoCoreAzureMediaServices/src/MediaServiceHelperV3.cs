@@ -364,8 +364,7 @@ namespace QuasaRo.Core.AzureMediaServices
         {
             try
             {
-                var asset = Client.Assets.Get(MediaServiceId.ResourceGroup, MediaServiceId.Name, assetName);
-                return asset;
+                return Client.Assets.Get(MediaServiceId.ResourceGroup, MediaServiceId.Name, assetName);
             }
             catch (ErrorResponseException cce)
             {
@@ -456,8 +455,7 @@ namespace QuasaRo.Core.AzureMediaServices
                 }
             }
 
-            var mediaContent = new MediaServiceAssetContent(reference, contentSource);
-            return mediaContent;
+            return new MediaServiceAssetContent(reference, contentSource);
         }
 
         /// <summary>
@@ -475,9 +473,7 @@ namespace QuasaRo.Core.AzureMediaServices
                     return null;
                 }
 
-                var job = Client.Jobs.Get(MediaServiceId.ResourceGroup, MediaServiceId.Name, jobInfo.Transform, jobInfo.Name);
-
-                return job;
+                return Client.Jobs.Get(MediaServiceId.ResourceGroup, MediaServiceId.Name, jobInfo.Transform, jobInfo.Name);
             }
             catch (ErrorResponseException cce)
             {
@@ -1027,15 +1023,13 @@ namespace QuasaRo.Core.AzureMediaServices
             var data = new byte[auxBlob.Properties.Length];
              auxBlob.DownloadToByteArray(data, 0);
 
-            var content = new AuxiliaryContent
+            return new AuxiliaryContent
             {
                 ContentType = auxBlob.Properties.ContentType,
                 ETag = auxBlob.Properties.ETag,
                 Properties = value.AuxiliaryProperties[auxKey],
                 Data = data
             };
-
-            return content;
         }
 
         /// <summary>
@@ -1077,8 +1071,7 @@ namespace QuasaRo.Core.AzureMediaServices
             // "site-42-aux" with blob "video.mp4.vtt".
             string auxiliaryBlobName = value.AssetBlobName + "." + auxKey;
 
-            CloudBlockBlob blob = container.GetBlockBlobReference(auxiliaryBlobName);
-            return blob;
+            return container.GetBlockBlobReference(auxiliaryBlobName);
         }
 
         private CloudBlobContainer GetAuxiliaryBlobContainer(MediaServiceStorageValue value)
@@ -1393,9 +1386,7 @@ namespace QuasaRo.Core.AzureMediaServices
         {
             try
             {
-                MediaService mediaService = Client.Mediaservices.Get(MediaServiceId.ResourceGroup, MediaServiceId.Name);
-
-                return mediaService;
+                return Client.Mediaservices.Get(MediaServiceId.ResourceGroup, MediaServiceId.Name);
             }
             catch (ErrorResponseException cce)
             {
@@ -1440,7 +1431,7 @@ namespace QuasaRo.Core.AzureMediaServices
             }
             string label = GetSpeechToTextLabel(language);
 
-            var content = new AuxiliaryContent
+            return new AuxiliaryContent
             {
                 ContentType = "text/vtt",
                 Properties = new Dictionary<string, string>
@@ -1451,8 +1442,6 @@ namespace QuasaRo.Core.AzureMediaServices
                 },
                 Data = data
             };
-
-            return content;
         }
 
         private string GetSpeechToTextLabel(string srcLang)

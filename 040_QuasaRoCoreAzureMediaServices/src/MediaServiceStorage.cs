@@ -657,8 +657,7 @@ namespace QuasaRo.Core.AzureMediaServices
                     auxData = Encoding.UTF8.GetBytes(str);
                 }
             }
-            var mediaContent = new Common.Data.BinaryHttpMediaContent() { ContentType = auxContent.ContentType, ETag = auxContent.ETag, ContentSource = new Common.Data.BufferedMediaContentSource(auxData) };
-            return mediaContent;
+            return new Common.Data.BinaryHttpMediaContent() { ContentType = auxContent.ContentType, ETag = auxContent.ETag, ContentSource = new Common.Data.BufferedMediaContentSource(auxData) };
         }
 
         public override void RemoveMediaContent(DbMediaContentReference reference)

@@ -82,11 +82,10 @@ namespace QuasaRo.Core.Vidispine.Storage
             if (parameters.RequestFormat == MediaContentRequestFormat.RedirectUrl || parameters.Download)
             {
                 string downloadUrl = ApiHelper.GetDownloadUrl(reference);
-                var mc = new ExternalMediaContent(reference)
+                return new ExternalMediaContent(reference)
                 {
                     RedirectUrl = downloadUrl
                 };
-                return mc;
             }
 
             if (parameters.Download || parameters.Equals(MediaContentRequestParameters.Stream))

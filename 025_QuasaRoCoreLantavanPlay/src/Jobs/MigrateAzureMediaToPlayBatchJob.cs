@@ -99,10 +99,9 @@ namespace QuasaRo.Core.Lantavan.Play.Jobs
                 throw new QuasaRoCoreException($"Cannot find Target MediaStorage plugin with id {Configuration.ToPlayStorageId}");
             }
             const string expectedPlayMediaStorageTypeName = "QuasaRo.Core.Lantavan.Play.LantavanPlayStorage,QuasaRo.Core.Lantavan.Play";
-	        var expectedTargetStorageTypeName = expectedPlayMediaStorageTypeName;
-            if (targetMediaStorage.TypeName != expectedTargetStorageTypeName)
+            if (targetMediaStorage.TypeName != expectedPlayMediaStorageTypeName)
             {
-                throw new QuasaRoCoreException($"Target media storage is not a play media storage. Expected {expectedTargetStorageTypeName} but was {targetMediaStorage.TypeName}");
+                throw new QuasaRoCoreException($"Target media storage is not a play media storage. Expected {expectedPlayMediaStorageTypeName} but was {targetMediaStorage.TypeName}");
             }
 
             // ensure target storage has highest priority 
