@@ -822,7 +822,7 @@ namespace QuasaRo.Core.Vidispine.Storage
                     if (video != null)
                     {
                         imageWidth = video.Resolution.Width;
-                        imageHeight = (uint) video.Resolution.Height;
+                        imageHeight = video.Resolution.Height;
                         metaDataItems.AddIntegerMetadata((int) video.Bitrate, "videoBitrate",
                             MetadataDefinitionTypes.System);
 
