@@ -66,7 +66,7 @@ namespace QuasaRo.Core.PlusProcessorPlugin
         /// Tags queue rows owned by this plugin; HandleOperation skips any row with another
         /// operation value.
         /// </summary>
-        private const QueuedOperations PlusProcessorOperation = (QueuedOperations)131072;
+        private const QueuedOperations PlusProcessorOperation = QueuedOperations.DispatchPlusProcessor;
 
         IQueuedOperationRepository _queuedOperationRepository = null;
         /// <summary>
