@@ -32,7 +32,7 @@ namespace QuasaRo.Core.YouTube
                 Width = YouTubeConverter.VideoOriginalSize.Width,
                 Height = YouTubeConverter.VideoOriginalSize.Height,
                 ContentType = YouTubeContent.YouTubeContentType,
-                RendererId = "65456BEE-FF46-4631-A724-21E73E5A6A62",
+                RendererId = YouTubeRenderer.RendererId,
             };
         }
 
@@ -67,7 +67,7 @@ namespace QuasaRo.Core.YouTube
                 video.Width = YouTubeConverter.VideoOriginalSize.Width;
                 video.Height = YouTubeConverter.VideoOriginalSize.Height;
                 video.ContentType = request.Reference.ContentType;
-                video.RendererId = "65456BEE-FF46-4631-A724-21E73E5A6A62";
+                video.RendererId = YouTubeRenderer.RendererId;
                 // Runs after the size is set so the format's effects act on the 640x390 base.
                 request.Converter.ApplyFormatOnMedia(request.Format, video);
 

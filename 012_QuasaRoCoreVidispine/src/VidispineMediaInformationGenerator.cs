@@ -47,7 +47,7 @@ namespace QuasaRo.Core.Vidispine {
 
             // Fixed renderer id that selects the player which reads the poster and video sources
             // set below.
-            video.RendererId = "17733ABF-0D07-4F78-BBCB-D81EB5AC9F05";
+            video.RendererId = Html5VideoRenderer.RendererId;
 
             ThumbnailFormat thumbnailFormat = new ThumbnailFormat() {
                 MediaFormatOutputType = MediaFormatOutputTypes.AutoNonAlpha

@@ -48,8 +48,8 @@ namespace QuasaRo.Core.Lantavan.Play
             }
 
             video.RendererData = playOptions.ToJson();
-            video.RendererId = "BF2B805A-597A-4D46-87CA-90F3C9B9B50C";
-            video.DirectRendererId = "D958AB20-FEFA-4DD3-A7DE-BDAE90D32E6D";
+            video.RendererId = LegacyAzureMediaPlayerEmbedMediaRenderer.RendererId;
+            video.DirectRendererId = LantavanPlayMediaRenderer.RendererId;
         }
     }
 }

@@ -64,7 +64,7 @@ namespace QuasaRo.Core.AzureMediaServices
 			}
 
 			video.RendererData = setup.ToJson();
-			video.RendererId = "BF2B805A-597A-4D46-87CA-90F3C9B9B50C";
+			video.RendererId = LegacyAzureMediaPlayerEmbedMediaRenderer.RendererId;
 		}
 	}
 }
