@@ -538,24 +538,24 @@ namespace QuasaRo.Core.Vidispine.Storage
                         // and 50, and the loop ends when index reaches 250.
                         do
                         {
-                            long bytesRead = Math.Min(length - index, ApiHelper.Config.MaxContentLength);
+                            long chunkLength = Math.Min(length - index, ApiHelper.Config.MaxContentLength);
                             // When the resume index is already at or past the end, the loop still
                             // has to post once so that it gets a job result. It resends the last
                             // byte instead of sending an empty chunk. With length 250 and index
                             // 250, this posts one byte at index 249.
-                            if (bytesRead < 1)
+                            if (chunkLength < 1)
                             {
                                 Log.Debug(
                                     $"Requesting last byte again since index ({index}) has passed EOF ({length})");
-                                bytesRead = 1;
+                                chunkLength = 1;
                                 index = length - 1;
                             }
 
-                            var contentStream = new PartialStream(originalStream, index, bytesRead);
+                            var contentStream = new PartialStream(originalStream, index, chunkLength);
 
                             headers["index"] = index.ToString();
                             Log.Debug(
-                                $"Upload content {content.MediaContentReferenceId} index: {index} size: {length} length: {bytesRead}");
+                                $"Upload content {content.MediaContentReferenceId} index: {index} size: {length} length: {chunkLength}");
                             jobResult = ApiHelper.Post<JobDocument>("import/raw", parameters,
                                 contentStream, "application/octet-stream",
                                 "application/json", headers);
@@ -573,7 +573,7 @@ namespace QuasaRo.Core.Vidispine.Storage
                                 }
                             }
 
-                            index += bytesRead;
+                            index += chunkLength;
                             // The lambda below captures this copy, so it records the index as of
                             // this chunk rather than a variable that keeps changing.
                             long finalIndex = index;
