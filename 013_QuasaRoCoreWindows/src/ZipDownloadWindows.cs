@@ -70,15 +70,15 @@ namespace QuasaRo.Core.Windows
 
         public IMediaContentSource ReadArchive(string key, Range range)
         {
-            var filename = new FileInfo(Path.Combine(GetArchivePath(), ZipDownloadHelper.MakeZipArchiveName(key)));
-            if (!filename.Exists)
+            var archiveFile = new FileInfo(Path.Combine(GetArchivePath(), ZipDownloadHelper.MakeZipArchiveName(key)));
+            if (!archiveFile.Exists)
             {
                 throw new FileNotFoundException("The archive with key " + key + " don't exist on disc.");
             }
 
             var offset = range.Offset;
             var length = range.Length;
-            var stream = filename.OpenRead();
+            var stream = archiveFile.OpenRead();
             var totalLength = stream.Length;
 
             // Set Length to descried span
@@ -94,13 +94,13 @@ namespace QuasaRo.Core.Windows
                     "TotalLength: " + totalLength +
                     ", Offset:" + offset +
                     ", Length:" + length +
-                    ", filename: " + filename.FullName);
+                    ", filename: " + archiveFile.FullName);
             }
 
             // The opened stream is handed to the PartialStream and not disposed here.
             return new StreamedMediaContentSource(new PartialStream(stream, offset, length))
             {
-                Name = filename.Name,
+                Name = archiveFile.Name,
                 TotalLength = totalLength,
                 Offset = offset
             };
