@@ -164,8 +164,8 @@ namespace QuasaRo.Core.SvgPlugin
                 return null;
             
             using var inputStream = new StringReader(inStreamModified);
-            using var xmlReader2 = XmlReader.Create(inputStream, xmlSettings);
-            return xmlSerializer.Deserialize(xmlReader2) as SvgData;
+            using var xmlReader = XmlReader.Create(inputStream, xmlSettings);
+            return xmlSerializer.Deserialize(xmlReader) as SvgData;
         }
 
         private const double PtToPx = 4.0 / 3.0;

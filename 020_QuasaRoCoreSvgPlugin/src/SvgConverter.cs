@@ -107,15 +107,15 @@ namespace QuasaRo.Core.SvgPlugin
             }
 
             // Create a modified BinaryHTTPMediaContent with modified SVG file content
-            var cc = new BinaryHttpMediaContent();
+            var svgContent = new BinaryHttpMediaContent();
             // The new content is built from the serialized document, so original formatting and
             // the XML declaration may differ from the upload.
-            cc.ContentType = sourceReference.Media.ContentType;
-            cc.ContentSource = new BufferedMediaContentSource(Encoding.UTF8.GetBytes(svgDoc.ToString()));
+            svgContent.ContentType = sourceReference.Media.ContentType;
+            svgContent.ContentSource = new BufferedMediaContentSource(Encoding.UTF8.GetBytes(svgDoc.ToString()));
             // The original is replaced, so the stream it was read from is closed; where the
             // original itself is handed back, its stream stays open for the caller.
             svgStream.Dispose();
-            return cc;
+            return svgContent;
 
         }
     }
