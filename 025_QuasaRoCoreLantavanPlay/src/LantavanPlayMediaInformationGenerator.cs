@@ -17,20 +17,20 @@ namespace QuasaRo.Core.Lantavan.Play
             // registered for that type.
             if (reference == null || !reference.MediaStorageTypeId.HasValue) return null;
 
-            var process = LantavanPlayConverterEngineCache.Instance.GetConverterEngine(reference.MediaStorageTypeId.Value);
-            if (process == null) return null;
+            var converterEngine = LantavanPlayConverterEngineCache.Instance.GetConverterEngine(reference.MediaStorageTypeId.Value);
+            if (converterEngine == null) return null;
 
             return this.CreateOriginalVideoMedia(request, reference);
         }
 
         public override void UpdateRendererOrDisplayInformationForVideo(Video video, Core.Common.DbEntities.DbMediaContentReference reference, WebMediaFormat format, CorePublishInfo publishInfo)
         {
-            var r = reference;
+            var originalReference = reference;
             // Storage type and storage value are always read from the original format's reference,
             // even when rendering another format.
             if (reference.MediaFormatId != ApplicationInstanceCache.OriginalFormat.Id)
             {
-                r = MediaContentService.GetOriginalMediaContentReference(reference.VersionId);
+                originalReference = MediaContentService.GetOriginalMediaContentReference(reference.VersionId);
             }
 
             // Missing or unparsable renderer data starts from default options. Otherwise the
@@ -40,11 +40,11 @@ namespace QuasaRo.Core.Lantavan.Play
                 playOptions = new LantavanPlaySetupOptions();
             }
 
-            if (ApplicationInstanceCache.GetStorage(r.MediaStorageTypeId) is LantavanPlayStorage)
+            if (ApplicationInstanceCache.GetStorage(originalReference.MediaStorageTypeId) is LantavanPlayStorage)
             {
-                var v = LantavanPlayStorageValue.Parse(r.MediaStorageValue);
+                var storageValue = LantavanPlayStorageValue.Parse(originalReference.MediaStorageValue);
                 // Applies only to Lantavan Play storage. A stored value without an interval gets 2.
-                playOptions.KeyFrameInterval = v.KeyFrameInterval ?? 2;
+                playOptions.KeyFrameInterval = storageValue.KeyFrameInterval ?? 2;
             }
 
             video.RendererData = playOptions.ToJson();

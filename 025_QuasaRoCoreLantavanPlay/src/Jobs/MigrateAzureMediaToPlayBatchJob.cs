@@ -45,12 +45,12 @@ namespace QuasaRo.Core.Lantavan.Play.Jobs
             if (Path.IsPathRooted(path)) return path; /* e:\test...*/
             if (path.StartsWith("~"))
             {
-                string path1 = path.Substring(1);
-                path1 = path1.Replace("/", "\\");
-                if (path1.StartsWith("\\")) path1 = path1.Substring(1);
+                string relativePath = path.Substring(1);
+                relativePath = relativePath.Replace("/", "\\");
+                if (relativePath.StartsWith("\\")) relativePath = relativePath.Substring(1);
                 var physicalApplicationPath = System.Web.HttpContext.Current != null ? System.Web.HttpContext.Current.Server.MapPath("~/") : AppDomain.CurrentDomain.BaseDirectory;
                 if (!physicalApplicationPath.EndsWith("\\")) physicalApplicationPath += "\\";
-                return Path.GetFullPath(Path.Combine(physicalApplicationPath, path1));
+                return Path.GetFullPath(Path.Combine(physicalApplicationPath, relativePath));
             }
 
             /* relative */
