@@ -327,15 +327,15 @@ namespace QuasaRo.Vidispine.Common
                 {
                     if (responseStream != null)
                     {
-                        var bytes = new char[20480];
+                        var chars = new char[20480];
                         using (var responseStreamReader = new StreamReader(responseStream))
                         {
-                            int nrOfBytes;
-                            while ((nrOfBytes = responseStreamReader.Read(bytes, 0, bytes.Length)) > 0)
+                            int charsRead;
+                            while ((charsRead = responseStreamReader.Read(chars, 0, chars.Length)) > 0)
                             {
                                 // Concatenating strings in a loop copies the result each time, so
                                 // this gets slow on large responses.
-                                result += new string(bytes, 0, nrOfBytes);
+                                result += new string(chars, 0, charsRead);
                             }
                         }
                         responseStream.Close();

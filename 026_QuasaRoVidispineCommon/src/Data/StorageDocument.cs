@@ -46,8 +46,8 @@ namespace QuasaRo.Vidispine.Common.Data
 
         public bool HasEnoughDiskspace(VidispineConfig config, long mediaSize)
         {
-            var platsesDelade = config.ImportTag.Split(',').Length + 1;
-            return FreeCapacity > (mediaSize * platsesDelade);
+            var renditionCount = config.ImportTag.Split(',').Length + 1;
+            return FreeCapacity > (mediaSize * renditionCount);
         }
 
         public int GetFreeSpacePercentage()
