@@ -882,11 +882,11 @@ namespace QuasaRo.Core.AzureMediaServices
 
                     // With equal sizes, Content-MD5 decides. Two blobs that both lack an MD5
                     // compare equal, and no copy is made.
-                    var hash1 = sourceBlob.Properties.ContentMD5;
+                    var sourceHash = sourceBlob.Properties.ContentMD5;
 
-                    var hash2 = targetBlob.Properties.ContentMD5;
+                    var targetHash = targetBlob.Properties.ContentMD5;
 
-                    if (hash2 != hash1)
+                    if (targetHash != sourceHash)
                     {
                         deleteBlob = true;
                         uploadBlob = true;

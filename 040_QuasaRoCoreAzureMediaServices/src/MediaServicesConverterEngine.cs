@@ -88,13 +88,13 @@ namespace QuasaRo.Core.AzureMediaServices
 			}
 			using(GetLock(sourceReference))
 			{
-				string versionId = sourceReference.MediaContentReferenceId;
+				string referenceId = sourceReference.MediaContentReferenceId;
 				// both valid (if the content have been converted) and invalid cases will get into this block of code, but after the locking mechanism has been applied
 
-				sourceReference = _mediaContentRepository.GetMediaContentReference(versionId);
+				sourceReference = _mediaContentRepository.GetMediaContentReference(referenceId);
 				if(sourceReference == null)
 				{
-					throw new ContentNotFoundException("Media content with id " + versionId + " was not found");
+					throw new ContentNotFoundException("Media content with id " + referenceId + " was not found");
 				}
 
 				// If the converter has finished generating mediaStorageValue, it will have updated the database model, which would be reflected in this
@@ -226,7 +226,7 @@ namespace QuasaRo.Core.AzureMediaServices
 			{
 				return null;
 			}
-			bool requeueDueToNotFoundJob = false;
+			bool shouldRequeue = false;
 			try
 			{
 				Job job = Helper.GetJob(conversion.JobInfo);
@@ -234,7 +234,7 @@ namespace QuasaRo.Core.AzureMediaServices
 				// info (when allowed) and returns null.
 				if(job == null)
 				{
-					requeueDueToNotFoundJob = true;
+					shouldRequeue = true;
 					throw new QuasaRoConversionException($"Job {conversion.JobInfo} was not found. Will retry");
 				}
 				if(job.State == JobState.Canceled)
@@ -247,10 +247,10 @@ namespace QuasaRo.Core.AzureMediaServices
 					TimeSpan timeoutRemaining = endTime.Subtract(DateTime.UtcNow);
 					if(timeoutRemaining <= TimeSpan.Zero)
 					{
-						requeueDueToNotFoundJob = true;
+						shouldRequeue = true;
 					}
 
-					throw new QuasaRoConversionException($"Job {conversion.JobInfo} was canceled.{(requeueDueToNotFoundJob ? "" : " Will retry in " + TimeSpanUtil.Format(timeoutRemaining))}");
+					throw new QuasaRoConversionException($"Job {conversion.JobInfo} was canceled.{(shouldRequeue ? "" : " Will retry in " + TimeSpanUtil.Format(timeoutRemaining))}");
 				}
 				if(job.State == JobState.Error)
 				{
@@ -258,9 +258,9 @@ namespace QuasaRo.Core.AzureMediaServices
 					TimeSpan timeoutRemaining = endTime.Subtract(DateTime.UtcNow);
 					if(timeoutRemaining <= TimeSpan.Zero)
 					{
-						requeueDueToNotFoundJob = true;
+						shouldRequeue = true;
 					}
-					throw new QuasaRoConversionException($"Job {conversion.JobInfo} failed.{(requeueDueToNotFoundJob ? "" : " Will retry in " + TimeSpanUtil.Format(timeoutRemaining))}");
+					throw new QuasaRoConversionException($"Job {conversion.JobInfo} failed.{(shouldRequeue ? "" : " Will retry in " + TimeSpanUtil.Format(timeoutRemaining))}");
 				}
 				if(job.State != JobState.Finished)
 				{
@@ -297,7 +297,7 @@ namespace QuasaRo.Core.AzureMediaServices
 				// Only the retry cases are swallowed; every other exception, including the
 				// progress exception, is rethrown. Without the lock the job info stays, and the
 				// locked pass repeats the check and clears it.
-				if(requeueDueToNotFoundJob)
+				if(shouldRequeue)
 				{
 					if(canModifyConversionData)
 					{
@@ -317,14 +317,14 @@ namespace QuasaRo.Core.AzureMediaServices
 		/// </summary>
 		private static decimal? GetMetadataDecimalValue(IList<DbMetadata> metadata, int metadataDefinitionId)
 		{
-			decimal? duration = null;
-			var durationMetadata = metadata.FirstOrDefault(m => m.MetadataDefinitionId == metadataDefinitionId);
-			if(durationMetadata != null)
+			decimal? value = null;
+			var valueMetadata = metadata.FirstOrDefault(m => m.MetadataDefinitionId == metadataDefinitionId);
+			if(valueMetadata != null)
 			{
-				duration = (decimal)durationMetadata.Value;
+				value = (decimal)valueMetadata.Value;
 			}
 
-			return duration;
+			return value;
 		}
 
 		private static int? GetMetadataIntValue(IList<DbMetadata> metadata, int metadataDefinitionId)
