@@ -79,9 +79,9 @@ namespace QuasaRo.Core.PdfEpsPlugin
 			// The renderer is offered only when positive width and height are stored for the
 			// version, because the converted media information is computed from them rather than
 			// from the rendered file.
-			var width = MediaInformationGenerator.GetImageSizeFromMetadata(sourceReference.VersionId);
+			var size = MediaInformationGenerator.GetImageSizeFromMetadata(sourceReference.VersionId);
 
-			if (width == Size.Empty)
+			if (size == Size.Empty)
 			{
 				Log.Debug($"No size information found for media version with ID {sourceReference.VersionId}, PdfEpsConverter will not be used for this media.");
 				return false;
@@ -337,13 +337,13 @@ namespace QuasaRo.Core.PdfEpsPlugin
 				}
 			};
 
-			var size = _mediaService.Find(sizeQuery).FirstOrDefault();
+			var mediaItem = _mediaService.Find(sizeQuery).FirstOrDefault();
 
-			if (size == null)
+			if (mediaItem == null)
 				return Size.Empty;
 
-			var heightMetadata = size.Metadata?.FirstOrDefault(x => x.MetadataDefinitionId == imageHeightDefinitionId) as MetadataInteger;
-			var widthMetadata = size.Metadata?.FirstOrDefault(x => x.MetadataDefinitionId == imageWidthDefinitionId) as MetadataInteger;
+			var heightMetadata = mediaItem.Metadata?.FirstOrDefault(x => x.MetadataDefinitionId == imageHeightDefinitionId) as MetadataInteger;
+			var widthMetadata = mediaItem.Metadata?.FirstOrDefault(x => x.MetadataDefinitionId == imageWidthDefinitionId) as MetadataInteger;
 
 			if (null == heightMetadata || null == widthMetadata)
 				return Size.Empty;
