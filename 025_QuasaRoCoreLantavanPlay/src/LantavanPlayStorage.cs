@@ -259,27 +259,27 @@ namespace QuasaRo.Core.Lantavan.Play
             var transcriptions = asset.AudioTranscriptions ?? new List<AudioTranscriptionInfo>();
             foreach (var transcription in transcriptions)
             {
-                var t = new AuxiliaryContentInfo
+                var transcriptionInfo = new AuxiliaryContentInfo
                 {
                     Key = transcription.SubtitlePath,
                     Url = transcription.SubtitlePath
                 };
-                t.Properties.Add("kind", "speechToText");
+                transcriptionInfo.Properties.Add("kind", "speechToText");
                 if (!string.IsNullOrEmpty(transcription.Language))
                 {
-                    t.Properties.Add("srclang", transcription.Language);
+                    transcriptionInfo.Properties.Add("srclang", transcription.Language);
                 }
 
                 // Progress below 100 adds the in-progress message. The progress value itself is
                 // always added, e.g. 40 gives a message plus "40".
                 if (transcription.Progress < 100)
                 {
-                    t.Properties.Add("message", Resources.AudioAnalysisInProgress);
+                    transcriptionInfo.Properties.Add("message", Resources.AudioAnalysisInProgress);
                 }
 
-                t.Properties.Add("progress", transcription.Progress.ToString());
+                transcriptionInfo.Properties.Add("progress", transcription.Progress.ToString());
 
-                items.Add(t);
+                items.Add(transcriptionInfo);
             }
 
             foreach (var item in items)

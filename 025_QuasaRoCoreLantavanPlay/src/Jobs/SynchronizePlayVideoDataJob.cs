@@ -120,21 +120,21 @@ public class SynchronizePlayVideoDataJob : IScheduledJob2, IDisposable
 
         Log.Info($"Processing version {originalReference.VersionId}/{originalReference.Name}...");
         // An unparsable storage value aborts the entire run, not just this version.
-        var sv = LantavanPlayStorageValue.Parse(originalReference.MediaStorageValue) ?? throw new QuasaRoCoreException("Failed to parse MediaServiceStorageValue");
+        var storageValue = LantavanPlayStorageValue.Parse(originalReference.MediaStorageValue) ?? throw new QuasaRoCoreException("Failed to parse MediaServiceStorageValue");
 
         // Get latest manifest url
-        var asset = Helper!.Client.GetAsset(sv.AssetId);
+        var asset = Helper!.Client.GetAsset(storageValue.AssetId);
 
         // Update reference if needed
-        if (!string.IsNullOrEmpty(asset.ManifestUrl) && sv.Url != asset.ManifestUrl)
+        if (!string.IsNullOrEmpty(asset.ManifestUrl) && storageValue.Url != asset.ManifestUrl)
         {
             Log.Info($"Updating original, version {originalReference.VersionId}/{originalReference.MediaContentReferenceId} => manifest url: '{asset.ManifestUrl}'");
             // Set before serializing so the stored JSON carries the new manifest address.
-            sv.Url = asset.ManifestUrl;
+            storageValue.Url = asset.ManifestUrl;
 
             MediaContentRepository.UpdateReference(originalReference.MediaContentReferenceId, dbref =>
             {
-                dbref.MediaStorageValue = sv.ToJson();
+                dbref.MediaStorageValue = storageValue.ToJson();
                 // Modification times are kept in UTC.
                 dbref.DateModified = DateTime.UtcNow;
             });
@@ -147,10 +147,10 @@ public class SynchronizePlayVideoDataJob : IScheduledJob2, IDisposable
         {
             if (item.ContentType == @"application/json")
             {
-                var vd = JsonConvert.DeserializeObject<LantavanPlayData>(item.MediaStorageValue);
+                var playData = JsonConvert.DeserializeObject<LantavanPlayData>(item.MediaStorageValue);
                 // Sources.Single() throws unless the descriptor holds exactly one source; a null
                 // descriptor or null Sources is skipped instead.
-                if (!string.IsNullOrEmpty(asset.ManifestUrl) && vd != null && vd.Sources != null && vd.Sources.Single().Src != asset.ManifestUrl)
+                if (!string.IsNullOrEmpty(asset.ManifestUrl) && playData != null && playData.Sources != null && playData.Sources.Single().Src != asset.ManifestUrl)
                 {
                     Log.Info($"Updating json manifest, version {originalReference.VersionId}/{originalReference.MediaContentReferenceId} => manifest url: '{asset.ManifestUrl}'");
                     var data = new LantavanPlayData
