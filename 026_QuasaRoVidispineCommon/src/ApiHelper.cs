@@ -233,14 +233,14 @@ namespace QuasaRo.Vidispine.Common
                 return RestCall(httpMethod, restSegments, queryParameters, acceptType, contentType, streamContent, headers);
 
             // A string is not serialized again, so callers can pass JSON they already built.
-            var s = (content as string) ?? SerializeObject(content);
+            var text = (content as string) ?? SerializeObject(content);
             using (var ms = new MemoryStream())
             {
                 // Disposing the writer closes ms too, which is why the call sits inside the
                 // writer's using block.
                 using (var writer = new StreamWriter(ms))
                 {
-                    writer.Write(s);
+                    writer.Write(text);
                     writer.Flush();
                     // Rewinds after writing, otherwise the request body would be read from the end
                     // and come out empty.

@@ -254,12 +254,12 @@ namespace QuasaRo.Vidispine.Common
         }
         public static void SetConfigurationProperty(this IApiHelper api, string name, string value)
         {
-            var o = new ConfigurationPropertyType
+            var property = new ConfigurationPropertyType
             {
                 Key = name,
                 Value = value,
             };
-            api.Put("configuration/properties", null, o);
+            api.Put("configuration/properties", null, property);
         }
 
 

@@ -44,10 +44,10 @@ namespace QuasaRo.Vidispine.Common.Configuration
                 // Read once and cached; a missing or non-numeric setting falls back to 1048576.
                 if (_maxContentLength < 0)
                 {
-                    var s = AppSettings[MaxContentLengthKey];
+                    var setting = AppSettings[MaxContentLengthKey];
                     // TryParse writes 0 on failure, but the line below then sets 1048576. A parsed
                     // negative stays in the cache, so every later read parses it again.
-                    if (s == null || !int.TryParse(s, out _maxContentLength))
+                    if (setting == null || !int.TryParse(setting, out _maxContentLength))
                         _maxContentLength = 1048576;
                 }
 
