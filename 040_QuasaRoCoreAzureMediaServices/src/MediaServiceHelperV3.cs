@@ -1518,16 +1518,16 @@ namespace QuasaRo.Core.AzureMediaServices
                 return null;
             }
 
-            StringBuilder b = new StringBuilder();
-            b.AppendLine(error.Message);
-            b.AppendLine($"Category: {error.Category}, Code:{error.Code}, Retry:{error.Retry}");
+            StringBuilder builder = new StringBuilder();
+            builder.AppendLine(error.Message);
+            builder.AppendLine($"Category: {error.Category}, Code:{error.Code}, Retry:{error.Retry}");
 
             for (int i = 0; i < error.Details.Count; i++)
             {
-                b.AppendLine($"\t{i + 1}:{error.Details[i].Code}:{error.Details[i].Message}");
+                builder.AppendLine($"\t{i + 1}:{error.Details[i].Code}:{error.Details[i].Message}");
             }
 
-            return b.ToString();
+            return builder.ToString();
         }
 
         public void Dispose()
