@@ -67,15 +67,15 @@ namespace QuasaRo.Core.PlusProcessorPlugin
             if (typeof(T) == typeof(MediaVersionArgument))
             {
                 // MediaItemId is not copied, so the result always has 0 there.
-                var a = token.ToObject<DataAccess.Repositories.MediaVersionCacheArgs>();
+                var cacheArgs = token.ToObject<DataAccess.Repositories.MediaVersionCacheArgs>();
 
-                if (a == null)
+                if (cacheArgs == null)
                     return null;
 
                 var inst = new MediaVersionArgument()
                 {
-                    NewVersionId = a.NewVersionId,
-                    OldVersionId = a.OldVersionId,
+                    NewVersionId = cacheArgs.NewVersionId,
+                    OldVersionId = cacheArgs.OldVersionId,
                 };
 
                 return inst as T;
