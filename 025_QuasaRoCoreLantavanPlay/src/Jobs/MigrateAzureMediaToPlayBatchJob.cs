@@ -273,7 +273,7 @@ namespace QuasaRo.Core.Lantavan.Play.Jobs
         {
 	        var newVersion = _mediaVersionRepository.Get(newVersionId, populateMediaItem: false);
 
-	        // State is a flag set; only the Complete bit is tested.
+	        // State is a flag set; only the OriginalContentStored bit is tested.
 	        if ((newVersion.State & MediaItemStates.OriginalContentStored) == 0)
 	        {
 		        return false;
