@@ -233,14 +233,14 @@ namespace QuasaRo.Vidispine.Common
                 return RestCall(httpMethod, restSegments, queryParameters, acceptType, contentType, streamContent, headers);
 
             // A string is not serialized again, so callers can pass JSON they already built.
-            var s = (content as string) ?? SerializeObject(content);
+            var text = (content as string) ?? SerializeObject(content);
             using (var ms = new MemoryStream())
             {
                 // Disposing the writer closes ms too, which is why the call sits inside the
                 // writer's using block.
                 using (var writer = new StreamWriter(ms))
                 {
-                    writer.Write(s);
+                    writer.Write(text);
                     writer.Flush();
                     // Rewinds after writing, otherwise the request body would be read from the end
                     // and come out empty.
@@ -327,15 +327,15 @@ namespace QuasaRo.Vidispine.Common
                 {
                     if (responseStream != null)
                     {
-                        var bytes = new char[20480];
+                        var chars = new char[20480];
                         using (var responseStreamReader = new StreamReader(responseStream))
                         {
-                            int nrOfBytes;
-                            while ((nrOfBytes = responseStreamReader.Read(bytes, 0, bytes.Length)) > 0)
+                            int charsRead;
+                            while ((charsRead = responseStreamReader.Read(chars, 0, chars.Length)) > 0)
                             {
                                 // Concatenating strings in a loop copies the result each time, so
                                 // this gets slow on large responses.
-                                result += new string(bytes, 0, nrOfBytes);
+                                result += new string(chars, 0, charsRead);
                             }
                         }
                         responseStream.Close();

@@ -67,9 +67,9 @@ namespace QuasaRo.Common.Web.Modules
         /// <param name="app"></param>
         public void Init( HttpApplication app )
         {
-            // The handler is attached to EndRequest even though its name suggests
-            // PreSendRequestHeaders; the header must be added before headers are sent.
-            app.EndRequest += app_PreSendRequestHeaders;
+            // The handler is attached to EndRequest; the header must be added before headers are
+            // sent.
+            app.EndRequest += app_EndRequest;
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace QuasaRo.Common.Web.Modules
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void app_PreSendRequestHeaders( object sender, EventArgs e )
+        private void app_EndRequest( object sender, EventArgs e )
         {
             try
             {
@@ -279,18 +279,18 @@ namespace QuasaRo.Common.Security
 
         public static string Encrypt( string key, X509Certificate2 certificate )
         {
-            var bosikey = Encoding.UTF8.GetBytes( key );
+            var keybytes = Encoding.UTF8.GetBytes( key );
             var rsaencryptionkey = (System.Security.Cryptography.RSACryptoServiceProvider)certificate.PublicKey.Key;
-            var rsaencrypted = rsaencryptionkey.Encrypt( bosikey, true );
+            var rsaencrypted = rsaencryptionkey.Encrypt( keybytes, true );
             return Convert.ToBase64String( rsaencrypted );
         }
 
         public static string Decrypt( string chiper, X509Certificate2 certificate )
         {
             var input = Convert.FromBase64String( chiper );
-            var rsassss = (System.Security.Cryptography.RSACryptoServiceProvider)certificate.PrivateKey;
+            var rsadecryptionkey = (System.Security.Cryptography.RSACryptoServiceProvider)certificate.PrivateKey;
             // This is the private key here.
-            var decrypted = rsassss.Decrypt( input, true );
+            var decrypted = rsadecryptionkey.Decrypt( input, true );
             return Encoding.UTF8.GetString( decrypted );
         }
 

@@ -364,8 +364,7 @@ namespace QuasaRo.Core.AzureMediaServices
         {
             try
             {
-                var asset = Client.Assets.Get(MediaServiceId.ResourceGroup, MediaServiceId.Name, assetName);
-                return asset;
+                return Client.Assets.Get(MediaServiceId.ResourceGroup, MediaServiceId.Name, assetName);
             }
             catch (ErrorResponseException cce)
             {
@@ -456,8 +455,7 @@ namespace QuasaRo.Core.AzureMediaServices
                 }
             }
 
-            var mediaContent = new MediaServiceAssetContent(reference, contentSource);
-            return mediaContent;
+            return new MediaServiceAssetContent(reference, contentSource);
         }
 
         /// <summary>
@@ -475,9 +473,7 @@ namespace QuasaRo.Core.AzureMediaServices
                     return null;
                 }
 
-                var job = Client.Jobs.Get(MediaServiceId.ResourceGroup, MediaServiceId.Name, jobInfo.Transform, jobInfo.Name);
-
-                return job;
+                return Client.Jobs.Get(MediaServiceId.ResourceGroup, MediaServiceId.Name, jobInfo.Transform, jobInfo.Name);
             }
             catch (ErrorResponseException cce)
             {
@@ -886,11 +882,11 @@ namespace QuasaRo.Core.AzureMediaServices
 
                     // With equal sizes, Content-MD5 decides. Two blobs that both lack an MD5
                     // compare equal, and no copy is made.
-                    var hash1 = sourceBlob.Properties.ContentMD5;
+                    var sourceHash = sourceBlob.Properties.ContentMD5;
 
-                    var hash2 = targetBlob.Properties.ContentMD5;
+                    var targetHash = targetBlob.Properties.ContentMD5;
 
-                    if (hash2 != hash1)
+                    if (targetHash != sourceHash)
                     {
                         deleteBlob = true;
                         uploadBlob = true;
@@ -1027,15 +1023,13 @@ namespace QuasaRo.Core.AzureMediaServices
             var data = new byte[auxBlob.Properties.Length];
              auxBlob.DownloadToByteArray(data, 0);
 
-            var content = new AuxiliaryContent
+            return new AuxiliaryContent
             {
                 ContentType = auxBlob.Properties.ContentType,
                 ETag = auxBlob.Properties.ETag,
                 Properties = value.AuxiliaryProperties[auxKey],
                 Data = data
             };
-
-            return content;
         }
 
         /// <summary>
@@ -1077,8 +1071,7 @@ namespace QuasaRo.Core.AzureMediaServices
             // "site-42-aux" with blob "video.mp4.vtt".
             string auxiliaryBlobName = value.AssetBlobName + "." + auxKey;
 
-            CloudBlockBlob blob = container.GetBlockBlobReference(auxiliaryBlobName);
-            return blob;
+            return container.GetBlockBlobReference(auxiliaryBlobName);
         }
 
         private CloudBlobContainer GetAuxiliaryBlobContainer(MediaServiceStorageValue value)
@@ -1393,9 +1386,7 @@ namespace QuasaRo.Core.AzureMediaServices
         {
             try
             {
-                MediaService mediaService = Client.Mediaservices.Get(MediaServiceId.ResourceGroup, MediaServiceId.Name);
-
-                return mediaService;
+                return Client.Mediaservices.Get(MediaServiceId.ResourceGroup, MediaServiceId.Name);
             }
             catch (ErrorResponseException cce)
             {
@@ -1440,7 +1431,7 @@ namespace QuasaRo.Core.AzureMediaServices
             }
             string label = GetSpeechToTextLabel(language);
 
-            var content = new AuxiliaryContent
+            return new AuxiliaryContent
             {
                 ContentType = "text/vtt",
                 Properties = new Dictionary<string, string>
@@ -1451,8 +1442,6 @@ namespace QuasaRo.Core.AzureMediaServices
                 },
                 Data = data
             };
-
-            return content;
         }
 
         private string GetSpeechToTextLabel(string srcLang)
@@ -1529,16 +1518,16 @@ namespace QuasaRo.Core.AzureMediaServices
                 return null;
             }
 
-            StringBuilder b = new StringBuilder();
-            b.AppendLine(error.Message);
-            b.AppendLine($"Category: {error.Category}, Code:{error.Code}, Retry:{error.Retry}");
+            StringBuilder builder = new StringBuilder();
+            builder.AppendLine(error.Message);
+            builder.AppendLine($"Category: {error.Category}, Code:{error.Code}, Retry:{error.Retry}");
 
             for (int i = 0; i < error.Details.Count; i++)
             {
-                b.AppendLine($"\t{i + 1}:{error.Details[i].Code}:{error.Details[i].Message}");
+                builder.AppendLine($"\t{i + 1}:{error.Details[i].Code}:{error.Details[i].Message}");
             }
 
-            return b.ToString();
+            return builder.ToString();
         }
 
         public void Dispose()

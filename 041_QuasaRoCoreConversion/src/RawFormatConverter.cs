@@ -48,10 +48,9 @@ namespace QuasaRo.Core.Conversion
                 // rather than an exception.
                 if (format == null)
                     return null;
-                using (var content1 = ServiceFactory.GetService<IMediaContentService>().GetMediaContent(sourceReference,
+                using (var content = ServiceFactory.GetService<IMediaContentService>().GetMediaContent(sourceReference,
                     MediaContentRequestParameters.LocalStream) as BinaryHttpMediaContent)
                 {
-                    BinaryHttpMediaContent content = content1;
                     if (content == null)
                     {
                         Log.Debug("Content is null, perhaps content is not readable");
@@ -128,10 +127,10 @@ namespace QuasaRo.Core.Conversion
                 if (exifjpg.ContainsTag(ExifDirectoryBase.TagOrientation))
                 {
                     var jpgOrientation = exifjpg.GetUInt16(ExifDirectoryBase.TagOrientation);                        
-                    ExifUtil.SetOrAddExifTag(bmp, (int)ExifDirectoryBase.TagOrientation, ExifDataTypes.UShort,
+                    ExifUtil.SetOrAddExifTag(bmp, ExifDirectoryBase.TagOrientation, ExifDataTypes.UShort,
                         jpgOrientation);
 
-                    ExifUtil.SetOrAddExifTag(bmp, (int)ExifDirectoryBase.TagSoftware, ExifDataTypes.Ascii,
+                    ExifUtil.SetOrAddExifTag(bmp, ExifDirectoryBase.TagSoftware, ExifDataTypes.Ascii,
                         "QuasaRo v5.20.74");
 
                     // Writes every EXIF tag of the bitmap to the Info log, one line per tag, on

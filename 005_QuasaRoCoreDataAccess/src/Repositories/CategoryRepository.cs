@@ -63,11 +63,9 @@ namespace QuasaRo.Core.DataAccess.Repositories
                 // Add third level categories
                 foreach (int id in idsToRemove)
                 {
-                    // A copy of the loop variable is kept for the query's lambda.
-                    int id1 = id;
                     // Only two levels below the given category are removed, which matches the
                     // three-level limit from ValidateLevelCount.
-                    foreach (DbCategory thirdLevel in context.Categories.Where(x => x.ParentCategoryId == id1))
+                    foreach (DbCategory thirdLevel in context.Categories.Where(x => x.ParentCategoryId == id))
                     {
                         context.Categories.Remove(thirdLevel);
                     }
@@ -157,7 +155,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                             // Error 547 is a foreign-key violation. A category id that does not
                             // exist is skipped silently, so the item keeps only the valid
                             // categories.
-                            SqlError fkViolation = ex.FindSqlError(547);
+                            SqlError fkViolation = ex.FindSqlError(SqlServerErrorNumbers.SqlStatementConflictedWithConstraint);
                             if (fkViolation != null && fkViolation.Message.Contains("FK_MediaItemCategory_Categories"))
                             {
                                 continue;
@@ -168,7 +166,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                 }
                 catch (SqlException ex)
                 {
-                    SqlError fkViolation = ex.FindSqlError(547);
+                    SqlError fkViolation = ex.FindSqlError(SqlServerErrorNumbers.SqlStatementConflictedWithConstraint);
                     // A missing media item fails on the first insert. By then its existing links
                     // have already been deleted.
                     if (fkViolation != null && fkViolation.Message.Contains("FK_MediaItemCategory_MediaItems"))

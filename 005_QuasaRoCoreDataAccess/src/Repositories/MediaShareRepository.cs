@@ -107,7 +107,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 
                         // SQL error 547 is a foreign key violation. Here it means a referenced
                         // media item does not exist.
-                        var sqlError = sqlEx.FindSqlError(547);
+                        var sqlError = sqlEx.FindSqlError(SqlServerErrorNumbers.SqlStatementConflictedWithConstraint);
                         if ((sqlError?.Message != null) && sqlError.Message.Contains("FK_MediaShareItems_MediaItems"))
                         {
                             throw new QuasaRoCoreException("Cannot create MediaShare. One or more of the supplied MediaItem does not exist.");
@@ -115,7 +115,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
 
                         // SQL error 2627 is a primary key or unique violation. Any other SQL error
                         // is rethrown unchanged.
-                        sqlError = sqlEx.FindSqlError(2627);
+                        sqlError = sqlEx.FindSqlError(SqlServerErrorNumbers.ConstraintViolation);
                         if (sqlError?.Message == null)
                         {
                             throw;
@@ -269,12 +269,12 @@ namespace QuasaRo.Core.DataAccess.Repositories
             {
                 // Only shares with an ExpiryDate are considered, and the date is compared with UTC
                 // now.
-                var expiredExpiredIds = context.MediaShares.Include(x => x.Items).Where(x => !x.Deleted && x.ExpiryDate != null && x.ExpiryDate <= DateTime.UtcNow).Select(s=>s.Id).ToList();
-                var maybeOtherSharesId = new List<int>();
-                foreach(var shareId in expiredExpiredIds)
+                var expiredShareIds = context.MediaShares.Include(x => x.Items).Where(x => !x.Deleted && x.ExpiryDate != null && x.ExpiryDate <= DateTime.UtcNow).Select(s=>s.Id).ToList();
+                var mediaItemIds = new List<int>();
+                foreach(var shareId in expiredShareIds)
                 {
                     // Item ids are collected before Delete, while the share items still exist.
-                    maybeOtherSharesId.AddRange(context.MediaShareItems.Where(x => x.MediaShareId == shareId).Select(s=>s.MediaItemId));
+                    mediaItemIds.AddRange(context.MediaShareItems.Where(x => x.MediaShareId == shareId).Select(s=>s.MediaItemId));
                     // Delete uses its own context and saves immediately, so the query below on
                     // this context sees these shares as deleted.
                     Delete(shareId);
@@ -287,7 +287,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
                     context.MediaShares.Remove(ms);
                 }
                 TrySaveContextChanges(context);
-                return maybeOtherSharesId;
+                return mediaItemIds;
             }
         }
 

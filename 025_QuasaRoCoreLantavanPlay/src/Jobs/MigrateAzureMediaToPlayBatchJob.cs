@@ -45,12 +45,12 @@ namespace QuasaRo.Core.Lantavan.Play.Jobs
             if (Path.IsPathRooted(path)) return path; /* e:\test...*/
             if (path.StartsWith("~"))
             {
-                string path1 = path.Substring(1);
-                path1 = path1.Replace("/", "\\");
-                if (path1.StartsWith("\\")) path1 = path1.Substring(1);
+                string relativePath = path.Substring(1);
+                relativePath = relativePath.Replace("/", "\\");
+                if (relativePath.StartsWith("\\")) relativePath = relativePath.Substring(1);
                 var physicalApplicationPath = System.Web.HttpContext.Current != null ? System.Web.HttpContext.Current.Server.MapPath("~/") : AppDomain.CurrentDomain.BaseDirectory;
                 if (!physicalApplicationPath.EndsWith("\\")) physicalApplicationPath += "\\";
-                return Path.GetFullPath(Path.Combine(physicalApplicationPath, path1));
+                return Path.GetFullPath(Path.Combine(physicalApplicationPath, relativePath));
             }
 
             /* relative */
@@ -99,10 +99,9 @@ namespace QuasaRo.Core.Lantavan.Play.Jobs
                 throw new QuasaRoCoreException($"Cannot find Target MediaStorage plugin with id {Configuration.ToPlayStorageId}");
             }
             const string expectedPlayMediaStorageTypeName = "QuasaRo.Core.Lantavan.Play.LantavanPlayStorage,QuasaRo.Core.Lantavan.Play";
-	        var expectedTargetStorageTypeName = expectedPlayMediaStorageTypeName;
-            if (targetMediaStorage.TypeName != expectedTargetStorageTypeName)
+            if (targetMediaStorage.TypeName != expectedPlayMediaStorageTypeName)
             {
-                throw new QuasaRoCoreException($"Target media storage is not a play media storage. Expected {expectedTargetStorageTypeName} but was {targetMediaStorage.TypeName}");
+                throw new QuasaRoCoreException($"Target media storage is not a play media storage. Expected {expectedPlayMediaStorageTypeName} but was {targetMediaStorage.TypeName}");
             }
 
             // ensure target storage has highest priority 
@@ -274,7 +273,7 @@ namespace QuasaRo.Core.Lantavan.Play.Jobs
         {
 	        var newVersion = _mediaVersionRepository.Get(newVersionId, populateMediaItem: false);
 
-	        // State is a flag set; only the Complete bit is tested.
+	        // State is a flag set; only the OriginalContentStored bit is tested.
 	        if ((newVersion.State & MediaItemStates.OriginalContentStored) == 0)
 	        {
 		        return false;

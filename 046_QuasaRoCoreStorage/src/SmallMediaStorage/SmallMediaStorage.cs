@@ -85,8 +85,7 @@ namespace QuasaRo.Core.Storage.SmallMediaStorage
             // TotalLength is always the full stored size and Offset is where the slice starts, so
             // a partial response can report its position.
             var source = new BufferedMediaContentSource(buffer) { TotalLength = data.Content.Length, Offset = range.Offset };
-            var content = new BinaryHttpMediaContent(reference, source);
-            return content;
+            return new BinaryHttpMediaContent(reference, source);
         }
 
         public void Init(IServiceFactory serviceFactory)
@@ -111,9 +110,7 @@ namespace QuasaRo.Core.Storage.SmallMediaStorage
                 return false;
             // Content that is not BinaryHttpMediaContent gives a null comparison, which is false,
             // so it is refused. Content of exactly MaxStorageLength bytes is accepted.
-            var storeMedia = (content as BinaryHttpMediaContent)?.ContentSource.TotalLength <= MaxStorageLength;
-
-            return storeMedia;
+            return (content as BinaryHttpMediaContent)?.ContentSource.TotalLength <= MaxStorageLength;
         }
 
         public bool CanDeleteContent()
@@ -130,10 +127,10 @@ namespace QuasaRo.Core.Storage.SmallMediaStorage
             var httpMedia = (BinaryHttpMediaContent) content;
             // The entire content is loaded into memory before it is written.
             byte[] buffer = httpMedia.ContentSource.GetBytes();
-            var content2 = new SmallMediaContent { MediaContentReferenceId = content.MediaContentReferenceId, Content = buffer};
+            var smallMediaContent = new SmallMediaContent { MediaContentReferenceId = content.MediaContentReferenceId, Content = buffer};
 
             // since this method is called encapsulated inside a transaction, we don't need a transaction here
-            Repository.CreateOrUpdate(content2);
+            Repository.CreateOrUpdate(smallMediaContent);
         }
 
         public StorageLicenseAgreement GetLicenseAgreement()

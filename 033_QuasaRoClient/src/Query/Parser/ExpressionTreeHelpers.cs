@@ -144,10 +144,8 @@ namespace QuasaRo.Client.Query.Parser
             // unboxes, so the result's runtime type has to fit T exactly.
             if (expression.NodeType == ExpressionType.MemberAccess || expression.NodeType == ExpressionType.Call)
             {
-                var c = default(T);
                 var f = Expression.Lambda(expression).Compile();
-                c = (T)f.DynamicInvoke();
-                return c;
+                return (T)f.DynamicInvoke();
             }
             if (expression.NodeType == ExpressionType.Constant)
             {
@@ -157,10 +155,8 @@ namespace QuasaRo.Client.Query.Parser
             // as a single array value.
             if (expression.NodeType == ExpressionType.NewArrayInit)
             {
-                var c = default(T);
                 var f = Expression.Lambda(expression).Compile();
-                c = (T)f.DynamicInvoke();
-                return c;
+                return (T)f.DynamicInvoke();
             }
             throw new InvalidQueryException($"The expression type {expression.NodeType} is not supported to obtain a value.");
         }
@@ -258,7 +254,7 @@ namespace QuasaRo.Client.Query.Parser
                 // a comparer. Single throws if the match count is not one.
                 case EnumerableExtensionMethod.OrderBy:
                     {
-                        var lista = Expression.Parameter(typeof(IEnumerable<T>), "list");
+                        var listParameter = Expression.Parameter(typeof(IEnumerable<T>), "list");
                         var operation = (typeof(Enumerable)
                             .GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly)
                             .Single(m =>
@@ -283,17 +279,17 @@ namespace QuasaRo.Client.Query.Parser
                                         operation,
                                         new Expression[]
                                         {
-                                            lista,
+                                            listParameter,
                                             Expression.Lambda<Func<T, TKey>>(Expression.Constant(default(TKey), typeof(TKey)), x)
                                         }),
-                                    lista);
+                                    listParameter);
                     }
                     break;
                 // This case mirrors OrderBy, with the same filter for the two-parameter overload
                 // without a comparer.
                 case EnumerableExtensionMethod.OrderByDescending:
                     {
-                        var lista = Expression.Parameter(typeof(IEnumerable<T>), "list");
+                        var listParameter = Expression.Parameter(typeof(IEnumerable<T>), "list");
                         var operation = (typeof(Enumerable)
                             .GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly)
                             .Single(m =>
@@ -318,10 +314,10 @@ namespace QuasaRo.Client.Query.Parser
                                     operation,
                                     new Expression[]
                                     {
-                                        lista,
+                                        listParameter,
                                         Expression.Lambda<Func<T, TKey>>(Expression.Constant(default(TKey), typeof(TKey)), x)
                                     }),
-                                lista);
+                                listParameter);
                     }
                     break;
                 case EnumerableExtensionMethod.Take:

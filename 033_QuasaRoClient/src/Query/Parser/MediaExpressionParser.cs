@@ -42,7 +42,7 @@ namespace QuasaRo.Client.Query.Parser
 		{
 			// The cache key must cover every field that changes the server result, or different
 			// queries would share a cached entry.
-			MediaQuery<TMediaFormat> q = (MediaQuery<TMediaFormat>)Query;
+			MediaQuery<TMediaFormat> q = Query;
 
 			var pi = new PublishInfo( Client.PublishIdentifier, q.PublishDetailsData );
 			string publishIdHash = pi.PublishIdentifier + "#" + pi.PublishDetails;
@@ -161,7 +161,7 @@ namespace QuasaRo.Client.Query.Parser
 			// SystemFormat false.
 			if( format.Id > 0 )
 			{
-				sb.Append( string.Format( ":{0}", (int)format.Id ) );
+				sb.Append( string.Format( ":{0}", format.Id ) );
 				return;
 			}
 			else if( !string.IsNullOrEmpty( format.Name ) )
@@ -202,11 +202,11 @@ namespace QuasaRo.Client.Query.Parser
 
 		private Expression ParseIdsIn( Expression xp, IList<Expression> args )
 		{
-			IEnumerable<int> i = ExpressionTreeHelpers.GetValueFromExpression<IEnumerable<int>>( xp );
+			IEnumerable<int> ids = ExpressionTreeHelpers.GetValueFromExpression<IEnumerable<int>>( xp );
 
-			if( i != null )
+			if( ids != null )
 			{
-				Query.Filter.Id.AddRange( i.ToArray() );
+				Query.Filter.Id.AddRange( ids.ToArray() );
 			}
 			return null;
 		}
