@@ -124,12 +124,12 @@ namespace QuasaRo.Core.DataExchangePlugin.Util
 		public static Category RootCategoryOf(this List<Category> source, Category theCategory)
 		{
 			var list = source.Deflate().ToList();
-			Category sivling;
+			Category previous;
 			do
 			{
-				sivling = theCategory;
+				previous = theCategory;
 				theCategory = list.GetParent(theCategory);
-			} while (theCategory.Id != sivling.Id);
+			} while (theCategory.Id != previous.Id);
 
 			return theCategory;
 		}
