@@ -1490,7 +1490,7 @@ namespace QuasaRo.UI.Mvc.Controllers
             var vm = new EditVideoTextViewModel
             {
                 MediaItemId = mediaItem.Id,
-                RendererId = "BF2B805A-597A-4D46-87CA-90F3C9B9B50C",
+                RendererId = QuasaRo.Common.Html.LegacyAzureMediaPlayerEmbedMediaRenderer.RendererId,
                 VideoServiceTier = 0
             };
 
@@ -1502,7 +1502,7 @@ namespace QuasaRo.UI.Mvc.Controllers
                 vm.VideoServiceTier = (int)lantavanPlayStorage.GetTier();
                 vm.ManifestUrl = urls.ManifestUrl;
                 vm.ThumbnailUrl = urls.ThumbnailUrl;
-                vm.RendererId = "D958AB20-FEFA-4DD3-A7DE-BDAE90D32E6D";
+                vm.RendererId = QuasaRo.Common.Html.LantavanPlayMediaRenderer.RendererId;
             }
             else if (activeMediaStoragePlugin != null && activeMediaStoragePlugin.Instance is QuasaRo.Core.AzureMediaServices.MediaServiceStorage mediaServiceStorage)
             {

@@ -1,6 +1,7 @@
 using QuasaRo.Client.Descriptors;
 using QuasaRo.Client.Descriptors.Effects;
 using QuasaRo.Common.Data;
+using QuasaRo.Common.Html;
 using QuasaRo.UI.Mvc.Core;
 using Valnomex.CookieStorage;
 using System;
@@ -56,10 +57,10 @@ namespace QuasaRo.UI.Mvc.Models
 					cssClasses.Add("video");
 
 				// Renderer ids are compared as exact strings, so case matters.
-				if (OriginalMedia?.RendererId == "BF2B805A-597A-4D46-87CA-90F3C9B9B50C")
+				if (OriginalMedia?.RendererId == LegacyAzureMediaPlayerEmbedMediaRenderer.RendererId)
 					cssClasses.Add("azurevideo");
 
-				if (OriginalMedia?.RendererId == "770D5A54-96C9-49A0-9661-0DA9B8E62FA7")
+				if (OriginalMedia?.RendererId == LantavanPlayEmbedMediaRenderer.RendererId)
 					cssClasses.Add("playvideo");
 
 				// Returns an empty string rather than null when no class applies.
