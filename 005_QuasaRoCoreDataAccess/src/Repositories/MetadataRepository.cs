@@ -138,9 +138,9 @@ namespace QuasaRo.Core.DataAccess.Repositories
                     }
                     catch (Exception e)
                     {
-                        // Removing the failed item from the context stops the final SaveChanges
-                        // from retrying it.
-                        context.Metadata.Remove(metadataItem);
+                        // Detaching the failed item (the changed stored row or the added one)
+                        // stops the final SaveChanges from retrying it.
+                        context.Entry(dbMetadataItem ?? metadataItem).State = System.Data.Entity.EntityState.Detached;
                         Log.Warn(() => $"Failed to save metadata. (VersionId = {metadataItem.VersionId}, MetadataDefinitionId = {metadataItem.MetadataDefinitionId}, Exception = {e.Message})");
                     }
                 }

@@ -71,6 +71,28 @@ namespace QuasaRo.Tests.DataAccess
         }
 
         [Fact]
+        public void SaveMetadataSkipsAFailingChangeOfAStoredValueAndSavesTheRest()
+        {
+            var vault = new DbVault { Name = "Captions" };
+            Get<IVaultRepository>().Create(vault);
+            var tags = Get<IMetadataDefinitionRepository>().Find("Tags", MetadataDefinitionTypes.System);
+            var credit = new DbMetadataDefinition { Name = "Credit", MetadataDefinitionType = MetadataDefinitionTypes.User, MetadataType = MetadataTypes.String };
+            Get<IMetadataDefinitionRepository>().Create(credit);
+            var item = new DbMediaItem { VaultId = vault.VaultId, MediaVersion = new DbMediaVersion { Name = "pier.jpg", Created = DateTime.UtcNow, CreatedBy = "tester", Metadata = new List<DbMetadata> { new DbMetadataString { MetadataDefinitionId = tags.MetadataDefinitionId, StringValue = "beach" } } } };
+            Get<IMediaItemRepository>().Create(item);
+            var versionId = item.CurrentVersionId.Value;
+
+            // the stored tags get a text longer than its 250-character column, which fails alone
+            Get<IMetadataRepository>().SaveMetadata(new List<DbMetadata>
+            {
+                new DbMetadataString { VersionId = versionId, MetadataDefinitionId = tags.MetadataDefinitionId, StringValue = new string('x', 300) },
+                new DbMetadataString { VersionId = versionId, MetadataDefinitionId = credit.MetadataDefinitionId, StringValue = "Ada" }
+            });
+            Assert.Equal("beach", Get<IMetadataRepository>().Get(versionId, tags.MetadataDefinitionId).StringValue);
+            Assert.Equal("Ada", Get<IMetadataRepository>().Get(versionId, credit.MetadataDefinitionId).StringValue);
+        }
+
+        [Fact]
         public void DeletedItemGoesToCleanUpOnlyWhenItsTrashTimeIsOver()
         {
             var vault = new DbVault { Name = "Trash" };
