@@ -26,6 +26,8 @@ namespace QuasaRo.Core.Storage.SmallMediaStorage
         public void CreateOrUpdate( SmallMediaContent data )
         {
             Repository.CreateOrUpdate( data );
+            // Evicts the cached copy so that a later Read cannot return the replaced content.
+            Cache.Remove(DbMediaContentReferencePrefix + data.MediaContentReferenceId);
         }
 
         public void Delete(string mediaContentReferenceId)

@@ -55,6 +55,19 @@ namespace QuasaRo.Tests.DataAccess
         }
 
         [Fact]
+        public void SmallMediaStorageReadsTheNewContentOfAStoredAgainId()
+        {
+            var storage = new SmallMediaStorage();
+            var reference = Reference("small2");
+            storage.StoreMedia(Content(reference));
+            Assert.Equal(Bytes, Read(storage, reference, MediaContentRequestParameters.Stream));
+            var newBytes = Bytes.Select(b => (byte)~b).ToArray();
+            storage.StoreMedia(new BinaryHttpMediaContent(reference, new BufferedMediaContentSource(newBytes) { TotalLength = newBytes.Length }));
+            Assert.Equal(newBytes, Read(storage, reference, MediaContentRequestParameters.Stream));
+            storage.RemoveMediaContent(reference);
+        }
+
+        [Fact]
         public void DiskStorageWritesAFileUnderTheSavePath()
         {
             var folder = TempFolder();
