@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using QuasaRo.Common.Data;
+using QuasaRo.Common.Data.Display;
 using QuasaRo.Common.Data.Effects;
 using QuasaRo.Common.Data.Query;
 using QuasaRo.Common.Lib;
@@ -28,6 +29,17 @@ namespace QuasaRo.Tests.Common
             Assert.Equal(200, ((ResizeEffect)((ThumbnailFormat)query.Populate.MediaFormats[0]).Effects[0]).Width);
             Assert.True(query.Populate.Metadata[0].Filter.IsAltText);
             Assert.Equal(3, clone.Metadata[0].Filter.Take);
+        }
+
+        [Fact]
+        public void BindingAClonedElementLeavesTheOriginalAsItWas()
+        {
+            var element = new HtmlElement { TagName = "img" };
+            element.Attributes.Add("src", new AttributeValue(AttributeBindName.Url, "blank.gif"));
+            var clone = (HtmlElement)element.Clone();
+            clone.Bind(new BindContext { Attributes = { [AttributeBindName.Url] = "http://x/media/1/a.jpg" } });
+            Assert.Equal("http://x/media/1/a.jpg", clone.Attributes["src"].DefaultValue);
+            Assert.Equal("blank.gif", element.Attributes["src"].DefaultValue);
         }
 
         [Fact]

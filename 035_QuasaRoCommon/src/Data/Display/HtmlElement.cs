@@ -33,15 +33,14 @@ namespace QuasaRo.Common.Data.Display
         { }
 
         /// <summary>
-        /// The attribute dictionary is a new one, but its AttributeValue objects are shared. Bind
-        /// changes DefaultValue on them, so binding the copy also changes the original. Child nodes
-        /// are cloned.
+        /// The attribute dictionary and its AttributeValue objects are copies, so binding the copy
+        /// leaves the original as it was. Child nodes are cloned.
         /// </summary>
         public HtmlElement(HtmlElement htmlElement)
             : base(htmlElement)
         {
             TagName = htmlElement.TagName;
-            Attributes = new Dictionary<string, AttributeValue>(htmlElement.Attributes);
+            Attributes = htmlElement.Attributes.ToDictionary(pair => pair.Key, pair => new AttributeValue(pair.Value));
             ClosingMode = htmlElement.ClosingMode;
             if (htmlElement._childNodes != null && htmlElement._childNodes.Count > 0)
             {
