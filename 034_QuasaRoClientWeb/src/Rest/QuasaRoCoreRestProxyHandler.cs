@@ -13,9 +13,13 @@ namespace QuasaRo.Client.Web.Rest
 {
     public class CoreRestProxyHandler : QuasaRoCoreProxy, IRequiresSessionState
     {
+        private readonly Uri _quasaRoUri;
+
         public CoreRestProxyHandler(QuasaRoClientOptions options, IClientFactory clientFactory, string path)
             :base(options, clientFactory, path)
         {
+            // Preflights are answered only for the configured QuasaRo site (its UI, else its API address).
+            _quasaRoUri = options.UiUrl ?? options.GetApiUri();
         }
 
         public override void ProcessRequest(HttpContextBase context)
@@ -26,7 +30,7 @@ namespace QuasaRo.Client.Web.Rest
             {
                 Logger?.LogTrace("Options request");
                 var origin = request.Headers["Origin"];
-                if(!string.IsNullOrWhiteSpace(origin))
+                if(!string.IsNullOrWhiteSpace(origin) && string.Equals(origin, new Uri(request.Url, _quasaRoUri).GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase))
                 {
                     Logger?.LogTrace("Setting origin headers: " + origin);
                     proxyResponse.AddHeader("Access-Control-Allow-Origin", origin);

@@ -34,6 +34,7 @@ namespace QuasaRo.Tests.Client
             public override int StatusCode { get; set; }
             public override string StatusDescription { get; set; }
             public override Stream OutputStream => Output;
+            public override void AddHeader(string name, string value) => Headers.Add(name, value);
         }
 
         private sealed class Context : HttpContextBase
@@ -72,6 +73,25 @@ namespace QuasaRo.Tests.Client
                 Assert.Equal(200, context.Res.StatusCode);
                 Assert.Contains("{\"Id\":7}", Encoding.UTF8.GetString(context.Res.Output.ToArray()));
             }
+        }
+
+        [Fact]
+        public void PreflightIsAnsweredForTheQuasaRoSiteOnly()
+        {
+            var options = new QuasaRoClientOptions { ApiUrl = new Uri("https://quasaro.local/apiv2/") };
+            var handler = new CoreRestProxyHandler(options, null, "quasarows");
+            string AllowedOrigin(string origin)
+            {
+                var context = new Context();
+                context.Req.Method = "OPTIONS";
+                context.Req.RequestUrl = new Uri("http://cms.local/quasarows/vaultservice/Find");
+                context.Req.Headers.Add("Origin", origin);
+                handler.ProcessRequest(context);
+                return context.Res.Headers["Access-Control-Allow-Origin"];
+            }
+
+            Assert.Equal("https://quasaro.local", AllowedOrigin("https://quasaro.local"));
+            Assert.Null(AllowedOrigin("https://other.example"));
         }
     }
 }
