@@ -423,7 +423,8 @@ namespace QuasaRo.Core.Host.OAuth
 
                 var httpRequestProperty = (HttpRequestMessageProperty)requestContext.RequestMessage.Properties[HttpRequestMessageProperty.Name];
                 var origin = httpRequestProperty.Headers["Origin"];
-                if (!string.IsNullOrEmpty(origin))
+                // Only the host's own origin is allowed; no other origin is configured for the token endpoint.
+                if (!string.IsNullOrEmpty(origin) && string.Equals(origin, requestContext.RequestMessage.Headers.To?.GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase))
                 {
                     responseProperty.Headers.Add("Access-Control-Allow-Origin", origin);
                     responseProperty.Headers.Add("Access-Control-Allow-Credentials", "true");
