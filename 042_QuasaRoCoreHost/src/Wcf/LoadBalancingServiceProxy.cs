@@ -22,7 +22,6 @@ namespace QuasaRo.Core.Host.Wcf
         public LoadBalancingServiceProxy(ChannelEndpointElement channelEndpoint)
             : base(channelEndpoint.Name)
         {
-            _interface = CreateChannel();
             foreach (OperationDescription o in Endpoint.Contract.Operations)
             {
                 DataContractSerializerOperationBehavior wh =
@@ -34,6 +33,8 @@ namespace QuasaRo.Core.Host.Wcf
                 }
                 wh.DataContractResolver = new LoadBalancingServiceDataContractResolver();
             }
+            // The channel is created after the resolver is set, since creating it opens the factory with the behaviors as they are then.
+            _interface = CreateChannel();
         }
         /// <summary>
         /// Update cache for an entity
