@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Runtime.Serialization;
@@ -22,12 +23,18 @@ namespace QuasaRo.Core.Host.Wcf
         {
             // Workaround for, which arises because this service will talk with services which doesn't exist at startup time,
             // since this services initiates call to client endpoints. this leads to null server certificate callback since 
-            // we depend on static registration.
+            // we depend on static registration. Only the load-balancing peers (the client endpoints of the
+            // load-balancing contract, which the proxies are made from) skip validation.
             if (CoreConfigurationSection.Instance.LoadBalancingDisableCertificateValidation)
             {
-                Log.Debug("!!Default server certificate validation inactivated!!");
+                Log.Debug("!!Server certificate validation inactivated for load-balancing peers!!");
+                var peers = ((System.ServiceModel.Configuration.ClientSection)System.Configuration.ConfigurationManager.GetSection("system.serviceModel/client")).Endpoints
+                    .Cast<System.ServiceModel.Configuration.ChannelEndpointElement>()
+                    .Where(e => e.Contract.EndsWith(nameof(ILoadBalancingService)) && e.Address != null && e.Address.IsAbsoluteUri)
+                    .Select(e => e.Address.GetLeftPart(UriPartial.Authority)).ToList();
                 ServicePointManager.ServerCertificateValidationCallback +=
-                    (sender, certificate, chain, errors) => true;
+                    (sender, certificate, chain, errors) => errors == SslPolicyErrors.None ||
+                        sender is HttpWebRequest request && peers.Contains(request.RequestUri.GetLeftPart(UriPartial.Authority), StringComparer.OrdinalIgnoreCase);
             }
         }
         /// <summary>
