@@ -484,9 +484,10 @@ namespace QuasaRo.Core.Vidispine.Storage
                                 }
                                 break;
                             case "TRANSFERRING":
-                                // Returning here ends the background work without an error, so the
-                                // completion handler deletes the upload.
+                                // Returning here ends the background work as cancelled, so the
+                                // completion handler leaves the upload to the other job.
                                 Log.Warn($"Transfer is under progress by another job, ignoring");
+                                args.Cancel = true;
                                 return;
                             case "ABORTED":
                             case "FAILED":
@@ -662,7 +663,7 @@ namespace QuasaRo.Core.Vidispine.Storage
                         Log.Error($"Error when SetIsHandledByStorage for {uploadContentId}", null);
                     }
                 }
-                else
+                else if (!args.Cancelled)
                 {
                     // The local upload copy is deleted only after a successful run, which ends in
                     // CheckUploadStatus having recorded the item.
