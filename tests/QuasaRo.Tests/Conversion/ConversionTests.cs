@@ -156,6 +156,20 @@ namespace QuasaRo.Tests.Conversion
         }
 
         [Fact]
+        public void MakeTransparentGif_ReadsA16ColourTableAsColours()
+        {
+            using (var bitmap = new Bitmap(4, 1, System.Drawing.Imaging.PixelFormat.Format4bppIndexed))
+            {
+                var palette = bitmap.Palette;
+                palette.Entries[0] = Color.FromArgb(0x21, 0x96, 0xF3);
+                bitmap.Palette = palette;
+
+                using (var result = bitmap.MakeTransparentGif(Color.White))
+                    Assert.Equal(palette.Entries[0].ToArgb(), result.Palette.Entries[0].ToArgb());
+            }
+        }
+
+        [Fact]
         public void FfProbeAnalyser_ReadsDurationSizeAndBitrate()
         {
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");
