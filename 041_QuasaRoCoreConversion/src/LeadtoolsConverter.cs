@@ -384,6 +384,7 @@ namespace QuasaRo.Core.Conversion {
                                         propertyItems=originalImage.PropertyItems.ToList();
                                     }
 
+                                    destStream.Position=0;
                                     using (Image orDocOutput=System.Drawing.Image.FromStream(destStream)) {
                                         // The source value of this property is turned into a
                                         // reverse flip and applied to the output before the
