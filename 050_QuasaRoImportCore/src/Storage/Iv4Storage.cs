@@ -187,8 +187,8 @@ namespace QuasaRo.Import.Core.Storage
             {
                 var saveOptions = MediaServiceSaveOptions.StoreMedia; // This is required because this is when the file is actually saved
 
-                // If we have categories, also save those
-                if (mediaFile.Categories != null)
+                // If we have categories, from the list or the directory structure, also save those
+                if (mediaFile.Categories != null || !String.IsNullOrEmpty(location))
                 {
                     saveOptions |= MediaServiceSaveOptions.Categories;
                 }

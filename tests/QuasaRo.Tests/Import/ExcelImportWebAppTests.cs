@@ -126,6 +126,37 @@ namespace QuasaRo.Tests.Import
         }
 
         [Fact]
+        public void ImportMediaJobFilesARelativePathWithoutCategoriesUnderItsFolder()
+        {
+            StoredImage();
+            Directory.CreateDirectory(Path.Combine(_folder, "Boots"));
+            Image(Path.Combine("Boots", "green.png"));
+            var sheet = Path.Combine(_folder, "folder.xlsx");
+            using (var book = new XLWorkbook())
+            {
+                var ws = book.Worksheets.Add("Import");
+                ws.Cell(1, 1).Value = "Media Path";
+                ws.Cell(2, 1).Value = "Boots/green.png";
+                ws.Cell(2, 2).Value = _vault;
+                book.SaveAs(sheet);
+            }
+
+            RunJob(new ImportMediaJob { InputFile = sheet, MaxNoOfItems = 10 });
+
+            var client = LoginModel.Instance.GetOrCreateClient();
+            var vaultId = client.Query<Vault>().ToList().Single(v => v.Name == _vault).Id;
+            MediaItem item = null;
+            for (var i = 0; i < 30 && item == null; i++)
+            {
+                _app.TriggerJob("StoreMediaJob");
+                Thread.Sleep(3000);
+                item = client.Query<MediaItem>().Where(x => x.VaultId == vaultId).Where("MediaItemState:All")
+                    .Include(x => x.Categories).IgnoreClientCache().ToList().SingleOrDefault();
+            }
+            Assert.Equal("Boots", item.Categories.Single().Name);
+        }
+
+        [Fact]
         public void ImportMetadataJobUpdatesNameCategoriesAndMetadataOfExistingItems()
         {
             var stored = StoredImage();
