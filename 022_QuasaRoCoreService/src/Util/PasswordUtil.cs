@@ -12,7 +12,7 @@ namespace QuasaRo.Core.Service.Util
 		//The following constants may be changed without breaking existing hashes.
 		private const int SaltByteSize = 24;
 		private const int HashByteSize = 24;
-		private const int Pbkdf2Iterations = 1000;
+		private const int Pbkdf2Iterations = 100000;
 
 		/// <summary>
 		/// Creates a salted PBKDF2 hash of the password.

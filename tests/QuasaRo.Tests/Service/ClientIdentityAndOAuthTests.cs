@@ -8,6 +8,7 @@ using QuasaRo.Core.Common.Security.OAuth;
 using QuasaRo.Tests.DataAccess;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Core.DataAccess.Repositories;
+using QuasaRo.Core.Service.Util;
 using Xunit;
 using IClientIdentityService = QuasaRo.Core.Common.Services.IClientIdentityService;
 using IOAuthService = QuasaRo.Core.Common.Services.IOAuthService;
@@ -49,6 +50,16 @@ namespace QuasaRo.Tests.Service
 
             clients.Delete("gallery-app");
             Assert.Null(clients.LookupIdentity("gallery-app", "s3cret"));
+        }
+
+        [Fact]
+        public void SecretsAreHashedWithManyRoundsAndSecretsHashedBeforeStillValidate()
+        {
+            var hash = PasswordUtil.CreateHash("s3cret");
+            Assert.True(int.Parse(hash.Split(':')[0]) >= 100000);
+            Assert.True(PasswordUtil.ValidatePassword("s3cret", hash));
+            // a hash stored by an existing installation (1000 rounds) still reads
+            Assert.True(PasswordUtil.ValidatePassword("s3cret", "1000:v3/9fXOqSSlvZXgg1xPnrBDhGtJlDTNr:jhr7/71jZ2JfpKKzEt30fwIwN02PSdZW"));
         }
 
         [Fact]
