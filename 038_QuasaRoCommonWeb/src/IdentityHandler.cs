@@ -28,9 +28,8 @@ namespace QuasaRo.Common.Web
 
             if (authKeyValidator == null)
             {
-                // Default validator consults the config file reader and the MAC reader, in that
-                // order of registration.
-                _authKeyValidator = new AuthKeyValidator(new List<IAuthKeyReader> { new ConfigFileAuthKeyReader(), new MacAuthKeyReader() });
+                // Default validator consults the config file reader only.
+                _authKeyValidator = new AuthKeyValidator(new List<IAuthKeyReader> { new ConfigFileAuthKeyReader() });
             }
         }
 

@@ -16,8 +16,7 @@ namespace QuasaRo.Common.Lib.Web
 			Logger = logger;
 			readers ??= new List<IAuthKeyReader>
 						{
-							new ConfigFileAuthKeyReader(),
-							new MacAuthKeyReader()
+							new ConfigFileAuthKeyReader()
 						};
 
 			foreach (var authKeyReader in readers)

@@ -41,12 +41,11 @@ namespace QuasaRo.Common.Lib.Web
 			_identityLookup = new IdentityLookupService();
 			_authKeyValidator = authKeyValidator;
 
-			// A null validator falls back to one that reads keys from the config file and from a
-			// MAC source, so callers never run without key checking.
+			// A null validator falls back to one that reads the key from the config file, so
+			// callers never run without key checking.
 			if (authKeyValidator == null) {
 				_authKeyValidator = new AuthKeyValidator(new List<IAuthKeyReader> {
-					new ConfigFileAuthKeyReader(),
-					new MacAuthKeyReader()
+					new ConfigFileAuthKeyReader()
 				});
 			}
 		}
