@@ -81,7 +81,7 @@ namespace QuasaRo.UI.Mvc.Controllers
 			return View(model);
 		}
 
-		[HttpPost]
+		[HttpPost, ValidateAntiForgeryToken]
 		public ActionResult Authorize(OAuth2AuthorizeModel model)
 		{
 			if (Request.Form.AllKeys.Contains("allow") || Request.Form.AllKeys.Contains("deny"))

@@ -316,6 +316,17 @@ namespace QuasaRo.Tests.Web
         }
 
         [Fact]
+        public void OAuthAllowPostedWithoutTheConsentPagesTokenGivesNoCode()
+        {
+            using (var session = _app.SignIn())
+            {
+                var path = "oauth/authorize?client_id=" + NewClient(session, "Other app") + "&response_type=code&redirect_uri=" + Uri.EscapeDataString("https://example.org/callback");
+                var posted = session.Send(HttpMethod.Post, path, WebSession.FormOf(Page(session, path), Values("allow", "allow", "__RequestVerificationToken", "")));
+                Assert.NotEqual(HttpStatusCode.Found, posted.StatusCode);
+            }
+        }
+
+        [Fact]
         public void TheImplicitFlowGivesATokenThatWorksOnTheApi()
         {
             using (var session = _app.SignIn())
