@@ -63,6 +63,7 @@ namespace QuasaRo.UI.Mvc.Controllers
             return View(model);
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult DeleteShape(string itemId, string shapeId)
         {
             Api.Delete<URIListDocument>("item/" + itemId + "/shape/" + shapeId, null);

@@ -347,6 +347,13 @@ namespace QuasaRo.Tests.Web
                 Assert.Contains("Storage " + config.StorageId, Page(session, "vidispine/" + id + "/settings"));
                 Assert.Contains("quasaro_mp4", Page(session, "vidispine/" + id + "/settings/shapetags"));
                 Assert.Contains(config.StorageId, Page(session, "vidispine/" + id + "/storage"));
+                // a link to a shape's delete (a GET) deletes nothing; the shape page's form does
+                api.Post("import", new System.Collections.Specialized.NameValueCollection { { "uri", new Uri(typeof(ViewsAdminTests).Assembly.Location).AbsoluteUri } });
+                List<Item> items = null;
+                for (var i = 0; i < 100 && (items = api.Get<ItemListDocument>("item").Item).Count == 0; i++) Thread.Sleep(100);
+                var shape = "?itemId=" + items[0].Id + "&shapeId=" + api.Get<URIListDocument>("item/" + items[0].Id + "/shape").Uri[0];
+                Assert.Equal(HttpStatusCode.NotFound, session.Get("vidispine/" + id + "/settings/deleteshape" + shape).StatusCode);
+                Found(session.PostForm("vidispine/" + id + "/settings/shape" + shape, null, "vidispine/" + id + "/settings/deleteshape" + shape));
                 Found(session.PostForm("utility/mediastorage/delete/" + id, null));
             }
         }

@@ -58,6 +58,7 @@ namespace QuasaRo.UI.Mvc.Areas.Vidispine.Controllers
         }
 
 
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult DeleteShape(string itemId, string shapeId)
         {
             Api.Delete<URIListDocument>("item/" + itemId + "/shape/" + shapeId);
