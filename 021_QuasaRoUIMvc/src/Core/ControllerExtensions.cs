@@ -174,8 +174,11 @@ namespace QuasaRo.UI.Mvc.Core
                         break;
                     case "Range":
                         var range = Common.Lib.Web.Range.Parse(value);
-                        // AddRange takes inclusive start and end positions.
-                        dest.AddRange(range.Offset, range.Offset + range.Length);
+                        // AddRange takes inclusive start and end positions; a length of 0 runs to the end.
+                        if (range.Length == 0)
+                            dest.AddRange(range.Offset);
+                        else
+                            dest.AddRange(range.Offset, range.Offset + range.Length - 1);
                         break;
                     case "Referer":
                         dest.Referer = value;

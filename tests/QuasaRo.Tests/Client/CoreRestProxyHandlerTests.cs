@@ -3,12 +3,14 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Text;
 using System.Web;
+using System.Web.Mvc;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuasaRo.Client;
 using QuasaRo.Client.Configuration;
 using QuasaRo.Client.Web.Rest;
 using QuasaRo.Common.Data.Caching;
+using QuasaRo.UI.Mvc.Core;
 using Xunit;
 
 namespace QuasaRo.Tests.Client
@@ -35,6 +37,16 @@ namespace QuasaRo.Tests.Client
             public override string StatusDescription { get; set; }
             public override Stream OutputStream => Output;
             public override void AddHeader(string name, string value) => Headers.Add(name, value);
+            public override HttpCachePolicyBase Cache { get; } = new CachePolicy();
+            public override bool Buffer { get; set; }
+        }
+
+        private sealed class CachePolicy : HttpCachePolicyBase
+        {
+            public override HttpCacheVaryByParams VaryByParams { get; } = new HttpCacheVaryByParams();
+            public override void SetValidUntilExpires(bool validUntilExpires) { }
+            public override void SetOmitVaryStar(bool omit) { }
+            public override void SetNoServerCaching() { }
         }
 
         private sealed class Context : HttpContextBase
@@ -92,6 +104,21 @@ namespace QuasaRo.Tests.Client
 
             Assert.Equal("https://quasaro.local", AllowedOrigin("https://quasaro.local"));
             Assert.Null(AllowedOrigin("https://other.example"));
+        }
+
+        [Fact]
+        public void WebAppGetResultAsksUpstreamForTheClientsByteRange()
+        {
+            using (var api = new FakeApi())
+            {
+                foreach (var range in new[] { "bytes=0-99", "bytes=100-" })
+                {
+                    var context = new Context();
+                    context.Req.Headers.Add("Range", range);
+                    new HttpGetActionResult(new Uri(api.Url + "media")).ExecuteResult(new ControllerContext { HttpContext = context });
+                    Assert.Equal(range, api.Range);
+                }
+            }
         }
     }
 }

@@ -28,6 +28,7 @@ namespace QuasaRo.Tests.Client
 
         public readonly List<(string Method, string Path, string Authorization, string Body)> Requests = new List<(string, string, string, string)>();
         public Func<string, string, (int Status, string Body)> Handler = (path, body) => (200, "[]");
+        public string Range;
         public string Url { get; }
 
         public FakeApi()
@@ -63,6 +64,7 @@ namespace QuasaRo.Tests.Client
                 using (var reader = new StreamReader(context.Request.InputStream)) body = reader.ReadToEnd();
                 var path = context.Request.Url.PathAndQuery;
                 lock (Requests) Requests.Add((context.Request.HttpMethod, path, context.Request.Headers["Authorization"], body));
+                Range = context.Request.Headers["Range"];
                 var answer = path.StartsWith("/apiv2/oauth/token")
                     ? (200, "{\"access_token\":\"tok" + Interlocked.Increment(ref _tokens) + "\",\"token_type\":\"Bearer\",\"expires_in\":3600}")
                     : Handler(path, body);
