@@ -361,6 +361,9 @@ namespace QuasaRo.Core.Service
                     _consentAgreementSettings.Invalidate();
                     break;
                 case CacheEventType.ConsentAgreementMailTemplateModified:
+                case CacheEventType.ConsentAgreementMailTemplatesModified:
+                case CacheEventType.ConsentAgreementMailTemplateCreated:
+                case CacheEventType.ConsentAgreementMailTemplateDeleted:
                     _consentAgreementMailTemplates.Invalidate();
                     break;
                 case CacheEventType.TranslationsModified:
@@ -386,8 +389,6 @@ namespace QuasaRo.Core.Service
                 case CacheEventType.ConsentUserAgreementCreated:
                 case CacheEventType.ConsentUserAgreementModified:
                 case CacheEventType.ConsentUserAgreementDeleted:
-                case CacheEventType.ConsentAgreementMailTemplateCreated:
-                case CacheEventType.ConsentAgreementMailTemplateDeleted:
                     _consentUserAgreements.Invalidate();
                     break;
             }

@@ -5,6 +5,7 @@ using QuasaRo.Common.Data.Query;
 using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Services;
 using QuasaRo.Core;
+using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.Services;
 using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Tests.DataAccess;
@@ -53,6 +54,20 @@ namespace QuasaRo.Tests.Service
             new CoreCacheHelper(IVObjectFactory.GetInstance<IMediaFormatRepository>().GetType()).Remove("LocalCacheStatus");
             formats.Delete(stored.Id);
             Assert.Empty(formats.Find(all));
+        }
+
+        [Fact]
+        public void AConsentMailTemplateSavedAndRemovedHoldsAtOnce()
+        {
+            var settings = _f.Service<IConsentSettingsService>();
+            var type = ConsentAgreementMailTemplateTypes.ConsentLoginRenewal;
+            var standard = settings.GetMailTemplate(type).Subject; // the templates as mails have read them
+            var subject = "Sign in again " + Guid.NewGuid().ToString("N");
+
+            settings.SaveMailTemplateAsync(type, new ConsentAgreementMailTemplate { Subject = subject, Body = "b", ButtonText = "t" }).Wait();
+            Assert.Equal(subject, settings.GetMailTemplate(type).Subject);
+            settings.SaveMailTemplateAsync(type, null).Wait();
+            Assert.Equal(standard, settings.GetMailTemplate(type).Subject);
         }
     }
 }
