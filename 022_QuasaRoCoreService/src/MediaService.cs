@@ -605,7 +605,7 @@ namespace QuasaRo.Core.Service
                             {
                                 MediaVersionRepository.Update(dbMediaVersion.Id, dbv =>
                                 {
-                                    if ((dbMediaVersion.State & MediaItemStates.MetadataOrganized) == 0)
+                                    if ((saveOptions & MediaServiceSaveOptions.MarkAsOrganized) > 0 && (dbMediaVersion.State & MediaItemStates.MetadataOrganized) == 0)
                                     {
                                         dbv.State |= MediaItemStates.MetadataOrganized;
                                     }

@@ -1,7 +1,9 @@
 using System.Linq;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Query;
+using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Services;
+using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Tests.DataAccess;
 using Xunit;
 using IMediaService = QuasaRo.Common.Services.IMediaService;
@@ -33,6 +35,17 @@ namespace QuasaRo.Tests.Service
             var found = Assert.Single(media.Find(query));
             Assert.Equal("Ann", Assert.Single(found.Metadata, m => m.MetadataDefinitionId == id).Value);
             Assert.False(definitions.IsInUse(id)); // by no vault
+        }
+
+        [Fact]
+        public void RenamingAnItemLeavesItUnorganized()
+        {
+            var item = _f.NewMediaItem("Renamed");
+            _f.Service<IMediaService>().Save(new[] { new MediaItem { Id = item.Id, Name = "New name.txt" } }, MediaServiceSaveOptions.Default);
+
+            var version = IVObjectFactory.GetInstance<IMediaVersionRepository>().Get(item.MediaVersion.Id, false);
+            Assert.Equal("New name.txt", version.Name);
+            Assert.False(version.State.HasFlag(MediaItemStates.MetadataOrganized)); // not marked ready for use
         }
 
         [Fact]
