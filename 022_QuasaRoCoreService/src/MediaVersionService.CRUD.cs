@@ -165,13 +165,13 @@ namespace QuasaRo.Core.Service
         {
             var version = VerifyVaultAccess(versionId, VaultRoles.Contribute);
             var oldVersion = version.MediaItem.CurrentVersionId;
-            // Alter runs before the transaction scope is opened, so it is not rolled back if the
-            // later steps fail.
-            MediaVersionRepository.Alter(oldVersion.GetValueOrDefault(), versionId);
 
             version.MediaItem.CurrentVersionId = versionId;
 
             using var scope = new CoreTransactionScope(TransactionScopeOption.Required);
+            // Alter runs inside the transaction scope, so what its listeners store is rolled back
+            // if the later steps fail.
+            MediaVersionRepository.Alter(oldVersion.GetValueOrDefault(), versionId);
 
             MediaItemRepository.Update(version.MediaItem);
 

@@ -154,6 +154,38 @@ namespace QuasaRo.Tests.Service
             Assert.NotEqual(first, second);
         }
 
+        /// <summary>
+        /// A plug-in that follows version changes (data exchange, inRiver) queues its dispatch when
+        /// a version is altered. Making the older version current again then fails (another user
+        /// has moved the item meanwhile), so that dispatch does not stay queued either.
+        /// </summary>
+        [Fact]
+        public void FailedSetCurrentLeavesNoDispatchOfItsListeners()
+        {
+            UseUploadsAndDiskStorage();
+            var vault = _f.Service<IVaultService>().Save(new Vault { Name = "Moved" }, VaultServiceSaveOptions.Vault);
+            var item = UploadAndStore(vault.Id, "a.txt", "text/plain", new byte[] { 65 });
+            var upload = _f.Service<IUploadService>().UploadFileContent(new MemoryStream(new byte[] { 66 }), null);
+            var second = _f.Service<IMediaContentService>().StoreContentAsNewVersion(upload, "b.txt", null, item.Id).Id;
+            var queue = IVObjectFactory.GetInstance<IQueuedOperationRepository>();
+            var mediaItems = IVObjectFactory.GetInstance<IMediaItemRepository>();
+            var dispatch = "altered " + item.MediaVersion.Id;
+            var other = _f.Service<IVaultService>().Save(new Vault { Name = "Elsewhere" }, VaultServiceSaveOptions.Vault);
+            EventHandler<CacheEventArgs> plugin = (s, e) =>
+            {
+                if (e.EventType != CacheEventType.VersionAltered) return;
+                queue.Create(QueuedOperations.DispatchDataExchange, dispatch);
+                using (new QuasaRo.Core.Transactions.CoreTransactionScope(System.Transactions.TransactionScopeOption.Suppress))
+                    mediaItems.UpdateVault(item.Id, other.Id); // another user's move, in their own request
+            };
+
+            CacheEventHub.Instance.Trigger += plugin;
+            try { Assert.ThrowsAny<Exception>(() => _f.Service<QuasaRo.Common.Services.IMediaVersionService>().SetCurrent(item.MediaVersion.Id)); }
+            finally { CacheEventHub.Instance.Trigger -= plugin; }
+            Assert.Equal(second, mediaItems.GetMediaItem(item.Id).CurrentVersionId);
+            Assert.DoesNotContain(queue.GetAllAsync().Result, o => o.Argument == "\"" + dispatch + "\"");
+        }
+
         static byte[] ReadAll(MediaContent content)
         {
             using (content)
