@@ -389,6 +389,8 @@ namespace QuasaRo.Core.Service
                 case CacheEventType.ConsentUserAgreementCreated:
                 case CacheEventType.ConsentUserAgreementModified:
                 case CacheEventType.ConsentUserAgreementDeleted:
+                case CacheEventType.ConsentUserAgreements:
+                case CacheEventType.ForceClean:
                     _consentUserAgreements.Invalidate();
                     break;
             }

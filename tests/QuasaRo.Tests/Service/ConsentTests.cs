@@ -82,5 +82,26 @@ namespace QuasaRo.Tests.Service
                 Assert.DoesNotContain(item.Id, report.ItemsWithDisagreedConsent.Keys);
             }
         }
+
+        /// <summary>
+        /// A person's agreement set on an item shows in the item's consent states at once, though
+        /// the states had been read before.
+        /// </summary>
+        [Fact]
+        public void AgreementSetOnAnItemShowsInItsStatesAtOnce()
+        {
+            using (new Context<SimpleOwinContext>(new SimpleOwinContext()))
+            {
+                OwinContextObject.Set(new RequestOperationContext { ClientIp = "127.0.0.1", Username = "editor", Description = "test" });
+                var agreement = _f.Service<IConsentAgreementService>().CreateAsync(new ConsentAgreement { Name = "Video consent" }).Result;
+                var person = _f.Service<IConsentUserService>().CreateAsync(new ConsentUser { FirstName = "Bo", LastName = "K", Email = "bo@example.org" }).Result;
+                var item = _f.NewMediaItem("Interview");
+                var consents = _f.Service<IConsentUserAgreementService>();
+                Assert.Empty(consents.GetConsentAgreementStates(item.Id, person.Id).Result);
+
+                consents.SetConsentAgreementStateAsync(item.Id, person.Id, new[] { new ConsentAgreementState { ConsentAgreementId = agreement.Id } }).Wait();
+                Assert.True(Assert.Single(consents.GetConsentAgreementStates(item.Id, person.Id).Result).Selected);
+            }
+        }
     }
 }
