@@ -120,6 +120,21 @@ namespace QuasaRo.Tests.Client
         }
 
         [Fact]
+        public void ResponseTypesAreBoundOnlyToQuasaRoTypesAndTheirCollections()
+        {
+            using (var api = new FakeApi())
+            {
+                var channel = api.CreateClient().CreateChannel<IVaultService>();
+                const string deleted = "{\"$type\":\"System.Collections.{0}`1[[QuasaRo.Common.Data.Vault, QuasaRo.Common]], mscorlib\",\"$values\":[{\"Id\":4,\"Name\":\"Old\"}]}";
+                api.Handler = (path, body) => (200, deleted.Replace("{0}", "Generic.List"));
+                Assert.Equal("Old", Assert.Single(channel.GetDeletedVaults(0, 10)).Name);
+
+                api.Handler = (path, body) => (200, deleted.Replace("{0}", "ObjectModel.Collection"));
+                Assert.Throws<Newtonsoft.Json.JsonSerializationException>(() => channel.GetDeletedVaults(0, 10));
+            }
+        }
+
+        [Fact]
         public void UnauthorizedCallIsRetriedOnceWithANewToken()
         {
             using (var api = new FakeApi())
