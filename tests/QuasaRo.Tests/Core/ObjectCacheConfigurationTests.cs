@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -63,6 +64,11 @@ namespace QuasaRo.Tests.Core
                 var created = cache.GetOrCreate("c030-key", v => CacheHelper.NoSlidingExpiration, v => DateTime.Now.AddMinutes(1), () => "value");
                 Assert.Equal("value", created);
                 Assert.Equal("value", cache.Get("c030-key"));
+                // what the app caches reads back; a value of a type it does not cache, left under a key, does not
+                cache.Replace("c030-dates", CacheHelper.NoSlidingExpiration, DateTime.Now.AddMinutes(1), new Dictionary<string, DateTimeOffset>(StringComparer.OrdinalIgnoreCase) { ["a"] = DateTimeOffset.MinValue });
+                Assert.Equal(DateTimeOffset.MinValue, ((Dictionary<string, DateTimeOffset>)cache.Get("c030-dates"))["A"]);
+                new RedisConnectionHelper($"127.0.0.1:{port}").Set("c030-version", new Version(1, 2));
+                Assert.Null(cache.Get("c030-version"));
                 cache.RemoveStartsWith("c030-");
                 Assert.Null(cache.Get("c030-key"));
             }
