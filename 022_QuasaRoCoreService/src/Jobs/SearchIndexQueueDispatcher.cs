@@ -39,7 +39,7 @@ namespace QuasaRo.Core.Service.Jobs
                     SearchService.IndexAssets(indexAssetArgument.Assets);
                     return true;
 
-                // For both remove operations the ids in Assets are treated as vault ids.
+                // The ids in Assets are vault ids (SearchService.QueueDeleteAssetsInVault puts them there).
                 case QueuedOperations.RemoveAssetsInVault:
                     var removeAssetArgument = JsonConverter.Default.Deserialize<IndexAssetArgument>(queuedOperation.Argument);
                     foreach (var vaultId in removeAssetArgument.Assets)
