@@ -28,6 +28,7 @@ namespace QuasaRo.Tests.Client
 
         public readonly List<(string Method, string Path, string Authorization, string Body)> Requests = new List<(string, string, string, string)>();
         public Func<string, string, (int Status, string Body)> Handler = (path, body) => (200, "[]");
+        public string Range;
         public string Url { get; }
 
         public FakeApi()
@@ -63,6 +64,7 @@ namespace QuasaRo.Tests.Client
                 using (var reader = new StreamReader(context.Request.InputStream)) body = reader.ReadToEnd();
                 var path = context.Request.Url.PathAndQuery;
                 lock (Requests) Requests.Add((context.Request.HttpMethod, path, context.Request.Headers["Authorization"], body));
+                Range = context.Request.Headers["Range"];
                 var answer = path.StartsWith("/apiv2/oauth/token")
                     ? (200, "{\"access_token\":\"tok" + Interlocked.Increment(ref _tokens) + "\",\"token_type\":\"Bearer\",\"expires_in\":3600}")
                     : Handler(path, body);
@@ -114,6 +116,21 @@ namespace QuasaRo.Tests.Client
                 api.Handler = (path, body) => (400, "{\"$type\":\"QuasaRo.Common.Lib.Wcf.WebFaultDetail, QuasaRo.Common\",\"Type\":\"System.UnauthorizedAccessException\",\"Message\":\"denied\"}");
                 error = Assert.Throws<QuasaRoClientException>(() => client.CreateChannel<IVaultService>().Delete(3));
                 Assert.Equal("denied", Assert.IsType<UnauthorizedAccessException>(error.InnerException).Message);
+            }
+        }
+
+        [Fact]
+        public void ResponseTypesAreBoundOnlyToQuasaRoTypesAndTheirCollections()
+        {
+            using (var api = new FakeApi())
+            {
+                var channel = api.CreateClient().CreateChannel<IVaultService>();
+                const string deleted = "{\"$type\":\"System.Collections.{0}`1[[QuasaRo.Common.Data.Vault, QuasaRo.Common]], mscorlib\",\"$values\":[{\"Id\":4,\"Name\":\"Old\"}]}";
+                api.Handler = (path, body) => (200, deleted.Replace("{0}", "Generic.List"));
+                Assert.Equal("Old", Assert.Single(channel.GetDeletedVaults(0, 10)).Name);
+
+                api.Handler = (path, body) => (200, deleted.Replace("{0}", "ObjectModel.Collection"));
+                Assert.Throws<Newtonsoft.Json.JsonSerializationException>(() => channel.GetDeletedVaults(0, 10));
             }
         }
 
