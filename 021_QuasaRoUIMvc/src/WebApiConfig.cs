@@ -89,7 +89,7 @@ namespace QuasaRo.UI.Mvc
 
             jsonSerializerSettings.Formatting = Formatting.Indented;
             jsonSerializerSettings.TypeNameHandling = TypeNameHandling.Auto;
-            jsonSerializerSettings.SerializationBinder = new QuasaRoTypeBinder();
+            jsonSerializerSettings.SerializationBinder = new QuasaRo.Common.Serialization.QuasaRoTypeBinder("request data");
             jsonSerializerSettings.TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple;
             jsonSerializerSettings.NullValueHandling = NullValueHandling.Ignore;
             jsonSerializerSettings.DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate;
@@ -101,51 +101,6 @@ namespace QuasaRo.UI.Mvc
             // Instead of modifying many types, this one line will do. 
             ((Newtonsoft.Json.Serialization.DefaultContractResolver)jsonSerializerSettings.ContractResolver).IgnoreSerializableAttribute = true;
 
-        }
-
-        private sealed class QuasaRoTypeBinder : Newtonsoft.Json.Serialization.ISerializationBinder
-        {
-            private readonly Newtonsoft.Json.Serialization.DefaultSerializationBinder _inner = new Newtonsoft.Json.Serialization.DefaultSerializationBinder();
-
-            public Type BindToType(string assemblyName, string typeName)
-            {
-                Type type = _inner.BindToType(assemblyName, typeName);
-                if (!IsAllowedType(type))
-                {
-                    throw new JsonSerializationException("Type '" + typeName + "' is not allowed in request data.");
-                }
-                return type;
-            }
-
-            public void BindToName(Type serializedType, out string assemblyName, out string typeName)
-            {
-                _inner.BindToName(serializedType, out assemblyName, out typeName);
-            }
-
-            private static bool IsAllowedType(Type type)
-            {
-                if (type.IsArray)
-                {
-                    return IsAllowedType(type.GetElementType());
-                }
-                if (type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(Guid))
-                {
-                    return true;
-                }
-                if (type.IsGenericType && !type.IsGenericTypeDefinition)
-                {
-                    Type definition = type.GetGenericTypeDefinition();
-                    bool definitionAllowed = IsQuasaRoType(definition) || definition.Namespace == "System.Collections.Generic" || definition == typeof(Nullable<>);
-                    return definitionAllowed && type.GetGenericArguments().All(IsAllowedType);
-                }
-                return IsQuasaRoType(type);
-            }
-
-            private static bool IsQuasaRoType(Type type)
-            {
-                string name = type.Assembly.GetName().Name;
-                return name != null && name.StartsWith("QuasaRo", StringComparison.Ordinal);
-            }
         }
     }
 }

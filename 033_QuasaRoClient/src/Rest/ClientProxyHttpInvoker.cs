@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text;
@@ -27,42 +26,8 @@ namespace QuasaRo.Client.Rest
             TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple,
             NullValueHandling = NullValueHandling.Ignore,
             DefaultValueHandling = DefaultValueHandling.Ignore,
-            SerializationBinder = new QuasaRoTypeBinder()
+            SerializationBinder = new QuasaRo.Common.Serialization.QuasaRoTypeBinder("response data")
         };
-
-        /// <summary>
-        /// A $type in a response may only name a QuasaRo type, or an array or generic collection of such
-        /// types and primitives; any other type name throws.
-        /// </summary>
-        private sealed class QuasaRoTypeBinder : Newtonsoft.Json.Serialization.DefaultSerializationBinder
-        {
-            public override Type BindToType(string assemblyName, string typeName)
-            {
-                var type = base.BindToType(assemblyName, typeName);
-                if (!IsAllowedType(type))
-                {
-                    throw new JsonSerializationException("Type '" + typeName + "' is not allowed in response data.");
-                }
-                return type;
-            }
-
-            private static bool IsAllowedType(Type type)
-            {
-                if (type.IsArray)
-                {
-                    return IsAllowedType(type.GetElementType());
-                }
-                if (type.IsGenericType)
-                {
-                    var definition = type.GetGenericTypeDefinition();
-                    return (definition.Namespace == "System.Collections.Generic" || definition == typeof(Nullable<>) || IsQuasaRoType(definition))
-                        && type.GetGenericArguments().All(IsAllowedType);
-                }
-                return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(Guid) || IsQuasaRoType(type);
-            }
-
-            private static bool IsQuasaRoType(Type type) => type.Assembly.GetName().Name.StartsWith("QuasaRo", StringComparison.Ordinal);
-        }
 
         public IServiceClientProxy ServiceClientProxy { get; set; }
 
