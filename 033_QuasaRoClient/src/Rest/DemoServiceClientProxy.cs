@@ -6,23 +6,23 @@ using QuasaRo.Common.Services;
 namespace QuasaRo.Client.Rest
 {
     /// <summary>
-    /// Each member hands the inherited Call a fixed lowercase name and null, since neither
+    /// Each member hands the inherited Post a fixed lowercase name and null, since neither
     /// operation takes input.
     /// </summary>
     internal class DemoServiceClientProxy : ServiceClientProxyBase, IDemoService
     {
-        public DemoServiceClientProxy(ClientConfigurationSection configuration, IvOAuthTokenUtil authUtil) : base(configuration, authUtil)
+        public DemoServiceClientProxy(QuasaRoClientOptions options, IvOAuthTokenUtil authUtil) : base(options, authUtil)
         {
         }
 
         public void SetupDemoContent()
         {
-            Call("setupdemocontent", null);
+            Post("setupdemocontent", null);
         }
 
         public void ClearCache()
         {
-            Call("clearcache", null);
+            Post("clearcache", null);
         }
     }
 }

@@ -8,36 +8,36 @@ using System.Collections.Generic;
 namespace QuasaRo.Client.Rest
 {
     /// <summary>
-    /// Each member hands Call a fixed lowercase name and its one argument, or null when it takes
+    /// Each member hands Post a fixed lowercase name and its one argument, or null when it takes
     /// none.
     /// </summary>
     internal class IdentityServiceClientProxy : ServiceClientProxyBase, IIdentityService
     {
-        public IdentityServiceClientProxy(ClientConfigurationSection configuration, IvOAuthTokenUtil authUtil) : base(configuration, authUtil)
+        public IdentityServiceClientProxy(QuasaRoClientOptions options, IvOAuthTokenUtil authUtil) : base(options, authUtil)
         {
         }
 
         public IList<Identity> Find(IdentityQuery query)
         {
-            return Call<IList<Identity>>("find", query);
+            return Post<IList<Identity>>("find", query);
         }
 
         public Identity Store(Identity identity)
         {
-            return Call<Identity>("store", identity);
+            return Post<Identity>("store", identity);
         }
 
         /// <summary>
-        /// The role check is not made here; roles is passed on and Call's bool result is returned.
+        /// The role check is not made here; roles is passed on and Post's bool result is returned.
         /// </summary>
         public bool IsUserInRole(GlobalRoles roles)
         {
-            return Call<bool>("isuserinrole", roles);
+            return Post<bool>("isuserinrole", roles);
         }
 
         public GlobalRoles GetRolesForCurrentUser()
         {
-            return Call<GlobalRoles>("getrolesforcurrentuser", null);
+            return Post<GlobalRoles>("getrolesforcurrentuser", null);
         }
     }
 }

@@ -12,19 +12,19 @@ namespace QuasaRo.Client.Rest
 	/// Provides proxy methods for calling the OAuthService.
 	/// </summary>
 	/// <remarks>
-	/// Most used methods are wrapped around a Call-method, that both takes care of the repetitive work and presents 
+	/// Most used methods are wrapped around a Post-method, that both takes care of the repetitive work and presents 
 	/// an apparent type safe interface.
 	/// 
 	/// Services with more specific operations requirements (like compound parameters) are wrapped by an 
 	/// overriding method with type-safe parameters. These are then added to an object with untyped parameters to be sent 
-	/// to the Call-method.
+	/// to the Post-method.
 	/// </remarks>
 	internal class OAuthServiceClientProxy : ServiceClientProxyBase, IOAuthService
 	{
 		/// <summary>
 		/// Initializes a new instance of the <see cref="OAuthServiceClientProxy"/> class. 
 		/// </summary>
-		public OAuthServiceClientProxy(ClientConfigurationSection configuration, IAuthTokenUtil authUtil) : base(configuration, authUtil)
+		public OAuthServiceClientProxy(QuasaRoClientOptions options, IAuthTokenUtil authUtil) : base(options, authUtil)
 		{
 		}
 
@@ -34,14 +34,14 @@ namespace QuasaRo.Client.Rest
 		/// </summary>
 		public string RegisterAuthorizationToken(OAuthAuthorizationToken authToken)
 		{
-			return this.Call<string>("registerauthorizationtoken", authToken);
+			return this.Post<string>("registerauthorizationtoken", authToken);
 		}
 
 		public bool HasUserAllowedClientAccess(string username, string clientId)
 		{
 			// The two values are packed into an anonymous object, so the property names username
 			// and clientId are what the server receives as parameter names.
-			return this.Call<bool>("hasuserallowedclientaccess", new { username, clientId });
+			return this.Post<bool>("hasuserallowedclientaccess", new { username, clientId });
 		}
 	}
 }
