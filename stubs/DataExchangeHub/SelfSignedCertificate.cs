@@ -1,5 +1,5 @@
-// Part of the HTTPS stand-ins (DataExchangeHub, IdentityProvider): the self-signed certificate each makes at start for
-// 127.0.0.1 (also the IdentityProvider's token-signing certificate).
+// Part of the HTTPS stand-ins (DataExchangeHub, IdentityProvider, PlayService with https): the self-signed certificate
+// each makes at start for 127.0.0.1 (also the IdentityProvider's token-signing certificate).
 using System;
 using System.Net;
 using System.Security.Cryptography;

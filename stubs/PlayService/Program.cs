@@ -8,8 +8,8 @@
 // POST /api/assets/<id>/tracks {key, fileContent, kind, name, language, disabled}, GET/DELETE .../tracks/<key>;
 // POST /api/assets/<id>/transcription {languageCode} starts a transcription that never completes (no speech engine);
 // GET .../transcription/<key> answers 404 until then; GET /api/clientaccounts/usage gives the tier and hours given at
-// start (args: <port, 0 = free one> [tier number, default 1 = Basic] [max hours, default 40]); encoded hours count 0.
-// Prints "LISTENING <port>".
+// start (args: <port, 0 = free one> [tier number, default 1 = Basic] [max hours, default 40] [https: serve HTTPS with a
+// self-signed certificate for 127.0.0.1]); encoded hours count 0. Prints "LISTENING <port>".
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -31,7 +31,9 @@ using Microsoft.Extensions.Logging;
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();
-builder.WebHost.UseUrls("http://127.0.0.1:" + (args.Length > 0 ? args[0] : "0"));
+var scheme = args.Length > 3 && args[3] == "https" ? "https" : "http";
+builder.WebHost.UseUrls(scheme + "://127.0.0.1:" + (args.Length > 0 ? args[0] : "0"));
+if (scheme == "https") builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = SelfSignedCertificate.Make("CN=127.0.0.1, O=PlayService stand-in")));
 var app = builder.Build();
 int tier = args.Length > 1 ? int.Parse(args[1]) : 1;
 double maxHours = args.Length > 2 ? double.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture) : 40;
@@ -171,7 +173,7 @@ app.MapGet("/api/clientaccounts/usage", (HttpContext ctx) =>
 await app.StartAsync();
 var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
 var port = new Uri(address).Port;
-baseUrl = "http://127.0.0.1:" + port;
+baseUrl = scheme + "://127.0.0.1:" + port;
 Console.WriteLine("LISTENING " + port);
 Console.Out.Flush();
 await app.WaitForShutdownAsync();

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Lantavan.Plus.Play.Client;
+using Microsoft.Extensions.Options;
 using QuasaRo.Abstractions;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Lib.StructureMap;
@@ -25,7 +27,7 @@ using IMediaStorageService = QuasaRo.Core.Common.Services.IMediaStorageService;
 
 namespace QuasaRo.Tests.Video
 {
-    public sealed class PlayServiceStandIn : StandIn { public PlayServiceStandIn() : base("PlayService") { } }
+    public sealed class PlayServiceStandIn : StandIn { public PlayServiceStandIn(string arguments = null) : base("PlayService", arguments) { } }
 
     [Collection("DataAccess")]
     public class LantavanPlayTests : IClassFixture<AzuriteFixture>
@@ -84,6 +86,14 @@ namespace QuasaRo.Tests.Video
                 Assert.Equal(stored.AssetId, synced.AssetId);
                 Assert.Equal(play.BaseUrl + "/streams/" + stored.AssetId + "/manifest.m3u8", synced.Url);
             }
+        }
+
+        [Fact]
+        public void PlayClientThatIgnoresSslErrors_ReachesAServiceWithASelfSignedCertificate()
+        {
+            using (var play = new PlayServiceStandIn("1 40 https"))
+            using (var client = new LantavanPlayClient(new OptionsWrapper<LantavanPlayClientOptions>(new LantavanPlayClientOptions { ServiceUrl = play.BaseUrl.Replace("http://", "https://"), ClientId = "quasaro", ClientSecret = "secret", IgnoreSslErrors = true })))
+                Assert.Equal(40, client.GetUsageStatistics().MaxHours);
         }
 
         [Fact]
