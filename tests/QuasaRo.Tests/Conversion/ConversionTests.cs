@@ -170,6 +170,19 @@ namespace QuasaRo.Tests.Conversion
         }
 
         [Fact]
+        public void IsTransparent_ReadsIndexedPixelsThroughThePalette()
+        {
+            using (var bitmap = new Bitmap(4, 1, System.Drawing.Imaging.PixelFormat.Format8bppIndexed))
+            {
+                var palette = bitmap.Palette;
+                palette.Entries[1] = Color.Transparent; // no pixel uses it: all are index 0, opaque black
+                bitmap.Palette = palette;
+
+                Assert.False(bitmap.IsTransparent());
+            }
+        }
+
+        [Fact]
         public void FfProbeAnalyser_ReadsDurationSizeAndBitrate()
         {
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");
