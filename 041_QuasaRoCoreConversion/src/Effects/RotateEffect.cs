@@ -40,9 +40,9 @@ namespace QuasaRo.Core.Conversion.Effects
                                             AreaOfInterest areaOfInterest)
         {
             // The Resize flag grows the image to hold the rotated content, and uncovered corners
-            // are filled with RGB 0. The returned canvas is the one passed in.
+            // are filled with RGB 0. The returned canvas is the rotated image's size.
             new RotateCommand(Configuration.Angle, RotateCommandFlags.Resize, RasterColor.FromRgb(0)).Run(image);
-            return new EffectResultInfo(canvasInfo);
+            return new EffectResultInfo(new CanvasInfo(new System.Drawing.Size(image.Width, image.Height)));
         }
 
         #endregion

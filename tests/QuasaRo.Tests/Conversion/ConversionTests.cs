@@ -13,6 +13,7 @@ using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Configuration;
 using QuasaRo.Core.Conversion;
+using QuasaRo.Core.Conversion.Effects;
 using Xunit;
 using ImageFormat = QuasaRo.Common.Data.ImageFormat;
 using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
@@ -179,6 +180,20 @@ namespace QuasaRo.Tests.Conversion
                 bitmap.Palette = palette;
 
                 Assert.False(bitmap.IsTransparent());
+            }
+        }
+
+        [Fact]
+        public void RotateEffect_GivesLaterEffectsTheRotatedCanvas()
+        {
+            using (var codecs = new Leadtools.Codecs.RasterCodecs())
+            using (var image = codecs.Load(new MemoryStream(Save(200, 100, System.Drawing.Imaging.ImageFormat.Png))))
+            {
+                var info = new ImageInfo(image, null);
+                var rotated = new RotateEffect { Configuration = new RotateEffectConfiguration { Angle = 9000 } }.ApplyEffect(image, codecs, new CanvasInfo(info.Size), info, null);
+                new LeadtoolsResizeEffect(new ResizeEffect(50, 50, ResizeMode.ScaleToFill)).ApplyEffect(image, codecs, rotated, info, null);
+
+                Assert.Equal(new Size(50, 50), new Size(image.Width, image.Height));
             }
         }
 
