@@ -357,12 +357,12 @@ namespace QuasaRo.Core.PlusProcessorPlugin
                 // Now send the message to PP+
                 SendMessageToPPP(evt);
             }
-            catch(Exception e)
+            catch(Exception e) when (!(e is QueuedOperationPostponedException))
             {
                 Log.Error($"Dispatch failed {args}", e);
             }
 
-            // Always true, even after a failure, so a row is never retried.
+            // True after any other failure too, so only a failed send is retried.
             return true;
         }
 
@@ -377,13 +377,14 @@ namespace QuasaRo.Core.PlusProcessorPlugin
 
                 Log.Debug("Sending message to PPP: '" + Newtonsoft.Json.JsonConvert.SerializeObject(evt) + "'");
 
-                // Blocks the job thread until the post completes; failures are logged, not
-                // rethrown.
+                // Blocks the job thread until the post completes; a failure postpones the queued
+                // row, which is sent again later.
                 ReaderClient.PostChangeAsync(evt, default).Wait();
             }
             catch (Exception e)
             {
                 Log.Error("Sending to PPP failed.", e);
+                throw new QueuedOperationPostponedException("Cannot send the change to PPP right now", TimeSpan.FromMinutes(1), e);
             }
 
         }

@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QuasaRo.Core.PlusProcessorPlugin;
 using QuasaRo.Core.PlusProcessorPlugin.Configuration;
+using QuasaRo.Core.Service.Jobs;
 using QuasaRo.Tests.Services;
 using Xunit;
 
@@ -27,6 +28,10 @@ namespace QuasaRo.Tests.Video
                 Assert.Equal(1, (int)change["objectType"]);
                 Assert.Equal(42, (int)change["id"]);
                 Assert.True((bool)change["debugOnly"]);
+
+                // With the processor unreachable the row is postponed, to be sent again, not removed.
+                var unreachable = new PluginInstance(new PluginConfiguration { Activated = true, ServiceUrl = "http://127.0.0.1:9/", ClientKey = "quasaro", ClientSecret = "secret" });
+                Assert.Throws<QueuedOperationPostponedException>(() => unreachable.HandleOperation(null, queued, null));
             }
         }
     }
