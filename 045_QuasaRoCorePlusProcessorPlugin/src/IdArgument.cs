@@ -28,7 +28,7 @@ namespace QuasaRo.Core.PlusProcessorPlugin
         public List<int> Ids { get; set;}
 
         /// <summary>
-        /// Only the first id is used downstream; an empty list yields 0.
+        /// The first id; an empty list yields 0.
         /// </summary>
         [JsonIgnore]
         public int Id => Ids.FirstOrDefault();

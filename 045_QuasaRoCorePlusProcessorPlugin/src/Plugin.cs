@@ -350,8 +350,10 @@ namespace QuasaRo.Core.PlusProcessorPlugin
                         // True marks the row as done; missing ids are not retried.
                         return true;
                     }
-                    // Only the first id is sent; any other ids in the list are not sent.
-                    evt.Id = objectId.Id;
+                    // Each id is sent as a change of its own.
+                    foreach (var id in objectId.Ids)
+                        SendMessageToPPP(new QuasaRoChangeRequest { ChangeType = evt.ChangeType, ObjectType = evt.ObjectType, Id = id });
+                    return true;
                 }
 
                 // Now send the message to PP+

@@ -1,3 +1,4 @@
+using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QuasaRo.Core.PlusProcessorPlugin;
@@ -28,6 +29,11 @@ namespace QuasaRo.Tests.Video
                 Assert.Equal(1, (int)change["objectType"]);
                 Assert.Equal(42, (int)change["id"]);
                 Assert.True((bool)change["debugOnly"]);
+
+                // Several items deleted at once: a change for each.
+                var deleted = JsonConvert.DeserializeObject<EventArgument>(JsonConvert.SerializeObject(new EventArgument(PluginEvents.DeleteAsset, new IdArgument(new[] { 7, 8 }))));
+                Assert.True(instance.HandleOperation(null, deleted, null));
+                Assert.Equal(new[] { 42, 7, 8 }, JArray.Parse(standIn.Get("/api/quasaro/change")).Select(c => (int)c["id"]));
 
                 // With the processor unreachable the row is postponed, to be sent again, not removed.
                 var unreachable = new PluginInstance(new PluginConfiguration { Activated = true, ServiceUrl = "http://127.0.0.1:9/", ClientKey = "quasaro", ClientSecret = "secret" });
