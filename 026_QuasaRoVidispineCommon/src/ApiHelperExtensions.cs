@@ -101,10 +101,11 @@ namespace QuasaRo.Vidispine.Common
                 {
                     if (result == null) throw new VidispineApiException("Cannot get response stream from url " + uri);
 
-                    // The whole media file is held in memory. The returned stream is positioned at
-                    // its end, so callers must rewind before reading.
+                    // The whole media file is held in memory. The returned stream is rewound, so
+                    // callers read it from its start.
                     var memoryStream = new MemoryStream();
                     result.CopyTo(memoryStream);
+                    memoryStream.Position = 0;
                     return memoryStream;
                 }
             }
@@ -138,6 +139,7 @@ namespace QuasaRo.Vidispine.Common
 
                     var memoryStream = new MemoryStream();
                     result.CopyTo(memoryStream);
+                    memoryStream.Position = 0;
                     return memoryStream;
                 }
             }

@@ -93,6 +93,9 @@ namespace QuasaRo.Tests.Video
                 var metadata = storage.ReadMetadata(content);
                 Assert.Equal(64, metadata.Single(m => m.Name == "ImageWidth").Value);
                 Assert.Equal(3m, metadata.Single(m => m.Name == "Duration").Value);
+                var original = new MemoryStream();
+                storage.ApiHelper.Download(StorageData.Parse(content.MediaStorageValue).Id).CopyTo(original);
+                Assert.Equal(File.ReadAllBytes(clip), original.ToArray());
 
                 var converter = new VidispineConverter();
                 converter.Init(core);
