@@ -332,7 +332,7 @@ namespace QuasaRo.Core.Vidispine.Storage
             do
             {
                 jobResult = ApiHelper.Get<JobDocument>("job/" + result.JobId + ";type=PLACEHOLDER_IMPORT?metadata=true");
-                if (jobResult.JobState != JobState.Success)
+                if (jobResult.JobState != JobState.Success || jobResult.Data.Any(data => data.Key == "itemId"))
                 {
                     var vidispineIdData = jobResult.Data.FirstOrDefault(data => data.Key == "itemId");
                     if (vidispineIdData != null)
@@ -706,10 +706,9 @@ namespace QuasaRo.Core.Vidispine.Storage
             do
             {
                 result = ApiHelper.Get<JobDocument>("job/" + jobResult.JobId + ";type=RAW_IMPORT?metadata=true");
-                // The item id is only looked for while the job is unfinished. A job that is
-                // already FINISHED on the first poll therefore goes straight to the exception
-                // after the loop.
-                if (result.JobState != JobState.Success)
+                // The item id is looked for while the job is unfinished, and also in a job that
+                // is already FINISHED, as it may be on the first poll.
+                if (result.JobState != JobState.Success || result.Data.Any(data => data.Key == "itemId"))
                 {
                     var vidispineIdData = result.Data.FirstOrDefault(data => data.Key == "itemId");
                     if (vidispineIdData != null)

@@ -5,17 +5,21 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using Castle.DynamicProxy;
+using QuasaRo.Abstractions;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Effects;
+using QuasaRo.Common.Lib.StructureMap;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common;
 using QuasaRo.Core.Common.Conversion;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Common.Storage;
+using QuasaRo.Core.Configuration;
 using QuasaRo.Core.Vidispine;
 using QuasaRo.Core.Vidispine.Data;
 using QuasaRo.Core.Vidispine.Storage;
+using QuasaRo.Core.Windows;
 using QuasaRo.Tests.Services;
 using QuasaRo.Vidispine.Common;
 using QuasaRo.Vidispine.Common.Configuration;
@@ -33,17 +37,31 @@ namespace QuasaRo.Tests.Video
         {
             public IMediaStorage Storage;
             public MediaContent Stored;
+            public DbMediaContentReference Reference;
             public void Intercept(IInvocation invocation)
             {
                 switch (invocation.Method.Name)
                 {
                     case "GetMediaStorage": invocation.ReturnValue = Storage; break;
                     case "UpdateStoredContent": Stored = (MediaContent)invocation.Arguments[0]; break;
+                    case "GetDbMediaContentReference": invocation.ReturnValue = Reference; break;
                     case "get_OriginalFormat": invocation.ReturnValue = new OriginalFormat(); break;
                     case "LookupExtensions": invocation.ReturnValue = new System.Collections.Generic.List<string>(); break;
                 }
             }
             public T GetService<T>() where T : IService => (T)new ProxyGenerator().CreateInterfaceProxyWithoutTarget(typeof(T), this);
+        }
+
+        /// <summary>The storage's server connection, so slow that it asks for an import's job only once the job has finished.</summary>
+        class LatePoll : IInterceptor
+        {
+            public void Intercept(IInvocation invocation)
+            {
+                invocation.Proceed();
+                var job = invocation.Method.Name == "Post" ? invocation.ReturnValue as JobDocument : null;
+                while (job?.JobId != null && ((IApiHelper)invocation.InvocationTarget).Get<JobDocument>("job/" + job.JobId).JobState == JobState.Pending)
+                    Thread.Sleep(100);
+            }
         }
 
         /// <summary>The stand-in with the shape tags the imports transcode to and a storage: the settings of a storage type on it.</summary>
@@ -110,6 +128,25 @@ namespace QuasaRo.Tests.Video
                 Assert.Equal("image/jpeg", poster.ContentType);
                 using (var image = new System.Drawing.Bitmap(poster.ContentSource.GetStream()))
                     Assert.Equal(64, image.Width);
+
+                // a sound-only clip, imported from its URI and uploaded, by a storage that asks for each import job
+                // only once the job has finished: both are stored
+                var sound = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");
+                Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -f lavfi -i sine -t 2 \"{sound}\"") { UseShellExecute = false }).WaitForExit();
+                storage.ApiHelper = new ProxyGenerator().CreateInterfaceProxyWithTarget(storage.ApiHelper, new LatePoll());
+                var imported = new ExternalMediaContent { MediaContentReferenceId = "r2", Name = "sound.mp4", ContentType = "video/mp4", RedirectUrl = new Uri(sound).AbsoluteUri };
+                storage.StoreMedia(imported);
+                Assert.Same(imported, core.Stored);
+                CoreConfigurationSection.Instance.UploadFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+                var uploads = new UploadWindows();
+                IVObjectFactory.Container.Configure(x => x.For<IUpload>().Use(uploads));
+                core.Reference = new DbMediaContentReference { MediaContentReferenceId = "r3", Name = "sound.mp4", ContentType = "video/mp4", MediaStorageValue = uploads.Create(new MemoryStream(File.ReadAllBytes(sound))).ToString() };
+                var uploaded = new BinaryHttpMediaContent(core.Reference, null);
+                storage.StoreMedia(uploaded);
+                for (var i = 0; i < 120 && core.Stored != uploaded; i++)
+                    Thread.Sleep(250);
+                Assert.Same(uploaded, core.Stored);
+                File.Delete(sound);
             }
             File.Delete(clip);
         }
