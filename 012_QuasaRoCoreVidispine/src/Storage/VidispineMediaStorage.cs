@@ -810,15 +810,15 @@ namespace QuasaRo.Core.Vidispine.Storage
                 if (shape != null)
                 {
                     // Only the first shape and its first audio and video components are read.
-                    // VideoComponent is not null-checked the way AudioComponent is.
-                    var audio = shape.AudioComponent?.First();
+                    // A shape without either has no such list, or an empty one.
+                    var audio = shape.AudioComponent?.FirstOrDefault();
                     if (audio != null)
                     {
                         metaDataItems.AddIntegerMetadata((int) audio.Bitrate, "audioBitrate",
                             MetadataDefinitionTypes.System);
                     }
 
-                    var video = shape.VideoComponent.First();
+                    var video = shape.VideoComponent?.FirstOrDefault();
                     if (video != null)
                     {
                         imageWidth = video.Resolution.Width;

@@ -130,13 +130,14 @@ namespace QuasaRo.Tests.Video
                     Assert.Equal(64, image.Width);
 
                 // a sound-only clip, imported from its URI and uploaded, by a storage that asks for each import job
-                // only once the job has finished: both are stored
+                // only once the job has finished: both are stored, and the first one's metadata is read
                 var sound = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");
                 Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -f lavfi -i sine -t 2 \"{sound}\"") { UseShellExecute = false }).WaitForExit();
                 storage.ApiHelper = new ProxyGenerator().CreateInterfaceProxyWithTarget(storage.ApiHelper, new LatePoll());
                 var imported = new ExternalMediaContent { MediaContentReferenceId = "r2", Name = "sound.mp4", ContentType = "video/mp4", RedirectUrl = new Uri(sound).AbsoluteUri };
                 storage.StoreMedia(imported);
                 Assert.Same(imported, core.Stored);
+                Assert.Contains(storage.ReadMetadata(imported), m => m.Name == "audioBitrate");
                 CoreConfigurationSection.Instance.UploadFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
                 var uploads = new UploadWindows();
                 IVObjectFactory.Container.Configure(x => x.For<IUpload>().Use(uploads));
