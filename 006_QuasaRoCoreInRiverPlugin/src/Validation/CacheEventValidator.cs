@@ -1,3 +1,7 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
 using QuasaRo.InRiverPlugin.Common.Models;
 using QuasaRo.InRiverPlugin.Common.Validation;
 using InRiverEventEnum = QuasaRo.Core.DataExchangePlugin.DataExchangeEventEnum;
@@ -6,19 +10,19 @@ namespace QuasaRo.Core.InRiverPlugin.Validation
 {
     /// <summary>
     /// Maps events to triggers. Resource events map directly. Media events are gathered into one
-    /// static entry until MediaItemStored decides the trigger.
+    /// static entry per media item until its MediaItemStored decides the trigger.
     /// </summary>
     public class CacheEventValidator : ICacheEventValidator
     {
         /// <summary>
-        /// Static, so the gathered state is shared across all validator instances and calls.
+        /// Static, so the gathered state is shared across all validator instances and calls. Keyed
+        /// by media item id.
         /// </summary>
-        private static CacheEventEntry _currEntry = null;
+        private static readonly ConcurrentDictionary<int, CacheEventEntry> Entries = new ConcurrentDictionary<int, CacheEventEntry>();
         public TriggerType Validate(ValidationData data, long[] parameter, TriggerType chainInput = TriggerType.None)
         {
             var result = TriggerType.None;
-
-            _currEntry = _currEntry ?? new CacheEventEntry();
+            CacheEventEntry currEntry;
 
             switch ((InRiverEventEnum)data.IvEventType)
             {
@@ -28,33 +32,43 @@ namespace QuasaRo.Core.InRiverPlugin.Validation
                 case InRiverEventEnum.MediaItemDeleted:
                 case InRiverEventEnum.DeleteResource:
                     result = TriggerType.Delete;
+                    foreach (var id in data.IntListArg) Entries.TryRemove(id, out currEntry);
                     break;
                 case InRiverEventEnum.UpdateResource:
                     result = TriggerType.Update;
                     break;
                 case InRiverEventEnum.MediaItemCreated:
-                    _currEntry.ItemCreated = true;
+                    Entries.GetOrAdd(data.IntArg.Value, id => new CacheEventEntry()).ItemCreated = true;
                     break;
                 case InRiverEventEnum.MediaItemStored:
-                    // Gives Create if a creation was seen, Update if only the version or metadata
-                    // changed, and otherwise None. The entry is cleared in every case, so the next
-                    // item starts fresh.
-                    if (_currEntry.ItemCreated || _currEntry.MediaVersionUpdated || _currEntry.MetadataStored)
+                    // Gives Create if a creation of the item was seen, Update if only its version or
+                    // metadata changed, and otherwise None. Its entry is removed in every case, so
+                    // its next events start fresh.
+                    if (Entries.TryRemove(data.IntArg.Value, out currEntry) && (currEntry.ItemCreated || currEntry.MediaVersionUpdated || currEntry.MetadataStored))
                     {
-                        result = _currEntry.ItemCreated ? TriggerType.Create : TriggerType.Update;
+                        result = currEntry.ItemCreated ? TriggerType.Create : TriggerType.Update;
                     }
-                    _currEntry = null;
                     break;
                 case InRiverEventEnum.MetadataStored:
-                    _currEntry.MetadataStored = true;
+                    EntryOfVersion(JsonConvert.DeserializeObject<List<MetadataArgument>>(data.Json).FirstOrDefault()?.VersionId ?? 0).MetadataStored = true;
                     break;
 
                 case InRiverEventEnum.MediaVersionAltered:
-                    _currEntry.MediaVersionUpdated = true;
+                    EntryOfVersion(JsonConvert.DeserializeObject<MediaVersionArgument>(data.Json).NewVersionId).MediaVersionUpdated = true;
                     break;
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Metadata and version events name a version, which the cached InRiver media map to its
+        /// item.
+        /// </summary>
+        private static CacheEventEntry EntryOfVersion(int versionId)
+        {
+            var itemId = InRiverCache.InRiverMediaItems.FirstOrDefault(m => m.VersionId == versionId || m.CurrentVersionId == versionId)?.Id ?? 0;
+            return Entries.GetOrAdd(itemId, id => new CacheEventEntry());
         }
     }
 

@@ -37,6 +37,7 @@ using QuasaRo.Tests.Services;
 using Xunit;
 using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
 using IMediaService = QuasaRo.Common.Services.IMediaService;
+using IMediaVersionService = QuasaRo.Common.Services.IMediaVersionService;
 using IMetadataDefinitionService = QuasaRo.Common.Services.IMetadataDefinitionService;
 using IVaultService = QuasaRo.Common.Services.IVaultService;
 
@@ -63,7 +64,7 @@ namespace QuasaRo.Tests.Exchange
 
         static readonly object Lock = new object();
         static bool _started;
-        static int _vaultItemId, _productNumberId, _colourId, _productNameId;
+        static int _vaultItemId, _tieId, _tieFirstVersionId, _productNumberId, _colourId, _productNameId;
         static readonly Dictionary<int, MetadataDefinition> Definitions = new Dictionary<int, MetadataDefinition>();
         static readonly ConcurrentQueue<string> ToHub = new ConcurrentQueue<string>(), ToPim = new ConcurrentQueue<string>();
 
@@ -136,7 +137,11 @@ namespace QuasaRo.Tests.Exchange
             using (var jpeg = new MemoryStream())
             {
                 bitmap.Save(jpeg, System.Drawing.Imaging.ImageFormat.Jpeg);
-                _vaultItemId = UploadAndStore(vault.Id, "shirt.jpg", jpeg.ToArray());
+                _vaultItemId = UploadAndStore(vault.Id, "shirt.jpg", jpeg.ToArray()).MediaItemId;
+                // a second item with two versions, the later one current
+                var tie = UploadAndStore(vault.Id, "tie.jpg", jpeg.ToArray());
+                (_tieId, _tieFirstVersionId) = (tie.MediaItemId, tie.Id);
+                UploadAndStore(vault.Id, "tie.jpg", jpeg.ToArray(), _tieId);
             }
             SaveMetadata(_productNameId, "Shirt");
             // the core's system metadata definitions are made at the first read; not while the plug-ins read too
@@ -190,14 +195,14 @@ namespace QuasaRo.Tests.Exchange
         }
 
         /// <summary>
-        /// An upload into the vault, analysed and stored as StoreMediaJob does it.
+        /// An upload into the vault (or as a new version of an item), analysed and stored as StoreMediaJob does it.
         /// </summary>
-        int UploadAndStore(int vaultId, string name, byte[] bytes)
+        MediaVersion UploadAndStore(int vaultId, string name, byte[] bytes, int? newVersionOf = null)
         {
             var content = _f.Service<IMediaContentService>();
             var upload = _f.Service<IUploadService>().UploadFileContent(new MemoryStream(bytes), null);
-            var item = content.StoreContentInVault(upload, name, "image/jpeg", vaultId);
-            var original = content.GetOriginalMediaContentReference(item.MediaVersion.Id);
+            var version = newVersionOf.HasValue ? content.StoreContentAsNewVersion(upload, name, "image/jpeg", newVersionOf.Value) : content.StoreContentInVault(upload, name, "image/jpeg", vaultId).MediaVersion;
+            var original = content.GetOriginalMediaContentReference(version.Id);
             var uploads = IVObjectFactory.GetInstance<IUpload>();
             var id = new UploadContentId(original.MediaStorageValue);
             content.AnalyzeAndUpdateUploadedMedia(original, uploads, id, new BinaryHttpMediaContent { Name = original.Name, ContentType = original.ContentType });
@@ -205,7 +210,7 @@ namespace QuasaRo.Tests.Exchange
             {
                 content.StoreContent(original, new BinaryHttpMediaContent(original, source));
             }
-            return item.Id;
+            return version;
         }
 
         static string RegisterAtHub(DataExchangeHubStandIn hub, object configuration)
@@ -314,6 +319,18 @@ namespace QuasaRo.Tests.Exchange
 
             var sent = WaitFor(ToPim, m => m["metadata"]?.Any(md => (string)md["value"] == "P-200") == true, "event on the PIM's queue");
             Assert.Equal(_vaultItemId, (int)sent["mediaItemId"]);
+        }
+
+        [Fact]
+        public void VersionMadeCurrentIsSentForItsItem()
+        {
+            // the tie's first version made current again, then saves of the shirt's and the tie's categories
+            _f.Service<IMediaVersionService>().SetCurrent(_tieFirstVersionId);
+            foreach (var id in new[] { _vaultItemId, _tieId })
+                _f.Service<IMediaService>().Save(new List<MediaItem> { new MediaItem { Id = id } }, MediaServiceSaveOptions.Categories);
+            _engine.TriggerJob("ProcessQueuedOperationsJob");
+
+            WaitFor(ToPim, m => (int?)m["mediaItemId"] == _tieId, "event for the tie on the PIM's queue");
         }
 
         [Fact]
