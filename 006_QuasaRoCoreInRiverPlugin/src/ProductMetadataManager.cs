@@ -175,8 +175,12 @@ namespace QuasaRo.Core.InRiverPlugin
                                     _log.Debug($" lang {pair.Key}");
 
                                     // Language codes that are not known yet are created as they
-                                    // are met.
-                                    var lang = languages.FirstOrDefault(l => l.LanguageCode == pair.Key) ?? lService.Create(pair.Key);
+                                    // are met, and listed so the second pass sets their values.
+                                    var lang = languages.FirstOrDefault(l => l.LanguageCode == pair.Key);
+                                    if (lang == null)
+                                    {
+                                        languages.Add(lang = lService.Create(pair.Key));
+                                    }
 
                                     // One instance is kept per language, plus one with a null
                                     // LanguageId. For example, keys "en" and "sv" on a bare item

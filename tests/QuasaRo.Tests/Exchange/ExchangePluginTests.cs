@@ -64,7 +64,7 @@ namespace QuasaRo.Tests.Exchange
 
         static readonly object Lock = new object();
         static bool _started;
-        static int _vaultItemId, _tieId, _tieFirstVersionId, _productNumberId, _colourId, _productNameId;
+        static int _vaultItemId, _tieId, _tieFirstVersionId, _productNumberId, _colourId, _productNameId, _titleId;
         static readonly Dictionary<int, MetadataDefinition> Definitions = new Dictionary<int, MetadataDefinition>();
         static readonly ConcurrentQueue<string> ToHub = new ConcurrentQueue<string>(), ToPim = new ConcurrentQueue<string>();
 
@@ -125,13 +125,15 @@ namespace QuasaRo.Tests.Exchange
             var productNumber = Definition("Product number");
             var colour = Definition("Colour");
             var productName = Definition("Product name");
+            var title = Definition("Title");
             _productNumberId = productNumber.Id;
             _colourId = colour.Id;
             _productNameId = productName.Id;
+            _titleId = title.Id;
             var vault = _f.Service<IVaultService>().Save(new Vault
             {
                 Name = "Exchanged",
-                MetadataDefinitions = new[] { productNumber, colour, productName }.Select(d => new VaultMetadataDefinition { MetadataDefinition = d }).ToList()
+                MetadataDefinitions = new[] { productNumber, colour, productName, title }.Select(d => new VaultMetadataDefinition { MetadataDefinition = d }).ToList()
             }, VaultServiceSaveOptions.Vault | VaultServiceSaveOptions.MetadataDefinitions);
             using (var bitmap = new System.Drawing.Bitmap(200, 100))
             using (var jpeg = new MemoryStream())
@@ -171,7 +173,8 @@ namespace QuasaRo.Tests.Exchange
                     entities = new[]
                     {
                         new { name = "ProductNumber", type = "string", metadataDefId = productNumber.Id, jsonQuery = (string)null },
-                        new { name = "ProductName", type = "string", metadataDefId = productName.Id, jsonQuery = "$.entity.fields.ProductName" }
+                        new { name = "ProductName", type = "string", metadataDefId = productName.Id, jsonQuery = "$.entity.fields.ProductName" },
+                        new { name = "Title", type = "localestring", metadataDefId = title.Id, jsonQuery = "$.entity.fields.Title" }
                     },
                     triggers = new[] { new { validations = new[] { new { typeString = "QuasaRo.Core.InRiverPlugin.Validation.CacheEventValidator, QuasaRo.Core.InRiverPlugin", parameter = new[] { productNumber.Id } } } } },
                     mediaItemIdQuery = "$.entity.quasaroId",
@@ -260,12 +263,12 @@ namespace QuasaRo.Tests.Exchange
             _engine.TriggerJob("ProcessQueuedOperationsJob");
         }
 
-        string Value(int definitionId)
+        string Value(int definitionId, string language = null)
         {
             var query = new MediaItemQuery
             {
                 Filter = new MediaItemFilter { Id = new List<int> { _vaultItemId } },
-                Populate = new MediaItemPopulationQuery { Metadata = new List<MetadataQuery> { new MetadataQuery { Filter = new MetadataFilter { MetadataDefinitionId = definitionId } } } },
+                Populate = new MediaItemPopulationQuery { Language = language, Metadata = new List<MetadataQuery> { new MetadataQuery { Filter = new MetadataFilter { MetadataDefinitionId = definitionId } } } },
                 IgnoreClientCache = true
             };
             return _f.Service<IMediaService>().Find(query).Single().Metadata?.FirstOrDefault(m => m.MetadataDefinitionId == definitionId)?.Value as string;
@@ -339,6 +342,10 @@ namespace QuasaRo.Tests.Exchange
             Send(Bus + "pim", JObject.FromObject(new { entity = new { quasaroId = _vaultItemId, fields = new { ProductName = "Oxford shirt" } } }));
 
             WaitFor(() => Value(_productNameId) == "Oxford shirt", "product name set from the PIM");
+
+            // a title in a language the core does not have yet
+            Send(Bus + "pim", JObject.FromObject(new { entity = new { quasaroId = _vaultItemId, fields = new { Title = new { stringMap = new { fi = "Paita" } } } } }));
+            WaitFor(() => Value(_titleId, "fi") == "Paita", "Finnish title set from the PIM");
         }
     }
 }
