@@ -400,10 +400,9 @@ namespace QuasaRo.Core.Conversion {
                                         }
 
                                         using (var memOut=new MemoryStream()) {
-                                            // The encoding comes from the source file name's
-                                            // extension, not from the requested output type;
-                                            // unknown extensions give JPEG.
-                                            orDocOutput.Save(memOut,GetImageFormat(Path.GetExtension(sourceReference.Name)));
+                                            // Encoded again in the format LEADTOOLS saved, the
+                                            // one the content type names.
+                                            orDocOutput.Save(memOut,orDocOutput.RawFormat);
                                             memOut.Position=0;
                                             using (var buffer=new MemoryStream()) {
                                                 ExportUserMetadata(memOut,xmpDoc,buffer,exportMetadataInfo);

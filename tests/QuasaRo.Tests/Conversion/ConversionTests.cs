@@ -92,6 +92,21 @@ namespace QuasaRo.Tests.Conversion
         }
 
         [Fact]
+        public void LeadtoolsConverter_ExportsMetadataInTheRequestedFormat()
+        {
+            var converter = new LeadtoolsConverter();
+            converter.Init(new Storage { Bytes = Save(40, 30, System.Drawing.Imaging.ImageFormat.Jpeg) });
+            var export = new ExportMetadataInfo { ExportType = ExportMetadataTypes.EmbeddedXmp, Name = "a.jpg", MediaItemId = 42 };
+
+            var result = (BinaryHttpMediaContent)converter.Convert(new DbMediaContentReference { Name = "a.jpg", ContentType = "image/jpeg" },
+                new ImageFormat { MediaFormatOutputType = MediaFormatOutputTypes.Png }, null, export);
+
+            Assert.Equal("image/png", result.ContentType);
+            using (var bitmap = Decode(result))
+                Assert.Equal(System.Drawing.Imaging.ImageFormat.Png.Guid, bitmap.RawFormat.Guid);
+        }
+
+        [Fact]
         public void LeadtoolsAnalyser_ReadsSizeAndExif()
         {
             // A JPEG with an EXIF block holding Make = "QuasaRo" (IFD0 tag 0x010F, ASCII).
