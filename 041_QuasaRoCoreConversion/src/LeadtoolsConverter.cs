@@ -446,7 +446,7 @@ namespace QuasaRo.Core.Conversion {
         /// <summary>
         /// The codec works on file paths, so the stream is written from its current position to a
         /// randomly named file in a shared Xmp temp folder. The extension is kept so the codec can
-        /// tell the format. The returned file stream belongs to the caller.
+        /// tell the format. The XMP is returned in memory and both temp files are deleted.
         /// </summary>
         public static Stream RetrieveXmpStream(Stream imageStream, string ext) {
             var orTempPath=Path.Combine(Path.GetTempPath(),"Xmp");
@@ -461,7 +461,7 @@ namespace QuasaRo.Core.Conversion {
                 try {
                     codecs.ExtractXMPMetadata(orSource.FullName,orXmlDoc.FullName);
                     Log.Debug($"XMP extracted to '{orXmlDoc.FullName}', length: {orXmlDoc.Length} bytes");
-                    return File.OpenRead(orXmlDoc.FullName);
+                    return new MemoryStream(File.ReadAllBytes(orXmlDoc.FullName));
                 } catch (RasterException ex) {
                     // Only this exact message counts as "no XMP present" and gives null; any other
                     // RasterException propagates.
@@ -469,6 +469,9 @@ namespace QuasaRo.Core.Conversion {
                         return null;
                     }
                     throw;
+                } finally {
+                    orSource.Delete();
+                    orXmlDoc.Delete();
                 }
             }
         }
@@ -545,7 +548,7 @@ namespace QuasaRo.Core.Conversion {
                 destContent.Position=0;
             }
             orSource.Delete();
-            
+            orXmlDoc.Delete();
         }
 
         private static System.Drawing.Imaging.ImageFormat GetImageFormat(string extension) {

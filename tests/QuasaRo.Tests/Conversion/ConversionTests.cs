@@ -97,11 +97,14 @@ namespace QuasaRo.Tests.Conversion
             var converter = new LeadtoolsConverter();
             converter.Init(new Storage { Bytes = Save(40, 30, System.Drawing.Imaging.ImageFormat.Jpeg) });
             var export = new ExportMetadataInfo { ExportType = ExportMetadataTypes.EmbeddedXmp, Name = "a.jpg", MediaItemId = 42 };
+            var temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Xmp"));
+            var tempFiles = temp.GetFiles().Length;
 
             var result = (BinaryHttpMediaContent)converter.Convert(new DbMediaContentReference { Name = "a.jpg", ContentType = "image/jpeg" },
                 new ImageFormat { MediaFormatOutputType = MediaFormatOutputTypes.Png }, null, export);
 
             Assert.Equal("image/png", result.ContentType);
+            Assert.Equal(tempFiles, temp.GetFiles().Length);
             using (var bitmap = Decode(result))
                 Assert.Equal(System.Drawing.Imaging.ImageFormat.Png.Guid, bitmap.RawFormat.Guid);
         }
