@@ -271,9 +271,10 @@ namespace QuasaRo.Core.Conversion {
                                 contentSource.Position=0;
                                 xmpDoc=CreateXmpDocument(contentSource,exportMetadataInfo);
                                 if (xmpDoc==null) {
-                                    // An empty document keeps the export path working when the
-                                    // source has no XMP.
+                                    // An empty document takes the export data when the source
+                                    // has no XMP.
                                     xmpDoc=XmpDocument.CreateEmpty();
+                                    xmpDoc.AppendXmpData(exportMetadataInfo);
                                 }
                             }
 

@@ -7,6 +7,7 @@ using System.Linq;
 using Castle.DynamicProxy;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Effects;
+using QuasaRo.Common.Lib.IO;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common.Analysers.Data;
 using QuasaRo.Core.Common.Data;
@@ -105,6 +106,7 @@ namespace QuasaRo.Tests.Conversion
 
             Assert.Equal("image/png", result.ContentType);
             Assert.Equal(tempFiles, temp.GetFiles().Length);
+            Assert.Contains("MediaItemId>42<", System.Text.Encoding.UTF8.GetString(result.ContentSource.GetStream().ReadAll()));
             using (var bitmap = Decode(result))
                 Assert.Equal(System.Drawing.Imaging.ImageFormat.Png.Guid, bitmap.RawFormat.Guid);
         }
