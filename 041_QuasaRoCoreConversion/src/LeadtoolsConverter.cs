@@ -281,7 +281,9 @@ namespace QuasaRo.Core.Conversion {
                             // JPEG has no alpha channel, so transparent areas are flattened onto
                             // white before any effect runs.
                             if (srcInfo.CodecsImageInfo.HasAlpha && targetFormatOutputType == MediaFormatOutputTypes.Jpeg) {
+                                var sourceImage = image;
                                 image = SetWhiteBackgroundColor(image);
+                                sourceImage.Dispose();
                             }
 
                             effects = GetEffects(targetFormat, srcInfo.Size, areaOfInterest);
