@@ -581,6 +581,7 @@ namespace QuasaRo.Core.Conversion {
             var tmpMask = image.CreateAlphaImage();
             new FeatherAlphaBlendCommand(image, new LeadPoint(0, 0), new LeadRect(0, 0, image.Width, image.Height),
                 tmpMask).Run(newImage);
+            tmpMask.Dispose();
             return newImage;
         }
 
