@@ -889,6 +889,7 @@ namespace QuasaRo.Core.Conversion {
                 image.AddColorToRegion(image.TransparentColor, RasterRegionCombineMode.SetNot);
                 RasterImage region = image.CreateMaskFromRegion();
                 image.SetAlphaImage(region);
+                region.Dispose();
             }
 
             var result = new EffectResultInfo(new CanvasInfo(sourceImageInfo.Size));
