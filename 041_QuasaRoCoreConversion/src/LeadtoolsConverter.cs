@@ -927,7 +927,7 @@ namespace QuasaRo.Core.Conversion {
         }
 
         /// <summary>
-        /// For Original output, GIF, JPEG and WebP keep their extension in lower case and
+        /// For Original output, GIF and JPEG keep their extension in lower case and
         /// everything else becomes PNG: "Photo.JPG" gives "Photo.jpg", and "scan.tif" or a name
         /// without an extension gives a ".png" name.
         /// </summary>
@@ -938,7 +938,7 @@ namespace QuasaRo.Core.Conversion {
                 var extension = MediaNameUtil.GetExtension(originalContentReference.Name) ?? string.Empty;
                 string newExtension;
                 var lower = extension.ToLower();
-                if (lower == ".gif" || lower == ".jpg" || lower == ".jpeg" || lower == ".webp") {
+                if (lower == ".gif" || lower == ".jpg" || lower == ".jpeg") {
                     newExtension = extension.ToLower();
                 } else {
                     newExtension = ".png";

@@ -157,6 +157,7 @@ namespace QuasaRo.Tests.Conversion
         [Theory]
         [InlineData("Photo.JPG", "Photo.jpg")]
         [InlineData("scan.tif", "scan.png")]
+        [InlineData("clip.webp", "clip.png")]
         public void LeadtoolsConverter_OriginalOutputKeepsOnlyWebExtensions(string name, string expected)
         {
             var format = new ImageFormat { MediaFormatOutputType = MediaFormatOutputTypes.Original };
