@@ -236,7 +236,7 @@ namespace QuasaRo.Core.DataAccess.Repositories
             }
         }
 
-        private async Task AddMediaItemAgreementWithAuditAsync(System.Data.Entity.DbContext context, int mediaItemId, int agreementId)
+        private async Task<bool> AddMediaItemAgreementWithAuditAsync(System.Data.Entity.DbContext context, int mediaItemId, int agreementId)
         {
             try
             {
@@ -247,14 +247,15 @@ namespace QuasaRo.Core.DataAccess.Repositories
                 auditHistory.Key1 = mediaItemId;
                 auditHistory.Key2 = agreementId;
                 await this.AuditHistoryRepository.CreateAsync(auditHistory);
+                return true;
             }
             catch (SqlException sqlEx)
             {
-                // Same rule as the synchronous version: a missing agreement is skipped silently,
-                // and any other SQL error propagates.
+                // Same rule as the synchronous version: a missing agreement is skipped silently
+                // (false: nothing was linked), and any other SQL error propagates.
                 var fkEx = sqlEx.FindSqlError(SqlServerErrorNumbers.SqlStatementConflictedWithConstraint);
                 if (fkEx != null && fkEx.Message.Contains("FK_MediaItemAgreements_Agreements"))
-                    return;
+                    return false;
                 throw;
             }
         }
@@ -282,12 +283,11 @@ namespace QuasaRo.Core.DataAccess.Repositories
                         var agreementIdParameter = new SqlParameter("@agreementId", SqlDbType.Int) { Value = agreementId };
                         var mediaItemIdParameter = new SqlParameter("@mediaItemId", SqlDbType.Int) { Value = mediaItemId };
                         // The existence check makes repeated adds harmless. Only media items that
-                        // were not already linked get an insert and an audit row, and only those
-                        // ids are returned.
+                        // were not already linked get an insert and an audit row, and only the ids
+                        // that were linked are returned (none for an agreement that does not exist).
                         var exists = await context.Database.SqlQuery<int>("SELECT COUNT(1) FROM MediaItemAgreements WHERE MediaItemId=@mediaItemId AND AgreementId=@agreementId", mediaItemIdParameter, agreementIdParameter).SingleAsync();
-                        if (exists <= 0)
+                        if (exists <= 0 && await AddMediaItemAgreementWithAuditAsync(context, mediaItemId, agreementId))
                         {
-                            await AddMediaItemAgreementWithAuditAsync(context, mediaItemId, agreementId);
                             updatedMediaItemIds.Add(mediaItemId);
                         }
                     }
