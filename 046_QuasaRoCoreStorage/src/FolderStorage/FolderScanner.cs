@@ -561,7 +561,7 @@ namespace QuasaRo.Core.Storage.FolderStorage
                     // relative path.
                     var mediaContent = _folderStorage.ReadMediaContent(reference, MediaContentRequestParameters.Stream);
 
-                    _metadataService.AnalyzeAndSaveMetadata(reference.MediaVersion, mediaContent);
+                    _metadataService.AnalyzeAndSaveMetadata(mediaItem.MediaVersion, mediaContent);
                     _metadataService.EnsureMediaInformationInOriginalMediaContentReference(reference, (CorePublishInfo)null);
 
                     Log.Debug("OriginalContentReference updated:" + reference.MediaInformation);

@@ -15,6 +15,7 @@ using QuasaRo.Core.Configuration;
 using QuasaRo.Core.DataAccess.Repositories;
 using QuasaRo.Core.Scheduler.Hangfire;
 using QuasaRo.Core.Service.Jobs;
+using QuasaRo.Core.Storage.FolderStorage;
 using QuasaRo.Tests.DataAccess;
 using QuasaRo.Tests.Service;
 using Xunit;
@@ -112,6 +113,34 @@ namespace QuasaRo.Tests.Scheduler
             items.DeleteItems(new[] { item.Id }, true);
             _engine.TriggerJob(nameof(CleanUpJob));
             WaitFor(() => items.IsMediaItemRemoved(item.Id), "deleted item purged");
+        }
+
+        [Fact]
+        public void FolderStorageMonitorJobFollowsTheFilesOfItsFolder()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "quasaro-c046-" + Guid.NewGuid().ToString("N"));
+            var watched = Path.Combine(root, "watched");
+            Directory.CreateDirectory(watched);
+            File.WriteAllText(Path.Combine(watched, "first.txt"), "F");
+            var vault = _f.Service<IVaultService>().Save(new Vault { Name = "Watched" }, VaultServiceSaveOptions.Vault);
+            FolderStorageConfigurationHelper.Folders.Add(new FolderConfigurationElement { Id = 46, Path = watched, VaultId = vault.Id });
+            var storages = IVObjectFactory.GetInstance<IMediaContentRepository>();
+            var typeId = storages.RegisterMediaStorageType("QuasaRo.Core.Storage.FolderStorage.FolderStorage,QuasaRo.Core.Storage", 1);
+            CacheEventHub.Instance.Notify(this, CacheEventType.MediaStorageCreated);
+            var items = IVObjectFactory.GetInstance<IMediaItemRepository>();
+            List<int> Ids() => items.GetMediaItemsInVault(vault.Id).Select(i => i.MediaItemId).OrderBy(i => i).ToList();
+            try
+            {
+                new FolderStorageMonitorJob().Run(null);
+                WaitFor(() => Ids().Count == 1, "the folder's file registered by the first scan");
+            }
+            finally
+            {
+                storages.UnregisterMediaStorageType(typeId);
+                CacheEventHub.Instance.Notify(this, CacheEventType.MediaStorageModified);
+                new FolderStorageMonitorJob().Run(null); // stops the scanner
+                FolderStorageConfigurationHelper.Folders.RemoveAll(f => f.Id == 46);
+            }
         }
 
         /// <summary>Uploads kept as files in a folder (the platform plug-ins that keep them are not in this build).</summary>
