@@ -308,6 +308,9 @@ namespace QuasaRo.Core.Storage.FolderStorage
 					            // therefore deleted as a media item and registered again as a new
 					            // one.
 					            filesToAdd.AddRange(renamedNewFiles);
+					            // A folder created, moved in or renamed brings its files, each added as a
+					            // created file is (once, though the files raised events of their own).
+					            filesToAdd = filesToAdd.SelectMany(file => Directory.Exists(file) ? Directory.GetFiles(file, "*", SearchOption.AllDirectories) : new[] { file }).Distinct().ToList();
 					            Log.Debug(string.Format("Found {0} files to add.", filesToAdd.Count));
 					            // The result holds the folder's registered references that none of
 					            // filesToAdd matched. Removed paths are then looked up only among
@@ -325,6 +328,9 @@ namespace QuasaRo.Core.Storage.FolderStorage
 					            var renamedOldFiles = folderChange.Value
 					                .Where(x => x.ChangeType == WatcherChangeTypes.Renamed).Select(x => x.OldPath).ToList();
 					            filesRemoved.AddRange(renamedOldFiles);
+					            // A folder deleted, moved out or renamed takes its registered files along.
+					            filesRemoved.AddRange(leftovers.Select(r => Path.Combine(config.Path, StorageData.Parse(r.MediaStorageValue)?.RelativePath ?? Path.Combine(r.MediaStorageValue, r.Name)))
+					                .Where(file => filesRemoved.Any(folder => file.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase))).ToList());
 					            Log.Debug(string.Format("Found {0} files to remove.", filesRemoved.Count));
 					            var removeReferences = filesRemoved
 					                .Select(removedFile => config.FindMatch(leftovers, removedFile)).Where(dbMediaContentReference => dbMediaContentReference != null)

@@ -120,7 +120,9 @@ namespace QuasaRo.Tests.Scheduler
         {
             var root = Path.Combine(Path.GetTempPath(), "quasaro-c046-" + Guid.NewGuid().ToString("N"));
             var watched = Path.Combine(root, "watched");
+            Directory.CreateDirectory(Path.Combine(root, "shoot"));
             Directory.CreateDirectory(watched);
+            File.WriteAllText(Path.Combine(root, "shoot", "a.txt"), "A");
             File.WriteAllText(Path.Combine(watched, "first.txt"), "F");
             var vault = _f.Service<IVaultService>().Save(new Vault { Name = "Watched" }, VaultServiceSaveOptions.Vault);
             FolderStorageConfigurationHelper.Folders.Add(new FolderConfigurationElement { Id = 46, Path = watched, VaultId = vault.Id });
@@ -133,6 +135,14 @@ namespace QuasaRo.Tests.Scheduler
             {
                 new FolderStorageMonitorJob().Run(null);
                 WaitFor(() => Ids().Count == 1, "the folder's file registered by the first scan");
+                var first = Ids();
+                Directory.Move(Path.Combine(root, "shoot"), Path.Combine(watched, "shoot"));
+                WaitFor(() => Ids().Count == 2, "the file of a folder moved in registered");
+                var movedIn = Ids();
+                Directory.Move(Path.Combine(watched, "shoot"), Path.Combine(watched, "shoot2"));
+                WaitFor(() => Ids().Count == 2 && !Ids().SequenceEqual(movedIn), "the file of the renamed folder registered anew, its old item deleted");
+                Directory.Move(Path.Combine(watched, "shoot2"), Path.Combine(root, "shoot2"));
+                WaitFor(() => Ids().SequenceEqual(first), "the file of a folder moved out deleted");
             }
             finally
             {
