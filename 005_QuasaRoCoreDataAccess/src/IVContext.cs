@@ -44,6 +44,12 @@ namespace QuasaRo.Core.DataAccess
             SetupContext();
         }
 
+        public IVContext(string nameOrConnectionString)
+            : base(nameOrConnectionString)
+        {
+            SetupContext();
+        }
+
         public IVContext(DbConnection conn, bool contextOwnsConnection = true)
             : base(conn, contextOwnsConnection)
         {

@@ -21,6 +21,10 @@ namespace QuasaRo.Core.Storage.SmallMediaStorage
             : base(IVObjectFactory.GetInstance<IConfiguration>().ConnectionString)
         { }
 
+        public SmallMediaStorageContext(string nameOrConnectionString)
+            : base(nameOrConnectionString)
+        { }
+
         public SmallMediaStorageContext(DbConnection conn, bool contextOwnsConnection = true)
             : base(conn, contextOwnsConnection) { }
 

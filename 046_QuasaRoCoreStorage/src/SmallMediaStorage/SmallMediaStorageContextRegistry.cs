@@ -1,5 +1,5 @@
-using Beldavia.Lib.Configuration;
-using StructureMap.Configuration.DSL;
+using QuasaRo.Common.Lib.Configuration;
+using StructureMap;
 
 namespace QuasaRo.Core.Storage.SmallMediaStorage {
 	[System.CLSCompliant(false)]
