@@ -46,8 +46,9 @@ namespace QuasaRo.Tests.Service
             var formats = _f.Service<IMediaFormatService>();
             Assert.NotNull(formats.OriginalFormat); // a format that stays, as in a running installation
             var name = "Gone" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            var stored = formats.Store(new ImageFormat { Name = name, Width = 321, Height = 123 });
             var all = new MediaFormatQuery { Filter = new MediaFormatFilter { Format = new MediaFormatBase { Name = name } } };
+            Assert.Empty(formats.Find(all)); // the list read once before the store, then within a minute again
+            var stored = formats.Store(new ImageFormat { Name = name, Width = 321, Height = 123 });
             Assert.Single(formats.Find(all));
 
             // the shared list status as a process that has stored no format since it started has it
