@@ -271,16 +271,19 @@ namespace QuasaRo.Core.Conversion {
                                 contentSource.Position=0;
                                 xmpDoc=CreateXmpDocument(contentSource,exportMetadataInfo);
                                 if (xmpDoc==null) {
-                                    // An empty document keeps the export path working when the
-                                    // source has no XMP.
+                                    // An empty document takes the export data when the source
+                                    // has no XMP.
                                     xmpDoc=XmpDocument.CreateEmpty();
+                                    xmpDoc.AppendXmpData(exportMetadataInfo);
                                 }
                             }
 
                             // JPEG has no alpha channel, so transparent areas are flattened onto
                             // white before any effect runs.
                             if (srcInfo.CodecsImageInfo.HasAlpha && targetFormatOutputType == MediaFormatOutputTypes.Jpeg) {
+                                var sourceImage = image;
                                 image = SetWhiteBackgroundColor(image);
+                                sourceImage.Dispose();
                             }
 
                             effects = GetEffects(targetFormat, srcInfo.Size, areaOfInterest);
@@ -400,10 +403,9 @@ namespace QuasaRo.Core.Conversion {
                                         }
 
                                         using (var memOut=new MemoryStream()) {
-                                            // The encoding comes from the source file name's
-                                            // extension, not from the requested output type;
-                                            // unknown extensions give JPEG.
-                                            orDocOutput.Save(memOut,GetImageFormat(Path.GetExtension(sourceReference.Name)));
+                                            // Encoded again in the format LEADTOOLS saved, the
+                                            // one the content type names.
+                                            orDocOutput.Save(memOut,orDocOutput.RawFormat);
                                             memOut.Position=0;
                                             using (var buffer=new MemoryStream()) {
                                                 ExportUserMetadata(memOut,xmpDoc,buffer,exportMetadataInfo);
@@ -447,7 +449,7 @@ namespace QuasaRo.Core.Conversion {
         /// <summary>
         /// The codec works on file paths, so the stream is written from its current position to a
         /// randomly named file in a shared Xmp temp folder. The extension is kept so the codec can
-        /// tell the format. The returned file stream belongs to the caller.
+        /// tell the format. The XMP is returned in memory and both temp files are deleted.
         /// </summary>
         public static Stream RetrieveXmpStream(Stream imageStream, string ext) {
             var orTempPath=Path.Combine(Path.GetTempPath(),"Xmp");
@@ -462,7 +464,7 @@ namespace QuasaRo.Core.Conversion {
                 try {
                     codecs.ExtractXMPMetadata(orSource.FullName,orXmlDoc.FullName);
                     Log.Debug($"XMP extracted to '{orXmlDoc.FullName}', length: {orXmlDoc.Length} bytes");
-                    return File.OpenRead(orXmlDoc.FullName);
+                    return new MemoryStream(File.ReadAllBytes(orXmlDoc.FullName));
                 } catch (RasterException ex) {
                     // Only this exact message counts as "no XMP present" and gives null; any other
                     // RasterException propagates.
@@ -470,6 +472,9 @@ namespace QuasaRo.Core.Conversion {
                         return null;
                     }
                     throw;
+                } finally {
+                    orSource.Delete();
+                    orXmlDoc.Delete();
                 }
             }
         }
@@ -546,7 +551,7 @@ namespace QuasaRo.Core.Conversion {
                 destContent.Position=0;
             }
             orSource.Delete();
-            
+            orXmlDoc.Delete();
         }
 
         private static System.Drawing.Imaging.ImageFormat GetImageFormat(string extension) {
@@ -576,6 +581,7 @@ namespace QuasaRo.Core.Conversion {
             var tmpMask = image.CreateAlphaImage();
             new FeatherAlphaBlendCommand(image, new LeadPoint(0, 0), new LeadRect(0, 0, image.Width, image.Height),
                 tmpMask).Run(newImage);
+            tmpMask.Dispose();
             return newImage;
         }
 
@@ -883,6 +889,7 @@ namespace QuasaRo.Core.Conversion {
                 image.AddColorToRegion(image.TransparentColor, RasterRegionCombineMode.SetNot);
                 RasterImage region = image.CreateMaskFromRegion();
                 image.SetAlphaImage(region);
+                region.Dispose();
             }
 
             var result = new EffectResultInfo(new CanvasInfo(sourceImageInfo.Size));
@@ -920,7 +927,7 @@ namespace QuasaRo.Core.Conversion {
         }
 
         /// <summary>
-        /// For Original output, GIF, JPEG and WebP keep their extension in lower case and
+        /// For Original output, GIF and JPEG keep their extension in lower case and
         /// everything else becomes PNG: "Photo.JPG" gives "Photo.jpg", and "scan.tif" or a name
         /// without an extension gives a ".png" name.
         /// </summary>
@@ -931,7 +938,7 @@ namespace QuasaRo.Core.Conversion {
                 var extension = MediaNameUtil.GetExtension(originalContentReference.Name) ?? string.Empty;
                 string newExtension;
                 var lower = extension.ToLower();
-                if (lower == ".gif" || lower == ".jpg" || lower == ".jpeg" || lower == ".webp") {
+                if (lower == ".gif" || lower == ".jpg" || lower == ".jpeg") {
                     newExtension = extension.ToLower();
                 } else {
                     newExtension = ".png";

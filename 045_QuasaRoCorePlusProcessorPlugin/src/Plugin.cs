@@ -350,19 +350,21 @@ namespace QuasaRo.Core.PlusProcessorPlugin
                         // True marks the row as done; missing ids are not retried.
                         return true;
                     }
-                    // Only the first id is sent; any other ids in the list are not sent.
-                    evt.Id = objectId.Id;
+                    // Each id is sent as a change of its own.
+                    foreach (var id in objectId.Ids)
+                        SendMessageToPPP(new QuasaRoChangeRequest { ChangeType = evt.ChangeType, ObjectType = evt.ObjectType, Id = id });
+                    return true;
                 }
 
                 // Now send the message to PP+
                 SendMessageToPPP(evt);
             }
-            catch(Exception e)
+            catch(Exception e) when (!(e is QueuedOperationPostponedException))
             {
                 Log.Error($"Dispatch failed {args}", e);
             }
 
-            // Always true, even after a failure, so a row is never retried.
+            // True after any other failure too, so only a failed send is retried.
             return true;
         }
 
@@ -377,13 +379,14 @@ namespace QuasaRo.Core.PlusProcessorPlugin
 
                 Log.Debug("Sending message to PPP: '" + Newtonsoft.Json.JsonConvert.SerializeObject(evt) + "'");
 
-                // Blocks the job thread until the post completes; failures are logged, not
-                // rethrown.
+                // Blocks the job thread until the post completes; a failure postpones the queued
+                // row, which is sent again later.
                 ReaderClient.PostChangeAsync(evt, default).Wait();
             }
             catch (Exception e)
             {
                 Log.Error("Sending to PPP failed.", e);
+                throw new QueuedOperationPostponedException("Cannot send the change to PPP right now", TimeSpan.FromMinutes(1), e);
             }
 
         }

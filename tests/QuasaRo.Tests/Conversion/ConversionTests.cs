@@ -7,12 +7,14 @@ using System.Linq;
 using Castle.DynamicProxy;
 using QuasaRo.Common.Data;
 using QuasaRo.Common.Data.Effects;
+using QuasaRo.Common.Lib.IO;
 using QuasaRo.Common.Services;
 using QuasaRo.Core.Common.Analysers.Data;
 using QuasaRo.Core.Common.Data;
 using QuasaRo.Core.Common.DbEntities;
 using QuasaRo.Core.Configuration;
 using QuasaRo.Core.Conversion;
+using QuasaRo.Core.Conversion.Effects;
 using Xunit;
 using ImageFormat = QuasaRo.Common.Data.ImageFormat;
 using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
@@ -91,6 +93,25 @@ namespace QuasaRo.Tests.Conversion
         }
 
         [Fact]
+        public void LeadtoolsConverter_ExportsMetadataInTheRequestedFormat()
+        {
+            var converter = new LeadtoolsConverter();
+            converter.Init(new Storage { Bytes = Save(40, 30, System.Drawing.Imaging.ImageFormat.Jpeg) });
+            var export = new ExportMetadataInfo { ExportType = ExportMetadataTypes.EmbeddedXmp, Name = "a.jpg", MediaItemId = 42 };
+            var temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Xmp"));
+            var tempFiles = temp.GetFiles().Length;
+
+            var result = (BinaryHttpMediaContent)converter.Convert(new DbMediaContentReference { Name = "a.jpg", ContentType = "image/jpeg" },
+                new ImageFormat { MediaFormatOutputType = MediaFormatOutputTypes.Png }, null, export);
+
+            Assert.Equal("image/png", result.ContentType);
+            Assert.Equal(tempFiles, temp.GetFiles().Length);
+            Assert.Contains("MediaItemId>42<", System.Text.Encoding.UTF8.GetString(result.ContentSource.GetStream().ReadAll()));
+            using (var bitmap = Decode(result))
+                Assert.Equal(System.Drawing.Imaging.ImageFormat.Png.Guid, bitmap.RawFormat.Guid);
+        }
+
+        [Fact]
         public void LeadtoolsAnalyser_ReadsSizeAndExif()
         {
             // A JPEG with an EXIF block holding Make = "QuasaRo" (IFD0 tag 0x010F, ASCII).
@@ -136,6 +157,7 @@ namespace QuasaRo.Tests.Conversion
         [Theory]
         [InlineData("Photo.JPG", "Photo.jpg")]
         [InlineData("scan.tif", "scan.png")]
+        [InlineData("clip.webp", "clip.png")]
         public void LeadtoolsConverter_OriginalOutputKeepsOnlyWebExtensions(string name, string expected)
         {
             var format = new ImageFormat { MediaFormatOutputType = MediaFormatOutputTypes.Original };
@@ -166,6 +188,33 @@ namespace QuasaRo.Tests.Conversion
 
                 using (var result = bitmap.MakeTransparentGif(Color.White))
                     Assert.Equal(palette.Entries[0].ToArgb(), result.Palette.Entries[0].ToArgb());
+            }
+        }
+
+        [Fact]
+        public void IsTransparent_ReadsIndexedPixelsThroughThePalette()
+        {
+            using (var bitmap = new Bitmap(4, 1, System.Drawing.Imaging.PixelFormat.Format8bppIndexed))
+            {
+                var palette = bitmap.Palette;
+                palette.Entries[1] = Color.Transparent; // no pixel uses it: all are index 0, opaque black
+                bitmap.Palette = palette;
+
+                Assert.False(bitmap.IsTransparent());
+            }
+        }
+
+        [Fact]
+        public void RotateEffect_GivesLaterEffectsTheRotatedCanvas()
+        {
+            using (var codecs = new Leadtools.Codecs.RasterCodecs())
+            using (var image = codecs.Load(new MemoryStream(Save(200, 100, System.Drawing.Imaging.ImageFormat.Png))))
+            {
+                var info = new ImageInfo(image, null);
+                var rotated = new RotateEffect { Configuration = new RotateEffectConfiguration { Angle = 9000 } }.ApplyEffect(image, codecs, new CanvasInfo(info.Size), info, null);
+                new LeadtoolsResizeEffect(new ResizeEffect(50, 50, ResizeMode.ScaleToFill)).ApplyEffect(image, codecs, rotated, info, null);
+
+                Assert.Equal(new Size(50, 50), new Size(image.Width, image.Height));
             }
         }
 

@@ -37,6 +37,7 @@ using QuasaRo.Tests.Services;
 using Xunit;
 using IMediaContentService = QuasaRo.Core.Common.Services.IMediaContentService;
 using IMediaService = QuasaRo.Common.Services.IMediaService;
+using IMediaVersionService = QuasaRo.Common.Services.IMediaVersionService;
 using IMetadataDefinitionService = QuasaRo.Common.Services.IMetadataDefinitionService;
 using IVaultService = QuasaRo.Common.Services.IVaultService;
 
@@ -63,7 +64,7 @@ namespace QuasaRo.Tests.Exchange
 
         static readonly object Lock = new object();
         static bool _started;
-        static int _vaultItemId, _productNumberId, _colourId, _productNameId;
+        static int _vaultItemId, _tieId, _tieFirstVersionId, _productNumberId, _colourId, _productNameId, _titleId;
         static readonly Dictionary<int, MetadataDefinition> Definitions = new Dictionary<int, MetadataDefinition>();
         static readonly ConcurrentQueue<string> ToHub = new ConcurrentQueue<string>(), ToPim = new ConcurrentQueue<string>();
 
@@ -124,19 +125,25 @@ namespace QuasaRo.Tests.Exchange
             var productNumber = Definition("Product number");
             var colour = Definition("Colour");
             var productName = Definition("Product name");
+            var title = Definition("Title");
             _productNumberId = productNumber.Id;
             _colourId = colour.Id;
             _productNameId = productName.Id;
+            _titleId = title.Id;
             var vault = _f.Service<IVaultService>().Save(new Vault
             {
                 Name = "Exchanged",
-                MetadataDefinitions = new[] { productNumber, colour, productName }.Select(d => new VaultMetadataDefinition { MetadataDefinition = d }).ToList()
+                MetadataDefinitions = new[] { productNumber, colour, productName, title }.Select(d => new VaultMetadataDefinition { MetadataDefinition = d }).ToList()
             }, VaultServiceSaveOptions.Vault | VaultServiceSaveOptions.MetadataDefinitions);
             using (var bitmap = new System.Drawing.Bitmap(200, 100))
             using (var jpeg = new MemoryStream())
             {
                 bitmap.Save(jpeg, System.Drawing.Imaging.ImageFormat.Jpeg);
-                _vaultItemId = UploadAndStore(vault.Id, "shirt.jpg", jpeg.ToArray());
+                _vaultItemId = UploadAndStore(vault.Id, "shirt.jpg", jpeg.ToArray()).MediaItemId;
+                // a second item with two versions, the later one current
+                var tie = UploadAndStore(vault.Id, "tie.jpg", jpeg.ToArray());
+                (_tieId, _tieFirstVersionId) = (tie.MediaItemId, tie.Id);
+                UploadAndStore(vault.Id, "tie.jpg", jpeg.ToArray(), _tieId);
             }
             SaveMetadata(_productNameId, "Shirt");
             // the core's system metadata definitions are made at the first read; not while the plug-ins read too
@@ -166,7 +173,8 @@ namespace QuasaRo.Tests.Exchange
                     entities = new[]
                     {
                         new { name = "ProductNumber", type = "string", metadataDefId = productNumber.Id, jsonQuery = (string)null },
-                        new { name = "ProductName", type = "string", metadataDefId = productName.Id, jsonQuery = "$.entity.fields.ProductName" }
+                        new { name = "ProductName", type = "string", metadataDefId = productName.Id, jsonQuery = "$.entity.fields.ProductName" },
+                        new { name = "Title", type = "localestring", metadataDefId = title.Id, jsonQuery = "$.entity.fields.Title" }
                     },
                     triggers = new[] { new { validations = new[] { new { typeString = "QuasaRo.Core.InRiverPlugin.Validation.CacheEventValidator, QuasaRo.Core.InRiverPlugin", parameter = new[] { productNumber.Id } } } } },
                     mediaItemIdQuery = "$.entity.quasaroId",
@@ -190,14 +198,14 @@ namespace QuasaRo.Tests.Exchange
         }
 
         /// <summary>
-        /// An upload into the vault, analysed and stored as StoreMediaJob does it.
+        /// An upload into the vault (or as a new version of an item), analysed and stored as StoreMediaJob does it.
         /// </summary>
-        int UploadAndStore(int vaultId, string name, byte[] bytes)
+        MediaVersion UploadAndStore(int vaultId, string name, byte[] bytes, int? newVersionOf = null)
         {
             var content = _f.Service<IMediaContentService>();
             var upload = _f.Service<IUploadService>().UploadFileContent(new MemoryStream(bytes), null);
-            var item = content.StoreContentInVault(upload, name, "image/jpeg", vaultId);
-            var original = content.GetOriginalMediaContentReference(item.MediaVersion.Id);
+            var version = newVersionOf.HasValue ? content.StoreContentAsNewVersion(upload, name, "image/jpeg", newVersionOf.Value) : content.StoreContentInVault(upload, name, "image/jpeg", vaultId).MediaVersion;
+            var original = content.GetOriginalMediaContentReference(version.Id);
             var uploads = IVObjectFactory.GetInstance<IUpload>();
             var id = new UploadContentId(original.MediaStorageValue);
             content.AnalyzeAndUpdateUploadedMedia(original, uploads, id, new BinaryHttpMediaContent { Name = original.Name, ContentType = original.ContentType });
@@ -205,7 +213,7 @@ namespace QuasaRo.Tests.Exchange
             {
                 content.StoreContent(original, new BinaryHttpMediaContent(original, source));
             }
-            return item.Id;
+            return version;
         }
 
         static string RegisterAtHub(DataExchangeHubStandIn hub, object configuration)
@@ -255,12 +263,12 @@ namespace QuasaRo.Tests.Exchange
             _engine.TriggerJob("ProcessQueuedOperationsJob");
         }
 
-        string Value(int definitionId)
+        string Value(int definitionId, string language = null)
         {
             var query = new MediaItemQuery
             {
                 Filter = new MediaItemFilter { Id = new List<int> { _vaultItemId } },
-                Populate = new MediaItemPopulationQuery { Metadata = new List<MetadataQuery> { new MetadataQuery { Filter = new MetadataFilter { MetadataDefinitionId = definitionId } } } },
+                Populate = new MediaItemPopulationQuery { Language = language, Metadata = new List<MetadataQuery> { new MetadataQuery { Filter = new MetadataFilter { MetadataDefinitionId = definitionId } } } },
                 IgnoreClientCache = true
             };
             return _f.Service<IMediaService>().Find(query).Single().Metadata?.FirstOrDefault(m => m.MetadataDefinitionId == definitionId)?.Value as string;
@@ -317,11 +325,27 @@ namespace QuasaRo.Tests.Exchange
         }
 
         [Fact]
+        public void VersionMadeCurrentIsSentForItsItem()
+        {
+            // the tie's first version made current again, then saves of the shirt's and the tie's categories
+            _f.Service<IMediaVersionService>().SetCurrent(_tieFirstVersionId);
+            foreach (var id in new[] { _vaultItemId, _tieId })
+                _f.Service<IMediaService>().Save(new List<MediaItem> { new MediaItem { Id = id } }, MediaServiceSaveOptions.Categories);
+            _engine.TriggerJob("ProcessQueuedOperationsJob");
+
+            WaitFor(ToPim, m => (int?)m["mediaItemId"] == _tieId, "event for the tie on the PIM's queue");
+        }
+
+        [Fact]
         public void MessageFromThePimUpdatesTheItem()
         {
             Send(Bus + "pim", JObject.FromObject(new { entity = new { quasaroId = _vaultItemId, fields = new { ProductName = "Oxford shirt" } } }));
 
             WaitFor(() => Value(_productNameId) == "Oxford shirt", "product name set from the PIM");
+
+            // a title in a language the core does not have yet
+            Send(Bus + "pim", JObject.FromObject(new { entity = new { quasaroId = _vaultItemId, fields = new { Title = new { stringMap = new { fi = "Paita" } } } } }));
+            WaitFor(() => Value(_titleId, "fi") == "Paita", "Finnish title set from the PIM");
         }
     }
 }
