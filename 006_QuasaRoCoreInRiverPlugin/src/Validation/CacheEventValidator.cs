@@ -62,12 +62,12 @@ namespace QuasaRo.Core.InRiverPlugin.Validation
         }
 
         /// <summary>
-        /// Metadata and version events name a version, which the cached InRiver media map to its
-        /// item.
+        /// Metadata and version events name a version, which the InRiver cache maps to its item (the
+        /// lookup the plug-in makes for the same event).
         /// </summary>
         private static CacheEventEntry EntryOfVersion(int versionId)
         {
-            var itemId = InRiverCache.InRiverMediaItems.FirstOrDefault(m => m.VersionId == versionId || m.CurrentVersionId == versionId)?.Id ?? 0;
+            var itemId = InRiverCache.GetMediaByVersion(versionId)?.MediaItem.Id ?? 0;
             return Entries.GetOrAdd(itemId, id => new CacheEventEntry());
         }
     }
