@@ -31,16 +31,25 @@ namespace QuasaRo.Core.Storage.FolderStorage
 
             foreach (var reference in currentReferences )
             {
-                var storageData = StorageData.Parse(reference.MediaStorageValue);
-                string storageRelativePath = storageData != null 
-                    ? storageData.RelativePath 
-                    : Path.Combine(reference.MediaStorageValue, reference.Name);
+                string storageRelativePath = reference.GetStorageRelativePath();
                 if (!string.Equals(storageRelativePath, localPath, System.StringComparison.CurrentCultureIgnoreCase))
                     continue;
                 dbReference = reference;
                 break;
             }
             return dbReference;
+        }
+
+        /// <summary>
+        /// The reference's path inside its folder: the stored value's RelativePath, or
+        /// MediaStorageValue combined with Name when the value does not parse.
+        /// </summary>
+        public static string GetStorageRelativePath(this DbMediaContentReference reference)
+        {
+            var storageData = StorageData.Parse(reference.MediaStorageValue);
+            return storageData != null 
+                ? storageData.RelativePath 
+                : Path.Combine(reference.MediaStorageValue, reference.Name);
         }
     }
 }

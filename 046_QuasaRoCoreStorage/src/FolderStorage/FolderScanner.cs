@@ -329,7 +329,7 @@ namespace QuasaRo.Core.Storage.FolderStorage
 					                .Where(x => x.ChangeType == WatcherChangeTypes.Renamed).Select(x => x.OldPath).ToList();
 					            filesRemoved.AddRange(renamedOldFiles);
 					            // A folder deleted, moved out or renamed takes its registered files along.
-					            filesRemoved.AddRange(leftovers.Select(r => Path.Combine(config.Path, StorageData.Parse(r.MediaStorageValue)?.RelativePath ?? Path.Combine(r.MediaStorageValue, r.Name)))
+					            filesRemoved.AddRange(leftovers.Select(r => Path.Combine(config.Path, r.GetStorageRelativePath()))
 					                .Where(file => filesRemoved.Any(folder => file.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase))).ToList());
 					            Log.Debug(string.Format("Found {0} files to remove.", filesRemoved.Count));
 					            var removeReferences = filesRemoved
