@@ -352,7 +352,10 @@ namespace QuasaRo.Core.PlusProcessorPlugin
                     }
                     // Each id is sent as a change of its own.
                     foreach (var id in objectId.Ids)
-                        SendMessageToPPP(new QuasaRoChangeRequest { ChangeType = evt.ChangeType, ObjectType = evt.ObjectType, Id = id });
+                    {
+                        evt.Id = id;
+                        SendMessageToPPP(evt);
+                    }
                     return true;
                 }
 
