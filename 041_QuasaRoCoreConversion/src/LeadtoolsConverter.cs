@@ -554,21 +554,6 @@ namespace QuasaRo.Core.Conversion {
             orXmlDoc.Delete();
         }
 
-        private static System.Drawing.Imaging.ImageFormat GetImageFormat(string extension) {
-            switch (extension.ToLower()) {
-                case ".jpg":
-                case ".jpeg":
-                    return System.Drawing.Imaging.ImageFormat.Jpeg;
-                case ".png":
-                    return System.Drawing.Imaging.ImageFormat.Png;
-                case ".tif":
-                case ".tiff":
-                    return System.Drawing.Imaging.ImageFormat.Tiff;
-                default:
-                    return System.Drawing.Imaging.ImageFormat.Jpeg;
-            }
-        }
-
         /// <summary>
         /// Blends the image onto a white copy using its own alpha as the mask. A new image is
         /// returned and the caller owns both images.
