@@ -1,3 +1,4 @@
+using QuasaRo.Common.Data;
 using QuasaRo.Core.Common.Conversion;
 using Leadtools;
 using Leadtools.Codecs;
@@ -9,7 +10,7 @@ namespace QuasaRo.Core.Conversion.Effects
     {
         public UnsharpMaskEffectConfiguration Configuration { get; set; }
 
-        public EffectResultInfo ApplyEffect(RasterImage image, RasterCodecs codec, CodecsImageInfo codecImageInfo, CanvasInfo canvasInfo)
+        public EffectResultInfo ApplyEffect(RasterImage image, RasterCodecs codec, CanvasInfo canvasInfo, ImageInfo sourceImageInfo, AreaOfInterest areaOfInterest)
         {
             // Radius is scaled by ten and truncated: 1.5 gives 15, 0.25 gives 2.
             var command = new UnsharpMaskCommand(Configuration.Amount, (int)(Configuration.Radius * 10), Configuration.Threshold, UnsharpMaskCommandColorType.Rgb);
